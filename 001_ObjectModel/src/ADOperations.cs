@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Xml;
+using Microsoft.Win32;
+
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        #region AD Attribute Sync
+
+        // Method to execute sync of AD attributes
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool ADAttSync()
+        {
+            string UpperText(int id) => ((string)GetResourceText(id)).ToUpper();
+
+            // Initialize variables
+            var vRes = false;
+            var intUsersProcessed = 0;
+            var strProcessTime = GetADSyncCurrentDate();
+            var strCpuTime = string.Empty;
+            var strMemory = string.Empty;
+            GetServiceMemoryUsage(ref strCpuTime, ref strMemory);
+
+            if (ADOperationInitialized)
+            {
+                var boolRenameEnabled = false;
+                RegistryKey ourRegKey = Registry.LocalMachine;
+                RegistryKey oKey = ourRegKey.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
+                try
+                {
+                    boolRenameEnabled = string.Equals(oKey.GetValue((string)GetResourceText(1978), 0).ToString(), (string)GetResourceText(908));
+                }
+                catch
+                {
+                    // ignored
+                }
+
+                oKey?.Close();
+                ourRegKey.Close();
+
+                var tagCookie = "";
+                var strAttRef = "";
+
+                InitiateLogging((string)GetResourceText(3066));
+
+                try
+                {
+                    if (oRegVal != null)
+                    {
+                        var strRootPath = (string)GetLocalAdRootPath(oRegVal);
+                        var strDomain = (string)GetLocalAdDomain(oRegVal);
+                        var strAdmin = (string)GetLocalAdAdmin(oRegVal);
+                        var strAdminPwd = (string)GetLocalAdAdminPwd(oRegVal);
+                        var strSeparator = (string)GetResourceText(1024);
+
+                        // Group restricting the synchronized objects
+                        var strGroupDn = "";
+                        if ((string)GetUniversalGroupDn(oRegVal) == "")
+                        {
+                            var eqPos = strRootPath.IndexOf('=');
+                            var commaPos = strRootPath.IndexOf(',');
+                            var lenDN = commaPos - eqPos;
+                            var strBase = strRootPath.Substring(eqPos + 1, lenDN - 1);
+                            strBase = strBase + GetResourceText(1000);
+                            strGroupDn = string.Concat(GetResourceText(1014), strBase, strSeparator, strRootPath);
+                        }
+                        else
+                        {
+                            strGroupDn = (string)GetUniversalGroupDn(oRegVal);
+                        }
+
+                        // Linking attributes followed by the custom attributes
+                        var userAttribute = (string)GetUserLinkingAttribute(oRegVal);
+                        var groupAttribute = (string)GetGroupLinkingAttribute(oRegVal);
+                        var contactAttribute = (string)GetContactLinkingAttribute(oRegVal);
+                        var strAttributes = userAttribute + strSeparator + groupAttribute + strSeparator + contactAttribute;
+
+                        var regGlobal = new XmlDocument();
+                        var strInstallPath = GetInstallationPath(oRegVal);
+                        var strInstanceFile = string.Format((string)GetResourceText(3088), strInstallPath, instanceName);
+                        if (File.Exists(strInstanceFile))
+                            regGlobal.Load(strInstanceFile);
+                        else
+                            regGlobal.Load(string.Format((string)GetResourceText(3166), strInstallPath));
+
+                        foreach (XmlNode nodeGlobal in regGlobal.SelectNodes((string)GetResourceText(3220)))
+                            strAttributes = strAttributes + strSeparator + nodeGlobal.InnerText;
+
+                        var doms = strAttributes.Split(',');
+                        var strLdapPath = string.Format((string)GetResourceText(1030), strDomain, strRootPath);
+
+                        // Lockout details and current time of the domain controller
+                        var dcCurrentTime = DateTime.Now;
+                        long intLockoutDuration = 45;
+                        var intLockoutFlags = 3;
+                        var lockoutName = UpperText(3246);
+
+                        for (var i = 0; i < doms.Length; i++)
+                        {
+                            if (doms[i].ToUpper() != lockoutName)
+                                continue;
+
+                            var checkLdapDn = string.Format((string)GetResourceText(1030), strDomain, strRootPath.Substring(strRootPath.IndexOf((string)GetResourceText(3272))));
+                            GetDomainContollerLockoutDetails(checkLdapDn, strAdmin, strAdminPwd, lAuthType, ref intLockoutDuration, ref intLockoutFlags);
+
+                            try
+                            {
+                                dcCurrentTime = GetDomainContollerCurrentTime(strDomain, strAdmin, strAdminPwd);
+                                if (log != null)
+                                    WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(3280), "", Logging.resType.Success, GetResourceText(3314));
+                            }
+                            catch (Exception ex)
+                            {
+                                if (log != null)
+                                    WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(3280), "", Logging.resType.Exception, GetResourceText(3386) + ex.Message);
+                                dcCurrentTime = DateTime.Now;
+                                dcCurrentTime = FileTimeToDateTime(dcCurrentTime.ToFileTimeUtc());
+                            }
+
+                            break;
+                        }
+
+                        using (var docEntry = new DirectoryEntry(strLdapPath, strAdmin, strAdminPwd, lAuthType))
+                        using (var deSearch = new DirectorySearcher(docEntry))
+                        {
+                            deSearch.PageSize = int.MaxValue;
+                            deSearch.Filter = string.Concat(new[]
+                            {
+                                (string)GetResourceText(3454), userAttribute,
+                                (string)GetResourceText(3554), contactAttribute,
+                                (string)GetResourceText(3660), groupAttribute,
+                                (string)GetResourceText(3716), strGroupDn,
+                                (string)GetResourceText(3750), (string)GetLastSyncDate(oRegVal),
+                                (string)GetResourceText(3784)
+                            });
+                            for (var i = 0; i < doms.Length; i++)
+                                deSearch.PropertiesToLoad.Add(doms[i]);
+
+                            var strGroupKeyProperty = (string)GetResourceText(3798);
+                            deSearch.PropertiesToLoad.Add(strGroupKeyProperty);
+
+                            using (var mySearchResultColl = deSearch.FindAll())
+                            {
+                                if (mySearchResultColl != null && mySearchResultColl.Count > 0)
+                                {
+                                    // Update User Count
+                                    intUsersProcessed = mySearchResultColl.Count;
+                                    WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(3836) + mySearchResultColl.Count.ToString(), "", Logging.resType.Information);
+
+                                    var strKeyProperty = (string)GetResourceText(1204);
+                                    var strNameProperty = (string)GetResourceText(2416);
+                                    var strSpecialClass = (string)GetResourceText(2446);
+                                    var strMultiValueSeparator = (string)GetResourceText(3974);
+
+                                    foreach (SearchResult res in mySearchResultColl)
+                                    {
+                                        try
+                                        {
+                                            tagCookie = strAttRef = "";
+                                            using (var mydir = res.GetDirectoryEntry())
+                                            {
+                                                var objclass = mydir.SchemaClassName;
+                                                var upperClass = objclass.ToUpper();
+
+                                                if (res.Properties[strKeyProperty].Count > 0 || upperClass == strSpecialClass)
+                                                {
+                                                    var strAdName = "";
+                                                    if (upperClass != strSpecialClass)
+                                                    {
+                                                        try
+                                                        {
+                                                            strAdName = res.Properties[strNameProperty][0].ToString();
+                                                        }
+                                                        catch
+                                                        {
+                                                            // ignored
+                                                        }
+
+                                                        tagCookie = res.Properties[strKeyProperty][0].ToString();
+                                                    }
+                                                    else
+                                                    {
+                                                        tagCookie = res.Properties[strNameProperty][0].ToString();
+                                                    }
+
+                                                    var groupMembers = new List<string>();
+                                                    var adsiUserDef = new Dictionary<string, string>();
+                                                    byte[] thumbNailImage = null;
+
+                                                    // Collect all attribute values from LDAP
+                                                    for (var i = 0; i < doms.Length; i++)
+                                                    {
+                                                        var values = res.Properties[doms[i]];
+                                                        if (!(CISComparison(objclass, (string)GetResourceText(3880)) && CISComparison(doms[i], (string)GetResourceText(3014)))
+                                                            && values.Count <= 0)
+                                                            continue;
+
+                                                        var upperName = doms[i].ToUpper();
+                                                        if (upperName == strKeyProperty.ToUpper())
+                                                            continue;
+
+                                                        if (upperName == UpperText(3014))
+                                                        {
+                                                            var groupKey = res.Properties[strGroupKeyProperty][0].ToString();
+                                                            groupMembers = GetAllGroupMembers(groupKey, strLdapPath);
+                                                        }
+                                                        else if (upperName == UpperText(3894))
+                                                        {
+                                                            adsiUserDef.Add(doms[i], values[0].ToString());
+                                                        }
+                                                        else if (upperName == UpperText(3916))
+                                                        {
+                                                            adsiUserDef.Add(doms[i], "");
+                                                            thumbNailImage = (byte[])values[0];
+                                                        }
+                                                        else if (upperName == UpperText(3948))
+                                                        {
+                                                            adsiUserDef.Add(doms[i], JoinPropertyValues(values, strMultiValueSeparator).TrimStart(';'));
+                                                        }
+                                                        else if (upperName == UpperText(3980)
+                                                                 || upperName == UpperText(4012)
+                                                                 || upperName == UpperText(4042)
+                                                                 || upperName == UpperText(4104)
+                                                                 || upperName == UpperText(4136)
+                                                                 || upperName == UpperText(4168)
+                                                                 || upperName == UpperText(4194)
+                                                                 || upperName == UpperText(4218))
+                                                        {
+                                                            adsiUserDef.Add(doms[i], JoinPropertyValues(values, strMultiValueSeparator));
+                                                        }
+                                                        else if (upperName == lockoutName)
+                                                        {
+                                                            long lockoutTimestamp;
+                                                            try
+                                                            {
+                                                                lockoutTimestamp = Convert.ToInt64(values[0]);
+                                                            }
+                                                            catch (Exception)
+                                                            {
+                                                                lockoutTimestamp = 0;
+                                                            }
+
+                                                            var parsedLockoutTime = FileTimeToDateTime(lockoutTimestamp);
+                                                            var isLocked = !(parsedLockoutTime.AddMinutes(intLockoutDuration) <= dcCurrentTime);
+                                                            adsiUserDef.Add(doms[i], isLocked.ToString());
+                                                        }
+                                                        else if (upperName != UpperText(4246) && upperName != UpperText(4264))
+                                                        {
+                                                            if (!adsiUserDef.ContainsKey(doms[i]))
+                                                                adsiUserDef.Add(doms[i], values[0].ToString());
+                                                        }
+                                                        else
+                                                        {
+                                                            var lpAttributeVal = values[0].ToString();
+                                                            var cloudGUID = GetCloudUserGUID(lpAttributeVal);
+                                                            if (cloudGUID != "")
+                                                            {
+                                                                var cloudUser = GetCloudUserDN(cloudGUID);
+                                                                if (cloudUser != "" && CheckCloudObjectExistenceEx(cloudUser))
+                                                                    adsiUserDef.Add(doms[i], cloudUser);
+                                                            }
+                                                        }
+                                                    }
+
+                                                    var strCloudId = "";
+                                                    var strCloudName = "";
+                                                    if (GetConnectorType(oRegVal) == 0)
+                                                        vRes = CloudADAttSync(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
+                                                    else
+                                                        vRes = CloudADAttSyncEx(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
+
+                                                    // Update failure - touch the object so it is picked up again, then log
+                                                    if (!vRes)
+                                                    {
+                                                        var strTouchAttribute = (string)GetResourceText(4286);
+                                                        var touchValue = mydir.Properties[strTouchAttribute].Value != null
+                                                            ? mydir.Properties[strTouchAttribute].Value.ToString()
+                                                            : "";
+                                                        if (touchValue == "")
+                                                            mydir.Properties[strTouchAttribute].Value = 1;
+                                                        else
+                                                            mydir.Properties[strTouchAttribute].Value = null;
+                                                        mydir.CommitChanges();
+                                                        if (touchValue == "")
+                                                            mydir.Properties[strTouchAttribute].Value = null;
+                                                        else
+                                                            mydir.Properties[strTouchAttribute].Value = int.Parse(touchValue);
+                                                        mydir.CommitChanges();
+                                                        if (log != null)
+                                                            WriteLog(log, Logging.actType.AttSyncUnknown, tagCookie, strAttRef, Logging.resType.Error, GetResourceText(4306));
+                                                    }
+                                                    else if (strCloudId != "")
+                                                    {
+                                                        if (boolRenameEnabled && strAdName != string.Empty && strAdName != strCloudName && GetConnectorType(oRegVal) == 0)
+                                                            RenameCloudUser(strCloudId, strCloudName, strAdName);
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        catch (Exception properr)
+                                        {
+                                            if (log != null)
+                                                WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + tagCookie, GetResourceText(2584) + strAttRef, Logging.resType.Exception, properr.Message);
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    vRes = true;
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        vRes = false;
+                        if (log != null)
+                            WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(1780), "", Logging.resType.Error, GetResourceText(1810));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (log != null)
+                        WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + tagCookie, GetResourceText(2584) + strAttRef, Logging.resType.Exception, ex.Message);
+                    vRes = false;
+                }
+
+                if (log != null)
+                    CloseLog(log);
+            }
+
+            LogIterationActionDetails(iterationId, (string)GetResourceText(4464), intUsersProcessed, strProcessTime, strCpuTime, strMemory, (string)GetLocalAdRootPath(oRegVal));
+            return vRes;
+        }
+
+        // Joins all values of a multi-valued attribute, each prefixed by the separator
+        private static string JoinPropertyValues(ResultPropertyValueCollection values, string separator)
+        {
+            var joined = "";
+            for (var ind = 0; ind < values.Count; ind++)
+                joined = joined + separator + values[ind].ToString();
+            return joined;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.Linq;
+using System.Management;
+using System.Security;
+
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool EnableObjectSync(string sAMAccountName, string szObjectType, bool bIsUsersMapping)
+        {
+            bool functionReturnValue = false;
+            List<string> attrsList = default(List<string>);
+            int count = 0;
+            string attribute = "";
+            if (!ADOperationInitialized)
+                return functionReturnValue;
+            try
+            {
+                string szOUPath = @"";
+
+                if (oRegVal.UniversalGroupDn == "")
+                {
+                    int startIdx = oRegVal.RootDSE.IndexOf("=");
+                    int endIdx = oRegVal.RootDSE.IndexOf(",");
+                    int idxRange = endIdx - startIdx;
+                    string newDomain = oRegVal.RootDSE.Substring(startIdx + 1, idxRange - 1).ToString();
+                    newDomain = newDomain + "$";
+                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.RootDSE;
+                }
+                else
+                {
+                    szOUPath = oRegVal.UniversalGroupDn;
+                }
+                string targetOU = @"LDAP://" + oRegVal.ServerName + "/" + szOUPath;
+
+                using (DirectoryEntry newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.UserName, oRegVal.Password, lAuthType))
+                {
+                    if (bIsUsersMapping)
+                    {
+                        attrsList = new List<string>();
+                        count = 0;
+                        while (count < newDirectoryEntry.Properties["extensionattribute2"].Count)
+                        {
+                            if (newDirectoryEntry.Properties["extensionattribute2"][count] != null)
+                            {
+                                attribute = newDirectoryEntry.Properties["extensionattribute2"][count].ToString();
+                            }
+                            else
+                            {
+                                attribute = "";
+                            }
+                            if (attribute != "")
+                            {
+                                attrsList.Add(attribute);
+                            }
+                            count += 1;
+                        }
+                        if (!attrsList.Contains(sAMAccountName))
+                        {
+                            newDirectoryEntry.Properties["extensionattribute2"].Add(sAMAccountName);
+                        }
+                    }
+                    else if (szObjectType.ToUpper().Equals("USER"))
+                    {
+                        newDirectoryEntry.Properties["extensionattribute2"].Add(usersList[sAMAccountName]);
+                    }
+                    else if (szObjectType.ToUpper().Equals("GROUP"))
+                    {
+                        newDirectoryEntry.Properties["extensionattribute2"].Add(groupsList[sAMAccountName]);
+                    }
+                    else if (szObjectType.ToUpper().Equals("CONTACT"))
+                    {
+                        newDirectoryEntry.Properties["extensionattribute2"].Add(contactsList[sAMAccountName]);
+                    }
+                    newDirectoryEntry.CommitChanges();
+                }
+                functionReturnValue = true;
+            }
+
+            catch { }
+            return functionReturnValue;
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool DisableObjectSync(string sAMAccountName, string szObjectType, bool bIsUsersMapping)
+        {
+            bool functionReturnValue = false;
+            List<string> attrsList = default(List<string>);
+            int count = 0;
+            string attribute = "";
+            if (!ADOperationInitialized)
+                return functionReturnValue;
+            try
+            {
+                string szOUPath = @"";
+
+                if (oRegVal.UniversalGroupDn == "")
+                {
+                    int startIdx = oRegVal.RootDSE.IndexOf("=");
+                    int endIdx = oRegVal.RootDSE.IndexOf(",");
+                    int idxRange = endIdx - startIdx;
+                    string newDomain = oRegVal.RootDSE.Substring(startIdx + 1, idxRange - 1).ToString();
+                    newDomain = newDomain + "$";
+                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.RootDSE;
+                }
+                else
+                {
+                    szOUPath = oRegVal.UniversalGroupDn;
+                }
+                string targetOU = @"LDAP://" + oRegVal.ServerName + "/" + szOUPath;
+
+                using (DirectoryEntry newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.UserName, oRegVal.Password, lAuthType))
+                {
+                    if (bIsUsersMapping)
+                    {
+                        attrsList = new List<string>();
+                        count = 0;
+                        while (count < newDirectoryEntry.Properties["extensionattribute2"].Count)
+                        {
+                            if (newDirectoryEntry.Properties["extensionattribute2"][count] != null)
+                            {
+                                attribute = newDirectoryEntry.Properties["extensionattribute2"][count].ToString();
+                            }
+                            else
+                            {
+                                attribute = "";
+                            }
+                            if (attribute != "")
+                            {
+                                attrsList.Add(attribute);
+                            }
+                            count += 1;
+                        }
+                        if (attrsList.Contains(sAMAccountName))
+                        {
+                            newDirectoryEntry.Properties["extensionattribute2"].Remove(sAMAccountName);
+                        }
+                    }
+                    else if (szObjectType.ToUpper().Equals("USER"))
+                    {
+                        newDirectoryEntry.Properties["extensionattribute2"].Remove(usersList[sAMAccountName]);
+                    }
+                    else if (szObjectType.ToUpper().Equals("GROUP"))
+                    {
+                        newDirectoryEntry.Properties["extensionattribute2"].Remove(groupsList[sAMAccountName]);
+                    }
+                    else if (szObjectType.ToUpper().Equals("CONTACT"))
+                    {
+                        newDirectoryEntry.Properties["extensionattribute2"].Remove(contactsList[sAMAccountName]);
+                    }
+                    newDirectoryEntry.CommitChanges();
+                }
+                functionReturnValue = true;
+            }
+
+            catch { }
+            return functionReturnValue;
+        }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public int TotalObjectsInAD()
+        {
+            int functionReturnValue = default(int);
+            if (!ADOperationInitialized)
+            {
+                functionReturnValue = 0;
+                return functionReturnValue;
+            }
+            try
+            {
+                if (oRegVal != null)
+                {
+                    string szOUPath = @"";
+
+                    if (oRegVal.UniversalGroupDn == "")
+                    {
+                        int startIdx = oRegVal.RootDSE.IndexOf("=");
+                        int endIdx = oRegVal.RootDSE.IndexOf(",");
+                        int idxRange = endIdx - startIdx;
+                        string newDomain = oRegVal.RootDSE.Substring(startIdx + 1, idxRange - 1).ToString();
+                        newDomain = newDomain + "$";
+                        szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.RootDSE;
+                    }
+                    else
+                    {
+                        szOUPath = oRegVal.UniversalGroupDn;
+                    }
+
+                    string targetOU = @"LDAP://" + oRegVal.ServerName + "/" + oRegVal.RootDSE.ToString();
+
+                    using (var newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.UserName, oRegVal.Password, lAuthType))
+                    {
+                        using (var newDirectorySearcher = new DirectorySearcher(newDirectoryEntry))
+                        {
+                            newDirectorySearcher.PageSize = int.MaxValue;
+                            newDirectorySearcher.Filter = "(&(objectClass=user)(objectCategory=*)" + szOUPath + ")";
+                            newDirectorySearcher.PropertiesToLoad.Add("sAMAccountName");
+
+                            using (var searchResults = newDirectorySearcher.FindAll())
+                            {
+                                if (searchResults != null)
+                                {
+                                    functionReturnValue = searchResults.Count;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            catch { }
+            return functionReturnValue;
+        }
+    }
+}

@@ -1,0 +1,327 @@
+using System;
+using System.DirectoryServices;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using Microsoft.Win32;
+using System.Data.SQLite;
+using System.Security.Principal;
+using System.Net;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Diagnostics;
+using System.Management;
+using System.ServiceProcess;
+using ObbeLix;
+
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        #region DLL Import Functions
+
+        [DllImport("HCdirSyncOps.dll", EntryPoint = "Encrypt", CallingConvention = CallingConvention.Winapi)]
+        static extern IntPtr Encrypt(string decString);
+
+        [DllImport("HCdirSyncOps.dll", EntryPoint = "Decrypt", CallingConvention = CallingConvention.Winapi)]
+        static extern IntPtr Decrypt(string encString);
+
+        [DllImport("HCdirSyncOps.dll", EntryPoint = "ADSyncLimits", CallingConvention = CallingConvention.Winapi)]
+        static extern IntPtr ADSyncLimits(ref bool bIsDemo, ref bool bIsExpired, ref bool bIsActivated, ref bool bIsLicensed, ref int nRemaingDays, ref int nSyncLimits, ref bool bIsBlocked, ref bool bIsRental, ref bool bIsAnnual, System.Text.StringBuilder ssupDate);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static String EncStr(object decString)
+        {
+            return Marshal.PtrToStringAnsi(Encrypt((string)decString));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static String DecStr(object encString)
+        {
+            return Marshal.PtrToStringAnsi(Decrypt((string)encString));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static String GetADSyncLimits(ref bool bIsDemo, ref bool bIsExpired, ref bool bIsActivated, ref bool bIsLicensed, ref int nRemaingDays, ref int nSyncLimits, ref bool bIsBlocked, ref bool bIsRental, ref bool bIsAnnual, ref System.Text.StringBuilder ssupDate)
+        {
+            return Marshal.PtrToStringAnsi(ADSyncLimits(ref bIsDemo, ref bIsExpired, ref bIsActivated, ref bIsLicensed, ref nRemaingDays, ref nSyncLimits, ref bIsBlocked, ref bIsRental, ref bIsAnnual, ssupDate));
+        }
+
+        #endregion
+        #region Private Variables
+
+        private AuthenticationTypes lAuthType;
+        private AuthenticationTypes cAuthType;
+        private PasswordEncodingMethod oPassEnc;
+        private RegistryValues oRegVal = new RegistryValues();
+        private Logging log;
+        private Boolean ADOperationInitialized;
+        private string instanceName = "HCADSyncService";
+        private int iterationId = 0;
+        private ServiceClient serviceClient;
+
+        private Dictionary<string, string> usersList = new Dictionary<string, string>();
+        private Dictionary<string, string> groupsList = new Dictionary<string, string>();
+        private Dictionary<string, string> contactsList = new Dictionary<string, string>();
+
+        #endregion
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void LogIterationActionDetails(int iterationId, string actionName, int objectCount, string startTime, string pagedServiceMemoryBE, string npMemoryBE, string sourceOU)
+        {
+            if (iterationId == 0)
+                return;
+            try
+            {
+                SQLite sq;
+                string pagedServiceMemoryAE = "", npMemoryAE = "";
+                GetServiceMemoryUsage(ref pagedServiceMemoryAE, ref npMemoryAE);
+                sq = new SQLite();
+                sq.LogIterationActionDetails(iterationId, actionName, objectCount, startTime, pagedServiceMemoryBE, pagedServiceMemoryAE, npMemoryBE, npMemoryAE, sourceOU);
+                sq.Dispose();
+            }
+            catch
+            {
+                //do nothing
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string GetADSyncCurrentDate()
+        {
+            return ((DateTime.Now.ToUniversalTime()).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GetServiceMemoryUsage(ref string pagedMemory, ref string NPMemory)
+        {
+            try
+            {
+                ServiceController sc = new ServiceController("HCADSyncService");
+                int pid = 0;
+                ManagementObject mo = new ManagementObject("Win32_Service.Name='" + sc.ServiceName + "'");
+                uint processId = (uint)mo.GetPropertyValue("GetDword");
+                pid = (int)processId;
+                Process ps = Process.GetProcessById(pid);
+                if (ps != null)
+                {
+                    pagedMemory = ps.PagedMemorySize64.ToString();
+                    NPMemory = ps.NonpagedSystemMemorySize64.ToString();
+                }
+            }
+            catch
+            {
+                //do nothing
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetServiceMemoryUsage()
+        {
+            string serviceMemory = string.Empty;
+            if (iterationId == 0)
+                return serviceMemory;
+            try
+            {
+                ServiceController sc = new ServiceController("HCADSyncService");
+                int pid = 0;
+                ManagementObject mo = new ManagementObject("Win32_Service.Name='" + sc.ServiceName + "'");
+                uint processId = (uint)mo.GetPropertyValue("GetDword");
+                pid = (int)processId;
+                Process ps = Process.GetProcessById(pid);
+                if (ps != null)
+                {
+                    long serviceMemoryPaged = ps.PagedMemorySize64;
+                    long serviceMemoryNonpaged = ps.NonpagedSystemMemorySize64;
+                    serviceMemory = serviceMemoryPaged.ToString();
+                }
+                Console.WriteLine("{0} : {1}", sc.ServiceName, pid);
+            }
+            catch
+            {
+                //do nothing
+            }
+
+            return serviceMemory;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ADOperations(String szLastSyncDate, String szLocalADRootPath, String szCloudADRootPath, string currentInstance, int iterationId = 0)
+        {
+            try
+            {
+                Initialization(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, currentInstance);
+                ADOperationInitialized = true;
+                this.iterationId = iterationId;
+            }
+            catch (Exception)
+            {
+                oRegVal = null;
+                ADOperationInitialized = false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ADOperations(String szLocalADRootPath, string currentInstance)
+        {
+            try
+            {
+                Initialization("", szLocalADRootPath, "", currentInstance);
+                ADOperationInitialized = true;
+            }
+            catch (Exception)
+            {
+                oRegVal = null;
+                ADOperationInitialized = false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ADOperations(string currentInstance)
+        {
+            try
+            {
+                Initialization("", "", "", currentInstance);
+                ADOperationInitialized = true;
+            }
+            catch (Exception)
+            {
+                oRegVal = null;
+                ADOperationInitialized = false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Initialization(String szLastSyncDate, String szLocalADRootPath, String szCloudADRootPath, string currentInstance)
+        {
+            instanceName = currentInstance;
+            #region ReadRegistry
+            try
+            {
+                RegistryKey rkParent = Registry.LocalMachine;
+                RegistryKey rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
+                oRegVal.InstallationPath = rk.GetValue("AppPath").ToString();
+                oRegVal.PwdStoringAttribute = rk.GetValue("CalcPath").ToString();
+                rk.Close();
+
+                rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\dalmeTia.NET\\obbeLix", instanceName));
+                oRegVal.LocalAdDomain = rk.GetValue("InstancePath").ToString();
+                oRegVal.LocalAdRootPath = szLocalADRootPath;
+                oRegVal.LocalAdAdmin = rk.GetValue("LocalADHost").ToString();
+                oRegVal.LocalAdAdminPwd = DecStr(rk.GetValue("LocalADAccUN").ToString());
+                oRegVal.LocalSsl = Convert.ToInt32(rk.GetValue("LocalADAccPass"));
+                oRegVal.ConnectorType = Convert.ToInt32(rk.GetValue("LocalADPort"));
+                oRegVal.UserLinkingAttribute = rk.GetValue("LocalADLDAPS").ToString();
+                oRegVal.GroupLinkingAttribute = rk.GetValue("LocalADIgnoreCert").ToString();
+                oRegVal.ContactLinkingAttribute = rk.GetValue("LocalADSortCount").ToString();
+                oRegVal.LogType = rk.GetValue("LocalADLoopDetect").ToString();
+                oRegVal.LogPath = rk.GetValue("LocalADTimeLimit").ToString();
+                oRegVal.PushType = rk.GetValue("LocalADSizeLimit").ToString();
+                oRegVal.PushUrl = rk.GetValue("OnPromValidCommonName").ToString();
+                oRegVal.SecurityKey = rk.GetValue("OnPromRemWhSpcs").ToString();
+                oRegVal.CloudAdDomain = rk.GetValue("CloudADHost").ToString();
+                oRegVal.CloudAdAdmin = rk.GetValue("CloudADAccUN").ToString();
+                oRegVal.CloudAdAdminPwd = DecStr(rk.GetValue("CloudADAccPass").ToString());
+                oRegVal.UniversalGroupDn = Convert.ToString(rk.GetValue("AppId"));
+                oRegVal.ObjSyncCreateRegex = Convert.ToString(rk.GetValue("AppSecret"));
+                oRegVal.LastSyncDate = szLastSyncDate;
+                oRegVal.CloudSsl = Convert.ToInt32(rk.GetValue("CloudADSecure"));
+                oRegVal.CloudAdRootPath = "";
+                if (szCloudADRootPath != "")
+                {
+                    string[] strParameters = szCloudADRootPath.Split('!');
+                    oRegVal.CloudAdRootPath = strParameters[0];
+                    try { oRegVal.CloudSubOuUsers = strParameters[1]; } catch { oRegVal.CloudSubOuUsers = ""; };
+                    try { oRegVal.CloudSubOuGroups = strParameters[2]; } catch { oRegVal.CloudSubOuGroups = ""; };
+                    try { oRegVal.CloudSubOuContacts = strParameters[3]; } catch { oRegVal.CloudSubOuContacts = ""; };
+                    try { oRegVal.DefaultSuffix = strParameters[4]; } catch { oRegVal.DefaultSuffix = ""; };
+                }
+                #region LocalADSecure
+                switch (oRegVal.LocalSsl)
+                {
+                    case 1:
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        break;
+                    case 2:
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        break;
+                    case 0:
+                        break;
+                }
+                #endregion
+                #region CloudADSecure
+                switch (oRegVal.CloudSsl)
+                {
+                    case 1:
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        break;
+                    case 2:
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        break;
+                    case 0:
+                        break;
+                }
+                #endregion
+                #region AuthenticationType
+                lAuthType = Convert.ToBoolean(oRegVal.LocalSsl) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Sealing | AuthenticationTypes.Signing | AuthenticationTypes.Secure;
+                cAuthType = Convert.ToBoolean(oRegVal.CloudSsl) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Sealing | AuthenticationTypes.Signing | AuthenticationTypes.Secure;
+                #endregion
+                #region PasswordEncoding
+                oPassEnc = Convert.ToBoolean(oRegVal.CloudSsl) ? PasswordEncodingMethod.PasswordEncodingSsl : PasswordEncodingMethod.PasswordEncodingClear;
+                #endregion
+                rk.Close();
+                rkParent.Close();
+                rk = null;
+                rkParent = null;
+                if (oRegVal.ConnectorType != 0)
+                    serviceClient = new ServiceClient(oRegVal.CloudAdDomain, oRegVal.CloudAdRootPath, oRegVal.CloudAdAdmin);
+            }
+            catch (Exception)
+            {
+                oRegVal = null;
+                return;
+            }
+            #endregion
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InitiateLogging(string szLogFileName)
+        {
+            try
+            {
+                Logging.logType logType = Logging.logType.Error;
+                if (oRegVal.LogType == "Debug")
+                    logType = Logging.logType.Error;
+                else if (oRegVal.LogType == "Error")
+                    logType = Logging.logType.Success;
+                else if (oRegVal.LogType == "Warning")
+                    logType = Logging.logType.Complete;
+                this.log = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushUrl, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
+            }
+            catch
+            {
+                //do nothing
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void InitiateLogging(string szLogFileName, ref Logging logEntry)
+        {
+            try
+            {
+                Logging.logType logType = Logging.logType.Error;
+                if (oRegVal.LogType == "Debug")
+                    logType = Logging.logType.Error;
+                else if (oRegVal.LogType == "Error")
+                    logType = Logging.logType.Success;
+                else if (oRegVal.LogType == "Warning")
+                    logType = Logging.logType.Complete;
+                logEntry = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushUrl, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
+            }
+            catch
+            {
+                //do nothing
+            }
+        }
+    }
+}

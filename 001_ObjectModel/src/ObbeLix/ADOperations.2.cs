@@ -1,0 +1,254 @@
+using System;
+using System.DirectoryServices;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Web.UI.WebControls;
+
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        /// <summary>
+        /// Uses the ldapDistinguishedName of an active directory object to reset the 
+        /// mapped attributes
+        /// </summary>
+        /// <param name="szObjectDN">Distinguished name of the object</param>
+        /// <param name="szMappingGuid">Receives the mapping identifier of the object</param>
+        /// <param name="szObjectName">Receives the object name</param>
+        /// <param name="szOjbectsToLoad">The object type of the given objectDN</param>
+        /// <returns>true if successful, false if not</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool ResetObjectMapping(string szObjectDN, ref string szMappingGuid, ref string szObjectName, ref string szOjbectsToLoad)
+        {
+            if (!this.ADOperationInitialized)
+                return false;
+
+            try
+            {
+                // Build the LDAP connection string to connect to the Active Directory server and initiate setup query
+                string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalAdDomain + "/" + szObjectDN;
+
+                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd, lAuthType))
+                {
+                    if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
+                    {
+                        // Get the users linking attribute
+                        szMappingGuid = ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value.ToString();
+
+                        #region Reset the user linking attribute
+
+                        ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value = null;
+
+                        #endregion
+
+                        // Get the users canonical name
+                        szObjectName = ADRootEntry.Properties["cn"].Value.ToString();
+
+                        szOjbectsToLoad = "Users";
+                    }
+                    else if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
+                    {
+                        // Get the groups linking attribute
+                        szMappingGuid = ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value.ToString();
+
+                        #region Reset the group linking attribute
+
+                        ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value = null;
+
+                        #endregion
+
+                        // Get the group name
+                        szObjectName = ADRootEntry.Properties["cn"].Value.ToString();
+
+                        szOjbectsToLoad = "Groups";
+                    }
+                    else if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.organizationalUnitObject)
+                    {
+                        // Get the linking attribute
+                        szMappingGuid = ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value.ToString();
+
+                        #region Reset the linking attribute
+
+                        ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value = null;
+
+                        #endregion
+
+                        // Get the name
+                        szObjectName = ADRootEntry.Properties["ou"].Value.ToString();
+
+                        szOjbectsToLoad = "OUs";
+                    }
+
+                    // Save the Active Directory object
+                    ADRootEntry.CommitChanges();
+                }
+
+                return true;                  
+            }
+            catch
+            {           
+                return false;
+            }
+
+        }
+        /// <summary>
+        /// Sets the linking attribute for LDAP object
+        /// </summary>
+        /// <param name="szObjectDN">Distinguished name of the object</param>
+        /// <param name="szMappingGUID">MappingGUID</param>
+        /// <returns>true if successful, false if not</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool SetLocalObjectGUID(string szObjectDN, string szMappingGUID)
+        {
+            if (!this.ADOperationInitialized)
+                return false;
+
+            try
+            {
+                // Build the LDAP connection string to connect to the Active Directory server and initiate setup query
+                string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalAdDomain + "/" + szObjectDN;
+
+                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd, lAuthType))
+                {
+                    if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
+                    {
+                        ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value = szMappingGUID;
+                    }
+                    else if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
+                    {
+                        ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value = szMappingGUID;
+
+                    }
+                    else if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.organizationalUnitObject)
+                    {
+                        ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value = szMappingGUID;
+                    }
+
+                    // Save the Active Directory object
+                    ADRootEntry.CommitChanges();
+                }
+
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+        /// <summary>
+        /// Uses the sync limit settings to determine whether active directory objects may be synced
+        /// </summary>
+        /// <param name="nTotalSyncUsers">Total number of users in the database</param>
+        /// <returns>true if  syncing is allowed; otherwise, false </returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool AllowSync(int nTotalSyncUsers)
+        {
+            if (!this.ADOperationInitialized)
+                return false;
+
+            try
+            {
+                // Read in the settings
+                bool bEvaluation = true, bEvaluationExpired = true, bSyncGroups = false, bSyncOUs = false, bLicenseError = false, bUseMaxLimit = false, bUseExpirationDate = false;
+                int nEvaluationDaysLeft = 0, nMaxSyncUsers = 0;
+                StringBuilder szExpirationDate = new StringBuilder(256);
+
+                //get the settings
+                this.GetADSyncLimits(ref bEvaluation, ref bEvaluationExpired, ref bSyncGroups, ref bSyncOUs, ref nEvaluationDaysLeft,
+                    ref nMaxSyncUsers, ref bLicenseError, ref bUseMaxLimit, ref bUseExpirationDate, ref szExpirationDate);
+
+                InitiateLogging("ObbeLixLogging");
+
+                if (bEvaluation)
+                {
+                    if (bEvaluationExpired)
+                    {
+                        if (this.log != null)
+                            this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                                                "Evaluation license has expired.");
+                        return false;
+                    }
+
+                    if (nMaxSyncUsers >= nTotalSyncUsers && nEvaluationDaysLeft > 0)
+                        return true;
+
+                    if (this.log != null)
+                    {
+                        if (nTotalSyncUsers > nMaxSyncUsers)
+                            this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                                                "Evaluation sync limit exceeded.");
+                        else
+                            this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                                                "No evaluation days remaining.");
+                    }
+                    return false;
+                }
+
+                if (bLicenseError)
+                {
+                    if (this.log != null)
+                        this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                                            "Sync limits not set, cannot determine license.");
+                    return false;
+                }
+
+                if (bUseExpirationDate && Convert.ToDateTime(szExpirationDate.ToString()) < DateTime.Now)
+                {
+                    if (this.log != null)
+                        this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                                            "License has expired.");
+                    return false;
+                }
+
+                if (nTotalSyncUsers <= nMaxSyncUsers || nMaxSyncUsers == -1)
+                {
+                    return true;
+                }
+                else
+                {
+                    if (this.log != null)
+                        this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                                            "Sync limit exceeded.");
+                    return false;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            finally
+            {
+                //ensure that log is shut down gracefully
+                if (this.log != null)
+                    this.log.Shutdown();
+            }
+        }
+        /// <summary>
+        /// Creates a formatted LDAP distinguished name from a string provided
+        /// </summary>
+        /// <param name="distinguishedName">input string</param>
+        /// <returns>formatted LDAP distinguished name</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string FormatDistinguishedName(string distinguishedName)
+        {
+            string szFormatDN = distinguishedName;
+
+            try
+            {
+                szFormatDN = szFormatDN.Replace("/", "\\/")
+                    .Replace(",", "\\,")
+                    .Replace("+", "\\+")
+                    .Replace("<", "\\<")
+                    .Replace(">", "\\>")
+                    .Replace(";", "\\;")
+                    .Replace("\"", "\\\"")
+                    .Replace("=", "\\=")
+                    .Replace("#", "\\#");
+            }
+            catch { }
+
+            return szFormatDN;
+        }
+    }
+}

@@ -1,0 +1,108 @@
+using System;
+using System.DirectoryServices;
+using System.Collections.Generic;
+
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        private bool CISComparison(string string1, string string2)
+        {
+            if (String.IsNullOrEmpty(string1) && String.IsNullOrEmpty(string2))
+                return true;
+            else
+            {
+                if (String.IsNullOrEmpty(string1) || String.IsNullOrEmpty(string2))
+                    return false;
+                else
+                    return string1.ToLowerInvariant() == string2.ToLowerInvariant();
+            }
+        }
+
+        private List<string> GetAllGroupMembers(string groupDN, string DEPath)
+        {
+            List<string> retVal = new List<string>();
+
+            try
+            {
+                DEPath = DEPath + "/" + groupDN;
+                String sADsPath = String.Format("{0}/{1}", oRegVal.LocalADDomain, oRegVal.LocalADRootPath);
+
+                bool lContinue = true;
+                int iLow = 0;
+                int iCount = 0;
+
+                while (lContinue)
+                {
+                    int iHigh = iLow + 1000 - 1;
+
+                    using (DirectoryEntry deLocalRootEntry = new DirectoryEntry(sADsPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+                    {
+                        using (DirectorySearcher dsLocal = new DirectorySearcher(deLocalRootEntry))
+                        {
+                            dsLocal.Filter = "(&(objectClass=group)(distinguishedName=" + EscapeLdapFilterValue(groupDN) + "))";
+                            dsLocal.PropertiesToLoad.Add(String.Format("member;range={0}-{1}", iLow, iHigh));
+
+                            try
+                            {
+                                SearchResult srResult = dsLocal.FindOne();
+
+                                if (srResult != null)
+                                {
+                                    DirectoryEntry deGroup = srResult.GetDirectoryEntry();
+
+                                    if (deGroup.Properties["member"].Value != null)
+                                    {
+                                        iCount = deGroup.Properties["member"].Count;
+
+                                        lContinue = iCount >= 1000;
+
+                                        for (int i = 0; i < Math.Min(iCount, 1000); i++)
+                                        {
+                                            string sUserDN = (string)deGroup.Properties["member"][i];
+                                            string userobjGuid = GetCloudUserGUID(sUserDN);
+
+                                            if (!String.IsNullOrEmpty(userobjGuid))
+                                            {
+                                                retVal.Add(userobjGuid);
+                                            }
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    lContinue = false;
+                                }
+                            }
+                            catch (DirectoryServicesCOMException)
+                            {
+                                break;
+                            }
+                        }
+                    }
+
+                    iLow += 1000;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (log != null)
+                    log.Log(Logging.actType.AttSyncUnknown, "GetAllGroupMembers - " + groupDN, "", Logging.resType.Exception, ex.Message.ToString());
+            }
+
+            return retVal;
+        }
+
+        private static string EscapeLdapFilterValue(string value)
+        {
+            if (String.IsNullOrEmpty(value))
+                return value;
+
+            return value.Replace("\\", "\\5c")
+                        .Replace("*", "\\2a")
+                        .Replace("(", "\\28")
+                        .Replace(")", "\\29")
+                        .Replace("\0", "\\00");
+        }
+    }
+}

@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.Runtime.CompilerServices;
+using System.Text;
+
+namespace ObviNex {
+	public partial class ADOperations {
+		#region AD Stuff
+		static string EscapeLdapFilterValue(string szValue) {
+			if (string.IsNullOrEmpty(szValue))
+				return szValue;
+			StringBuilder sbEscaped = new StringBuilder();
+			foreach (char c in szValue) {
+				switch (c) {
+					case '\\': sbEscaped.Append("\\5c"); break;
+					case '*': sbEscaped.Append("\\2a"); break;
+					case '(': sbEscaped.Append("\\28"); break;
+					case ')': sbEscaped.Append("\\29"); break;
+					case '\0': sbEscaped.Append("\\00"); break;
+					default: sbEscaped.Append(c); break;
+				}
+			}
+			return sbEscaped.ToString();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		bool CheckCNExistence(string szCN, string szLocalContactGUID, bool bDoMapping, ref string szCloudContactGUID, ref string szCloudCN, ref bool bIsAlreadyMapped) {
+			bool objSearchResult = false;
+			try {
+				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADISendRootDN}");
+				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
+				using (DirectorySearcher objdirectorysearch = new DirectorySearcher(objDirectoryEntry)) {
+					objdirectorysearch.Filter = "(&(objectClass=contact)(cn=" + EscapeLdapFilterValue(szCN) + "))";
+					SearchResult objSearchResults = objdirectorysearch.FindOne();
+					if (objSearchResults == null) {
+						log.Log(Logging.actType.UserMapping, szCN, "CN NOT exists. New user", Logging.resType.Information);
+					} else {
+						objSearchResult = true;
+						if (bDoMapping == false) {
+							log.Log(Logging.actType.UserMapping, szCN, "CN exists. Mapping not requested", Logging.resType.Information);
+						} else {
+							using (DirectoryEntry objResultEntry = objSearchResults.GetDirectoryEntry()) {
+								string temp = ((objResultEntry.Properties[oRegVal.CloudADIContactCustomAttribute].Count > 0) ? objResultEntry.Properties[oRegVal.CloudADIContactCustomAttribute][0].ToString() : "");
+								bIsAlreadyMapped = temp != "" ? true : false;//if its already synched, pass it to attch object to that user/contact
+								if (bIsAlreadyMapped) {
+									log.Log(Logging.actType.UserMapping, szCN, "Contact exisits in cloud. Already Mapped: " + temp, Logging.resType.Information);
+								} else {//already existing cloud contact (not mapped)
+									szCloudContactGUID = objResultEntry.Guid.ToString();
+									szCloudCN = ((objResultEntry.Properties[attr_CN].Count > 0) ? objResultEntry.Properties[attr_CN][0].ToString() : "");//use cn
+									objResultEntry.Properties[oRegVal.CloudADIContactCustomAttribute].Value = szLocalContactGUID;//add GUID to Cloud Contact
+									log.Log(Logging.actType.UserMapping, szCN + " szCloudContactGUID: " + szCloudContactGUID, "Contact exisits in cloud. Setting GUID: " + szLocalContactGUID, Logging.resType.Information);
+								}
+								objResultEntry.CommitChanges();
+							}
+						}
+					}
+				}
+			} catch (Exception) {
+			}
+			return objSearchResult;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		bool CheckUPNExistence(string szUPN) {
+			SearchResult objSearchResults = null;
+			bool bRet = false;
+			try {
+				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADISendRootDN}");
+				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
+				using (DirectorySearcher objdirectorysearch = new DirectorySearcher(objDirectoryEntry)) {
+					objdirectorysearch.Filter = "(userPrincipalName=" + EscapeLdapFilterValue(szUPN) + ")";
+					objSearchResults = objdirectorysearch.FindOne();
+					if (objSearchResults != null) {
+						bRet = true;
+						log.Log(Logging.actType.UserMapping, szUPN, "UPN exists .. Not Adding", Logging.resType.Information);
+					} else {
+						log.Log(Logging.actType.UserMapping, szUPN, "UPN NOT exists .. New user", Logging.resType.Information);
+					}
+				}
+			} catch (Exception) {
+			}
+			return bRet;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public List<string> GetUPNSuffixes(string szRootPath) {
+			List<string> upnSuffixList = null;
+			try {
+				string suffixPath = string.Format(
+					Constants.cAwsUPNSuffixesPathFormat,
+					oRegVal.CloudADDomain, szRootPath);
+
+				using (DirectoryEntry adsEntry = new DirectoryEntry(
+					suffixPath, oRegVal.CloudADAdmin,
+					oRegVal.CloudADAdminPwd, cAuthType)) {
+					if (null != adsEntry.Properties[Constants.cPropertyNameUPNSuffixes]) {
+						if (adsEntry.Properties[Constants.cPropertyNameUPNSuffixes].Count > 0) {
+							upnSuffixList = new List<string>();
+
+							for (int upnSfxIdx = 0;
+								upnSfxIdx < adsEntry.Properties[Constants.cPropertyNameUPNSuffixes].Count;
+								upnSfxIdx++) {
+								upnSuffixList.Add(
+									adsEntry.Properties[Constants.cPropertyNameUPNSuffixes][upnSfxIdx].ToString());
+							}
+							log.Log(Logging.actType.AttSyncUnknown, szRootPath,
+								$"UPNSuffixes are added for {szRootPath}", Logging.resType.Information);
+						} else {
+							log.Log(Logging.actType.AttSyncUnknown, szRootPath,
+								$"No value found for UPNSuffixes for {szRootPath}", Logging.resType.Information);
+						}
+					} else {
+						log.Log(Logging.actType.AttSyncUnknown, szRootPath,
+							$"No value found for UPNSuffixes for {szRootPath}", Logging.resType.Information);
+					}
+				}
+			} catch (Exception) {
+			}
+
+			return upnSuffixList;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool IsUserCapable() {
+			bool bIsUserCapable = false;
+			if (ADOperationInitialized == false)
+				return false;
+			try {
+				string szRandom = Constants.szPasswordChar;
+				string szRet = "";
+
+				var random = new Random();
+				int length = 8;
+				while (0 < length--) {
+					szRet += szRandom[random.Next(szRandom.Length)];
+				}
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADIRootDN + Constants.Comma + oRegVal.LocalADIContactsRootDN);
+				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, lAuthType))
+				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szRet, "user")) {
+					objTestUserEntry.Properties["SAMAccountName"].Value = szRet;
+					objTestUserEntry.Properties["userAccountControl"].Value = 66080; //enable
+					objTestUserEntry.CommitChanges();
+					string szObjectGUID = objTestUserEntry.Guid.ToString();
+					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADIRootDN}/<GUID={szObjectGUID}>";
+					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, cAuthType)) {
+						objTestUserEntry_FromOU.DeleteTree();//recursively deletes all
+					}
+				}
+				bIsUserCapable = true;
+			} catch {}
+			return bIsUserCapable;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool CheckLocalObjectExistence(string szObjectDN, ref bool bIsSyncEnabled, ref string szLinkingGUID) {
+			bool bRet = false;
+			if (!ADOperationInitialized || (szObjectDN == Constants.cEmptyString) || (oRegVal == null))
+				return bRet;
+
+			try {
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADIRootDN + Constants.Comma + szObjectDN);
+				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, lAuthType);
+
+				if (objSourceEntry != null) {
+					string szObjectId = string.Empty;
+					try {
+						szObjectId = objSourceEntry.Properties[attr_CloudObjectId].Value.ToString();
+					} catch (Exception) {
+						//no value present, will throw System.NullReferenceException exception
+					}
+					if (szObjectId != string.Empty) {
+						bRet = true;
+						string szConnectionName = string.Empty;
+						bool bSyncWithoutPrefix = false;
+						if (oRegVal.BSyncDropPrefixUsernames == true) {
+							int _indexOF1stEqual = oRegVal.LocalADIContactsRootDN.IndexOf('=');
+							int _indexOF1stComma = oRegVal.LocalADIContactsRootDN.IndexOf(',');
+							int _length = _indexOF1stComma - _indexOF1stEqual;
+							string _diff = oRegVal.LocalADIContactsRootDN.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
+							bSyncWithoutPrefix = _diff.Trim().ToLower() == SdRegistryKeys.szRootADIContactsDN.Trim().ToLower();
+							if (bSyncWithoutPrefix == true)
+								szConnectionName = ($"SYNC_{oRegVal.LocalADIRootDN}");
+						}
+						if (string.IsNullOrWhiteSpace(SdRegistryKeys.szRootADIContactsDN) == true)
+							szConnectionName = szObjectDN;
+
+						string szConnectionInUI = (szConnectionName == string.Empty ? oRegVal.LocalADIRootDN : szConnectionName);
+						string szSIDNInAD = (objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString().Trim();
+						if (szSIDNInAD == szConnectionInUI.Trim())
+							bIsSyncEnabled = true;
+
+						string szSchemaClassName = (objSourceEntry.SchemaClassName);
+						if (szSchemaClassName == objectClass_Contact)
+							szLinkingGUID = (objSourceEntry.Properties[Constants.cHCObjectCustomAttribute_IDLocalContact].Value ?? string.Empty).ToString().Trim();
+						else if (szSchemaClassName == objectClass_User)
+							szLinkingGUID = (objSourceEntry.Properties[Constants.cHCObjectCustomAttribute_IDLocalUser].Value ?? string.Empty).ToString().Trim();
+						else if (szSchemaClassName == objectClass_Group)
+							szLinkingGUID = (objSourceEntry.Properties[Constants.cHCObjectCustomAttribute_IDLocalGroup].Value ?? string.Empty).ToString().Trim();
+					}
+				}
+			} catch {}
+			return bRet;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool EnableDisableSync(string szDN, bool bDisable) {
+			bool bRet = false;
+			if (!ADOperationInitialized || (oRegVal == null))
+				return false;
+
+			try {
+				string szDN1 = (szDN == string.Empty ? oRegVal.LocalADIRootDN : szDN);//effectively means, Org DN
+				bool bSyncWithoutPrefix = false;
+				if (oRegVal.BSyncDropPrefixUsernames == true) {
+					int _indexOF1stEqual = oRegVal.LocalADIContactsRootDN.IndexOf('=');
+					int _indexOF1stComma = oRegVal.LocalADIContactsRootDN.IndexOf(',');
+					int _length = _indexOF1stComma - _indexOF1stEqual;
+					string _diff = oRegVal.LocalADIContactsRootDN.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
+					bSyncWithoutPrefix = _diff.Trim().ToLower() == SdRegistryKeys.szRootADIContactsDN.Trim().ToLower();
+					if (bSyncWithoutPrefix == true)
+						szDN1 = ($"SYNC_{oRegVal.LocalADIRootDN}");
+				}
+
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADIRootDN + Constants.Comma + szDN1);
+				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, lAuthType);
+
+				bool bSkip = false;
+				if (bDisable == true) {
+					if ((objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString() == szDN)//if exists already, then skip
+						bSkip = true;
+				} else {
+					if ((objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString() != szDN)//if not exists already, then skip
+						bSkip = true;
+				}
+				if (bSkip == false) {
+					if (bDisable == true) {
+						objSourceEntry.Properties[attr_CloudConnectionName].Value = szDN;
+					} else {
+						objSourceEntry.Properties[attr_CloudConnectionName].Clear();
+					}
+					objSourceEntry.CommitChanges();
+					objSourceEntry.Close();
+
+					bRet = true;
+				}
+			} catch { }
+			return bRet;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool CheckCloudObjectExistence(string szCloudGUID) {
+			bool bRet = false;
+			if (!ADOperationInitialized || (szCloudGUID == Constants.cEmptyString))
+				return bRet;
+
+			try {
+				DirectoryEntry objCloudEntry = new DirectoryEntry($"{Constants.ldapString}{oRegVal.CloudADISendRootDN}/<GUID={szCloudGUID}>", oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType);
+
+				if (objCloudEntry != null) {
+					string szObjectId = string.Empty;
+					try {
+						szObjectId = objCloudEntry.Properties[attr_CloudObjectId].Value.ToString();
+					} catch {
+						//no value present, will throw System.NullReferenceException exception
+					}
+					if (szObjectId != string.Empty)
+						bRet = true;
+				}
+			} catch { }
+			return bRet;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool CheckCloudObjectExistenceEx(string szCloudDN) {
+			bool bRet = false;
+			if (!ADOperationInitialized || szCloudDN == Constants.cEmptyString)
+				return bRet;
+
+			try {
+				DirectoryEntry objCloudEntry = new DirectoryEntry($"{Constants.ldapString}{szCloudDN}", oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType);
+
+				if (objCloudEntry != null) {
+					string szObjectId = string.Empty;
+					try {
+						szObjectId = objCloudEntry.Properties[attr_CloudObjectId].Value.ToString();
+					} catch { }
+					if (szObjectId != string.Empty) {
+						bRet = true;
+					}
+				}
+			} catch { }
+			return bRet;
+		}
+		#endregion
+	}
+}

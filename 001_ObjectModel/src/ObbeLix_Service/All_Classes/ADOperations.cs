@@ -1,0 +1,230 @@
+using System;
+using System.DirectoryServices;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32;
+
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool ADUserCreateSync()
+        {
+            #region Variables Declaration
+            bool returnResult = false; int objectCount = 0; string adSyncStartDate = ""; string iMemoryUsed = ""; string iVirtualMemoryUsed = "";
+            string objectName = ""; string objectReference = "";
+            bool dsKeyVerificationResult = true; bool dsKeyFailureResult = false;
+            string password, groupType, accountName, displayName, distinguishedName, formattedDistinguishedName, objectGuid, linkValue;
+            bool createFlag;
+            RegistryKey localMachineRegistry, serviceKey;
+            #endregion
+
+            adSyncStartDate = GetADSyncCurrentDate();
+            iMemoryUsed = string.Empty;
+            iVirtualMemoryUsed = string.Empty;
+            GetServiceMemoryUsage(ref iMemoryUsed, ref iVirtualMemoryUsed);
+
+            if (ADOperationInitialized == false)
+            {
+                LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, iMemoryUsed, iVirtualMemoryUsed, (string)GetLocalAdRootPath(oRegVal));
+                return returnResult;
+            }
+
+            objectName = "";
+            objectReference = "";
+            dsKeyVerificationResult = true;
+            dsKeyFailureResult = false;
+
+            localMachineRegistry = Registry.LocalMachine;
+            serviceKey = localMachineRegistry.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
+            try
+            {
+                dsKeyVerificationResult = serviceKey.GetValue((string)GetResourceText(1934), 0).ToString().Equals(GetResourceText(908));
+            }
+            catch { }
+
+            try
+            {
+                dsKeyFailureResult = serviceKey.GetValue((string)GetResourceText(1978), 0).ToString().Equals(GetResourceText(908));
+            }
+            catch { }
+
+            serviceKey.Close();
+            localMachineRegistry.Close();
+
+            if (dsKeyVerificationResult)
+                InitiateLogging((string)GetResourceText(2022));
+            else
+                InitiateLogging((string)GetResourceText(2044));
+
+            try
+            {
+                if (oRegVal != null)
+                {
+                    string adSyncUserRoot = "";
+                    if ((string)GetUniversalGroupDn(oRegVal) == "")
+                    {
+                        int start = ((string)GetLocalAdRootPath(oRegVal)).IndexOf('=');
+                        int end = ((string)GetLocalAdRootPath(oRegVal)).IndexOf(',');
+                        int length = end - start;
+                        string dc = ((string)GetLocalAdRootPath(oRegVal)).Substring(start + 1, length - 1);
+                        dc = dc + GetResourceText(1000);
+                        adSyncUserRoot = string.Concat(GetResourceText(1014), dc, GetResourceText(1024), GetLocalAdRootPath(oRegVal));
+                    }
+                    else
+                    {
+                        adSyncUserRoot = (string)GetUniversalGroupDn(oRegVal);
+                    }
+
+                    // Active Directory LDAP ADsPath
+                    string adSyncDirectoryEntry = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), GetLocalAdRootPath(oRegVal));
+
+                    // Create an active directory object to connect it to server as an object
+                    DirectoryEntry oADEntry = new DirectoryEntry(adSyncDirectoryEntry, (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPwd(oRegVal), lAuthType);
+                    try
+                    {
+                        // Create an AD search engine to query an active directory
+                        DirectorySearcher ADSearch = new DirectorySearcher(oADEntry);
+                        try
+                        {
+                            // Set search engine to fetch maximum records per page
+                            ADSearch.PageSize = int.MaxValue;
+
+                            ADSearch.Filter = string.Concat(new string[] {
+                                (string)GetResourceText(2072), adSyncUserRoot, (string)GetResourceText(2186), (string)GetUserLinkingAttribute(oRegVal),
+                                (string)GetResourceText(2198), adSyncUserRoot, (string)GetResourceText(2186), (string)GetGroupLinkingAttribute(oRegVal),
+                                (string)GetResourceText(2274), adSyncUserRoot, (string)GetResourceText(2186), (string)GetContactLinkingAttribute(oRegVal),
+                                (string)GetResourceText(2400) });
+
+                            // Request active directory to return only specified fields
+                            ADSearch.PropertiesToLoad.Add((string)GetPwdStoringAttribute(oRegVal));
+                            ADSearch.PropertiesToLoad.Add((string)GetResourceText(2416));
+                            ADSearch.PropertiesToLoad.Add((string)GetResourceText(1204));
+                            ADSearch.PropertiesToLoad.Add((string)GetResourceText(1236));
+                            ADSearch.PropertiesToLoad.Add((string)GetResourceText(2424));
+
+                            // Fetch list of objects from AD and fill into Search Result Collection
+                            SearchResultCollection searchResultCollection = ADSearch.FindAll();
+                            try
+                            {
+                                if (searchResultCollection != null && searchResultCollection.Count > 0)
+                                {
+                                    // Update objectCount object with number of objects found
+                                    objectCount = searchResultCollection.Count;
+
+                                    foreach (SearchResult ADSearchResult in searchResultCollection)
+                                    {
+                                        try
+                                        {
+                                            objectName = objectReference = "";
+                                            using (DirectoryEntry ADEntry = ADSearchResult.GetDirectoryEntry())
+                                            {
+                                                string obClass = ADEntry.SchemaClassName.ToString();
+                                                if (ADSearchResult.Properties[(string)GetResourceText(1204)].Count > 0 || obClass.ToUpper() == (string)GetResourceText(2446))
+                                                {
+                                                    string storedPassword = "";
+                                                    password = "";
+                                                    groupType = "";
+                                                    accountName = "";
+                                                    displayName = "";
+
+                                                    distinguishedName = (ADSearchResult.Properties[(string)GetResourceText(2416)] != null && ADSearchResult.Properties[(string)GetResourceText(2416)].Count > 0)
+                                                        ? ADSearchResult.Properties[(string)GetResourceText(2416)][0].ToString() : "";
+                                                    formattedDistinguishedName = FormatDistinguishedName(distinguishedName);
+
+                                                    if (obClass.ToUpper() != (string)GetResourceText(2446))
+                                                    {
+                                                        accountName = (ADSearchResult.Properties[(string)GetResourceText(1204)] != null && ADSearchResult.Properties[(string)GetResourceText(1204)].Count > 0)
+                                                            ? ADSearchResult.Properties[(string)GetResourceText(1204)][0].ToString() : "";
+                                                        objectName = accountName;
+                                                    }
+                                                    else
+                                                    {
+                                                        objectName = formattedDistinguishedName;
+                                                    }
+
+                                                    objectGuid = ADEntry.Guid.ToString();
+
+                                                    if (obClass.ToUpper() == (string)GetResourceText(2464))
+                                                    {
+                                                        storedPassword = (ADSearchResult.Properties[(string)GetPwdStoringAttribute(oRegVal)] != null && ADSearchResult.Properties[(string)GetPwdStoringAttribute(oRegVal)].Count > 0)
+                                                            ? ADSearchResult.Properties[(string)GetPwdStoringAttribute(oRegVal)][0].ToString() : "";
+                                                        password = (string)DecryptString(storedPassword);
+                                                        displayName = (ADSearchResult.Properties[(string)GetResourceText(1236)] != null && ADSearchResult.Properties[(string)GetResourceText(1236)].Count > 0)
+                                                            ? ADSearchResult.Properties[(string)GetResourceText(1236)][0].ToString() : "";
+                                                    }
+                                                    else if (obClass.ToUpper() == (string)GetResourceText(2476))
+                                                    {
+                                                        groupType = (ADSearchResult.Properties[(string)GetResourceText(2424)] != null && ADSearchResult.Properties[(string)GetResourceText(2424)].Count > 0)
+                                                            ? ADSearchResult.Properties[(string)GetResourceText(2424)][0].ToString() : "";
+                                                    }
+
+                                                    linkValue = "";
+                                                    createFlag = false;
+                                                    if (GetConnectorType(oRegVal) != 0)
+                                                    {
+                                                        returnResult = CreateUserEx(accountName, password, objectGuid, displayName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref objectReference, ref createFlag, dsKeyVerificationResult, dsKeyFailureResult, distinguishedName);
+                                                    }
+                                                    else
+                                                    {
+                                                        returnResult = CreateUser(accountName, password, objectGuid, displayName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref objectReference, ref createFlag, dsKeyVerificationResult, dsKeyFailureResult, distinguishedName);
+                                                    }
+
+                                                    if (returnResult)
+                                                    {
+                                                        // Write the link value back to the directory object
+                                                        if (obClass.ToUpper() == (string)GetResourceText(2464))
+                                                            ADEntry.Properties[(string)GetUserLinkingAttribute(oRegVal)].Value = linkValue;
+                                                        else if (obClass.ToUpper() == (string)GetResourceText(2476))
+                                                            ADEntry.Properties[(string)GetGroupLinkingAttribute(oRegVal)].Value = linkValue;
+                                                        else if (obClass.ToUpper() == (string)GetResourceText(2446))
+                                                            ADEntry.Properties[(string)GetContactLinkingAttribute(oRegVal)].Value = linkValue;
+                                                        ADEntry.CommitChanges();
+                                                    }
+                                                    else if (dsKeyVerificationResult && log != null)
+                                                    {
+                                                        WriteLog(log, Logging.actType.UserCreateSync, objectName, objectReference, Logging.resType.Error, string.Concat(GetResourceText(2490), obClass.ToLower(), GetResourceText(2528)));
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, ex.Message);
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    returnResult = true;
+                                }
+                            }
+                            finally
+                            {
+                                if (searchResultCollection != null) ((IDisposable)searchResultCollection).Dispose();
+                            }
+                        }
+                        finally
+                        {
+                            if (ADSearch != null) ((IDisposable)ADSearch).Dispose();
+                        }
+                    }
+                    finally
+                    {
+                        if (oADEntry != null) ((IDisposable)oADEntry).Dispose();
+                    }
+                }
+                else
+                {
+                    returnResult = false;
+                    if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(1780), "", Logging.resType.Error, GetResourceText(1810));
+                }
+            }
+            catch (Exception e) { if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, e.Message.ToString()); returnResult = false; }
+
+            if (log != null) CloseLog(log);
+            LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, iMemoryUsed, iVirtualMemoryUsed, (string)GetLocalAdRootPath(oRegVal));
+            return returnResult;
+        }
+    }
+}

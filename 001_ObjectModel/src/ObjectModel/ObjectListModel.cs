@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ObbeLix
+{
+    public class ObjectListModel : StatusModel
+    {
+        public List<ObjectResponseModel> Objects { get; set; }
+    }
+}

@@ -1,0 +1,208 @@
+using Fare;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using System;
+using System.Data.SQLite;
+using System.DirectoryServices;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.ServiceProcess;
+using System.Windows;
+using System.Windows.Forms;
+namespace ObviNex
+{
+    public partial class ADOperations
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool ADUserDeleteSync()
+        {
+            bool lResult = false;
+            int lDelete = 0;
+            string lStartDate = GetADSyncCurrentDate();
+            string lCurrentMemoryUsed = String.Empty;
+            string lMemoryForOsUse = String.Empty;
+            GetServiceMemoryUsage(ref lCurrentMemoryUsed, ref lMemoryForOsUse);
+            string lUserObjectGuid, lUserName = null;
+            string resultMessage = null;
+            if (ADOperationInitialized)
+            {
+                lUserName = "";
+                resultMessage = "";
+                InitiateLogging("UserDeleteSync");
+                try
+                {
+                    if (oRegVal != null)
+                    {
+                        string lADPath = String.Format("LDAP://{0}", oRegVal.LocalAdDomain);
+                        using (DirectoryEntry entry =
+                              new DirectoryEntry(lADPath, oRegVal.LocalAdAdmin,
+                                     oRegVal.LocalAdAdminPwd, lAuthType))
+                        {
+                            using (DirectorySearcher src = new DirectorySearcher(entry))
+                            {
+                                src.PageSize = Int32.MaxValue;
+                                src.Filter = "(objectClass=user)";
+                                src.PropertiesToLoad.Add("obbeLixDeleted");
+                                src.PropertiesToLoad.Add("mail");
+                                src.PropertiesToLoad.Add("whenChanged");
+                                src.PropertiesToLoad.Add("sAMAccountName");
+                                src.PropertiesToLoad.Add("objectClass");
+                                src.Tombstone = true;
+                                using (SearchResultCollection searchResults = src.FindAll())
+                                {
+                                    if (searchResults != null && searchResults.Count > 0)
+                                    {
+                                        foreach (SearchResult sr in searchResults)
+                                        {
+                                            try
+                                            {
+                                                string lDeletedPath = "";
+                                                if (sr.Properties["obbeLixDeleted"] != null && sr.Properties["obbeLixDeleted"].Count > 0)
+                                                {
+                                                    lDeletedPath = sr.Properties["obbeLixDeleted"][0].ToString();
+                                                }
+
+                                                if (lDeletedPath == "")
+                                                {
+                                                    continue;
+                                                }
+
+                                                if (!lDeletedPath.ToLower().Contains(oRegVal.LocalAdRootPath.ToLower()))
+                                                {
+                                                    continue;
+                                                }
+
+                                                lUserName = resultMessage = "";
+
+                                                string lObjectType = "";
+                                                if (sr.Properties["objectClass"] != null && sr.Properties["objectClass"].Count > 0)
+                                                {
+                                                    lObjectType = sr.Properties["objectClass"][1].ToString();
+                                                }
+
+                                                if (lObjectType.ToUpper() != "GROUP")
+                                                {
+                                                    lObjectType = "";
+                                                    if (sr.Properties["objectClass"] != null && sr.Properties["objectClass"].Count > 0)
+                                                    {
+                                                        lObjectType = sr.Properties["objectClass"][3].ToString();
+                                                    }
+                                                }
+
+                                                if (lObjectType.ToUpper() != "USER")
+                                                {
+                                                    string mail = "";
+                                                    if (sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0)
+                                                    {
+                                                        mail = sr.Properties["mail"][0].ToString();
+                                                    }
+                                                    lUserName = mail;
+                                                }
+                                                else
+                                                {
+                                                    string key = "";
+                                                    if (sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0)
+                                                    {
+                                                        key = sr.Properties["sAMAccountName"][0].ToString();
+                                                    }
+                                                    lUserName = key;
+                                                }
+
+                                                object lGuidValue = null;
+                                                if (sr.Properties["objectGUID"] != null && sr.Properties["objectGUID"].Count > 0)
+                                                {
+                                                    lGuidValue = sr.Properties["objectGUID"][0];
+                                                }
+
+                                                if (lGuidValue == null)
+                                                {
+                                                    lResult = false;
+                                                    if (log != null)
+                                                    {
+                                                        log.WriteLog(Logging.actType.UserDeleteSync, lUserName, resultMessage, Logging.resType.Error, "Object GUID Not Found");
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    byte[] lGuidBytes = lGuidValue as byte[];
+                                                    Guid lGuid = new Guid(lGuidBytes);
+                                                    lUserObjectGuid = lGuid.ToString();
+
+                                                    if (instanceName.ToLower() == "default".ToLower())
+                                                    {
+                                                        if (oRegVal.ConnectorType == 0)
+                                                        {
+                                                            lResult = this.DeleteCloudUser(lUserObjectGuid, lUserName, lObjectType, true, ref resultMessage);
+                                                        }
+                                                        else
+                                                        {
+                                                            lResult = this.DeleteCloudUserExt(lUserObjectGuid, lUserName, lObjectType, true, ref resultMessage);
+                                                        }
+                                                    }
+                                                    else
+                                                    {
+                                                        SQLite sqlLite = new SQLite(oRegVal.InstallationPath, instanceName, false);
+                                                        string sid = sqlLite.GetLinkedUser(lUserObjectGuid, true);
+
+                                                        if (sid != String.Empty)
+                                                        {
+                                                            string deviceLinkedSid = String.Empty;
+                                                            if (oRegVal.ConnectorType == 0)
+                                                            {
+                                                                lResult = this.DeleteCloudUserEx(sid, lUserName, lObjectType, true, ref deviceLinkedSid);
+                                                            }
+                                                            else
+                                                            {
+                                                                lResult = this.DeleteCloudUserExt(lUserObjectGuid, sid, lObjectType, true, ref deviceLinkedSid);
+                                                            }
+
+                                                            sqlLite.DeleteLinkedUser(sid, true);
+                                                            sid = sqlLite.GetLinkedUser(deviceLinkedSid, false);
+                                                            sqlLite.DeleteLinkedUser(sid, false);
+                                                        }
+
+                                                        sqlLite.CloseDatabase();
+                                                    }
+                                                }
+
+                                                if (lResult)
+                                                {
+                                                    lDelete++;
+                                                }
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                if (log != null) log.WriteLog(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        lResult = true;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        lResult = false;
+                        if (log != null) log.WriteLog(Logging.actType.UserDeleteSync, "Registry", "", Logging.resType.Error, "Registry Values Not Correctly Instantiated ");
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    lResult = false;
+                    if (log != null) log.WriteLog(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
+                }
+
+                if (log != null) log.CloseLog();
+            }
+
+            LogIterationActionDetails(iterationId, "PERFORMANCE", lDelete, lStartDate, lCurrentMemoryUsed, lMemoryForOsUse, oRegVal != null ? oRegVal.LocalAdRootPath : null);
+            return lResult;
+        }
+    }
+}

@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using ObviNex;
+using Microsoft.Win32;
+
+namespace HCdirSyncCmd
+{
+    public class SyncJob
+    {
+
+        private bool bSyncCreateUsers = true;
+        private bool bSyncAttributes = true;
+        private bool bSyncPasswords = true;
+        private bool bSyncDeleteUsers = true;
+
+        DateTime _lastRunTime = DateTime.UtcNow;
+        string currentInstance = "BRARENEX";
+
+        public void DoSync()
+        {
+
+            bool isTimeForRoutineSync = false;
+            bool isTimeForPasswordSync = false;
+            bool AttSyncEnabled = true;
+            bool PasswordSyncEnabled = true;
+            bool ObjSyncCreateEnabled = true;
+            bool ObjSyncDeleteEnabled = false;
+
+            Dictionary<string, string> OUsToSync = null;
+
+            if (GetSyncSchedules(ref isTimeForRoutineSync, ref isTimeForPasswordSync, ref AttSyncEnabled, ref PasswordSyncEnabled, ref ObjSyncCreateEnabled, ref ObjSyncDeleteEnabled))
+            {
+                OUsToSync = GetOUsToSync();
+                if (OUsToSync != null)
+                {
+                    if (OUsToSync.Count > 0)
+                    {
+
+                        if (isTimeForPasswordSync && PasswordSyncEnabled)
+                        {
+                            PerformPasswordSync(OUsToSync);
+                        }
+                        if (PasswordSyncEnabled)
+                        {
+                            PerformPasswordSync(OUsToSync);
+                        }
+                        if (AttSyncEnabled || ObjSyncCreateEnabled || ObjSyncDeleteEnabled)
+                        {
+                            PerformRoutineSync(OUsToSync, AttSyncEnabled, ObjSyncCreateEnabled, ObjSyncDeleteEnabled);
+                        }
+
+                    }
+                }
+            }
+        }
+
+
+        private bool GetSyncSchedules(ref bool isTimeForRoutineSync, ref bool isTimeForPasswordSync, ref bool AttSyncEnabled, ref bool PasswordSyncEnabled, ref bool ObjSyncCreateEnabled, ref bool ObjSyncDeleteEnabled)
+        {
+
+            bool retVal = false;
+            isTimeForPasswordSync = false; isTimeForRoutineSync = false;
+            string test = "";
+            int rrInterval = 5;
+
+
+            try
+            {
+
+                RegistryKey key = Registry.LocalMachine;
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
+
+
+                try
+                {
+                    test = subkey.GetValue("RoutineSyncInterval", 0).ToString();
+                    isTimeForRoutineSync = test.Equals("<enabled-value>");
+                    subkey.SetValue("RoutineSyncInterval", 0);
+                    test = "";
+                    if (!isTimeForRoutineSync)
+                    {
+                        test = subkey.GetValue("RoutineRunAt").ToString();
+                        if (!string.IsNullOrEmpty(test))
+                        {
+                            if (!int.TryParse(test, out rrInterval))
+                            {
+                                rrInterval = 5;
+                            }
+                        }
+
+                        DateTime StartTime = _lastRunTime;
+                        DateTime EndTime = DateTime.UtcNow;
+                        TimeSpan span = EndTime.Subtract(StartTime);
+                        double TimeElapsed = Math.Round(span.TotalMinutes, 0);
+                        if (TimeElapsed >= Convert.ToDouble(rrInterval))
+                        {
+                            isTimeForRoutineSync = true;
+                        }
+                    }
+                    retVal = true;
+                }
+                catch { }
+
+                try
+                {
+                    test = subkey.GetValue("PasswordRunAt", 0).ToString();
+                    isTimeForPasswordSync = test.Equals("<enabled-value>");
+                    subkey.SetValue("PasswordRunAt", 0);
+                    retVal = true;
+                }
+                catch { }
+
+                try
+                {
+                    test = subkey.GetValue("AttributeSync", 0).ToString();
+                    AttSyncEnabled = test.Equals("<enabled-value>");
+
+                    test = subkey.GetValue("PasswordSync", 0).ToString();
+                    PasswordSyncEnabled = test.Equals("<enabled-value>");
+
+                    ObjSyncCreateEnabled = true;
+                    test = subkey.GetValue("DeleteSync", 0).ToString();
+                    ObjSyncDeleteEnabled = test.Equals("<enabled-value>");
+                }
+                catch { }
+                subkey.Close();
+                key.Close();
+            }
+            catch
+            {
+            }
+
+            return retVal;
+        }
+
+        private bool PerformRoutineSync(Dictionary<string, string> OUsSettings, bool AttSyncEnabled, bool ObjSyncCreateEnabled, bool ObjSyncDeleteEnabled)
+        {
+            bool retVal = false;
+            string LastSyncDate = GetLastAttributeSyncTime();
+            IsValidLicense(OUsSettings);
+         
+            SetAttributeSyncTime();
+
+            foreach (KeyValuePair<string, string> kvpItem in OUsSettings)
+            {
+                if (ObjSyncCreateEnabled && bSyncCreateUsers)
+                {
+                    bSyncCreateUsers = false;
+                    SyncCreateUsers(kvpItem.Key, kvpItem.Value);
+                    bSyncCreateUsers = true;
+                }
+
+                if (AttSyncEnabled && bSyncAttributes)
+                {
+                    bSyncAttributes = false;
+                    SyncAttributes(LastSyncDate, kvpItem.Key, kvpItem.Value);
+                    bSyncAttributes = true;
+                }
+
+                if (ObjSyncDeleteEnabled && bSyncDeleteUsers)
+                {
+                    bSyncDeleteUsers = false;
+                    SyncDeleteUsers(kvpItem.Key, kvpItem.Value);
+                    bSyncDeleteUsers = true;
+                }
+            }
+            _lastRunTime = DateTime.UtcNow;
+            return retVal;
+        }
+
+        private bool PerformPasswordSync(Dictionary<string, string> OUsSettings)
+        {
+            bool retVal = false;
+
+            foreach (KeyValuePair<string, string> kvpItem in OUsSettings)
+            {
+                if (bSyncPasswords)
+                {
+                    bSyncPasswords = false;
+                    SyncPasswords(kvpItem.Key, kvpItem.Value);
+                    bSyncPasswords = true;
+                }
+            }
+            return retVal;
+        }
+
+
+        private bool IsValidLicense(Dictionary<string, string> cloudADSettings)
+        {
+            bool AllowSync = false;
+
+            if (cloudADSettings != null)
+            {
+                if (cloudADSettings.Count > 0)
+                {
+                    int totalADObjects = 0;
+                    foreach (KeyValuePair<string, string> kvpItem in cloudADSettings)
+                    {
+
+                        ADOperations aDOps = new ADOperations(kvpItem.Key.ToString());
+                        int ADObjects = aDOps.TotalSyncObjectsInAD();
+                        totalADObjects = totalADObjects + ADObjects;
+                        aDOps = null;
+                    }
+                    ADOperations aDOpsCloud = new ADOperations(currentInstance);
+                    try
+                    {
+                        AllowSync = aDOpsCloud.AllowSync(totalADObjects);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            return AllowSync;
+        }
+
+
+        private void SyncCreateUsers(string szLocalADRootPath, string szCloudADRootPath)
+        {
+            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            aDOps.ADUserCreateSync();
+
+        }
+
+
+        private void SyncPasswords(string szLocalADRootPath, string szCloudADRootPath)
+        {
+            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            aDOps.ADPwdSync();
+        }
+
+        private void SyncAttributes(string szLastSyncDate, string szLocalADRootPath, string szCloudADRootPath)
+        {
+            ADOperations aDOps = new ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            aDOps.ADAttSync();
+        }
+
+
+        private void SyncDeleteUsers(string szLocalADRootPath, string szCloudADRootPath)
+        {
+            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            aDOps.ADUserDeleteSync();
+
+        }
+
+        private Dictionary<string, string> GetOUsToSync()
+        {
+            Dictionary<string, string> dRetVal = new Dictionary<string, string>();
+
+            try
+            {
+                RegistryKey key = Registry.LocalMachine;
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main");
+                string[] siteSubKeyList = (string[])subkey.GetValue("SubKeys");
+                foreach (var siteKeyItem in siteSubKeyList)
+                {
+
+                    try
+                    {
+                        RegistryKey subSubKey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main" + "\\" + siteKeyItem);
+
+                        String strDecodePassword = Convert.ToString(subSubKey.GetValue("PowerShellPwd"));
+
+                        string localADRootPath = Convert.ToString(subSubKey.GetValue("LocalADRootPath"));
+                        string cloudADRootPath = Convert.ToString(subSubKey.GetValue("CloudADRootPath"));
+                        string localDomainRootPath = Convert.ToString(subSubKey.GetValue("LocalDomainRootPath"));
+                        string targetDomain;
+                        try
+                        {
+                            targetDomain = Convert.ToString(subSubKey.GetValue("TargetDomain"));
+                        }
+                        catch { targetDomain = string.Empty; }
+
+                        strDecodePassword = strDecodePassword + "||" + localADRootPath + "||" + cloudADRootPath + "||" + localDomainRootPath + "||" + targetDomain;
+
+                        dRetVal.Add(siteKeyItem, strDecodePassword);
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                subkey.Close();
+                key.Close();
+
+            }
+            catch
+            { }
+            return dRetVal;
+        }
+
+        private string GetLastAttributeSyncTime()
+        {
+            string szRetVal = "";
+            try
+            {
+                RegistryKey key = Registry.LocalMachine;
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main");
+                szRetVal = Convert.ToString(subkey.GetValue("LastAttributeSyncTime"));
+
+                subkey.Close();
+                key.Close();
+            }
+            catch
+            {
+            }
+
+            return szRetVal;
+        }
+
+        private bool SetAttributeSyncTime()
+        {
+            bool retVal = false;
+            try
+            {
+                RegistryKey key = Registry.LocalMachine;
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
+                String dFormat = "dd/MM/yyyy HH:mm:ss";
+                String szCurruntTime = DateTime.UtcNow.ToString(dFormat);
+
+                subkey.SetValue("LastAttributeSyncTime", szCurruntTime, RegistryValueKind.String);
+
+                subkey.Close();
+                key.Close();
+                retVal = true;
+
+            }
+            catch
+            {
+            }
+
+            return retVal;
+        }
+    }
+}

@@ -1,0 +1,198 @@
+using System;
+using ObviNex;
+
+namespace HCdirSyncProc
+{
+    partial class Program
+    {
+        /// <summary>
+        /// This process syncs users, attributes and passwords for the instance specified
+        /// </summary>
+
+        private static void Main(string[] args)
+        {
+            int iProcId = 0;
+            string szOperation = string.Empty;
+
+            #region Initialization
+            string szInstanceName = string.Empty;
+            int iIterationId = 0;
+
+            string szLastSyncDate = string.Empty;
+
+            string szLocalADRootPath = string.Empty;
+            string szCloudADRootPath = string.Empty;
+            #endregion
+
+            #region Command Line Arguments Parsing 
+            /* parse the args, we need to have the operation, instance name,
+             * local ADrootPath and cloud ADrootpath */
+            try
+            {
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (!_command_args.TryGetValue(args[i].ToLower(), out int val))
+                    {
+                        continue;
+                    }
+
+                    switch (val)
+                    {
+                        case (int)enmCommandArgs.ProcID:
+                            iProcId = Convert.ToInt32(args[i + 1]);
+                            break;
+
+                        case (int)enmCommandArgs.Operation:
+                            szOperation = Convert.ToString(args[i + 1]);
+                            break;
+
+                        case (int)enmCommandArgs.InstanceName:
+                            szInstanceName = Convert.ToString(args[i + 1]);
+                            break;
+
+                        case (int)enmCommandArgs.LastSyncTime:
+                            szLastSyncDate = Convert.ToString(args[i + 1]);
+                            break;
+
+                        case (int)enmCommandArgs.LocalPath:
+                            szLocalADRootPath = Convert.ToString(args[i + 1]);
+                            break;
+
+                        case (int)enmCommandArgs.CloudPath:
+                            szCloudADRootPath = Convert.ToString(args[i + 1]);
+                            break;
+
+                        case (int)enmCommandArgs.IterationID:
+                            iIterationId = Convert.ToInt32(args[i + 1]);
+                            break;
+
+                        default:
+                            break;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            #endregion
+
+            #region Log the received process
+            SQLite db = new SQLite();
+
+            if (szLastSyncDate == string.Empty)
+            {
+                db.LogProcRecvd(
+                    iProcId,
+                    System.Diagnostics.Process.GetCurrentProcess().Id,
+                    string.Format("Process received. Local AD root path: {0}, Cloud AD root path: {1}", szLocalADRootPath, szCloudADRootPath)
+                );
+            }
+            else
+            {
+                db.LogProcRecvd(
+                    iProcId,
+                    System.Diagnostics.Process.GetCurrentProcess().Id,
+                    string.Format("Process received. Local AD root path: {0}, Cloud AD root path: {1}, Last sync date: {2}", szLocalADRootPath, szCloudADRootPath, szLastSyncDate)
+                );
+            }
+
+            db.Close();
+            #endregion
+
+            #region Run ADSync for the server passed in the command line agrument
+            switch (szOperation)
+            {
+                #region Passwords Sync
+                case (szATTRIBUTES_USERACCCONTROL):
+                    SyncPasswords(szInstanceName, szLocalADRootPath, szCloudADRootPath, iIterationId);
+                    break;
+                #endregion
+
+                #region User Sync
+                case (szATTRIBUTES_CREATE_USER):
+                    SyncCreateUsers(szInstanceName, szLocalADRootPath, szCloudADRootPath, iIterationId);
+                    break;
+                case (szATTRIBUTES_DELETE_USER):
+                    SyncDeleteUsers(szInstanceName, szLocalADRootPath, szCloudADRootPath, iIterationId);
+                    break;
+                #endregion
+
+                #region Attributes Sync
+                // This sync is based on the date of the snapshot
+                case (szATTRIBUTES_MACHINENAME):
+                    SyncAttributes(
+                        szInstanceName,
+                        szLastSyncDate,
+                        szLocalADRootPath,
+                        szCloudADRootPath,
+                        iIterationId
+                    );
+                    break;
+                #endregion
+
+                #region Exit when there is nothing to do
+                default:
+                    Environment.Exit(Environment.ExitCode);
+                    break;
+                    #endregion
+            }
+            #endregion
+
+            #region Termination
+            Environment.Exit(Environment.ExitCode);
+            #endregion
+        }
+
+        #region Private Functions
+
+        private static void SyncPasswords(object instanceName, object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        {
+            /* Call ADSync */
+            if (((string)instanceName).ToLower() != szPASSWORD_MN_SERVER.ToLower())
+            {
+                ObviNex.ADOperations oOPs = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+                oOPs.ADPwdSync();
+                return;
+            }
+
+            ObviNex.ADOperations oOPs2 = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            oOPs2.ADPwdSyncEx();
+        }
+
+        private static void SyncCreateUsers(object instanceName , object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        {
+            /* Call ADSync */
+            if (((string)instanceName).ToLower() != szPASSWORD_MN_SERVER.ToLower())
+            {
+                ObviNex.ADOperations oOPs = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+                oOPs.ADUserCreateSync();
+                return;
+            }
+
+            ObviNex.ADOperations oOPs2 = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            oOPs2.ADUserCreateSyncEx();
+        }
+
+        private static void SyncAttributes(object instanceName, object szLastSyncDate, object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        {
+            /* Call ADSync */
+            if (((string)instanceName).ToLower() != szPASSWORD_MN_SERVER.ToLower())
+            {
+                ObviNex.ADOperations oOPs = (new ObviNex.ADOperations((string)szLastSyncDate, (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+                oOPs.ADAttSync();
+                return;
+            }
+
+            ObviNex.ADOperations oOPs2 = (new ObviNex.ADOperations((string)szLastSyncDate, (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            oOPs2.ADAttSyncEx();
+        }
+
+        private static void SyncDeleteUsers(object instanceName, object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        {
+            /* Call ADSync */
+            ObviNex.ADOperations oOPs = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            oOPs.ADUserDeleteSync();
+        }
+        #endregion
+    }
+}
