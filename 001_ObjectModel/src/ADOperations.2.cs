@@ -38,8 +38,8 @@ namespace ObviNex
                         break;
                 }
 
-                String szADSI = String.Concat(Constants.Ldap, oRegVal.CloudADController, "/", oRegVal.CloudADRootDSE);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADUsername, oRegVal.CloudADPassword, cAuthType))
+                String szADSI = String.Concat(Constants.Ldap, oRegVal.CloudADDomain, "/", oRegVal.CloudADRootPath);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 {
                     using (DirectorySearcher searcher = new DirectorySearcher(dirEntry))
                     {
@@ -61,7 +61,7 @@ namespace ObviNex
                                     {
                                         if (log != null)
                                         {
-                                            log.WriteLine(Logging.actType.UserDeleteSync, szLoggingUserName, "", Logging.resType.Error, Constants.multipleLinkedCloudUsers);
+                                            log.Log(Logging.actType.UserDeleteSync, szLoggingUserName, "", Logging.resType.Error, Constants.multipleLinkedCloudUsers);
                                         }
                                     }
                                 }
@@ -84,7 +84,7 @@ namespace ObviNex
                                     {
                                         if (log != null)
                                         {
-                                            log.WriteLine(Logging.actType.UserDeleteSync, szLoggingUserName, szCloudUserName, Logging.resType.Success, String.Concat(Constants.deletedCloudObjectPrefix, szCloudObjectName, Constants.deletedCloudObjectSuffix));
+                                            log.Log(Logging.actType.UserDeleteSync, szLoggingUserName, szCloudUserName, Logging.resType.Success, String.Concat(Constants.deletedCloudObjectPrefix, szCloudObjectName, Constants.deletedCloudObjectSuffix));
                                         }
                                     }
                                 }
@@ -104,7 +104,7 @@ namespace ObviNex
                 {
                     if (log != null)
                     {
-                        log.WriteLine(Logging.actType.UserDeleteSync, String.Concat(Constants.logValuePrefix, szLoggingUserName), String.Concat(Constants.logValuePrefix, szCloudUserName), Logging.resType.Exception, ex.Message);
+                        log.Log(Logging.actType.UserDeleteSync, String.Concat(Constants.logValuePrefix, szLoggingUserName), String.Concat(Constants.logValuePrefix, szCloudUserName), Logging.resType.Exception, ex.Message);
                     }
                 }
             }
@@ -136,8 +136,8 @@ namespace ObviNex
                         break;
                 }
 
-                String szADSI = String.Concat(Constants.Ldap, oRegVal.CloudADController, "/", oRegVal.CloudADRootDSE);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADUsername, oRegVal.CloudADPassword, cAuthType))
+                String szADSI = String.Concat(Constants.Ldap, oRegVal.CloudADDomain, "/", oRegVal.CloudADRootPath);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 {
                     using (DirectorySearcher searcher = new DirectorySearcher(dirEntry))
                     {
@@ -158,7 +158,7 @@ namespace ObviNex
                                     {
                                         if (log != null)
                                         {
-                                            log.WriteLine(Logging.actType.UserDeleteSync, szLoggingUserName, "", Logging.resType.Error, Constants.multipleLinkedCloudUsers);
+                                            log.Log(Logging.actType.UserDeleteSync, szLoggingUserName, "", Logging.resType.Error, Constants.multipleLinkedCloudUsers);
                                         }
                                     }
                                 }
@@ -172,7 +172,7 @@ namespace ObviNex
                                     {
                                         if (log != null)
                                         {
-                                            log.WriteLine(Logging.actType.UserDeleteSync, szLoggingUserName, szObjectName, Logging.resType.Success, String.Concat(Constants.deletedCloudObjectPrefix, szObjectName, Constants.deletedCloudObjectSuffix));
+                                            log.Log(Logging.actType.UserDeleteSync, szLoggingUserName, szObjectName, Logging.resType.Success, String.Concat(Constants.deletedCloudObjectPrefix, szObjectName, Constants.deletedCloudObjectSuffix));
                                         }
                                     }
                                 }
@@ -192,7 +192,7 @@ namespace ObviNex
                 {
                     if (log != null)
                     {
-                        log.WriteLine(Logging.actType.UserDeleteSync, String.Concat(Constants.logValuePrefix, szLoggingUserName), String.Concat(Constants.logValuePrefix, szObjectName), Logging.resType.Exception, ex.Message);
+                        log.Log(Logging.actType.UserDeleteSync, String.Concat(Constants.logValuePrefix, szLoggingUserName), String.Concat(Constants.logValuePrefix, szObjectName), Logging.resType.Exception, ex.Message);
                     }
                 }
             }
@@ -206,8 +206,8 @@ namespace ObviNex
             String szName = "";
             try
             {
-                String g = String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADController, szGUID);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.CloudADUsername, oRegVal.CloudADPassword, cAuthType))
+                String g = String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADDomain, szGUID);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 {
                     if (dirEntry != null)
                     {
@@ -228,8 +228,8 @@ namespace ObviNex
             Boolean bRet = false;
             try
             {
-                String szADSI = String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADController, szGUID);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADUsername, oRegVal.CloudADPassword, cAuthType))
+                String szADSI = String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADDomain, szGUID);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 {
                     if (dirEntry != null)
                     {
@@ -239,7 +239,7 @@ namespace ObviNex
                 bRet = true;
                 if (log != null)
                 {
-                    log.WriteLine(Logging.actType.UserMapping, String.Concat(Constants.logValuePrefix, oldName), String.Concat(Constants.newNameLogPrefix, newName), Logging.resType.Information);
+                    log.Log(Logging.actType.UserMapping, String.Concat(Constants.logValuePrefix, oldName), String.Concat(Constants.newNameLogPrefix, newName), Logging.resType.Information);
                 }
             }
             catch (Exception ex)
@@ -247,7 +247,7 @@ namespace ObviNex
                 bRet = false;
                 if (log != null)
                 {
-                    log.WriteLine(Logging.actType.UserMapping, String.Concat(Constants.logValuePrefix, oldName), String.Concat(Constants.newNameLogPrefix, newName), Logging.resType.Exception, ex.Message);
+                    log.Log(Logging.actType.UserMapping, String.Concat(Constants.logValuePrefix, oldName), String.Concat(Constants.newNameLogPrefix, newName), Logging.resType.Exception, ex.Message);
                 }
             }
             return bRet;
@@ -259,8 +259,8 @@ namespace ObviNex
             String szGUID = "";
             try
             {
-                String g = String.Concat(Constants.Ldap, oRegVal.OnPremAdController, "/", szDN);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.OnPremAdUsername, oRegVal.OnPremAdPassword, lAuthType))
+                String g = String.Concat(Constants.Ldap, oRegVal.LocalADDomain, "/", szDN);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (dirEntry != null)
                     {
@@ -318,15 +318,15 @@ namespace ObviNex
             String szGUID = "";
             try
             {
-                String g = String.Concat(Constants.Ldap, oRegVal.OnPremAdController, "/", szDN);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.OnPremAdUsername, oRegVal.OnPremAdPassword, lAuthType))
+                String g = String.Concat(Constants.Ldap, oRegVal.LocalADDomain, "/", szDN);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (dirEntry != null)
                     {
                         String szObjectClass = dirEntry.SchemaClassName.ToString();
 
                         // The linked GUID is read from the local database
-                        sqlite = new SQLite(oRegVal.DBPath, instanceName, false);
+                        sqlite = new SQLite(oRegVal.InstallationPath, instanceName, false);
 
                         switch (szObjectClass?.ToUpper())
                         {
@@ -340,7 +340,7 @@ namespace ObviNex
                                 szGUID = sqlite.GetLinkedUserGUID(dirEntry.Properties[Constants.attributeMail][0].ToString(), false);
                                 break;
                         }
-                        sqlite.closeSQLite();
+                        sqlite.Close();
                     }
                 }
             }

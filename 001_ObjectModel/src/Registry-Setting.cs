@@ -514,6 +514,8 @@ namespace ObviNex
             }
         }
 
+        public bool BSyncDropPrefixUsernames { get; set; }
+
         #region Constructor
         public RegistryValues()
         {

@@ -30,20 +30,20 @@ namespace ObviNex
 
                 stSearchCriteria = stCriteria;
                 stObject = serviceClient.GetObjectDetails(stSearchCriteria);
-                if (!stObject.Success)
+                if (!stObject.IsSuccess)
                 {
                     return bReturn;
                 }
                 else
                 {
-                    szCloudUserGUID = stObject.cloudGuid;
-                    stSearchCriteria.cloudGuid = szCloudUserGUID;
+                    szCloudUserGUID = stObject.CloudGUID;
+                    stSearchCriteria.CloudGUID = szCloudUserGUID;
                 }
                 stDeleteObject = new DeleteObjectModel();
                 SetDeleteObjectLocalGuid(stDeleteObject, szObjectGUID);
                 SetObjectType(stDeleteObject, szObjectType);
                 stStatusModel = serviceClient.DeleteObject(stDeleteObject);
-                if (stStatusModel.Success)
+                if (stStatusModel.IsSuccess)
                 {
                     bReturn = true;
                     if ((bLoggingEnabled == true) && (log != null))
@@ -112,7 +112,7 @@ namespace ObviNex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ObbeLix.CloudDirectory GetDefaultDomains()
         {
-            ObbeLix.CloudDirectory currentDomains = serviceClient.GetCloudDirectory();
+            ObbeLix.CloudDirectory currentDomains = serviceClient.GetDomainSuffix();
             return currentDomains;
         }
 

@@ -47,6 +47,12 @@ namespace ObviNex
             return Marshal.PtrToStringAnsi(ADSyncLimits(ref bIsDemo, ref bIsExpired, ref bIsActivated, ref bIsLicensed, ref nRemaingDays, ref nSyncLimits, ref bIsBlocked, ref bIsRental, ref bIsAnnual, ssupDate));
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static object GetResourceText(int id)
+        {
+            return LiteralStrings.StringTable.ol99ukmDA(id);
+        }
+
         #endregion
         #region Private Variables
 
@@ -64,6 +70,14 @@ namespace ObviNex
         private Dictionary<string, string> groupsList = new Dictionary<string, string>();
         private Dictionary<string, string> contactsList = new Dictionary<string, string>();
 
+        private string attr_CN = "cn";
+        private string attr_CloudObjectId = "objectGUID";
+        private string attr_CloudConnectionName = "adminDescription";
+        private string objectClass_User = "user";
+        private string objectClass_Group = "group";
+        private string objectClass_Contact = "contact";
+        private string UserListPath = "UserMappings";
+
         #endregion
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -78,7 +92,7 @@ namespace ObviNex
                 GetServiceMemoryUsage(ref pagedServiceMemoryAE, ref npMemoryAE);
                 sq = new SQLite();
                 sq.LogIterationActionDetails(iterationId, actionName, objectCount, startTime, pagedServiceMemoryBE, pagedServiceMemoryAE, npMemoryBE, npMemoryAE, sourceOU);
-                sq.Dispose();
+                sq.Close();
             }
             catch
             {
@@ -205,11 +219,11 @@ namespace ObviNex
                 rk.Close();
 
                 rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\dalmeTia.NET\\obbeLix", instanceName));
-                oRegVal.LocalAdDomain = rk.GetValue("InstancePath").ToString();
-                oRegVal.LocalAdRootPath = szLocalADRootPath;
-                oRegVal.LocalAdAdmin = rk.GetValue("LocalADHost").ToString();
-                oRegVal.LocalAdAdminPwd = DecStr(rk.GetValue("LocalADAccUN").ToString());
-                oRegVal.LocalSsl = Convert.ToInt32(rk.GetValue("LocalADAccPass"));
+                oRegVal.LocalADDomain = rk.GetValue("InstancePath").ToString();
+                oRegVal.LocalADRootPath = szLocalADRootPath;
+                oRegVal.LocalADAdmin = rk.GetValue("LocalADHost").ToString();
+                oRegVal.LocalADAdminPwd = DecStr(rk.GetValue("LocalADAccUN").ToString());
+                oRegVal.LocalSSL = Convert.ToInt32(rk.GetValue("LocalADAccPass"));
                 oRegVal.ConnectorType = Convert.ToInt32(rk.GetValue("LocalADPort"));
                 oRegVal.UserLinkingAttribute = rk.GetValue("LocalADLDAPS").ToString();
                 oRegVal.GroupLinkingAttribute = rk.GetValue("LocalADIgnoreCert").ToString();
@@ -217,27 +231,27 @@ namespace ObviNex
                 oRegVal.LogType = rk.GetValue("LocalADLoopDetect").ToString();
                 oRegVal.LogPath = rk.GetValue("LocalADTimeLimit").ToString();
                 oRegVal.PushType = rk.GetValue("LocalADSizeLimit").ToString();
-                oRegVal.PushUrl = rk.GetValue("OnPromValidCommonName").ToString();
+                oRegVal.PushURL = rk.GetValue("OnPromValidCommonName").ToString();
                 oRegVal.SecurityKey = rk.GetValue("OnPromRemWhSpcs").ToString();
-                oRegVal.CloudAdDomain = rk.GetValue("CloudADHost").ToString();
-                oRegVal.CloudAdAdmin = rk.GetValue("CloudADAccUN").ToString();
-                oRegVal.CloudAdAdminPwd = DecStr(rk.GetValue("CloudADAccPass").ToString());
-                oRegVal.UniversalGroupDn = Convert.ToString(rk.GetValue("AppId"));
+                oRegVal.CloudADDomain = rk.GetValue("CloudADHost").ToString();
+                oRegVal.CloudADAdmin = rk.GetValue("CloudADAccUN").ToString();
+                oRegVal.CloudADAdminPwd = DecStr(rk.GetValue("CloudADAccPass").ToString());
+                oRegVal.UniversalGroupDN = Convert.ToString(rk.GetValue("AppId"));
                 oRegVal.ObjSyncCreateRegex = Convert.ToString(rk.GetValue("AppSecret"));
                 oRegVal.LastSyncDate = szLastSyncDate;
-                oRegVal.CloudSsl = Convert.ToInt32(rk.GetValue("CloudADSecure"));
-                oRegVal.CloudAdRootPath = "";
+                oRegVal.CloudSSL = Convert.ToInt32(rk.GetValue("CloudADSecure"));
+                oRegVal.CloudADRootPath = "";
                 if (szCloudADRootPath != "")
                 {
                     string[] strParameters = szCloudADRootPath.Split('!');
-                    oRegVal.CloudAdRootPath = strParameters[0];
-                    try { oRegVal.CloudSubOuUsers = strParameters[1]; } catch { oRegVal.CloudSubOuUsers = ""; };
-                    try { oRegVal.CloudSubOuGroups = strParameters[2]; } catch { oRegVal.CloudSubOuGroups = ""; };
-                    try { oRegVal.CloudSubOuContacts = strParameters[3]; } catch { oRegVal.CloudSubOuContacts = ""; };
+                    oRegVal.CloudADRootPath = strParameters[0];
+                    try { oRegVal.CloudSubOUUsers = strParameters[1]; } catch { oRegVal.CloudSubOUUsers = ""; };
+                    try { oRegVal.CloudSubOUGroups = strParameters[2]; } catch { oRegVal.CloudSubOUGroups = ""; };
+                    try { oRegVal.CloudSubOUContacts = strParameters[3]; } catch { oRegVal.CloudSubOUContacts = ""; };
                     try { oRegVal.DefaultSuffix = strParameters[4]; } catch { oRegVal.DefaultSuffix = ""; };
                 }
                 #region LocalADSecure
-                switch (oRegVal.LocalSsl)
+                switch (oRegVal.LocalSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
@@ -250,7 +264,7 @@ namespace ObviNex
                 }
                 #endregion
                 #region CloudADSecure
-                switch (oRegVal.CloudSsl)
+                switch (oRegVal.CloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
@@ -263,18 +277,18 @@ namespace ObviNex
                 }
                 #endregion
                 #region AuthenticationType
-                lAuthType = Convert.ToBoolean(oRegVal.LocalSsl) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Sealing | AuthenticationTypes.Signing | AuthenticationTypes.Secure;
-                cAuthType = Convert.ToBoolean(oRegVal.CloudSsl) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Sealing | AuthenticationTypes.Signing | AuthenticationTypes.Secure;
+                lAuthType = Convert.ToBoolean(oRegVal.LocalSSL) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Sealing | AuthenticationTypes.Signing | AuthenticationTypes.Secure;
+                cAuthType = Convert.ToBoolean(oRegVal.CloudSSL) ? AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Secure : AuthenticationTypes.Sealing | AuthenticationTypes.Signing | AuthenticationTypes.Secure;
                 #endregion
                 #region PasswordEncoding
-                oPassEnc = Convert.ToBoolean(oRegVal.CloudSsl) ? PasswordEncodingMethod.PasswordEncodingSsl : PasswordEncodingMethod.PasswordEncodingClear;
+                oPassEnc = Convert.ToBoolean(oRegVal.CloudSSL) ? PasswordEncodingMethod.PasswordEncodingSsl : PasswordEncodingMethod.PasswordEncodingClear;
                 #endregion
                 rk.Close();
                 rkParent.Close();
                 rk = null;
                 rkParent = null;
                 if (oRegVal.ConnectorType != 0)
-                    serviceClient = new ServiceClient(oRegVal.CloudAdDomain, oRegVal.CloudAdRootPath, oRegVal.CloudAdAdmin);
+                    serviceClient = new ServiceClient(oRegVal.CloudADDomain, oRegVal.CloudADRootPath, oRegVal.CloudADAdmin);
             }
             catch (Exception)
             {
@@ -296,7 +310,7 @@ namespace ObviNex
                     logType = Logging.logType.Success;
                 else if (oRegVal.LogType == "Warning")
                     logType = Logging.logType.Complete;
-                this.log = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushUrl, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
+                this.log = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
             }
             catch
             {
@@ -316,7 +330,7 @@ namespace ObviNex
                     logType = Logging.logType.Success;
                 else if (oRegVal.LogType == "Warning")
                     logType = Logging.logType.Complete;
-                logEntry = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushUrl, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
+                logEntry = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
             }
             catch
             {

@@ -14,13 +14,13 @@ namespace ObviNex
             {
                 // Local AD
 
-                return CheckADRootExistence(oRegVal.Local_AD_Credentials_Administrator, oRegVal.Local_AD_Credentials_Secret, oRegVal.Local_AD_Credentials_Domain, oRegVal.Local_AD_Credentials_SSL);
+                return CheckADRootExistence(oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, oRegVal.LocalADDomain, oRegVal.LocalSSL);
             }
             else
             {
                 // Cloud AD
 
-                return CheckADRootExistence(oRegVal.Cloud_AD_Credentials_Administrator, oRegVal.Cloud_AD_Credentials_Secret, oRegVal.Cloud_AD_Credentials_Domain, oRegVal.Cloud_AD_Credentials_SSL);
+                return CheckADRootExistence(oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, oRegVal.CloudADDomain, oRegVal.CloudSSL);
             }
         }
         public bool CheckADRootExistence(string Admin, string Password, string Domain, string ADRoot, int iSSL)
@@ -139,7 +139,7 @@ namespace ObviNex
             {
                 szRetVal = szUserName;
                 bool isCheckAllowed = false;
-                if (string.Compare(oRegVal.Local_Policy_RegEx_for_Generated_SAMAccountName, string.Empty) != 0)
+                if (string.Compare(oRegVal.ObjSyncCreateRegex, string.Empty) != 0)
                 {
                     isCheckAllowed = true;
                 }
@@ -152,7 +152,7 @@ namespace ObviNex
 
                 if (isCheckAllowed)
                 {
-                    Xeger xeger = new Xeger(oRegVal.Local_Policy_RegEx_for_Generated_SAMAccountName);
+                    Xeger xeger = new Xeger(oRegVal.ObjSyncCreateRegex);
                     string randomtext = xeger.Generate();
                     if(randomtext.Length > 0)
                     {
@@ -261,9 +261,9 @@ namespace ObviNex
 
             try
             {
-                string cloudPath = string.Concat("LDAP://", oRegVal.Cloud_AD_Credentials_Domain);
+                string cloudPath = string.Concat("LDAP://", oRegVal.CloudADDomain);
 
-                using (DirectoryEntry cloudOUEntry = new DirectoryEntry(cloudPath, oRegVal.Cloud_AD_Credentials_Administrator, oRegVal.Cloud_AD_Credentials_Secret, cAuthType))
+                using (DirectoryEntry cloudOUEntry = new DirectoryEntry(cloudPath, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 using (DirectorySearcher cloudOUSearcher = new DirectorySearcher(cloudOUEntry))
                 {
                     cloudOUSearcher.Filter = string.Concat("(&(objectclass=user)(samaccountname=", EscapeLdapFilterValue(szSamAccntName), "))");
@@ -277,14 +277,14 @@ namespace ObviNex
                         {
                             using (DirectoryEntry cloudUserEntry = cloudUser.GetDirectoryEntry())
                             {
-                                string szLinkedUserGUID = cloudUserEntry.Properties[oRegVal.Attribute_Name_for_Linked_User_GUID].Count > 0 ? cloudUserEntry.Properties[oRegVal.Attribute_Name_for_Linked_User_GUID][0].ToString() : "";
+                                string szLinkedUserGUID = cloudUserEntry.Properties[oRegVal.UserLinkingAttribute].Count > 0 ? cloudUserEntry.Properties[oRegVal.UserLinkingAttribute][0].ToString() : "";
                                 bIsAlreadyMapped = string.Compare(szLinkedUserGUID, "") != 0 ? true : false;
 
                                 if (!bIsAlreadyMapped)
                                 {
                                     szCloudUserGUID = cloudUserEntry.Guid.ToString();
                                     szCloudSamAccntName = cloudUserEntry.Properties["samaccountname"].Count > 0 ? cloudUserEntry.Properties["samaccountname"][0].ToString() : "";
-                                    cloudUserEntry.Properties[oRegVal.Attribute_Name_for_Linked_User_GUID].Value = szLocalUserGUID;
+                                    cloudUserEntry.Properties[oRegVal.UserLinkingAttribute].Value = szLocalUserGUID;
                                 }
 
                                 cloudUserEntry.CommitChanges();
@@ -309,9 +309,9 @@ namespace ObviNex
 
             try
             {
-                string cloudPath = string.Concat("LDAP://", oRegVal.Cloud_AD_Credentials_Domain);
+                string cloudPath = string.Concat("LDAP://", oRegVal.CloudADDomain);
 
-                using (DirectoryEntry cloudOUEntry = new DirectoryEntry(cloudPath, oRegVal.Cloud_AD_Credentials_Administrator, oRegVal.Cloud_AD_Credentials_Secret, cAuthType))
+                using (DirectoryEntry cloudOUEntry = new DirectoryEntry(cloudPath, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 using (DirectorySearcher cloudOUSearcher = new DirectorySearcher(cloudOUEntry))
                 {
                     cloudOUSearcher.Filter = string.Concat("(&(objectclass=user)(userprincipalname=", EscapeLdapFilterValue(szUPN), "))");
@@ -319,7 +319,7 @@ namespace ObviNex
 
                     if (cloudUser == null)
                     {
-                        log.LogOperation(Logging.actType.UserMapping, szUPN, "No user found in the cloud with the given userprincipalname", Logging.resType.Information);
+                        log.Log(Logging.actType.UserMapping, szUPN, "No user found in the cloud with the given userprincipalname", Logging.resType.Information);
                     }
                     else
                     {
@@ -327,15 +327,15 @@ namespace ObviNex
 
                         if (bDoMapping == false)
                         {
-                            log.LogOperation(Logging.actType.UserMapping, szUPN, "User available in the cloud - skipped for mapping as the input parameters dictated", Logging.resType.Information);
+                            log.Log(Logging.actType.UserMapping, szUPN, "User available in the cloud - skipped for mapping as the input parameters dictated", Logging.resType.Information);
                         }
                         else
                         {
                             using (DirectoryEntry cloudUserEntry = cloudUser.GetDirectoryEntry())
                             {
-                                if (cloudUserEntry.Properties[oRegVal.Attribute_Name_for_Linked_User_GUID].Count > 0)
+                                if (cloudUserEntry.Properties[oRegVal.UserLinkingAttribute].Count > 0)
                                 {
-                                    szDBLinkedUserGUID = cloudUserEntry.Properties[oRegVal.Attribute_Name_for_Linked_User_GUID][0].ToString();
+                                    szDBLinkedUserGUID = cloudUserEntry.Properties[oRegVal.UserLinkingAttribute][0].ToString();
                                 }
                                 else
                                 {
@@ -344,7 +344,7 @@ namespace ObviNex
 
                                 if (!string.Equals(instanceName.ToLower(), CSConstants.MemberServer.ToLower()))
                                 {
-                                    cCloudDB = new SQLite(oRegVal.SQLite_Sync_Database_Path, instanceName, false);
+                                    cCloudDB = new SQLite(oRegVal.InstallationPath, instanceName, false);
                                     szDBLinkedUserGUID = cCloudDB.GetLinkedUserGUID(szUPN, true);
                                 }
 
@@ -352,7 +352,7 @@ namespace ObviNex
 
                                 if (bIsAlreadyMapped)
                                 {
-                                    log.LogOperation(Logging.actType.UserMapping, szUPN, string.Concat("This user is already mapped to local user ", szDBLinkedUserGUID), Logging.resType.Information);
+                                    log.Log(Logging.actType.UserMapping, szUPN, string.Concat("This user is already mapped to local user ", szDBLinkedUserGUID), Logging.resType.Information);
                                 }
                                 else
                                 {
@@ -362,15 +362,15 @@ namespace ObviNex
 
                                     if (!string.Equals(instanceName.ToLower(), CSConstants.MemberServer.ToLower()))
                                     {
-                                        cMemCloudDB = new SQLite(oRegVal.SQLite_Sync_Database_Path, instanceName, false);
+                                        cMemCloudDB = new SQLite(oRegVal.InstallationPath, instanceName, false);
                                         cMemCloudDB.SetLinkedUserGUID(szUPN, szLocalUserGUID, true);
                                     }
                                     else
                                     {
-                                        cloudUserEntry.Properties[oRegVal.Attribute_Name_for_Linked_User_GUID].Value = szLocalUserGUID;
+                                        cloudUserEntry.Properties[oRegVal.UserLinkingAttribute].Value = szLocalUserGUID;
                                     }
 
-                                    log.LogOperation(Logging.actType.UserMapping, string.Concat(szUPN, " -- ", szCloudUserGUID),
+                                    log.Log(Logging.actType.UserMapping, string.Concat(szUPN, " -- ", szCloudUserGUID),
                                         string.Concat("user successfully mapped to -- ", szLocalUserGUID), Logging.resType.Information);
                                 }
 
@@ -387,12 +387,12 @@ namespace ObviNex
 
             if (cCloudDB != null)
             {
-                cCloudDB.Dispose();
+                cCloudDB.Close();
             }
 
             if (cMemCloudDB != null)
             {
-                cMemCloudDB.Dispose();
+                cMemCloudDB.Close();
             }
 
             return bRetVal;

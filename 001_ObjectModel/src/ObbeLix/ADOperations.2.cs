@@ -27,9 +27,9 @@ namespace ObviNex
             try
             {
                 // Build the LDAP connection string to connect to the Active Directory server and initiate setup query
-                string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalAdDomain + "/" + szObjectDN;
+                string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalADDomain + "/" + szObjectDN;
 
-                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd, lAuthType))
+                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
                     {
@@ -107,9 +107,9 @@ namespace ObviNex
             try
             {
                 // Build the LDAP connection string to connect to the Active Directory server and initiate setup query
-                string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalAdDomain + "/" + szObjectDN;
+                string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalADDomain + "/" + szObjectDN;
 
-                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd, lAuthType))
+                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
                     {
@@ -155,7 +155,7 @@ namespace ObviNex
                 StringBuilder szExpirationDate = new StringBuilder(256);
 
                 //get the settings
-                this.GetADSyncLimits(ref bEvaluation, ref bEvaluationExpired, ref bSyncGroups, ref bSyncOUs, ref nEvaluationDaysLeft,
+                GetADSyncLimits(ref bEvaluation, ref bEvaluationExpired, ref bSyncGroups, ref bSyncOUs, ref nEvaluationDaysLeft,
                     ref nMaxSyncUsers, ref bLicenseError, ref bUseMaxLimit, ref bUseExpirationDate, ref szExpirationDate);
 
                 InitiateLogging("ObbeLixLogging");
@@ -165,7 +165,7 @@ namespace ObviNex
                     if (bEvaluationExpired)
                     {
                         if (this.log != null)
-                            this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                            this.log.Log(Logging.actType.Licensing, "", "", Logging.resType.Error,
                                                 "Evaluation license has expired.");
                         return false;
                     }
@@ -176,10 +176,10 @@ namespace ObviNex
                     if (this.log != null)
                     {
                         if (nTotalSyncUsers > nMaxSyncUsers)
-                            this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                            this.log.Log(Logging.actType.Licensing, "", "", Logging.resType.Error,
                                                 "Evaluation sync limit exceeded.");
                         else
-                            this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                            this.log.Log(Logging.actType.Licensing, "", "", Logging.resType.Error,
                                                 "No evaluation days remaining.");
                     }
                     return false;
@@ -188,7 +188,7 @@ namespace ObviNex
                 if (bLicenseError)
                 {
                     if (this.log != null)
-                        this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                        this.log.Log(Logging.actType.Licensing, "", "", Logging.resType.Error,
                                             "Sync limits not set, cannot determine license.");
                     return false;
                 }
@@ -196,7 +196,7 @@ namespace ObviNex
                 if (bUseExpirationDate && Convert.ToDateTime(szExpirationDate.ToString()) < DateTime.Now)
                 {
                     if (this.log != null)
-                        this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                        this.log.Log(Logging.actType.Licensing, "", "", Logging.resType.Error,
                                             "License has expired.");
                     return false;
                 }
@@ -208,7 +208,7 @@ namespace ObviNex
                 else
                 {
                     if (this.log != null)
-                        this.log.writeEntry(Logging.actType.Licensing, "", "", Logging.resType.Error,
+                        this.log.Log(Logging.actType.Licensing, "", "", Logging.resType.Error,
                                             "Sync limit exceeded.");
                     return false;
                 }
@@ -221,7 +221,7 @@ namespace ObviNex
             {
                 //ensure that log is shut down gracefully
                 if (this.log != null)
-                    this.log.Shutdown();
+                    this.log.Close();
             }
         }
         /// <summary>

@@ -93,16 +93,5 @@ namespace ObviNex
             return retVal;
         }
 
-        private static string EscapeLdapFilterValue(string value)
-        {
-            if (String.IsNullOrEmpty(value))
-                return value;
-
-            return value.Replace("\\", "\\5c")
-                        .Replace("*", "\\2a")
-                        .Replace("(", "\\28")
-                        .Replace(")", "\\29")
-                        .Replace("\0", "\\00");
-        }
     }
 }

@@ -47,19 +47,19 @@ namespace ObviNex
                     if (oRegVal != null)
                     {
                         string strRule = "";
-                        if (String.Equals(oRegVal.UniversalGroupDn, ""))
+                        if (String.Equals(oRegVal.UniversalGroupDN, ""))
                         {
                             //Extract text between = and ,
-                            int strStart = oRegVal.LocalAdRootPath.IndexOf('=');
-                            int strEnd = oRegVal.LocalAdRootPath.IndexOf(',');
+                            int strStart = oRegVal.LocalADRootPath.IndexOf('=');
+                            int strEnd = oRegVal.LocalADRootPath.IndexOf(',');
                             int strLength = strEnd - strStart;
-                            string rule = oRegVal.LocalAdRootPath.Substring(strStart + 1, strLength - 1).ToString();
+                            string rule = oRegVal.LocalADRootPath.Substring(strStart + 1, strLength - 1).ToString();
                             rule = rule + (string)GetResourceText(1000);
-                            strRule = (string)GetResourceText(1014) + rule + "," + oRegVal.LocalAdRootPath;
+                            strRule = (string)GetResourceText(1014) + rule + "," + oRegVal.LocalADRootPath;
                         }
                         else
                         {
-                            strRule = oRegVal.UniversalGroupDn;
+                            strRule = oRegVal.UniversalGroupDN;
                         }
 
                         String ldapquery = String.Empty;
@@ -88,7 +88,7 @@ namespace ObviNex
 
                         string[] commaSeparatedArray = ldapquery.Split(',');
 
-                        string lADDCIp = "LDAP://" + oRegVal.LocalAdDomain + "/" + oRegVal.LocalAdRootPath;
+                        string lADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath;
                         string lockoutADDCIp = "";
 
                         //Get server time
@@ -103,21 +103,21 @@ namespace ObviNex
                         {
                             if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
                             {
-                                lockoutADDCIp = "LDAP://" + oRegVal.LocalAdDomain + "/" + oRegVal.LocalAdRootPath.Substring(oRegVal.LocalAdRootPath.IndexOf("."));
+                                lockoutADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("."));
 
                                 //Get Domain Controller Lockout Properties, if the properties does not exist, use above default config. 
-                                GetDomainContollerLockoutDetails(lockoutADDCIp, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd, lAuthType, ref ldLockoutObservationWindow, ref ldBadPwdCount);
+                                GetDomainContollerLockoutDetails(lockoutADDCIp, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType, ref ldLockoutObservationWindow, ref ldBadPwdCount);
 
                                 try
                                 {
                                     //Get Domain Controller Current Time
-                                    dcCurrentTime = GetDomainContollerCurrentTime(oRegVal.LocalAdDomain, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd);
+                                    dcCurrentTime = GetDomainContollerCurrentTime(oRegVal.LocalADDomain, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd);
 
-                                    if (log != null) log.Write(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Success, "Successfully performed lockout detection.");
+                                    if (log != null) log.Log(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Success, "Successfully performed lockout detection.");
                                 }
                                 catch (System.Exception ex)
                                 {
-                                    if (log != null) log.Write(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Exception, "Error while performing lockout detection. " + ex.Message);
+                                    if (log != null) log.Log(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Exception, "Error while performing lockout detection. " + ex.Message);
 
                                     dcCurrentTime = DateTime.Now;
                                     //if time computing fails use local time
@@ -127,7 +127,7 @@ namespace ObviNex
                             }
                         }
 
-                        using (DirectoryEntry directoryEntry = new DirectoryEntry(lADDCIp, oRegVal.LocalAdAdmin, oRegVal.LocalAdAdminPwd, lAuthType))
+                        using (DirectoryEntry directoryEntry = new DirectoryEntry(lADDCIp, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                         {
                             using (DirectorySearcher search = new DirectorySearcher(directoryEntry))
                             {
@@ -159,7 +159,7 @@ namespace ObviNex
                                     if (sChangedUsers != null && sChangedUsers.Count > 0)
                                     {
                                         p_count = sChangedUsers.Count;
-                                        log.Write(Logging.actType.AttSyncUnknown, "Found " + sChangedUsers.Count.ToString(), "", Logging.resType.Information);
+                                        log.Log(Logging.actType.AttSyncUnknown, "Found " + sChangedUsers.Count.ToString(), "", Logging.resType.Information);
 
                                         foreach (SearchResult src in sChangedUsers)
                                         {
@@ -446,7 +446,7 @@ namespace ObviNex
                                                             }
                                                             de.CommitChanges();
 
-                                                            if (log != null) log.Write(Logging.actType.AttSyncUnknown, hcGUID, samAccountName, Logging.resType.Error, "Failed to process object with GUID - ");
+                                                            if (log != null) log.Log(Logging.actType.AttSyncUnknown, hcGUID, samAccountName, Logging.resType.Error, "Failed to process object with GUID - ");
                                                         }
                                                         else
                                                         {
@@ -466,7 +466,7 @@ namespace ObviNex
                                             }
                                             catch (System.Exception ex)
                                             {
-                                                if (log != null) log.Write(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
+                                                if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
                                             }
                                         }
                                     }
@@ -481,19 +481,19 @@ namespace ObviNex
                     else
                     {
                         e = false;
-                        if (log != null) log.Write(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Error, "Registry value cannot be null");
+                        if (log != null) log.Log(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Error, "Registry value cannot be null");
                     }
                 }
                 catch (System.Exception ex)
                 {
-                    if (log != null) log.Write(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
+                    if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
                     e = false;
                 }
 
                 if (log != null) log.Close();
             }
 
-            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal.LocalAdRootPath);
+            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal.LocalADRootPath);
 
             return e;
         }

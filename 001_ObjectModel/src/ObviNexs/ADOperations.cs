@@ -38,12 +38,12 @@ namespace ObviNex
                     string ldapRootPath = "";
                     if ((string)GetUniversalGroupDn(oRegVal) == "")
                     {
-                        int iEqual = oRegVal.LDAPDomainRootPath.IndexOf('=');
-                        int iComa = oRegVal.LDAPDomainRootPath.IndexOf(',');
+                        int iEqual = oRegVal.LocalADRootPath.IndexOf('=');
+                        int iComa = oRegVal.LocalADRootPath.IndexOf(',');
                         int iChunk = iComa - iEqual;
-                        string szDomainName = oRegVal.LDAPDomainRootPath.Substring(iEqual + 1, iChunk - 1).ToString();
+                        string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1).ToString();
                         szDomainName = szDomainName + (string)GetResourceText(1000);
-                        ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LDAPDomainRootPath;
+                        ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
                     } else {
                         ldapRootPath = (string)GetUniversalGroupDn(oRegVal);
                     }
@@ -65,7 +65,7 @@ namespace ObviNex
                             usrfilter = "(&(objectCategory=group)(displayName=" + szObjectPattern + "))";
                         }
                     }
-                    string directoryPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), oRegVal.LDAPDomainRootPath);
+                    string directoryPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), oRegVal.LocalADRootPath);
 					DirectoryEntry root = new DirectoryEntry(directoryPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 					try
 					{
@@ -195,16 +195,16 @@ namespace ObviNex
                         string ldapRootPath = "";
                         if ((string)GetUniversalGroupDn(oRegVal) == "")
                         {
-                            int iEqual = oRegVal.LDAPDomainRootPath.IndexOf('=');
-                            int iComa = oRegVal.LDAPDomainRootPath.IndexOf(',');
+                            int iEqual = oRegVal.LocalADRootPath.IndexOf('=');
+                            int iComa = oRegVal.LocalADRootPath.IndexOf(',');
                             int iChunk = iComa - iEqual;
-                            string szDomainName = oRegVal.LDAPDomainRootPath.Substring(iEqual + 1, iChunk - 1).ToString();
+                            string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1).ToString();
                             szDomainName = szDomainName + (string)GetResourceText(1000);
-                            ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LDAPDomainRootPath;
+                            ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
                         } else {
                             ldapRootPath = (string)GetUniversalGroupDn(oRegVal);
                         }
-                        string directoryPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), oRegVal.LDAPDomainRootPath);
+                        string directoryPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), oRegVal.LocalADRootPath);
 						DirectoryEntry root = new DirectoryEntry(directoryPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 						try
 						{
@@ -394,38 +394,5 @@ namespace ObviNex
             return string.Join("*", Array.ConvertAll(szPattern.Split('*'), EscapeLdapFilterValue));
         }
 
-        private static string EscapeLdapFilterValue(string szValue)
-        {
-            if (string.IsNullOrEmpty(szValue))
-            {
-                return szValue;
-            }
-            StringBuilder sbEscaped = new StringBuilder();
-            foreach (char c in szValue)
-            {
-                switch (c)
-                {
-                    case '\\':
-                        sbEscaped.Append("\\5c");
-                        break;
-                    case '*':
-                        sbEscaped.Append("\\2a");
-                        break;
-                    case '(':
-                        sbEscaped.Append("\\28");
-                        break;
-                    case ')':
-                        sbEscaped.Append("\\29");
-                        break;
-                    case '\0':
-                        sbEscaped.Append("\\00");
-                        break;
-                    default:
-                        sbEscaped.Append(c);
-                        break;
-                }
-            }
-            return sbEscaped.ToString();
-        }
     }
 }

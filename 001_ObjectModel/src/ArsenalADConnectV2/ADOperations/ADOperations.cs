@@ -62,7 +62,7 @@ namespace ObviNex
                                 log.Log(Logging.actType.UserMapping, szNewUserName, szCloudUserName, Logging.resType.Success, szObjectType + " -  "+ szNewUserName + " has mapped with cloud user " + szCloudUserName + "" );
                                 if (bUserCreationEnabled)
                                 {
-                                    log.Dispose();
+                                    log.Close();
                                 }
                             }
                             bIsMapped = true;
@@ -97,7 +97,7 @@ namespace ObviNex
                                 log.Log(Logging.actType.UserMapping, szCommonName, szCloudUserName, Logging.resType.Success, szObjectType + " -  " + szCommonName + " has mapped with cloud user " + szCloudUserName + "");
                                 if (bUserCreationEnabled)
                                 {
-                                    log.Dispose();
+                                    log.Close();
                                 }
                             }
                             bIsMapped = true;
@@ -129,23 +129,23 @@ namespace ObviNex
                 {
                     case (SecurityPrincipalType.USR):
                         ldapConnectionPath = (oRegVal.CloudSubOUUsers == "" ?
-                            oRegVal.CloudAdRootPath :
-                            String.Format("OU={0},{1}", oRegVal.CloudSubOUUsers, oRegVal.CloudAdRootPath));
+                            oRegVal.CloudADRootPath :
+                            String.Format("OU={0},{1}", oRegVal.CloudSubOUUsers, oRegVal.CloudADRootPath));
                         break;
                     case (SecurityPrincipalType.UG):
                         ldapConnectionPath = (oRegVal.CloudSubOUGroups == "" ?
-                            oRegVal.CloudAdRootPath :
-                            String.Format("OU={0},{1}", oRegVal.CloudSubOUGroups, oRegVal.CloudAdRootPath));
+                            oRegVal.CloudADRootPath :
+                            String.Format("OU={0},{1}", oRegVal.CloudSubOUGroups, oRegVal.CloudADRootPath));
                         break;
                     case (SecurityPrincipalType.UL):
                         ldapConnectionPath = (oRegVal.CloudSubOUContacts == "" ?
-                            oRegVal.CloudAdRootPath :
-                            String.Format("OU={0},{1}", oRegVal.CloudSubOUContacts, oRegVal.CloudAdRootPath));
+                            oRegVal.CloudADRootPath :
+                            String.Format("OU={0},{1}", oRegVal.CloudSubOUContacts, oRegVal.CloudADRootPath));
                         break;
                 }
-                String szConnectionString = String.Format("LDAP://{0}/{1}", oRegVal.CloudAdDomain, ldapConnectionPath);
+                String szConnectionString = String.Format("LDAP://{0}/{1}", oRegVal.CloudADDomain, ldapConnectionPath);
                 // Creating LDAP connection path.
-                DirectoryEntry oDEForNewUser = new DirectoryEntry(szConnectionString, oRegVal.CloudAdAdmin, oRegVal.CloudAdminPassword, cAuthType);
+                DirectoryEntry oDEForNewUser = new DirectoryEntry(szConnectionString, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType);
                 
                         try
                         {
@@ -214,7 +214,7 @@ namespace ObviNex
                                             log.Log(Logging.actType.UserMapping, szNewUserName, szCloudUserName, Logging.resType.Success, szObjectType + " -  " + szNewUserName + " has mapped with cloud user " + szCloudUserName + "");
                                             if (bUserCreationEnabled)
                                             {
-                                                log.Dispose();
+                                                log.Close();
                                             }
                                         }
                                         bIsMapped = true;
@@ -357,8 +357,8 @@ namespace ObviNex
                                     }
 
                                     // Binding to the cloud GUID.
-                                    DirectoryEntry oNewUserelem = new DirectoryEntry(String.Format("LDAP://{0}/{1}", oRegVal.CloudAdDomain, szCloudUserGUID), oRegVal.CloudAdAdmin,
-                                        oRegVal.CloudAdminPassword, cAuthType);
+                                    DirectoryEntry oNewUserelem = new DirectoryEntry(String.Format("LDAP://{0}/{1}", oRegVal.CloudADDomain, szCloudUserGUID), oRegVal.CloudADAdmin,
+                                        oRegVal.CloudADAdminPwd, cAuthType);
                                     try
                                     {
                                         if (oNewUserelem != null)

@@ -7,28 +7,12 @@ using System.Text;
 namespace ObviNex {
 	public partial class ADOperations {
 		#region AD Stuff
-		static string EscapeLdapFilterValue(string szValue) {
-			if (string.IsNullOrEmpty(szValue))
-				return szValue;
-			StringBuilder sbEscaped = new StringBuilder();
-			foreach (char c in szValue) {
-				switch (c) {
-					case '\\': sbEscaped.Append("\\5c"); break;
-					case '*': sbEscaped.Append("\\2a"); break;
-					case '(': sbEscaped.Append("\\28"); break;
-					case ')': sbEscaped.Append("\\29"); break;
-					case '\0': sbEscaped.Append("\\00"); break;
-					default: sbEscaped.Append(c); break;
-				}
-			}
-			return sbEscaped.ToString();
-		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		bool CheckCNExistence(string szCN, string szLocalContactGUID, bool bDoMapping, ref string szCloudContactGUID, ref string szCloudCN, ref bool bIsAlreadyMapped) {
 			bool objSearchResult = false;
 			try {
-				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADISendRootDN}");
+				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
 				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
 				using (DirectorySearcher objdirectorysearch = new DirectorySearcher(objDirectoryEntry)) {
 					objdirectorysearch.Filter = "(&(objectClass=contact)(cn=" + EscapeLdapFilterValue(szCN) + "))";
@@ -41,14 +25,14 @@ namespace ObviNex {
 							log.Log(Logging.actType.UserMapping, szCN, "CN exists. Mapping not requested", Logging.resType.Information);
 						} else {
 							using (DirectoryEntry objResultEntry = objSearchResults.GetDirectoryEntry()) {
-								string temp = ((objResultEntry.Properties[oRegVal.CloudADIContactCustomAttribute].Count > 0) ? objResultEntry.Properties[oRegVal.CloudADIContactCustomAttribute][0].ToString() : "");
+								string temp = ((objResultEntry.Properties[oRegVal.ContactLinkingAttribute].Count > 0) ? objResultEntry.Properties[oRegVal.ContactLinkingAttribute][0].ToString() : "");
 								bIsAlreadyMapped = temp != "" ? true : false;//if its already synched, pass it to attch object to that user/contact
 								if (bIsAlreadyMapped) {
 									log.Log(Logging.actType.UserMapping, szCN, "Contact exisits in cloud. Already Mapped: " + temp, Logging.resType.Information);
 								} else {//already existing cloud contact (not mapped)
 									szCloudContactGUID = objResultEntry.Guid.ToString();
 									szCloudCN = ((objResultEntry.Properties[attr_CN].Count > 0) ? objResultEntry.Properties[attr_CN][0].ToString() : "");//use cn
-									objResultEntry.Properties[oRegVal.CloudADIContactCustomAttribute].Value = szLocalContactGUID;//add GUID to Cloud Contact
+									objResultEntry.Properties[oRegVal.ContactLinkingAttribute].Value = szLocalContactGUID;//add GUID to Cloud Contact
 									log.Log(Logging.actType.UserMapping, szCN + " szCloudContactGUID: " + szCloudContactGUID, "Contact exisits in cloud. Setting GUID: " + szLocalContactGUID, Logging.resType.Information);
 								}
 								objResultEntry.CommitChanges();
@@ -66,7 +50,7 @@ namespace ObviNex {
 			SearchResult objSearchResults = null;
 			bool bRet = false;
 			try {
-				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADISendRootDN}");
+				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
 				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
 				using (DirectorySearcher objdirectorysearch = new DirectorySearcher(objDirectoryEntry)) {
 					objdirectorysearch.Filter = "(userPrincipalName=" + EscapeLdapFilterValue(szUPN) + ")";
@@ -135,15 +119,15 @@ namespace ObviNex {
 				while (0 < length--) {
 					szRet += szRandom[random.Next(szRandom.Length)];
 				}
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADIRootDN + Constants.Comma + oRegVal.LocalADIContactsRootDN);
-				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, lAuthType))
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + oRegVal.LocalADRootPath);
+				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
 				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szRet, "user")) {
 					objTestUserEntry.Properties["SAMAccountName"].Value = szRet;
 					objTestUserEntry.Properties["userAccountControl"].Value = 66080; //enable
 					objTestUserEntry.CommitChanges();
 					string szObjectGUID = objTestUserEntry.Guid.ToString();
-					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADIRootDN}/<GUID={szObjectGUID}>";
-					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, cAuthType)) {
+					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADDomain}/<GUID={szObjectGUID}>";
+					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, cAuthType)) {
 						objTestUserEntry_FromOU.DeleteTree();//recursively deletes all
 					}
 				}
@@ -159,8 +143,8 @@ namespace ObviNex {
 				return bRet;
 
 			try {
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADIRootDN + Constants.Comma + szObjectDN);
-				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, lAuthType);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + szObjectDN);
+				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				if (objSourceEntry != null) {
 					string szObjectId = string.Empty;
@@ -174,29 +158,29 @@ namespace ObviNex {
 						string szConnectionName = string.Empty;
 						bool bSyncWithoutPrefix = false;
 						if (oRegVal.BSyncDropPrefixUsernames == true) {
-							int _indexOF1stEqual = oRegVal.LocalADIContactsRootDN.IndexOf('=');
-							int _indexOF1stComma = oRegVal.LocalADIContactsRootDN.IndexOf(',');
+							int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
+							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
-							string _diff = oRegVal.LocalADIContactsRootDN.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
+							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
 							bSyncWithoutPrefix = _diff.Trim().ToLower() == SdRegistryKeys.szRootADIContactsDN.Trim().ToLower();
 							if (bSyncWithoutPrefix == true)
-								szConnectionName = ($"SYNC_{oRegVal.LocalADIRootDN}");
+								szConnectionName = ($"SYNC_{oRegVal.LocalADDomain}");
 						}
 						if (string.IsNullOrWhiteSpace(SdRegistryKeys.szRootADIContactsDN) == true)
 							szConnectionName = szObjectDN;
 
-						string szConnectionInUI = (szConnectionName == string.Empty ? oRegVal.LocalADIRootDN : szConnectionName);
+						string szConnectionInUI = (szConnectionName == string.Empty ? oRegVal.LocalADDomain : szConnectionName);
 						string szSIDNInAD = (objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString().Trim();
 						if (szSIDNInAD == szConnectionInUI.Trim())
 							bIsSyncEnabled = true;
 
 						string szSchemaClassName = (objSourceEntry.SchemaClassName);
 						if (szSchemaClassName == objectClass_Contact)
-							szLinkingGUID = (objSourceEntry.Properties[Constants.cHCObjectCustomAttribute_IDLocalContact].Value ?? string.Empty).ToString().Trim();
+							szLinkingGUID = (objSourceEntry.Properties[oRegVal.ContactLinkingAttribute].Value ?? string.Empty).ToString().Trim();
 						else if (szSchemaClassName == objectClass_User)
-							szLinkingGUID = (objSourceEntry.Properties[Constants.cHCObjectCustomAttribute_IDLocalUser].Value ?? string.Empty).ToString().Trim();
+							szLinkingGUID = (objSourceEntry.Properties[oRegVal.UserLinkingAttribute].Value ?? string.Empty).ToString().Trim();
 						else if (szSchemaClassName == objectClass_Group)
-							szLinkingGUID = (objSourceEntry.Properties[Constants.cHCObjectCustomAttribute_IDLocalGroup].Value ?? string.Empty).ToString().Trim();
+							szLinkingGUID = (objSourceEntry.Properties[oRegVal.GroupLinkingAttribute].Value ?? string.Empty).ToString().Trim();
 					}
 				}
 			} catch {}
@@ -210,20 +194,20 @@ namespace ObviNex {
 				return false;
 
 			try {
-				string szDN1 = (szDN == string.Empty ? oRegVal.LocalADIRootDN : szDN);//effectively means, Org DN
+				string szDN1 = (szDN == string.Empty ? oRegVal.LocalADDomain : szDN);//effectively means, Org DN
 				bool bSyncWithoutPrefix = false;
 				if (oRegVal.BSyncDropPrefixUsernames == true) {
-					int _indexOF1stEqual = oRegVal.LocalADIContactsRootDN.IndexOf('=');
-					int _indexOF1stComma = oRegVal.LocalADIContactsRootDN.IndexOf(',');
+					int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
+					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
-					string _diff = oRegVal.LocalADIContactsRootDN.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
+					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
 					bSyncWithoutPrefix = _diff.Trim().ToLower() == SdRegistryKeys.szRootADIContactsDN.Trim().ToLower();
 					if (bSyncWithoutPrefix == true)
-						szDN1 = ($"SYNC_{oRegVal.LocalADIRootDN}");
+						szDN1 = ($"SYNC_{oRegVal.LocalADDomain}");
 				}
 
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADIRootDN + Constants.Comma + szDN1);
-				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADIAdmin, oRegVal.LocalADIAdminPwd, lAuthType);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + szDN1);
+				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				bool bSkip = false;
 				if (bDisable == true) {
@@ -255,7 +239,7 @@ namespace ObviNex {
 				return bRet;
 
 			try {
-				DirectoryEntry objCloudEntry = new DirectoryEntry($"{Constants.ldapString}{oRegVal.CloudADISendRootDN}/<GUID={szCloudGUID}>", oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType);
+				DirectoryEntry objCloudEntry = new DirectoryEntry($"{Constants.ldapString}{oRegVal.CloudADDomain}/<GUID={szCloudGUID}>", oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType);
 
 				if (objCloudEntry != null) {
 					string szObjectId = string.Empty;

@@ -34,10 +34,10 @@ namespace ObviNex
                 {
                     if (oRegVal != null)
                     {
-                        string lADPath = String.Format("LDAP://{0}", oRegVal.LocalAdDomain);
+                        string lADPath = String.Format("LDAP://{0}", oRegVal.LocalADDomain);
                         using (DirectoryEntry entry =
-                              new DirectoryEntry(lADPath, oRegVal.LocalAdAdmin,
-                                     oRegVal.LocalAdAdminPwd, lAuthType))
+                              new DirectoryEntry(lADPath, oRegVal.LocalADAdmin,
+                                     oRegVal.LocalADAdminPwd, lAuthType))
                         {
                             using (DirectorySearcher src = new DirectorySearcher(entry))
                             {
@@ -68,7 +68,7 @@ namespace ObviNex
                                                     continue;
                                                 }
 
-                                                if (!lDeletedPath.ToLower().Contains(oRegVal.LocalAdRootPath.ToLower()))
+                                                if (!lDeletedPath.ToLower().Contains(oRegVal.LocalADRootPath.ToLower()))
                                                 {
                                                     continue;
                                                 }
@@ -120,7 +120,7 @@ namespace ObviNex
                                                     lResult = false;
                                                     if (log != null)
                                                     {
-                                                        log.WriteLog(Logging.actType.UserDeleteSync, lUserName, resultMessage, Logging.resType.Error, "Object GUID Not Found");
+                                                        log.Log(Logging.actType.UserDeleteSync, lUserName, resultMessage, Logging.resType.Error, "Object GUID Not Found");
                                                     }
                                                 }
                                                 else
@@ -162,7 +162,7 @@ namespace ObviNex
                                                             sqlLite.DeleteLinkedUser(sid, false);
                                                         }
 
-                                                        sqlLite.CloseDatabase();
+                                                        sqlLite.Close();
                                                     }
                                                 }
 
@@ -173,7 +173,7 @@ namespace ObviNex
                                             }
                                             catch (Exception ex)
                                             {
-                                                if (log != null) log.WriteLog(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
+                                                if (log != null) log.Log(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
                                             }
                                         }
                                     }
@@ -188,20 +188,20 @@ namespace ObviNex
                     else
                     {
                         lResult = false;
-                        if (log != null) log.WriteLog(Logging.actType.UserDeleteSync, "Registry", "", Logging.resType.Error, "Registry Values Not Correctly Instantiated ");
+                        if (log != null) log.Log(Logging.actType.UserDeleteSync, "Registry", "", Logging.resType.Error, "Registry Values Not Correctly Instantiated ");
                     }
 
                 }
                 catch (Exception ex)
                 {
                     lResult = false;
-                    if (log != null) log.WriteLog(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
+                    if (log != null) log.Log(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
                 }
 
-                if (log != null) log.CloseLog();
+                if (log != null) log.Close();
             }
 
-            LogIterationActionDetails(iterationId, "PERFORMANCE", lDelete, lStartDate, lCurrentMemoryUsed, lMemoryForOsUse, oRegVal != null ? oRegVal.LocalAdRootPath : null);
+            LogIterationActionDetails(iterationId, "PERFORMANCE", lDelete, lStartDate, lCurrentMemoryUsed, lMemoryForOsUse, oRegVal != null ? oRegVal.LocalADRootPath : null);
             return lResult;
         }
     }

@@ -22,22 +22,22 @@ namespace ObviNex
             {
                 string szOUPath = @"";
 
-                if (oRegVal.UniversalGroupDn == "")
+                if (oRegVal.UniversalGroupDN == "")
                 {
-                    int startIdx = oRegVal.RootDSE.IndexOf("=");
-                    int endIdx = oRegVal.RootDSE.IndexOf(",");
+                    int startIdx = oRegVal.LocalADRootPath.IndexOf("=");
+                    int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
-                    string newDomain = oRegVal.RootDSE.Substring(startIdx + 1, idxRange - 1).ToString();
+                    string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
                     newDomain = newDomain + "$";
-                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.RootDSE;
+                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
                 else
                 {
-                    szOUPath = oRegVal.UniversalGroupDn;
+                    szOUPath = oRegVal.UniversalGroupDN;
                 }
-                string targetOU = @"LDAP://" + oRegVal.ServerName + "/" + szOUPath;
+                string targetOU = @"LDAP://" + oRegVal.LocalADDomain + "/" + szOUPath;
 
-                using (DirectoryEntry newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.UserName, oRegVal.Password, lAuthType))
+                using (DirectoryEntry newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (bIsUsersMapping)
                     {
@@ -97,22 +97,22 @@ namespace ObviNex
             {
                 string szOUPath = @"";
 
-                if (oRegVal.UniversalGroupDn == "")
+                if (oRegVal.UniversalGroupDN == "")
                 {
-                    int startIdx = oRegVal.RootDSE.IndexOf("=");
-                    int endIdx = oRegVal.RootDSE.IndexOf(",");
+                    int startIdx = oRegVal.LocalADRootPath.IndexOf("=");
+                    int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
-                    string newDomain = oRegVal.RootDSE.Substring(startIdx + 1, idxRange - 1).ToString();
+                    string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
                     newDomain = newDomain + "$";
-                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.RootDSE;
+                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
                 else
                 {
-                    szOUPath = oRegVal.UniversalGroupDn;
+                    szOUPath = oRegVal.UniversalGroupDN;
                 }
-                string targetOU = @"LDAP://" + oRegVal.ServerName + "/" + szOUPath;
+                string targetOU = @"LDAP://" + oRegVal.LocalADDomain + "/" + szOUPath;
 
-                using (DirectoryEntry newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.UserName, oRegVal.Password, lAuthType))
+                using (DirectoryEntry newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (bIsUsersMapping)
                     {
@@ -174,23 +174,23 @@ namespace ObviNex
                 {
                     string szOUPath = @"";
 
-                    if (oRegVal.UniversalGroupDn == "")
+                    if (oRegVal.UniversalGroupDN == "")
                     {
-                        int startIdx = oRegVal.RootDSE.IndexOf("=");
-                        int endIdx = oRegVal.RootDSE.IndexOf(",");
+                        int startIdx = oRegVal.LocalADRootPath.IndexOf("=");
+                        int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                         int idxRange = endIdx - startIdx;
-                        string newDomain = oRegVal.RootDSE.Substring(startIdx + 1, idxRange - 1).ToString();
+                        string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
                         newDomain = newDomain + "$";
-                        szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.RootDSE;
+                        szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                     }
                     else
                     {
-                        szOUPath = oRegVal.UniversalGroupDn;
+                        szOUPath = oRegVal.UniversalGroupDN;
                     }
 
-                    string targetOU = @"LDAP://" + oRegVal.ServerName + "/" + oRegVal.RootDSE.ToString();
+                    string targetOU = @"LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.ToString();
 
-                    using (var newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.UserName, oRegVal.Password, lAuthType))
+                    using (var newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                     {
                         using (var newDirectorySearcher = new DirectorySearcher(newDirectoryEntry))
                         {

@@ -85,7 +85,7 @@ namespace ObviNex
                         objMapModel.ObjectType = szObjectType;
                         result = serviceClient.MapExternalObject(objMapModel);
 
-                        if (result.Status.IsSuccess && objLog != null)
+                        if (result.IsSuccess && objLog != null)
                         {
                             objLog.Log(Logging.actType.UserMapping,
                                 szNewUserName,
@@ -94,7 +94,7 @@ namespace ObviNex
                                 string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szNewUserName, (string)GetResourceText(5122), szCloudUserName, (string)GetResourceText(5188) }));
 
                             if (bUserCreationEnabled)
-                                objLog.CloseLog();
+                                objLog.Close();
                         }
 
                         bIsMapped = true;
@@ -122,7 +122,7 @@ namespace ObviNex
                         objMapModel.ObjectType = szObjectType;
                         result = serviceClient.MapExternalObject(objMapModel);
 
-                        if (result.Status.IsSuccess && objLog != null)
+                        if (result.IsSuccess && objLog != null)
                         {
                             objLog.Log(Logging.actType.UserMapping,
                                 szCommonName,
@@ -131,7 +131,7 @@ namespace ObviNex
                                 string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szCommonName, (string)GetResourceText(5194), szCloudUserName, (string)GetResourceText(5188) }));
 
                             if (bUserCreationEnabled)
-                                objLog.CloseLog();
+                                objLog.Close();
                         }
 
                         bIsMapped = true;
@@ -160,7 +160,7 @@ namespace ObviNex
                         objMapModel.ObjectType = szObjectType;
                         result = serviceClient.MapExternalObject(objMapModel);
 
-                        if (result.Status.IsSuccess && objLog != null)
+                        if (result.IsSuccess && objLog != null)
                         {
                             objLog.Log(Logging.actType.UserMapping,
                                 szCommonName,
@@ -169,7 +169,7 @@ namespace ObviNex
                                 string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szCommonName, (string)GetResourceText(5194), szCloudUserName, (string)GetResourceText(5188) }));
 
                             if (bUserCreationEnabled)
-                                objLog.CloseLog();
+                                objLog.Close();
                         }
 
                         bIsMapped = true;
@@ -188,7 +188,7 @@ namespace ObviNex
                 ObbeLix.CreateObjectModel objCreateModel = new ObbeLix.CreateObjectModel();
                 objCreateModel.CommonName = szCommonName;
                 objCreateModel.UserPassword = szNewUserPassword;
-                objCreateModel.SamAccountName = szSamAccountName;
+                objCreateModel.SAMAccountName = szSamAccountName;
                 objCreateModel.LocalGUID = szLocalUserGUID;
                 objCreateModel.ObjectType = szObjectType.ToLowerInvariant();
                 objCreateModel.GroupType = szGroupType;
@@ -196,7 +196,7 @@ namespace ObviNex
                 objCreateModel.Suffix = GetSuffix(oRegVal);
                 result = serviceClient.CreateObject(objCreateModel);
 
-                if (result.Status.IsSuccess)
+                if (result.IsSuccess)
                 {
                     bRetVal = true;
                     szCloudUserGUID = result.CloudGUID;
@@ -215,7 +215,7 @@ namespace ObviNex
                             string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szNewUserName, (string)GetResourceText(5122), szCloudUserName, (string)GetResourceText(5188) }));
 
                         if (bUserCreationEnabled)
-                            objLog.CloseLog();
+                            objLog.Close();
                     }
 
                     if (log != null)
@@ -239,7 +239,7 @@ namespace ObviNex
                         szLogCN,
                         szCloudUserName,
                         Logging.resType.Error,
-                        string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szLogCN, (string)GetResourceText(11088), result.Status.ErrorMessage }));
+                        string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szLogCN, (string)GetResourceText(11088), result.ErrorMessage }));
                 }
             }
             catch (System.Exception Ex)
@@ -258,10 +258,10 @@ namespace ObviNex
         private void AddLinkingInDB(ObbeLix.ObjectResponseModel objInfo, bool isCloudLinking = true)
         {
             string UserGUID = objInfo.UniqueIdentifier;
-            SQLite objSqlite = new SQLite(oRegVal._DBLocation, instanceName, false);
+            SQLite objSqlite = new SQLite(oRegVal.InstallationPath, instanceName, false);
 
             objSqlite.SetLinkedUserGUID(UserGUID, objInfo.LocalGUID, isCloudLinking);
-            objSqlite.CloseConnection();
+            objSqlite.Close();
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace ObviNex
             string suffix = string.Empty;
             try
             {
-                Fare.Xeger generator = new Fare.Xeger(reg.AddtionalUPN.ToString());
+                Fare.Xeger generator = new Fare.Xeger(reg.ObjSyncCreateRegex.ToString());
                 suffix = generator.Generate();
             }
             catch
@@ -315,7 +315,7 @@ namespace ObviNex
 
                 result = serviceClient.GetObjectDetails(objTemplate);
 
-                bRetVal = result.Status.IsSuccess;
+                bRetVal = result.IsSuccess;
 
                 if (bRetVal)
                 {
