@@ -533,7 +533,7 @@ namespace ObviNex
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object GetLocalAdRootPath(object values)
         {
-            return ((RegistryValues)values).LocalADRootPath;
+            return ((RegistryValues)values)?.LocalADRootPath;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -174,7 +174,7 @@ namespace ObbeLix
 			var result = new ObjectResponseModel();
 			try
 			{
-				string[] param = new string[] { _objectMapping + @"?" + GetStirngContent(criteria) };
+				string[] param = new string[] { _objectMapping };
 				var uri = string.Concat(param);
 
                 var response = HttpServiceClient.PutAsync(uri, GetStirngContent(criteria)).Result;

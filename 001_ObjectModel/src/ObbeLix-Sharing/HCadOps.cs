@@ -213,33 +213,33 @@ namespace ObviNex
             try
             {
                 RegistryKey rkParent = Registry.LocalMachine;
-                RegistryKey rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
-                oRegVal.InstallationPath = rk.GetValue("AppPath").ToString();
-                oRegVal.PwdStoringAttribute = rk.GetValue("CalcPath").ToString();
+                RegistryKey rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\HCdirSync");
+                oRegVal.InstallationPath = rk.GetValue("InstallPath").ToString();
+                oRegVal.PwdStoringAttribute = rk.GetValue("PasswordSyncAttribute").ToString();
                 rk.Close();
 
-                rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\dalmeTia.NET\\obbeLix", instanceName));
-                oRegVal.LocalADDomain = rk.GetValue("InstancePath").ToString();
+                rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\HCdirSync", instanceName));
+                oRegVal.LocalADDomain = rk.GetValue("LocalDomain").ToString();
                 oRegVal.LocalADRootPath = szLocalADRootPath;
-                oRegVal.LocalADAdmin = rk.GetValue("LocalADHost").ToString();
-                oRegVal.LocalADAdminPwd = DecStr(rk.GetValue("LocalADAccUN").ToString());
-                oRegVal.LocalSSL = Convert.ToInt32(rk.GetValue("LocalADAccPass"));
-                oRegVal.ConnectorType = Convert.ToInt32(rk.GetValue("LocalADPort"));
-                oRegVal.UserLinkingAttribute = rk.GetValue("LocalADLDAPS").ToString();
-                oRegVal.GroupLinkingAttribute = rk.GetValue("LocalADIgnoreCert").ToString();
-                oRegVal.ContactLinkingAttribute = rk.GetValue("LocalADSortCount").ToString();
-                oRegVal.LogType = rk.GetValue("LocalADLoopDetect").ToString();
-                oRegVal.LogPath = rk.GetValue("LocalADTimeLimit").ToString();
-                oRegVal.PushType = rk.GetValue("LocalADSizeLimit").ToString();
-                oRegVal.PushURL = rk.GetValue("OnPromValidCommonName").ToString();
-                oRegVal.SecurityKey = rk.GetValue("OnPromRemWhSpcs").ToString();
-                oRegVal.CloudADDomain = rk.GetValue("CloudADHost").ToString();
-                oRegVal.CloudADAdmin = rk.GetValue("CloudADAccUN").ToString();
-                oRegVal.CloudADAdminPwd = DecStr(rk.GetValue("CloudADAccPass").ToString());
-                oRegVal.UniversalGroupDN = Convert.ToString(rk.GetValue("AppId"));
-                oRegVal.ObjSyncCreateRegex = Convert.ToString(rk.GetValue("AppSecret"));
+                oRegVal.LocalADAdmin = rk.GetValue("LocalAdmin").ToString();
+                oRegVal.LocalADAdminPwd = DecStr(rk.GetValue("LocalPassword").ToString());
+                oRegVal.LocalSSL = Convert.ToInt32(rk.GetValue("LocalSSL"));
+                oRegVal.ConnectorType = Convert.ToInt32(rk.GetValue("ConnectorType"));
+                oRegVal.UserLinkingAttribute = rk.GetValue("UserLinkingAttribute").ToString();
+                oRegVal.GroupLinkingAttribute = rk.GetValue("GroupLinkingAttribute").ToString();
+                oRegVal.ContactLinkingAttribute = rk.GetValue("ContactLinkingAttribute").ToString();
+                oRegVal.LogType = rk.GetValue("LogType").ToString();
+                oRegVal.LogPath = rk.GetValue("LogFolder").ToString();
+                oRegVal.PushType = rk.GetValue("PushType").ToString();
+                oRegVal.PushURL = rk.GetValue("PushURL").ToString();
+                oRegVal.SecurityKey = rk.GetValue("SecurityKey").ToString();
+                oRegVal.CloudADDomain = rk.GetValue("CloudDomain").ToString();
+                oRegVal.CloudADAdmin = rk.GetValue("CloudAdmin").ToString();
+                oRegVal.CloudADAdminPwd = DecStr(rk.GetValue("CloudPassword").ToString());
+                oRegVal.UniversalGroupDN = Convert.ToString(rk.GetValue("UniversalGroupDN"));
+                oRegVal.ObjSyncCreateRegex = Convert.ToString(rk.GetValue("ObjSyncCreateRegex"));
                 oRegVal.LastSyncDate = szLastSyncDate;
-                oRegVal.CloudSSL = Convert.ToInt32(rk.GetValue("CloudADSecure"));
+                oRegVal.CloudSSL = Convert.ToInt32(rk.GetValue("CloudSSL"));
                 oRegVal.CloudADRootPath = "";
                 if (szCloudADRootPath != "")
                 {
@@ -304,13 +304,13 @@ namespace ObviNex
             try
             {
                 Logging.logType logType = Logging.logType.Error;
-                if (oRegVal.LogType == "Debug")
+                if (oRegVal.LogType == "0")
                     logType = Logging.logType.Error;
-                else if (oRegVal.LogType == "Error")
+                else if (oRegVal.LogType == "1")
                     logType = Logging.logType.Success;
-                else if (oRegVal.LogType == "Warning")
+                else if (oRegVal.LogType == "2")
                     logType = Logging.logType.Complete;
-                this.log = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
+                this.log = new Logging(System.IO.Path.Combine(oRegVal.LogPath, string.Format(szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd"))), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "2" || oRegVal.PushType == "3"));
             }
             catch
             {
@@ -324,13 +324,13 @@ namespace ObviNex
             try
             {
                 Logging.logType logType = Logging.logType.Error;
-                if (oRegVal.LogType == "Debug")
+                if (oRegVal.LogType == "0")
                     logType = Logging.logType.Error;
-                else if (oRegVal.LogType == "Error")
+                else if (oRegVal.LogType == "1")
                     logType = Logging.logType.Success;
-                else if (oRegVal.LogType == "Warning")
+                else if (oRegVal.LogType == "2")
                     logType = Logging.logType.Complete;
-                logEntry = new Logging(string.Format(oRegVal.LogPath + "\\" + szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd")), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
+                logEntry = new Logging(System.IO.Path.Combine(oRegVal.LogPath, string.Format(szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd"))), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "2" || oRegVal.PushType == "3"));
             }
             catch
             {

@@ -31,13 +31,13 @@ namespace ObviNex
             if (ADOperationInitialized)
             {
                 oKey = Registry.LocalMachine;
-                oSubKey = oKey.OpenSubKey(@"System\CurrentControlSet\Services\" + instanceName, true);
+                oSubKey = oKey.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
                 try
                 {
-                    ldLockoutGPO = String.Equals(oSubKey.GetValue("lockoutDefined", 0).ToString(), "1");
+                    ldLockoutGPO = String.Equals(oSubKey.GetValue((string)GetResourceText(1978), 0).ToString(), (string)GetResourceText(908));
                 }
                 catch { }
-                oSubKey.Close();
+                oSubKey?.Close();
                 oKey.Close();
 
                 InitiateLogging((string)GetResourceText(3066));

@@ -49,7 +49,7 @@ namespace ObviNex
             }
             catch { }
 
-            serviceKey.Close();
+            serviceKey?.Close();
             localMachineRegistry.Close();
 
             if (dsKeyVerificationResult)
