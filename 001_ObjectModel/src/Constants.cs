@@ -29,7 +29,7 @@ namespace ObviNex
         public const string linkedCloudUserFilter = "(&(objectClass=user)(";
         public const string linkedCloudContactFilter = "(&(objectClass=contact)(";
         public const string linkedCloudGroupFilter = "(&(objectClass=group)(";
-        public const string linkedADUserObjectFilter = "(&(objectClass=user)(sAMAccountName=";
+        public const string linkedADUserObjectFilter = "(&(objectClass=user)(userPrincipalName=";
         public const string linkedADContactObjectFilter = "(&(objectClass=contact)(cn=";
         public const string linkedADGroupObjectFilter = "(&(objectClass=group)(sAMAccountName=";
 

@@ -14,7 +14,7 @@ namespace HCdirSyncCmd
         private bool bSyncDeleteUsers = true;
 
         DateTime _lastRunTime = DateTime.UtcNow;
-        string currentInstance = "BRARENEX";
+        string currentInstance = "Default";
 
         public void DoSync()
         {
@@ -44,7 +44,7 @@ namespace HCdirSyncCmd
                         {
                             PerformPasswordSync(OUsToSync);
                         }
-                        if (AttSyncEnabled || ObjSyncCreateEnabled || ObjSyncDeleteEnabled)
+                        if ((AttSyncEnabled || ObjSyncCreateEnabled || ObjSyncDeleteEnabled) && isTimeForRoutineSync)
                         {
                             PerformRoutineSync(OUsToSync, AttSyncEnabled, ObjSyncCreateEnabled, ObjSyncDeleteEnabled);
                         }
@@ -68,18 +68,18 @@ namespace HCdirSyncCmd
             {
 
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
+                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance, true);
 
 
                 try
                 {
-                    test = subkey.GetValue("RoutineSyncInterval", 0).ToString();
-                    isTimeForRoutineSync = test.Equals("<enabled-value>");
-                    subkey.SetValue("RoutineSyncInterval", 0);
+                    test = subkey.GetValue("TriggerADSync", 0).ToString();
+                    isTimeForRoutineSync = test.Equals("1");
+                    subkey.SetValue("TriggerADSync", 0);
                     test = "";
                     if (!isTimeForRoutineSync)
                     {
-                        test = subkey.GetValue("RoutineRunAt").ToString();
+                        test = subkey.GetValue("SyncInterval").ToString();
                         if (!string.IsNullOrEmpty(test))
                         {
                             if (!int.TryParse(test, out rrInterval))
@@ -103,24 +103,24 @@ namespace HCdirSyncCmd
 
                 try
                 {
-                    test = subkey.GetValue("PasswordRunAt", 0).ToString();
-                    isTimeForPasswordSync = test.Equals("<enabled-value>");
-                    subkey.SetValue("PasswordRunAt", 0);
+                    test = subkey.GetValue("TriggerPasswordSync", 0).ToString();
+                    isTimeForPasswordSync = test.Equals("1");
+                    subkey.SetValue("TriggerPasswordSync", 0);
                     retVal = true;
                 }
                 catch { }
 
                 try
                 {
-                    test = subkey.GetValue("AttributeSync", 0).ToString();
-                    AttSyncEnabled = test.Equals("<enabled-value>");
+                    test = subkey.GetValue("AttSyncEnabled", 0).ToString();
+                    AttSyncEnabled = test.Equals("1");
 
-                    test = subkey.GetValue("PasswordSync", 0).ToString();
-                    PasswordSyncEnabled = test.Equals("<enabled-value>");
+                    test = subkey.GetValue("PasswordSyncEnabled", 0).ToString();
+                    PasswordSyncEnabled = test.Equals("1");
 
-                    ObjSyncCreateEnabled = true;
-                    test = subkey.GetValue("DeleteSync", 0).ToString();
-                    ObjSyncDeleteEnabled = test.Equals("<enabled-value>");
+                    ObjSyncCreateEnabled = subkey.GetValue("ObjSyncCreateEnabled", 0).ToString().Equals("1");
+                    test = subkey.GetValue("ObjSyncDeleteEnabled", 0).ToString();
+                    ObjSyncDeleteEnabled = test.Equals("1");
                 }
                 catch { }
                 subkey.Close();
@@ -197,7 +197,7 @@ namespace HCdirSyncCmd
                     foreach (KeyValuePair<string, string> kvpItem in cloudADSettings)
                     {
 
-                        ADOperations aDOps = new ADOperations(kvpItem.Key.ToString());
+                        ADOperations aDOps = new ADOperations(kvpItem.Key.ToString(), currentInstance);
                         int ADObjects = aDOps.TotalSyncObjectsInAD();
                         totalADObjects = totalADObjects + ADObjects;
                         aDOps = null;
@@ -251,28 +251,22 @@ namespace HCdirSyncCmd
             try
             {
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main");
-                string[] siteSubKeyList = (string[])subkey.GetValue("SubKeys");
+                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance);
+                string[] siteSubKeyList = subkey.GetSubKeyNames();
                 foreach (var siteKeyItem in siteSubKeyList)
                 {
 
                     try
                     {
-                        RegistryKey subSubKey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main" + "\\" + siteKeyItem);
+                        RegistryKey subSubKey = subkey.OpenSubKey(siteKeyItem);
 
-                        String strDecodePassword = Convert.ToString(subSubKey.GetValue("PowerShellPwd"));
+                        string cloudADRootPath = Convert.ToString(subSubKey.GetValue("CloudADRoot"));
+                        string cloudUsersOU = Convert.ToString(subSubKey.GetValue("CloudOUUsers"));
+                        string cloudGroupsOU = Convert.ToString(subSubKey.GetValue("CloudOUGroups"));
+                        string cloudContactsOU = Convert.ToString(subSubKey.GetValue("CloudOUContacts"));
+                        string targetDomain = Convert.ToString(subSubKey.GetValue("DefaultSuffix"));
 
-                        string localADRootPath = Convert.ToString(subSubKey.GetValue("LocalADRootPath"));
-                        string cloudADRootPath = Convert.ToString(subSubKey.GetValue("CloudADRootPath"));
-                        string localDomainRootPath = Convert.ToString(subSubKey.GetValue("LocalDomainRootPath"));
-                        string targetDomain;
-                        try
-                        {
-                            targetDomain = Convert.ToString(subSubKey.GetValue("TargetDomain"));
-                        }
-                        catch { targetDomain = string.Empty; }
-
-                        strDecodePassword = strDecodePassword + "||" + localADRootPath + "||" + cloudADRootPath + "||" + localDomainRootPath + "||" + targetDomain;
+                        String strDecodePassword = cloudADRootPath + "!" + cloudUsersOU + "!" + cloudGroupsOU + "!" + cloudContactsOU + "!" + targetDomain;
 
                         dRetVal.Add(siteKeyItem, strDecodePassword);
                     }
@@ -296,8 +290,8 @@ namespace HCdirSyncCmd
             try
             {
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main");
-                szRetVal = Convert.ToString(subkey.GetValue("LastAttributeSyncTime"));
+                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance);
+                szRetVal = Convert.ToString(subkey.GetValue("AttSyncDate", "19700101000000"));
 
                 subkey.Close();
                 key.Close();
@@ -315,11 +309,11 @@ namespace HCdirSyncCmd
             try
             {
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
-                String dFormat = "dd/MM/yyyy HH:mm:ss";
+                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance, true);
+                String dFormat = "yyyyMMddHHmmss";
                 String szCurruntTime = DateTime.UtcNow.ToString(dFormat);
 
-                subkey.SetValue("LastAttributeSyncTime", szCurruntTime, RegistryValueKind.String);
+                subkey.SetValue("AttSyncDate", szCurruntTime, RegistryValueKind.String);
 
                 subkey.Close();
                 key.Close();

@@ -342,7 +342,7 @@ namespace ObviNex
                                     szDBLinkedUserGUID = "";
                                 }
 
-                                if (!string.Equals(instanceName.ToLower(), CSConstants.MemberServer.ToLower()))
+                                if (string.Equals(instanceName.ToLower(), CSConstants.MemberServer.ToLower()))
                                 {
                                     cCloudDB = new SQLite(oRegVal.InstallationPath, instanceName, false);
                                     szDBLinkedUserGUID = cCloudDB.GetLinkedUserGUID(szUPN, true);
@@ -360,7 +360,7 @@ namespace ObviNex
                                     szCloudUserCN = cloudUserEntry.Properties["cn"].Value.ToString();
                                     szCloudSamAccntName = cloudUserEntry.Properties["samaccountname"].Count > 0 ? cloudUserEntry.Properties["samaccountname"][0].ToString() : "";
 
-                                    if (!string.Equals(instanceName.ToLower(), CSConstants.MemberServer.ToLower()))
+                                    if (string.Equals(instanceName.ToLower(), CSConstants.MemberServer.ToLower()))
                                     {
                                         cMemCloudDB = new SQLite(oRegVal.InstallationPath, instanceName, false);
                                         cMemCloudDB.SetLinkedUserGUID(szUPN, szLocalUserGUID, true);

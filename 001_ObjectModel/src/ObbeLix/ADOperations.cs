@@ -26,7 +26,7 @@ namespace ObviNex
             try
             {
                 DEPath = DEPath + "/" + groupDN;
-                String sADsPath = String.Format("{0}/{1}", oRegVal.LocalADDomain, oRegVal.LocalADRootPath);
+                String sADsPath = String.Format("LDAP://{0}/{1}", oRegVal.LocalADDomain, oRegVal.LocalADRootPath);
 
                 bool lContinue = true;
                 int iLow = 0;

@@ -149,7 +149,7 @@ namespace ObviNex
                 
                         try
                         {
-                            if (szObjectType.ToUpper().Equals(SecurityPrincipalType.USR) && oDEForNewUser.Properties["proxyAddresses"]!= null && oDEForNewUser.Properties["proxyAddresses"].Count > 0)
+                            if (szObjectType.ToUpper().Equals(SecurityPrincipalType.USR) && (oRegVal.DefaultSuffix != String.Empty || oDEForNewUser.Properties["proxyAddresses"]!= null && oDEForNewUser.Properties["proxyAddresses"].Count > 0))
                             {
                                 // Ensuring that same domain name is set in the cloud
                                 String szDomain = "";
@@ -240,7 +240,7 @@ namespace ObviNex
                                     {
                                         oNewUser.Properties["sAMAccountName"].Value = szAvailableSAMAccountName;
 
-                                        if (instanceName.ToLower() == "local")
+                                        if (instanceName.ToLower() == "default")
                                         {
                                             oNewUser.Properties[oRegVal.UserLinkingAttribute].Value = szLocalUserGUID;
                                         }
@@ -253,13 +253,13 @@ namespace ObviNex
 
                                         // Write the new UPN suffix
                                         oNewUser.Properties["userPrincipalName"].Value = szTargetUserUPN;
-                                        oNewUser.Properties["info"].Value = 66080;
+                                        oNewUser.Properties["userAccountControl"].Value = 66080;
                                     }
                                     else if (szObjectType.ToUpper().Equals(SecurityPrincipalType.UG))
                                     {
                                         oNewUser.Properties["sAMAccountName"].Value = szAvailableSAMAccountName;
 
-                                        if (instanceName.ToLower() == "local")
+                                        if (instanceName.ToLower() == "default")
                                         {
                                             oNewUser.Properties[oRegVal.GroupLinkingAttribute].Value = szLocalUserGUID;
                                         }
@@ -301,7 +301,7 @@ namespace ObviNex
                                     }
                                     else if (szObjectType.ToUpper().Equals(SecurityPrincipalType.UL))
                                     {
-                                        if (instanceName.ToLower() == "local")
+                                        if (instanceName.ToLower() == "default")
                                         {
                                             oNewUser.Properties[oRegVal.ContactLinkingAttribute].Value = szLocalUserGUID;
                                         }
@@ -322,7 +322,7 @@ namespace ObviNex
                                     }
                                     else
                                     {
-                                        szCloudUserName = oNewUser.Properties["sAMAccountName"][0].ToString();
+                                        szCloudUserName = oNewUser.Properties["cn"][0].ToString();
                                     }
 
                                     int retry = 0;
@@ -357,7 +357,7 @@ namespace ObviNex
                                     }
 
                                     // Binding to the cloud GUID.
-                                    DirectoryEntry oNewUserelem = new DirectoryEntry(String.Format("LDAP://{0}/{1}", oRegVal.CloudADDomain, szCloudUserGUID), oRegVal.CloudADAdmin,
+                                    DirectoryEntry oNewUserelem = new DirectoryEntry(String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADDomain, szCloudUserGUID), oRegVal.CloudADAdmin,
                                         oRegVal.CloudADAdminPwd, cAuthType);
                                     try
                                     {
@@ -404,7 +404,7 @@ namespace ObviNex
                                     if (!bRetVal)
                                     {
                                         // delete the cloud user
-                                        DeleteCloudUser(szLocalUserGUID, "", "LocalGUID", false, ref szCloudUserName);
+                                        DeleteCloudUser(szLocalUserGUID, "", szObjectType, false, ref szCloudUserName);
                                     }
                                 }
                                 else if (log != null)

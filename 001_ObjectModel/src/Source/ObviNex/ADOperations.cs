@@ -42,8 +42,9 @@ namespace ObviNex
                             using (DirectorySearcher src = new DirectorySearcher(entry))
                             {
                                 src.PageSize = Int32.MaxValue;
-                                src.Filter = "(objectClass=user)";
-                                src.PropertiesToLoad.Add("obbeLixDeleted");
+                                src.Filter = "(|(objectClass=user)(objectClass=group)(objectClass=contact))";
+                                src.PropertiesToLoad.Add("lastKnownParent");
+                                src.PropertiesToLoad.Add("objectGUID");
                                 src.PropertiesToLoad.Add("mail");
                                 src.PropertiesToLoad.Add("whenChanged");
                                 src.PropertiesToLoad.Add("sAMAccountName");
@@ -58,9 +59,9 @@ namespace ObviNex
                                             try
                                             {
                                                 string lDeletedPath = "";
-                                                if (sr.Properties["obbeLixDeleted"] != null && sr.Properties["obbeLixDeleted"].Count > 0)
+                                                if (sr.Properties["lastKnownParent"] != null && sr.Properties["lastKnownParent"].Count > 0)
                                                 {
-                                                    lDeletedPath = sr.Properties["obbeLixDeleted"][0].ToString();
+                                                    lDeletedPath = sr.Properties["lastKnownParent"][0].ToString();
                                                 }
 
                                                 if (lDeletedPath == "")

@@ -44,34 +44,52 @@ namespace ObviNex
                     {
                         RegistryKey baseRegistryKey = Registry.LocalMachine,
                             sk1RegistryKey =
-                            baseRegistryKey.OpenSubKey(@"SOFTWARE\ADConnect Sync", true);
-                        var dpfileloc = sk1RegistryKey.GetValue("DBPath");
+                            baseRegistryKey.OpenSubKey(@"SOFTWARE\HCdirSync", false);
+                        var dpfileloc = sk1RegistryKey.GetValue("InstallPath");
                         sk1RegistryKey.Close();
                         baseRegistryKey.Close();
                         this.m_sqlConn =
                               new SQLiteConnection(String.Format("Data Source={0}; Version = 3; Compress = True; ",
-                              dpfileloc.ToString(), "ADConnectSyncAudit.sqlite"));
+                              System.IO.Path.Combine(dpfileloc.ToString(), AUDITDB)));
                         break;
                     }
             }
             this.m_sqlConn.Open();
+            this.CreateSchema();
         }
         public SQLite(string filePath, string instanceName, bool auditDB = true)
         {
             this.m_sqlConn =
                 new SQLiteConnection(String.Format("Data Source={0}; Version = 3; Compress = True; ",
-                filePath.ToString(), (auditDB ? "ADConnectSyncAudit.sqlite" : "ADConnectSync.sqlite")));
+                System.IO.Path.Combine(filePath.ToString(), (auditDB ? AUDITDB : APPDB))));
             this.m_sqlConn.Open();
+            this.CreateSchema();
             this.currentInstance = instanceName;
         }
         public SQLite(string filePath, string pushURL, string securityKey, string instanceName, bool auditDB = true)
         {
             this.m_sqlConn =
                 new SQLiteConnection(String.Format("Data Source={0}; Version = 3; Compress = True; ",
-                filePath.ToString(), (auditDB ? "ADConnectSyncAudit.sqlite" : "ADConnectSync.sqlite")));
+                System.IO.Path.Combine(filePath.ToString(), (auditDB ? AUDITDB : APPDB))));
             this.m_sqlConn.Open();
+            this.CreateSchema();
             this.currentInstance = instanceName;
             this.logEx = new LoggingEx(pushURL, securityKey, currentInstance, "DBLayer");
+        }
+
+        //---------------------------
+        // function: CreateSchema
+        //
+        // create the tables of the shipped schema that the database does not have yet
+        //---------------------------
+        private void CreateSchema()
+        {
+            using (var stream = typeof(SQLite).Assembly.GetManifestResourceStream("ObviNex.Schema.sql"))
+            using (var reader = new System.IO.StreamReader(stream))
+            using (var cmd = new SQLiteCommand(reader.ReadToEnd(), m_sqlConn))
+            {
+                cmd.ExecuteNonQuery();
+            }
         }
 
         public void Close()
@@ -313,7 +331,7 @@ namespace ObviNex
             try
             {
                 String query = String.Format(
-                "insert into ProcessSentParams (ProcessId, ParamSent,depth) values ({0},@paramSent,1)", processId, logId);
+                "insert into ProcessSentParams (ProcessId, ParamSent,depth) values ({0},@paramSent,1)", logId);
                 int rowsAffected = 0;
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
@@ -374,7 +392,10 @@ namespace ObviNex
         {
             localMutex.WaitOne();
 
-            logEx.PushLog(logDTO);
+            if (this.logEx != null)
+            {
+                logEx.PushLog(logDTO);
+            }
 
             localMutex.ReleaseMutex();
         }
@@ -402,10 +423,10 @@ namespace ObviNex
 
             try
             {
-                String cmdtxt = @"select SA.Details, SA.ActionTime, SD.sessionStart as LoginTime, SD.sessionEnd as LogoutTime, SD.username
+                String cmdtxt = @"select SA.Details, datetime(SA.ActionTime,'localtime') as ActionTime, datetime(SD.sessionStart,'localtime') as LoginTime, datetime(SD.sessionEnd,'localtime') as LogoutTime, SD.username
                         from SessionAction SA
                         inner join SessionDetail SD on SA.sessionId = SD.id
-                        where SA.depth = 1 and SA.ActionTime >= @startTime and SA.ActionTime <= @endTime
+                        where SA.depth = 1 and datetime(SA.ActionTime,'localtime') >= @startTime and datetime(SA.ActionTime,'localtime') <= @endTime
                         and LOWER(SD.instance) = @instance";
 
                 using (var cmd = new SQLiteCommand(cmdtxt, m_sqlConn))
@@ -448,7 +469,7 @@ namespace ObviNex
             try
             {
                 String query =
-                    @"select uc_sAMAccountName from ExecComboMap where instance = @instance and uc_sAMAccountName = @accountName and accountTypeCloud = @accountTypeCloud";
+                    @"select uc_sAMAccountName from ExecComboMap where instance = @instance and sAMAccountName = @accountName and accountTypeCloud = @accountTypeCloud";
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@instance", currentInstance);
@@ -501,13 +522,23 @@ namespace ObviNex
             try
             {
                 String query =
-                    @"select uc_sAMAccountName from ExecComboMap where instance = @instance and uc_sAMAccountName = @accountName and accountTypeCloud = @accountTypeCloud";
+                    @"select uc_sAMAccountName from ExecComboMap where instance = @instance and sAMAccountName = @accountName and accountTypeCloud = @accountTypeCloud";
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@instance", currentInstance);
                     cmd.Parameters.AddWithValue("@accountName", accountName);
                     cmd.Parameters.AddWithValue("@accountTypeCloud", Convert.ToInt32(accountTypeCloud));
                     linkedUser = Convert.ToString(cmd.ExecuteScalar());
+                }
+
+                query =
+                    @"delete from ExecComboMap where instance = @instance and sAMAccountName = @accountName and accountTypeCloud = @accountTypeCloud";
+                using (var cmd = new SQLiteCommand(query, m_sqlConn))
+                {
+                    cmd.Parameters.AddWithValue("@instance", currentInstance);
+                    cmd.Parameters.AddWithValue("@accountName", accountName);
+                    cmd.Parameters.AddWithValue("@accountTypeCloud", Convert.ToInt32(accountTypeCloud));
+                    cmd.ExecuteNonQuery();
                 }
             }
             catch (Exception e)
@@ -528,13 +559,28 @@ namespace ObviNex
             {
                 String query =
                     @"update ExecComboMap set uc_sAMAccountName = @linkedGUID where instance = @instance and sAMAccountName = @accountName and accountTypeCloud = @accountTypeCloud";
+                int rowsAffected = 0;
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@instance", currentInstance);
                     cmd.Parameters.AddWithValue("@accountName", accountName);
                     cmd.Parameters.AddWithValue("@accountTypeCloud", Convert.ToInt32(accountTypeCloud));
                     cmd.Parameters.AddWithValue("@linkedGUID", linkedGUID);
-                    cmd.ExecuteNonQuery();
+                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                }
+
+                if (rowsAffected <= 0)
+                {
+                    query =
+                        @"insert into ExecComboMap (instance,sAMAccountName,uc_sAMAccountName,accountTypeCloud) values (@instance,@accountName,@linkedGUID,@accountTypeCloud)";
+                    using (var cmd = new SQLiteCommand(query, m_sqlConn))
+                    {
+                        cmd.Parameters.AddWithValue("@instance", currentInstance);
+                        cmd.Parameters.AddWithValue("@accountName", accountName);
+                        cmd.Parameters.AddWithValue("@accountTypeCloud", Convert.ToInt32(accountTypeCloud));
+                        cmd.Parameters.AddWithValue("@linkedGUID", linkedGUID);
+                        cmd.ExecuteNonQuery();
+                    }
                 }
 
                 bReturn = true;
@@ -591,6 +637,7 @@ namespace ObviNex
                 {
                     query = @"update ExecInstance set pwdEnc = @pwdEnc, changed = @changed where instance = @instance and user = @user";
                 }
+                int rowsAffected = 0;
 
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
@@ -601,7 +648,20 @@ namespace ObviNex
                     {
                         cmd.Parameters.AddWithValue("@changed", timeStamp);
                     }
-                    cmd.ExecuteNonQuery();
+                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                }
+
+                if (rowsAffected <= 0)
+                {
+                    query = @"insert into ExecInstance (instance,user,pwdEnc,changed) values (@instance,@user,@pwdEnc,@changed)";
+                    using (var cmd = new SQLiteCommand(query, m_sqlConn))
+                    {
+                        cmd.Parameters.AddWithValue("@instance", currentInstance);
+                        cmd.Parameters.AddWithValue("@pwdEnc", encryptedPwd);
+                        cmd.Parameters.AddWithValue("@user", accountName);
+                        cmd.Parameters.AddWithValue("@changed", timeStamp);
+                        cmd.ExecuteNonQuery();
+                    }
                 }
 
                 bReturn = true;
@@ -885,7 +945,7 @@ namespace ObviNex
 
             try
             {
-                String query = String.Format(@"PRAGMA main.table_info(IterationActions)");
+                String query = String.Format(@"PRAGMA main.table_info(ProcessDetail)");
 
                 int val = 0;
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
@@ -896,13 +956,13 @@ namespace ObviNex
                 if(val <= 0)
                 {
                     query = @"
-                            CREATE TABLE ProcessDetail (
+                            CREATE TABLE IF NOT EXISTS ProcessDetail (
 	                            Id				INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
 	                            instance		STRING NULL DEFAULT 'default',
 	                            action			STRING NULL DEFAULT ''
                             );
 
-                            CREATE TABLE ProcessSentParams (
+                            CREATE TABLE IF NOT EXISTS ProcessSentParams (
 	                            Id				INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
 	                            ProcessId		INTEGER NULL, 
 	                            ParamSent		TEXT NULL,
@@ -914,7 +974,7 @@ namespace ObviNex
                     }
 
                     query = @"
-                            CREATE TABLE ProcessRecvdParams (
+                            CREATE TABLE IF NOT EXISTS ProcessRecvdParams (
 	                            Id				INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
 	                            SessionId		INTEGER NULL,
 	                            ProcessId		INTEGER NULL, 
@@ -955,7 +1015,7 @@ namespace ObviNex
                 if(val <= 0)
                 {
                     query = @"
-                            CREATE TABLE IterationDetail (
+                            CREATE TABLE IF NOT EXISTS IterationDetail (
 	                            Id							INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
                                 instance					STRING KEY, 
 	                            StartTime					STRING, 
@@ -973,7 +1033,7 @@ namespace ObviNex
                     }
 
                     query = @"
-                            CREATE TABLE IterationActions (
+                            CREATE TABLE IF NOT EXISTS IterationActions (
 	                            Id					INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,
                                 IterationId			STRING KEY, 
                                 ActionName			STRING, 
@@ -1017,7 +1077,7 @@ namespace ObviNex
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@instance", currentInstance);
-                    cmd.Parameters.AddWithValue("@startTime", DateTime.Now.ToString());
+                    cmd.Parameters.AddWithValue("@startTime", DateTime.Now.ToString("s"));
                     cmd.Parameters.AddWithValue("@pagedMemory", pagedMemory);
                     cmd.Parameters.AddWithValue("@nonpagedMemory", nonpagedMemory);
                     cmd.ExecuteNonQuery();
@@ -1047,7 +1107,7 @@ namespace ObviNex
                 {
                     cmd.Parameters.AddWithValue("@afterExecutionMemory", afterExecutionMemory);
                     cmd.Parameters.AddWithValue("@nonpagedMemory", nonpagedMemory);
-                    cmd.Parameters.AddWithValue("@endTime", DateTime.Now.ToString());
+                    cmd.Parameters.AddWithValue("@endTime", DateTime.Now.ToString("s"));
                     cmd.ExecuteNonQuery();
                 }
             }
