@@ -252,7 +252,7 @@ namespace HCdirSyncCmd
             {
                 RegistryKey key = Registry.LocalMachine;
                 RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance);
-                string[] siteSubKeyList = subkey.GetSubKeyNames();
+                string[] siteSubKeyList = (string[])subkey.GetValue("LocalADRoot");
                 foreach (var siteKeyItem in siteSubKeyList)
                 {
 

@@ -11,7 +11,7 @@ using System.Web;
 
 namespace ObviNex
 {
-    public class SQLite
+    public class SQLite : IDisposable
     {
         #region
 
@@ -90,6 +90,11 @@ namespace ObviNex
             {
                 cmd.ExecuteNonQuery();
             }
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
 
         public void Close()
