@@ -21,6 +21,7 @@ namespace HCdirSync.Tests
         public const string szPwdAttribute = "extensionAttribute5";
 
         public readonly string szFolder;
+        private System.Diagnostics.Process oCloudService;
 
         [DllImport("HCdirSyncOps.dll", EntryPoint = "Encrypt")]
         private static extern IntPtr NativeEncrypt(string szText);
@@ -91,6 +92,36 @@ namespace HCdirSync.Tests
         /// <summary>The cloud path argument of the jobs: cloud root ! users OU ! groups OU ! contacts OU ! suffix.</summary>
         public static string CloudPath => szCloudRoot + "!!!!cloud.test";
 
+        /// <summary>
+        /// Starts the web-service stand-in on a free local port and points the instance at it (connector type 1).
+        /// </summary>
+        public string UseCloudService(string szKey, string szInstance = "Default")
+        {
+            System.Net.Sockets.TcpListener oProbe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            oProbe.Start();
+            int iPort = ((System.Net.IPEndPoint)oProbe.LocalEndpoint).Port;
+            oProbe.Stop();
+            oCloudService = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                "HCdirSyncCloudService.exe --port " + iPort + " --data \"" + Path.Combine(szFolder, "cloud") + "\" --key " + szKey + " --suffix cloud.test")
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            while (!(oCloudService.StandardOutput.ReadLine() ?? "listening").StartsWith("listening")) { }
+            string szUrl = "http://127.0.0.1:" + iPort;
+            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\" + szInstance, true))
+            {
+                oInstance.SetValue("ConnectorType", 1);
+                oInstance.SetValue("CloudDomain", szUrl);
+                oInstance.SetValue("CloudAdmin", szKey);
+            }
+            return szUrl;
+        }
+
+        /// <summary>The objects the web-service stand-in holds for a cloud root.</summary>
+        public JArray CloudObjects(string szRoot = szCloudRoot)
+        {
+            string szFile = Path.Combine(szFolder, "cloud", "root_" + szRoot + ".json");
+            return File.Exists(szFile) ? JArray.Parse(File.ReadAllText(szFile)) : new JArray();
+        }
+
         public static string Encrypt(string szText) => Marshal.PtrToStringAnsi(NativeEncrypt(szText));
 
         public void SeedDirectory(string szHost, string szAdmin, string szPassword, string szBaseDN, params JObject[] aEntries)
@@ -112,6 +143,8 @@ namespace HCdirSync.Tests
 
         public void Dispose()
         {
+            if (oCloudService != null && !oCloudService.HasExited)
+                oCloudService.Kill();
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\HCdirSync", false);
             try { Directory.Delete(szFolder, true); } catch (IOException) { }
         }

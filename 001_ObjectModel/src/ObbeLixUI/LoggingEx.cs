@@ -37,7 +37,7 @@ namespace ObviNex
                 ServiceClient = new HttpClient();
                 ServiceClient.BaseAddress = new Uri(accessURL);
 
-                ServiceClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(securityKey);
+                ServiceClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", securityKey);
                 ServiceClient.Timeout = TimeSpan.FromMinutes(1.0);
             }
 

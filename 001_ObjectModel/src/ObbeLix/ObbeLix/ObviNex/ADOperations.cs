@@ -240,6 +240,8 @@ namespace ObviNex
                         szCloudUserName,
                         Logging.resType.Error,
                         string.Concat(new string[] { szObjectType, (string)GetResourceText(5114), szLogCN, (string)GetResourceText(11088), result.ErrorMessage }));
+                    if (bUserCreationEnabled && objLog != null)
+                        objLog.Close();
                 }
             }
             catch (System.Exception Ex)
@@ -321,6 +323,7 @@ namespace ObviNex
                 {
                     szCloudUserGUID = result.CloudGUID;
                     szCloudSamAccntName = szCloudUserCN = result.UniqueIdentifier;
+                    bIsAlreadyMapped = string.Equals(result.LocalGUID, szLocalUserGUID, StringComparison.OrdinalIgnoreCase);
 
                     if (!bDoMapping)
                         log.Log(Logging.actType.UserMapping, szIdentity, (string)GetResourceText(9160), Logging.resType.Information);
