@@ -1021,6 +1021,11 @@ namespace HCdirSyncCmd
 
                 Console.WriteLine(string.Format(GetLookupString(5922)));
                 UsersTabLoad(szLocalMailbox);
+                if (!ListUsers.ContainsKey((string)szLocalMailbox) || dicLocalDNs == null || !dicLocalDNs.ContainsKey(ListUsers[(string)szLocalMailbox]))
+                {
+                    Console.WriteLine(string.Format("Mailbox {0} is not an unlinked user of the local directory with a cloud account of the same name. Nothing changed.", szLocalMailbox));
+                    return;
+                }
                 Console.WriteLine(string.Format(GetLookupString(5972)));
                 SaveMapping_Click();
                 Console.Write(string.Format(GetLookupString(6006)));
