@@ -40,7 +40,7 @@ namespace HCdirSync.Tests
                 Assert.DoesNotContain(oEnv.CloudObjects(), o => (string)o["CloudGUID"] == (string)oJohn["CloudGUID"]);
 
                 string szPushLog = Path.Combine(oEnv.szFolder, "cloud", "pushlog.txt");
-                for (int i = 0; i < 50 && !File.Exists(szPushLog); i++)
+                for (int i = 0; i < 100 && !(File.Exists(szPushLog) && File.ReadAllText(szPushLog).Contains("Cloud User Delete Sync")); i++)
                     Thread.Sleep(100);
                 Assert.Contains("Cloud User Delete Sync", File.ReadAllText(szPushLog));
             }

@@ -34,14 +34,13 @@ namespace GalmeTec
 
                     iValLength = iCommaIdx - iEqIdx;
                     szTemp = szLocalADRoot.Substring(iEqIdx + 1, iValLength - 1).ToString();
-                    szTemp = szTemp.Replace(@"\", "");
-                    szCtrPath = "OU=" + szTemp + "," + szLocalADRoot;
+                    szCtrPath = "CN=" + szTemp + "_Sync," + szLocalADRoot;
                 }
                 else
                 {
                     szCtrPath = uniqueGroupDn;
                 }
-                if (instanceName.ToUpper() == "localhost".ToUpper())
+                if (instanceName.ToUpper() == "Default".ToUpper())
 
                     GetMappedObjects("Group", szSearchFilter, ref d);
                 else
@@ -62,7 +61,7 @@ namespace GalmeTec
                 d = null;
 
                 List<String> liMapped = new List<String>();
-                if (instanceName.ToUpper() == "localhost".ToUpper())
+                if (instanceName.ToUpper() == "Default".ToUpper())
                     GetSyncedObjects("Group", szSearchFilter, ref liMapped);
                 else
                     GetSyncedObjectsEx("Group", szSearchFilter, ref liMapped);
@@ -80,7 +79,7 @@ namespace GalmeTec
                 liMapped = null;
 
                 List<String> liCKAD = new List<String>();
-                if (instanceName.ToUpper() == "localhost".ToUpper())
+                if (instanceName.ToUpper() == "Default".ToUpper())
                     GetLocalAccounts("Group", szSearchFilter, ref liCKAD, szCtrPath);
                 else
                     GetLocalAccountsEx("Group", szSearchFilter, ref liCKAD, szCtrPath);
@@ -88,7 +87,7 @@ namespace GalmeTec
                 liCloudSAMs = new List<string>();
                 if (connectorType == 0)
                 {
-                    if (instanceName.ToUpper() == "localhost".ToUpper())
+                    if (instanceName.ToUpper() == "Default".ToUpper())
                         GetCloudAccounts("Group", szSearchFilter, ref liCloudSAMs);
                     else
                         GetCloudAccountsEx("Group", szSearchFilter, ref liCloudSAMs);
@@ -170,7 +169,7 @@ namespace GalmeTec
                 ListViewFormat.SetDoubleBuffered(ListContacts);
 
 
-                if (instanceName.ToUpper() == "localhost".ToUpper())
+                if (instanceName.ToUpper() == "Default".ToUpper())
 
                     GetMappedObjects("Contact", szSearchFilter, ref d);
                 else
@@ -191,7 +190,7 @@ namespace GalmeTec
                 d = null;
 
                 List<String> liMapped = new List<String>();
-                if (instanceName.ToUpper() == "localhost".ToUpper())
+                if (instanceName.ToUpper() == "Default".ToUpper())
                     GetSyncedObjects("Contact", szSearchFilter, ref liMapped);
                 else
                     GetSyncedObjectsEx("Contact", szSearchFilter, ref liMapped);
@@ -209,7 +208,7 @@ namespace GalmeTec
                 liMapped = null;
 
                 List<String> liCKAD = new List<String>();
-                if (instanceName.ToUpper() == "localhost".ToUpper())
+                if (instanceName.ToUpper() == "Default".ToUpper())
                     GetLocalAccounts("Contact", szSearchFilter, ref liCKAD, "");
                 else
                     GetLocalAccountsEx("Contact", szSearchFilter, ref liCKAD, "");
@@ -218,7 +217,7 @@ namespace GalmeTec
                 
                 if (connectorType == 0)
                 {
-                    if (instanceName.ToUpper() == "localhost".ToUpper())
+                    if (instanceName.ToUpper() == "Default".ToUpper())
                         GetCloudAccounts("Contact", szSearchFilter, ref liCloudContactName);
                     else
                         GetCloudAccountsEx("Contact", szSearchFilter, ref liCloudContactName);

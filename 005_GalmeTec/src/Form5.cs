@@ -29,13 +29,13 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = System.String.Format("(&(ObjectClass=User)(objectCategory=user)(&(givenname={0}*)(!(cn=user))))", szEscapedName, "*", "*", "*");
+                        queryString = System.String.Format("(&(objectCategory=person)(objectClass=user)(userPrincipalName=*{0}*))", szEscapedName, "*", "*", "*");
                     break;
                     case "group":
-                        queryString = System.String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(&(ObjectClass=Group)(samaccountname={0}*)))", szEscapedName, "*", "*", "*");
+                        queryString = System.String.Format("(&(objectCategory=group)(samaccountname=*{0}*))", szEscapedName, "*", "*", "*");
                     break;
                     case "contact":                        
-                        queryString = System.String.Format("(|(ObjectClass=contact)(&(objectClass=user)(cn={0}*)(!(cn=user))))", szEscapedName, "*", "*", "*");                        
+                        queryString = System.String.Format("(&(objectCategory=person)(objectClass=contact)(mail=*{0}*))", szEscapedName, "*", "*", "*");                        
                     break;
                 }
 
@@ -55,15 +55,15 @@ namespace GalmeTec
                 }
 
                 AuthenticationTypes Authtype = (cSSL != 0) ? (AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer) : (AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
-                String ADConnectionString = String.Format("LDAP://DC={0},DC={1}", szCloudDomain, szCloudADRoot);
+                String ADConnectionString = String.Format("LDAP://{0}/{1}", szCloudDomain, szCloudADRoot);
                 DirectoryEntry selADObject = new DirectoryEntry(ADConnectionString, szCloudAdmin, szCloudAdminPwd, Authtype);
                 DirectorySearcher ADSearcher = new DirectorySearcher(selADObject);
                 ADSearcher.PageSize = Int32.MaxValue;
                 ADSearcher.Filter = queryString;
                 var prop = ADSearcher;
-                prop.PropertiesToLoad.Add("cn");                
+                prop.PropertiesToLoad.Add("userPrincipalName");                
                 prop.PropertiesToLoad.Add("samaccountname");
-                prop.PropertiesToLoad.Add("distinguishedname");
+                prop.PropertiesToLoad.Add("mail");
 
                 SearchResultCollection Users = ADSearcher.FindAll();                
                 if (Users!=null)
@@ -76,15 +76,15 @@ namespace GalmeTec
                             switch (szObjectType.ToLower())
                             {
                                 case "user":
-                                    cloudAccount = dbcon.GetValueEx(U.Properties["cn"][0].ToString(), true);
+                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["userPrincipalName"][0].ToString(), true);
                                     break;
 
                                 case "group":
-                                    cloudAccount = dbcon.GetValueEx(U.Properties["samaccountname"][0].ToString(), true);
+                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["samaccountname"][0].ToString(), true);
                                     break;
 
                                 case "contact":
-                                    cloudAccount = dbcon.GetValueEx(U.Properties["distinguishedname"][0].ToString(), true);
+                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["mail"][0].ToString(), true);
                                     break;
                             }
                         }
@@ -94,7 +94,7 @@ namespace GalmeTec
                             switch (szObjectType.ToLower())
                             {
                                 case "user":
-                                    liCloudAccounts.Add((U.Properties["cn"]!=null) && (U.Properties["cn"].Count>0) ? U.Properties["cn"][0].ToString() : "");
+                                    liCloudAccounts.Add((U.Properties["userPrincipalName"]!=null) && (U.Properties["userPrincipalName"].Count>0) ? U.Properties["userPrincipalName"][0].ToString() : "");
                                     break;
 
                                 case "group":
@@ -102,7 +102,7 @@ namespace GalmeTec
                                     break;
 
                                 case "contact":
-                                    liCloudAccounts.Add((U.Properties["distinguishedname"]!=null) && (U.Properties["distinguishedname"].Count>0) ? U.Properties["distinguishedname"][0].ToString() : "");
+                                    liCloudAccounts.Add((U.Properties["mail"]!=null) && (U.Properties["mail"].Count>0) ? U.Properties["mail"][0].ToString() : "");
                                     break;
                             }
                         }
@@ -135,14 +135,14 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(!(cn=user))(mail={1})))", szEscapedAccountName, szEscapedAccountName);                
+                        queryString = String.Format("(&(objectCategory=person)(objectClass=user)(userPrincipalName={0}))", szEscapedAccountName, szEscapedAccountName);                
                         isUser = true;
                         break;
                     case "group":
-                        queryString = String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(samaccountname={0}))", szEscapedAccountName);
+                        queryString = String.Format("(&(objectCategory=group)(samaccountname={0}))", szEscapedAccountName);
                         break;
                     case "contact":
-                        queryString = String.Format("(|(mail={0})(&(ObjectClass=contact)(objectcategory=user)(name={1}))(&(objectClass=user)(cn={2})(!(cn=user))))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(&(objectCategory=person)(objectClass=contact)(mail={0}))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
                         break;
                 }
 
@@ -161,7 +161,7 @@ namespace GalmeTec
                 }
 
                 AuthenticationTypes Authtype = (cSSL != 0) ? (AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer) : (AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
-                String ADConnectionString = String.Format("LDAP://DC={0},DC={1}", szCloudDomain, szCloudADRoot);
+                String ADConnectionString = String.Format("LDAP://{0}/{1}", szCloudDomain, szCloudADRoot);
                 DirectoryEntry selADObject = new DirectoryEntry(ADConnectionString, szCloudAdmin, szCloudAdminPwd, Authtype);
                 DirectorySearcher ADSearcher = new DirectorySearcher(selADObject);
                 ADSearcher.PageSize = Int32.MaxValue;
@@ -221,14 +221,14 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(!(cn=user))(mail={1})))", szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(&(objectCategory=person)(objectClass=user)(userPrincipalName={0}))", szEscapedAccountName, szEscapedAccountName);
                         isUser = true;
                         break;
                     case "group":
-                        queryString = String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(samaccountname={0}))", szEscapedAccountName);
+                        queryString = String.Format("(&(objectCategory=group)(samaccountname={0}))", szEscapedAccountName);
                         break;
                     case "contact":
-                        queryString = String.Format("(|(mail={0})(&(ObjectClass=contact)(objectcategory=user)(name={1}))(&(objectClass=user)(cn={2})(!(cn=user))))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(&(objectCategory=person)(objectClass=contact)(mail={0}))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
                         break;
                 }
 
@@ -247,7 +247,7 @@ namespace GalmeTec
                 }
 
                 AuthenticationTypes Authtype = (cSSL != 0) ? (AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer) : (AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
-                String ADConnectionString = String.Format("LDAP://DC={0},DC={1}", szCloudDomain, szCloudADRoot);
+                String ADConnectionString = String.Format("LDAP://{0}/{1}", szCloudDomain, szCloudADRoot);
                 DirectoryEntry selADObject = new DirectoryEntry(ADConnectionString, szCloudAdmin, szCloudAdminPwd, Authtype);
                 DirectorySearcher ADSearcher = new DirectorySearcher(selADObject);
                 ADSearcher.PageSize = Int32.MaxValue;
@@ -268,15 +268,15 @@ namespace GalmeTec
                         switch (szObjectType.ToLower())
                         {
                             case "user":
-                                dbcon.SetValueEx(userEntry.Properties["cn"].Value.ToString(), szLocalObjectGUID, true);
+                                dbcon.SetLinkedUserGUID(userEntry.Properties["userPrincipalName"].Value.ToString(), szLocalObjectGUID, true);
                                 break;
 
                             case "group":
-                                dbcon.SetValueEx(userEntry.Properties["samaccountname"].Value.ToString(), szLocalObjectGUID, true);
+                                dbcon.SetLinkedUserGUID(userEntry.Properties["samaccountname"].Value.ToString(), szLocalObjectGUID, true);
                                 break;
 
                             case "contact":
-                                dbcon.SetValueEx(userEntry.Properties["distinguishedname"].Value.ToString(), szLocalObjectGUID, true);
+                                dbcon.SetLinkedUserGUID(userEntry.Properties["mail"].Value.ToString(), szLocalObjectGUID, true);
                                 break;
                         }
                     }

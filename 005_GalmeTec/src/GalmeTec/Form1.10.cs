@@ -291,6 +291,8 @@ namespace GalmeTec
 
         public string UserLinkingAttribute = "";
 
+        public string PasswordSyncAttribute = "";
+
         public List<RegistrySubNodes> CloudADRoot = new List<RegistrySubNodes>();
     }
 

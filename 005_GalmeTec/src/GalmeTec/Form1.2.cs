@@ -24,7 +24,7 @@ namespace GalmeTec
             try
             {
                 localListItems.Clear();
-                for (ix = 0; ix < oRegVal.excludedDomains.Length; ix++) { localListItems.Add((ix + 1).ToString(), oRegVal.excludedDomains[ix]); }
+                for (ix = 0; ix < oRegVal.LocalADRoot.Length; ix++) { localListItems.Add((ix + 1).ToString(), oRegVal.LocalADRoot[ix]); }
                 loadLocalList = true;
             }
             catch (Exception eX)
@@ -78,19 +78,19 @@ namespace GalmeTec
 
             localThreadEx = new Thread[ListLocalAD.Items.Count];
 
-            for (ix = 0; ix < oRegVal.excludedDomains.Length; ix++)
+            for (ix = 0; ix < oRegVal.LocalADRoot.Length; ix++)
             {
                 String groupName = "";
 
-                currLocalListItem = oRegVal.excludedDomains[ix];
+                currLocalListItem = oRegVal.LocalADRoot[ix];
 
-                if (!oRegVal.dirSyncMode.Equals(""))
+                if (!oRegVal.UniversalGroupDN.Equals(""))
                 {
-                    st = oRegVal.dirSyncMode.IndexOf('=');
-                    ed = oRegVal.dirSyncMode.IndexOf(',');
+                    st = oRegVal.UniversalGroupDN.IndexOf('=');
+                    ed = oRegVal.UniversalGroupDN.IndexOf(',');
                     if (ed != -1 && st != -1)
                     {
-                        groupName = oRegVal.dirSyncMode.Substring(st + 1, ed - (st + 1));
+                        groupName = oRegVal.UniversalGroupDN.Substring(st + 1, ed - (st + 1));
                     }
                 }
                 else
@@ -99,11 +99,11 @@ namespace GalmeTec
                     ed = currLocalListItem.IndexOf(',');
                     if (ed != -1 && st != -1)
                     {
-                        groupName = currLocalListItem.Substring(st + 1, ed - (st + 1)) + "GROUP_SUFFIX";
+                        groupName = currLocalListItem.Substring(st + 1, ed - (st + 1)) + "_Sync";
                     }
                 }
 
-                ListLocalAD.Items[ix].SubItems[2].Text = "STATUS_TEXT";
+                ListLocalAD.Items[ix].SubItems[2].Text = "Checking...";
 
                 try
                 {
@@ -156,7 +156,7 @@ namespace GalmeTec
             try
             {
                 ADOperations localAdOps = new ADOperations(currentInstance);
-                switch (localAdOps.DoesGroupExists(groupName))
+                switch (localAdOps.CheckGroupExistence(groupName))
                 {
                     case true:
                         ListLocalAD.Items[subItem].SubItems[2].Text = groupName;
@@ -182,17 +182,20 @@ namespace GalmeTec
             List<String> allInstances;
 
             oBaseKey = Registry.LocalMachine;
-            oADCoSubKey = oBaseKey.OpenSubKey(@"SOFTWARE\\GarveVia\\AttSync");
+            oADCoSubKey = oBaseKey.OpenSubKey(Constants.REG_KEY_BASE);
 
             allInstances = new List<String>();
 
-            if (oADCoSubKey.SubKeyCount > 0)
+            if (oADCoSubKey != null)
             {
-                instancesName = oADCoSubKey.GetSubKeyNames();
-                for (ix = 0; ix < instancesName.Length; ix++) { allInstances.Add(instancesName[ix].ToString()); }
-            }
+                if (oADCoSubKey.SubKeyCount > 0)
+                {
+                    instancesName = oADCoSubKey.GetSubKeyNames();
+                    for (ix = 0; ix < instancesName.Length; ix++) { allInstances.Add(instancesName[ix].ToString()); }
+                }
 
-            oADCoSubKey.Close();
+                oADCoSubKey.Close();
+            }
             oBaseKey.Close();
 
             if (allInstances.Count > 1)

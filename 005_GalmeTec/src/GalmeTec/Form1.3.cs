@@ -9,6 +9,11 @@ namespace GalmeTec
         {
             try
             {
+                if (oRegVal == null)
+                {
+                    oRegVal = new ObviNex.RegistryValues();
+                }
+
                 Microsoft.Win32.RegistryKey oBaseReg = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey oSubReg = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey((string)ResolveObject(644));
 
@@ -137,6 +142,8 @@ namespace GalmeTec
             }
             catch (Exception)
             {
+                // no configuration for this instance: LoadForm shows its placeholders
+                oRegVal = null;
                 return false;
             }
         }
@@ -152,7 +159,7 @@ namespace GalmeTec
             toolTip1.AutoPopDelay = 5000;
             toolTip1.InitialDelay = 500;
             toolTip1.ReshowDelay = 500;
-            toolTip1.BackColor = GetErrorColor();
+            toolTip1.BackColor = GetRedColor();
             toolTip1.ForeColor = GetSnowColor();
             toolTip1.IsBalloon = false;
             toolTip1.Show(msg.ToString(), Success, 5, -10, 5000);

@@ -9,7 +9,7 @@ namespace GalmeTec
 {
     public partial class Form1 : Form
     {
-        // SaveRegistry0 persists the configuration dialog values, including the optional HRMgrSyncGroup DN.
+        // SaveRegistry0 persists the local directory page (instance key of the one configuration), including the optional UniversalGroupDN.
         private bool SaveRegistry0()
         {
             bool isOk = false;
@@ -21,40 +21,27 @@ namespace GalmeTec
                     oRegVal = new ObviNex.RegistryValues();
                 }
 
-                if (oRegVal.LocalDCname.ToString() != LocalAdmin.Text.ToString() || oRegVal.LocalAdminPwd.ToString() != LocalPassword.Text.ToString() || oRegVal.LocalSADomname.ToString() != LocalDomain.Text.ToString())
+                bool bPush = ((string)GetPushType(oRegVal) == (string)ResolveObject(310)) || ((string)GetPushType(oRegVal) == (string)ResolveObject(316));
+                ObviNex.SQLite sql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+                if (oRegVal.LocalADDomain.ToString().ToLower() != LocalDomain.Text.ToString().ToLower())
                 {
-                    Microsoft.Win32.RegistryKey baseKeyL = Microsoft.Win32.Registry.LocalMachine;
-                    Microsoft.Win32.RegistryKey rkL = (Microsoft.Win32.RegistryKey)baseKeyL.OpenSubKey(@"Software\hcsync", true);
-
-                    if (rkL == null)
-                    {
-                        rkL = (Microsoft.Win32.RegistryKey)baseKeyL.CreateSubKey(@"Software\hcsync");
-                    }
-                    rkL.SetValue("useDownLvlLogon", 1);
-                    rkL.Close();
-                    baseKeyL.Close();
+                    oRegVal.LocalADDomain = LocalDomain.Text.ToString();
+                    sql.LogAction(sessionId, sessionName, "Local Active Directory Domain updated to '" + LocalDomain.Text.ToString() + "'.", bPush);
                 }
-
-                ObviNex.SQLite sql = new ObviNex.SQLite(oRegVal.SyncSrvDataDir, oRegVal.SyncSrvGUID, oRegVal.SyncSrvName, currentInstance, true);
-                if (oRegVal.LocalSADomname.ToString().ToLower() != LocalDomain.Text.ToString().ToLower())
+                if (oRegVal.LocalADAdmin.ToString().ToLower() != LocalAdmin.Text.ToString().ToLower())
                 {
-                    oRegVal.LocalSADomname = LocalDomain.Text.ToString();
-                    sql.LogSyncSrv(sessionId, sessionName, "Local Active Directory Domain updated to '" + LocalDomain.Text.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.LocalADAdmin = LocalAdmin.Text.ToString();
+                    sql.LogAction(sessionId, sessionName, "Local Active Directory Admin account name updated to '" + LocalAdmin.Text.ToString() + "'.", bPush);
                 }
-                if (oRegVal.LocalDCname.ToString().ToLower() != LocalAdmin.Text.ToString().ToLower())
+                if (oRegVal.LocalADAdminPwd.ToString() != LocalPassword.Text.ToString())
                 {
-                    oRegVal.LocalDCname = LocalAdmin.Text.ToString();
-                    sql.LogSyncSrv(sessionId, sessionName, "Local Active Directory Admin account name updated to '" + LocalAdmin.Text.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.LocalADAdminPwd = LocalPassword.Text.ToString();
+                    sql.LogAction(sessionId, sessionName, "Local Active Directory Admin account password updated.", bPush);
                 }
-                if (oRegVal.LocalAdminPwd.ToString() != LocalPassword.Text.ToString())
+                if (oRegVal.LocalSSL != LocalSSLorTLS.SelectedIndex)
                 {
-                    oRegVal.LocalAdminPwd = LocalPassword.Text.ToString();
-                    sql.LogSyncSrv(sessionId, sessionName, "Local Active Directory Admin account password updated.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
-                }
-                if (oRegVal.LocalSSLorTLS != LocalSSLorTLS.SelectedIndex)
-                {
-                    oRegVal.LocalSSLorTLS = LocalSSLorTLS.SelectedIndex;
-                    sql.LogSyncSrv(sessionId, sessionName, "Local Active Directory Connection Security updated to '" + LocalSSLorTLS.SelectedItem.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.LocalSSL = LocalSSLorTLS.SelectedIndex;
+                    sql.LogAction(sessionId, sessionName, "Local Active Directory Connection Security updated to '" + LocalSSLorTLS.SelectedItem.ToString() + "'.", bPush);
                 }
                 String[] list = new String[localListItems.Count];
 
@@ -62,157 +49,104 @@ namespace GalmeTec
                 {
                     list[i] = Convert.ToString(localListItems[(i + 1).ToString()]);
                 }
-                oRegVal.Kerbs = list;
-                oRegVal.AttCollectMethod = Convert.ToInt32(ConnectorType.SelectedIndex);
-                if (oRegVal.CloudSADomname.ToString().ToLower() != CloudDomain.Text.ToString().ToLower())
+                oRegVal.LocalADRoot = list;
+                oRegVal.ConnectorType = Convert.ToInt32(ConnectorType.SelectedIndex);
+                if (oRegVal.CloudADDomain.ToString().ToLower() != CloudDomain.Text.ToString().ToLower())
                 {
-                    oRegVal.CloudSADomname = CloudDomain.Text.ToString();
-                    sql.LogSyncSrv(sessionId, sessionName, "Cloud Directory Service Admin Domain updated to '" + CloudDomain.Text.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.CloudADDomain = CloudDomain.Text.ToString();
+                    sql.LogAction(sessionId, sessionName, "Cloud Directory Service Admin Domain updated to '" + CloudDomain.Text.ToString() + "'.", bPush);
                 }
-                if (oRegVal.CloudDCname.ToString().ToLower() != CloudAdmin.Text.ToString().ToLower())
+                if (oRegVal.CloudADAdmin.ToString().ToLower() != CloudAdmin.Text.ToString().ToLower())
                 {
-                    oRegVal.CloudDCname = CloudAdmin.Text.ToString();
-                    sql.LogSyncSrv(sessionId, sessionName, "Cloud Directory Service Admin account name updated to '" + CloudAdmin.Text.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.CloudADAdmin = CloudAdmin.Text.ToString();
+                    sql.LogAction(sessionId, sessionName, "Cloud Directory Service Admin account name updated to '" + CloudAdmin.Text.ToString() + "'.", bPush);
                 }
-                if (oRegVal.CloudAdminPwd.ToString() != CloudPassword.Text.ToString())
+                if (oRegVal.CloudADAdminPwd.ToString() != CloudPassword.Text.ToString())
                 {
-                    oRegVal.CloudAdminPwd = CloudPassword.Text.ToString();
-                    sql.LogSyncSrv(sessionId, sessionName, "Cloud Directory Service Admin account password updated.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.CloudADAdminPwd = CloudPassword.Text.ToString();
+                    sql.LogAction(sessionId, sessionName, "Cloud Directory Service Admin account password updated.", bPush);
                 }
-                if (oRegVal.CloudSSLorTLS != CloudSSLorTLS.SelectedIndex)
+                if (oRegVal.CloudSSL != CloudSSLorTLS.SelectedIndex)
                 {
-                    oRegVal.CloudSSLorTLS = CloudSSLorTLS.SelectedIndex;
-                    sql.LogSyncSrv(sessionId, sessionName, "Cloud Directory Service Connection Security updated to '" + CloudSSLorTLS.SelectedItem.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    oRegVal.CloudSSL = CloudSSLorTLS.SelectedIndex;
+                    sql.LogAction(sessionId, sessionName, "Cloud Directory Service Connection Security updated to '" + CloudSSLorTLS.SelectedItem.ToString() + "'.", bPush);
                 }
+
+                // the instance key of the one configuration
+                string szInstanceKey = string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance);
                 Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(@"Software\hcsync", true);
+                Microsoft.Win32.RegistryKey rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
                 if (rk == null)
                 {
-                    rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(@"Software\hcsync");
+                    rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(szInstanceKey);
                 }
-                try { rk.GetValue("customerServiceURL").ToString(); }
-                catch (Exception) { rk.SetValue("customerServiceURL", ""); }
-                rk.Close();
+                try { rk.GetValue((string)ResolveObject(1134)).ToString(); }
+                catch (Exception) { rk.SetValue((string)ResolveObject(1134), ""); }
 
-                rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(@"Software\hcsync\SyncSrv\" + currentInstance, true);
-                if (rk == null)
-                {
-                    rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(@"Software\hcsync\SyncSrv\" + currentInstance);
-                }
-                try { rk.GetValue("HRMgrSyncGroup").ToString(); }
-                catch (Exception) { rk.SetValue("HRMgrSyncGroup", ""); }
-
+                // one subkey per local root with its cloud target; the sub-OUs and the default suffix are kept
                 if (ListCloudAD.Items.Count > 0)
                 {
-                    Microsoft.Win32.RegistryKey baseKeyE = Microsoft.Win32.Registry.LocalMachine;
-                    Microsoft.Win32.RegistryKey rkE = (Microsoft.Win32.RegistryKey)baseKeyE.OpenSubKey(@"Software\hcsync\SyncSrv\" + currentInstance, true);
-                    var cache = new Dictionary<string, string>();
-                    var xpath = new Dictionary<string, string>();
-                    var pxml = new Dictionary<string, string>();
-                    var xmlcache = new Dictionary<string, string>();
-                    if (rkE.SubKeyCount > 0)
+                    var users = new Dictionary<string, string>();
+                    var groups = new Dictionary<string, string>();
+                    var contacts = new Dictionary<string, string>();
+                    var suffixes = new Dictionary<string, string>();
+                    if (rk.SubKeyCount > 0)
                     {
-                        foreach (string kname in (string[])rkE.GetSubKeyNames())
+                        foreach (string kname in (string[])rk.GetSubKeyNames())
                         {
-                            Microsoft.Win32.RegistryKey subkey = (Microsoft.Win32.RegistryKey)rkE.OpenSubKey(kname);
-                            string o1;
-                            string o2;
-                            string o3;
-                            string o4;
-                            try
-                            {
-                                o1 = subkey.GetValue("AttacheIDcache").ToString();
-                            }
-                            catch (Exception)
-                            {
-                                o1 = "";
-                            }
-                            try
-                            {
-                                o2 = subkey.GetValue("AttacheIDXPath").ToString();
-                            }
-                            catch (Exception)
-                            {
-                                o2 = "";
-                            }
-                            try
-                            {
-                                o3 = subkey.GetValue("AttacheIDPath").ToString();
-                            }
-                            catch (Exception)
-                            {
-                                o3 = "";
-                            }
-                            try
-                            {
-                                o4 = subkey.GetValue("AttacheIDXMLcache").ToString();
-                            }
-                            catch (Exception)
-                            {
-                                o4 = "";
-                            }
+                            Microsoft.Win32.RegistryKey subkey = (Microsoft.Win32.RegistryKey)rk.OpenSubKey(kname);
+                            users.Add(kname, Convert.ToString(subkey.GetValue(Constants.cadOUu, "")));
+                            groups.Add(kname, Convert.ToString(subkey.GetValue(Constants.cadOUg, "")));
+                            contacts.Add(kname, Convert.ToString(subkey.GetValue(Constants.cadOUc, "")));
+                            suffixes.Add(kname, Convert.ToString(subkey.GetValue(Constants.defaultsuffix, "")));
                             subkey.Close();
-
-                            cache.Add(kname, o1);
-                            xpath.Add(kname, o2);
-                            pxml.Add(kname, o3);
-                            xmlcache.Add(kname, o4);
-                            rkE.DeleteSubKeyTree(kname);
+                            rk.DeleteSubKeyTree(kname);
                         }
                     }
                     for (int i = 0; i < ListCloudAD.Items.Count; i++)
                     {
-                        string cloudObjectGuid = ListCloudAD.Items[i].SubItems[0].Text.ToString();
-                        string cloudDescription = ListCloudAD.Items[i].SubItems[1].Text.ToString();
-                        rkE = (Microsoft.Win32.RegistryKey)baseKeyE.CreateSubKey(@"Software\hcsync\SyncSrv\" + currentInstance + @"\IPD-Attribute-Collection-Engine\Attache-ID-Cache\" + cloudObjectGuid);
-                        rkE.SetValue("PathName", cloudDescription.ToString());
-                        rkE.SetValue("AttacheIDcache", cache.ContainsKey(cloudObjectGuid) ? cache[cloudObjectGuid] : "");
-                        rkE.SetValue("AttacheIDXPath", xpath.ContainsKey(cloudObjectGuid) ? xpath[cloudObjectGuid] : "");
-                        rkE.SetValue("AttacheIDPath", pxml.ContainsKey(cloudObjectGuid) ? pxml[cloudObjectGuid] : "");
-                        rkE.SetValue("AttacheIDXMLcache", xmlcache.ContainsKey(cloudObjectGuid) ? xmlcache[cloudObjectGuid] : "");
+                        string localRoot = ListCloudAD.Items[i].SubItems[0].Text.ToString();
+                        string cloudRoot = ListCloudAD.Items[i].SubItems[1].Text.ToString();
+                        Microsoft.Win32.RegistryKey rkE = (Microsoft.Win32.RegistryKey)rk.CreateSubKey(localRoot);
+                        rkE.SetValue(Constants.cadOU, cloudRoot);
+                        rkE.SetValue(Constants.cadOUu, users.ContainsKey(localRoot) ? users[localRoot] : "");
+                        rkE.SetValue(Constants.cadOUg, groups.ContainsKey(localRoot) ? groups[localRoot] : "");
+                        rkE.SetValue(Constants.cadOUc, contacts.ContainsKey(localRoot) ? contacts[localRoot] : "");
+                        rkE.SetValue(Constants.defaultsuffix, suffixes.ContainsKey(localRoot) ? suffixes[localRoot] : "");
+                        rkE.Close();
                     }
-                    cache = null;
-                    xpath = null;
-                    pxml = null;
-                    xmlcache = null;
-                    rkE.Close();
-                    baseKeyE.Close();
                 }
                 else if (localListItems.Count == 0)
                 {
-                    Microsoft.Win32.RegistryKey baseKeyE = Microsoft.Win32.Registry.LocalMachine;
-                    Microsoft.Win32.RegistryKey rkE = (Microsoft.Win32.RegistryKey)baseKeyE.OpenSubKey(@"Software\hcsync\SyncSrv\" + currentInstance, true);
-                    if (rkE.SubKeyCount > 0)
+                    if (rk.SubKeyCount > 0)
                     {
-                        foreach (string kname in (string[])rkE.GetSubKeyNames())
+                        foreach (string kname in (string[])rk.GetSubKeyNames())
                         {
-                            rkE.DeleteSubKeyTree(kname);
+                            rk.DeleteSubKeyTree(kname);
                         }
                     }
-                    rkE.Close();
-                    baseKeyE.Close();
                 }
 
-                rk.SetValue("LocalADVersion", oRegVal.LocalSADomname.ToString());
-                rk.SetValue("CloudADVersion", oRegVal.LocalDCname.ToString());
-                rk.SetValue("RootDSEname", EncryptValue(oRegVal.LocalAdminPwd.ToString()));
-                rk.SetValue("ExcludeOU", oRegVal.LocalSSLorTLS);
-                rk.SetValue("HRMgrSyncGroup", oRegVal.AttacheIDcache);
+                rk.SetValue((string)ResolveObject(1028), oRegVal.LocalADDomain.ToString());
+                rk.SetValue((string)ResolveObject(1080), oRegVal.LocalADAdmin.ToString());
+                rk.SetValue((string)ResolveObject(1104), EncryptValue(oRegVal.LocalADAdminPwd.ToString()));
+                rk.SetValue((string)ResolveObject(1170), oRegVal.LocalSSL);
+                rk.SetValue((string)ResolveObject(1054), oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
                 bool gcpppflag = false;
                 bool isdn = false;
                 string HRMgrADgroupName = "";
-                if (oRegVal.HRMgrSyncGroup != "")
+                if (oRegVal.UniversalGroupDN != "")
                 {
                     isdn = true;
-                    int data1 = oRegVal.HRMgrSyncGroup.IndexOf("=");
-                    int data2 = oRegVal.HRMgrSyncGroup.IndexOf(",");
+                    int data1 = oRegVal.UniversalGroupDN.IndexOf("=");
+                    int data2 = oRegVal.UniversalGroupDN.IndexOf(",");
                     HRMgrADgroupName = "";
                     if (data1 != -1 && data2 != -1)
                     {
-                        HRMgrADgroupName = oRegVal.HRMgrSyncGroup.Substring(data1 + 1, (data2 - (data1 + 1)));
+                        HRMgrADgroupName = oRegVal.UniversalGroupDN.Substring(data1 + 1, (data2 - (data1 + 1)));
                     }
                 }
-                if (oRegVal.HRMgrSyncGroup.ToString().ToLower() != SyncGroup.Text.ToString().ToLower())
+                if (oRegVal.UniversalGroupDN.ToString().ToLower() != SyncGroup.Text.ToString().ToLower())
                 {
                     if (SyncGroup.Text.ToString() != "")
                     {
@@ -226,49 +160,49 @@ namespace GalmeTec
                         }
 
                         ObviNex.ADOperations checkAD = new ObviNex.ADOperations(currentInstance);
-                        if (!checkAD.GetCloudUserExists(HRMgrADgroupName))
+                        if (!checkAD.CheckGroupExistence(HRMgrADgroupName))
                         {
                             this.FocusObject(localAD, SyncGroup);
-                            this.DisplayError("Group DN is not valid.\r\nHRMgrSyncGroup value not changed.");
+                            this.DisplayError("Group DN is not valid.\r\nUniversalGroupDN value not changed.");
                             rk.Close();
                             baseKey.Close();
-                            sql.Disconnect();
+                            sql.Close();
                             return false;
                         }
-                        oRegVal.HRMgrSyncGroup = SyncGroup.Text.ToString();
+                        oRegVal.UniversalGroupDN = SyncGroup.Text.ToString();
                     }
                     else
                     {
-                        oRegVal.HRMgrSyncGroup = "";
+                        oRegVal.UniversalGroupDN = "";
                     }
-                    sql.LogSyncSrv(sessionId, sessionName, "HRMgrSyncGroup updated to '" + SyncGroup.Text.ToString() + "'.", ((oRegVal.InstallType.Equals("AD Connector")) || (oRegVal.InstallType.Equals("AD+GCP Connector"))));
+                    sql.LogAction(sessionId, sessionName, "UniversalGroupDN updated to '" + SyncGroup.Text.ToString() + "'.", bPush);
                 }
-                rk.SetValue("InstallType", oRegVal.HRMgrSyncGroup.ToString());
+                rk.SetValue((string)ResolveObject(1134), oRegVal.UniversalGroupDN.ToString());
                 rk.Close();
                 baseKey.Close();
-                sql.Disconnect();
+                sql.Close();
 
-                for (int i = 0; i < oRegVal.AttacheIDcache.Length; i++)
+                for (int i = 0; i < oRegVal.LocalADRoot.Length; i++)
                 {
                     if (!isdn)
                     {
-                        string attacheItem = (string)oRegVal.AttacheIDcache[i];
+                        string attacheItem = (string)oRegVal.LocalADRoot[i];
                         int data1 = attacheItem.IndexOf("=");
                         int data2 = attacheItem.IndexOf(",");
                         HRMgrADgroupName = "";
                         if (data1 != -1 && data2 != -1)
                         {
-                            HRMgrADgroupName = attacheItem.Substring(data1 + 1, (data2 - (data1 + 1))) + "UNREADABLE_SUFFIX";
+                            HRMgrADgroupName = attacheItem.Substring(data1 + 1, (data2 - (data1 + 1))) + "_Sync";
                         }
                         ObviNex.ADOperations checkAD = new ObviNex.ADOperations(currentInstance);
-                        if (checkAD.GetLocalUserExists(HRMgrADgroupName, attacheItem))
+                        if (checkAD.CheckGroupExistence(HRMgrADgroupName))
                         {
                             ListLocalAD.Items[i].SubItems[2].Text = HRMgrADgroupName;
                         }
                         else
                         {
                             gcpppflag = true;
-                            ListLocalAD.Items[i].SubItems[2].Text = "ERROR:  AttacheID invalid!";
+                            ListLocalAD.Items[i].SubItems[2].Text = "ERROR:  sync group not found!";
                         }
                     }
                     else
@@ -278,7 +212,7 @@ namespace GalmeTec
                 }
                 if (gcpppflag)
                 {
-                    this.DisplayError("AttacheID not changed!");
+                    this.DisplayError("Sync group not found!");
                 }
                 else
                 {

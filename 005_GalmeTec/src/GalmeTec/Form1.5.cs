@@ -64,7 +64,7 @@ namespace GalmeTec
             cloudListItems.Clear();
             for (int i = 0; i < ListLocalAD.Items.Count; i++)
             {
-                RegistryKey syncedUsers = RegKey.OpenSubKey(@"SOFTWARE\ElneNo Ltd\HCCloudSync\" + currentInstance + @"\ConfiguredUsers\" + ListLocalAD.Items[i].SubItems[1].Text);
+                RegistryKey syncedUsers = RegKey.OpenSubKey(string.Format((string)ResolveObject(900), string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), ListLocalAD.Items[i].SubItems[1].Text));
                 if (syncedUsers == null)
                 {
                     cloudListItems.Add(ListLocalAD.Items[i].SubItems[1].Text, "");
@@ -73,7 +73,7 @@ namespace GalmeTec
                 {
                     try
                     {
-                        cloudListItems.Add(ListLocalAD.Items[i].SubItems[1].Text, syncedUsers.GetValue("CloudUserName").ToString());
+                        cloudListItems.Add(ListLocalAD.Items[i].SubItems[1].Text, syncedUsers.GetValue(Constants.cadOU).ToString());
                     }
                     catch (Exception)
                     {
@@ -172,7 +172,7 @@ namespace GalmeTec
         {
             try
             {
-                SQLite sql = new SQLite(oRegVal.GetInstallationPath(), currentInstance, true);
+                SQLite sql = new SQLite(oRegVal.InstallationPath, currentInstance, true);
                 List<AuditLogItem> logs = sql.GetAuditLogs(startTime, endTime);
                 sql.Close();
                 foreach (AuditLogItem log in logs)
@@ -204,7 +204,7 @@ namespace GalmeTec
                 {
                     fileFilter = FilterFiles.SelectedItem.ToString().Replace("Only", "*.log");
                 }
-                DirectoryInfo d = new DirectoryInfo(oRegVal.GetLogPath());
+                DirectoryInfo d = new DirectoryInfo(oRegVal.LogPath);
                 var Files = d.GetFiles(fileFilter, SearchOption.TopDirectoryOnly).OrderByDescending(f => f.LastWriteTime).ToArray();
 
                 string[] arr;
@@ -253,8 +253,8 @@ namespace GalmeTec
             try
             {
                 var ad = new ADOperations(localADRootPath.ToString(), currentInstance);
-                int totalObjects = ad.GetTotalObjectsInAD();
-                int syncObjects = ad.GetTotalSyncObjectsInAD();
+                int totalObjects = ad.TotalObjectsInAD();
+                int syncObjects = ad.TotalSyncObjectsInAD();
 
                 ListLicensing.Items[subItem].SubItems[1].Text = totalObjects.ToString();
                 ListLicensing.Items[subItem].SubItems[2].Text = syncObjects.ToString();

@@ -28,7 +28,7 @@ namespace GalmeTec
                     int nSecondColumn = ht.Item.SubItems.IndexOf(ht.SubItem);
                     if (nFirstColumn == 1 && nSecondColumn == 4)
                     {
-                        if (objADOps.DiagnoseCloudObject(this.tbDN.Text, false))
+                        if (objADOps.EnableDisableSync(this.tbDN.Text, false))
                             btnDiagnose_Click(null, null);
                     }
                     else if (nFirstColumn == 2)
@@ -36,11 +36,11 @@ namespace GalmeTec
                         if (nSecondColumn == 4)
                         {
                             string commonName = "";
-                            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = (RegistryKey)localMachine.OpenSubKey(@"Software\BRARENEX Technologies\BRARENEX File and Directory Management\Auto Resolving Errors", true); ;
+                            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = (RegistryKey)localMachine.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance)); ;
                             RegistryKey adpathKey = (RegistryKey)softWareKey.OpenSubKey(localADRootPath);
                             try
                             {
-                                commonName = adpathKey.GetValue("Common Name").ToString();
+                                commonName = adpathKey.GetValue(Constants.cadOU).ToString();
                             }
                             catch { }
                             finally
@@ -50,24 +50,24 @@ namespace GalmeTec
                                 localMachine.Close();
                             }
 
-                            string[] paramsArray = new string[8] { localADRootPath, oRegVal.strScope, oRegVal.strServer, oRegVal.strPort, oRegVal.nNetBIOS.ToString(), oRegVal.strDomain, oRegVal.strUsername, oRegVal.strPassword };
-                            string[] paramsArray2 = new string[4] { commonName, oRegVal.strProxyServer, oRegVal.strProxyUserName, oRegVal.strProxyPassword };
+                            string[] paramsArray = new string[8] { localADRootPath, oRegVal.LocalADDomain, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, oRegVal.LocalSSL.ToString(), oRegVal.UserLinkingAttribute, oRegVal.GroupLinkingAttribute, oRegVal.ContactLinkingAttribute };
+                            string[] paramsArray2 = new string[5] { commonName, oRegVal.CloudADDomain, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, oRegVal.CloudSSL.ToString() };
                             string strADAttribute = "", strLocalADAttribute = "", strtUniqueAttribute = "";
                             objADOps.ResetObjectMapping(this.tbDN.Text, ref strtUniqueAttribute, ref strADAttribute, ref strLocalADAttribute);
-                            objADOps.DiagnoseCloudObject(this.tbDN.Text, true);
-                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.strMappingSelection, true, strADAttribute, strLocalADAttribute, oRegVal.strUserGUID, sessionId, sessionName, (oRegVal.strGroupCategory == "LBL_USERMAP_EMPTY" || oRegVal.strGroupCategory == "LBL_GROUPSCOPE_EMPTY" ? true : false), oRegVal.strObjectFilter, oRegVal.strMailAttributeFilter, currentInstance, 0);
+                            objADOps.EnableDisableSync(this.tbDN.Text, true);
+                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316) ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, 0);
                             fRes.MaximizeBox = false;
                             fRes.StartPosition = FormStartPosition.CenterParent;
                             if (fRes.ShowDialog() != DialogResult.OK)
                             {
                                 if(strtUniqueAttribute != "")
                                 {
-                                    objADOps.RestoreObjectMapping(this.tbDN.Text, strtUniqueAttribute);
+                                    objADOps.SetLocalObjectGUID(this.tbDN.Text, strtUniqueAttribute);
                                 }
                                 if (this.lvDiagnose.Items[1].SubItems.Count > 3)
-                                    objADOps.DiagnoseCloudObject(this.tbDN.Text, true);
+                                    objADOps.EnableDisableSync(this.tbDN.Text, true);
                                 else
-                                    objADOps.DiagnoseCloudObject(this.tbDN.Text, false);
+                                    objADOps.EnableDisableSync(this.tbDN.Text, false);
                             }
 
                             btnDiagnose_Click(null, null);
@@ -124,14 +124,14 @@ namespace GalmeTec
             attr.Value = "1.0";
             environmentNode.Attributes.Append(attr);
             //reportvalues
-            while (nColumnCount < oRegVal.rRegVal.Length)
+            while (nColumnCount < oRegVal.LocalADRoot.Length)
             {
-                string localADRootPath = (string)oRegVal.rRegVal[nColumnCount];
+                string localADRootPath = (string)oRegVal.LocalADRoot[nColumnCount];
                 ADOperations objADOps = new ADOperations(localADRootPath, currentInstance);
-                Int32 nTotalSyncObjects = objADOps.GetTotalSyncObjectsInAd();
+                Int32 nTotalSyncObjects = objADOps.TotalSyncObjectsInAD();
                 XmlNode reportNode = xmlDoc.CreateNode(XmlNodeType.Element, "SynEngCfg", null);
                 XmlNode envidNode = xmlDoc.CreateNode(XmlNodeType.Element, "EnvID", null);
-                envidNode.InnerText = (string)oRegVal.rRegVal[nColumnCount];
+                envidNode.InnerText = (string)oRegVal.LocalADRoot[nColumnCount];
                 XmlNode valueNode = xmlDoc.CreateNode(XmlNodeType.Element, "Data", null);
                 valueNode.InnerText = nTotalSyncObjects.ToString();
                 reportNode.AppendChild(envidNode);
@@ -159,21 +159,21 @@ namespace GalmeTec
             try
             {
                 string csvPacket ="",combPacket="";
-                string szLimits = this.GetADSyncLimits(ref Contacts, ref postContact, ref User, ref Computers, ref Provisioning, ref nSyncLimit, ref Users_write_group_membership, ref Groups_write_group_membership, ref Inetorgperson, ref sbErrorMessage);
+                string szLimits = GetADSyncLimits(ref Contacts, ref postContact, ref User, ref Computers, ref Provisioning, ref nSyncLimit, ref Users_write_group_membership, ref Groups_write_group_membership, ref Inetorgperson, ref sbErrorMessage);
                 if (Contacts)
                     csvPacket = "Provisioning,\n";
                 else
                     csvPacket = "Provisioning," + szLimits + "\n";
                 csvPacket = csvPacket + "Limit," + nSyncLimit.ToString() + "\n";
                 combPacket = "Environment,ServerName,Objects,SyncObjects";
-                for (int nColumnCount = 0; nColumnCount < oRegVal.rRegVal.Length; nColumnCount++)
+                for (int nColumnCount = 0; nColumnCount < oRegVal.LocalADRoot.Length; nColumnCount++)
                 {
-                    ADOperations objADOps = new ADOperations((string)oRegVal.rRegVal[nColumnCount], currentInstance);
-                    Int32 nTotalObjects = objADOps.GetTotalObjectsInAd();
-                    Int32 nSyncObjects = objADOps.GetTotalSyncObjectsInAd();
+                    ADOperations objADOps = new ADOperations((string)oRegVal.LocalADRoot[nColumnCount], currentInstance);
+                    Int32 nTotalObjects = objADOps.TotalObjectsInAD();
+                    Int32 nSyncObjects = objADOps.TotalSyncObjectsInAD();
                     nTotalSyncObjects += nSyncObjects;
                     combPacket += "\n";
-                    combPacket = combPacket + "Environment," + (string)oRegVal.rRegVal[nColumnCount] + "," + nTotalObjects.ToString() + "," + nSyncObjects.ToString();
+                    combPacket = combPacket + "Environment," + (string)oRegVal.LocalADRoot[nColumnCount] + "," + nTotalObjects.ToString() + "," + nSyncObjects.ToString();
                 }
                 csvPacket = csvPacket + "DATA," + nTotalSyncObjects.ToString() + "\n";
                 return csvPacket+combPacket;

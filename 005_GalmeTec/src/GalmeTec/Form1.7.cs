@@ -14,14 +14,14 @@ namespace GalmeTec
         private void LogType_SelectedIndexChanged(object sender, EventArgs e)
         {
             // If user changed log type.
-            if (int.Parse(oRegVal.LogType) != LogType.SelectedIndex)
+            if (oRegVal != null && int.Parse(oRegVal.LogType) != LogType.SelectedIndex)
             {
                 oRegVal.LogType = LogType.SelectedIndex.ToString();
 
                 try
                 {
                     RegistryKey lMachine = Registry.LocalMachine;
-                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + ValueNames.TaskRegistryEntryVal + "\\" + currentInstance, true);
+                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + currentInstance, true);
                     rkey.SetValue("LogType", int.Parse(oRegVal.LogType.ToString()));
 
                     // Closing registry handle.
@@ -29,13 +29,13 @@ namespace GalmeTec
                     lMachine.Close();
 
                     // Sqlite instantiation.
-                    ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushUrl, oRegVal.SecurityKey, currentInstance, true);
+                    ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                     // Log insert.
-                    LogSqlite.insertAppLog(sessionId, sessionName, string.Format("InterfaceLogType: {0}", LogType.SelectedItem.ToString()), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
+                    LogSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceLogType: {0}", LogType.SelectedItem.ToString()), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 
                     // Closing Sqlite connection.
-                    LogSqlite.sqliteClose();
+                    LogSqlite.Close();
 
                     // Show success.
                     DisplaySuccess("Log Type successfully applied.");
@@ -69,7 +69,7 @@ namespace GalmeTec
                     try
                     {
                         RegistryKey lMachine = Registry.LocalMachine;
-                        RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + ValueNames.TaskRegistryEntryVal + "\\" + currentInstance, true);
+                        RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + currentInstance, true);
                         rkey.SetValue("LogFolder", oRegVal.LogPath.ToString());
 
                         // Closing registry handle.
@@ -77,13 +77,13 @@ namespace GalmeTec
                         lMachine.Close();
 
                         // Sqlite instantiation.
-                        ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushUrl, oRegVal.SecurityKey, currentInstance, true);
+                        ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                         // Log insert.
-                        LogSqlite.insertAppLog(sessionId, sessionName, string.Format("InterfaceLocalLogFolder: {0}", LogFolder.Text), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
+                        LogSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceLocalLogFolder: {0}", LogFolder.Text), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 
                         // Closing Sqlite connection.
-                        LogSqlite.sqliteClose();
+                        LogSqlite.Close();
 
                         // Show success.
                         DisplaySuccess("Local Logs Directory successfully applied.");
@@ -106,7 +106,7 @@ namespace GalmeTec
                 try
                 {
                     RegistryKey lMachine = Registry.LocalMachine;
-                    RegistryKey rkey = lMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\services\\" + ValueNames.RootRegistryEntry + "_" + currentInstance, true);
+                    RegistryKey rkey = lMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + ValueNames.RootRegistryEntry, true);
 
                     // Defining the service startup type.
                     // If interface selected option is "Automatic".
@@ -136,13 +136,13 @@ namespace GalmeTec
                     iServiceStartupIndex = StartupType.SelectedIndex;
 
                     // Sqlite instantiation.
-                    ObviNex.SQLite instSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushUrl, oRegVal.SecurityKey, currentInstance, true);
+                    ObviNex.SQLite instSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                     // Log insert.
-                    instSqlite.insertAppLog(sessionId, sessionName, string.Format("InterfaceStartupType: {0}", StartupType.SelectedItem.ToString()), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
+                    instSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceStartupType: {0}", StartupType.SelectedItem.ToString()), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 
                     // Closing instance database.
-                    instSqlite.sqliteClose();
+                    instSqlite.Close();
 
                     // Show success.
                     DisplaySuccess("Service Startup Type successfully applied.");
@@ -165,7 +165,7 @@ namespace GalmeTec
                 try
                 {
                     RegistryKey lMachine = Registry.LocalMachine;
-                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + ValueNames.TaskRegistryEntryVal + "\\" + currentInstance, true);
+                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + currentInstance, true);
 
                     switch (SyncInterval.SelectedIndex)
                     {
@@ -210,12 +210,12 @@ namespace GalmeTec
                     iSyncIntervalIndex = SyncInterval.SelectedIndex;
 
                     // Sqlite instantiation.
-                    ObviNex.SQLite syncSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushUrl, oRegVal.SecurityKey, currentInstance, true);
+                    ObviNex.SQLite syncSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                     // Log insert.
-                    syncSqlite.insertAppLog(sessionId, sessionName, string.Format("InterfaceSyncInterval: {0}", SyncInterval.SelectedItem.ToString()), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
+                    syncSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceSyncInterval: {0}", SyncInterval.SelectedItem.ToString()), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 
-                    syncSqlite.sqliteClose();
+                    syncSqlite.Close();
 
                     // Show success.
                     DisplaySuccess("Synchronization Interval successfully applied.");
@@ -341,14 +341,20 @@ namespace GalmeTec
         // Closing form.
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // No configuration, no session.
+            if (oRegVal == null || sessionId <= 0)
+            {
+                return;
+            }
+
             // Sqlite instantiation.
             ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, currentInstance, true);
 
             // Log insert.
-            LogSqlite.finishAppSession(sessionId);
+            LogSqlite.SessionEnd(sessionId);
 
             // Closing Sqlite connection.
-            LogSqlite.sqliteClose();
+            LogSqlite.Close();
         }
 
 

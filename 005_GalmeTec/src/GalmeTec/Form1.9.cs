@@ -697,5 +697,47 @@ namespace GalmeTec
     {
       return (object) Properties.Resources.Download2;
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetDownloadImage()
+    {
+      return (object) Properties.Resources.Download;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetSubmitImage()
+    {
+      return (object) Properties.Resources.Submit;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetSubmit2Image()
+    {
+      return (object) Properties.Resources.Submit2;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetDiagnoseImage()
+    {
+      return (object) Properties.Resources.Diagnose;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetDiagnose2Image()
+    {
+      return (object) Properties.Resources.Diagnose2;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetRefresh2Image()
+    {
+      return (object) Properties.Resources.Refresh2;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static object GetActivate2Image()
+    {
+      return (object) Properties.Resources.Activate2;
+    }
   }
 }

@@ -69,20 +69,20 @@ namespace GalmeTec
 				ServiceKey = Microsoft.Win32.Registry.LocalMachine;
 				ServiceParms = (RegistryKey)ServiceKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync");
 
-				ServiceStarterType = ServiceParms.GetValue("ServiceStarter").ToString();
+				ServiceStarterType = Convert.ToString(ServiceParms.GetValue("Start"));
 
 				ServiceParms.Close();
 				ServiceKey.Close();
 
-				if (ServiceStarterType == "Automatic")
+				if (ServiceStarterType == "2")
 				{
 					StartupType.SelectedIndex = iServiceStartupIndex = 0;
 				}
-				else if (ServiceStarterType == "Manual")
+				else if (ServiceStarterType == "3")
 				{
 					StartupType.SelectedIndex = iServiceStartupIndex = 1;
 				}
-				else if (ServiceStarterType == "Disabled")
+				else if (ServiceStarterType == "4")
 				{
 					StartupType.SelectedIndex = iServiceStartupIndex = 2;
 				}
@@ -90,43 +90,47 @@ namespace GalmeTec
 				{
 					StartupType.SelectedIndex = iServiceStartupIndex = 0;
 				}
-
-				SI = (int)iSyncInterval;
-
-				if (SI == 120)
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 3;
-				}
-				else if (SI == 360)
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 4;
-				}
-				else if (SI == 720)
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 5;
-				}
-				else if (SI == 30)
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 1;
-				}
-				else if (SI == 60)
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 2;
-				}
-				else if (SI == 5)
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 0;
-				}
-				else
-				{
-					SyncInterval.SelectedIndex = iSyncIntervalIndex = 0;
-				}
-
-				memoryLog.SelectedIndex = iMemoryLog;
 			}
 			catch (Exception ex)
 			{
 				DisplayError("No Service");
+			}
+
+			// the sync interval and the memory log come from the configuration, with or without the service
+			SI = (int)iSyncInterval;
+
+			if (SI == 120)
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 3;
+			}
+			else if (SI == 360)
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 4;
+			}
+			else if (SI == 720)
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 5;
+			}
+			else if (SI == 30)
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 1;
+			}
+			else if (SI == 60)
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 2;
+			}
+			else if (SI == 5)
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 0;
+			}
+			else
+			{
+				SyncInterval.SelectedIndex = iSyncIntervalIndex = 0;
+			}
+
+			if (iMemoryLog >= 0 && iMemoryLog < memoryLog.Items.Count)
+			{
+				memoryLog.SelectedIndex = iMemoryLog;
 			}
 		}
 
@@ -212,6 +216,7 @@ namespace GalmeTec
 
 				CloudAdmin.Text = GetCloudAdAdmin(oRegVal).ToString();
 				CloudDomain.Text = GetCloudAdDomain(oRegVal).ToString();
+				CloudPassword.Text = GetCloudAdAdminPassword(oRegVal).ToString();
 
 				switch (GetCloudSsl(oRegVal))
 				{

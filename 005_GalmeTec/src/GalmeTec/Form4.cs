@@ -51,11 +51,11 @@ namespace GalmeTec
             {
                 case true:
                     attObj.EnableObjectSync(currentUser.Text.ToString(), "USER", false);
-                    currentUser.SubItems[2].Text = "";
+                    currentUser.SubItems[2].Text = "Yes";
                     break;
                 case false:
                     attObj.DisableObjectSync(currentUser.Text.ToString(), "USER", false);
-                    currentUser.SubItems[2].Text = "";
+                    currentUser.SubItems[2].Text = "No";
                     break;
             }
         }
@@ -69,11 +69,11 @@ namespace GalmeTec
             {
                 case true:
                     attObj.EnableObjectSync(currentUser.Text.ToString(), "GROUP", false);
-                    currentUser.SubItems[2].Text = "";
+                    currentUser.SubItems[2].Text = "Yes";
                     break;
                 case false:
                     attObj.DisableObjectSync(currentUser.Text.ToString(), "GROUP", false);
-                    currentUser.SubItems[2].Text = "";
+                    currentUser.SubItems[2].Text = "No";
                     break;
             }
         }
@@ -87,11 +87,11 @@ namespace GalmeTec
             {
                 case true:
                     attObj.EnableObjectSync(currentUser.Text.ToString(), "CONTACT", false);
-                    currentUser.SubItems[2].Text = "";
+                    currentUser.SubItems[2].Text = "Yes";
                     break;
                 case false:
                     attObj.DisableObjectSync(currentUser.Text.ToString(), "CONTACT", false);
-                    currentUser.SubItems[2].Text = "";
+                    currentUser.SubItems[2].Text = "No";
                     break;
             }
         }
@@ -117,6 +117,8 @@ namespace GalmeTec
                 filter = tbSearchFilter.Text;
                 if(filter != "")
                 {
+                    // the loader checks the synced items itself: no ItemChecked action while it fills the list
+                    formShown = false;
                     switch (szTabToFocus.ToUpper())
                     {
                         case "TABPAGEUSERS":
@@ -129,6 +131,7 @@ namespace GalmeTec
                             attObj.TotalObjectsInADEx(ListContacts, filter, "CONTACT");
                             break;
                     }
+                    formShown = true;
                 }
             }
             catch { }

@@ -17,24 +17,24 @@ namespace GalmeTec
 			{
 				string path = string.Format("{0}{1}/{2}", "LDAP://", this.szLocalDomain, this.szLocalADRoot);
 				string filter = "";
-				string left = szObjectType;
+				string left = szObjectType.ToLower();
 				if (!(left == "user"))
 				{
 					if (!(left == "group"))
 					{
 						if (left == "contact")
 						{
-							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, szObjectName);
+							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}=*{2}*))", "contact", "mail", szObjectName);
 						}
 					}
 					else
 					{
-						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}={2}))", "group", this.szGroupLinkingAttribute, szObjectName);
+						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}=*{2}*))", "group", "sAMAccountName", szObjectName);
 					}
 				}
 				else
 				{
-					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "user", this.szUserLinkingAttribute, szObjectName);
+					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}=*{2}*))", "user", "userPrincipalName", szObjectName);
 				}
 				switch (this.lSSL)
 				{
@@ -52,9 +52,9 @@ namespace GalmeTec
 					{
 						directorySearcher.PageSize = int.MaxValue;
 						directorySearcher.Filter = filter;
-						directorySearcher.PropertiesToLoad.Add("ms-Ds-ConsistencyGuid");
-						directorySearcher.PropertiesToLoad.Add("objectGuid");
-						directorySearcher.PropertiesToLoad.Add("msExchMailboxGuid");
+						directorySearcher.PropertiesToLoad.Add("userPrincipalName");
+						directorySearcher.PropertiesToLoad.Add("sAMAccountName");
+						directorySearcher.PropertiesToLoad.Add("mail");
 						using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
 						{
 							if (searchResultCollection != null)
@@ -68,15 +68,15 @@ namespace GalmeTec
 									string propertyName = "";
 									if (left == "user")
 									{
-										propertyName = "ms-Ds-ConsistencyGuid";
+										propertyName = "userPrincipalName";
 									}
 									else if (left == "group")
 									{
-										propertyName = "objectGuid";
+										propertyName = "sAMAccountName";
 									}
 									else if (left == "contact")
 									{
-										propertyName = "msExchMailboxGuid";
+										propertyName = "mail";
 									}
 									if (propertyName != "")
 									{
@@ -86,7 +86,7 @@ namespace GalmeTec
 										}
 										using (SQLite sqlite = new SQLite(this.installPath, this.instanceName, false))
 										{
-											text = sqlite.MiConvertImmutableID(text2, false);
+											text = sqlite.GetLinkedUserGUID(text2, false);
 										}
 										if (text == string.Empty)
 										{
@@ -127,15 +127,14 @@ namespace GalmeTec
 					int num2 = this.szLocalADRoot.IndexOf(',');
 					int length = num2 - num;
 					string text = this.szLocalADRoot.Substring(num + 1, length - 1).ToString();
-					text = text.Replace("-", "");
-					whatifpart = string.Format("{0},{1}={2},{3}", "CN=HCDS-TEMP-MIG-SCOPE", "DC", text, this.szLocalADRoot);
+					whatifpart = string.Format("CN={0}_Sync,{1}", text, this.szLocalADRoot);
 				}
 				else
 				{
 					whatifpart = this.uniqueGroupDn;
 				}
 				string filter = "";
-				string left = szObjectType;
+				string left = szObjectType.ToLower();
 				if (!(left == "user"))
 				{
 					if (!(left == "group"))
@@ -144,13 +143,13 @@ namespace GalmeTec
 						{
 							filter = string.Concat(new string[]
 							{
-								"(&(ObjectCategory=person)(ObjectClass=contact)(|(",
+								"(&(ObjectCategory=person)(ObjectClass=contact)(memberOf=",
 								whatifpart,
-								")(isDeleted=TRUE))(",
+								")(!(",
 								this.szContactLinkingAttribute,
-								"=",
+								"=*))(mail=*",
 								szObjectName,
-								"))"
+								"*))"
 							});
 						}
 					}
@@ -158,13 +157,13 @@ namespace GalmeTec
 					{
 						filter = string.Concat(new string[]
 						{
-							"(&(ObjectCategory=group)(ObjectClass=group)(|(",
+							"(&(ObjectCategory=group)(ObjectClass=group)(memberOf=",
 							whatifpart,
-							")(isDeleted=TRUE))(",
+							")(!(",
 							this.szGroupLinkingAttribute,
-							"=",
+							"=*))(sAMAccountName=*",
 							szObjectName,
-							"))"
+							"*))"
 						});
 					}
 				}
@@ -172,13 +171,13 @@ namespace GalmeTec
 				{
 					filter = string.Concat(new string[]
 					{
-						"(&(ObjectCategory=person)(ObjectClass=user)(|(",
+						"(&(ObjectCategory=person)(ObjectClass=user)(memberOf=",
 						whatifpart,
-						")(isDeleted=TRUE))(",
+						")(!(",
 						this.szUserLinkingAttribute,
-						"=",
+						"=*))(userPrincipalName=*",
 						szObjectName,
-						"))"
+						"*))"
 					});
 				}
 				switch (this.lSSL)
@@ -198,9 +197,9 @@ namespace GalmeTec
 					{
 						directorySearcher.PageSize = int.MaxValue;
 						directorySearcher.Filter = filter;
-						directorySearcher.PropertiesToLoad.Add("ms-Ds-ConsistencyGuid");
-						directorySearcher.PropertiesToLoad.Add("objectGuid");
-						directorySearcher.PropertiesToLoad.Add("msExchMailboxGuid");
+						directorySearcher.PropertiesToLoad.Add("userPrincipalName");
+						directorySearcher.PropertiesToLoad.Add("sAMAccountName");
+						directorySearcher.PropertiesToLoad.Add("mail");
 						using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
 						{
 							if (searchResultCollection != null)
@@ -212,15 +211,15 @@ namespace GalmeTec
 									string propertyName = "";
 									if (left == "user")
 									{
-										propertyName = "ms-Ds-ConsistencyGuid";
+										propertyName = "userPrincipalName";
 									}
 									else if (left == "group")
 									{
-										propertyName = "objectGuid";
+										propertyName = "sAMAccountName";
 									}
 									else if (left == "contact")
 									{
-										propertyName = "msExchMailboxGuid";
+										propertyName = "mail";
 									}
 									if (propertyName != "" && searchResult.Properties[propertyName].Count > 0)
 									{

@@ -29,21 +29,21 @@ namespace GalmeTec
                 string path = string.Format("LDAP://{0}/<GUID={1}>", this.szCloudDomain, szUserGUID);
                 DirectoryEntry directoryEntry = new DirectoryEntry(path, this.szCloudAdmin, this.szCloudAdminPwd, authenticationType);
                 string objectType = szObjectType.ToLower();
-                if (objectType == "u")
+                if (objectType == "user")
                 {
                     if (directoryEntry.Properties["userPrincipalName"] != null && directoryEntry.Properties["userPrincipalName"].Value.ToString() != "")
                     {
                         result = directoryEntry.Properties["userPrincipalName"].Value.ToString();
                     }
                 }
-                else if (objectType == "m")
+                else if (objectType == "contact")
                 {
-                    if (directoryEntry.Properties["mailNickname"] != null && directoryEntry.Properties["mailNickname"].Value.ToString() != "")
+                    if (directoryEntry.Properties["mail"] != null && directoryEntry.Properties["mail"].Value.ToString() != "")
                     {
-                        result = directoryEntry.Properties["mailNickname"].Value.ToString();
+                        result = directoryEntry.Properties["mail"].Value.ToString();
                     }
                 }
-                else if (objectType == "p")
+                else if (objectType == "group")
                 {
                     if (directoryEntry.Properties["sAMAccountName"] != null && directoryEntry.Properties["sAMAccountName"].Value != null)
                     {

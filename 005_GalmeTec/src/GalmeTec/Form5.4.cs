@@ -37,7 +37,7 @@ namespace GalmeTec
                 else
                     types = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
 
-                szLDAP = String.Format("LDAP://{0}/{1}", szCloudDomain, szGUID);
+                szLDAP = String.Format("LDAP://{0}/<GUID={1}>", szCloudDomain, szGUID);
                 DirectoryEntry deObjectCloud = new DirectoryEntry(szLDAP, szCloudAdmin, szCloudAdminPwd, types);
                 if (deObjectCloud != null)
                     deObjectCloud.Rename(String.Concat("CN=", newName));
@@ -63,19 +63,20 @@ namespace GalmeTec
                     tbSearchFilter.Text = szSearchFilter = szObjectSearchName;
                 else
                     szSearchFilter = tbSearchFilter.Text;
+                bLoadFilter = false;
                 if (szSearchFilter != "")
                 {
-                    if (String.Compare(szTabToFocus, "TabGrpLoad") == 0)
+                    if (String.Compare(szTabToFocus, "Groups") == 0)
                     {
                         tabMapping.SelectTab(tabPageGroups);
                         GroupsTabLoad(szSearchFilter);
                     }
-                    else if (String.Compare(szTabToFocus, "TabUserLoad") == 0)
+                    else if (String.Compare(szTabToFocus, "Users") == 0)
                     {
                         tabMapping.SelectTab(tabPageUsers);
                         UsersTabLoad(szSearchFilter);
                     }
-                    else if (String.Compare(szTabToFocus, "TabContLoad") == 0)
+                    else if (String.Compare(szTabToFocus, "Contacts") == 0)
                     {
                         tabMapping.SelectTab(tabPageContacts);
                         ContactsTabLoad(szSearchFilter);
@@ -139,9 +140,9 @@ namespace GalmeTec
                 {
                     bool bStatus = (bool)ListGroups[e.ColumnIndex, e.RowIndex].Value;
                     if (bStatus)
-                        attObj.SetCloudFields(dicLocalDNs[ListGroups.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
+                        attObj.EnableObjectSync(dicLocalDNs[ListGroups.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
                     else
-                        attObj.ResetLocalGuid(dicLocalDNs[ListGroups.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
+                        attObj.DisableObjectSync(dicLocalDNs[ListGroups.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
                     ListGroups.Refresh();
                 }
             }
@@ -155,9 +156,9 @@ namespace GalmeTec
                 {
                     bool bStatus = (bool)ListContacts[e.ColumnIndex, e.RowIndex].Value;
                     if (bStatus)
-                        attObj.SetCloudFields(dicLocalDNs[ListContacts.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
+                        attObj.EnableObjectSync(dicLocalDNs[ListContacts.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
                     else
-                        attObj.ResetLocalGuid(dicLocalDNs[ListContacts.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
+                        attObj.DisableObjectSync(dicLocalDNs[ListContacts.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
                     ListContacts.Refresh();
                 }
             }

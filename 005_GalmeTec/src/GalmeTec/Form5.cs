@@ -58,7 +58,7 @@ namespace GalmeTec
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void tabPageContacts_Enter(object sender, EventArgs e)
         {
-            szTabToFocus = "contact";
+            szTabToFocus = "Contacts";
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -146,18 +146,19 @@ namespace GalmeTec
         {
             try
             {
-                string szLocalDirectoryName = "LDAP://" + szLocalDomain + szLocalADRoot ;
+                szObjectType = szObjectType.ToLower();
+                string szLocalDirectoryName = "LDAP://" + szLocalDomain + "/" + szLocalADRoot ;
                 string szFilter = "";
                 switch (szObjectType)
                 {
                     case "user":
-                        szFilter = "(&(objectCategory=person)(objectClass=user)("+szUserLinkingAttribute+"="+szObjectName+"))";
+                        szFilter = "(&(objectCategory=person)(objectClass=user)("+szUserLinkingAttribute+"=*)(userPrincipalName=*"+szObjectName+"*))";
                         break;
                     case "group":
-                        szFilter = "(&(objectCategory=group)(objectClass=group)("+szGroupLinkingAttribute+"="+szObjectName+"))";
+                        szFilter = "(&(objectCategory=group)(objectClass=group)("+szGroupLinkingAttribute+"=*)(sAMAccountName=*"+szObjectName+"*))";
                         break;
                     case "contact":
-                        szFilter = "(&(objectCategory=person)(objectClass=contact)("+szContactLinkingAttribute+"="+szObjectName+"))";
+                        szFilter = "(&(objectCategory=person)(objectClass=contact)("+szContactLinkingAttribute+"=*)(mail=*"+szObjectName+"*))";
                         break;
                 }
 
@@ -175,9 +176,9 @@ namespace GalmeTec
                 DirectorySearcher searchLocal = new DirectorySearcher(localObject);
                 searchLocal.PageSize = int.MaxValue;
                 searchLocal.Filter = szFilter;
-                searchLocal.PropertiesToLoad.Add("sAMAccountname");
-                searchLocal.PropertiesToLoad.Add("ObjectClass");
-                searchLocal.PropertiesToLoad.Add("ObjectGuid");
+                searchLocal.PropertiesToLoad.Add("userPrincipalName");
+                searchLocal.PropertiesToLoad.Add("sAMAccountName");
+                searchLocal.PropertiesToLoad.Add("mail");
                 searchLocal.PropertiesToLoad.Add(szUserLinkingAttribute);
                 searchLocal.PropertiesToLoad.Add(szGroupLinkingAttribute);
                 searchLocal.PropertiesToLoad.Add(szContactLinkingAttribute);
@@ -193,9 +194,9 @@ namespace GalmeTec
                         string szLinkedAttribute = "";
                         if (szObjectType == "user")
                         {
-                            if (objSearchResult.Properties["sAMAccountname"] != null && objSearchResult.Properties["sAMAccountname"].Count > 0)
+                            if (objSearchResult.Properties["userPrincipalName"] != null && objSearchResult.Properties["userPrincipalName"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountname"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["userPrincipalName"][0].ToString();
                             }
                             else
                             {
@@ -212,9 +213,9 @@ namespace GalmeTec
                         }
                         else if (szObjectType == "group")
                         {
-                            if (objSearchResult.Properties["ObjectClass"] != null && objSearchResult.Properties["ObjectClass"].Count > 0)
+                            if (objSearchResult.Properties["sAMAccountName"] != null && objSearchResult.Properties["sAMAccountName"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["ObjectClass"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountName"][0].ToString();
                             }
                             else
                             {
@@ -231,9 +232,9 @@ namespace GalmeTec
                         }
                         else if (szObjectType == "contact")
                         {
-                            if (objSearchResult.Properties["ObjectGuid"] != null && objSearchResult.Properties["ObjectGuid"].Count > 0)
+                            if (objSearchResult.Properties["mail"] != null && objSearchResult.Properties["mail"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["ObjectGuid"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["mail"][0].ToString();
                             }
                             else
                             {

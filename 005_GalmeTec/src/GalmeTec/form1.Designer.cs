@@ -26,7 +26,7 @@ namespace GalmeTec
 
         internal static object DecryptValue(object value)
         {
-            return DecStr(value);
+            return DecStr((string)value);
         }
 
         internal static void SetLocalAdAdminPassword(object values, object password)
@@ -125,6 +125,190 @@ namespace GalmeTec
         }
 
         #endregion Registry values
+
+        #region Registry values: getters and the string setters
+
+        internal static object GetReleaseDate(object values)
+        {
+            return ((ObviNex.RegistryValues)values).ReleaseDate;
+        }
+
+        internal static object GetInstallationPath(object values)
+        {
+            return ((ObviNex.RegistryValues)values).InstallationPath;
+        }
+
+        internal static object GetPwdStoringAttribute(object values)
+        {
+            return ((ObviNex.RegistryValues)values).PwdStoringAttribute;
+        }
+
+        internal static object GetLogPath(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LogPath;
+        }
+
+        internal static object GetLogType(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LogType;
+        }
+
+        internal static object GetPushType(object values)
+        {
+            return ((ObviNex.RegistryValues)values).PushType;
+        }
+
+        internal static object GetPushUrl(object values)
+        {
+            return ((ObviNex.RegistryValues)values).PushURL;
+        }
+
+        internal static object GetSecurityKey(object values)
+        {
+            return ((ObviNex.RegistryValues)values).SecurityKey;
+        }
+
+        internal static object GetLocalAdDomain(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LocalADDomain;
+        }
+
+        internal static object GetLocalAdAdmin(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LocalADAdmin;
+        }
+
+        internal static object GetLocalAdAdminPassword(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LocalADAdminPwd;
+        }
+
+        internal static object GetLocalAdRoot(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LocalADRoot;
+        }
+
+        internal static int GetLocalSsl(object values)
+        {
+            return ((ObviNex.RegistryValues)values).LocalSSL;
+        }
+
+        internal static int GetCloudSsl(object values)
+        {
+            return ((ObviNex.RegistryValues)values).CloudSSL;
+        }
+
+        internal static int GetConnectorType(object values)
+        {
+            return ((ObviNex.RegistryValues)values).ConnectorType;
+        }
+
+        internal static object GetCloudAdAdmin(object values)
+        {
+            return ((ObviNex.RegistryValues)values).CloudADAdmin;
+        }
+
+        internal static object GetCloudAdDomain(object values)
+        {
+            return ((ObviNex.RegistryValues)values).CloudADDomain;
+        }
+
+        internal static object GetUserLinkingAttribute(object values)
+        {
+            return ((ObviNex.RegistryValues)values).UserLinkingAttribute;
+        }
+
+        internal static object GetGroupLinkingAttribute(object values)
+        {
+            return ((ObviNex.RegistryValues)values).GroupLinkingAttribute;
+        }
+
+        internal static object GetContactLinkingAttribute(object values)
+        {
+            return ((ObviNex.RegistryValues)values).ContactLinkingAttribute;
+        }
+
+        internal static bool GetAttSyncEnabled(object values)
+        {
+            return ((ObviNex.RegistryValues)values).AttSyncEnabled;
+        }
+
+        internal static bool GetPasswordSyncEnabled(object values)
+        {
+            return ((ObviNex.RegistryValues)values).PasswordSyncEnabled;
+        }
+
+        internal static bool GetObjSyncCreateEnabled(object values)
+        {
+            return ((ObviNex.RegistryValues)values).ObjSyncCreateEnabled;
+        }
+
+        internal static bool GetObjSyncDeleteEnabled(object values)
+        {
+            return ((ObviNex.RegistryValues)values).ObjSyncDeleteEnabled;
+        }
+
+        internal static bool GetGlobalSyncAtt(object values)
+        {
+            return ((ObviNex.RegistryValues)values).GlobalSyncAtt;
+        }
+
+        internal static object GetObjSyncCreateRegex(object values)
+        {
+            return ((ObviNex.RegistryValues)values).ObjSyncCreateRegex;
+        }
+
+        internal static string GetUniversalGroupDn(object values)
+        {
+            return ((ObviNex.RegistryValues)values).UniversalGroupDN;
+        }
+
+        internal static void SetReleaseDate(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).ReleaseDate = (string)value;
+        }
+
+        internal static void SetInstallationPath(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).InstallationPath = (string)value;
+        }
+
+        internal static void SetPwdStoringAttribute(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).PwdStoringAttribute = (string)value;
+        }
+
+        internal static void SetLocalAdDomain(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).LocalADDomain = (string)value;
+        }
+
+        internal static void SetLogPath(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).LogPath = (string)value;
+        }
+
+        internal static void SetLogType(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).LogType = (string)value;
+        }
+
+        internal static void SetPushType(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).PushType = (string)value;
+        }
+
+        internal static void SetPushUrl(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).PushURL = (string)value;
+        }
+
+        internal static void SetSecurityKey(object values, object value)
+        {
+            ((ObviNex.RegistryValues)values).SecurityKey = (string)value;
+        }
+
+        #endregion Registry values: getters and the string setters
 
         #region Tool tips
 
@@ -511,7 +695,7 @@ namespace GalmeTec
 
         internal static object EncryptValue(object value)
         {
-            return EncStr(value);
+            return EncStr((string)value);
         }
 
         internal static int BoolToInt(bool value)
@@ -530,6 +714,81 @@ namespace GalmeTec
         }
 
         #endregion Text
+
+
+        #region Database, text and control helpers
+
+        internal static void CloseDatabase(object database)
+        {
+            ((ObviNex.SQLite)database).Close();
+        }
+
+        internal static int StartSession(object database, object userName)
+        {
+            return ((ObviNex.SQLite)database).SessionStart((string)userName);
+        }
+
+        internal static bool CreateDatabaseInstance(object database)
+        {
+            return ((ObviNex.SQLite)database).CreateInstance();
+        }
+
+        internal static object GetControlText(object control)
+        {
+            return ((Control)control).Text;
+        }
+
+        internal static void SetControlEnabled(object control, bool enabled)
+        {
+            ((Control)control).Enabled = enabled;
+        }
+
+        internal static void SetControlVisible(object control, bool visible)
+        {
+            ((Control)control).Visible = visible;
+        }
+
+        internal static object ToLowerString(object text)
+        {
+            return ((string)text).ToLower();
+        }
+
+        internal static bool AreStringsEqual(object first, object second)
+        {
+            return (string)first == (string)second;
+        }
+
+        internal static bool AreStringsDifferent(object first, object second)
+        {
+            return (string)first != (string)second;
+        }
+
+        internal static object FormatString(object format, object first, object second)
+        {
+            return string.Format((string)format, first, second);
+        }
+
+        internal static int ParseInt(object text)
+        {
+            return int.Parse((string)text);
+        }
+
+        internal static object OpenRegistrySubKeyWritable(object key, object name, bool writable)
+        {
+            return ((RegistryKey)key).OpenSubKey((string)name, writable);
+        }
+
+        internal static void SetRegistryValue(object key, object name, object value)
+        {
+            ((RegistryKey)key).SetValue((string)name, value);
+        }
+
+        internal static void CloseRegistryKey(object key)
+        {
+            ((RegistryKey)key).Close();
+        }
+
+        #endregion Database, text and control helpers
 
         #region Registry and files
 

@@ -56,7 +56,7 @@ namespace GalmeTec {
 
 			void pictureBox2_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.pictureBox2.Image = this.GetQuestionImage2();
+			this.pictureBox2.Image = (Image)GetQuestionImage2();
 			try
 			{
 				pictureBox2.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -68,12 +68,12 @@ namespace GalmeTec {
 		}
 			void pictureBox2_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.pictureBox2.Image = this.GetQuestionImage();
+			this.pictureBox2.Image = (Image)GetQuestionImage();
 			pictureBox2.Cursor = System.Windows.Forms.Cursors.Default;
 		}
 			void pictureBox3_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.pictureBox3.Image = this.GetQuestionImage2();
+			this.pictureBox3.Image = (Image)GetQuestionImage2();
 			try
 			{
 				pictureBox3.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -85,12 +85,12 @@ namespace GalmeTec {
 		}
 			void pictureBox3_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.pictureBox3.Image = this.GetQuestionImage();
+			this.pictureBox3.Image = (Image)GetQuestionImage();
 			pictureBox3.Cursor = System.Windows.Forms.Cursors.Default;
 		}
 			void SaveSettings0_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.SaveSettings0.Image = this.GetSaveImage2();
+			this.SaveSettings0.Image = (Image)GetSaveImage2();
 			try
 			{
 				SaveSettings0.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -102,12 +102,12 @@ namespace GalmeTec {
 		}
 			void SaveSettings0_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.SaveSettings0.Image = this.GetSaveImage();
+			this.SaveSettings0.Image = (Image)GetSaveImage();
 		}
 
 			void LocalADRootBrowse_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.LocalADRootBrowse.Image = this.GetAddImage2();
+			this.LocalADRootBrowse.Image = (Image)GetAddImage2();
 			try
 			{
 				LocalADRootBrowse.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -119,7 +119,7 @@ namespace GalmeTec {
 		}
 			void LocalADRootBrowse_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.LocalADRootBrowse.Image = this.GetAddImage();
+			this.LocalADRootBrowse.Image = (Image)GetAddImage();
 		}
 
 			void ListLicensing_MouseMove(System.Object sender, System.Windows.Forms.MouseEventArgs e)
@@ -146,7 +146,7 @@ namespace GalmeTec {
 
 			void LogFolderBrowse_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.LogFolderBrowse.Image = this.GetBrowseImage2();
+			this.LogFolderBrowse.Image = (Image)GetBrowseImage2();
 			try
 			{
 				LogFolderBrowse.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -158,12 +158,12 @@ namespace GalmeTec {
 		}
 			void LogFolderBrowse_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.LogFolderBrowse.Image = this.GetBrowseImage();
+			this.LogFolderBrowse.Image = (Image)GetBrowseImage();
 		}
 
 			void ServiceStart_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.ServiceStart.Image = this.GetStartImage2();
+			this.ServiceStart.Image = (Image)GetStartImage2();
 			try
 			{
 				ServiceStart.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -175,12 +175,12 @@ namespace GalmeTec {
 		}
 			void ServiceStart_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.ServiceStart.Image = this.GetStartImage();
+			this.ServiceStart.Image = (Image)GetStartImage();
 		}
 
 			void ServiceStop_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.ServiceStop.Image = this.GetStopImage2();
+			this.ServiceStop.Image = (Image)GetStopImage2();
 			try
 			{
 				ServiceStop.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -192,12 +192,12 @@ namespace GalmeTec {
 		}
 			void ServiceStop_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.ServiceStop.Image = this.GetStopImage();
+			this.ServiceStop.Image = (Image)GetStopImage();
 		}
 
 			void ServiceTrigger_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.ServiceTrigger.Image = this.GetTriggerImage2();
+			this.ServiceTrigger.Image = (Image)GetTriggerImage2();
 			try
 			{
 				ServiceTrigger.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -209,12 +209,12 @@ namespace GalmeTec {
 		}
 			void ServiceTrigger_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.ServiceTrigger.Image = this.GetTriggerImage();
+			this.ServiceTrigger.Image = (Image)GetTriggerImage();
 		}
 
 			void SyncingAttributes_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.SyncingAttributes.Image = this.GetEditImage2();
+			this.SyncingAttributes.Image = (Image)GetEditImage2();
 			try
 			{
 				SyncingAttributes.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -226,12 +226,12 @@ namespace GalmeTec {
 		}
 			void SyncingAttributes_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.SyncingAttributes.Image = this.GetEditImage();
+			this.SyncingAttributes.Image = (Image)GetEditImage();
 		}
 
 			void btnDownloadSPLAReport_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.btnDownloadSPLAReport.Image = this.GetDownloadImage2();
+			this.btnDownloadSPLAReport.Image = (Image)GetDownloadImage2();
 			try
 			{
 				btnDownloadSPLAReport.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -243,12 +243,12 @@ namespace GalmeTec {
 		}
 			void btnDownloadSPLAReport_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.btnDownloadSPLAReport.Image = this.GetDownloadImage();
+			this.btnDownloadSPLAReport.Image = (Image)GetDownloadImage();
 		}
 
 			void btnSumbitSPLAReport_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.btnSumbitSPLAReport.Image = this.GetSubmit2Image();
+			this.btnSumbitSPLAReport.Image = (Image)GetSubmit2Image();
 			try
 			{
 				btnSumbitSPLAReport.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -260,12 +260,12 @@ namespace GalmeTec {
 		}
 			void btnSumbitSPLAReport_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.btnSumbitSPLAReport.Image = this.GetSubmitImage();
+			this.btnSumbitSPLAReport.Image = (Image)GetSubmitImage();
 		}
 
 			void btnDiagnose_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			this.btnDiagnose.Image = this.GetDiagnose2Image();
+			this.btnDiagnose.Image = (Image)GetDiagnose2Image();
 			try
 			{
 				btnDiagnose.Cursor = new System.Windows.Forms.Cursor(LoadCursor(IntPtr.Zero, 32649));
@@ -278,18 +278,18 @@ namespace GalmeTec {
 		}
 			void btnDiagnose_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			this.btnDiagnose.Image = this.GetDiagnoseImage();
+			this.btnDiagnose.Image = (Image)GetDiagnoseImage();
 		}
 
 			void btnActivate_MouseHover(System.Object sender, System.EventArgs e)
 		{
 			if (this.btnActivate.Text != "Setting License Key...")
 			{
-				this.btnActivate.Image = this.GetRefresh2Image();
+				this.btnActivate.Image = (Image)GetRefresh2Image();
 			}
 			else
 			{
-				this.btnActivate.Image = this.GetActivate2Image();
+				this.btnActivate.Image = (Image)GetActivate2Image();
 			}
 			try
 			{
@@ -305,11 +305,11 @@ namespace GalmeTec {
 		{
 			if (this.btnActivate.Text == "Setting License Key...")
 			{
-				this.btnActivate.Image = this.GetActivateImage();
+				this.btnActivate.Image = (Image)GetActivateImage();
 			}
 			else
 			{
-				this.btnActivate.Image = this.GetRefreshImage();
+				this.btnActivate.Image = (Image)GetRefreshImage();
 			}
 		}
 			void AuditLogs_DrawColumnHeader(object sender, DrawListViewColumnHeaderEventArgs e)

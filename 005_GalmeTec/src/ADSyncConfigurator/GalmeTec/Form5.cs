@@ -67,7 +67,7 @@ namespace GalmeTec
                                 try
                                 {
                                     liOriginalCloudUPNs.Remove(x.Cells[2].Value.ToString());
-                                    string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
+                                    string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
                                     switch (lSSL)
                                     {
                                         case 1:
@@ -119,14 +119,14 @@ namespace GalmeTec
                                         }
 
                                         SQLite largeDB = new SQLite(installPath, instanceName, false);
-                                        largeDB.AddData(Convert.ToString(user.Properties[(string)DecryptString(23080)].Value), CloudGUID, false);
+                                        largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23080)].Value), CloudGUID, false);
                                         largeDB.Close();
                                         user.CommitChanges();
                                         user.Close();
                                         user.Dispose();
 
                                         SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                        pushDB.AddLog(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                        pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                         pushDB.Close();
                                     }
 
@@ -151,7 +151,7 @@ namespace GalmeTec
                             try
                             {
                                 liOriginalCloudSAMs.Remove(x.Cells[2].Value.ToString());
-                                string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
+                                string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
                                 switch (lSSL)
                                 {
                                     case 1:
@@ -192,14 +192,14 @@ namespace GalmeTec
                                     }
 
                                     SQLite largeDB = new SQLite(installPath, instanceName, false);
-                                    largeDB.AddData(Convert.ToString(user.Properties[(string)DecryptString(23118)].Value), CloudGUID, false);
+                                    largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23118)].Value), CloudGUID, false);
                                     largeDB.Close();
                                     user.CommitChanges();
                                     user.Close();
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.AddLog(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -223,7 +223,7 @@ namespace GalmeTec
                             try
                             {
                                 liOriginalCloudContactName.Remove(x.Cells[2].Value.ToString());
-                                string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
+                                string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
                                 switch (lSSL)
                                 {
                                     case 1:
@@ -264,14 +264,14 @@ namespace GalmeTec
                                     }
 
                                     SQLite largeDB = new SQLite(installPath, instanceName, false);
-                                    largeDB.AddData(Convert.ToString(user.Properties[(string)DecryptString(23150)].Value), CloudGUID, false);
+                                    largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23150)].Value), CloudGUID, false);
                                     largeDB.Close();
                                     user.CommitChanges();
                                     user.Close();
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.AddLog(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -325,7 +325,7 @@ namespace GalmeTec
                             try
                             {
                                 liOriginalCloudUPNs.Remove(x.Cells[2].Value.ToString());
-                                string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
+                                string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
                                 switch (lSSL)
                                 {
                                     case 1:
@@ -382,7 +382,7 @@ namespace GalmeTec
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.AddLog(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -407,7 +407,7 @@ namespace GalmeTec
                         try
                         {
                             liOriginalCloudSAMs.Remove(x.Cells[2].Value.ToString());
-                            string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
+                            string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
                             switch (lSSL)
                             {
                                 case 1:
@@ -453,7 +453,7 @@ namespace GalmeTec
                                 user.Dispose();
 
                                 SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                pushDB.AddLog(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                 pushDB.Close();
                             }
 
@@ -477,7 +477,7 @@ namespace GalmeTec
                         try
                         {
                             liOriginalCloudContactName.Remove(x.Cells[2].Value.ToString());
-                            string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
+                            string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
                             switch (lSSL)
                             {
                                 case 1:
@@ -523,7 +523,7 @@ namespace GalmeTec
                                 user.Dispose();
 
                                 SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                pushDB.AddLog(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                 pushDB.Close();
                             }
 

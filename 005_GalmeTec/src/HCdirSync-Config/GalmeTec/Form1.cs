@@ -26,7 +26,7 @@ namespace GalmeTec
             iterationDateTo = logEndDate.Value.ToString("s");
 
             logList.Items.Clear();
-            iterations = db.GetIterationsLog2(iterationDateFrom, iterationDateTo, currentInstance);
+            iterations = db.GetIterationsLog(iterationDateFrom, iterationDateTo, currentInstance);
 
             int i = 0;
 
@@ -127,8 +127,8 @@ namespace GalmeTec
                 try
                 {
                     RegistryKey localmachine = Registry.LocalMachine;
-                    RegistryKey setupkey = localmachine.OpenSubKey(@"SOFTWARE\ObbeLix", true);
-                    setupkey.SetValue("CloseLogWindow", memoryLog.SelectedIndex);
+                    RegistryKey setupkey = localmachine.OpenSubKey((string)ResolveObject(644), true);
+                    setupkey.SetValue((string)ResolveObject(878), memoryLog.SelectedIndex);
                     iMemoryLog = memoryLog.SelectedIndex;
                     setupkey.Close();
                     localmachine.Close();

@@ -32,48 +32,48 @@ namespace GalmeTec
 
                 //set up the SQL changes Object
 
-                var oSql = new ObviNex.SQLite(oRegVal.ServiceName, oRegVal.RegDisModuleName, oRegVal.RegDisplayName, currentInstance, true); // create db if not present
+                var oSql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true); // create db if not present
 
-                //record CloudType
+                //record ConnectorType
 
-                oRegVal.CloudType = (int)ConnectorType.SelectedIndex;
+                oRegVal.ConnectorType = (int)ConnectorType.SelectedIndex;
 
                 //Only process below registries if they have changed
 
                 //Cloud Domain
 
-                if ((oRegVal.CloudDomain != CloudDomain.Text.Trim()))
+                if ((oRegVal.CloudADDomain != CloudDomain.Text.Trim()))
                 {
-                    oRegVal.CloudDomain = CloudDomain.Text.Trim();
+                    oRegVal.CloudADDomain = CloudDomain.Text.Trim();
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "CloudDomain changed to " + CloudDomain.Text.Trim(), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "CloudDomain changed to " + CloudDomain.Text.Trim(), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 //Cloud Admin
 
-                if ((oRegVal.CloudAdmin != CloudAdmin.Text.Trim()))
+                if ((oRegVal.CloudADAdmin != CloudAdmin.Text.Trim()))
                 {
-                    oRegVal.CloudAdmin = CloudAdmin.Text.Trim();
+                    oRegVal.CloudADAdmin = CloudAdmin.Text.Trim();
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "CloudAdmin changed to " + CloudAdmin.Text.Trim(), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "CloudAdmin changed to " + CloudAdmin.Text.Trim(), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 //Cloud Password
 
-                if ((oRegVal.CloudPassword != CloudPassword.Text.Trim()))
+                if ((oRegVal.CloudADAdminPwd != CloudPassword.Text.Trim()))
                 {
-                    oRegVal.CloudPassword = CloudPassword.Text.Trim();
+                    oRegVal.CloudADAdminPwd = CloudPassword.Text.Trim();
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Cloud Password Changed", (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Cloud Password Changed", (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 //Primary Server SSL or TLS
 
-                if ((oRegVal.CloudSSLorTLS != CloudSSLorTLS.SelectedIndex))
+                if ((oRegVal.CloudSSL != CloudSSLorTLS.SelectedIndex))
                 {
-                    oRegVal.CloudSSLorTLS = CloudSSLorTLS.SelectedIndex;
+                    oRegVal.CloudSSL = CloudSSLorTLS.SelectedIndex;
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Cloud SSl or TLS Changed to " + CloudSSLorTLS.SelectedIndex.ToString(), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Cloud SSl or TLS Changed to " + CloudSSLorTLS.SelectedIndex.ToString(), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 // Attribute & Password Sync
@@ -82,14 +82,14 @@ namespace GalmeTec
                 {
                     oRegVal.AttSyncEnabled = AttSyncEnabled.Checked;
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Attribute Synchronisation Changed to " + (AttSyncEnabled.Checked ? "Enabled" : "Disabled"), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Attribute Synchronisation Changed to " + (AttSyncEnabled.Checked ? "Enabled" : "Disabled"), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 if ((oRegVal.PasswordSyncEnabled != PasswordSyncEnabled.Checked))
                 {
                     oRegVal.PasswordSyncEnabled = PasswordSyncEnabled.Checked;
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Password Synchronisation Changed to " + (PasswordSyncEnabled.Checked ? "Enabled" : "Disabled"), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Password Synchronisation Changed to " + (PasswordSyncEnabled.Checked ? "Enabled" : "Disabled"), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 //Object Synchronisation
@@ -98,14 +98,14 @@ namespace GalmeTec
                 {
                     oRegVal.ObjSyncCreateEnabled = ObjSyncCreateEnabled.Checked;
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Object Creation Synchronisation Changed to " + (ObjSyncCreateEnabled.Checked ? "Enabled" : "Disabled"), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Object Creation Synchronisation Changed to " + (ObjSyncCreateEnabled.Checked ? "Enabled" : "Disabled"), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 if ((oRegVal.ObjSyncDeleteEnabled != ObjSyncDeleteEnabled.Checked))
                 {
                     oRegVal.ObjSyncDeleteEnabled = ObjSyncDeleteEnabled.Checked;
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Object Deletion Synchronisation Changed to " + (ObjSyncDeleteEnabled.Checked ? "Enabled" : "Disabled"), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Object Deletion Synchronisation Changed to " + (ObjSyncDeleteEnabled.Checked ? "Enabled" : "Disabled"), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 //Object Sync Regex
@@ -114,7 +114,7 @@ namespace GalmeTec
                 {
                     oRegVal.ObjSyncCreateRegex = ObjSyncCreateRegex.Text.Trim();
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Object Creation Regex Changed", (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Object Creation Regex Changed", (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
                 // Global Sync
@@ -123,68 +123,40 @@ namespace GalmeTec
                 {
                     oRegVal.GlobalSyncAtt = GlobalSyncAtt.Checked;
                     //write sql change
-                    oSql.logChange(sessionId, sessionName, "Global Synchronisation Changed to " + (GlobalSyncAtt.Checked ? "Enabled" : "Disabled"), (((oRegVal.CloudType == (int)enumCloudType.OriginalO365) | (oRegVal.CloudType == (int)enumCloudType.DefaultO365)) ? true : false));
+                    oSql.LogAction(sessionId, sessionName, "Global Synchronisation Changed to " + (GlobalSyncAtt.Checked ? "Enabled" : "Disabled"), (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
 
+                oSql.Close();
                 oSql = null;
 
                 //Save Domains and Attributes
 
-                //remove 1st instance registry if we are saving new domain and attribute set
+                //the instance key of the one configuration; one subkey per local root with its cloud target
+                string szInstanceKey = string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance);
                 Microsoft.Win32.RegistryKey regSoftwareMicrosoft = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.OpenSubKey((oRegVal.serviceName + oRegVal.RegMgtAgent + currentInstance), true);  // save 1st insance with no numeral to substitute for first run
+                Microsoft.Win32.RegistryKey regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.OpenSubKey(szInstanceKey, true);
                 if ((regOriginalKey == null)) {
-                    regOriginalKey = (Microsoft.Win32.RegistryKey)Microsoft.Win32.Registry.LocalMachine.CreateSubKey(oRegVal.RegMgtAgent);
+                    regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.CreateSubKey(szInstanceKey);
                 }
 
                 if ((ListCloudAD.Items.Count > 0)) {
-                    var regSoftwareMicrosoft1 = Microsoft.Win32.Registry.LocalMachine;
-                    Microsoft.Win32.RegistryKey regParentKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft1.OpenSubKey((oRegVal.serviceName + oRegVal.RegMgtAgent + currentInstance), true);
-                    //get existing subkey attributes
-                    var orgDomain = new Dictionary<string, string>();
-                    var orgLearnDomain = new Dictionary<string, string>();
-                    var destCA = new Dictionary<string, string>();
-                    var TargetOU = new Dictionary<string, string>();
+                    //get existing subkey values
+                    var cloudOUUsers = new Dictionary<string, string>();
+                    var cloudOUGroups = new Dictionary<string, string>();
+                    var cloudOUContacts = new Dictionary<string, string>();
+                    var defaultSuffix = new Dictionary<string, string>();
                     //Add existing values to dictionaries before deleting
-                    if ((regParentKey.SubKeyCount > 0)) {
-                        string[] adnames = regParentKey.GetSubKeyNames();
+                    if ((regOriginalKey.SubKeyCount > 0)) {
+                        string[] adnames = regOriginalKey.GetSubKeyNames();
                         int i = 0;
                         for (i = 0; (i <= (adnames.Length - 1)); i++) {
-                            string dom;
-                            string learn;
-                            string targOU;
-                            string ad;
-                            Microsoft.Win32.RegistryKey adKey = (Microsoft.Win32.RegistryKey)regParentKey.OpenSubKey(adnames[i]);
-                            try {
-                                dom = Convert.ToString(adKey.GetValue("OriginalDomain"));
-                            }
-                            catch {
-                                dom = "";
-                            }
-                            try {
-                                learn = Convert.ToString(adKey.GetValue("LearningDomain"));
-                            }
-                            catch {
-                                learn = "";
-                            }
-                            try {
-                                targOU = Convert.ToString(adKey.GetValue("TargetOU"));
-                            }
-                            catch {
-                                targOU = "";
-                            }
-                            try {
-                                ad = Convert.ToString(adKey.GetValue("ConfigurationScript"));
-                            }
-                            catch {
-                                ad = "";
-                            }
+                            Microsoft.Win32.RegistryKey adKey = (Microsoft.Win32.RegistryKey)regOriginalKey.OpenSubKey(adnames[i]);
+                            cloudOUUsers.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUu)));
+                            cloudOUGroups.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUg)));
+                            cloudOUContacts.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUc)));
+                            defaultSuffix.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.defaultsuffix)));
                             adKey.Close();
-                            orgDomain.Add(adnames[i], dom);
-                            orgLearnDomain.Add(adnames[i], learn);
-                            TargetOU.Add(adnames[i], targOU);
-                            destCA.Add(adnames[i], ad);
-                            regParentKey.DeleteSubKey(adnames[i]);
+                            regOriginalKey.DeleteSubKey(adnames[i]);
                         }
                     }
 
@@ -193,69 +165,45 @@ namespace GalmeTec
                     for (i2 = 0; (i2 <= (ListCloudAD.Items.Count - 1)); i2++) {
                         string serverName = ListCloudAD.Items[i2].SubItems[0].Text.ToString();
                         string mgtDomain = ListCloudAD.Items[i2].SubItems[1].Text.ToString();
-                        regParentKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft1.CreateSubKey(((oRegVal.serviceName + oRegVal.RegMgtAgent + currentInstance) + (@"\" + serverName)));
-                        regParentKey.SetValue("AdDomainName", mgtDomain);
-                        regParentKey.SetValue("OriginalDomain", (orgDomain.ContainsKey(serverName) ? orgDomain[serverName] : ""));
-                        regParentKey.SetValue("LearningDomain", (orgLearnDomain.ContainsKey(serverName) ? orgLearnDomain[serverName] : ""));
-                        regParentKey.SetValue("TargetOU", (TargetOU.ContainsKey(serverName) ? TargetOU[serverName] : ""));
-                        regParentKey.SetValue("ConfigurationScript", (destCA.ContainsKey(serverName) ? destCA[serverName] : ""));
+                        Microsoft.Win32.RegistryKey regParentKey = (Microsoft.Win32.RegistryKey)regOriginalKey.CreateSubKey(serverName);
+                        regParentKey.SetValue(Constants.cadOU, mgtDomain);
+                        regParentKey.SetValue(Constants.cadOUu, (cloudOUUsers.ContainsKey(serverName) ? cloudOUUsers[serverName] : ""));
+                        regParentKey.SetValue(Constants.cadOUg, (cloudOUGroups.ContainsKey(serverName) ? cloudOUGroups[serverName] : ""));
+                        regParentKey.SetValue(Constants.cadOUc, (cloudOUContacts.ContainsKey(serverName) ? cloudOUContacts[serverName] : ""));
+                        regParentKey.SetValue(Constants.defaultsuffix, (defaultSuffix.ContainsKey(serverName) ? defaultSuffix[serverName] : ""));
+                        regParentKey.Close();
                     }
-                    //clear dictionaries
-                    orgDomain = null;
-                    orgLearnDomain = null;
-                    destCA = null;
-                    TargetOU = null;
-                    regParentKey.Close();
-                    regSoftwareMicrosoft1.Close();
                 }
                 else if ((localListItems.Count == 0)) {
-                    var regSoftwareMicrosoft2 = Microsoft.Win32.Registry.LocalMachine;
-                    Microsoft.Win32.RegistryKey regParentKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft2.OpenSubKey((oRegVal.serviceName + oRegVal.RegMgtAgent + currentInstance), true);
-                    if ((regParentKey.SubKeyCount > 0)) {
-                        string[] adnames = regParentKey.GetSubKeyNames();
+                    if ((regOriginalKey.SubKeyCount > 0)) {
+                        string[] adnames = regOriginalKey.GetSubKeyNames();
 
                         int i = 0;
                         for (i = 0; (i <= (adnames.Length - 1)); i++) {
-                            regParentKey.DeleteSubKey(adnames[i]);
+                            regOriginalKey.DeleteSubKeyTree(adnames[i]);
                         }
                     }
-                    regParentKey.Close();
-                    regSoftwareMicrosoft2.Close();
                 }
-
-
 
                 //set post cleared registry values
 
+                regOriginalKey.SetValue((string)ResolveObject(1330), oRegVal.ConnectorType);
+                regOriginalKey.SetValue((string)ResolveObject(1360), oRegVal.CloudADDomain.ToString());
+                regOriginalKey.SetValue((string)ResolveObject(1386), oRegVal.CloudADAdmin.ToString());
+                regOriginalKey.SetValue((string)ResolveObject(1410), (string)EncryptValue(oRegVal.CloudADAdminPwd.ToString()));
+                regOriginalKey.SetValue((string)ResolveObject(1440), oRegVal.CloudSSL);
+                regOriginalKey.SetValue((string)ResolveObject(1460), Convert.ToInt32(oRegVal.AttSyncEnabled));
+                regOriginalKey.SetValue((string)ResolveObject(1492), Convert.ToInt32(oRegVal.PasswordSyncEnabled));
+                regOriginalKey.SetValue((string)ResolveObject(1534), Convert.ToInt32(oRegVal.ObjSyncCreateEnabled));
+                regOriginalKey.SetValue((string)ResolveObject(1578), Convert.ToInt32(oRegVal.ObjSyncDeleteEnabled));
+                regOriginalKey.SetValue((string)ResolveObject(1622), oRegVal.ObjSyncCreateRegex.ToString());
+                regOriginalKey.SetValue((string)ResolveObject(1662), Convert.ToInt32(oRegVal.GlobalSyncAtt));
 
-                regOriginalKey.SetValue("CloudType", oRegVal.CloudType);
-                regOriginalKey.SetValue("CloudDomain", oRegVal.CloudDomain.ToString());
-                regOriginalKey.SetValue("CloudAdmin", oRegVal.CloudAdmin.ToString());
-                regOriginalKey.SetValue("CloudPassword", oRegVal.CloudPassword.ToString().Protect());
-                regOriginalKey.SetValue("CloudSSLorTLS", oRegVal.CloudSSLorTLS);
-                regOriginalKey.SetValue("AttSyncEnabled", Convert.ToInt32(oRegVal.AttSyncEnabled));
-                regOriginalKey.SetValue("PasswordSyncEnabled", Convert.ToInt32(oRegVal.PasswordSyncEnabled));
-                regOriginalKey.SetValue("ObjSyncCreateEnabled", Convert.ToInt32(oRegVal.ObjSyncCreateEnabled));
-                regOriginalKey.SetValue("ObjSyncDeleteEnabled", Convert.ToInt32(oRegVal.ObjSyncDeleteEnabled));
-                regOriginalKey.SetValue("ObjSyncCreateRegex", oRegVal.ObjSyncCreateRegex.ToString());
-                regOriginalKey.SetValue("GlobalSyncAtt", Convert.ToInt32(oRegVal.GlobalSyncAtt));
-
+                // forget the last attribute sync date so the next sync applies the new attribute settings to every object
+                regOriginalKey.DeleteValue("AttSyncDate", false);
 
                 regOriginalKey.Close();
                 regSoftwareMicrosoft.Close();
-
-                if (oRegVal.GlobalSyncAtt)
-                {
-                    // delete global sync date files to force a global sync with new attribute settings
-                    gen_DeleteFile((oRegVal.serviceName + oRegVal.CloudType + currentInstance));
-                    gen_DeleteFile((oRegVal.serviceName + oRegVal.CloudType + "Att" + currentInstance));
-
-                }
-                else
-                {
-                    gen_DeleteFile((oRegVal.serviceName + oRegVal.CloudType + currentInstance));
-                    gen_WriteRegistry(oRegVal.serviceName + oRegVal.CloudType + "Att" + currentInstance, true);
-                }
 
                 retVal = true;
                 DisplaySuccess("All connection details were saved succesfully in Registry.");

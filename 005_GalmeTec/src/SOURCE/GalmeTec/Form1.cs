@@ -180,7 +180,7 @@ namespace GalmeTec
             EndDate = new StringBuilder(256);
             textBox3.ReadOnly = false;
             btnActivate.Text = "Extend Trial Period";
-            btnActivate.Image = GetActivateImage();
+            btnActivate.Image = (Image)GetActivateImage();
 
             ADSyncLimitations = GetADSyncLimits(
                 ref isactivated,
@@ -222,7 +222,7 @@ namespace GalmeTec
             }
 
             btnActivate.Text = "Upgrade REgistration";
-            btnActivate.Image = GetRefreshImage();
+            btnActivate.Image = (Image)GetRefreshImage();
             lblLicStatus.Text = IsTrial ? "Trial" : "Activated";
 
             if (!Islimited)

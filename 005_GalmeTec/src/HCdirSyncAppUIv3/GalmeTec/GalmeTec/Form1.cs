@@ -61,6 +61,7 @@ namespace GalmeTec
 
         private static System.Threading.Mutex localMutex;
         private static bool configurationsLoaded;
+        private bool bLoadingInstances;
 
         private int sessionId;
         private string sessionName = "";
@@ -260,20 +261,6 @@ namespace GalmeTec
         private System.Windows.Forms.ToolTip toolTip6;
         private System.Windows.Forms.LinkLabel linkLabel1;
 
-        private struct SHFILEOPSTRUCT
-        {
-            public IntPtr hwnd;
-            [MarshalAs(UnmanagedType.U4)]
-            public int wFunc;
-            public string pFrom;
-            public string pTo;
-            public short fFlags;
-            [MarshalAs(UnmanagedType.Bool)]
-            public bool fAnyOperationsAborted;
-            public IntPtr hNameMappings;
-            public string lpszProgressTitle;
-        }
-
         private static string EncStr(string decString)
         {
             return Marshal.PtrToStringAnsi(Encrypt(decString));
@@ -310,7 +297,16 @@ namespace GalmeTec
 
             MaximizeBox = false;
             InitializeComponent();
+
+            // Start on the default instance and load its configuration, as selectInstances_SelectedIndexChanged
+            // does for a chosen instance; without one oRegVal stays null and LoadForm shows its placeholders.
+            currentInstance = Constants.DefaultInstanceName;
+            configurationsLoaded = LoadConfigurations();
+
+            bLoadingInstances = true;
             LoadInstances();
+            bLoadingInstances = false;
+
             AlterDatabase();
 
             if (!configurationsLoaded)
@@ -323,30 +319,36 @@ namespace GalmeTec
                 sqlLite = new ObviNex.SQLite((string)GetInstallationPath(oRegVal), currentInstance, true);
 
                 sessionName = WindowsIdentity.GetCurrent().Name;
-                sessionId = sqlLite.Log2DBR(sessionName);
+                sessionId = StartSession(sqlLite, sessionName);
 
                 CloseDatabase(sqlLite);
 
                 LoadForm();
+                LoadCloudList();
+                DisplayCloudList();
             }
 
             logStartDate.Value = DateTime.Now.AddHours(-8);
         }
 
         /**************************************************************
-         * 
+         * Opening the audit database brings its schema up to date
+         * (SQLite creates the tables it lacks).
          * **************************************************************/
         private void AlterDatabase()
         {
             ObviNex.SQLite sqlLite;
+
+            if (!configurationsLoaded)
+            {
+                return;
+            }
 
             sqlLite = new ObviNex.SQLite((string)GetInstallationPath(oRegVal),
             (string)GetPushUrl(oRegVal),
             (string)GetSecurityKey(oRegVal),
             currentInstance,
             true);
-
-            sqlLite.UpdateDB("old_value", "new_value", "directory_path", "");
 
             CloseDatabase(sqlLite);
         }

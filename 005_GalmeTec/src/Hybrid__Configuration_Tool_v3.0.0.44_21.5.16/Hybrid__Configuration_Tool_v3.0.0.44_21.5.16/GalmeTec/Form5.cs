@@ -31,7 +31,7 @@ namespace GalmeTec
 		private System.Collections.ArrayList liOriginalCloudSAMs;
 		private List<string> liCloudContactName;
 		private System.Collections.ArrayList liOriginalCloudContactName;
-		private Dictionary<string,string> dicLocalDNs;
+		private Dictionary<string,string> dicLocalDNs = new Dictionary<string,string>();
 		ADOperations attObj;
 		private string szLocalDomain;
         private string szLocalADRoot;
@@ -110,7 +110,7 @@ namespace GalmeTec
                 szGroupLinkingAttribute = tempLocal[6].ToString();
                 szContactLinkingAttribute = tempLocal[7].ToString();
                 szCloudDomain = tempCloud[1].ToString();
-                szCloudADRoot = tempCloud[0].ToString();
+                szCloudADRoot = tempCloud[0].ToString().Split('!')[0];
                 szCloudAdmin = tempCloud[2].ToString();
                 szCloudAdminPwd = tempCloud[3].ToString();
                 cSSL = Convert.ToInt32(tempCloud[4].ToString());
@@ -185,14 +185,13 @@ namespace GalmeTec
             if (ListUsers.Columns[e.ColumnIndex].Name != chkUsers.Name) { return; }
             if (!(ListUsers.CurrentCell is DataGridViewCheckBoxCell)) { return; }
             flag = (bool)ListUsers[e.ColumnIndex, e.RowIndex].Value;
-            cloudAccountName.Visible = !(flag);
             if (flag)
             {
-                attObj.MarkObjectForSync(dicLocalDNs[ListUsers.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
+                attObj.EnableObjectSync(dicLocalDNs[ListUsers.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
             }
             else
             {
-                attObj.UnmarkObjectForSync(dicLocalDNs[ListUsers.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
+                attObj.DisableObjectSync(dicLocalDNs[ListUsers.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
             }
             ListUsers.EndEdit();
         }

@@ -34,12 +34,12 @@ namespace GalmeTec
 					// Read current candidate settings
 					string currentParameters = ListCloudAD.Items[selectedItem].SubItems[selectedColumn].Text;
 					RegistryKey key = Registry.LocalMachine;
-					RegistryKey targetKey = key.OpenSubKey(RegistryValues.CfgBaseKey + RegistryValues.MainKey.Replace("<instance>", currentInstance) +
-						RegistryValues.TargetsKey + ListCloudAD.Items[selectedItem].SubItems[0].Text);
+					RegistryKey targetKey = key.OpenSubKey(string.Format("{0}\\{1}\\{2}", Constants.REG_KEY_BASE, currentInstance,
+						ListCloudAD.Items[selectedItem].SubItems[0].Text));
 					string currentSuffix = string.Empty;
 					try
 					{
-						currentSuffix = targetKey.GetValue(RegistryValues.defaultSuffix).ToString();
+						currentSuffix = targetKey.GetValue(Constants.defaultsuffix).ToString();
 						targetKey.Close();
 						key.Close();
 					}
@@ -66,20 +66,20 @@ namespace GalmeTec
 					cloudListItems.Add(selectedEntry.Text, CloudAddBase.rootPath);
 
 					// Save changes to registry
-					string keyPath = RegistryValues.CfgBaseKey + RegistryValues.MainKey.Replace("<instance>", currentInstance) +
-						RegistryValues.TargetsKey + ListCloudAD.Items[selectedItem].SubItems[0].Text;
+					string keyPath = string.Format("{0}\\{1}\\{2}", Constants.REG_KEY_BASE, currentInstance,
+						ListCloudAD.Items[selectedItem].SubItems[0].Text);
 					RegistryKey regkey = Registry.LocalMachine;
 					RegistryKey writeKey = regkey.CreateSubKey(keyPath);
-					writeKey.SetValue(RegistryValues.defaultSuffix, CloudAddBase.defaultSuffix.ToString());
+					writeKey.SetValue(Constants.defaultsuffix, CloudAddBase.defaultSuffix.ToString());
 					writeKey.Close();
 					regkey.Close();
 					regkey = null;
 
-					dataStorage = new SQLite(oRegVal.installationPath, oRegVal.pushUrl, oRegVal.securityKey, currentInstance, true);
-					dataStorage.AddSessionSettings(	sessionId,
+					dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+					dataStorage.LogAction(	sessionId,
 						sessionName,
-						string.Format(RegistryValues.dfTargetChange, CloudAddBase.rootPath),
-						oRegVal.pushType == RegistryValues.pushTypeFirst || oRegVal.pushType == RegistryValues.pushTypeSecond);
+						string.Format(Constants.dfTargetChange, CloudAddBase.rootPath),
+						oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 					dataStorage.Close();
 					dataStorage = null;
 
@@ -91,35 +91,35 @@ namespace GalmeTec
 				case 3: // Attribute settings
 					string[] localParameters = new string[8];
 					localParameters[0] = ListCloudAD.Items[selectedItem].SubItems[0].Text;
-					localParameters[1] = oRegVal.localAdDomain;
-					localParameters[2] = oRegVal.localAdAdmin;
-					localParameters[3] = oRegVal.localAdAdminPassword;
-					localParameters[4] = oRegVal.localSsl.ToString();
-					localParameters[5] = oRegVal.userLinkingAttribute;
-					localParameters[6] = oRegVal.groupLinkingAttribute;
-					localParameters[7] = oRegVal.contactLinkingAttribute;
+					localParameters[1] = oRegVal.LocalADDomain;
+					localParameters[2] = oRegVal.LocalADAdmin;
+					localParameters[3] = oRegVal.LocalADAdminPwd;
+					localParameters[4] = oRegVal.LocalSSL.ToString();
+					localParameters[5] = oRegVal.UserLinkingAttribute;
+					localParameters[6] = oRegVal.GroupLinkingAttribute;
+					localParameters[7] = oRegVal.ContactLinkingAttribute;
 
 					string[] cloudParameters = new string[5];
 					cloudParameters[0] = ListCloudAD.Items[selectedItem].SubItems[1].Text;
-					cloudParameters[1] = oRegVal.cloudAdDomain;
-					cloudParameters[2] = oRegVal.cloudAdAdmin;
-					cloudParameters[3] = oRegVal.cloudAdAdminPassword;
-					cloudParameters[4] = oRegVal.cloudSsl.ToString();
+					cloudParameters[1] = oRegVal.CloudADDomain;
+					cloudParameters[2] = oRegVal.CloudADAdmin;
+					cloudParameters[3] = oRegVal.CloudADAdminPwd;
+					cloudParameters[4] = oRegVal.CloudSSL.ToString();
 
 					UserExceptions = new Form5(	localParameters,
 						cloudParameters,
-						oRegVal.universalGroupDn,
+						oRegVal.UniversalGroupDN,
 						false,
 						"",
 						"",
-						oRegVal.installationPath,
+						oRegVal.InstallationPath,
 						sessionId,
 						sessionName,
-						oRegVal.pushType == RegistryValues.pushTypeFirst || oRegVal.pushType == RegistryValues.pushTypeSecond,
-						oRegVal.pushUrl,
-						oRegVal.securityKey,
+						oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316),
+						oRegVal.PushURL,
+						oRegVal.SecurityKey,
 						currentInstance,
-						oRegVal.connectorType
+						oRegVal.ConnectorType
 					);
 					UserExceptions.MaximizeBox = false;
 					UserExceptions.StartPosition = FormStartPosition.CenterParent;
@@ -157,17 +157,17 @@ namespace GalmeTec
 				{
 					if (int.Parse(selectedEntry.Text) == i + 1)
 					{
-						dataStorage = new SQLite(oRegVal.installationPath, oRegVal.pushUrl, oRegVal.securityKey, currentInstance, true);
-						dataStorage.AddSessionSettings(sessionId, sessionName,
-							string.Format(RegistryValues.dfContextDelete, localListItems[(i + 1).ToString()]),
-							oRegVal.pushType == RegistryValues.pushTypeFirst || oRegVal.pushType == RegistryValues.pushTypeSecond);
+						dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+						dataStorage.LogAction(sessionId, sessionName,
+							string.Format(Constants.dfContextDelete, localListItems[(i + 1).ToString()]),
+							oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 						dataStorage.Close();
 						dataStorage = null;
 						continue;
 					}
 					newBaseDNs[j++] = localListItems[(i + 1).ToString()];
 				}
-				oRegVal.baseDNs = newBaseDNs;
+				oRegVal.LocalADRoot = newBaseDNs;
 
 				// Reload the source list
 				ListLocalAD.Items.Clear();
@@ -194,7 +194,7 @@ namespace GalmeTec
 			SaveRegistry0();
 
 			// Start browse form
-			SelectOU = new Form2(new string[] { oRegVal.localAdDomain, oRegVal.localAdAdmin, oRegVal.localAdAdminPassword }, oRegVal.localSsl);
+			SelectOU = new Form2(new string[] { oRegVal.LocalADDomain, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd }, oRegVal.LocalSSL);
 			SelectOU.MaximizeBox = false;
 			SelectOU.StartPosition = FormStartPosition.CenterParent;
 			if (SelectOU.err)
@@ -213,9 +213,9 @@ namespace GalmeTec
 			// Skip duplicates and empty selections
 			if (localListItems.ContainsValue(SelectOU.rootPath) || SelectOU.rootPath == "")
 			{
-				dataStorage = new SQLite(oRegVal.installationPath, oRegVal.pushUrl, oRegVal.securityKey, currentInstance, true);
-				dataStorage.AddSessionSettings(sessionId, sessionName, string.Format(RegistryValues.dfContextSkip, SelectOU.rootPath),
-					oRegVal.pushType == RegistryValues.pushTypeFirst || oRegVal.pushType == RegistryValues.pushTypeSecond);
+				dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+				dataStorage.LogAction(sessionId, sessionName, string.Format(Constants.dfContextSkip, SelectOU.rootPath),
+					oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 				dataStorage.Close();
 				dataStorage = null;
 				Cursor.Current = Cursors.Default;
@@ -224,9 +224,9 @@ namespace GalmeTec
 
 			// Create local AD source context (admin side)
 			localListItems.Add((localListItems.Count + 1).ToString(), SelectOU.rootPath);
-			dataStorage = new SQLite(oRegVal.installationPath, oRegVal.pushUrl, oRegVal.securityKey, currentInstance, true);
-			dataStorage.AddSessionSettings(sessionId, sessionName, string.Format(RegistryValues.dfContextAdd, SelectOU.rootPath),
-				oRegVal.pushType == RegistryValues.pushTypeFirst || oRegVal.pushType == RegistryValues.pushTypeSecond);
+			dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+			dataStorage.LogAction(sessionId, sessionName, string.Format(Constants.dfContextAdd, SelectOU.rootPath),
+				oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
 			dataStorage.Close();
 			dataStorage = null;
 

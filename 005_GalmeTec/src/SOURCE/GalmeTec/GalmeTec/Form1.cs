@@ -9,11 +9,6 @@ namespace GalmeTec
 {
     public partial class Form1 : Form
     {
-        #region Form1 Layout Controls
-        private ComboBox PushType;
-        private TextBox PushURL;
-        private TextBox SecurityKey;
-        #endregion
         #region Button Actions
         private void SaveSettings3_Click(object sender, EventArgs e)
         {
@@ -104,6 +99,12 @@ namespace GalmeTec
             RegistryNode regValues;
             ObviNex.SQLite syncStats;
 
+            // the constructor selects the instance it has already loaded; a cleared list has no selection
+            if (bLoadingInstances || selectInstances.SelectedItem == null)
+            {
+                return;
+            }
+
             // get selected item/instance to load
             szSelectedInstance = GetComboItemValue((ComboBoxItem)selectInstances.SelectedItem).ToString();
             if (szSelectedInstance != GlobalLabelsText.GetNewInstanceText())
@@ -115,7 +116,7 @@ namespace GalmeTec
                 LoadForm();
                 if (configurationsLoaded)
                 {
-                    syncStats = new ObviNex.SQLite(oRegVal.RegPath, currentInstance, true);
+                    syncStats = new ObviNex.SQLite(oRegVal.InstallationPath, currentInstance, true);
                     sessionName = WindowsIdentity.GetCurrent().Name;
                     if (sessionId > 0)
                         EndSession(syncStats, sessionId);
@@ -181,7 +182,7 @@ namespace GalmeTec
                     if (CreateNewInstance(regValues, szConfigPath))
                     {
                         // Create the database tables
-                        syncStats = new ObviNex.SQLite(oRegVal.RegPath, szConfigPath, false);
+                        syncStats = new ObviNex.SQLite(oRegVal.InstallationPath, szConfigPath, false);
                         CreateDatabaseInstance(syncStats);
                         CloseDatabase(syncStats);
                         currentInstance = szConfigPath;
@@ -201,7 +202,7 @@ namespace GalmeTec
         /// </summary>
         /// <param name="regValues">Registry values of the configuration</param>
         /// <param name="szCopyTo">Full path for the registry</param>
-        public bool CreateNewInstance(ObviNex.RegistryNode regValues, string szCopyTo)
+        public bool CreateNewInstance(GalmeTec.RegistryNode regValues, string szCopyTo)
         {
             string sREG_KEY_BASE = "";
             RegistryKey regHKLM;
@@ -255,8 +256,8 @@ namespace GalmeTec
             regKey.SetValue("ReservedValue2", 0);
             // Log type is WARN, ERROR or INFO
             regKey.SetValue("LogType", Constants.GetLogType(regValues.LogType));
-            // Folder where log files are generated like C:\temp
-            szLogFolder = regValues.LogFolder.Substring(0, regValues.LogFolder.LastIndexOf('\\')) + @"\" + szCopyTo;
+            // Folder where log files are generated: next to the template instance's folder
+            szLogFolder = Path.Combine(Path.GetDirectoryName(regValues.LogFolder), szCopyTo);
             regKey.SetValue("LogFolder", szLogFolder);
             Directory.CreateDirectory(szLogFolder);
             // synchronisation interval

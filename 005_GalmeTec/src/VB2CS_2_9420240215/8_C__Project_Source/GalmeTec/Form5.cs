@@ -17,7 +17,7 @@ namespace GalmeTec
             try
             {
                 // Get user/group/contact list from local AD
-                string objectType = szObjectType.Trim();
+                string objectType = szObjectType.Trim().ToLower();
                 string ldapFilter = "";
                 string groupDn = "";
                 if (uniqueGroupDn == "")
@@ -26,8 +26,8 @@ namespace GalmeTec
                     int commaIndex = szLocalADRoot.IndexOf(',');
                     int nameLength = commaIndex - equalsIndex;
                     string rootName = szLocalADRoot.Substring(equalsIndex + 1, nameLength - 1).ToString();
-                    rootName = (rootName + ",");
-                    groupDn = ("ou=grp,ou=data," + rootName + szLocalADRoot);
+                    rootName = (rootName + "_Sync,");
+                    groupDn = ("CN=" + rootName + szLocalADRoot);
                 }
                 else
                 {
@@ -35,21 +35,21 @@ namespace GalmeTec
                 }
                 if (objectType != null)
                 {
-                    if (objectType == "Users")
+                    if (objectType == "user")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=*))(userPrincipalName=*" + szObjectName + "*))");
                     }
                     else
                     {
-                        if (objectType == "Groups")
+                        if (objectType == "group")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=*))(sAMAccountName=*" + szObjectName + "*))");
                         }
                         else
                         {
-                            if (objectType == "Contacts")
+                            if (objectType == "contact")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=*))(mail=*" + szObjectName + "*))");
                             }
                         }
                     }
@@ -81,45 +81,45 @@ namespace GalmeTec
                 var searcher = new DirectorySearcher(entry);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = ldapFilter;
-                searcher.PropertiesToLoad.Add("logon");
+                searcher.PropertiesToLoad.Add("userPrincipalName");
+                searcher.PropertiesToLoad.Add("sAMAccountName");
                 searcher.PropertiesToLoad.Add("mail");
-                searcher.PropertiesToLoad.Add("objectGUID");
                 SearchResultCollection results = searcher.FindAll();
                 if (results != null)
                 {
                     foreach (SearchResult result in results)
                     {
                         objectValue = "";
-                        if (objectType == "Users")
+                        if (objectType == "user")
                         {
                             string userValue = "";
-                            if (result.Properties["logon"] != null && result.Properties["logon"].Count > 0)
+                            if (result.Properties["userPrincipalName"] != null && result.Properties["userPrincipalName"].Count > 0)
                             {
-                                userValue = result.Properties["logon"][0].ToString();
+                                userValue = result.Properties["userPrincipalName"][0].ToString();
                             }
                             objectValue = userValue;
                         }
-                        else if (objectType == "Groups")
+                        else if (objectType == "group")
                         {
                             string groupValue = "";
-                            if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
+                            if (result.Properties["sAMAccountName"] != null && result.Properties["sAMAccountName"].Count > 0)
                             {
-                                groupValue = result.Properties["mail"][0].ToString();
+                                groupValue = result.Properties["sAMAccountName"][0].ToString();
                             }
                             objectValue = groupValue;
                         }
-                        else if (objectType == "Contacts")
+                        else if (objectType == "contact")
                         {
                             string contactValue = "";
-                            if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
+                            if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
                             {
-                                contactValue = result.Properties["objectGUID"][0].ToString();
+                                contactValue = result.Properties["mail"][0].ToString();
                             }
                             objectValue = contactValue;
                         }
 
                         database = new ObviNex.SQLite(installPath, instanceName, false);
-                        syncedValue = database.LookupSyncedObject(objectValue, false);
+                        syncedValue = database.GetLinkedUserGUID(objectValue, false);
                         database.Close();
                         if (syncedValue != string.Empty)
                         {
@@ -145,7 +145,7 @@ namespace GalmeTec
             try
             {
                 // Get user/group/contact list from local AD
-                string objectType = szObjectType.Trim();
+                string objectType = szObjectType.Trim().ToLower();
                 string ldapFilter = "";
                 string groupDn = "";
                 if (uniqueGroupDn == "")
@@ -154,8 +154,8 @@ namespace GalmeTec
                     int commaIndex = szLocalADRoot.IndexOf(',');
                     int nameLength = commaIndex - equalsIndex;
                     string rootName = szLocalADRoot.Substring(equalsIndex + 1, nameLength - 1).ToString();
-                    rootName = (rootName + ",");
-                    groupDn = ("ou=grp,ou=data," + rootName + szLocalADRoot);
+                    rootName = (rootName + "_Sync,");
+                    groupDn = ("CN=" + rootName + szLocalADRoot);
                 }
                 else
                 {
@@ -163,21 +163,21 @@ namespace GalmeTec
                 }
                 if (objectType != null)
                 {
-                    if (objectType == "Users")
+                    if (objectType == "user")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(!(memberOf=" + groupDn + "))(!(" + szUserLinkingAttribute + "=*))(userPrincipalName=*" + szObjectName + "*))");
                     }
                     else
                     {
-                        if (objectType == "Groups")
+                        if (objectType == "group")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(!(memberOf=" + groupDn + "))(!(" + szGroupLinkingAttribute + "=*))(sAMAccountName=*" + szObjectName + "*))");
                         }
                         else
                         {
-                            if (objectType == "Contacts")
+                            if (objectType == "contact")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(!(memberOf=" + groupDn + "))(!(" + szContactLinkingAttribute + "=*))(mail=*" + szObjectName + "*))");
                             }
                         }
                     }
@@ -209,52 +209,51 @@ namespace GalmeTec
                 var searcher = new DirectorySearcher(entry);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = ldapFilter;
-                searcher.PropertiesToLoad.Add("logon");
+                searcher.PropertiesToLoad.Add("userPrincipalName");
+                searcher.PropertiesToLoad.Add("sAMAccountName");
+                searcher.PropertiesToLoad.Add("distinguishedName");
                 searcher.PropertiesToLoad.Add("mail");
-                searcher.PropertiesToLoad.Add("managedBy");
-                searcher.PropertiesToLoad.Add("objectGUID");
                 SearchResultCollection results = searcher.FindAll();
                 if (results != null)
                 {
                     if (results.Count > 0)
                     {
-                        dicLocalDNs = new Dictionary<string, string>();
                         foreach (SearchResult result in results)
                         {
                             accountName = "";
                             accountDn = "";
-                            if (result.Properties["managedBy"] != null && result.Properties["managedBy"].Count > 0)
+                            if (result.Properties["distinguishedName"] != null && result.Properties["distinguishedName"].Count > 0)
                             {
-                                accountDn = result.Properties["managedBy"][0].ToString();
+                                accountDn = result.Properties["distinguishedName"][0].ToString();
                             }
 
-                            if (objectType == "Users")
+                            if (objectType == "user")
                             {
                                 string userValue = "";
-                                if (result.Properties["logon"] != null && result.Properties["logon"].Count > 0)
+                                if (result.Properties["userPrincipalName"] != null && result.Properties["userPrincipalName"].Count > 0)
                                 {
-                                    userValue = result.Properties["logon"][0].ToString();
+                                    userValue = result.Properties["userPrincipalName"][0].ToString();
                                 }
                                 accountName = userValue;
                             }
-                            else if (objectType == "Groups")
+                            else if (objectType == "group")
                             {
                                 if (accountDn.Trim() != szSyncGroupDN.Trim())
                                 {
                                     string groupValue = "";
-                                    if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
+                                    if (result.Properties["sAMAccountName"] != null && result.Properties["sAMAccountName"].Count > 0)
                                     {
-                                        groupValue = result.Properties["mail"][0].ToString();
+                                        groupValue = result.Properties["sAMAccountName"][0].ToString();
                                     }
                                     accountName = groupValue;
                                 }
                             }
-                            else if (objectType == "Contacts")
+                            else if (objectType == "contact")
                             {
                                 string contactValue = "";
-                                if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
+                                if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
                                 {
-                                    contactValue = result.Properties["objectGUID"][0].ToString();
+                                    contactValue = result.Properties["mail"][0].ToString();
                                 }
                                 accountName = contactValue;
                             }
@@ -264,7 +263,7 @@ namespace GalmeTec
                                 continue;
                             }
                             liLocalAccounts.Add(accountName);
-                            dicLocalDNs.Add(accountName, accountDn);
+                            dicLocalDNs[accountName] = accountDn;
                         }
                     }
                 }

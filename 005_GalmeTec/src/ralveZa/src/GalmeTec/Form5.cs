@@ -28,7 +28,7 @@ namespace GalmeTec
                     int iADDomainComponentLength = iADDomainComponentEndIndex - iADDomainComponentStartIndex;
                     string szADDomainComponent = szLocalADRoot.Substring(iADDomainComponentStartIndex + 1, iADDomainComponentLength - 1).ToString();
                     szADDomainComponent = szADDomainComponent.Replace("dc=", "");
-                    szSyncGroupContainer = "ou=GalmeTec," + "dc=" + szADDomainComponent + "," + szLocalADRoot;
+                    szSyncGroupContainer = "CN=" + szADDomainComponent + "_Sync," + szLocalADRoot;
                 }
                 else
                 {
@@ -39,15 +39,15 @@ namespace GalmeTec
                 {
                     case "user":
                         szLDAPFilter = "(&(objectClass=user)(!(cn=krbtgt_*))(!(sAMAccountType=805306370))(!(proxyAddresses=*))(!(CN=HybridMailbox*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(userPrincipalName=*" + szObjectName + "*))";
                         break;
                     case "group":
-                        szLDAPFilter = "(&(objectClass=group)((groupType:1.2.840.113556.1.4.803:=2147483656)(!(CN=HybridIndexingService*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(samAccountName=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=group)(groupType:1.2.840.113556.1.4.803:=2147483656)(!(CN=HybridIndexingService*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
+                            szSyncGroupContainer + "))(samAccountName=*" + szObjectName + "*))";
                         break;
                     case "contact":
                         szLDAPFilter = "(&(objectClass=contact)(!(msExchHideFromAddressLists=TRUE))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(mail=*" + szObjectName + "*))";
                         break;
                     default:
                         break;
@@ -71,9 +71,9 @@ namespace GalmeTec
                 DirectorySearcher dsLocalAD = new DirectorySearcher(deLocalAD);
                 dsLocalAD.PageSize = Int32.MaxValue;
                 dsLocalAD.Filter = szLDAPFilter;
-                dsLocalAD.PropertiesToLoad.Add("cn");
+                dsLocalAD.PropertiesToLoad.Add("userPrincipalName");
                 dsLocalAD.PropertiesToLoad.Add("sAMAccountName");
-                dsLocalAD.PropertiesToLoad.Add("DisplayName");
+                dsLocalAD.PropertiesToLoad.Add("mail");
                 dsLocalAD.PropertiesToLoad.Add("distinguishedName");
                 SearchResultCollection src = dsLocalAD.FindAll();
 
@@ -82,7 +82,6 @@ namespace GalmeTec
                     if (src.Count > 0)
                     {
                         IEnumerator ie = src.GetEnumerator();
-                        dicLocalDNs = new Dictionary<string, string>();
                         while (ie.MoveNext())
                         {
                             SearchResult sr = ((SearchResult)ie.Current);
@@ -92,29 +91,29 @@ namespace GalmeTec
 
                             if (szObjectType.ToLower() == "user")
                             {
-                                szName = sr.Properties["DisplayName"] != null && sr.Properties["DisplayName"].Count > 0 ? sr.Properties["DisplayName"][0].ToString() : "";
+                                szName = sr.Properties["userPrincipalName"] != null && sr.Properties["userPrincipalName"].Count > 0 ? sr.Properties["userPrincipalName"][0].ToString() : "";
                             }
                             else if (szObjectType.ToLower() == "group")
                             {
                                 if (szDN.ToLower() != szSyncGroupDN.ToLower())
                                 {
-                                    szName = sr.Properties["cn"] != null && sr.Properties["cn"].Count > 0 ? sr.Properties["cn"][0].ToString() : "";
+                                    szName = sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "";
                                 }
                             }
                             else if (szObjectType.ToLower() == "contact")
                             {
-                                szName = sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "";
+                                szName = sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0 ? sr.Properties["mail"][0].ToString() : "";
                             }
 
                             SQLite sqlite = new SQLite(installPath, instanceName, false);
-                            string response = sqlite.GetMappedObject(szName, false);
+                            string response = sqlite.GetLinkedUserGUID(szName, false);
                             sqlite.Close();
 
                             if (response != string.Empty) { continue; }
                             if (szName == "") { continue; }
 
                             liLocalAccounts.Add(szName);
-                            dicLocalDNs.Add(szName, szDN);
+                            dicLocalDNs[szName] = szDN;
                         }
                     }
                 }
@@ -145,13 +144,13 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        szLDAPFilter = "(&(objectClass=user)" + "(" + szUserLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectCategory=person)(objectClass=user)" + "(!(" + szUserLinkingAttribute + "=*))(userPrincipalName=*" + szObjectName + "*))";
                         break;
                     case "group":
-                        szLDAPFilter = "(&(objectClass=group)" + "(" + szGroupLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectCategory=group)" + "(!(" + szGroupLinkingAttribute + "=*))(sAMAccountName=*" + szObjectName + "*))";
                         break;
                     case "contact":
-                        szLDAPFilter = "(&(objectClass=contact)" + "(" + szContactLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectCategory=person)(objectClass=contact)" + "(!(" + szContactLinkingAttribute + "=*))(mail=*" + szObjectName + "*))";
                         break;
                     default:
                         break;
@@ -175,9 +174,9 @@ namespace GalmeTec
                 DirectorySearcher dsCloudAD = new DirectorySearcher(deCloudAD);
                 dsCloudAD.PageSize = Int32.MaxValue;
                 dsCloudAD.Filter = szLDAPFilter;
-                dsCloudAD.PropertiesToLoad.Add("cn");
+                dsCloudAD.PropertiesToLoad.Add("userPrincipalName");
                 dsCloudAD.PropertiesToLoad.Add("sAMAccountName");
-                dsCloudAD.PropertiesToLoad.Add("DisplayName");
+                dsCloudAD.PropertiesToLoad.Add("mail");
                 SearchResultCollection src = dsCloudAD.FindAll();
 
                 if (src != null)
@@ -189,15 +188,15 @@ namespace GalmeTec
 
                         if (szObjectType.ToLower() == "user")
                         {
-                            liCloudAccounts.Add( sr.Properties["DisplayName"] != null && sr.Properties["DisplayName"].Count > 0 ? sr.Properties["DisplayName"][0].ToString() : "" );
+                            liCloudAccounts.Add( sr.Properties["userPrincipalName"] != null && sr.Properties["userPrincipalName"].Count > 0 ? sr.Properties["userPrincipalName"][0].ToString() : "" );
                         }
                         else if (szObjectType.ToLower() == "group")
                         {
-                            liCloudAccounts.Add(sr.Properties["cn"] != null && sr.Properties["cn"].Count > 0 ? sr.Properties["cn"][0].ToString() : "");
+                            liCloudAccounts.Add(sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "");
                         }
                         else if (szObjectType.ToLower() == "contact")
                         {
-                            liCloudAccounts.Add( sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "");
+                            liCloudAccounts.Add( sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0 ? sr.Properties["mail"][0].ToString() : "");
                         }
                     }
                 }
@@ -225,11 +224,11 @@ namespace GalmeTec
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
                 if (adOR == null)
                 {
-                    adOR = (ObjectResponseModel)adOp.SetCloudGUIDAttrExternal(new MapObjectModel() { GUID = szLocalObjectGUID, SID = szLocalObjectAccountName, ObjectType = szObjectType });
+                    adOR = (ObjectResponseModel)adOp.MapExternalObject(new MapObjectModel() { LocalGUID = szLocalObjectGUID, UniqueIdentifier = szLocalObjectAccountName, ObjectType = szObjectType });
                 }
                 if (adOR != null)
                 {
-                    szNewCloudGUIDAttrValue = adOR.GUID; szCloudUserCN = adOR.Email;
+                    szNewCloudGUIDAttrValue = adOR.CloudGUID; szCloudUserCN = adOR.UniqueIdentifier;
                 }
                 return szNewCloudGUIDAttrValue;
             }
@@ -249,11 +248,11 @@ namespace GalmeTec
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
                 if (adOR == null)
                 {
-                    adOR = (ObjectResponseModel)adOp.GetCloudObjectAccountExternal(new ObjectTemplateModel() { GUID = szUserGUID, ObjectType = szObjectType });
+                    adOR = (ObjectResponseModel)adOp.GetObjectDetails(new ObjectTemplateModel() { CloudGUID = szUserGUID, ObjectType = szObjectType });
                 }
                 if (adOR != null)
                 {
-                    szOriginalCloudGUIDAttrValue = ((ObjectResponseModel)adOR).Email;
+                    szOriginalCloudGUIDAttrValue = ((ObjectResponseModel)adOR).UniqueIdentifier;
                 }
             }
             catch
@@ -271,12 +270,12 @@ namespace GalmeTec
             {
                 szObjectType = szObjectType.ToLower();
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
-                ObjectListModel adOL = (ObjectListModel)adOp.GetCloudAccountsExternal(new ObjectTemplateModel() { SID = szObjectName ,ObjectType = szObjectType });
+                ObjectListModel adOL = (ObjectListModel)adOp.GetObjectsList(new ObjectTemplateModel() { UniqueIdentifier = szObjectName ,ObjectType = szObjectType });
                 if ( ((ObjectListModel)adOL) != null )
                 {
                     foreach (ObjectResponseModel s in adOL.Objects)
                     {
-                        liCloudAccounts.Add(s.Email);
+                        liCloudAccounts.Add(s.UniqueIdentifier);
                     }
                 }
 
