@@ -1,0 +1,26 @@
+using ObviNex;
+using Xunit;
+
+namespace HCdirSync.Tests
+{
+    /// <summary>
+    /// Directory checks the configuration pages rest on, on the AD stand-in.
+    /// </summary>
+    public class DirectoryTests
+    {
+        [Fact]
+        public void CreatedGroupExists()
+        {
+            using (TestEnvironment oEnv = new TestEnvironment())
+            {
+                ADOperations oOps = new ADOperations(TestEnvironment.szLocalRoot, "Default");
+                Assert.False(oOps.CheckGroupExistence("Helpdesk"));
+
+                Assert.True(oOps.CreateGroup("Helpdesk", TestEnvironment.szLocalRoot));
+
+                Assert.True(oOps.CheckGroupExistence("Helpdesk"));
+                Assert.NotNull(oEnv.Entry(TestEnvironment.szLocalHost, "CN=Helpdesk," + TestEnvironment.szLocalRoot));
+            }
+        }
+    }
+}
