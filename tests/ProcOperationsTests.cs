@@ -109,21 +109,31 @@ namespace HCdirSync.Tests
             }
         }
 
+        private static void RunProc(string szOperation, int iProcId)
+        {
+            ProcessStartInfo oStart = new ProcessStartInfo("mono", "HCdirSyncProc.exe -procid " + iProcId + " -operation " + szOperation + " -instancename Default -localpath \"" + TestEnvironment.szLocalRoot + "\" -cloudpath \"" + TestEnvironment.CloudPath + "\"")
+            {
+                UseShellExecute = false,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            };
+            using (Process oProc = Process.Start(oStart))
+                Assert.True(oProc.WaitForExit(60000));
+        }
+
         [Fact]
-        public void ProcessLogsWhatItReceivedAndIgnoresAnUnknownOperation()
+        public void ProcessRunsItsOperationLogsItAndIgnoresAnUnknownOne()
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                string szCloudBefore = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json"));
-                ProcessStartInfo oStart = new ProcessStartInfo("mono", "HCdirSyncProc.exe -procid 7 -operation NoSuchOperation -instancename Default -localpath \"" + TestEnvironment.szLocalRoot + "\" -cloudpath \"" + TestEnvironment.CloudPath + "\"")
-                {
-                    UseShellExecute = false,
-                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-                };
-                using (Process oProc = Process.Start(oStart))
-                    Assert.True(oProc.WaitForExit(60000));
+                RunProc("ADUserCreateSync", 7);
+                Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe")));
 
+                string szCloudBefore = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json"));
+                string szLocalBefore = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szLocalHost + ".json"));
+                RunProc("NoSuchOperation", 8);
                 Assert.Equal(szCloudBefore, File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json")));
+                Assert.Equal(szLocalBefore, File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szLocalHost + ".json")));
+
                 using (System.Data.SQLite.SQLiteConnection oConn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(oEnv.szFolder, SQLite.AUDITDB)))
                 {
                     oConn.Open();

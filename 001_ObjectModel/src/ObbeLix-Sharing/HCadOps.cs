@@ -111,7 +111,7 @@ namespace ObviNex
         {
             try
             {
-                ServiceController sc = new ServiceController("HCADSyncService");
+                ServiceController sc = new ServiceController("HCdirSync");
                 int pid = 0;
                 ManagementObject mo = new ManagementObject("Win32_Service.Name='" + sc.ServiceName + "'");
                 uint processId = (uint)mo.GetPropertyValue("GetDword");
@@ -137,7 +137,7 @@ namespace ObviNex
                 return serviceMemory;
             try
             {
-                ServiceController sc = new ServiceController("HCADSyncService");
+                ServiceController sc = new ServiceController("HCdirSync");
                 int pid = 0;
                 ManagementObject mo = new ManagementObject("Win32_Service.Name='" + sc.ServiceName + "'");
                 uint processId = (uint)mo.GetPropertyValue("GetDword");
