@@ -40,7 +40,7 @@ namespace GalmeTec
                 {
                     szCtrPath = uniqueGroupDn;
                 }
-                if (instanceName.ToUpper() == "Default".ToUpper())
+                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
 
                     GetMappedObjects("Group", szSearchFilter, ref d);
                 else
@@ -61,7 +61,7 @@ namespace GalmeTec
                 d = null;
 
                 List<String> liMapped = new List<String>();
-                if (instanceName.ToUpper() == "Default".ToUpper())
+                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
                     GetSyncedObjects("Group", szSearchFilter, ref liMapped);
                 else
                     GetSyncedObjectsEx("Group", szSearchFilter, ref liMapped);
@@ -79,7 +79,7 @@ namespace GalmeTec
                 liMapped = null;
 
                 List<String> liCKAD = new List<String>();
-                if (instanceName.ToUpper() == "Default".ToUpper())
+                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
                     GetLocalAccounts("Group", szSearchFilter, ref liCKAD, szCtrPath);
                 else
                     GetLocalAccountsEx("Group", szSearchFilter, ref liCKAD, szCtrPath);
@@ -87,7 +87,7 @@ namespace GalmeTec
                 liCloudSAMs = new List<string>();
                 if (connectorType == 0)
                 {
-                    if (instanceName.ToUpper() == "Default".ToUpper())
+                    if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
                         GetCloudAccounts("Group", szSearchFilter, ref liCloudSAMs);
                     else
                         GetCloudAccountsEx("Group", szSearchFilter, ref liCloudSAMs);
@@ -132,6 +132,7 @@ namespace GalmeTec
                     drow = (DataGridViewRow)ListGroups.Rows[0].Clone();
                     drow.Cells[0].Value = false;
                     drow.Cells[1].Value = strGrp;
+                    drow.Cells[2].Value = null;//the clone copies the cloud account of the first row
                     drow.Tag = false;
                     ListGroups.Rows.Add(drow);
                 }
@@ -169,7 +170,7 @@ namespace GalmeTec
                 ListViewFormat.SetDoubleBuffered(ListContacts);
 
 
-                if (instanceName.ToUpper() == "Default".ToUpper())
+                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
 
                     GetMappedObjects("Contact", szSearchFilter, ref d);
                 else
@@ -190,7 +191,7 @@ namespace GalmeTec
                 d = null;
 
                 List<String> liMapped = new List<String>();
-                if (instanceName.ToUpper() == "Default".ToUpper())
+                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
                     GetSyncedObjects("Contact", szSearchFilter, ref liMapped);
                 else
                     GetSyncedObjectsEx("Contact", szSearchFilter, ref liMapped);
@@ -208,7 +209,7 @@ namespace GalmeTec
                 liMapped = null;
 
                 List<String> liCKAD = new List<String>();
-                if (instanceName.ToUpper() == "Default".ToUpper())
+                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
                     GetLocalAccounts("Contact", szSearchFilter, ref liCKAD, "");
                 else
                     GetLocalAccountsEx("Contact", szSearchFilter, ref liCKAD, "");
@@ -217,7 +218,7 @@ namespace GalmeTec
                 
                 if (connectorType == 0)
                 {
-                    if (instanceName.ToUpper() == "Default".ToUpper())
+                    if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
                         GetCloudAccounts("Contact", szSearchFilter, ref liCloudContactName);
                     else
                         GetCloudAccountsEx("Contact", szSearchFilter, ref liCloudContactName);
@@ -263,6 +264,7 @@ namespace GalmeTec
                     drow = (DataGridViewRow)ListContacts.Rows[0].Clone();
                     drow.Cells[0].Value = false;
                     drow.Cells[1].Value = strGrp;
+                    drow.Cells[2].Value = null;//the clone copies the cloud account of the first row
                     drow.Tag = false;
                     ListContacts.Rows.Add(drow);
                 }

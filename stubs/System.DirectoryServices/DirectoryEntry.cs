@@ -211,7 +211,15 @@ namespace System.DirectoryServices
 					Use((d, o) => Apply(d, o));
 				return;
 			}
-			oNewParent.Use((d, oParent) => Apply(d, d.Create(szNewRdn + "," + oParent.szDN, szNewClass)));
+			oNewParent.Use((d, oParent) =>
+			{
+				// Values given before the first commit replace the defaults a new entry gets.
+				DsObject oNew = d.Create(szNewRdn + "," + oParent.szDN, szNewClass);
+				foreach (PropertyValueCollection oValues in oProperties?.Changed ?? new PropertyValueCollection[0])
+					if (!Ds.hsSystem.Contains(oValues.PropertyName) && !Ds.Same(oValues.PropertyName, "objectClass"))
+						oNew.dAttrs.Remove(oValues.PropertyName);
+				return Apply(d, oNew);
+			});
 			szFile = oNewParent.szFile;
 			szServer = oNewParent.szServer;
 			szPath = PathFor(oSnap.szDN);

@@ -49,7 +49,7 @@ namespace ObviNex
                 AuthenticationTypes cAuthTypeTemp = new AuthenticationTypes();
                 cAuthTypeTemp = iSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
 
-                string szPath = string.Concat("LDAP://", Domain, "/OU=", ADRoot);
+                string szPath = string.Concat("LDAP://", Domain, "/", ADRoot); // ADRoot is the DN of the root
 
                 using (DirectoryEntry ouEntry = new DirectoryEntry(szPath, Admin, Password, cAuthTypeTemp))
                 {

@@ -34,7 +34,7 @@ namespace ObviNex
                     if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
                     {
                         // Get the users linking attribute
-                        szMappingGuid = ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value.ToString();
+                        szMappingGuid = Convert.ToString(ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value);
 
                         #region Reset the user linking attribute
 
@@ -42,15 +42,15 @@ namespace ObviNex
 
                         #endregion
 
-                        // Get the users canonical name
-                        szObjectName = ADRootEntry.Properties["cn"].Value.ToString();
+                        // Get the users logon name (the name Form5 maps users by)
+                        szObjectName = ADRootEntry.Properties["userPrincipalName"].Value.ToString();
 
                         szOjbectsToLoad = "Users";
                     }
                     else if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
                     {
                         // Get the groups linking attribute
-                        szMappingGuid = ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value.ToString();
+                        szMappingGuid = Convert.ToString(ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value);
 
                         #region Reset the group linking attribute
 
@@ -59,14 +59,14 @@ namespace ObviNex
                         #endregion
 
                         // Get the group name
-                        szObjectName = ADRootEntry.Properties["cn"].Value.ToString();
+                        szObjectName = ADRootEntry.Properties["sAMAccountName"].Value.ToString();
 
                         szOjbectsToLoad = "Groups";
                     }
-                    else if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.organizationalUnitObject)
+                    else if(ADRootEntry.SchemaClassName.ToUpper() == "CONTACT")
                     {
                         // Get the linking attribute
-                        szMappingGuid = ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value.ToString();
+                        szMappingGuid = Convert.ToString(ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value);
 
                         #region Reset the linking attribute
 
@@ -75,13 +75,16 @@ namespace ObviNex
                         #endregion
 
                         // Get the name
-                        szObjectName = ADRootEntry.Properties["ou"].Value.ToString();
+                        szObjectName = ADRootEntry.Properties["mail"].Value.ToString();
 
-                        szOjbectsToLoad = "OUs";
+                        szOjbectsToLoad = "Contacts";
                     }
-
-                    // Save the Active Directory object
-                    ADRootEntry.CommitChanges();
+                    if (string.Equals(instanceName, CSConstants.MemberServer, StringComparison.OrdinalIgnoreCase))//the member server keeps its links in the database, not in the directory
+                        using (SQLite oDB = new SQLite(oRegVal.InstallationPath, instanceName, false))
+                            szMappingGuid = oDB.DeleteLinkedUser(szObjectName, false);
+                    else
+                        // Save the Active Directory object
+                        ADRootEntry.CommitChanges();
                 }
 
                 return true;                  
@@ -111,7 +114,10 @@ namespace ObviNex
 
                 using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
-                    if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
+                    if (string.Equals(instanceName, CSConstants.MemberServer, StringComparison.OrdinalIgnoreCase))//the member server keeps its links in the database
+                        using (SQLite oDB = new SQLite(oRegVal.InstallationPath, instanceName, false))
+                            oDB.SetLinkedUserGUID(Convert.ToString(ADRootEntry.Properties[ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject ? "userPrincipalName" : ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject ? "sAMAccountName" : "mail"].Value), szMappingGUID, false);
+                    else if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
                     {
                         ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value = szMappingGUID;
                     }
@@ -120,7 +126,7 @@ namespace ObviNex
                         ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value = szMappingGUID;
 
                     }
-                    else if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.organizationalUnitObject)
+                    else if (ADRootEntry.SchemaClassName.ToUpper() == "CONTACT")
                     {
                         ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value = szMappingGUID;
                     }

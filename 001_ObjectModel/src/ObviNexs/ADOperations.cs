@@ -54,15 +54,15 @@ namespace ObviNex
                     {
                         if (szObjectType.ToLower() == "user")
                         {
-                            usrfilter = "(&(objectCategory=person)(cn=" + szObjectPattern + "))";
+                            usrfilter = "(&(objectCategory=person)(objectClass=user)(cn=" + szObjectPattern + "))";
                         }
                         else if (szObjectType.ToLower() == "contact")
                         {
-                            usrfilter = "(&(objectCategory=person)(displayName=" + szObjectPattern + "))";
+                            usrfilter = "(&(objectCategory=person)(objectClass=contact)(cn=" + szObjectPattern + "))";
                         }
                         else if (szObjectType.ToLower() == "group")
                         {
-                            usrfilter = "(&(objectCategory=group)(displayName=" + szObjectPattern + "))";
+                            usrfilter = "(&(objectCategory=group)(cn=" + szObjectPattern + "))";
                         }
                     }
                     string directoryPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), oRegVal.LocalADRootPath);
@@ -77,8 +77,8 @@ namespace ObviNex
 							dSearcher.PropertiesToLoad.Add("cn");
                             dSearcher.PropertiesToLoad.Add("title");
                             dSearcher.PropertiesToLoad.Add("distinguishedName");
-                            dSearcher.PropertiesToLoad.Add("description");
-                            dSearcher.PropertiesToLoad.Add("sAMAccountName");
+                            dSearcher.PropertiesToLoad.Add("memberOf");
+                            dSearcher.PropertiesToLoad.Add("mail");
                             SearchResultCollection allUsers = dSearcher.FindAll();
 							try
 							{
@@ -104,7 +104,7 @@ namespace ObviNex
 										string szTitle = "";
 										if (szObjectType.ToLower() == "contact")
 										{
-											szTitle = (cResult.Properties["sAMAccountName"].Count > 0) ? cResult.Properties["sAMAccountName"][0].ToString() : "";
+											szTitle = (cResult.Properties["mail"].Count > 0) ? cResult.Properties["mail"][0].ToString() : "";
 										}
 										else
 										{
@@ -112,7 +112,7 @@ namespace ObviNex
 										}
 										string szDescription = (cResult.Properties["title"].Count > 0) ? cResult.Properties["title"][0].ToString() : "";
 										bool bIsSynchronized = false;
-										ResultPropertyValueCollection propValues = cResult.Properties["description"];
+										ResultPropertyValueCollection propValues = cResult.Properties["memberOf"];
 										for (int i = 0; i < propValues.Count; i++)
 										{
 											if (propValues[i].ToString().ToLower() == ldapRootPath.ToLower())
@@ -306,7 +306,7 @@ namespace ObviNex
                                 try
                                 {
                                     newGroup.Properties[(string)GetResourceText(1204)].Add(szSamAccountName);
-                                    newGroup.Properties["groupType"].Add(ADS_GROUP_TYPE_ENUM.ADS_GROUP_TYPE_DOMAIN_LOCAL_GROUP | ADS_GROUP_TYPE_ENUM.ADS_GROUP_TYPE_SECURITY_ENABLED);
+                                    newGroup.Properties["groupType"].Add(ADS_GROUP_TYPE_ENUM.ADS_GROUP_TYPE_UNIVERSAL_GROUP | ADS_GROUP_TYPE_ENUM.ADS_GROUP_TYPE_SECURITY_ENABLED);
                                     newGroup.CommitChanges();
                                 }
                                 finally

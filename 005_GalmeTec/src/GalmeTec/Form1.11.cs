@@ -457,6 +457,7 @@ namespace GalmeTec
             this.checkConn.Size = new Size(120, 26);
             this.checkConn.TabIndex = 5;
             this.checkConn.Text = "Test connection";
+            this.checkConn.Click += new EventHandler(this.checkConn_Click);
             this.AttSyncEnabled.AutoSize = true;
             this.AttSyncEnabled.Location = new Point(440, 17);
             this.AttSyncEnabled.Name = "AttSyncEnabled";
@@ -902,6 +903,7 @@ namespace GalmeTec
             this.ServiceTrigger.Size = new Size(130, 24);
             this.ServiceTrigger.TabIndex = 2;
             this.ServiceTrigger.Text = "Sync now";
+            this.ServiceTrigger.Click += new EventHandler(this.ServiceTrigger_Click);
             this.ServiceTrigger.MouseHover += new EventHandler(this.ServiceTrigger_MouseHover);
             this.ServiceTrigger.MouseLeave += new EventHandler(this.ServiceTrigger_MouseLeave);
             this.pictureBox6.Image = global::GalmeTec.Properties.Resources.Question;

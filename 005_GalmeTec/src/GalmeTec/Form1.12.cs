@@ -95,6 +95,11 @@ namespace GalmeTec
 
             foreach (TextBox oBox in aBoxes)
             {
+                // LoadForm shows an empty attribute as a placeholder: it is no attribute name
+                if (oBox.Text == "<none>" || oBox.Text == "<not linked>")
+                {
+                    oBox.Text = "";
+                }
                 if (oBox.Enabled && oBox.Text.Trim() == "")
                 {
                     FocusObject(ADatt, oBox);

@@ -236,6 +236,32 @@ namespace GalmeTec
             return CheckAdRootExistsBasic(ado, Admin, Password, Domain, iSSL);
         }
 
+        // Test connection on the cloud page: the cloud directory over LDAP, or the web service (its URL and key)
+        private void checkConn_Click(object sender, EventArgs e)
+        {
+            bool bConnected;
+
+            Cursor.Current = Cursors.WaitCursor;
+            if (ConnectorType.SelectedIndex <= 0)
+            {
+                bConnected = ValidateRootAD(CloudAdmin.Text.ToString(), CloudPassword.Text.ToString(), CloudDomain.Text.ToString(), CloudSSLorTLS.SelectedIndex);
+            }
+            else
+            {
+                bConnected = ValidateWebServiceEx();
+            }
+            Cursor.Current = Cursors.Default;
+
+            if (bConnected)
+            {
+                DisplaySuccess("The connection to the cloud directory succeeded.");
+            }
+            else
+            {
+                DisplayError("The cloud directory could not be reached with these settings.");
+            }
+        }
+
         bool VerifyFormValues0()
         {
             string[] localOU;

@@ -86,10 +86,10 @@ namespace GalmeTec
                 // one subkey per local root with its cloud target; the sub-OUs and the default suffix are kept
                 if (ListCloudAD.Items.Count > 0)
                 {
-                    var users = new Dictionary<string, string>();
-                    var groups = new Dictionary<string, string>();
-                    var contacts = new Dictionary<string, string>();
-                    var suffixes = new Dictionary<string, string>();
+                    var users = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var groups = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var contacts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var suffixes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     if (rk.SubKeyCount > 0)
                     {
                         foreach (string kname in (string[])rk.GetSubKeyNames())
@@ -135,6 +135,7 @@ namespace GalmeTec
                 bool gcpppflag = false;
                 bool isdn = false;
                 string HRMgrADgroupName = "";
+                string szSyncGroup = SyncGroup.Text.ToString();
                 if (oRegVal.UniversalGroupDN != "")
                 {
                     isdn = true;
@@ -145,22 +146,33 @@ namespace GalmeTec
                     {
                         HRMgrADgroupName = oRegVal.UniversalGroupDN.Substring(data1 + 1, (data2 - (data1 + 1)));
                     }
+                    // the box shows the CN of the stored group (LoadForm): unchanged, its DN stays
+                    if (szSyncGroup.ToLower() == HRMgrADgroupName.ToLower())
+                    {
+                        szSyncGroup = oRegVal.UniversalGroupDN;
+                    }
                 }
-                if (oRegVal.UniversalGroupDN.ToString().ToLower() != SyncGroup.Text.ToString().ToLower())
+                if (oRegVal.UniversalGroupDN.ToString().ToLower() != szSyncGroup.ToLower())
                 {
-                    if (SyncGroup.Text.ToString() != "")
+                    if (szSyncGroup != "")
                     {
                         isdn = true;
 
-                        int data1 = SyncGroup.Text.ToString().IndexOf("=");
-                        int data2 = SyncGroup.Text.ToString().IndexOf(",");
+                        int data1 = szSyncGroup.IndexOf("=");
+                        int data2 = szSyncGroup.IndexOf(",");
                         if (data1 != -1 && data2 != -1)
                         {
-                            HRMgrADgroupName = SyncGroup.Text.ToString().Substring(data1 + 1, (data2 - (data1 + 1)));
+                            HRMgrADgroupName = szSyncGroup.Substring(data1 + 1, (data2 - (data1 + 1)));
+                        }
+                        else
+                        {
+                            // a group name: the DN of that group is stored
+                            HRMgrADgroupName = szSyncGroup;
+                            szSyncGroup = GetLocalGroupDN(szSyncGroup);
                         }
 
                         ObviNex.ADOperations checkAD = new ObviNex.ADOperations(currentInstance);
-                        if (!checkAD.CheckGroupExistence(HRMgrADgroupName))
+                        if (!checkAD.CheckGroupExistence(HRMgrADgroupName) || szSyncGroup == "")
                         {
                             this.FocusObject(localAD, SyncGroup);
                             this.DisplayError("Group DN is not valid.\r\nUniversalGroupDN value not changed.");
@@ -169,13 +181,14 @@ namespace GalmeTec
                             sql.Close();
                             return false;
                         }
-                        oRegVal.UniversalGroupDN = SyncGroup.Text.ToString();
+                        oRegVal.UniversalGroupDN = szSyncGroup;
                     }
                     else
                     {
+                        isdn = false;
                         oRegVal.UniversalGroupDN = "";
                     }
-                    sql.LogAction(sessionId, sessionName, "UniversalGroupDN updated to '" + SyncGroup.Text.ToString() + "'.", bPush);
+                    sql.LogAction(sessionId, sessionName, "UniversalGroupDN updated to '" + szSyncGroup + "'.", bPush);
                 }
                 rk.SetValue((string)ResolveObject(1134), oRegVal.UniversalGroupDN.ToString());
                 rk.Close();
@@ -195,7 +208,8 @@ namespace GalmeTec
                             HRMgrADgroupName = attacheItem.Substring(data1 + 1, (data2 - (data1 + 1))) + "_Sync";
                         }
                         ObviNex.ADOperations checkAD = new ObviNex.ADOperations(currentInstance);
-                        if (checkAD.CheckGroupExistence(HRMgrADgroupName))
+                        // the default sync group CN=<name>_Sync,<root>, created when it is missing
+                        if (CreateAdGroup(checkAD, HRMgrADgroupName, attacheItem))
                         {
                             ListLocalAD.Items[i].SubItems[2].Text = HRMgrADgroupName;
                         }
@@ -226,6 +240,30 @@ namespace GalmeTec
                 isOk = false;
                 this.DisplayError("Update Local Collection Method info FAILED!");
                 return isOk;
+            }
+        }
+
+        // The DN of the local group of this name, "" when the local directory has none.
+        private string GetLocalGroupDN(string szGroupName)
+        {
+            AuthenticationTypes eAuthTypes = Convert.ToBoolean(oRegVal.LocalSSL)
+                ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer
+                : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
+            string szFilterName = szGroupName.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29");
+
+            try
+            {
+                using (DirectoryEntry oDomain = new DirectoryEntry("LDAP://" + oRegVal.LocalADDomain, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, eAuthTypes))
+                using (DirectorySearcher oSearcher = new DirectorySearcher(oDomain))
+                {
+                    oSearcher.Filter = "(&(objectClass=group)(cn=" + szFilterName + "))";
+                    SearchResult oGroup = oSearcher.FindOne();
+                    return oGroup == null ? "" : oGroup.Properties["distinguishedName"][0].ToString();
+                }
+            }
+            catch (Exception)
+            {
+                return "";
             }
         }
     }

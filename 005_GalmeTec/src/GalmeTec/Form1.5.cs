@@ -148,8 +148,8 @@ namespace GalmeTec
             {
                 string startTime;
                 string endTime;
-                startTime = dateTimePicker1.Value.Date.Year + "-" + dateTimePicker1.Value.Date.Month + "-" + dateTimePicker1.Value.Date.Day;
-                endTime = dateTimePicker1.Value.Date.Year + "-" + dateTimePicker1.Value.Date.Month + "-" + dateTimePicker1.Value.Date.Day;
+                startTime = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 00:00:00";
+                endTime = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 23:59:59";
                 AuditLogs.Items.Clear();
                 DisplayAuditLogs(startTime, endTime);
             }
@@ -233,7 +233,7 @@ namespace GalmeTec
                     arr[0] = file.Name.ToString();
                     arr[1] = file.LastWriteTime.ToString();
                     arr[2] = fileSize.ToString() + unit;
-                    arr[3] = "";
+                    arr[3] = "Open";
                     arr[4] = "Delete File";
 
                     itm = new ListViewItem(arr);

@@ -55,7 +55,7 @@ namespace GalmeTec
                             string strADAttribute = "", strLocalADAttribute = "", strtUniqueAttribute = "";
                             objADOps.ResetObjectMapping(this.tbDN.Text, ref strtUniqueAttribute, ref strADAttribute, ref strLocalADAttribute);
                             objADOps.EnableDisableSync(this.tbDN.Text, true);
-                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316) ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, 0);
+                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316) ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, oRegVal.ConnectorType);
                             fRes.MaximizeBox = false;
                             fRes.StartPosition = FormStartPosition.CenterParent;
                             if (fRes.ShowDialog() != DialogResult.OK)
@@ -64,7 +64,7 @@ namespace GalmeTec
                                 {
                                     objADOps.SetLocalObjectGUID(this.tbDN.Text, strtUniqueAttribute);
                                 }
-                                if (this.lvDiagnose.Items[1].SubItems.Count > 3)
+                                if (this.lvDiagnose.Items[1].SubItems.Count > 4)//the readiness row offered "Enable sync": the object was not in the sync group
                                     objADOps.EnableDisableSync(this.tbDN.Text, true);
                                 else
                                     objADOps.EnableDisableSync(this.tbDN.Text, false);
@@ -197,13 +197,12 @@ namespace GalmeTec
 
             try
             {
-                this.saveFileDialogSPLA = new System.Windows.Forms.SaveFileDialog();
-
                 string szCSV = "SPLA.csv";
                 this.saveFileDialogSPLA.Title = szCSV;
                 this.saveFileDialogSPLA.Filter = "CSV files (*.csv)|*.csv";
 
-                this.saveFileDialogSPLA.ShowDialog();
+                if (this.saveFileDialogSPLA.ShowDialog() != DialogResult.OK)
+                    return;
 
                 if (!String.IsNullOrEmpty(this.saveFileDialogSPLA.FileName))
                 {

@@ -87,6 +87,10 @@ namespace GalmeTec
 
                         // Show success.
                         DisplaySuccess("Local Logs Directory successfully applied.");
+
+                        // The files of the new folder.
+                        ListLogs.Items.Clear();
+                        DisplayLogsList();
                     }
                     catch (Exception)
                     {

@@ -33,11 +33,11 @@ namespace GalmeTec
 			{
 				ServiceController MySrv = new ServiceController("HCdirSync");
 
-				SrvName.Text = MySrv.DisplayName;
-
 				ServiceStart.Enabled = false;
 				ServiceStop.Enabled = false;
 				ServiceTrigger.Enabled = false;
+
+				SrvName.Text = MySrv.DisplayName;
 
 				if (MySrv.Status == ServiceControllerStatus.Running)
 				{
@@ -262,6 +262,7 @@ namespace GalmeTec
 				PasswordSyncEnabled.Checked = GetPasswordSyncEnabled(oRegVal);
 				ObjSyncCreateRegex.Text = GetObjSyncCreateRegex(oRegVal).ToString();
 
+				SyncGroup.Text = "";	// an instance without a sync group DN shows none
 				if (GetUniversalGroupDn(oRegVal) != "")
 				{
 					SyncGroup.Text = GetUniversalGroupDn(oRegVal);

@@ -78,7 +78,7 @@ namespace GalmeTec
             {
                 this.ListUsers.Rows.Clear();
                 this.ListUsers.Refresh();
-                if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
+                if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
                 {
                     this.GetMappedObjects((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref dictionary);
                 }
@@ -102,7 +102,7 @@ namespace GalmeTec
                 dictionary.Clear();
                 dictionary = null;
                 List<string> liAADConnectors = new List<string>();
-                if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
+                if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
                 {
                     this.GetSyncedObjects((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liAADConnectors);
                 }
@@ -125,7 +125,7 @@ namespace GalmeTec
                 }
                 liAADConnectors = null;
                 List<string> localUPNs = new List<string>();
-                if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
+                if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
                 {
                     this.GetLocalAccounts((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref localUPNs, "");
                 }
@@ -136,7 +136,7 @@ namespace GalmeTec
                 this.liCloudUPNs = new List<string>();
                 if (this.connectorType == 0)
                 {
-                    if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
+                    if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
                     {
                         this.GetCloudAccounts((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref this.liCloudUPNs);
                     }
@@ -189,6 +189,7 @@ namespace GalmeTec
                     DataGridViewRow dataGridViewRow4 = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
                     dataGridViewRow4.Cells[0].Value = false;
                     dataGridViewRow4.Cells[1].Value = localUPNs[i];
+                    dataGridViewRow4.Cells[2].Value = null;//the clone copies the cloud account of the first row
                     dataGridViewRow4.Tag = false;
                     this.ListUsers.Rows.Add(dataGridViewRow4);
                 }

@@ -136,7 +136,7 @@ namespace GalmeTec
         {
             if (String.Compare(ListGroups.Columns[e.ColumnIndex].Name, "Filtered") == 0)
             {
-                if (ListGroups.CurrentCell is DataGridViewCheckBoxCell)
+                if (ListGroups.CurrentCell is DataGridViewCheckBoxCell && dicLocalDNs.ContainsKey(Convert.ToString(ListGroups.Rows[e.RowIndex].Cells[1].Value)))//not the empty new row
                 {
                     bool bStatus = (bool)ListGroups[e.ColumnIndex, e.RowIndex].Value;
                     if (bStatus)
@@ -152,7 +152,7 @@ namespace GalmeTec
         {
             if (String.Compare(ListContacts.Columns[e.ColumnIndex].Name, "Filtered") == 0)
             {
-                if (ListContacts.CurrentCell is DataGridViewCheckBoxCell)
+                if (ListContacts.CurrentCell is DataGridViewCheckBoxCell && dicLocalDNs.ContainsKey(Convert.ToString(ListContacts.Rows[e.RowIndex].Cells[1].Value)))//not the empty new row
                 {
                     bool bStatus = (bool)ListContacts[e.ColumnIndex, e.RowIndex].Value;
                     if (bStatus)

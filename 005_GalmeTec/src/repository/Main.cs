@@ -283,7 +283,7 @@ namespace GalmeTec {
 
 			void btnActivate_MouseHover(System.Object sender, System.EventArgs e)
 		{
-			if (this.btnActivate.Text != "Setting License Key...")
+			if (this.btnActivate.Text == "Upgrade REgistration")
 			{
 				this.btnActivate.Image = (Image)GetRefresh2Image();
 			}
@@ -303,7 +303,7 @@ namespace GalmeTec {
 
 			void btnActivate_MouseLeave(System.Object sender, System.EventArgs e)
 		{
-			if (this.btnActivate.Text == "Setting License Key...")
+			if (this.btnActivate.Text != "Upgrade REgistration")
 			{
 				this.btnActivate.Image = (Image)GetActivateImage();
 			}
@@ -331,8 +331,8 @@ namespace GalmeTec {
 		{
 			string AuditLogName1, AuditLogName2;
 
-			AuditLogName1 = "HCdirSyncClientAuditLog" + dateTimePicker1.Value.Date.Year + dateTimePicker1.Value.Date.Month + dateTimePicker1.Value.Date.Day + ".csv";
-			AuditLogName2 = "HCdirSyncADAuditLog" + dateTimePicker1.Value.Date.Year + dateTimePicker1.Value.Date.Month + dateTimePicker1.Value.Date.Day + ".csv";
+			AuditLogName1 = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 00:00:00";
+			AuditLogName2 = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 23:59:59";
 
 			this.AuditLogs.Items.Clear();
 			DisplayAuditLogs(AuditLogName1, AuditLogName2);

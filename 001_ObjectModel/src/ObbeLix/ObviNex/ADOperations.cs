@@ -143,7 +143,7 @@ namespace ObviNex {
 				return bRet;
 
 			try {
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + szObjectDN);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szObjectDN);
 				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				if (objSourceEntry != null) {
@@ -153,25 +153,17 @@ namespace ObviNex {
 					} catch (Exception) {
 						//no value present, will throw System.NullReferenceException exception
 					}
-					if (szObjectId != string.Empty) {
+					if (szObjectId != string.Empty && szObjectDN.EndsWith(oRegVal.LocalADRootPath, StringComparison.OrdinalIgnoreCase)) {//the object lies under this root
 						bRet = true;
-						string szConnectionName = string.Empty;
-						bool bSyncWithoutPrefix = false;
-						if (oRegVal.BSyncDropPrefixUsernames == true) {
+						string szSyncGroupDN = oRegVal.UniversalGroupDN;//enabled for sync = member of the sync group the jobs read
+						if (szSyncGroupDN == string.Empty) {
 							int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
 							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
 							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-							bSyncWithoutPrefix = _diff.Trim().ToLower() == SdRegistryKeys.szRootADIContactsDN.Trim().ToLower();
-							if (bSyncWithoutPrefix == true)
-								szConnectionName = ($"SYNC_{oRegVal.LocalADDomain}");
+							szSyncGroupDN = ($"CN={_diff}_Sync,{oRegVal.LocalADRootPath}");
 						}
-						if (string.IsNullOrWhiteSpace(SdRegistryKeys.szRootADIContactsDN) == true)
-							szConnectionName = szObjectDN;
-
-						string szConnectionInUI = (szConnectionName == string.Empty ? oRegVal.LocalADDomain : szConnectionName);
-						string szSIDNInAD = (objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString().Trim();
-						if (szSIDNInAD == szConnectionInUI.Trim())
+						if (objSourceEntry.Properties["memberOf"].Contains(szSyncGroupDN))
 							bIsSyncEnabled = true;
 
 						string szSchemaClassName = (objSourceEntry.SchemaClassName);
@@ -181,6 +173,9 @@ namespace ObviNex {
 							szLinkingGUID = (objSourceEntry.Properties[oRegVal.UserLinkingAttribute].Value ?? string.Empty).ToString().Trim();
 						else if (szSchemaClassName == objectClass_Group)
 							szLinkingGUID = (objSourceEntry.Properties[oRegVal.GroupLinkingAttribute].Value ?? string.Empty).ToString().Trim();
+						if (string.Equals(instanceName, CSConstants.MemberServer, StringComparison.OrdinalIgnoreCase))//the member server keeps its links in the database, by the name the mapping stores
+							using (SQLite oDB = new SQLite(oRegVal.InstallationPath, instanceName, false))
+								szLinkingGUID = oDB.GetLinkedUserGUID(Convert.ToString(objSourceEntry.Properties[szSchemaClassName == objectClass_User ? "userPrincipalName" : szSchemaClassName == objectClass_Group ? "sAMAccountName" : "mail"].Value), false);
 					}
 				}
 			} catch {}
@@ -194,34 +189,31 @@ namespace ObviNex {
 				return false;
 
 			try {
-				string szDN1 = (szDN == string.Empty ? oRegVal.LocalADDomain : szDN);//effectively means, Org DN
-				bool bSyncWithoutPrefix = false;
-				if (oRegVal.BSyncDropPrefixUsernames == true) {
+				string szDN1 = oRegVal.UniversalGroupDN;//the sync group the jobs read
+				if (szDN1 == string.Empty) {
 					int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
 					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
 					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-					bSyncWithoutPrefix = _diff.Trim().ToLower() == SdRegistryKeys.szRootADIContactsDN.Trim().ToLower();
-					if (bSyncWithoutPrefix == true)
-						szDN1 = ($"SYNC_{oRegVal.LocalADDomain}");
+					szDN1 = ($"CN={_diff}_Sync,{oRegVal.LocalADRootPath}");
 				}
 
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + szDN1);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szDN1);
 				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				bool bSkip = false;
 				if (bDisable == true) {
-					if ((objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString() == szDN)//if exists already, then skip
+					if (!objSourceEntry.Properties["member"].Contains(szDN))//if not a member, then skip
 						bSkip = true;
 				} else {
-					if ((objSourceEntry.Properties[attr_CloudConnectionName].Value ?? string.Empty).ToString() != szDN)//if not exists already, then skip
+					if (objSourceEntry.Properties["member"].Contains(szDN))//if a member already, then skip
 						bSkip = true;
 				}
 				if (bSkip == false) {
 					if (bDisable == true) {
-						objSourceEntry.Properties[attr_CloudConnectionName].Value = szDN;
+						objSourceEntry.Properties["member"].Remove(szDN);
 					} else {
-						objSourceEntry.Properties[attr_CloudConnectionName].Clear();
+						objSourceEntry.Properties["member"].Add(szDN);
 					}
 					objSourceEntry.CommitChanges();
 					objSourceEntry.Close();

@@ -64,7 +64,7 @@ namespace ObviNex
                 System.IO.Path.Combine(filePath.ToString(), (auditDB ? AUDITDB : APPDB))));
             this.m_sqlConn.Open();
             this.CreateSchema();
-            this.currentInstance = instanceName;
+            this.currentInstance = instanceName.ToLowerInvariant();
         }
         public SQLite(string filePath, string pushURL, string securityKey, string instanceName, bool auditDB = true)
         {
@@ -73,7 +73,7 @@ namespace ObviNex
                 System.IO.Path.Combine(filePath.ToString(), (auditDB ? AUDITDB : APPDB))));
             this.m_sqlConn.Open();
             this.CreateSchema();
-            this.currentInstance = instanceName;
+            this.currentInstance = instanceName.ToLowerInvariant();
             this.logEx = new LoggingEx(pushURL, securityKey, currentInstance, "DBLayer");
         }
 

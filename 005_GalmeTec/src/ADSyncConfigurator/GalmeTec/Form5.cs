@@ -34,7 +34,7 @@ namespace GalmeTec
             }
             Key1.Close();
 
-            if (ServiceName(instanceName) != ServiceName((string)DecryptString(0)))
+            if (string.Equals(ServiceName(instanceName), ServiceName(CSConstants.MemberServer), StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -122,11 +122,12 @@ namespace GalmeTec
                                         largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23080)].Value), CloudGUID, false);
                                         largeDB.Close();
                                         user.CommitChanges();
+                                        attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                         user.Close();
                                         user.Dispose();
 
                                         SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                        pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                        pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
                                         pushDB.Close();
                                     }
 
@@ -195,11 +196,12 @@ namespace GalmeTec
                                     largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23118)].Value), CloudGUID, false);
                                     largeDB.Close();
                                     user.CommitChanges();
+                                    attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                     user.Close();
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -267,11 +269,12 @@ namespace GalmeTec
                                     largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23150)].Value), CloudGUID, false);
                                     largeDB.Close();
                                     user.CommitChanges();
+                                    attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                     user.Close();
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -378,11 +381,12 @@ namespace GalmeTec
 
                                     user.Properties[szUserLinkingAttribute].Value = CloudGUID;
                                     user.CommitChanges();
+                                    attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                     user.Close();
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -449,11 +453,12 @@ namespace GalmeTec
 
                                 user.Properties[szGroupLinkingAttribute].Value = CloudGUID;
                                 user.CommitChanges();
+                                attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                 user.Close();
                                 user.Dispose();
 
                                 SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
                                 pushDB.Close();
                             }
 
@@ -519,11 +524,12 @@ namespace GalmeTec
 
                                 user.Properties[szContactLinkingAttribute].Value = CloudGUID;
                                 user.CommitChanges();
+                                attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                 user.Close();
                                 user.Dispose();
 
                                 SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
+                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
                                 pushDB.Close();
                             }
 

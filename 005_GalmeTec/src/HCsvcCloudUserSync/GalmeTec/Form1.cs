@@ -230,10 +230,19 @@ namespace GalmeTec
 
         private void ServiceStart_Click(object sender, EventArgs e)
         {
-            ServiceController oServiceController = new ServiceController((string)ResolveObject(74));
-            StartService(oServiceController);
-            WaitForServiceStatus(oServiceController, ServiceControllerStatus.Running, GetTimeSpanFromMilliseconds(10000d));
-            CloseServiceController(oServiceController);
+            try
+            {
+                ServiceController oServiceController = new ServiceController((string)ResolveObject(74));
+                StartService(oServiceController);
+                WaitForServiceStatus(oServiceController, ServiceControllerStatus.Running, GetTimeSpanFromMilliseconds(10000d));
+                CloseServiceController(oServiceController);
+            }
+            catch (Exception ex)
+            {
+                LoadService();
+                DisplayError(@"The service could not be started: " + ex.Message);
+                return;
+            }
 
             DisplaySuccess(@"The service has been started.");
 
@@ -254,10 +263,19 @@ namespace GalmeTec
 
         private void ServiceStop_Click(object sender, EventArgs e)
         {
-            ServiceController oServiceController = new ServiceController((string)ResolveObject(74));
-            StopService(oServiceController);
-            WaitForServiceStatus(oServiceController, ServiceControllerStatus.Stopped, GetTimeSpanFromMilliseconds(10000d));
-            CloseServiceController(oServiceController);
+            try
+            {
+                ServiceController oServiceController = new ServiceController((string)ResolveObject(74));
+                StopService(oServiceController);
+                WaitForServiceStatus(oServiceController, ServiceControllerStatus.Stopped, GetTimeSpanFromMilliseconds(10000d));
+                CloseServiceController(oServiceController);
+            }
+            catch (Exception ex)
+            {
+                LoadService();
+                DisplayError(@"The service could not be stopped: " + ex.Message);
+                return;
+            }
 
             DisplaySuccess(@"The service has been stopped.");
 

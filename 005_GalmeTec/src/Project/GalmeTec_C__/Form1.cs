@@ -60,9 +60,9 @@ namespace GalmeTec
 
                 //Cloud Password
 
-                if ((oRegVal.CloudADAdminPwd != CloudPassword.Text.Trim()))
+                if ((oRegVal.CloudADAdminPwd != CloudPassword.Text))
                 {
-                    oRegVal.CloudADAdminPwd = CloudPassword.Text.Trim();
+                    oRegVal.CloudADAdminPwd = CloudPassword.Text;
                     //write sql change
                     oSql.LogAction(sessionId, sessionName, "Cloud Password Changed", (((ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.OriginalO365) | (ParseInt(GetPushType(oRegVal)) == (int)enumCloudType.DefaultO365)) ? true : false));
                 }
@@ -141,10 +141,10 @@ namespace GalmeTec
 
                 if ((ListCloudAD.Items.Count > 0)) {
                     //get existing subkey values
-                    var cloudOUUsers = new Dictionary<string, string>();
-                    var cloudOUGroups = new Dictionary<string, string>();
-                    var cloudOUContacts = new Dictionary<string, string>();
-                    var defaultSuffix = new Dictionary<string, string>();
+                    var cloudOUUsers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var cloudOUGroups = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var cloudOUContacts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    var defaultSuffix = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     //Add existing values to dictionaries before deleting
                     if ((regOriginalKey.SubKeyCount > 0)) {
                         string[] adnames = regOriginalKey.GetSubKeyNames();

@@ -27,7 +27,7 @@ namespace GalmeTec
                 }
                 Process metaProc = new Process();
                 metaProc.StartInfo.FileName = (string)ResolveObject(9476);
-                metaProc.StartInfo.Arguments = metaHelp + (string)ResolveObject(9502);
+                metaProc.StartInfo.Arguments = "\"" + metaHelp + (string)ResolveObject(9502) + "\"";
                 metaProc.Start();
                 var db = new SQLite((string)GetInstallationPath(oRegVal), (string)GetPushUrl(oRegVal), (string)GetSecurityKey(oRegVal), currentInstance, true);
                 LogSqliteAction(db, sessionId, sessionName, string.Format((string)ResolveObject(9550), new object[0]),
@@ -124,7 +124,8 @@ namespace GalmeTec
                                     cat = cloud.Value;
                                     break;
                                 }
-                                string accountTemplate = GetCloudObjectAccountExternal(templateUsed, cat, (string)ResolveObject(10202));
+                                string szObjectClass = new System.DirectoryServices.DirectoryEntry(string.Format("LDAP://{0}/{1}", GetLocalAdDomain(oRegVal), tbDN.Text), (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPassword(oRegVal)).SchemaClassName;//the service finds an object by its type
+                                string accountTemplate = GetCloudObjectAccountExternal(templateUsed, cat, szObjectClass);
                                 hasRightCategory = accountTemplate != null && !string.IsNullOrEmpty(accountTemplate);
                             }
                             if (hasRightCategory)
@@ -166,7 +167,7 @@ namespace GalmeTec
         {
             try
             {
-                ADOperations accessExternalLogic = new ADOperations(string.Empty, (string)GetCloudAdDomain(oRegVal), rootDir, currentInstance, 0);
+                ADOperations accessExternalLogic = new ADOperations(string.Empty, lblLocalADRootPath.Text, rootDir, currentInstance, 0);
                 var objectTemplate = new ObbeLix.ObjectTemplateModel();
                 SetCloudGuid(objectTemplate, szUserGUID);
                 SetObjectType(objectTemplate, szObjectType);
@@ -246,8 +247,7 @@ namespace GalmeTec
                     fFlags = (FileOperationFlags)(FileOperationFlags.FOF_ALLOWUNDO | flags)
                 };
                 shf.pFrom = path + '\0' + '\0';
-                SHFileOperation(ref shf);
-                return true;
+                return SHFileOperation(ref shf) == 0;
             }
             catch (Exception)
             {
@@ -275,14 +275,15 @@ namespace GalmeTec
                         filePath = (string)GetInstallationPath(oRegVal) + (string)ResolveObject(10436) + currentInstance;
                         if (filePath.ToLower() != LogFolder.Text.ToLower())
                             filePath = LogFolder.Text;
-                        currentProc.StartInfo.Arguments = filePath + (string)ResolveObject(5862) + ListLogs.Items[index].Text;
+                        currentProc.StartInfo.Arguments = "\"" + filePath + (string)ResolveObject(5862) + ListLogs.Items[index].Text + "\"";
                         currentProc.Start();
                         break;
                     case 4:
                         filePath = (string)GetInstallationPath(oRegVal) + (string)ResolveObject(10436) + currentInstance;
                         if (filePath.ToLower() != LogFolder.Text.ToLower())
                             filePath = LogFolder.Text;
-                        Send2RecycleBin(filePath + (string)ResolveObject(5862) + ListLogs.Items[index].Text, FileOperationFlags.FOF_SILENT | FileOperationFlags.FOF_NOCONFIRMATION | FileOperationFlags.FOF_NOERRORUI);
+                        if (!Send2RecycleBin(filePath + (string)ResolveObject(5862) + ListLogs.Items[index].Text, FileOperationFlags.FOF_SILENT | FileOperationFlags.FOF_NOCONFIRMATION | FileOperationFlags.FOF_NOERRORUI))
+                            DisplayError("The log file could not be deleted.");
                         ListLogs.Items.Clear();
                         DisplayLogsList();
                         break;
@@ -290,9 +291,9 @@ namespace GalmeTec
                         break;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                DisplayError(ex.Message);
             }
         }
     }

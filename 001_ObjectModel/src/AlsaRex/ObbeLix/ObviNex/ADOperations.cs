@@ -28,8 +28,8 @@ namespace ObviNex
                     int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
                     string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
-                    newDomain = newDomain + "$";
-                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
+                    newDomain = newDomain + "_Sync";
+                    szOUPath = "CN=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
                 else
                 {
@@ -43,11 +43,11 @@ namespace ObviNex
                     {
                         attrsList = new List<string>();
                         count = 0;
-                        while (count < newDirectoryEntry.Properties["extensionattribute2"].Count)
+                        while (count < newDirectoryEntry.Properties["member"].Count)
                         {
-                            if (newDirectoryEntry.Properties["extensionattribute2"][count] != null)
+                            if (newDirectoryEntry.Properties["member"][count] != null)
                             {
-                                attribute = newDirectoryEntry.Properties["extensionattribute2"][count].ToString();
+                                attribute = newDirectoryEntry.Properties["member"][count].ToString();
                             }
                             else
                             {
@@ -61,20 +61,20 @@ namespace ObviNex
                         }
                         if (!attrsList.Contains(sAMAccountName))
                         {
-                            newDirectoryEntry.Properties["extensionattribute2"].Add(sAMAccountName);
+                            newDirectoryEntry.Properties["member"].Add(sAMAccountName);
                         }
                     }
                     else if (szObjectType.ToUpper().Equals("USER"))
                     {
-                        newDirectoryEntry.Properties["extensionattribute2"].Add(usersList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Add(usersList[sAMAccountName]);
                     }
                     else if (szObjectType.ToUpper().Equals("GROUP"))
                     {
-                        newDirectoryEntry.Properties["extensionattribute2"].Add(groupsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Add(groupsList[sAMAccountName]);
                     }
                     else if (szObjectType.ToUpper().Equals("CONTACT"))
                     {
-                        newDirectoryEntry.Properties["extensionattribute2"].Add(contactsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Add(contactsList[sAMAccountName]);
                     }
                     newDirectoryEntry.CommitChanges();
                 }
@@ -103,8 +103,8 @@ namespace ObviNex
                     int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
                     string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
-                    newDomain = newDomain + "$";
-                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
+                    newDomain = newDomain + "_Sync";
+                    szOUPath = "CN=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
                 else
                 {
@@ -118,11 +118,11 @@ namespace ObviNex
                     {
                         attrsList = new List<string>();
                         count = 0;
-                        while (count < newDirectoryEntry.Properties["extensionattribute2"].Count)
+                        while (count < newDirectoryEntry.Properties["member"].Count)
                         {
-                            if (newDirectoryEntry.Properties["extensionattribute2"][count] != null)
+                            if (newDirectoryEntry.Properties["member"][count] != null)
                             {
-                                attribute = newDirectoryEntry.Properties["extensionattribute2"][count].ToString();
+                                attribute = newDirectoryEntry.Properties["member"][count].ToString();
                             }
                             else
                             {
@@ -136,20 +136,20 @@ namespace ObviNex
                         }
                         if (attrsList.Contains(sAMAccountName))
                         {
-                            newDirectoryEntry.Properties["extensionattribute2"].Remove(sAMAccountName);
+                            newDirectoryEntry.Properties["member"].Remove(sAMAccountName);
                         }
                     }
                     else if (szObjectType.ToUpper().Equals("USER"))
                     {
-                        newDirectoryEntry.Properties["extensionattribute2"].Remove(usersList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Remove(usersList[sAMAccountName]);
                     }
                     else if (szObjectType.ToUpper().Equals("GROUP"))
                     {
-                        newDirectoryEntry.Properties["extensionattribute2"].Remove(groupsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Remove(groupsList[sAMAccountName]);
                     }
                     else if (szObjectType.ToUpper().Equals("CONTACT"))
                     {
-                        newDirectoryEntry.Properties["extensionattribute2"].Remove(contactsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Remove(contactsList[sAMAccountName]);
                     }
                     newDirectoryEntry.CommitChanges();
                 }
@@ -195,7 +195,7 @@ namespace ObviNex
                         using (var newDirectorySearcher = new DirectorySearcher(newDirectoryEntry))
                         {
                             newDirectorySearcher.PageSize = int.MaxValue;
-                            newDirectorySearcher.Filter = "(&(objectClass=user)(objectCategory=*)" + szOUPath + ")";
+                            newDirectorySearcher.Filter = "(|(&(objectClass=user)(objectCategory=person))(objectClass=group)(objectClass=contact))";
                             newDirectorySearcher.PropertiesToLoad.Add("sAMAccountName");
 
                             using (var searchResults = newDirectorySearcher.FindAll())

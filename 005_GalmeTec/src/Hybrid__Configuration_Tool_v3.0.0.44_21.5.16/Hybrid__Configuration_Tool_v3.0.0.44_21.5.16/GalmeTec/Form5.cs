@@ -184,6 +184,7 @@ namespace GalmeTec
             bool flag = false;
             if (ListUsers.Columns[e.ColumnIndex].Name != chkUsers.Name) { return; }
             if (!(ListUsers.CurrentCell is DataGridViewCheckBoxCell)) { return; }
+            if (!dicLocalDNs.ContainsKey(Convert.ToString(ListUsers.Rows[e.RowIndex].Cells[1].Value))) { return; }//the empty new row, or a row already mapped
             flag = (bool)ListUsers[e.ColumnIndex, e.RowIndex].Value;
             if (flag)
             {

@@ -24,6 +24,8 @@ namespace GalmeTec
 			// Identify selected item
 			System.Drawing.Point clickLocation	= ListCloudAD.PointToClient(Cursor.Position);
 			ListViewHitTestInfo testInfo	= ListCloudAD.HitTest(clickLocation);
+			if (testInfo.Item == null)	// a click beside the rows
+				return;
 			int selectedItem	= testInfo.Item.Index;	// Get selected listview item
 			int selectedColumn	= testInfo.Item.SubItems.IndexOf(testInfo.SubItem);	// Get clicked column
 			ListViewItem selectedEntry = ListCloudAD.SelectedItems[0];
@@ -70,6 +72,7 @@ namespace GalmeTec
 						ListCloudAD.Items[selectedItem].SubItems[0].Text);
 					RegistryKey regkey = Registry.LocalMachine;
 					RegistryKey writeKey = regkey.CreateSubKey(keyPath);
+					writeKey.SetValue(Constants.cadOU, CloudAddBase.rootPath);
 					writeKey.SetValue(Constants.defaultsuffix, CloudAddBase.defaultSuffix.ToString());
 					writeKey.Close();
 					regkey.Close();
@@ -140,6 +143,8 @@ namespace GalmeTec
 			// Identify clicked item
 			System.Drawing.Point clickLocation	= ListLocalAD.PointToClient(Cursor.Position);
 			ListViewHitTestInfo testInfo		= ListLocalAD.HitTest(clickLocation);
+			if (testInfo.Item == null)	// a click beside the rows
+				return;
 			int selectedItem	= testInfo.Item.Index;	// Get selected listview item
 			int selectedColumn	= testInfo.Item.SubItems.IndexOf(testInfo.SubItem);	// Get clicked column
 			ListViewItem selectedEntry = ListLocalAD.SelectedItems[0];
@@ -246,7 +251,7 @@ namespace GalmeTec
 			Cursor.Current = Cursors.WaitCursor;
 			Description = new StringBuilder(256);
 
-			if (btnActivate.Text.ToUpper() == "refresh".ToUpper())
+			if (btnActivate.Text.ToUpper() == "Upgrade REgistration".ToUpper())	// the caption LicensingLimitations gives an activated licence
 			{
 				refreshFlag = RefreshKey(ref Description);
 				if (refreshFlag)

@@ -146,7 +146,7 @@ namespace GalmeTec
                 else if (tabControl1.SelectedIndex == 4)
                 {
                     // AUDIT
-                    string sqlDate = dateTimePicker1.Value.Date.Year + "-" + dateTimePicker1.Value.Date.Month + "-" + dateTimePicker1.Value.Date.Day;
+                    string sqlDate = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     AuditLogs.Items.Clear();
                     DisplayAuditLogs(sqlDate + " 00:00:00", sqlDate + " 23:59:59");
                 }
@@ -177,7 +177,7 @@ namespace GalmeTec
                 else
                 {
                     szConfigPath = frmNew.rootPath;
-                    regValues = LoadInstance(Constants.DefaultInstanceName);
+                    regValues = LoadInstance(currentInstance);    // the settings of the instance shown
                     // initialise the registry for this instance
                     if (CreateNewInstance(regValues, szConfigPath))
                     {
@@ -191,6 +191,7 @@ namespace GalmeTec
                     else
                     {
                         selectInstances.SelectedIndex = 0;
+                        DisplayError("An instance of this name exists already.");
                     }
                 }
             }
@@ -217,6 +218,13 @@ namespace GalmeTec
             regHKLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
             regKey = regHKLM.OpenSubKey(sREG_KEY_BASE, true);
+            if (regKey != null && szCopyTo != String.Empty)
+            {
+                // an existing instance keeps its settings
+                regKey.Close();
+                regHKLM.Close();
+                return false;
+            }
             if (regKey == null)
             {
                 regKey = regHKLM.CreateSubKey(sREG_KEY_BASE);
@@ -226,8 +234,12 @@ namespace GalmeTec
             regKey.SetValue("PushType", regValues.PushType);
             regKey.SetValue("CloudSSL", regValues.CloudSSL);
             regKey.SetValue("LocalSSL", GetLocalSsl(oRegVal));
+            regKey.SetValue("ConnectorType", GetConnectorType(oRegVal));
             regKey.SetValue("PasswordSyncEnabled", regValues.PasswordSyncEnabled ? 1 : 0);
             regKey.SetValue("AttSyncEnabled", regValues.AttSyncEnabled ? 1 : 0);
+            regKey.SetValue("ObjSyncCreateEnabled", regValues.ObjSyncCreateEnabled ? 1 : 0);
+            regKey.SetValue("ObjSyncDeleteEnabled", regValues.ObjSyncDeleteEnabled ? 1 : 0);
+            regKey.SetValue("GlobalSyncAttributes", GetGlobalSyncAtt(oRegVal) ? 1 : 0);
             regKey.SetValue("AttSyncDate", regValues.AttSyncDate);
             regKey.SetValue("TriggerADSync", regValues.TriggerADSync ? 1 : 0);
             regKey.SetValue("TriggerPasswordSync", regValues.TriggerPasswordSync ? 1 : 0);
@@ -242,7 +254,7 @@ namespace GalmeTec
             }
             catch (Exception)
             {
-                regKey.SetValue("LocalADRoot", "");
+                regKey.SetValue("LocalADRoot", new string[0], RegistryValueKind.MultiString);
             }
             regKey.SetValue("CloudDomain", regValues.CloudDomain);
             // source attribute for comparing users - typically userPrincipalName

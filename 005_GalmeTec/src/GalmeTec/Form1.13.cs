@@ -1,0 +1,59 @@
+// Click handler of the service tab's ServiceTrigger button ("Sync now", or "Sync all instances" in multi-instance mode):
+// sets TriggerADSync = 1 in the instance key; the HCdirSync service syncs on its next pass and resets the flag.
+using System;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace GalmeTec
+{
+    public partial class Form1 : Form
+    {
+        #region Service tab
+
+        // Clicking on "Sync now".
+        private void ServiceTrigger_Click(object sender, EventArgs e)
+        {
+            string[] aszInstances = new string[] { currentInstance };
+
+            try
+            {
+                RegistryKey lMachine = Registry.LocalMachine;
+                RegistryKey rkBase = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry);
+
+                // "Sync all instances".
+                if (multipleInstances)
+                {
+                    aszInstances = rkBase.GetSubKeyNames();
+                }
+
+                foreach (string szInstance in aszInstances)
+                {
+                    RegistryKey rkey = rkBase.OpenSubKey(szInstance, true);
+                    rkey.SetValue("TriggerADSync", 1);
+                    rkey.Close();
+                }
+
+                // Closing registry handle.
+                rkBase.Close();
+                lMachine.Close();
+
+                // Sqlite instantiation.
+                ObviNex.SQLite triggerSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+
+                // Log insert.
+                triggerSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceTriggerSync: {0}", ServiceTrigger.Text), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+
+                triggerSqlite.Close();
+
+                // Show success.
+                DisplaySuccess("Synchronization triggered, the service runs it on its next pass.");
+            }
+            catch (Exception)
+            {
+                DisplayError("It was not possible to trigger the synchronization, please make sure you have administrator rights and all fields are set properly.");
+            }
+        }
+
+        #endregion
+    }
+}
