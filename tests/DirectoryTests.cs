@@ -9,6 +9,18 @@ namespace HCdirSync.Tests
     public class DirectoryTests
     {
         [Fact]
+        public void RootExistsOnlyWithTheRightPassword()
+        {
+            using (TestEnvironment oEnv = new TestEnvironment())
+            {
+                ADOperations oOps = new ADOperations(TestEnvironment.szLocalRoot, "Default");
+                Assert.True(oOps.CheckADRootExistence(TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, TestEnvironment.szLocalHost, TestEnvironment.szLocalRoot, 0));
+                Assert.False(oOps.CheckADRootExistence(TestEnvironment.szLocalAdmin, "wrong", TestEnvironment.szLocalHost, TestEnvironment.szLocalRoot, 0));
+                Assert.False(oOps.CheckADRootExistence(TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, TestEnvironment.szLocalHost, "OU=Missing,DC=local,DC=test", 0));
+            }
+        }
+
+        [Fact]
         public void CreatedGroupExists()
         {
             using (TestEnvironment oEnv = new TestEnvironment())

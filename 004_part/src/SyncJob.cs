@@ -40,7 +40,7 @@ namespace HCdirSyncCmd
                         {
                             PerformPasswordSync(OUsToSync);
                         }
-                        if (PasswordSyncEnabled)
+                        if (PasswordSyncEnabled && isTimeForRoutineSync)
                         {
                             PerformPasswordSync(OUsToSync);
                         }
