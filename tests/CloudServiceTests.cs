@@ -2,7 +2,6 @@ using System.DirectoryServices;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using ObviNex;
 using Xunit;
@@ -22,12 +21,9 @@ namespace HCdirSync.Tests
             using (TestEnvironment oEnv = new TestEnvironment())
             {
                 string szUrl = oEnv.UseCloudService("K3y=");
-                using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default", true))
-                {
-                    oInstance.SetValue("PushType", 2);
-                    oInstance.SetValue("PushURL", szUrl + "/logs");
-                    oInstance.SetValue("SecurityKey", "K3y=");
-                }
+                TestEnvironment.SetInstanceValue("PushType", 2);
+                TestEnvironment.SetInstanceValue("PushURL", szUrl + "/logs");
+                TestEnvironment.SetInstanceValue("SecurityKey", "K3y=");
 
                 Assert.True(Job().ADUserCreateSync());
                 JObject oJohn = oEnv.CloudObjects().Cast<JObject>().Single(o => (string)o["UserPrincipalName"] == "jdoe@cloud.test");
@@ -52,8 +48,7 @@ namespace HCdirSync.Tests
             using (TestEnvironment oEnv = new TestEnvironment())
             {
                 oEnv.UseCloudService("K3y");
-                using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default", true))
-                    oInstance.SetValue("CloudAdmin", "WrongKey");
+                TestEnvironment.SetInstanceValue("CloudAdmin", "WrongKey");
 
                 Assert.False(Job().ADUserCreateSync());
 

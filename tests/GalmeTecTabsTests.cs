@@ -34,12 +34,6 @@ namespace HCdirSync.Tests
             }
         }
 
-        private static int TriggerFlag()
-        {
-            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default"))
-                return (int)oInstance.GetValue("TriggerADSync", 0);
-        }
-
         [Fact]
         public void AuditTabListsTheActionsLoggedToday()
         {
@@ -125,10 +119,10 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                string szExe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_HCdirSyncmaster", "bin", "Debug", "HCdirSync.exe"));
+                // the service as installed: its registry key names the exe the stand-in starts with mono-service
                 using (RegistryKey oServiceKey = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync"))
                 {
-                    oServiceKey.SetValue("ImagePath", szExe);
+                    oServiceKey.SetValue("ImagePath", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_HCdirSyncmaster", "bin", "Debug", "HCdirSync.exe")));
                     oServiceKey.SetValue("Start", 3);
                 }
                 try
@@ -151,7 +145,7 @@ namespace HCdirSync.Tests
                             for (int i = 0; i < 60 && oEnv.Entry(TestEnvironment.szCloudHost, "CN=John Doe," + TestEnvironment.szCloudRoot) == null; i++)
                                 Thread.Sleep(500);
                             Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, "CN=John Doe," + TestEnvironment.szCloudRoot));
-                            Assert.Equal(0, TriggerFlag());
+                            Assert.Equal(0, TestEnvironment.InstanceValue("TriggerADSync"));
 
                             Click(oForm, "ServiceStop", "ServiceStop_Click");
                             Assert.Equal("Stopped", oStatus.Text);

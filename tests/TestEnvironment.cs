@@ -122,6 +122,19 @@ namespace HCdirSync.Tests
             return File.Exists(szFile) ? JArray.Parse(File.ReadAllText(szFile)) : new JArray();
         }
 
+        /// <summary>Sets one value of the Default instance, as the UI writes it.</summary>
+        public static void SetInstanceValue(string szName, object oValue)
+        {
+            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default", true))
+                oInstance.SetValue(szName, oValue);
+        }
+
+        public static object InstanceValue(string szName)
+        {
+            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default"))
+                return oInstance.GetValue(szName);
+        }
+
         public static string Encrypt(string szText) => Marshal.PtrToStringAnsi(NativeEncrypt(szText));
 
         public void SeedDirectory(string szHost, string szAdmin, string szPassword, string szBaseDN, params JObject[] aEntries)

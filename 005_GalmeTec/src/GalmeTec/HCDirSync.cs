@@ -9,7 +9,6 @@ namespace GalmeTec
         #region Table
         private static readonly Dictionary<string, string> dicStrings = new Dictionary<string, string>
         {
-            { "sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", "Default" },
             { "oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", "User" },
             { "74fbvR5rQ7m74KEUopoJzE4H7BQekz1pzrFwSIwp8Is=", "Synced" }
         };

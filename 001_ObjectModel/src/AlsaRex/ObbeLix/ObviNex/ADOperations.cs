@@ -172,22 +172,6 @@ namespace ObviNex
             {
                 if (oRegVal != null)
                 {
-                    string szOUPath = @"";
-
-                    if (oRegVal.UniversalGroupDN == "")
-                    {
-                        int startIdx = oRegVal.LocalADRootPath.IndexOf("=");
-                        int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
-                        int idxRange = endIdx - startIdx;
-                        string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
-                        newDomain = newDomain + "$";
-                        szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
-                    }
-                    else
-                    {
-                        szOUPath = oRegVal.UniversalGroupDN;
-                    }
-
                     string targetOU = @"LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.ToString();
 
                     using (var newDirectoryEntry = new DirectoryEntry(targetOU, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
