@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.DirectoryServices;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using ObviNex;
 using Xunit;
@@ -106,10 +107,28 @@ namespace HCdirSync.Tests
                 Assert.Null(oEnv.Entry(TestEnvironment.szLocalHost, szJohn)[TestEnvironment.szUserLink]);
                 using (SQLite oDB = new SQLite(oEnv.szFolder, CSConstants.MemberServer, false))
                     Assert.Equal((string)oCloud["objectGUID"], oDB.GetLinkedUserGUID("jdoe@local.test"));
+
+                // the attribute sync of the instance, with a two-valued attribute added to its own attribute list
+                string szConfig = Path.Combine(oEnv.szFolder, "Configs", CSConstants.MemberServer);
+                Directory.CreateDirectory(szConfig);
+                File.WriteAllText(Path.Combine(szConfig, "HCAttributeConfig.xml"), File.ReadAllText(Path.Combine(oEnv.szFolder, "HCAttributeConfig.xml"))
+                    .Replace("</AttributeConfig>", "<LDAPAttribute><name>otherTelephone</name></LDAPAttribute></AttributeConfig>"));
+                using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
+                {
+                    oJohn.Properties["description"].Value = "first user";
+                    oJohn.Properties["otherTelephone"].Value = new object[] { "+49 1 111", "+49 2 222" };
+                    oJohn.CommitChanges();
+                }
+
+                Assert.True(Job("19700101000000", CSConstants.MemberServer).ADAttSyncEx());
+
+                oCloud = oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe"));
+                Assert.Equal("first user", (string)oCloud["description"]);
+                Assert.Equal(new[] { "+49 1 111", "+49 2 222" }, oCloud["otherTelephone"].Select(t => (string)t));
             }
         }
 
-        private static void RunProc(string szOperation, int iProcId)
+        internal static void RunProc(string szOperation, int iProcId)
         {
             ProcessStartInfo oStart = new ProcessStartInfo("mono", "HCdirSyncProc.exe -procid " + iProcId + " -operation " + szOperation + " -instancename Default -localpath \"" + TestEnvironment.szLocalRoot + "\" -cloudpath \"" + TestEnvironment.CloudPath + "\"")
             {

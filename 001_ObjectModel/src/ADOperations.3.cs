@@ -200,7 +200,7 @@ namespace ObviNex
                         else if (kvAttribute.Value == "")
                             oCloudEntry.Properties[szName].Value = null;
                         else if (liMultiValued.Exists(id => CISComparison(szName, (string)GetResourceText(id))))
-                            oCloudEntry.Properties[szName].Value = kvAttribute.Value.Split(';');
+                            oCloudEntry.Properties[szName].Value = kvAttribute.Value.Split(new char[] { kvAttribute.Value[0] == ',' ? ',' : ';' }, StringSplitOptions.RemoveEmptyEntries);
                         else
                             oCloudEntry.Properties[szName].Value = kvAttribute.Value;
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
@@ -17,6 +18,7 @@ namespace ObviNex
         String currentInstance = "[-]";
         LoggingEx logEx = null;
         Boolean pushNotification = false;
+        List<Thread> liPushThreads = new List<Thread>();
 
         public Logging(string logFilePath, Logging.logType logType, string pushURL, string securityKey, string instanceName, Boolean bNotification)
         {
@@ -127,6 +129,7 @@ namespace ObviNex
                         Thread notifPush = new Thread(ts);
 
                         notifPush.Start();
+                        lock (liPushThreads) liPushThreads.Add(notifPush);
                     }
                     catch { }
                 }
@@ -201,6 +204,7 @@ namespace ObviNex
                         Thread notifPush = new Thread(ts);
 
                         notifPush.Start();
+                        lock (liPushThreads) liPushThreads.Add(notifPush);
                     }
                     catch { }
                 }
@@ -209,6 +213,12 @@ namespace ObviNex
 
         public void Close()
         {
+            // wait (up to 30 s in all) for the records still being pushed
+            DateTime dtPushDeadline = DateTime.Now.AddSeconds(30);
+            lock (liPushThreads)
+                foreach (Thread oPush in liPushThreads)
+                    oPush.Join(TimeSpan.FromTicks(Math.Max(0, (dtPushDeadline - DateTime.Now).Ticks)));
+
             if (logOpenedForWriting)
             {
                 this.logWriter.Close();

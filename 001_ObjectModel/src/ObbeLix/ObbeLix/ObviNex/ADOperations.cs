@@ -414,7 +414,9 @@ namespace ObviNex
                 obj.PropertiesList = li;
                 obj.ObjectType = szObjectType;
 
-                serv.UpdateObject(obj);
+                ObbeLix.StatusModel oStatus = serv.UpdateObject(obj);
+                if (!oStatus.IsSuccess)
+                    throw new System.Exception(oStatus.ErrorMessage);
 
                 bRetVal = true;
                 if (log != null)
