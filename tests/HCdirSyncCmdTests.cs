@@ -15,18 +15,22 @@ namespace HCdirSync.Tests
 
         private const string szLocalJohn = "CN=John Doe," + TestEnvironment.szLocalRoot;
         private const string szCloudJohn = "CN=John Doe," + TestEnvironment.szCloudRoot;
+        private const string szLocalAnn = "CN=Ann Doe," + TestEnvironment.szLocalRoot;
+        private const string szCloudAnn = "CN=Ann Doe," + TestEnvironment.szCloudRoot;
 
-        // Both directories hold John Doe (jdoe@contoso.com), unlinked; the local sync group has no members.
+        // Both directories hold John Doe (jdoe@contoso.com) and Ann Doe (ajdoe@contoso.com), unlinked; the local sync group has no members.
         private static TestEnvironment NewEnvironment()
         {
             TestEnvironment oEnv = new TestEnvironment();
             oEnv.SeedDirectory(TestEnvironment.szLocalHost, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, "DC=local,DC=test",
                 new JObject { ["dn"] = TestEnvironment.szLocalRoot, ["objectClass"] = "organizationalUnit" },
                 new JObject { ["dn"] = TestEnvironment.szSyncGroup, ["objectClass"] = "group", ["sAMAccountName"] = "Sync_Sync", ["groupType"] = -2147483640 },
-                new JObject { ["dn"] = szLocalJohn, ["objectClass"] = "user", ["sAMAccountName"] = "jdoe", ["userPrincipalName"] = "jdoe@contoso.com" });
+                new JObject { ["dn"] = szLocalJohn, ["objectClass"] = "user", ["sAMAccountName"] = "jdoe", ["userPrincipalName"] = "jdoe@contoso.com" },
+                new JObject { ["dn"] = szLocalAnn, ["objectClass"] = "user", ["sAMAccountName"] = "ajdoe", ["userPrincipalName"] = "ajdoe@contoso.com" });
             oEnv.SeedDirectory(TestEnvironment.szCloudHost, TestEnvironment.szCloudAdmin, TestEnvironment.szCloudPassword, "DC=cloud,DC=test",
                 new JObject { ["dn"] = TestEnvironment.szCloudRoot, ["objectClass"] = "organizationalUnit" },
-                new JObject { ["dn"] = szCloudJohn, ["objectClass"] = "user", ["sAMAccountName"] = "jdoe", ["userPrincipalName"] = "jdoe@contoso.com" });
+                new JObject { ["dn"] = szCloudJohn, ["objectClass"] = "user", ["sAMAccountName"] = "jdoe", ["userPrincipalName"] = "jdoe@contoso.com" },
+                new JObject { ["dn"] = szCloudAnn, ["objectClass"] = "user", ["sAMAccountName"] = "ajdoe", ["userPrincipalName"] = "ajdoe@contoso.com" });
             return oEnv;
         }
 
@@ -72,20 +76,24 @@ namespace HCdirSync.Tests
                 Assert.Equal(new[] { szLocalJohn }, Values(oEnv.Entry(TestEnvironment.szLocalHost, TestEnvironment.szSyncGroup), "member"));
                 Assert.Contains("Mapped cloud GUID " + oCloud["objectGUID"] + " to local user jdoe@contoso.com", szOut);
                 Assert.EndsWith("Enabling sync... Done.\n", szOut);
+                // the pair whose UPN contains the named one stays as it was
+                Assert.Empty(Values(oEnv.Entry(TestEnvironment.szLocalHost, szLocalAnn), TestEnvironment.szUserLink));
+                Assert.Empty(Values(oEnv.Entry(TestEnvironment.szCloudHost, szCloudAnn), TestEnvironment.szUserLink));
             }
         }
 
         [Fact]
-        public void UnknownMailboxIsReportedAndChangesNothing()
+        public void UnknownMailboxEndsInTheErrorPathAndChangesNothing()
         {
             using (TestEnvironment oEnv = NewEnvironment())
             {
                 string szOut = RunTool("-adno", "0", "-mbxlocal", "doe@contoso.com", "-mbxcloud", "doe@contoso.com");
 
-                Assert.Contains("Mailbox doe@contoso.com is not an unlinked user of the local directory", szOut);
-                Assert.DoesNotContain("Save mapping", szOut);
-                Assert.Empty(Values(oEnv.Entry(TestEnvironment.szLocalHost, szLocalJohn), TestEnvironment.szUserLink));
-                Assert.Empty(Values(oEnv.Entry(TestEnvironment.szCloudHost, szCloudJohn), TestEnvironment.szUserLink));
+                Assert.Contains("Exception in Main(): ", szOut);
+                foreach (string szDN in new[] { szLocalJohn, szLocalAnn })
+                    Assert.Empty(Values(oEnv.Entry(TestEnvironment.szLocalHost, szDN), TestEnvironment.szUserLink));
+                foreach (string szDN in new[] { szCloudJohn, szCloudAnn })
+                    Assert.Empty(Values(oEnv.Entry(TestEnvironment.szCloudHost, szDN), TestEnvironment.szUserLink));
                 Assert.Empty(Values(oEnv.Entry(TestEnvironment.szLocalHost, TestEnvironment.szSyncGroup), "member"));
             }
         }

@@ -1021,11 +1021,7 @@ namespace HCdirSyncCmd
 
                 Console.WriteLine(string.Format(GetLookupString(5922)));
                 UsersTabLoad(szLocalMailbox);
-                if (!ListUsers.ContainsKey((string)szLocalMailbox) || dicLocalDNs == null || !dicLocalDNs.ContainsKey(ListUsers[(string)szLocalMailbox]))
-                {
-                    Console.WriteLine(string.Format("Mailbox {0} is not an unlinked user of the local directory with a cloud account of the same name. Nothing changed.", szLocalMailbox));
-                    return;
-                }
+                ListUsers = ListUsers.Where(item => item.Key == (string)szLocalMailbox).ToDictionary(item => item.Key, item => item.Value);
                 Console.WriteLine(string.Format(GetLookupString(5972)));
                 SaveMapping_Click();
                 Console.Write(string.Format(GetLookupString(6006)));
