@@ -68,6 +68,21 @@ namespace HCdirSync.Tests
                         DataGridViewRow oRow = oGrid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "ann@local.test");
                         Assert.Null(oRow.Cells[2].Value);
 
+                        // the user ticks xann's Sync box and clicks another cell, then unticks it: xann joins and leaves the sync group
+                        DataGridViewRow oXann = oGrid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "xann@local.test");
+                        int iValueChanges = 0;
+                        oGrid.CellValueChanged += (o, e) => iValueChanges++;
+                        foreach (string[] aExpected in new[] { new[] { "CN=Xann Lee," + TestEnvironment.szLocalRoot }, new string[0] })
+                        {
+                            iValueChanges = 0;
+                            oGrid.CurrentCell = oXann.Cells[0];
+                            typeof(DataGridViewCell).GetMethod("OnContentClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                                .Invoke(oXann.Cells[0], new object[] { new DataGridViewCellEventArgs(0, oXann.Index) });
+                            oGrid.CurrentCell = oXann.Cells[1];
+                            Assert.InRange(iValueChanges, 1, 2);    // committed when ticked and when left, not again and again
+                            Assert.Equal(aExpected, Members(oEnv));
+                        }
+
                         // the user types the cloud account (beginning the edit ticks the row) and saves
                         oGrid.CurrentCell = oRow.Cells[2];
                         Assert.True(oGrid.BeginEdit(false));

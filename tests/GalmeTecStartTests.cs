@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace HCdirSync.Tests
@@ -15,8 +16,18 @@ namespace HCdirSync.Tests
         [Fact]
         public void MainWindowShowsTheSavedConfiguration()
         {
-            using (new TestEnvironment())
+            using (TestEnvironment oEnv = new TestEnvironment())
             {
+                // a second root with its own sync group: each root's group is looked up on its own worker thread
+                const string szSalesRoot = "OU=Sales,DC=local,DC=test";
+                JArray aEntries = oEnv.Entries(TestEnvironment.szLocalHost);
+                aEntries.Add(new JObject { ["dn"] = szSalesRoot, ["objectClass"] = "organizationalUnit" });
+                aEntries.Add(new JObject { ["dn"] = "CN=Sales_Sync," + szSalesRoot, ["objectClass"] = "group", ["sAMAccountName"] = "Sales_Sync", ["groupType"] = -2147483640 });
+                oEnv.SeedDirectory(TestEnvironment.szLocalHost, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, "DC=local,DC=test", aEntries.Cast<JObject>().ToArray());
+                TestEnvironment.SetInstanceValue("LocalADRoot", new[] { TestEnvironment.szLocalRoot, szSalesRoot });
+                using (RegistryKey oRoot = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\HCdirSync\Default\" + szSalesRoot))
+                    oRoot.SetValue("CloudADRoot", "OU=Sales,DC=cloud,DC=test");
+
                 UiTest.OnStaThread(() =>
                 {
                     using (GalmeTec.Form1 oForm = new GalmeTec.Form1())
@@ -25,16 +36,16 @@ namespace HCdirSync.Tests
                         Assert.Equal(TestEnvironment.szLocalAdmin, UiTest.Field<TextBox>(oForm, "LocalAdmin").Text);
                         Assert.Equal(TestEnvironment.szCloudHost, UiTest.Field<TextBox>(oForm, "CloudDomain").Text);
 
-                        ListView oRoots = UiTest.Field<ListView>(oForm, "ListLocalAD");
-                        ListViewItem oRow = Assert.Single(oRoots.Items.Cast<ListViewItem>());
-                        Assert.Equal(TestEnvironment.szLocalRoot, oRow.SubItems[1].Text);
-
-                        // the sync group of the root is looked up in the local directory on a worker thread
-                        for (int i = 0; i < 100 && oRow.SubItems[2].Text == "Checking..."; i++)
+                        ListViewItem[] aRows = UiTest.Field<ListView>(oForm, "ListLocalAD").Items.Cast<ListViewItem>().ToArray();
+                        Assert.Equal(new[] { TestEnvironment.szLocalRoot, szSalesRoot }, aRows.Select(o => o.SubItems[1].Text));
+                        for (int i = 0; i < 100 && aRows.Any(o => o.SubItems[2].Text == "Checking..."); i++)
+                        {
+                            Application.DoEvents();
                             Thread.Sleep(100);
-                        Assert.Equal("Sync_Sync", oRow.SubItems[2].Text);
+                        }
+                        Assert.Equal(new[] { "Sync_Sync", "Sales_Sync" }, aRows.Select(o => o.SubItems[2].Text));
 
-                        ListViewItem oTarget = Assert.Single(UiTest.Field<ListView>(oForm, "ListCloudAD").Items.Cast<ListViewItem>());
+                        ListViewItem oTarget = UiTest.Field<ListView>(oForm, "ListCloudAD").Items.Cast<ListViewItem>().First();
                         Assert.Equal(TestEnvironment.szCloudRoot, oTarget.SubItems[1].Text);
                     }
                 });

@@ -39,19 +39,23 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                using (ObviNex.SQLite oAudit = new ObviNex.SQLite(oEnv.szFolder, "Default", true))
-                    oAudit.LogAction(oAudit.SessionStart("tester"), "tester", "Audit test action", false);
-
                 UiTest.OnStaThread(() =>
                 {
                     using (GalmeTec.Form1 oForm = new GalmeTec.Form1())
                     {
+                        // the user changes the push settings on the logging tab and saves them
+                        SelectTab(oForm, 3);
+                        UiTest.Field<ComboBox>(oForm, "PushType").SelectedIndex = 2;
+                        UiTest.Field<TextBox>(oForm, "PushURL").Text = "http://127.0.0.1:9/logs";
+                        UiTest.Field<TextBox>(oForm, "SecurityKey").Text = "k3y";
+                        Click(oForm, "SaveSettings3", "SaveSettings3_Click");
                         SelectTab(oForm, 4);
 
+                        // each entry ends with the new value (the key masked)
                         ListView oAuditLogs = UiTest.Field<ListView>(oForm, "AuditLogs");
-                        ListViewItem oRow = Assert.Single(oAuditLogs.Items.Cast<ListViewItem>(), o => o.Text == "Audit test action");
+                        ListViewItem oRow = Assert.Single(oAuditLogs.Items.Cast<ListViewItem>(), o => o.Text == "Registry change: URL: http://127.0.0.1:9/logs");
+                        Assert.Single(oAuditLogs.Items.Cast<ListViewItem>(), o => o.Text == "Registry change: Security Key: **********");
                         Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), oRow.SubItems[1].Text);
-                        Assert.Equal("tester", oRow.SubItems[3].Text);
 
                         // another day lists nothing
                         UiTest.Field<DateTimePicker>(oForm, "dateTimePicker1").Value = DateTime.Today.AddDays(-1);

@@ -65,6 +65,7 @@ namespace ObviNex
         private string instanceName = "HCADSyncService";
         private int iterationId = 0;
         private ServiceClient serviceClient;
+        private static readonly object oRegistryLock = new object();
 
         private Dictionary<string, string> usersList = new Dictionary<string, string>();
         private Dictionary<string, string> groupsList = new Dictionary<string, string>();
@@ -72,7 +73,6 @@ namespace ObviNex
 
         private string attr_CN = "cn";
         private string attr_CloudObjectId = "objectGUID";
-        private string attr_CloudConnectionName = "adminDescription";
         private string objectClass_User = "user";
         private string objectClass_Group = "group";
         private string objectClass_Contact = "contact";
@@ -210,6 +210,7 @@ namespace ObviNex
         {
             instanceName = currentInstance;
             #region ReadRegistry
+            lock (oRegistryLock) // Mono's registry loses a key that another thread closes meanwhile: one reader at a time
             try
             {
                 RegistryKey rkParent = Registry.LocalMachine;

@@ -68,7 +68,7 @@ namespace GalmeTec
             { 8902, "Enter activation key" },
             { 8946, "Trial " },
             { 8962, " days left" },
-            { 9476, "xdg-open" },
+            { 9476, "xedit" },
             { 9502, "/HCAttributeConfig.xml" },
             { 9550, "Attribute configuration file opened for editing." },
             { 9744, "The object exists in the local directory." },

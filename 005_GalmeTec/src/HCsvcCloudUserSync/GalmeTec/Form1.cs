@@ -39,7 +39,7 @@ namespace GalmeTec
                     SetPwdStoringAttribute(oRegVal, GetControlText(PwdStoringAttribute).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"Linking Attribute for Password Storage: ", GetControlText(PwdStoringAttribute)),
+                            @"Linking Attribute for Password Storage: {0}", GetControlText(PwdStoringAttribute)),
                         (AreStringsEqual(GetPushType(oRegVal), ResolveObject(310)) ||
                          AreStringsEqual(GetPushType(oRegVal), ResolveObject(316))));
                 }
@@ -50,7 +50,7 @@ namespace GalmeTec
                     SetUserLinkingAttribute(oRegVal, GetControlText(UserLinkingAttribute).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"Linking Attribute for User DB: ", GetControlText(UserLinkingAttribute)),
+                            @"Linking Attribute for User DB: {0}", GetControlText(UserLinkingAttribute)),
                         (AreStringsEqual(GetPushType(oRegVal), ResolveObject(310)) ||
                          AreStringsEqual(GetPushType(oRegVal), ResolveObject(316))));
                 }
@@ -61,7 +61,7 @@ namespace GalmeTec
                     SetGroupLinkingAttribute(oRegVal, GetControlText(GroupLinkingAttribute).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"Linking Attribute for Group DB: ", GetControlText(GroupLinkingAttribute)),
+                            @"Linking Attribute for Group DB: {0}", GetControlText(GroupLinkingAttribute)),
                         (AreStringsEqual(GetPushType(oRegVal), ResolveObject(310)) ||
                          AreStringsEqual(GetPushType(oRegVal), ResolveObject(316))));
                 }
@@ -72,7 +72,7 @@ namespace GalmeTec
                     SetContactLinkingAttribute(oRegVal, GetControlText(ContactLinkingAttribute).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"Linking Attribute for Contact DB: ", GetControlText(ContactLinkingAttribute)),
+                            @"Linking Attribute for Contact DB: {0}", GetControlText(ContactLinkingAttribute)),
                         (AreStringsEqual(GetPushType(oRegVal), ResolveObject(310)) ||
                          AreStringsEqual(GetPushType(oRegVal), ResolveObject(316))));
                 }
@@ -167,7 +167,7 @@ namespace GalmeTec
                     SetPushType(oRegVal, GetSelectedIndex(PushType).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"Notification Type: ", GetSelectedComboItem(PushType).ToString()),
+                            @"Notification Type: {0}", GetSelectedComboItem(PushType).ToString()),
                         false);
                 }
 
@@ -177,7 +177,7 @@ namespace GalmeTec
                     SetPushUrl(oRegVal, GetControlText(PushURL).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"URL: ", GetControlText(PushURL)),
+                            @"URL: {0}", GetControlText(PushURL)),
                         false);
                 }
 
@@ -186,7 +186,7 @@ namespace GalmeTec
                     SetSecurityKey(oRegVal, GetControlText(SecurityKey).ToString());
                     LogSqliteAction(oLogFile, sessionId, sessionName,
                         FormatWithValue("Registry change: " +
-                            @"Security Key: ", "**********"),
+                            @"Security Key: {0}", "**********"),
                         false);
                 }
 

@@ -194,7 +194,6 @@ namespace GalmeTec
             {
                 attObj.DisableObjectSync(dicLocalDNs[ListUsers.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
             }
-            ListUsers.EndEdit();
         }
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
