@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using HCdirSyncCmd;
 using Xunit;
 
@@ -21,6 +22,28 @@ namespace HCdirSync.Tests
                 Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, "CN=John Doe," + TestEnvironment.szCloudRoot));
                 Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, "CN=Sales," + TestEnvironment.szCloudRoot));
                 Assert.Equal(0, TestEnvironment.InstanceValue("TriggerADSync"));
+            }
+        }
+
+        [Fact]
+        public void TriggeredSyncIsOneIterationWithTheActionsItRan()
+        {
+            using (TestEnvironment oEnv = new TestEnvironment())
+            {
+                TestEnvironment.SetInstanceValue("TriggerADSync", 1);
+                SyncJob oJob = new SyncJob();
+                oJob.DoSync();
+                oJob.DoSync();    // the next poll finds nothing due: no iteration
+
+                // read as the Logging tab reads them: the iterations of today, then the actions of one
+                using (ObviNex.SQLite oDb = new ObviNex.SQLite())
+                {
+                    ObviNex.SQLite.IterationModel oIteration = Assert.Single(oDb.GetIterationsLog(System.DateTime.Today.ToString("s"), System.DateTime.Now.ToString("s"), "Default").Iterations);
+                    Assert.NotEqual("", oIteration.ExecutionEndTime);
+                    Assert.Equal(new[] { "ADPwdSync", "ObjCreateSync", "AttributesSync", "PERFORMANCE" },
+                        oDb.GetIterationActionsLog(int.Parse(oIteration.IterationId)).Logs.Select(a => a.ActionName));
+                    Assert.All(oDb.GetIterationActionsLog(int.Parse(oIteration.IterationId)).Logs, a => Assert.Equal(TestEnvironment.szLocalRoot, a.SourceOU));
+                }
             }
         }
 

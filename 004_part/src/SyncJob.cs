@@ -15,6 +15,7 @@ namespace HCdirSyncCmd
 
         DateTime _lastRunTime = DateTime.UtcNow;
         string currentInstance = "Default";
+        int iterationId = 0;
 
         public void DoSync()
         {
@@ -52,6 +53,37 @@ namespace HCdirSyncCmd
                     }
                 }
             }
+
+            // the run that synced is one iteration: its end is logged
+            if (iterationId != 0)
+            {
+                try
+                {
+                    string pagedMemory = "", npMemory = "";
+                    new ADOperations(currentInstance).GetServiceMemoryUsage(ref pagedMemory, ref npMemory);
+                    using (SQLite db = new SQLite())
+                        db.LogIterationEnd(iterationId, pagedMemory, npMemory);
+                }
+                catch { }
+                iterationId = 0;
+            }
+        }
+
+        // The iteration of this run, started by its first sync
+        private int GetIterationId()
+        {
+            if (iterationId == 0)
+            {
+                try
+                {
+                    string pagedMemory = "", npMemory = "";
+                    new ADOperations(currentInstance).GetServiceMemoryUsage(ref pagedMemory, ref npMemory);
+                    using (SQLite db = new SQLite())
+                        iterationId = db.LogIterationStart(pagedMemory, npMemory, currentInstance);
+                }
+                catch { }
+            }
+            return iterationId;
         }
 
 
@@ -218,7 +250,7 @@ namespace HCdirSyncCmd
 
         private void SyncCreateUsers(string szLocalADRootPath, string szCloudADRootPath)
         {
-            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, GetIterationId());
             aDOps.ADUserCreateSync();
 
         }
@@ -226,20 +258,20 @@ namespace HCdirSyncCmd
 
         private void SyncPasswords(string szLocalADRootPath, string szCloudADRootPath)
         {
-            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, GetIterationId());
             aDOps.ADPwdSync();
         }
 
         private void SyncAttributes(string szLastSyncDate, string szLocalADRootPath, string szCloudADRootPath)
         {
-            ADOperations aDOps = new ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            ADOperations aDOps = new ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, currentInstance, GetIterationId());
             aDOps.ADAttSync();
         }
 
 
         private void SyncDeleteUsers(string szLocalADRootPath, string szCloudADRootPath)
         {
-            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, 0);
+            ADOperations aDOps = new ADOperations("", szLocalADRootPath, szCloudADRootPath, currentInstance, GetIterationId());
             aDOps.ADUserDeleteSync();
 
         }
