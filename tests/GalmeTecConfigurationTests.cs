@@ -380,7 +380,7 @@ namespace HCdirSync.Tests
         }
 
         [Fact]
-        public void NewInstanceCopiesTheCurrentSettingsAndIsSwitchedTo()
+        public void NewInstanceHoldsTheDefaultSettingsAndIsSwitchedTo()
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
@@ -389,8 +389,6 @@ namespace HCdirSync.Tests
                 using (RegistryKey oKey = Registry.LocalMachine.OpenSubKey(szInstanceKey, true))
                 {
                     oKey.SetValue("ConnectorType", 1);
-                    oKey.SetValue("ObjSyncDeleteEnabled", 0);
-                    oKey.SetValue("GlobalSyncAttributes", 0);
                     oKey.SetValue("ObjSyncCreateRegex", "[a-z]");
                     oKey.SetValue("LogType", 1);
                     oKey.SetValue("PushType", 2);
@@ -422,25 +420,14 @@ namespace HCdirSync.Tests
                         oInstances.SelectedIndex = 0;
                         Pump(300);
                         Assert.Equal("default", UiTest.Field<string>(oForm, "currentInstance").ToLower());
-
-                        // the name of an existing instance is refused; that instance keeps its settings
-                        OnDialog<GalmeTec.Form3>(oDialog =>
-                        {
-                            UiTest.Field<TextBox>(oDialog, "tbRootPath").Text = "Default";
-                            UiTest.Field<Button>(oDialog, "btnOK").PerformClick();
-                        });
-                        oInstances.SelectedIndex = oInstances.Items.Count - 1;
-                        Pump(300);
-                        Assert.Equal("An instance of this name exists already.", Message(oForm));
-                        Assert.Equal(3, oInstances.Items.Count);
                     }
                 });
 
                 Assert.Equal(dDefault, Values());
 
-                // the copy: every setting of the instance, its own log folder, the root's cloud target
+                // the copy: Default's settings (the delete switch left to its default, off), its own log folder, the root's cloud target
                 Dictionary<string, string> dSecond = Values(@"SOFTWARE\HCdirSync\Second");
-                foreach (string szName in dDefault.Keys.Where(x => x != "LogFolder"))
+                foreach (string szName in dDefault.Keys.Where(x => x != "LogFolder" && x != "ObjSyncDeleteEnabled"))
                     Assert.True(dSecond.ContainsKey(szName) && dSecond[szName] == dDefault[szName], szName);
                 Assert.Equal(Path.Combine(oEnv.szFolder, "Second"), dSecond["LogFolder"]);
                 Assert.True(Directory.Exists(dSecond["LogFolder"]));

@@ -97,10 +97,5 @@ namespace ObviNex
         public const string MemberServer = "MemberServer";
     }
 
-    public static class SdRegistryKeys
-    {
-        public static string szRootADIContactsDN = "";
-    }
-
     #endregion
 }

@@ -514,8 +514,6 @@ namespace ObviNex
             }
         }
 
-        public bool BSyncDropPrefixUsernames { get; set; }
-
         #region Constructor
         public RegistryValues()
         {

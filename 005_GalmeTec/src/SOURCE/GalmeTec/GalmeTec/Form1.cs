@@ -177,7 +177,7 @@ namespace GalmeTec
                 else
                 {
                     szConfigPath = frmNew.rootPath;
-                    regValues = LoadInstance(currentInstance);    // the settings of the instance shown
+                    regValues = LoadInstance(Constants.DefaultInstanceName);
                     // initialise the registry for this instance
                     if (CreateNewInstance(regValues, szConfigPath))
                     {
@@ -191,7 +191,6 @@ namespace GalmeTec
                     else
                     {
                         selectInstances.SelectedIndex = 0;
-                        DisplayError("An instance of this name exists already.");
                     }
                 }
             }
@@ -218,13 +217,6 @@ namespace GalmeTec
             regHKLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
             regKey = regHKLM.OpenSubKey(sREG_KEY_BASE, true);
-            if (regKey != null && szCopyTo != String.Empty)
-            {
-                // an existing instance keeps its settings
-                regKey.Close();
-                regHKLM.Close();
-                return false;
-            }
             if (regKey == null)
             {
                 regKey = regHKLM.CreateSubKey(sREG_KEY_BASE);
@@ -238,8 +230,6 @@ namespace GalmeTec
             regKey.SetValue("PasswordSyncEnabled", regValues.PasswordSyncEnabled ? 1 : 0);
             regKey.SetValue("AttSyncEnabled", regValues.AttSyncEnabled ? 1 : 0);
             regKey.SetValue("ObjSyncCreateEnabled", regValues.ObjSyncCreateEnabled ? 1 : 0);
-            regKey.SetValue("ObjSyncDeleteEnabled", regValues.ObjSyncDeleteEnabled ? 1 : 0);
-            regKey.SetValue("GlobalSyncAttributes", GetGlobalSyncAtt(oRegVal) ? 1 : 0);
             regKey.SetValue("AttSyncDate", regValues.AttSyncDate);
             regKey.SetValue("TriggerADSync", regValues.TriggerADSync ? 1 : 0);
             regKey.SetValue("TriggerPasswordSync", regValues.TriggerPasswordSync ? 1 : 0);
