@@ -59,10 +59,8 @@ namespace HCdirSyncCmd
             {
                 try
                 {
-                    string pagedMemory = "", npMemory = "";
-                    new ADOperations(currentInstance).GetServiceMemoryUsage(ref pagedMemory, ref npMemory);
                     using (SQLite db = new SQLite())
-                        db.LogIterationEnd(iterationId, pagedMemory, npMemory);
+                        db.LogIterationEnd(iterationId, "", "");
                 }
                 catch { }
                 iterationId = 0;
@@ -76,10 +74,8 @@ namespace HCdirSyncCmd
             {
                 try
                 {
-                    string pagedMemory = "", npMemory = "";
-                    new ADOperations(currentInstance).GetServiceMemoryUsage(ref pagedMemory, ref npMemory);
                     using (SQLite db = new SQLite())
-                        iterationId = db.LogIterationStart(pagedMemory, npMemory, currentInstance);
+                        iterationId = db.LogIterationStart("", "", currentInstance);
                 }
                 catch { }
             }
