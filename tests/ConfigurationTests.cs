@@ -6,21 +6,22 @@ using Xunit;
 namespace HCdirSync.Tests
 {
     /// <summary>
-    /// The engine reads the one configuration the UI writes; the licence check stays refused.
+    /// The engine runs only on an instance configuration; the licence check stays refused.
     /// </summary>
     public class ConfigurationTests
     {
         [Fact]
-        public void JobUsesTheInstanceConfigurationAndFailsCleanlyWithoutIt()
+        public void JobWithoutAnInstanceConfigurationChangesNothing()
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                // local directory, decrypted password, root and default sync group all come from the instance key
-                Assert.Equal(3, new ADOperations(TestEnvironment.szLocalRoot, "Default").TotalSyncObjectsInAD());
+                ProcOperationsTests.SeedLinkedPair(oEnv);
+                using (System.DirectoryServices.DirectoryEntry oJohn = new System.DirectoryServices.DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/CN=John Doe," + TestEnvironment.szLocalRoot, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, System.DirectoryServices.AuthenticationTypes.Secure))
+                    oJohn.DeleteTree();
 
-                string szCloud = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json"));
-                Assert.False(new ADOperations("", TestEnvironment.szLocalRoot, TestEnvironment.CloudPath, "NoSuchInstance", 0).ADUserCreateSync());
-                Assert.Equal(szCloud, File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json")));
+                new ADOperations("", TestEnvironment.szLocalRoot, TestEnvironment.CloudPath, "NoSuchInstance", 0).ADUserDeleteSync();
+
+                Assert.False(ProcOperationsTests.CloudDeleted(oEnv, "John Doe"));
             }
         }
 

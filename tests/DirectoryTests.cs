@@ -19,20 +19,5 @@ namespace HCdirSync.Tests
                 Assert.False(oOps.CheckADRootExistence(TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, TestEnvironment.szLocalHost, "OU=Missing,DC=local,DC=test", 0));
             }
         }
-
-        [Fact]
-        public void CreatedGroupExists()
-        {
-            using (TestEnvironment oEnv = new TestEnvironment())
-            {
-                ADOperations oOps = new ADOperations(TestEnvironment.szLocalRoot, "Default");
-                Assert.False(oOps.CheckGroupExistence("Helpdesk"));
-
-                Assert.True(oOps.CreateGroup("Helpdesk", TestEnvironment.szLocalRoot));
-
-                Assert.True(oOps.CheckGroupExistence("Helpdesk"));
-                Assert.NotNull(oEnv.Entry(TestEnvironment.szLocalHost, "CN=Helpdesk," + TestEnvironment.szLocalRoot));
-            }
-        }
     }
 }

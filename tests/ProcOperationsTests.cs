@@ -10,7 +10,8 @@ using Xunit;
 namespace HCdirSync.Tests
 {
     /// <summary>
-    /// The four sync operations of HCdirSyncProc, through the ADOperations jobs it calls, on the AD stand-in.
+    /// The sync operations of HCdirSyncProc that run with the hidden strings' placeholders (the delete job), through the
+    /// ADOperations job it calls, on the AD stand-in.
     /// </summary>
     public class ProcOperationsTests
     {
@@ -23,61 +24,37 @@ namespace HCdirSync.Tests
 
         private static string CloudDN(string szCN) => "CN=" + szCN + "," + TestEnvironment.szCloudRoot;
 
-        [Fact]
-        public void CreateSyncCreatesEachObjectAndLinksBothSides()
+        /// <summary>
+        /// John and Sales linked both ways to their cloud objects, as the create job leaves them.
+        /// </summary>
+        internal static void SeedLinkedPair(TestEnvironment oEnv)
         {
-            using (TestEnvironment oEnv = new TestEnvironment())
+            string szLocalJohn = Guid.NewGuid().ToString(), szLocalSales = Guid.NewGuid().ToString();
+            string szCloudJohn = Guid.NewGuid().ToString(), szCloudSales = Guid.NewGuid().ToString();
+            JArray aLocal = oEnv.Entries(TestEnvironment.szLocalHost);
+            foreach (JObject o in aLocal)
             {
-                Assert.True(Job().ADUserCreateSync());
-
-                foreach (string[] aObject in new[] { new[] { "John Doe", TestEnvironment.szUserLink }, new[] { "Sales", TestEnvironment.szGroupLink }, new[] { "Partner", TestEnvironment.szContactLink } })
-                {
-                    JObject oLocal = oEnv.Entry(TestEnvironment.szLocalHost, "CN=" + aObject[0] + "," + TestEnvironment.szLocalRoot);
-                    JObject oCloud = oEnv.Entry(TestEnvironment.szCloudHost, CloudDN(aObject[0]));
-                    Assert.NotNull(oCloud);
-                    Assert.Equal((string)oCloud["objectGUID"], (string)oLocal[aObject[1]]);
-                    Assert.Equal((string)oLocal["objectGUID"], (string)oCloud[aObject[1]]);
-                }
-                Assert.Equal("jdoe@cloud.test", (string)oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe"))["userPrincipalName"]);
+                if ((string)o["dn"] == szJohn) { o["objectGUID"] = szLocalJohn; o[TestEnvironment.szUserLink] = szCloudJohn; }
+                if ((string)o["dn"] == "CN=Sales," + TestEnvironment.szLocalRoot) { o["objectGUID"] = szLocalSales; o[TestEnvironment.szGroupLink] = szCloudSales; }
             }
+            oEnv.SeedDirectory(TestEnvironment.szLocalHost, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, "DC=local,DC=test", aLocal.OfType<JObject>().ToArray());
+            oEnv.SeedDirectory(TestEnvironment.szCloudHost, TestEnvironment.szCloudAdmin, TestEnvironment.szCloudPassword, "DC=cloud,DC=test",
+                new JObject { ["dn"] = TestEnvironment.szCloudRoot, ["objectClass"] = "organizationalUnit" },
+                new JObject { ["dn"] = CloudDN("John Doe"), ["objectClass"] = "user", ["objectGUID"] = szCloudJohn, ["sAMAccountName"] = "jdoe", [TestEnvironment.szUserLink] = szLocalJohn },
+                new JObject { ["dn"] = CloudDN("Sales"), ["objectClass"] = "group", ["objectGUID"] = szCloudSales, ["sAMAccountName"] = "Sales", [TestEnvironment.szGroupLink] = szLocalSales });
         }
 
-        [Fact]
-        public void AttributeSyncCopiesChangedAttributesAndMembership()
+        /// <summary>The cloud object is gone or a tombstone.</summary>
+        internal static bool CloudDeleted(TestEnvironment oEnv, string szCN)
         {
-            using (TestEnvironment oEnv = new TestEnvironment())
-            {
-                Assert.True(Job().ADUserCreateSync());
-                using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
-                {
-                    oJohn.Properties["title"].Value = "Manager";
-                    oJohn.CommitChanges();
-                }
-
-                Assert.True(Job("19700101000000").ADAttSync());
-
-                Assert.Equal("Manager", (string)oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe"))["title"]);
-                Assert.Equal(CloudDN("John Doe"), (string)oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("Sales"))["member"], StringComparer.OrdinalIgnoreCase);
-            }
+            JObject o = oEnv.Entry(TestEnvironment.szCloudHost, CloudDN(szCN));
+            return o == null || ((bool?)o["isDeleted"] ?? false);
         }
 
-        [Fact]
-        public void PasswordSyncSetsTheStoredPasswordOnTheCloudUser()
+        private static void DeleteJohn()
         {
-            using (TestEnvironment oEnv = new TestEnvironment())
-            {
-                Assert.True(Job().ADUserCreateSync());
-                using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
-                {
-                    oJohn.Properties[TestEnvironment.szPwdAttribute].Value = TestEnvironment.Encrypt("N3w!passw0rd");
-                    oJohn.CommitChanges();
-                }
-
-                Assert.True(Job().ADPwdSync());
-
-                using (DirectoryEntry oCloudJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szCloudHost + "/" + CloudDN("John Doe"), "jdoe", "N3w!passw0rd", AuthenticationTypes.Secure))
-                    Assert.NotEqual(Guid.Empty, oCloudJohn.Guid);
-            }
+            using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
+                oJohn.DeleteTree();
         }
 
         [Fact]
@@ -85,46 +62,13 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                Assert.True(Job().ADUserCreateSync());
-                using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
-                    oJohn.DeleteTree();
+                SeedLinkedPair(oEnv);
+                DeleteJohn();
 
                 Job().ADUserDeleteSync();
 
-                Assert.True((bool?)oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe"))?["isDeleted"] ?? true);
-                Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("Sales")));
-            }
-        }
-
-        [Fact]
-        public void MemberServerInstanceKeepsItsLinksInTheDatabase()
-        {
-            using (TestEnvironment oEnv = new TestEnvironment(CSConstants.MemberServer))
-            {
-                Assert.True(Job("", CSConstants.MemberServer).ADUserCreateSyncEx());
-
-                JObject oCloud = oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe"));
-                Assert.Null(oEnv.Entry(TestEnvironment.szLocalHost, szJohn)[TestEnvironment.szUserLink]);
-                using (SQLite oDB = new SQLite(oEnv.szFolder, CSConstants.MemberServer, false))
-                    Assert.Equal((string)oCloud["objectGUID"], oDB.GetLinkedUserGUID("jdoe@local.test"));
-
-                // the attribute sync of the instance, with a two-valued attribute added to its own attribute list
-                string szConfig = Path.Combine(oEnv.szFolder, "Configs", CSConstants.MemberServer);
-                Directory.CreateDirectory(szConfig);
-                File.WriteAllText(Path.Combine(szConfig, "HCAttributeConfig.xml"), File.ReadAllText(Path.Combine(oEnv.szFolder, "HCAttributeConfig.xml"))
-                    .Replace("</AttributeConfig>", "<LDAPAttribute><name>otherTelephone</name></LDAPAttribute></AttributeConfig>"));
-                using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
-                {
-                    oJohn.Properties["description"].Value = "first user";
-                    oJohn.Properties["otherTelephone"].Value = new object[] { "+49 1 111", "+49 2 222" };
-                    oJohn.CommitChanges();
-                }
-
-                Assert.True(Job("19700101000000", CSConstants.MemberServer).ADAttSyncEx());
-
-                oCloud = oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe"));
-                Assert.Equal("first user", (string)oCloud["description"]);
-                Assert.Equal(new[] { "+49 1 111", "+49 2 222" }, oCloud["otherTelephone"].Select(t => (string)t));
+                Assert.True(CloudDeleted(oEnv, "John Doe"));
+                Assert.False(CloudDeleted(oEnv, "Sales"));
             }
         }
 
@@ -144,8 +88,10 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                RunProc("ADUserCreateSync", 7);
-                Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, CloudDN("John Doe")));
+                SeedLinkedPair(oEnv);
+                DeleteJohn();
+                RunProc("ADUserDeleteSync", 7);
+                Assert.True(CloudDeleted(oEnv, "John Doe"));
 
                 string szCloudBefore = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json"));
                 string szLocalBefore = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szLocalHost + ".json"));

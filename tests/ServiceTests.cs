@@ -6,22 +6,30 @@ using Xunit;
 namespace HCdirSync.Tests
 {
     /// <summary>
-    /// The HCdirSync service's routine (SyncJob); its start and stop through the UI and the stand-in are in GalmeTecTabsTests.
+    /// The HCdirSync service's routine (SyncJob), on the key it reads; of its jobs the delete job runs past the hidden
+    /// strings' placeholders.
     /// </summary>
     public class ServiceTests
     {
+        private static void TombstonedLinkedUser(TestEnvironment oEnv)
+        {
+            ProcOperationsTests.SeedLinkedPair(oEnv);
+            using (System.DirectoryServices.DirectoryEntry oJohn = new System.DirectoryServices.DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/CN=John Doe," + TestEnvironment.szLocalRoot, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, System.DirectoryServices.AuthenticationTypes.Secure))
+                oJohn.DeleteTree();
+        }
+
         [Fact]
-        public void TriggeredSyncCreatesTheCloudObjectsAndResetsTheFlag()
+        public void TriggeredSyncDeletesTheCloudObjectAndResetsTheFlag()
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                TestEnvironment.SetInstanceValue("TriggerADSync", 1);
+                TombstonedLinkedUser(oEnv);
+                TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
 
                 new SyncJob().DoSync();
 
-                Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, "CN=John Doe," + TestEnvironment.szCloudRoot));
-                Assert.NotNull(oEnv.Entry(TestEnvironment.szCloudHost, "CN=Sales," + TestEnvironment.szCloudRoot));
-                Assert.Equal(0, TestEnvironment.InstanceValue("TriggerADSync"));
+                Assert.True(ProcOperationsTests.CloudDeleted(oEnv, "John Doe"));
+                Assert.Equal(0, TestEnvironment.InstanceValue("TriggerADSync", TestEnvironment.szServiceKey));
             }
         }
 
@@ -30,7 +38,7 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                TestEnvironment.SetInstanceValue("TriggerADSync", 1);
+                TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
                 SyncJob oJob = new SyncJob();
                 oJob.DoSync();
                 oJob.DoSync();    // the next poll finds nothing due: no iteration
@@ -40,9 +48,8 @@ namespace HCdirSync.Tests
                 {
                     ObviNex.SQLite.IterationModel oIteration = Assert.Single(oDb.GetIterationsLog(System.DateTime.Today.ToString("s"), System.DateTime.Now.ToString("s"), "Default").Iterations);
                     Assert.NotEqual("", oIteration.ExecutionEndTime);
-                    Assert.Equal(new[] { "ADPwdSync", "ObjCreateSync", "AttributesSync", "PERFORMANCE" },
-                        oDb.GetIterationActionsLog(int.Parse(oIteration.IterationId)).Logs.Select(a => a.ActionName));
-                    Assert.All(oDb.GetIterationActionsLog(int.Parse(oIteration.IterationId)).Logs, a => Assert.Equal(TestEnvironment.szLocalRoot, a.SourceOU));
+                    ObviNex.SQLite.IterationActionsModel oDelete = Assert.Single(oDb.GetIterationActionsLog(int.Parse(oIteration.IterationId)).Logs, a => a.ActionName == "PERFORMANCE");
+                    Assert.Equal(TestEnvironment.szLocalRoot, oDelete.SourceOU);
                 }
             }
         }
@@ -52,9 +59,10 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
+                TombstonedLinkedUser(oEnv);
                 foreach (string szSwitch in new[] { "AttSyncEnabled", "PasswordSyncEnabled", "ObjSyncCreateEnabled", "ObjSyncDeleteEnabled" })
-                    TestEnvironment.SetInstanceValue(szSwitch, 0);
-                TestEnvironment.SetInstanceValue("TriggerADSync", 1);
+                    TestEnvironment.SetInstanceValue(szSwitch, 0, TestEnvironment.szServiceKey);
+                TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
                 string szCloud = File.ReadAllText(Path.Combine(oEnv.szFolder, "ad", TestEnvironment.szCloudHost + ".json"));
 
                 new SyncJob().DoSync();

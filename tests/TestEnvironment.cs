@@ -8,13 +8,14 @@ namespace HCdirSync.Tests
 {
     /// <summary>
     /// A private registry, install folder and pair of directories (local AD, cloud AD) on the AD stand-in,
-    /// configured the way the UI writes the one configuration.
+    /// configured under the first commit's plain key names (the engine's instance key, the service's key, the audit key).
     /// </summary>
     public class TestEnvironment : IDisposable
     {
         public const string szLocalHost = "local.test", szCloudHost = "cloud.test";
         public const string szLocalRoot = "OU=Sync,DC=local,DC=test", szCloudRoot = "OU=Synced,DC=cloud,DC=test";
-        public const string szSyncGroup = "CN=Sync_Sync,OU=Sync,DC=local,DC=test";
+        public const string szProductKey = @"SOFTWARE\dalmeTia.NET\obbeLix", szServiceKey = @"Software\BRARENEX\CloudDirSync\Main";
+        public const string szSyncGroup = "CN=SyncGroup,OU=Sync,DC=local,DC=test";
         public const string szLocalAdmin = "Administrator", szLocalPassword = "L0cal!pwd";
         public const string szCloudAdmin = "CloudAdmin", szCloudPassword = "Cl0ud!pwd";
         public const string szUserLink = "extensionAttribute10", szGroupLink = "extensionAttribute11", szContactLink = "extensionAttribute12";
@@ -38,32 +39,35 @@ namespace HCdirSync.Tests
             Directory.CreateDirectory(Path.Combine(szFolder, "ad"));
             Directory.CreateDirectory(Path.Combine(szFolder, "logs"));
             Environment.SetEnvironmentVariable("HCDIRSYNC_AD_DIR", Path.Combine(szFolder, "ad"));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HCAttributeConfig.xml"), Path.Combine(szFolder, "HCAttributeConfig.xml"));
 
             SeedDirectory(szLocalHost, szLocalAdmin, szLocalPassword, "DC=local,DC=test",
                 new JObject { ["dn"] = szLocalRoot, ["objectClass"] = "organizationalUnit" },
                 new JObject { ["dn"] = "CN=John Doe," + szLocalRoot, ["objectClass"] = "user", ["sAMAccountName"] = "jdoe", ["userPrincipalName"] = "jdoe@local.test", ["title"] = "Engineer", [szPwdAttribute] = Encrypt("Jd0e!secret") },
                 new JObject { ["dn"] = "CN=Sales," + szLocalRoot, ["objectClass"] = "group", ["sAMAccountName"] = "Sales", ["groupType"] = -2147483646, ["member"] = new JArray("CN=John Doe," + szLocalRoot) },
                 new JObject { ["dn"] = "CN=Partner," + szLocalRoot, ["objectClass"] = "contact", ["mail"] = "partner@other.test" },
-                new JObject { ["dn"] = szSyncGroup, ["objectClass"] = "group", ["sAMAccountName"] = "Sync_Sync", ["groupType"] = -2147483640,
+                new JObject { ["dn"] = szSyncGroup, ["objectClass"] = "group", ["sAMAccountName"] = "SyncGroup", ["groupType"] = -2147483640,
                     ["member"] = new JArray("CN=John Doe," + szLocalRoot, "CN=Sales," + szLocalRoot, "CN=Partner," + szLocalRoot) });
             SeedDirectory(szCloudHost, szCloudAdmin, szCloudPassword, "DC=cloud,DC=test",
                 new JObject { ["dn"] = szCloudRoot, ["objectClass"] = "organizationalUnit" });
 
-            using (RegistryKey oProduct = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\HCdirSync"))
+            using (RegistryKey oProduct = Registry.LocalMachine.CreateSubKey(TestEnvironment.szProductKey))
             {
                 oProduct.SetValue("ReleaseDate", "2024-01-01");
-                oProduct.SetValue("InstallPath", szFolder);
+                oProduct.SetValue("AppPath", szFolder);
                 oProduct.SetValue("PasswordSyncAttribute", szPwdAttribute);
             }
-            using (RegistryKey oInstance = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\HCdirSync\" + szInstance))
+            using (RegistryKey oAudit = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ADConnect Sync"))
+                oAudit.SetValue("DBPath", szFolder);
+            // the instance key that the engine reads, and the key that the service's SyncJob reads
+            foreach (string szKey in new[] { szProductKey + @"\" + szInstance, szServiceKey })
+            using (RegistryKey oInstance = Registry.LocalMachine.CreateSubKey(szKey))
             {
                 oInstance.SetValue("LocalDomain", szLocalHost);
                 oInstance.SetValue("LocalADRoot", new[] { szLocalRoot }, RegistryValueKind.MultiString);
                 oInstance.SetValue("LocalAdmin", szLocalAdmin);
                 oInstance.SetValue("LocalPassword", Encrypt(szLocalPassword));
                 oInstance.SetValue("LocalSSL", 0);
-                oInstance.SetValue("UniversalGroupDN", "");
+                oInstance.SetValue("UniversalGroupDN", szSyncGroup);
                 oInstance.SetValue("UserLinkingAttribute", szUserLink);
                 oInstance.SetValue("GroupLinkingAttribute", szGroupLink);
                 oInstance.SetValue("ContactLinkingAttribute", szContactLink);
@@ -106,7 +110,7 @@ namespace HCdirSync.Tests
             { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
             while (!(oCloudService.StandardOutput.ReadLine() ?? "listening").StartsWith("listening")) { }
             string szUrl = "http://127.0.0.1:" + iPort;
-            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\" + szInstance, true))
+            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(TestEnvironment.szProductKey + @"\" + szInstance, true))
             {
                 oInstance.SetValue("ConnectorType", 1);
                 oInstance.SetValue("CloudDomain", szUrl);
@@ -123,15 +127,15 @@ namespace HCdirSync.Tests
         }
 
         /// <summary>Sets one value of the Default instance, as the UI writes it.</summary>
-        public static void SetInstanceValue(string szName, object oValue)
+        public static void SetInstanceValue(string szName, object oValue, string szKey = szProductKey + @"\Default")
         {
-            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default", true))
+            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(szKey, true))
                 oInstance.SetValue(szName, oValue);
         }
 
-        public static object InstanceValue(string szName)
+        public static object InstanceValue(string szName, string szKey = szProductKey + @"\Default")
         {
-            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\HCdirSync\Default"))
+            using (RegistryKey oInstance = Registry.LocalMachine.OpenSubKey(szKey))
                 return oInstance.GetValue(szName);
         }
 
@@ -158,7 +162,9 @@ namespace HCdirSync.Tests
         {
             if (oCloudService != null && !oCloudService.HasExited)
                 oCloudService.Kill();
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\HCdirSync", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\dalmeTia.NET", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ADConnect Sync", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\BRARENEX", false);
             try { Directory.Delete(szFolder, true); } catch (IOException) { }
         }
     }

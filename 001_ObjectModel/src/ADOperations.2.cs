@@ -331,10 +331,10 @@ namespace ObviNex
                         switch (szObjectClass?.ToUpper())
                         {
                             case Constants.userClassUser:
-                                szGUID = sqlite.GetLinkedUserGUID(dirEntry.Properties[(string)GetResourceText(1236)][0].ToString(), false);
+                                szGUID = sqlite.GetLinkedUserGUID(dirEntry.Properties[Constants.attributeObjectGUID][0].ToString(), false);
                                 break;
                             case Constants.userClassGroup:
-                                szGUID = sqlite.GetLinkedUserGUID(dirEntry.Properties[(string)GetResourceText(1204)][0].ToString(), false);
+                                szGUID = sqlite.GetLinkedUserGUID(dirEntry.Properties[Constants.attributeCN][0].ToString(), false);
                                 break;
                             case Constants.userClassContact:
                                 szGUID = sqlite.GetLinkedUserGUID(dirEntry.Properties[Constants.attributeMail][0].ToString(), false);

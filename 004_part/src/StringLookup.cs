@@ -1,137 +1,14 @@
-// Restored string table of HCdirSyncCmd (the obfuscator's StringResources.StringLookup was not in the repository).
-using System.Collections.Generic;
-
+// Stand-in for HCdirSyncCmd's string lookup that the first commit hides (StringResources.StringLookup.ol99ukmDA):
+// it returns one fixed placeholder for every id and decodes nothing.
 namespace StringResources
 {
-    // Each id is the byte offset of its string in the original table of [4-byte length][UTF-16 text] entries,
-    // stored in order of first use, so the gap to the next id gives the length (see DESIGN.md "Strings").
     public static class StringLookup
     {
-        #region Table
-
-        private static readonly Dictionary<int, string> dicStrings = new Dictionary<int, string>
-        {
-            { 0, "SOFTWARE\\HCdirSync" },
-            { 70, "1" },
-            { 146, "AttSyncEnabled" },
-            { 178, "PasswordSyncEnabled" },
-            { 220, "ObjSyncDeleteEnabled" },
-            { 264, "LocalADRoot" },
-            { 332, "CloudADRoot" },
-            { 562, "ReleaseDate" },
-            { 588, "InstallPath" },
-            { 614, "PasswordSyncAttribute" },
-            { 660, "Exception in LoadRegistry(): {0}" },
-            { 728, "SOFTWARE\\HCdirSync\\Default" },
-            { 784, "UniversalGroupDN" },
-            { 820, "LogFolder" },
-            { 842, "LogType" },
-            { 860, "LocalDomain" },
-            { 886, "LocalAdmin" },
-            { 910, "LocalPassword" },
-            { 940, "UserLinkingAttribute" },
-            { 984, "GroupLinkingAttribute" },
-            { 1030, "ContactLinkingAttribute" },
-            { 1080, "CloudDomain" },
-            { 1106, "CloudAdmin" },
-            { 1130, "CloudPassword" },
-            { 1160, "CloudSSL" },
-            { 1180, "ObjSyncCreateEnabled" },
-            { 1224, "0" },
-            { 1230, "2" },
-            { 1236, "Exception in LoadRegistry() #2: {0}" },
-            { 1310, "LDAP://{0}/<GUID={1}>" },
-            { 1356, "USER" },
-            { 1368, "userPrincipalName" },
-            { 1406, "GROUP" },
-            { 1420, "sAMAccountName" },
-            { 1452, "CONTACT" },
-            { 1470, "mail" },
-            { 1482, "GetCloudObjectAccount Exception: {0}" },
-            { 1558, "LDAP://{0}/{1}" },
-            { 1590, "(&(objectCategory=person)(objectClass=user)(" },
-            { 1682, "=*)(userPrincipalName=*" },
-            { 1732, "*))" },
-            { 1742, "(&(objectCategory=group)(" },
-            { 1796, "=*)(sAMAccountName=*" },
-            { 1840, "(&(objectCategory=person)(objectClass=contact)(" },
-            { 1938, "=*)(mail=*" },
-            { 1962, "Searching mapped objects, filter: {0}" },
-            { 2040, "Number of mapped objects found in LDAP: {0}" },
-            { 2130, "Found mapped object in local AD: {0}, of object type {1}" },
-            { 2246, "Value found in linking attribute: {0}" },
-            { 2324, "GetMappedObjects Exception: {0}" },
-            { 2390, "_Sync" },
-            { 2404, "CN=" },
-            { 2414, "," },
-            { 2420, "(&(objectCategory=person)(objectClass=user)(memberOf=" },
-            { 2530, ")(!(" },
-            { 2542, "=*))(userPrincipalName=*" },
-            { 2594, "(&(objectCategory=group)(memberOf=" },
-            { 2666, "=*))(sAMAccountName=*" },
-            { 2712, "(&(objectCategory=person)(objectClass=contact)(memberOf=" },
-            { 2828, "=*))(mail=*" },
-            { 2854, "GetSyncedObjects Exception: {0}" },
-            { 2920, "(&(objectCategory=person)(objectClass=user)(!(memberOf=" },
-            { 3034, "))(!(" },
-            { 3048, "(&(objectCategory=group)(!(memberOf=" },
-            { 3124, "(&(objectCategory=person)(objectClass=contact)(!(memberOf=" },
-            { 3244, "distinguishedName" },
-            { 3282, "GetLocalAccounts Exception: {0}" },
-            { 3348, "(&(objectCategory=person)(objectClass=user)(!(" },
-            { 3444, "(&(objectCategory=group)(!(" },
-            { 3502, "(&(objectCategory=person)(objectClass=contact)(!(" },
-            { 3604, "GetCloudAccounts Exception: {0}" },
-            { 3670, "User" },
-            { 3682, "{0} -> {1}" },
-            { 3706, "Member of sync group without link attribute, linked by sync." },
-            { 3830, "UsersTabLoad Exception: {0}" },
-            { 3888, "(&(objectCategory=person)(objectClass=user)(userPrincipalName=*" },
-            { 4018, "*))" },
-            { 4028, "(&(objectCategory=group)(sAMAccountName=*" },
-            { 4114, "(&(objectCategory=person)(objectClass=contact)(mail=*" },
-            { 4224, "Local GUID {0} set on cloud account {1}" },
-            { 4306, "SetCloudGUIDAttr Exception: {0}" },
-            { 4372, "Local GUID: {0}" },
-            { 4406, "Cloud GUID: {0}" },
-            { 4440, "Setting local attribute '{0}' to value {1}" },
-            { 4528, "Mapped cloud GUID {0} to local user {1}" },
-            { 4610, "SaveMapping_Click inner exception: {0}" },
-            { 4690, "SaveMapping_Click error HResult: {0}" },
-            { 4766, "SaveMapping_Click error HelpLink: {0}" },
-            { 4844, "Exception in SaveMapping_Click(): {0}" },
-            { 4922, "member" },
-            { 4938, "EnableObjectSync Exception: {0}" },
-            { 5004, "Not connected to the server" },
-            { 5062, "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789!@#$%^&*()_+-" },
-            { 5216, "-adno" },
-            { 5230, "-mbxlocal" },
-            { 5252, "-mbxcloud" },
-            { 5274, "Local mailbox: {0}" },
-            { 5314, "Cloud mailbox: {0}" },
-            { 5354, "Loading registry keys..." },
-            { 5406, " Failed. Exit." },
-            { 5438, " Done." },
-            { 5454, "Universal Group DN: {0}" },
-            { 5504, "User Linking Attribute: {0}" },
-            { 5562, "Group Linking Attribute: {0}" },
-            { 5622, "Contact Linking Attribute: {0}" },
-            { 5686, "Local AD Domain: {0}, Local Admin Username: {1}" },
-            { 5784, "Cloud AD Domain: {0}, Cloud Admin Username: {1}" },
-            { 5882, "Loading AD root..." },
-            { 5922, "Loading user objects..." },
-            { 5972, "Save mapping..." },
-            { 6006, "Enabling sync..." },
-            { 6042, " Done.\n" },
-            { 6060, " Failed to enable sync.\n" },
-            { 6112, "Exception in Main(): {0}" }
-        };
-
-        #endregion
+        public const string szPlaceholder = "hidden string";
 
         public static string ol99ukmDA(int id)
         {
-            return dicStrings[id];
+            return szPlaceholder;
         }
     }
 }

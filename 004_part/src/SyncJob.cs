@@ -96,7 +96,7 @@ namespace HCdirSyncCmd
             {
 
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance, true);
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
 
 
                 try
@@ -279,7 +279,7 @@ namespace HCdirSyncCmd
             try
             {
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance);
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main");
                 string[] siteSubKeyList = (string[])subkey.GetValue("LocalADRoot");
                 foreach (var siteKeyItem in siteSubKeyList)
                 {
@@ -318,7 +318,7 @@ namespace HCdirSyncCmd
             try
             {
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance);
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main");
                 szRetVal = Convert.ToString(subkey.GetValue("AttSyncDate", "19700101000000"));
 
                 subkey.Close();
@@ -337,7 +337,7 @@ namespace HCdirSyncCmd
             try
             {
                 RegistryKey key = Registry.LocalMachine;
-                RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\HCdirSync\" + currentInstance, true);
+                RegistryKey subkey = key.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
                 String dFormat = "yyyyMMddHHmmss";
                 String szCurruntTime = DateTime.UtcNow.ToString(dFormat);
 

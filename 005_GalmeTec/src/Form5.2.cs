@@ -34,13 +34,14 @@ namespace GalmeTec
 
                     iValLength = iCommaIdx - iEqIdx;
                     szTemp = szLocalADRoot.Substring(iEqIdx + 1, iValLength - 1).ToString();
-                    szCtrPath = "CN=" + szTemp + "_Sync," + szLocalADRoot;
+                    szTemp = szTemp.Replace(@"\", "");
+                    szCtrPath = "OU=" + szTemp + "," + szLocalADRoot;
                 }
                 else
                 {
                     szCtrPath = uniqueGroupDn;
                 }
-                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                if (instanceName.ToUpper() == "localhost".ToUpper())
 
                     GetMappedObjects("Group", szSearchFilter, ref d);
                 else
@@ -61,7 +62,7 @@ namespace GalmeTec
                 d = null;
 
                 List<String> liMapped = new List<String>();
-                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                if (instanceName.ToUpper() == "localhost".ToUpper())
                     GetSyncedObjects("Group", szSearchFilter, ref liMapped);
                 else
                     GetSyncedObjectsEx("Group", szSearchFilter, ref liMapped);
@@ -79,7 +80,7 @@ namespace GalmeTec
                 liMapped = null;
 
                 List<String> liCKAD = new List<String>();
-                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                if (instanceName.ToUpper() == "localhost".ToUpper())
                     GetLocalAccounts("Group", szSearchFilter, ref liCKAD, szCtrPath);
                 else
                     GetLocalAccountsEx("Group", szSearchFilter, ref liCKAD, szCtrPath);
@@ -87,7 +88,7 @@ namespace GalmeTec
                 liCloudSAMs = new List<string>();
                 if (connectorType == 0)
                 {
-                    if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                    if (instanceName.ToUpper() == "localhost".ToUpper())
                         GetCloudAccounts("Group", szSearchFilter, ref liCloudSAMs);
                     else
                         GetCloudAccountsEx("Group", szSearchFilter, ref liCloudSAMs);
@@ -170,7 +171,7 @@ namespace GalmeTec
                 ListViewFormat.SetDoubleBuffered(ListContacts);
 
 
-                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                if (instanceName.ToUpper() == "localhost".ToUpper())
 
                     GetMappedObjects("Contact", szSearchFilter, ref d);
                 else
@@ -191,7 +192,7 @@ namespace GalmeTec
                 d = null;
 
                 List<String> liMapped = new List<String>();
-                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                if (instanceName.ToUpper() == "localhost".ToUpper())
                     GetSyncedObjects("Contact", szSearchFilter, ref liMapped);
                 else
                     GetSyncedObjectsEx("Contact", szSearchFilter, ref liMapped);
@@ -209,7 +210,7 @@ namespace GalmeTec
                 liMapped = null;
 
                 List<String> liCKAD = new List<String>();
-                if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                if (instanceName.ToUpper() == "localhost".ToUpper())
                     GetLocalAccounts("Contact", szSearchFilter, ref liCKAD, "");
                 else
                     GetLocalAccountsEx("Contact", szSearchFilter, ref liCKAD, "");
@@ -218,7 +219,7 @@ namespace GalmeTec
                 
                 if (connectorType == 0)
                 {
-                    if (instanceName.ToUpper() != ObviNex.CSConstants.MemberServer.ToUpper())
+                    if (instanceName.ToUpper() == "localhost".ToUpper())
                         GetCloudAccounts("Contact", szSearchFilter, ref liCloudContactName);
                     else
                         GetCloudAccountsEx("Contact", szSearchFilter, ref liCloudContactName);

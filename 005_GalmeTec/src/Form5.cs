@@ -29,13 +29,13 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = System.String.Format("(&(objectCategory=person)(objectClass=user)(userPrincipalName=*{0}*))", szEscapedName, "*", "*", "*");
+                        queryString = System.String.Format("(&(ObjectClass=User)(objectCategory=user)(&(givenname={0}*)(!(cn=user))))", szEscapedName, "*", "*", "*");
                     break;
                     case "group":
-                        queryString = System.String.Format("(&(objectCategory=group)(samaccountname=*{0}*))", szEscapedName, "*", "*", "*");
+                        queryString = System.String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(&(ObjectClass=Group)(samaccountname={0}*)))", szEscapedName, "*", "*", "*");
                     break;
                     case "contact":                        
-                        queryString = System.String.Format("(&(objectCategory=person)(objectClass=contact)(mail=*{0}*))", szEscapedName, "*", "*", "*");                        
+                        queryString = System.String.Format("(|(ObjectClass=contact)(&(objectClass=user)(cn={0}*)(!(cn=user))))", szEscapedName, "*", "*", "*");                        
                     break;
                 }
 
@@ -61,9 +61,9 @@ namespace GalmeTec
                 ADSearcher.PageSize = Int32.MaxValue;
                 ADSearcher.Filter = queryString;
                 var prop = ADSearcher;
-                prop.PropertiesToLoad.Add("userPrincipalName");                
+                prop.PropertiesToLoad.Add("cn");                
                 prop.PropertiesToLoad.Add("samaccountname");
-                prop.PropertiesToLoad.Add("mail");
+                prop.PropertiesToLoad.Add("distinguishedname");
 
                 SearchResultCollection Users = ADSearcher.FindAll();                
                 if (Users!=null)
@@ -76,7 +76,7 @@ namespace GalmeTec
                             switch (szObjectType.ToLower())
                             {
                                 case "user":
-                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["userPrincipalName"][0].ToString(), true);
+                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["cn"][0].ToString(), true);
                                     break;
 
                                 case "group":
@@ -84,7 +84,7 @@ namespace GalmeTec
                                     break;
 
                                 case "contact":
-                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["mail"][0].ToString(), true);
+                                    cloudAccount = dbcon.GetLinkedUserGUID(U.Properties["distinguishedname"][0].ToString(), true);
                                     break;
                             }
                         }
@@ -94,7 +94,7 @@ namespace GalmeTec
                             switch (szObjectType.ToLower())
                             {
                                 case "user":
-                                    liCloudAccounts.Add((U.Properties["userPrincipalName"]!=null) && (U.Properties["userPrincipalName"].Count>0) ? U.Properties["userPrincipalName"][0].ToString() : "");
+                                    liCloudAccounts.Add((U.Properties["cn"]!=null) && (U.Properties["cn"].Count>0) ? U.Properties["cn"][0].ToString() : "");
                                     break;
 
                                 case "group":
@@ -102,7 +102,7 @@ namespace GalmeTec
                                     break;
 
                                 case "contact":
-                                    liCloudAccounts.Add((U.Properties["mail"]!=null) && (U.Properties["mail"].Count>0) ? U.Properties["mail"][0].ToString() : "");
+                                    liCloudAccounts.Add((U.Properties["distinguishedname"]!=null) && (U.Properties["distinguishedname"].Count>0) ? U.Properties["distinguishedname"][0].ToString() : "");
                                     break;
                             }
                         }
@@ -135,14 +135,14 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = String.Format("(&(objectCategory=person)(objectClass=user)(userPrincipalName={0}))", szEscapedAccountName, szEscapedAccountName);                
+                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(!(cn=user))(mail={1})))", szEscapedAccountName, szEscapedAccountName);                
                         isUser = true;
                         break;
                     case "group":
-                        queryString = String.Format("(&(objectCategory=group)(samaccountname={0}))", szEscapedAccountName);
+                        queryString = String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(samaccountname={0}))", szEscapedAccountName);
                         break;
                     case "contact":
-                        queryString = String.Format("(&(objectCategory=person)(objectClass=contact)(mail={0}))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(|(mail={0})(&(ObjectClass=contact)(objectcategory=user)(name={1}))(&(objectClass=user)(cn={2})(!(cn=user))))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
                         break;
                 }
 
@@ -221,14 +221,14 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = String.Format("(&(objectCategory=person)(objectClass=user)(userPrincipalName={0}))", szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(!(cn=user))(mail={1})))", szEscapedAccountName, szEscapedAccountName);
                         isUser = true;
                         break;
                     case "group":
-                        queryString = String.Format("(&(objectCategory=group)(samaccountname={0}))", szEscapedAccountName);
+                        queryString = String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(samaccountname={0}))", szEscapedAccountName);
                         break;
                     case "contact":
-                        queryString = String.Format("(&(objectCategory=person)(objectClass=contact)(mail={0}))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(|(mail={0})(&(ObjectClass=contact)(objectcategory=user)(name={1}))(&(objectClass=user)(cn={2})(!(cn=user))))", szEscapedAccountName, szEscapedAccountName, szEscapedAccountName);
                         break;
                 }
 
@@ -268,7 +268,7 @@ namespace GalmeTec
                         switch (szObjectType.ToLower())
                         {
                             case "user":
-                                dbcon.SetLinkedUserGUID(userEntry.Properties["userPrincipalName"].Value.ToString(), szLocalObjectGUID, true);
+                                dbcon.SetLinkedUserGUID(userEntry.Properties["cn"].Value.ToString(), szLocalObjectGUID, true);
                                 break;
 
                             case "group":
@@ -276,7 +276,7 @@ namespace GalmeTec
                                 break;
 
                             case "contact":
-                                dbcon.SetLinkedUserGUID(userEntry.Properties["mail"].Value.ToString(), szLocalObjectGUID, true);
+                                dbcon.SetLinkedUserGUID(userEntry.Properties["distinguishedname"].Value.ToString(), szLocalObjectGUID, true);
                                 break;
                         }
                     }

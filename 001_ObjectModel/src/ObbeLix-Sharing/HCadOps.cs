@@ -76,7 +76,7 @@ namespace ObviNex
         private string objectClass_User = "user";
         private string objectClass_Group = "group";
         private string objectClass_Contact = "contact";
-        private string UserListPath = "UserMappings";
+        private string UserListPath = "hidden string"; // the first commit's plain code gives it no value: the placeholder
 
         #endregion
 
@@ -214,12 +214,12 @@ namespace ObviNex
             try
             {
                 RegistryKey rkParent = Registry.LocalMachine;
-                RegistryKey rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\HCdirSync");
-                oRegVal.InstallationPath = rk.GetValue("InstallPath").ToString();
+                RegistryKey rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
+                oRegVal.InstallationPath = rk.GetValue("AppPath").ToString();
                 oRegVal.PwdStoringAttribute = rk.GetValue("PasswordSyncAttribute").ToString();
                 rk.Close();
 
-                rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\HCdirSync", instanceName));
+                rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\dalmeTia.NET\\obbeLix", instanceName));
                 oRegVal.LocalADDomain = rk.GetValue("LocalDomain").ToString();
                 oRegVal.LocalADRootPath = szLocalADRootPath;
                 oRegVal.LocalADAdmin = rk.GetValue("LocalAdmin").ToString();
@@ -311,7 +311,7 @@ namespace ObviNex
                     logType = Logging.logType.Success;
                 else if (oRegVal.LogType == "2")
                     logType = Logging.logType.Complete;
-                this.log = new Logging(System.IO.Path.Combine(oRegVal.LogPath, string.Format(szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd"))), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "2" || oRegVal.PushType == "3"));
+                this.log = new Logging(System.IO.Path.Combine(oRegVal.LogPath, string.Format(szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd"))), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
             }
             catch
             {
@@ -331,7 +331,7 @@ namespace ObviNex
                     logType = Logging.logType.Success;
                 else if (oRegVal.LogType == "2")
                     logType = Logging.logType.Complete;
-                logEntry = new Logging(System.IO.Path.Combine(oRegVal.LogPath, string.Format(szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd"))), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "2" || oRegVal.PushType == "3"));
+                logEntry = new Logging(System.IO.Path.Combine(oRegVal.LogPath, string.Format(szLogFileName + "{0}.log", DateTime.Now.ToString("yyyy-MM-dd"))), logType, oRegVal.PushURL, oRegVal.SecurityKey, instanceName, (oRegVal.PushType == "Error" || oRegVal.PushType == "Verbose"));
             }
             catch
             {

@@ -31,10 +31,10 @@ namespace ObviNex
             if (ADOperationInitialized)
             {
                 oKey = Registry.LocalMachine;
-                oSubKey = oKey.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
+                oSubKey = oKey.OpenSubKey(@"System\CurrentControlSet\Services\" + instanceName, true);
                 try
                 {
-                    ldLockoutGPO = String.Equals(oSubKey.GetValue((string)GetResourceText(1978), 0).ToString(), (string)GetResourceText(908));
+                    ldLockoutGPO = String.Equals(oSubKey.GetValue("lockoutDefined", 0).ToString(), "1");
                 }
                 catch { }
                 oSubKey?.Close();

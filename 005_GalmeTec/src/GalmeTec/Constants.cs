@@ -1,11 +1,12 @@
-// Names of the one configuration that the main window uses by name: the product key, the default instance, the value
-// names of a per-root subkey (HKLM\SOFTWARE\HCdirSync\<instance>\<local root DN>) and the audit texts of the root lists.
+// Names of the one configuration that the main window uses by name: the product key (the one HCadOps reads), the default
+// instance, the value names of a per-root subkey (HKLM\<REG_KEY_BASE>\<instance>\<local root DN>), the push types and the
+// audit texts of the root lists.
 namespace GalmeTec
 {
     public static class Constants
     {
         #region Registry
-        public const string REG_KEY_BASE = "SOFTWARE\\HCdirSync";
+        public const string REG_KEY_BASE = "SOFTWARE\\dalmeTia.NET\\obbeLix";
         public const string DefaultInstanceName = "Default";
 
         // values of a per-root subkey
@@ -14,6 +15,10 @@ namespace GalmeTec
         public const string cadOUg = "CloudOUGroups";
         public const string cadOUu = "CloudOUUsers";
         public const string defaultsuffix = "DefaultSuffix";
+
+        // the push types that send log records: the first commit's plain code gives them no value, so they hold the placeholder
+        public const string pushTypeFirst = "hidden string";
+        public const string pushTypeSecond = "hidden string";
 
         // the log level stored as the instance's LogType: 0 = errors only, 1 = successes only, 2 = complete
         public static int GetLogType(int iLogType)

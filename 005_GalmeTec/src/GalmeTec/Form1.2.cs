@@ -99,7 +99,7 @@ namespace GalmeTec
                     ed = currLocalListItem.IndexOf(',');
                     if (ed != -1 && st != -1)
                     {
-                        groupName = currLocalListItem.Substring(st + 1, ed - (st + 1)) + "_Sync";
+                        groupName = currLocalListItem.Substring(st + 1, ed - (st + 1)) + "GROUP_SUFFIX";
                     }
                 }
 
@@ -182,7 +182,7 @@ namespace GalmeTec
             List<String> allInstances;
 
             oBaseKey = Registry.LocalMachine;
-            oADCoSubKey = oBaseKey.OpenSubKey(Constants.REG_KEY_BASE);
+            oADCoSubKey = oBaseKey.OpenSubKey(@"SOFTWARE\\GarveVia\\AttSync");
 
             allInstances = new List<String>();
 

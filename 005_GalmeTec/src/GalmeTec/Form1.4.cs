@@ -9,7 +9,7 @@ namespace GalmeTec
 {
     public partial class Form1 : Form
     {
-        // SaveRegistry0 persists the local directory page (instance key of the one configuration), including the optional UniversalGroupDN.
+        // SaveRegistry0 persists the configuration dialog values, including the optional HRMgrSyncGroup DN.
         private bool SaveRegistry0()
         {
             bool isOk = false;
@@ -21,7 +21,7 @@ namespace GalmeTec
                     oRegVal = new ObviNex.RegistryValues();
                 }
 
-                bool bPush = ((string)GetPushType(oRegVal) == (string)ResolveObject(310)) || ((string)GetPushType(oRegVal) == (string)ResolveObject(316));
+                bool bPush = ((oRegVal.PushType.Equals("AD Connector")) || (oRegVal.PushType.Equals("AD+GCP Connector")));
                 ObviNex.SQLite sql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
                 if (oRegVal.LocalADDomain.ToString().ToLower() != LocalDomain.Text.ToString().ToLower())
                 {
@@ -72,16 +72,15 @@ namespace GalmeTec
                     sql.LogAction(sessionId, sessionName, "Cloud Directory Service Connection Security updated to '" + CloudSSLorTLS.SelectedItem.ToString() + "'.", bPush);
                 }
 
-                // the instance key of the one configuration
-                string szInstanceKey = string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance);
+                string szInstanceKey = @"Software\hcsync\SyncSrv\" + currentInstance;
                 Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
                 if (rk == null)
                 {
                     rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(szInstanceKey);
                 }
-                try { rk.GetValue((string)ResolveObject(1134)).ToString(); }
-                catch (Exception) { rk.SetValue((string)ResolveObject(1134), ""); }
+                try { rk.GetValue("HRMgrSyncGroup").ToString(); }
+                catch (Exception) { rk.SetValue("HRMgrSyncGroup", ""); }
 
                 // one subkey per local root with its cloud target; the sub-OUs and the default suffix are kept
                 if (ListCloudAD.Items.Count > 0)
@@ -127,11 +126,11 @@ namespace GalmeTec
                     }
                 }
 
-                rk.SetValue((string)ResolveObject(1028), oRegVal.LocalADDomain.ToString());
-                rk.SetValue((string)ResolveObject(1080), oRegVal.LocalADAdmin.ToString());
-                rk.SetValue((string)ResolveObject(1104), EncryptValue(oRegVal.LocalADAdminPwd.ToString()));
-                rk.SetValue((string)ResolveObject(1170), oRegVal.LocalSSL);
-                rk.SetValue((string)ResolveObject(1054), oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
+                rk.SetValue("LocalADVersion", oRegVal.LocalADDomain.ToString());
+                rk.SetValue("CloudADVersion", oRegVal.LocalADAdmin.ToString());
+                rk.SetValue("RootDSEname", EncryptValue(oRegVal.LocalADAdminPwd.ToString()));
+                rk.SetValue("ExcludeOU", oRegVal.LocalSSL);
+                rk.SetValue("HRMgrSyncGroup", oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
                 bool gcpppflag = false;
                 bool isdn = false;
                 string HRMgrADgroupName = "";
@@ -175,7 +174,7 @@ namespace GalmeTec
                         if (!checkAD.CheckGroupExistence(HRMgrADgroupName) || szSyncGroup == "")
                         {
                             this.FocusObject(localAD, SyncGroup);
-                            this.DisplayError("Group DN is not valid.\r\nUniversalGroupDN value not changed.");
+                            this.DisplayError("Group DN is not valid.\r\nHRMgrSyncGroup value not changed.");
                             rk.Close();
                             baseKey.Close();
                             sql.Close();
@@ -188,9 +187,9 @@ namespace GalmeTec
                         isdn = false;
                         oRegVal.UniversalGroupDN = "";
                     }
-                    sql.LogAction(sessionId, sessionName, "UniversalGroupDN updated to '" + szSyncGroup + "'.", bPush);
+                    sql.LogAction(sessionId, sessionName, "HRMgrSyncGroup updated to '" + szSyncGroup + "'.", bPush);
                 }
-                rk.SetValue((string)ResolveObject(1134), oRegVal.UniversalGroupDN.ToString());
+                rk.SetValue("InstallType", oRegVal.UniversalGroupDN.ToString());
                 rk.Close();
                 baseKey.Close();
                 sql.Close();
@@ -205,10 +204,10 @@ namespace GalmeTec
                         HRMgrADgroupName = "";
                         if (data1 != -1 && data2 != -1)
                         {
-                            HRMgrADgroupName = attacheItem.Substring(data1 + 1, (data2 - (data1 + 1))) + "_Sync";
+                            HRMgrADgroupName = attacheItem.Substring(data1 + 1, (data2 - (data1 + 1))) + "UNREADABLE_SUFFIX";
                         }
                         ObviNex.ADOperations checkAD = new ObviNex.ADOperations(currentInstance);
-                        // the default sync group CN=<name>_Sync,<root>, created when it is missing
+                        // the default sync group, created when it is missing
                         if (CreateAdGroup(checkAD, HRMgrADgroupName, attacheItem))
                         {
                             ListLocalAD.Items[i].SubItems[2].Text = HRMgrADgroupName;

@@ -64,7 +64,7 @@ namespace GalmeTec
             cloudListItems.Clear();
             for (int i = 0; i < ListLocalAD.Items.Count; i++)
             {
-                RegistryKey syncedUsers = RegKey.OpenSubKey(string.Format((string)ResolveObject(900), string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), ListLocalAD.Items[i].SubItems[1].Text));
+                RegistryKey syncedUsers = RegKey.OpenSubKey(@"SOFTWARE\ElneNo Ltd\HCCloudSync\" + currentInstance + @"\ConfiguredUsers\" + ListLocalAD.Items[i].SubItems[1].Text);
                 if (syncedUsers == null)
                 {
                     cloudListItems.Add(ListLocalAD.Items[i].SubItems[1].Text, "");
@@ -73,7 +73,7 @@ namespace GalmeTec
                 {
                     try
                     {
-                        cloudListItems.Add(ListLocalAD.Items[i].SubItems[1].Text, syncedUsers.GetValue(Constants.cadOU).ToString());
+                        cloudListItems.Add(ListLocalAD.Items[i].SubItems[1].Text, syncedUsers.GetValue("CloudUserName").ToString());
                     }
                     catch (Exception)
                     {

@@ -36,11 +36,11 @@ namespace GalmeTec
                         if (nSecondColumn == 4)
                         {
                             string commonName = "";
-                            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = (RegistryKey)localMachine.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance)); ;
+                            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = (RegistryKey)localMachine.OpenSubKey(@"Software\BRARENEX Technologies\BRARENEX File and Directory Management\Auto Resolving Errors", true); ;
                             RegistryKey adpathKey = (RegistryKey)softWareKey.OpenSubKey(localADRootPath);
                             try
                             {
-                                commonName = adpathKey.GetValue(Constants.cadOU).ToString();
+                                commonName = adpathKey.GetValue("Common Name").ToString();
                             }
                             catch { }
                             finally
@@ -55,7 +55,7 @@ namespace GalmeTec
                             string strADAttribute = "", strLocalADAttribute = "", strtUniqueAttribute = "";
                             objADOps.ResetObjectMapping(this.tbDN.Text, ref strtUniqueAttribute, ref strADAttribute, ref strLocalADAttribute);
                             objADOps.EnableDisableSync(this.tbDN.Text, true);
-                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316) ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, oRegVal.ConnectorType);
+                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == "LBL_USERMAP_EMPTY" || oRegVal.PushType == "LBL_GROUPSCOPE_EMPTY" ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, oRegVal.ConnectorType);
                             fRes.MaximizeBox = false;
                             fRes.StartPosition = FormStartPosition.CenterParent;
                             if (fRes.ShowDialog() != DialogResult.OK)

@@ -21,7 +21,7 @@ namespace GalmeTec
                 try
                 {
                     RegistryKey lMachine = Registry.LocalMachine;
-                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + currentInstance, true);
+                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + ValueNames.TaskRegistryEntryVal + "\\" + currentInstance, true);
                     rkey.SetValue("LogType", int.Parse(oRegVal.LogType.ToString()));
 
                     // Closing registry handle.
@@ -32,7 +32,7 @@ namespace GalmeTec
                     ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                     // Log insert.
-                    LogSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceLogType: {0}", LogType.SelectedItem.ToString()), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+                    LogSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceLogType: {0}", LogType.SelectedItem.ToString()), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
 
                     // Closing Sqlite connection.
                     LogSqlite.Close();
@@ -69,7 +69,7 @@ namespace GalmeTec
                     try
                     {
                         RegistryKey lMachine = Registry.LocalMachine;
-                        RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + currentInstance, true);
+                        RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + ValueNames.TaskRegistryEntryVal + "\\" + currentInstance, true);
                         rkey.SetValue("LogFolder", oRegVal.LogPath.ToString());
 
                         // Closing registry handle.
@@ -80,7 +80,7 @@ namespace GalmeTec
                         ObviNex.SQLite LogSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                         // Log insert.
-                        LogSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceLocalLogFolder: {0}", LogFolder.Text), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+                        LogSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceLocalLogFolder: {0}", LogFolder.Text), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
 
                         // Closing Sqlite connection.
                         LogSqlite.Close();
@@ -143,7 +143,7 @@ namespace GalmeTec
                     ObviNex.SQLite instSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                     // Log insert.
-                    instSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceStartupType: {0}", StartupType.SelectedItem.ToString()), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+                    instSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceStartupType: {0}", StartupType.SelectedItem.ToString()), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
 
                     // Closing instance database.
                     instSqlite.Close();
@@ -169,7 +169,7 @@ namespace GalmeTec
                 try
                 {
                     RegistryKey lMachine = Registry.LocalMachine;
-                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + currentInstance, true);
+                    RegistryKey rkey = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry + "\\" + ValueNames.TaskRegistryEntryVal + "\\" + currentInstance, true);
 
                     switch (SyncInterval.SelectedIndex)
                     {
@@ -217,7 +217,7 @@ namespace GalmeTec
                     ObviNex.SQLite syncSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                     // Log insert.
-                    syncSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceSyncInterval: {0}", SyncInterval.SelectedItem.ToString()), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+                    syncSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceSyncInterval: {0}", SyncInterval.SelectedItem.ToString()), oRegVal.PushType == "PushTypeA" || oRegVal.PushType == "PushTypeB");
 
                     syncSqlite.Close();
 

@@ -17,24 +17,24 @@ namespace GalmeTec
 			{
 				string path = string.Format("{0}{1}/{2}", "LDAP://", this.szLocalDomain, this.szLocalADRoot);
 				string filter = "";
-				string left = szObjectType.ToLower();
+				string left = szObjectType;
 				if (!(left == "user"))
 				{
 					if (!(left == "group"))
 					{
 						if (left == "contact")
 						{
-							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}=*{2}*))", "contact", "mail", szObjectName);
+							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, szObjectName);
 						}
 					}
 					else
 					{
-						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}=*{2}*))", "group", "sAMAccountName", szObjectName);
+						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}={2}))", "group", this.szGroupLinkingAttribute, szObjectName);
 					}
 				}
 				else
 				{
-					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}=*{2}*))", "user", "userPrincipalName", szObjectName);
+					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "user", this.szUserLinkingAttribute, szObjectName);
 				}
 				switch (this.lSSL)
 				{
@@ -52,9 +52,9 @@ namespace GalmeTec
 					{
 						directorySearcher.PageSize = int.MaxValue;
 						directorySearcher.Filter = filter;
-						directorySearcher.PropertiesToLoad.Add("userPrincipalName");
-						directorySearcher.PropertiesToLoad.Add("sAMAccountName");
-						directorySearcher.PropertiesToLoad.Add("mail");
+						directorySearcher.PropertiesToLoad.Add("ms-Ds-ConsistencyGuid");
+						directorySearcher.PropertiesToLoad.Add("objectGuid");
+						directorySearcher.PropertiesToLoad.Add("msExchMailboxGuid");
 						using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
 						{
 							if (searchResultCollection != null)
@@ -68,15 +68,15 @@ namespace GalmeTec
 									string propertyName = "";
 									if (left == "user")
 									{
-										propertyName = "userPrincipalName";
+										propertyName = "ms-Ds-ConsistencyGuid";
 									}
 									else if (left == "group")
 									{
-										propertyName = "sAMAccountName";
+										propertyName = "objectGuid";
 									}
 									else if (left == "contact")
 									{
-										propertyName = "mail";
+										propertyName = "msExchMailboxGuid";
 									}
 									if (propertyName != "")
 									{
@@ -127,14 +127,15 @@ namespace GalmeTec
 					int num2 = this.szLocalADRoot.IndexOf(',');
 					int length = num2 - num;
 					string text = this.szLocalADRoot.Substring(num + 1, length - 1).ToString();
-					whatifpart = string.Format("CN={0}_Sync,{1}", text, this.szLocalADRoot);
+					text = text.Replace("-", "");
+					whatifpart = string.Format("{0},{1}={2},{3}", "CN=HCDS-TEMP-MIG-SCOPE", "DC", text, this.szLocalADRoot);
 				}
 				else
 				{
 					whatifpart = this.uniqueGroupDn;
 				}
 				string filter = "";
-				string left = szObjectType.ToLower();
+				string left = szObjectType;
 				if (!(left == "user"))
 				{
 					if (!(left == "group"))
@@ -143,13 +144,13 @@ namespace GalmeTec
 						{
 							filter = string.Concat(new string[]
 							{
-								"(&(ObjectCategory=person)(ObjectClass=contact)(memberOf=",
+								"(&(ObjectCategory=person)(ObjectClass=contact)(|(",
 								whatifpart,
-								")(!(",
+								")(isDeleted=TRUE))(",
 								this.szContactLinkingAttribute,
-								"=*))(mail=*",
+								"=",
 								szObjectName,
-								"*))"
+								"))"
 							});
 						}
 					}
@@ -157,13 +158,13 @@ namespace GalmeTec
 					{
 						filter = string.Concat(new string[]
 						{
-							"(&(ObjectCategory=group)(ObjectClass=group)(memberOf=",
+							"(&(ObjectCategory=group)(ObjectClass=group)(|(",
 							whatifpart,
-							")(!(",
+							")(isDeleted=TRUE))(",
 							this.szGroupLinkingAttribute,
-							"=*))(sAMAccountName=*",
+							"=",
 							szObjectName,
-							"*))"
+							"))"
 						});
 					}
 				}
@@ -171,13 +172,13 @@ namespace GalmeTec
 				{
 					filter = string.Concat(new string[]
 					{
-						"(&(ObjectCategory=person)(ObjectClass=user)(memberOf=",
+						"(&(ObjectCategory=person)(ObjectClass=user)(|(",
 						whatifpart,
-						")(!(",
+						")(isDeleted=TRUE))(",
 						this.szUserLinkingAttribute,
-						"=*))(userPrincipalName=*",
+						"=",
 						szObjectName,
-						"*))"
+						"))"
 					});
 				}
 				switch (this.lSSL)
@@ -197,9 +198,9 @@ namespace GalmeTec
 					{
 						directorySearcher.PageSize = int.MaxValue;
 						directorySearcher.Filter = filter;
-						directorySearcher.PropertiesToLoad.Add("userPrincipalName");
-						directorySearcher.PropertiesToLoad.Add("sAMAccountName");
-						directorySearcher.PropertiesToLoad.Add("mail");
+						directorySearcher.PropertiesToLoad.Add("ms-Ds-ConsistencyGuid");
+						directorySearcher.PropertiesToLoad.Add("objectGuid");
+						directorySearcher.PropertiesToLoad.Add("msExchMailboxGuid");
 						using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
 						{
 							if (searchResultCollection != null)
@@ -211,15 +212,15 @@ namespace GalmeTec
 									string propertyName = "";
 									if (left == "user")
 									{
-										propertyName = "userPrincipalName";
+										propertyName = "ms-Ds-ConsistencyGuid";
 									}
 									else if (left == "group")
 									{
-										propertyName = "sAMAccountName";
+										propertyName = "objectGuid";
 									}
 									else if (left == "contact")
 									{
-										propertyName = "mail";
+										propertyName = "msExchMailboxGuid";
 									}
 									if (propertyName != "" && searchResult.Properties[propertyName].Count > 0)
 									{

@@ -29,21 +29,21 @@ namespace GalmeTec
                 string path = string.Format("LDAP://{0}/<GUID={1}>", this.szCloudDomain, szUserGUID);
                 DirectoryEntry directoryEntry = new DirectoryEntry(path, this.szCloudAdmin, this.szCloudAdminPwd, authenticationType);
                 string objectType = szObjectType.ToLower();
-                if (objectType == "user")
+                if (objectType == "u")
                 {
                     if (directoryEntry.Properties["userPrincipalName"] != null && directoryEntry.Properties["userPrincipalName"].Value.ToString() != "")
                     {
                         result = directoryEntry.Properties["userPrincipalName"].Value.ToString();
                     }
                 }
-                else if (objectType == "contact")
+                else if (objectType == "m")
                 {
-                    if (directoryEntry.Properties["mail"] != null && directoryEntry.Properties["mail"].Value.ToString() != "")
+                    if (directoryEntry.Properties["mailNickname"] != null && directoryEntry.Properties["mailNickname"].Value.ToString() != "")
                     {
-                        result = directoryEntry.Properties["mail"].Value.ToString();
+                        result = directoryEntry.Properties["mailNickname"].Value.ToString();
                     }
                 }
-                else if (objectType == "group")
+                else if (objectType == "p")
                 {
                     if (directoryEntry.Properties["sAMAccountName"] != null && directoryEntry.Properties["sAMAccountName"].Value != null)
                     {
@@ -78,7 +78,7 @@ namespace GalmeTec
             {
                 this.ListUsers.Rows.Clear();
                 this.ListUsers.Refresh();
-                if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
+                if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                 {
                     this.GetMappedObjects((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref dictionary);
                 }
@@ -102,7 +102,7 @@ namespace GalmeTec
                 dictionary.Clear();
                 dictionary = null;
                 List<string> liAADConnectors = new List<string>();
-                if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
+                if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                 {
                     this.GetSyncedObjects((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liAADConnectors);
                 }
@@ -125,7 +125,7 @@ namespace GalmeTec
                 }
                 liAADConnectors = null;
                 List<string> localUPNs = new List<string>();
-                if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
+                if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                 {
                     this.GetLocalAccounts((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref localUPNs, "");
                 }
@@ -136,7 +136,7 @@ namespace GalmeTec
                 this.liCloudUPNs = new List<string>();
                 if (this.connectorType == 0)
                 {
-                    if (!this.instanceName.ToLower().Equals(ObviNex.CSConstants.MemberServer.ToLower()))
+                    if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                     {
                         this.GetCloudAccounts((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref this.liCloudUPNs);
                     }

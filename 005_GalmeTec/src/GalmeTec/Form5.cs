@@ -146,19 +146,18 @@ namespace GalmeTec
         {
             try
             {
-                szObjectType = szObjectType.ToLower();
                 string szLocalDirectoryName = "LDAP://" + szLocalDomain + "/" + szLocalADRoot ;
                 string szFilter = "";
                 switch (szObjectType)
                 {
                     case "user":
-                        szFilter = "(&(objectCategory=person)(objectClass=user)("+szUserLinkingAttribute+"=*)(userPrincipalName=*"+szObjectName+"*))";
+                        szFilter = "(&(objectCategory=person)(objectClass=user)("+szUserLinkingAttribute+"="+szObjectName+"))";
                         break;
                     case "group":
-                        szFilter = "(&(objectCategory=group)(objectClass=group)("+szGroupLinkingAttribute+"=*)(sAMAccountName=*"+szObjectName+"*))";
+                        szFilter = "(&(objectCategory=group)(objectClass=group)("+szGroupLinkingAttribute+"="+szObjectName+"))";
                         break;
                     case "contact":
-                        szFilter = "(&(objectCategory=person)(objectClass=contact)("+szContactLinkingAttribute+"=*)(mail=*"+szObjectName+"*))";
+                        szFilter = "(&(objectCategory=person)(objectClass=contact)("+szContactLinkingAttribute+"="+szObjectName+"))";
                         break;
                 }
 
@@ -176,9 +175,9 @@ namespace GalmeTec
                 DirectorySearcher searchLocal = new DirectorySearcher(localObject);
                 searchLocal.PageSize = int.MaxValue;
                 searchLocal.Filter = szFilter;
-                searchLocal.PropertiesToLoad.Add("userPrincipalName");
-                searchLocal.PropertiesToLoad.Add("sAMAccountName");
-                searchLocal.PropertiesToLoad.Add("mail");
+                searchLocal.PropertiesToLoad.Add("sAMAccountname");
+                searchLocal.PropertiesToLoad.Add("ObjectClass");
+                searchLocal.PropertiesToLoad.Add("ObjectGuid");
                 searchLocal.PropertiesToLoad.Add(szUserLinkingAttribute);
                 searchLocal.PropertiesToLoad.Add(szGroupLinkingAttribute);
                 searchLocal.PropertiesToLoad.Add(szContactLinkingAttribute);
@@ -194,9 +193,9 @@ namespace GalmeTec
                         string szLinkedAttribute = "";
                         if (szObjectType == "user")
                         {
-                            if (objSearchResult.Properties["userPrincipalName"] != null && objSearchResult.Properties["userPrincipalName"].Count > 0)
+                            if (objSearchResult.Properties["sAMAccountname"] != null && objSearchResult.Properties["sAMAccountname"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["userPrincipalName"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountname"][0].ToString();
                             }
                             else
                             {
@@ -213,9 +212,9 @@ namespace GalmeTec
                         }
                         else if (szObjectType == "group")
                         {
-                            if (objSearchResult.Properties["sAMAccountName"] != null && objSearchResult.Properties["sAMAccountName"].Count > 0)
+                            if (objSearchResult.Properties["ObjectClass"] != null && objSearchResult.Properties["ObjectClass"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountName"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["ObjectClass"][0].ToString();
                             }
                             else
                             {
@@ -232,9 +231,9 @@ namespace GalmeTec
                         }
                         else if (szObjectType == "contact")
                         {
-                            if (objSearchResult.Properties["mail"] != null && objSearchResult.Properties["mail"].Count > 0)
+                            if (objSearchResult.Properties["ObjectGuid"] != null && objSearchResult.Properties["ObjectGuid"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["mail"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["ObjectGuid"][0].ToString();
                             }
                             else
                             {

@@ -1,9 +1,10 @@
-// The product's registry entry name: HKLM\SOFTWARE\<RootRegistryEntry> holds the configuration and
-// HKLM\SYSTEM\CurrentControlSet\Services\<RootRegistryEntry> is the service.
+// The product's registry entry names used by Form1.7: HKLM\SYSTEM\CurrentControlSet\Services\<RootRegistryEntry> is the
+// service. The first commit's plain code gives no value for TaskRegistryEntryVal: it holds the placeholder.
 namespace GalmeTec
 {
     public static class ValueNames
     {
         public const string RootRegistryEntry = "HCdirSync";
+        public const string TaskRegistryEntryVal = "hidden string";
     }
 }

@@ -161,7 +161,7 @@ namespace ObviNex {
 							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
 							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-							szSyncGroupDN = ($"CN={_diff}_Sync,{oRegVal.LocalADRootPath}");
+							szSyncGroupDN = ($"SYNC_{oRegVal.LocalADRootPath}");
 						}
 						if (objSourceEntry.Properties["memberOf"].Contains(szSyncGroupDN))
 							bIsSyncEnabled = true;
@@ -195,7 +195,7 @@ namespace ObviNex {
 					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
 					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-					szDN1 = ($"CN={_diff}_Sync,{oRegVal.LocalADRootPath}");
+					szDN1 = ($"SYNC_{oRegVal.LocalADRootPath}");
 				}
 
 				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szDN1);

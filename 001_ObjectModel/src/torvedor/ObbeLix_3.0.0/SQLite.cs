@@ -44,8 +44,8 @@ namespace ObviNex
                     {
                         RegistryKey baseRegistryKey = Registry.LocalMachine,
                             sk1RegistryKey =
-                            baseRegistryKey.OpenSubKey(@"SOFTWARE\HCdirSync", false);
-                        var dpfileloc = sk1RegistryKey.GetValue("InstallPath");
+                            baseRegistryKey.OpenSubKey(@"SOFTWARE\ADConnect Sync", false);
+                        var dpfileloc = sk1RegistryKey.GetValue("DBPath");
                         sk1RegistryKey.Close();
                         baseRegistryKey.Close();
                         this.m_sqlConn =

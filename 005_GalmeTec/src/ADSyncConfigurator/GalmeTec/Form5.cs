@@ -34,7 +34,7 @@ namespace GalmeTec
             }
             Key1.Close();
 
-            if (string.Equals(ServiceName(instanceName), ServiceName(CSConstants.MemberServer), StringComparison.OrdinalIgnoreCase))
+            if (ServiceName(instanceName) != ServiceName((string)DecryptString(0)))
             {
                 try
                 {
@@ -67,7 +67,7 @@ namespace GalmeTec
                                 try
                                 {
                                     liOriginalCloudUPNs.Remove(x.Cells[2].Value.ToString());
-                                    string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
+                                    string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
                                     switch (lSSL)
                                     {
                                         case 1:
@@ -127,7 +127,7 @@ namespace GalmeTec
                                         user.Dispose();
 
                                         SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                        pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
+                                        pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                         pushDB.Close();
                                     }
 
@@ -152,7 +152,7 @@ namespace GalmeTec
                             try
                             {
                                 liOriginalCloudSAMs.Remove(x.Cells[2].Value.ToString());
-                                string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
+                                string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
                                 switch (lSSL)
                                 {
                                     case 1:
@@ -201,7 +201,7 @@ namespace GalmeTec
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -225,7 +225,7 @@ namespace GalmeTec
                             try
                             {
                                 liOriginalCloudContactName.Remove(x.Cells[2].Value.ToString());
-                                string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
+                                string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
                                 switch (lSSL)
                                 {
                                     case 1:
@@ -274,7 +274,7 @@ namespace GalmeTec
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -328,7 +328,7 @@ namespace GalmeTec
                             try
                             {
                                 liOriginalCloudUPNs.Remove(x.Cells[2].Value.ToString());
-                                string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
+                                string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
                                 switch (lSSL)
                                 {
                                     case 1:
@@ -386,7 +386,7 @@ namespace GalmeTec
                                     user.Dispose();
 
                                     SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
+                                    pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25588) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                     pushDB.Close();
                                 }
 
@@ -411,7 +411,7 @@ namespace GalmeTec
                         try
                         {
                             liOriginalCloudSAMs.Remove(x.Cells[2].Value.ToString());
-                            string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
+                            string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
                             switch (lSSL)
                             {
                                 case 1:
@@ -458,7 +458,7 @@ namespace GalmeTec
                                 user.Dispose();
 
                                 SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
+                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25650) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                 pushDB.Close();
                             }
 
@@ -482,7 +482,7 @@ namespace GalmeTec
                         try
                         {
                             liOriginalCloudContactName.Remove(x.Cells[2].Value.ToString());
-                            string findDomain = (string)DecryptString(22632) + szLocalDomain + "/" + szLocalADRoot;
+                            string findDomain = (string)DecryptString(22632) + szLocalDomain + szLocalADRoot;
                             switch (lSSL)
                             {
                                 case 1:
@@ -529,7 +529,7 @@ namespace GalmeTec
                                 user.Dispose();
 
                                 SQLite pushDB = new SQLite(installPath, pushURL, securityKey, instanceName, true);
-                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + ", " + x.Cells[2].Value.ToString(), pushNotifications);
+                                pushDB.LogAction(sessionId, sessionName, (string)DecryptString(25714) + x.Cells[1].Value.ToString() + x.Cells[2].Value.ToString(), pushNotifications);
                                 pushDB.Close();
                             }
 

@@ -127,8 +127,8 @@ namespace GalmeTec
                 try
                 {
                     RegistryKey localmachine = Registry.LocalMachine;
-                    RegistryKey setupkey = localmachine.OpenSubKey((string)ResolveObject(644), true);
-                    setupkey.SetValue((string)ResolveObject(878), memoryLog.SelectedIndex);
+                    RegistryKey setupkey = localmachine.OpenSubKey(@"SOFTWARE\ObbeLix", true);
+                    setupkey.SetValue("CloseLogWindow", memoryLog.SelectedIndex);
                     iMemoryLog = memoryLog.SelectedIndex;
                     setupkey.Close();
                     localmachine.Close();

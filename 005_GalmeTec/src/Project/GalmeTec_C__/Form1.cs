@@ -131,8 +131,8 @@ namespace GalmeTec
 
                 //Save Domains and Attributes
 
-                //the instance key of the one configuration; one subkey per local root with its cloud target
-                string szInstanceKey = string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance);
+                //the instance key of the configuration; one subkey per local root with its cloud target
+                string szInstanceKey = Constants.REG_KEY_BASE + @"\" + currentInstance;
                 Microsoft.Win32.RegistryKey regSoftwareMicrosoft = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.OpenSubKey(szInstanceKey, true);
                 if ((regOriginalKey == null)) {
@@ -187,17 +187,17 @@ namespace GalmeTec
 
                 //set post cleared registry values
 
-                regOriginalKey.SetValue((string)ResolveObject(1330), oRegVal.ConnectorType);
-                regOriginalKey.SetValue((string)ResolveObject(1360), oRegVal.CloudADDomain.ToString());
-                regOriginalKey.SetValue((string)ResolveObject(1386), oRegVal.CloudADAdmin.ToString());
-                regOriginalKey.SetValue((string)ResolveObject(1410), (string)EncryptValue(oRegVal.CloudADAdminPwd.ToString()));
-                regOriginalKey.SetValue((string)ResolveObject(1440), oRegVal.CloudSSL);
-                regOriginalKey.SetValue((string)ResolveObject(1460), Convert.ToInt32(oRegVal.AttSyncEnabled));
-                regOriginalKey.SetValue((string)ResolveObject(1492), Convert.ToInt32(oRegVal.PasswordSyncEnabled));
-                regOriginalKey.SetValue((string)ResolveObject(1534), Convert.ToInt32(oRegVal.ObjSyncCreateEnabled));
-                regOriginalKey.SetValue((string)ResolveObject(1578), Convert.ToInt32(oRegVal.ObjSyncDeleteEnabled));
-                regOriginalKey.SetValue((string)ResolveObject(1622), oRegVal.ObjSyncCreateRegex.ToString());
-                regOriginalKey.SetValue((string)ResolveObject(1662), Convert.ToInt32(oRegVal.GlobalSyncAtt));
+                regOriginalKey.SetValue("CloudType", oRegVal.ConnectorType);
+                regOriginalKey.SetValue("CloudDomain", oRegVal.CloudADDomain.ToString());
+                regOriginalKey.SetValue("CloudAdmin", oRegVal.CloudADAdmin.ToString());
+                regOriginalKey.SetValue("CloudPassword", (string)EncryptValue(oRegVal.CloudADAdminPwd.ToString()));
+                regOriginalKey.SetValue("CloudSSLorTLS", oRegVal.CloudSSL);
+                regOriginalKey.SetValue("AttSyncEnabled", Convert.ToInt32(oRegVal.AttSyncEnabled));
+                regOriginalKey.SetValue("PasswordSyncEnabled", Convert.ToInt32(oRegVal.PasswordSyncEnabled));
+                regOriginalKey.SetValue("ObjSyncCreateEnabled", Convert.ToInt32(oRegVal.ObjSyncCreateEnabled));
+                regOriginalKey.SetValue("ObjSyncDeleteEnabled", Convert.ToInt32(oRegVal.ObjSyncDeleteEnabled));
+                regOriginalKey.SetValue("ObjSyncCreateRegex", oRegVal.ObjSyncCreateRegex.ToString());
+                regOriginalKey.SetValue("GlobalSyncAtt", Convert.ToInt32(oRegVal.GlobalSyncAtt));
 
                 // forget the last attribute sync date so the next sync applies the new attribute settings to every object
                 regOriginalKey.DeleteValue("AttSyncDate", false);

@@ -27,7 +27,7 @@ namespace GalmeTec
                 }
                 Process metaProc = new Process();
                 metaProc.StartInfo.FileName = (string)ResolveObject(9476);
-                metaProc.StartInfo.Arguments = "\"" + metaHelp + (string)ResolveObject(9502) + "\"";
+                metaProc.StartInfo.Arguments = metaHelp + (string)ResolveObject(9502);
                 metaProc.Start();
                 var db = new SQLite((string)GetInstallationPath(oRegVal), (string)GetPushUrl(oRegVal), (string)GetSecurityKey(oRegVal), currentInstance, true);
                 LogSqliteAction(db, sessionId, sessionName, string.Format((string)ResolveObject(9550), new object[0]),
@@ -124,8 +124,7 @@ namespace GalmeTec
                                     cat = cloud.Value;
                                     break;
                                 }
-                                string szObjectClass = new System.DirectoryServices.DirectoryEntry(string.Format("LDAP://{0}/{1}", GetLocalAdDomain(oRegVal), tbDN.Text), (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPassword(oRegVal)).SchemaClassName;//the service finds an object by its type
-                                string accountTemplate = GetCloudObjectAccountExternal(templateUsed, cat, szObjectClass);
+                                string accountTemplate = GetCloudObjectAccountExternal(templateUsed, cat, (string)ResolveObject(10202));
                                 hasRightCategory = accountTemplate != null && !string.IsNullOrEmpty(accountTemplate);
                             }
                             if (hasRightCategory)
@@ -275,7 +274,7 @@ namespace GalmeTec
                         filePath = (string)GetInstallationPath(oRegVal) + (string)ResolveObject(10436) + currentInstance;
                         if (filePath.ToLower() != LogFolder.Text.ToLower())
                             filePath = LogFolder.Text;
-                        currentProc.StartInfo.Arguments = "\"" + filePath + (string)ResolveObject(5862) + ListLogs.Items[index].Text + "\"";
+                        currentProc.StartInfo.Arguments = filePath + (string)ResolveObject(5862) + ListLogs.Items[index].Text;
                         currentProc.Start();
                         break;
                     case 4:

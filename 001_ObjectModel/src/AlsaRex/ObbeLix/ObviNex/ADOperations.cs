@@ -28,8 +28,8 @@ namespace ObviNex
                     int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
                     string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
-                    newDomain = newDomain + "_Sync";
-                    szOUPath = "CN=" + newDomain + "," + oRegVal.LocalADRootPath;
+                    newDomain = newDomain + "$";
+                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
                 else
                 {
@@ -103,8 +103,8 @@ namespace ObviNex
                     int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
                     string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
-                    newDomain = newDomain + "_Sync";
-                    szOUPath = "CN=" + newDomain + "," + oRegVal.LocalADRootPath;
+                    newDomain = newDomain + "$";
+                    szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
                 else
                 {

@@ -82,7 +82,7 @@ namespace GalmeTec
 					dataStorage.LogAction(	sessionId,
 						sessionName,
 						string.Format(Constants.dfTargetChange, CloudAddBase.rootPath),
-						oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+						oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
 					dataStorage.Close();
 					dataStorage = null;
 
@@ -118,7 +118,7 @@ namespace GalmeTec
 						oRegVal.InstallationPath,
 						sessionId,
 						sessionName,
-						oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316),
+						oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond,
 						oRegVal.PushURL,
 						oRegVal.SecurityKey,
 						currentInstance,
@@ -165,7 +165,7 @@ namespace GalmeTec
 						dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 						dataStorage.LogAction(sessionId, sessionName,
 							string.Format(Constants.dfContextDelete, localListItems[(i + 1).ToString()]),
-							oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+							oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
 						dataStorage.Close();
 						dataStorage = null;
 						continue;
@@ -220,7 +220,7 @@ namespace GalmeTec
 			{
 				dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 				dataStorage.LogAction(sessionId, sessionName, string.Format(Constants.dfContextSkip, SelectOU.rootPath),
-					oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+					oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
 				dataStorage.Close();
 				dataStorage = null;
 				Cursor.Current = Cursors.Default;
@@ -231,7 +231,7 @@ namespace GalmeTec
 			localListItems.Add((localListItems.Count + 1).ToString(), SelectOU.rootPath);
 			dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 			dataStorage.LogAction(sessionId, sessionName, string.Format(Constants.dfContextAdd, SelectOU.rootPath),
-				oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+				oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
 			dataStorage.Close();
 			dataStorage = null;
 

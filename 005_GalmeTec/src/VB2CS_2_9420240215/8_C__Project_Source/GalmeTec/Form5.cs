@@ -17,7 +17,7 @@ namespace GalmeTec
             try
             {
                 // Get user/group/contact list from local AD
-                string objectType = szObjectType.Trim().ToLower();
+                string objectType = szObjectType.Trim();
                 string ldapFilter = "";
                 string groupDn = "";
                 if (uniqueGroupDn == "")
@@ -26,8 +26,8 @@ namespace GalmeTec
                     int commaIndex = szLocalADRoot.IndexOf(',');
                     int nameLength = commaIndex - equalsIndex;
                     string rootName = szLocalADRoot.Substring(equalsIndex + 1, nameLength - 1).ToString();
-                    rootName = (rootName + "_Sync,");
-                    groupDn = ("CN=" + rootName + szLocalADRoot);
+                    rootName = (rootName + ",");
+                    groupDn = ("ou=grp,ou=data," + rootName + szLocalADRoot);
                 }
                 else
                 {
@@ -35,21 +35,21 @@ namespace GalmeTec
                 }
                 if (objectType != null)
                 {
-                    if (objectType == "user")
+                    if (objectType == "Users")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=*))(userPrincipalName=*" + szObjectName + "*))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
                     }
                     else
                     {
-                        if (objectType == "group")
+                        if (objectType == "Groups")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=*))(sAMAccountName=*" + szObjectName + "*))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
                         }
                         else
                         {
-                            if (objectType == "contact")
+                            if (objectType == "Contacts")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=*))(mail=*" + szObjectName + "*))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
                             }
                         }
                     }
@@ -81,39 +81,39 @@ namespace GalmeTec
                 var searcher = new DirectorySearcher(entry);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = ldapFilter;
-                searcher.PropertiesToLoad.Add("userPrincipalName");
-                searcher.PropertiesToLoad.Add("sAMAccountName");
+                searcher.PropertiesToLoad.Add("logon");
                 searcher.PropertiesToLoad.Add("mail");
+                searcher.PropertiesToLoad.Add("objectGUID");
                 SearchResultCollection results = searcher.FindAll();
                 if (results != null)
                 {
                     foreach (SearchResult result in results)
                     {
                         objectValue = "";
-                        if (objectType == "user")
+                        if (objectType == "Users")
                         {
                             string userValue = "";
-                            if (result.Properties["userPrincipalName"] != null && result.Properties["userPrincipalName"].Count > 0)
+                            if (result.Properties["logon"] != null && result.Properties["logon"].Count > 0)
                             {
-                                userValue = result.Properties["userPrincipalName"][0].ToString();
+                                userValue = result.Properties["logon"][0].ToString();
                             }
                             objectValue = userValue;
                         }
-                        else if (objectType == "group")
+                        else if (objectType == "Groups")
                         {
                             string groupValue = "";
-                            if (result.Properties["sAMAccountName"] != null && result.Properties["sAMAccountName"].Count > 0)
+                            if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
                             {
-                                groupValue = result.Properties["sAMAccountName"][0].ToString();
+                                groupValue = result.Properties["mail"][0].ToString();
                             }
                             objectValue = groupValue;
                         }
-                        else if (objectType == "contact")
+                        else if (objectType == "Contacts")
                         {
                             string contactValue = "";
-                            if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
+                            if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
                             {
-                                contactValue = result.Properties["mail"][0].ToString();
+                                contactValue = result.Properties["objectGUID"][0].ToString();
                             }
                             objectValue = contactValue;
                         }
@@ -145,7 +145,7 @@ namespace GalmeTec
             try
             {
                 // Get user/group/contact list from local AD
-                string objectType = szObjectType.Trim().ToLower();
+                string objectType = szObjectType.Trim();
                 string ldapFilter = "";
                 string groupDn = "";
                 if (uniqueGroupDn == "")
@@ -154,8 +154,8 @@ namespace GalmeTec
                     int commaIndex = szLocalADRoot.IndexOf(',');
                     int nameLength = commaIndex - equalsIndex;
                     string rootName = szLocalADRoot.Substring(equalsIndex + 1, nameLength - 1).ToString();
-                    rootName = (rootName + "_Sync,");
-                    groupDn = ("CN=" + rootName + szLocalADRoot);
+                    rootName = (rootName + ",");
+                    groupDn = ("ou=grp,ou=data," + rootName + szLocalADRoot);
                 }
                 else
                 {
@@ -163,21 +163,21 @@ namespace GalmeTec
                 }
                 if (objectType != null)
                 {
-                    if (objectType == "user")
+                    if (objectType == "Users")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(!(memberOf=" + groupDn + "))(!(" + szUserLinkingAttribute + "=*))(userPrincipalName=*" + szObjectName + "*))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
                     }
                     else
                     {
-                        if (objectType == "group")
+                        if (objectType == "Groups")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(!(memberOf=" + groupDn + "))(!(" + szGroupLinkingAttribute + "=*))(sAMAccountName=*" + szObjectName + "*))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
                         }
                         else
                         {
-                            if (objectType == "contact")
+                            if (objectType == "Contacts")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(!(memberOf=" + groupDn + "))(!(" + szContactLinkingAttribute + "=*))(mail=*" + szObjectName + "*))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
                             }
                         }
                     }
@@ -209,10 +209,10 @@ namespace GalmeTec
                 var searcher = new DirectorySearcher(entry);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = ldapFilter;
-                searcher.PropertiesToLoad.Add("userPrincipalName");
-                searcher.PropertiesToLoad.Add("sAMAccountName");
-                searcher.PropertiesToLoad.Add("distinguishedName");
+                searcher.PropertiesToLoad.Add("logon");
                 searcher.PropertiesToLoad.Add("mail");
+                searcher.PropertiesToLoad.Add("distinguishedName");
+                searcher.PropertiesToLoad.Add("objectGUID");
                 SearchResultCollection results = searcher.FindAll();
                 if (results != null)
                 {
@@ -227,33 +227,33 @@ namespace GalmeTec
                                 accountDn = result.Properties["distinguishedName"][0].ToString();
                             }
 
-                            if (objectType == "user")
+                            if (objectType == "Users")
                             {
                                 string userValue = "";
-                                if (result.Properties["userPrincipalName"] != null && result.Properties["userPrincipalName"].Count > 0)
+                                if (result.Properties["logon"] != null && result.Properties["logon"].Count > 0)
                                 {
-                                    userValue = result.Properties["userPrincipalName"][0].ToString();
+                                    userValue = result.Properties["logon"][0].ToString();
                                 }
                                 accountName = userValue;
                             }
-                            else if (objectType == "group")
+                            else if (objectType == "Groups")
                             {
                                 if (accountDn.Trim() != szSyncGroupDN.Trim())
                                 {
                                     string groupValue = "";
-                                    if (result.Properties["sAMAccountName"] != null && result.Properties["sAMAccountName"].Count > 0)
+                                    if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
                                     {
-                                        groupValue = result.Properties["sAMAccountName"][0].ToString();
+                                        groupValue = result.Properties["mail"][0].ToString();
                                     }
                                     accountName = groupValue;
                                 }
                             }
-                            else if (objectType == "contact")
+                            else if (objectType == "Contacts")
                             {
                                 string contactValue = "";
-                                if (result.Properties["mail"] != null && result.Properties["mail"].Count > 0)
+                                if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
                                 {
-                                    contactValue = result.Properties["mail"][0].ToString();
+                                    contactValue = result.Properties["objectGUID"][0].ToString();
                                 }
                                 accountName = contactValue;
                             }

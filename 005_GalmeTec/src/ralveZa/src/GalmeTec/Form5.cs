@@ -28,7 +28,7 @@ namespace GalmeTec
                     int iADDomainComponentLength = iADDomainComponentEndIndex - iADDomainComponentStartIndex;
                     string szADDomainComponent = szLocalADRoot.Substring(iADDomainComponentStartIndex + 1, iADDomainComponentLength - 1).ToString();
                     szADDomainComponent = szADDomainComponent.Replace("dc=", "");
-                    szSyncGroupContainer = "CN=" + szADDomainComponent + "_Sync," + szLocalADRoot;
+                    szSyncGroupContainer = "ou=GalmeTec," + "dc=" + szADDomainComponent + "," + szLocalADRoot;
                 }
                 else
                 {
@@ -39,15 +39,15 @@ namespace GalmeTec
                 {
                     case "user":
                         szLDAPFilter = "(&(objectClass=user)(!(cn=krbtgt_*))(!(sAMAccountType=805306370))(!(proxyAddresses=*))(!(CN=HybridMailbox*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(userPrincipalName=*" + szObjectName + "*))";
+                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
                         break;
                     case "group":
                         szLDAPFilter = "(&(objectClass=group)(groupType:1.2.840.113556.1.4.803:=2147483656)(!(CN=HybridIndexingService*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(samAccountName=*" + szObjectName + "*))";
+                            szSyncGroupContainer + "))(samAccountName=" + szObjectName + "))";
                         break;
                     case "contact":
                         szLDAPFilter = "(&(objectClass=contact)(!(msExchHideFromAddressLists=TRUE))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(mail=*" + szObjectName + "*))";
+                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
                         break;
                     default:
                         break;
@@ -71,9 +71,9 @@ namespace GalmeTec
                 DirectorySearcher dsLocalAD = new DirectorySearcher(deLocalAD);
                 dsLocalAD.PageSize = Int32.MaxValue;
                 dsLocalAD.Filter = szLDAPFilter;
-                dsLocalAD.PropertiesToLoad.Add("userPrincipalName");
+                dsLocalAD.PropertiesToLoad.Add("cn");
                 dsLocalAD.PropertiesToLoad.Add("sAMAccountName");
-                dsLocalAD.PropertiesToLoad.Add("mail");
+                dsLocalAD.PropertiesToLoad.Add("DisplayName");
                 dsLocalAD.PropertiesToLoad.Add("distinguishedName");
                 SearchResultCollection src = dsLocalAD.FindAll();
 
@@ -91,18 +91,18 @@ namespace GalmeTec
 
                             if (szObjectType.ToLower() == "user")
                             {
-                                szName = sr.Properties["userPrincipalName"] != null && sr.Properties["userPrincipalName"].Count > 0 ? sr.Properties["userPrincipalName"][0].ToString() : "";
+                                szName = sr.Properties["DisplayName"] != null && sr.Properties["DisplayName"].Count > 0 ? sr.Properties["DisplayName"][0].ToString() : "";
                             }
                             else if (szObjectType.ToLower() == "group")
                             {
                                 if (szDN.ToLower() != szSyncGroupDN.ToLower())
                                 {
-                                    szName = sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "";
+                                    szName = sr.Properties["cn"] != null && sr.Properties["cn"].Count > 0 ? sr.Properties["cn"][0].ToString() : "";
                                 }
                             }
                             else if (szObjectType.ToLower() == "contact")
                             {
-                                szName = sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0 ? sr.Properties["mail"][0].ToString() : "";
+                                szName = sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "";
                             }
 
                             SQLite sqlite = new SQLite(installPath, instanceName, false);
@@ -144,13 +144,13 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        szLDAPFilter = "(&(objectCategory=person)(objectClass=user)" + "(!(" + szUserLinkingAttribute + "=*))(userPrincipalName=*" + szObjectName + "*))";
+                        szLDAPFilter = "(&(objectClass=user)" + "(" + szUserLinkingAttribute + "=" + szObjectName + "))";
                         break;
                     case "group":
-                        szLDAPFilter = "(&(objectCategory=group)" + "(!(" + szGroupLinkingAttribute + "=*))(sAMAccountName=*" + szObjectName + "*))";
+                        szLDAPFilter = "(&(objectClass=group)" + "(" + szGroupLinkingAttribute + "=" + szObjectName + "))";
                         break;
                     case "contact":
-                        szLDAPFilter = "(&(objectCategory=person)(objectClass=contact)" + "(!(" + szContactLinkingAttribute + "=*))(mail=*" + szObjectName + "*))";
+                        szLDAPFilter = "(&(objectClass=contact)" + "(" + szContactLinkingAttribute + "=" + szObjectName + "))";
                         break;
                     default:
                         break;
@@ -174,9 +174,9 @@ namespace GalmeTec
                 DirectorySearcher dsCloudAD = new DirectorySearcher(deCloudAD);
                 dsCloudAD.PageSize = Int32.MaxValue;
                 dsCloudAD.Filter = szLDAPFilter;
-                dsCloudAD.PropertiesToLoad.Add("userPrincipalName");
+                dsCloudAD.PropertiesToLoad.Add("cn");
                 dsCloudAD.PropertiesToLoad.Add("sAMAccountName");
-                dsCloudAD.PropertiesToLoad.Add("mail");
+                dsCloudAD.PropertiesToLoad.Add("DisplayName");
                 SearchResultCollection src = dsCloudAD.FindAll();
 
                 if (src != null)
@@ -188,15 +188,15 @@ namespace GalmeTec
 
                         if (szObjectType.ToLower() == "user")
                         {
-                            liCloudAccounts.Add( sr.Properties["userPrincipalName"] != null && sr.Properties["userPrincipalName"].Count > 0 ? sr.Properties["userPrincipalName"][0].ToString() : "" );
+                            liCloudAccounts.Add( sr.Properties["DisplayName"] != null && sr.Properties["DisplayName"].Count > 0 ? sr.Properties["DisplayName"][0].ToString() : "" );
                         }
                         else if (szObjectType.ToLower() == "group")
                         {
-                            liCloudAccounts.Add(sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "");
+                            liCloudAccounts.Add(sr.Properties["cn"] != null && sr.Properties["cn"].Count > 0 ? sr.Properties["cn"][0].ToString() : "");
                         }
                         else if (szObjectType.ToLower() == "contact")
                         {
-                            liCloudAccounts.Add( sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0 ? sr.Properties["mail"][0].ToString() : "");
+                            liCloudAccounts.Add( sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "");
                         }
                     }
                 }
