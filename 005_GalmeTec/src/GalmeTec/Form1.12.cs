@@ -146,11 +146,11 @@ namespace GalmeTec
             oKey = oBaseKey.OpenSubKey(Constants.REG_KEY_BASE);
             if (oKey != null)
             {
-                oNode.PasswordSyncAttribute = Convert.ToString(oKey.GetValue((string)ResolveObject(794), ""));
+                oNode.PasswordSyncAttribute = Convert.ToString(oKey.GetValue("PasswordSyncAttribute", ""));
                 oKey.Close();
             }
 
-            oKey = oBaseKey.OpenSubKey(string.Format((string)ResolveObject(900), Constants.REG_KEY_BASE, szInstance));
+            oKey = oBaseKey.OpenSubKey(Constants.REG_KEY_BASE + @"\" + szInstance);
             if (oKey == null)
             {
                 return oNode;

@@ -1,5 +1,5 @@
-// Click handler of the service tab's ServiceTrigger button ("Sync now", or "Sync all instances" in multi-instance mode):
-// sets TriggerADSync = 1 in the instance key; the HCdirSync service syncs on its next pass and resets the flag.
+// Click handler of the service tab's ServiceTrigger button ("Sync now"): sets TriggerADSync = 1 in the key that the
+// service reads; the HCdirSync service syncs on its next pass and resets the flag.
 using System;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -13,25 +13,12 @@ namespace GalmeTec
         // Clicking on "Sync now".
         private void ServiceTrigger_Click(object sender, EventArgs e)
         {
-            string[] aszInstances = new string[] { currentInstance };
-
             try
             {
+                // the key that the service's SyncJob reads
                 RegistryKey lMachine = Registry.LocalMachine;
-                RegistryKey rkBase = lMachine.OpenSubKey("SOFTWARE\\" + ValueNames.RootRegistryEntry);
-
-                // "Sync all instances".
-                if (multipleInstances)
-                {
-                    aszInstances = rkBase.GetSubKeyNames();
-                }
-
-                foreach (string szInstance in aszInstances)
-                {
-                    RegistryKey rkey = rkBase.OpenSubKey(szInstance, true);
-                    rkey.SetValue("TriggerADSync", 1);
-                    rkey.Close();
-                }
+                RegistryKey rkBase = lMachine.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
+                rkBase.SetValue("TriggerADSync", 1);
 
                 // Closing registry handle.
                 rkBase.Close();
@@ -41,7 +28,7 @@ namespace GalmeTec
                 ObviNex.SQLite triggerSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                 // Log insert.
-                triggerSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceTriggerSync: {0}", ServiceTrigger.Text), oRegVal.PushType == (string)ResolveObject(310) || oRegVal.PushType == (string)ResolveObject(316));
+                triggerSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceTriggerSync: {0}", ServiceTrigger.Text), oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
 
                 triggerSqlite.Close();
 
