@@ -34,6 +34,39 @@ namespace HCdirSync.Tests
         }
 
         [Fact]
+        public void StartedServiceRunsTheTriggeredSyncAndStops()
+        {
+            using (TestEnvironment oEnv = new TestEnvironment())
+            {
+                // the service as installed: its registry key names the exe the stand-in starts with mono-service
+                using (Microsoft.Win32.RegistryKey oServiceKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync"))
+                    oServiceKey.SetValue("ImagePath", Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_HCdirSyncmaster", "bin", "Debug", "HCdirSync.exe")));
+                TombstonedLinkedUser(oEnv);
+                TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
+                System.ServiceProcess.ServiceController oService = new System.ServiceProcess.ServiceController("HCdirSync");
+                try
+                {
+                    oService.Start();
+                    oService.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, System.TimeSpan.FromSeconds(30));
+
+                    // the service sees the flag on its next pass (every 10 s), syncs and resets it
+                    for (int i = 0; i < 60 && !ProcOperationsTests.CloudDeleted(oEnv, "John Doe"); i++)
+                        System.Threading.Thread.Sleep(500);
+                    Assert.True(ProcOperationsTests.CloudDeleted(oEnv, "John Doe"));
+
+                    oService.Stop();
+                    oService.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, System.TimeSpan.FromSeconds(30));
+                }
+                finally
+                {
+                    if (oService.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+                        oService.Stop();
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\HCdirSync", false);
+                }
+            }
+        }
+
+        [Fact]
         public void TriggeredSyncIsOneIterationWithTheActionsItRan()
         {
             using (TestEnvironment oEnv = new TestEnvironment())
