@@ -1,8 +1,6 @@
-using System.DirectoryServices;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using ObviNex;
 using Xunit;
 
 namespace HCdirSync.Tests
@@ -17,16 +15,13 @@ namespace HCdirSync.Tests
         // the cloud user of John as the service keeps it once the create job has linked it, then John deleted locally
         private static void LinkedCloudUserOfADeletedLocalUser(TestEnvironment oEnv)
         {
-            string szLocalGUID = "0d9e8f7a-1b2c-4d3e-9f80-a1b2c3d4e5f6";
-            JArray aLocal = oEnv.Entries(TestEnvironment.szLocalHost);
-            ((JObject)aLocal.First(o => (string)o["dn"] == "CN=John Doe," + TestEnvironment.szLocalRoot))["objectGUID"] = szLocalGUID;
-            oEnv.SeedDirectory(TestEnvironment.szLocalHost, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, "DC=local,DC=test", aLocal.OfType<JObject>().ToArray());
+            ProcOperationsTests.SeedLinkedPair(oEnv);
+            string szLocalGUID = (string)oEnv.Entry(TestEnvironment.szLocalHost, "CN=John Doe," + TestEnvironment.szLocalRoot)["objectGUID"];
             JArray aObjects = new JArray(new JObject { ["CloudGUID"] = szCloudGUID, ["LocalGUID"] = szLocalGUID, ["UniqueIdentifier"] = "jdoe@cloud.test", ["ObjectType"] = "USER",
                 ["CommonName"] = "John Doe", ["SAMAccountName"] = "jdoe", ["UserPrincipalName"] = "jdoe@cloud.test" });
             Directory.CreateDirectory(Path.Combine(oEnv.szFolder, "cloud"));
             File.WriteAllText(Path.Combine(oEnv.szFolder, "cloud", "root_" + TestEnvironment.szCloudRoot + ".json"), aObjects.ToString());
-            using (DirectoryEntry oLocalJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/CN=John Doe," + TestEnvironment.szLocalRoot, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
-                oLocalJohn.DeleteTree();
+            ProcOperationsTests.DeleteJohn();
         }
 
         [Fact]

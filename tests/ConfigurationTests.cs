@@ -15,9 +15,7 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                ProcOperationsTests.SeedLinkedPair(oEnv);
-                using (System.DirectoryServices.DirectoryEntry oJohn = new System.DirectoryServices.DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/CN=John Doe," + TestEnvironment.szLocalRoot, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, System.DirectoryServices.AuthenticationTypes.Secure))
-                    oJohn.DeleteTree();
+                ProcOperationsTests.SeedTombstonedLinkedUser(oEnv);
 
                 new ADOperations("", TestEnvironment.szLocalRoot, TestEnvironment.CloudPath, "NoSuchInstance", 0).ADUserDeleteSync();
 

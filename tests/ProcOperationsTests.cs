@@ -51,7 +51,14 @@ namespace HCdirSync.Tests
             return o == null || ((bool?)o["isDeleted"] ?? false);
         }
 
-        private static void DeleteJohn()
+        /// <summary>The linked pair, with John then deleted in the local directory (a tombstone).</summary>
+        internal static void SeedTombstonedLinkedUser(TestEnvironment oEnv)
+        {
+            SeedLinkedPair(oEnv);
+            DeleteJohn();
+        }
+
+        internal static void DeleteJohn()
         {
             using (DirectoryEntry oJohn = new DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/" + szJohn, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, AuthenticationTypes.Secure))
                 oJohn.DeleteTree();
@@ -62,8 +69,7 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                SeedLinkedPair(oEnv);
-                DeleteJohn();
+                SeedTombstonedLinkedUser(oEnv);
 
                 Job().ADUserDeleteSync();
 
@@ -88,8 +94,7 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                SeedLinkedPair(oEnv);
-                DeleteJohn();
+                SeedTombstonedLinkedUser(oEnv);
                 RunProc("ADUserDeleteSync", 7);
                 Assert.True(CloudDeleted(oEnv, "John Doe"));
 

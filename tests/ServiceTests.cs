@@ -11,19 +11,12 @@ namespace HCdirSync.Tests
     /// </summary>
     public class ServiceTests
     {
-        private static void TombstonedLinkedUser(TestEnvironment oEnv)
-        {
-            ProcOperationsTests.SeedLinkedPair(oEnv);
-            using (System.DirectoryServices.DirectoryEntry oJohn = new System.DirectoryServices.DirectoryEntry("LDAP://" + TestEnvironment.szLocalHost + "/CN=John Doe," + TestEnvironment.szLocalRoot, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, System.DirectoryServices.AuthenticationTypes.Secure))
-                oJohn.DeleteTree();
-        }
-
         [Fact]
         public void TriggeredSyncDeletesTheCloudObjectAndResetsTheFlag()
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                TombstonedLinkedUser(oEnv);
+                ProcOperationsTests.SeedTombstonedLinkedUser(oEnv);
                 TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
 
                 new SyncJob().DoSync();
@@ -41,7 +34,7 @@ namespace HCdirSync.Tests
                 // the service as installed: its registry key names the exe the stand-in starts with mono-service
                 using (Microsoft.Win32.RegistryKey oServiceKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync"))
                     oServiceKey.SetValue("ImagePath", Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_HCdirSyncmaster", "bin", "Debug", "HCdirSync.exe")));
-                TombstonedLinkedUser(oEnv);
+                ProcOperationsTests.SeedTombstonedLinkedUser(oEnv);
                 TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
                 System.ServiceProcess.ServiceController oService = new System.ServiceProcess.ServiceController("HCdirSync");
                 try
@@ -92,7 +85,7 @@ namespace HCdirSync.Tests
         {
             using (TestEnvironment oEnv = new TestEnvironment())
             {
-                TombstonedLinkedUser(oEnv);
+                ProcOperationsTests.SeedTombstonedLinkedUser(oEnv);
                 foreach (string szSwitch in new[] { "AttSyncEnabled", "PasswordSyncEnabled", "ObjSyncCreateEnabled", "ObjSyncDeleteEnabled" })
                     TestEnvironment.SetInstanceValue(szSwitch, 0, TestEnvironment.szServiceKey);
                 TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);

@@ -4,11 +4,9 @@ namespace LiteralStrings
 {
     public static class StringTable
     {
-        public const string szPlaceholder = "hidden string";
-
         public static string ol99ukmDA(int id)
         {
-            return szPlaceholder;
+            return "hidden string";
         }
     }
 }
