@@ -114,7 +114,7 @@ namespace ObviNex
                 ServiceController sc = new ServiceController("HCdirSync");
                 int pid = 0;
                 ManagementObject mo = new ManagementObject("Win32_Service.Name='" + sc.ServiceName + "'");
-                uint processId = (uint)mo.GetPropertyValue("GetDword");
+                uint processId = (uint)mo.GetPropertyValue("ProcessId");
                 pid = (int)processId;
                 Process ps = Process.GetProcessById(pid);
                 if (ps != null)
@@ -140,7 +140,7 @@ namespace ObviNex
                 ServiceController sc = new ServiceController("HCdirSync");
                 int pid = 0;
                 ManagementObject mo = new ManagementObject("Win32_Service.Name='" + sc.ServiceName + "'");
-                uint processId = (uint)mo.GetPropertyValue("GetDword");
+                uint processId = (uint)mo.GetPropertyValue("ProcessId");
                 pid = (int)processId;
                 Process ps = Process.GetProcessById(pid);
                 if (ps != null)
@@ -210,11 +210,12 @@ namespace ObviNex
         {
             instanceName = currentInstance;
             #region ReadRegistry
+            RegistryKey rkParent = null, rk = null;
             lock (oRegistryLock) // Mono's registry loses a key that another thread closes meanwhile: one reader at a time
             try
             {
-                RegistryKey rkParent = Registry.LocalMachine;
-                RegistryKey rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
+                rkParent = Registry.LocalMachine;
+                rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
                 oRegVal.InstallationPath = rk.GetValue("AppPath").ToString();
                 oRegVal.PwdStoringAttribute = rk.GetValue("PasswordSyncAttribute").ToString();
                 rk.Close();
@@ -255,7 +256,7 @@ namespace ObviNex
                 switch (oRegVal.LocalSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
                     case 2:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -268,7 +269,7 @@ namespace ObviNex
                 switch (oRegVal.CloudSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
                     case 2:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -293,6 +294,7 @@ namespace ObviNex
             }
             catch (Exception)
             {
+                if (rk != null) rk.Close();
                 oRegVal = null;
                 return;
             }
