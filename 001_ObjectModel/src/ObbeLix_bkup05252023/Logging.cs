@@ -99,12 +99,12 @@ namespace ObviNex
                 if ((logLevel == logType.Error || logLevel == logType.Complete) &&
                     (res == resType.Error || res == resType.Exception))
                 {
-                    logWriter.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}", DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss"), actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Fail"));
+                    logWriter.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Fail"));
                 }
                 else if ((logLevel == logType.Success || logLevel == logType.Complete) &&
                     (res == resType.Success || res == resType.Information))
                 {
-                    logWriter.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}", DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss"), actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Fail"));
+                    logWriter.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Information"));
                 }
 
                 if (pushNotification)
@@ -168,7 +168,7 @@ namespace ObviNex
                     (res == resType.Error || res == resType.Exception))
                 {
                     logWriter.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}",
-                        DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss"),
+                        DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"),
                         actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Fail"), 
                         reason);
                 }
@@ -176,8 +176,8 @@ namespace ObviNex
                     (res == resType.Success || res == resType.Information))
                 {
                     logWriter.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}",
-                        DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss"),
-                        actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Fail"), 
+                        DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"),
+                        actStr, localObj, cloudObj, (res == resType.Success ? "Success" : "Information"), 
                         reason);
                 }
 
