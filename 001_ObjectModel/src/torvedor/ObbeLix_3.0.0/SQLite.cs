@@ -409,7 +409,7 @@ namespace ObviNex
         #region Local Timer Section
         private void LocalTimer(Object sender, System.Timers.ElapsedEventArgs e)
         {
-            this.localTimer.Stop();
+            ((System.Timers.Timer)sender).Dispose();
 
             foreach (Thread thd in this.pushThread)
             {
@@ -771,7 +771,7 @@ namespace ObviNex
                 {
                     query = @"insert into ExecDomainMap (localDomain,localRoot,localAdmin,localPassword,useSgroup,sGroup) 
                                               values (@localDomain,'',    @localAdmin,    @localPassword,    @useSgroup,    @sGroup)";
-                    domainValue = szLocalDomain;
+                    domainValue = szLocalDomain.ToLower();
                 }
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
@@ -819,7 +819,7 @@ namespace ObviNex
 
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
-                    cmd.Parameters.AddWithValue("@localDomain", szLocalDomain);
+                    cmd.Parameters.AddWithValue("@localDomain", szLocalDomain.ToLower());
                     cmd.Parameters.AddWithValue("@localAdmin", szLocalAdmin);
                     cmd.Parameters.AddWithValue("@localPassword", szLocalPassword);
                     cmd.Parameters.AddWithValue("@useSgroup", (szSecurityGroup == "") ? 0 : 1);
@@ -1276,7 +1276,7 @@ namespace ObviNex
                 else
                 {
                     query = @"insert into ExecDomainRoot (refMapId,localRoot) values (@refMapId,@localRoot)";
-                    rootValue = szLocalRoot;
+                    rootValue = szLocalRoot.ToLower();
                 }
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
@@ -1368,7 +1368,7 @@ namespace ObviNex
                                                         @cloudDomain,  'dc=',@cloudAdmin,  @cloudPassword,      @cloudSSL,
                                                         @autoObjectCreation,    @autoObjectDelete,    @createObjRegex,          @autoAttribSync,        @autoPasswordSync
                                                         ,'CN=Users','CN=Users','CN=Users',0)";
-                    domainValue = szCloudDomain;
+                    domainValue = szCloudDomain.ToLower();
                 }
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
@@ -1447,7 +1447,7 @@ namespace ObviNex
                 else
                 {
                     query = @"insert into ExecRootMap (localRootId,cloudMapId,cloudRoot,customUserOU,customGroupOU,customContactOU,useCustomOUs) values (@localRootId,@cloudMapId,@cloudRoot,@customUserOU,@customGroupOU,@customContactOU,0)";
-                    cloudRootValue = szCloudRoot;
+                    cloudRootValue = szCloudRoot.ToLower();
                 }
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
