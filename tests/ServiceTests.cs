@@ -27,6 +27,24 @@ namespace HCdirSync.Tests
         }
 
         [Fact]
+        public void RoutineSyncWithoutSyncIntervalRunsEveryFiveMinutes()
+        {
+            using (TestEnvironment oEnv = new TestEnvironment())
+            {
+                ProcOperationsTests.SeedTombstonedLinkedUser(oEnv);
+                using (Microsoft.Win32.RegistryKey oKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(TestEnvironment.szServiceKey, true))
+                    oKey.DeleteValue("SyncInterval");
+                SyncJob oJob = new SyncJob();
+                // its last run six minutes ago
+                typeof(SyncJob).GetField("_lastRunTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(oJob, System.DateTime.UtcNow.AddMinutes(-6));
+
+                oJob.DoSync();
+
+                Assert.True(ProcOperationsTests.CloudDeleted(oEnv, "John Doe"));
+            }
+        }
+
+        [Fact]
         public void StartedServiceRunsTheTriggeredSyncAndStops()
         {
             using (TestEnvironment oEnv = new TestEnvironment())

@@ -173,7 +173,7 @@ namespace HCdirSyncCmd
                 switch (bSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -251,7 +251,7 @@ namespace HCdirSyncCmd
                 switch (oRegVal.LocalSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -357,7 +357,7 @@ namespace HCdirSyncCmd
                 switch (oRegVal.LocalSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -450,7 +450,7 @@ namespace HCdirSyncCmd
                 switch (oRegVal.LocalSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -541,7 +541,7 @@ namespace HCdirSyncCmd
                 switch (bSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -684,7 +684,7 @@ namespace HCdirSyncCmd
                 switch (bSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -768,7 +768,7 @@ namespace HCdirSyncCmd
                                 switch (oRegVal.LocalSSL)
                                 {
                                     case 1:
-                                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                         break;
 
                                     case 2:
@@ -852,7 +852,7 @@ namespace HCdirSyncCmd
                 switch (oRegVal.LocalSSL)
                 {
                     case 1:
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         break;
 
                     case 2:
@@ -929,7 +929,7 @@ namespace HCdirSyncCmd
                 {
                     buffer = new Byte[2048];
                     bytes = ssl.Read(buffer, 0, 2048);
-                    sb.Append(Encoding.ASCII.GetString(buffer));
+                    sb.Append(Encoding.ASCII.GetString(buffer, 0, bytes));
                     Console.WriteLine(sb.ToString());
                     sw.WriteLine(sb.ToString());
                     sb = new System.Text.StringBuilder();
@@ -1025,7 +1025,7 @@ namespace HCdirSyncCmd
                 Console.WriteLine(string.Format(GetLookupString(5972)));
                 SaveMapping_Click();
                 Console.Write(string.Format(GetLookupString(6006)));
-                if (EnableObjectSync(dicLocalDNs[ListUsers[(string)szLocalMailbox].ToString()].ToString(), "", true))
+                if (EnableObjectSync(dicLocalDNs[(string)szLocalMailbox].ToString(), "", true))
                 {
                     Console.Write(string.Format(GetLookupString(6042)));
                 }

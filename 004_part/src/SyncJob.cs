@@ -107,7 +107,7 @@ namespace HCdirSyncCmd
                     test = "";
                     if (!isTimeForRoutineSync)
                     {
-                        test = subkey.GetValue("SyncInterval").ToString();
+                        test = Convert.ToString(subkey.GetValue("SyncInterval"));
                         if (!string.IsNullOrEmpty(test))
                         {
                             if (!int.TryParse(test, out rrInterval))
@@ -293,6 +293,7 @@ namespace HCdirSyncCmd
                         string cloudGroupsOU = Convert.ToString(subSubKey.GetValue("CloudOUGroups"));
                         string cloudContactsOU = Convert.ToString(subSubKey.GetValue("CloudOUContacts"));
                         string targetDomain = Convert.ToString(subSubKey.GetValue("DefaultSuffix"));
+                        subSubKey.Close();
 
                         String strDecodePassword = cloudADRootPath + "!" + cloudUsersOU + "!" + cloudGroupsOU + "!" + cloudContactsOU + "!" + targetDomain;
 
