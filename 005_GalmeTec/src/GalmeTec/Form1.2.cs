@@ -159,10 +159,10 @@ namespace GalmeTec
                 switch (localAdOps.CheckGroupExistence(groupName))
                 {
                     case true:
-                        ListLocalAD.Items[subItem].SubItems[2].Text = groupName;
+                        ListLocalAD.Invoke((MethodInvoker)delegate { ListLocalAD.Items[subItem].SubItems[2].Text = groupName; });
                         break;
                     case false:
-                        ListLocalAD.Items[subItem].SubItems[2].Text = "";
+                        ListLocalAD.Invoke((MethodInvoker)delegate { ListLocalAD.Items[subItem].SubItems[2].Text = ""; });
                         break;
                 }
             }

@@ -256,8 +256,8 @@ namespace GalmeTec
                 int totalObjects = ad.TotalObjectsInAD();
                 int syncObjects = ad.TotalSyncObjectsInAD();
 
-                ListLicensing.Items[subItem].SubItems[1].Text = totalObjects.ToString();
-                ListLicensing.Items[subItem].SubItems[2].Text = syncObjects.ToString();
+                ListLicensing.Invoke((MethodInvoker)delegate { ListLicensing.Items[subItem].SubItems[1].Text = totalObjects.ToString(); });
+                ListLicensing.Invoke((MethodInvoker)delegate { ListLicensing.Items[subItem].SubItems[2].Text = syncObjects.ToString(); });
 
                 localMutex.WaitOne();
                 syncUsers = syncUsers + syncObjects;
