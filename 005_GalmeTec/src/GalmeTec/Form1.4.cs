@@ -9,7 +9,7 @@ namespace GalmeTec
 {
     public partial class Form1 : Form
     {
-        // SaveRegistry0 persists the configuration dialog values, including the optional HRMgrSyncGroup DN.
+        // SaveRegistry0 persists the configuration dialog values, including the optional HRMgrSyncGroup DN (UniversalGroupDN).
         private bool SaveRegistry0()
         {
             bool isOk = false;
@@ -79,8 +79,8 @@ namespace GalmeTec
                 {
                     rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(szInstanceKey);
                 }
-                try { rk.GetValue("HRMgrSyncGroup").ToString(); }
-                catch (Exception) { rk.SetValue("HRMgrSyncGroup", ""); }
+                try { rk.GetValue("UniversalGroupDN").ToString(); }
+                catch (Exception) { rk.SetValue("UniversalGroupDN", ""); }
 
                 // one subkey per local root with its cloud target; the sub-OUs and the default suffix are kept
                 if (ListCloudAD.Items.Count > 0)
@@ -130,7 +130,7 @@ namespace GalmeTec
                 rk.SetValue("CloudADVersion", oRegVal.LocalADAdmin.ToString());
                 rk.SetValue("RootDSEname", EncryptValue(oRegVal.LocalADAdminPwd.ToString()));
                 rk.SetValue("ExcludeOU", oRegVal.LocalSSL);
-                rk.SetValue("HRMgrSyncGroup", oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
+                rk.SetValue("LocalADRoot", oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
                 bool gcpppflag = false;
                 bool isdn = false;
                 string HRMgrADgroupName = "";
@@ -189,7 +189,7 @@ namespace GalmeTec
                     }
                     sql.LogAction(sessionId, sessionName, "HRMgrSyncGroup updated to '" + szSyncGroup + "'.", bPush);
                 }
-                rk.SetValue("InstallType", oRegVal.UniversalGroupDN.ToString());
+                rk.SetValue("UniversalGroupDN", oRegVal.UniversalGroupDN.ToString());
                 rk.Close();
                 baseKey.Close();
                 sql.Close();

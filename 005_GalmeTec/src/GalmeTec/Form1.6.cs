@@ -37,7 +37,7 @@ namespace GalmeTec
                         {
                             string commonName = "";
                             RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = (RegistryKey)localMachine.OpenSubKey(@"Software\BRARENEX Technologies\BRARENEX File and Directory Management\Auto Resolving Errors", true); ;
-                            RegistryKey adpathKey = (RegistryKey)softWareKey.OpenSubKey(localADRootPath);
+                            RegistryKey adpathKey = softWareKey == null ? null : (RegistryKey)softWareKey.OpenSubKey(localADRootPath);
                             try
                             {
                                 commonName = adpathKey.GetValue("Common Name").ToString();
@@ -45,8 +45,8 @@ namespace GalmeTec
                             catch { }
                             finally
                             {
-                                adpathKey.Close();
-                                softWareKey.Close();
+                                if (adpathKey != null) adpathKey.Close();
+                                if (softWareKey != null) softWareKey.Close();
                                 localMachine.Close();
                             }
 

@@ -150,7 +150,7 @@ namespace GalmeTec
             TreeNode tn = e.Node;
             Cursor.Current = Cursors.WaitCursor;
             if (tn.Nodes.Count != 0)
-                rootPath = "";
+                rootPath = ((DirectoryEntry)tn.Tag).Path.Substring(((DirectoryEntry)tn.Tag).Path.LastIndexOf('/') + 1);
             else
             {
                 DirectoryEntry entry = ((DirectoryEntry)tn.Tag);
