@@ -62,7 +62,7 @@ namespace GalmeTec
                 LogFolder.Text = folderBrowserDialog1.SelectedPath.ToString();
 
                 // If selected path is different than current one.
-                if (oRegVal.LogPath.ToLower() != LogFolder.Text.ToLower())
+                if (oRegVal != null && oRegVal.LogPath.ToLower() != LogFolder.Text.ToLower())
                 {
                     oRegVal.LogPath = LogFolder.Text.ToString();
 
