@@ -13,11 +13,14 @@ namespace GalmeTec
         // Clicking on "Sync now".
         private void ServiceTrigger_Click(object sender, EventArgs e)
         {
+            RegistryKey rkBase = null;
+            ObviNex.SQLite triggerSqlite = null;
+
             try
             {
                 // the key that the service's SyncJob reads
                 RegistryKey lMachine = Registry.LocalMachine;
-                RegistryKey rkBase = lMachine.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
+                rkBase = lMachine.OpenSubKey(@"Software\BRARENEX\CloudDirSync\Main", true);
                 rkBase.SetValue("TriggerADSync", 1);
 
                 // Closing registry handle.
@@ -25,7 +28,7 @@ namespace GalmeTec
                 lMachine.Close();
 
                 // Sqlite instantiation.
-                ObviNex.SQLite triggerSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+                triggerSqlite = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 
                 // Log insert.
                 triggerSqlite.LogAction(sessionId, sessionName, string.Format("InterfaceTriggerSync: {0}", ServiceTrigger.Text), oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
@@ -38,6 +41,11 @@ namespace GalmeTec
             catch (Exception)
             {
                 DisplayError("It was not possible to trigger the synchronization, please make sure you have administrator rights and all fields are set properly.");
+            }
+            finally
+            {
+                if (rkBase != null) rkBase.Close();
+                if (triggerSqlite != null) triggerSqlite.Close();
             }
         }
 

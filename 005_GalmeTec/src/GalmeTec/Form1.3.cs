@@ -7,6 +7,7 @@ namespace GalmeTec
     {
         bool LoadConfigurations()
         {
+            Microsoft.Win32.RegistryKey oSubReg = null;
             try
             {
                 if (oRegVal == null)
@@ -15,7 +16,7 @@ namespace GalmeTec
                 }
 
                 Microsoft.Win32.RegistryKey oBaseReg = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey oSubReg = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey((string)ResolveObject(644));
+                oSubReg = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey((string)ResolveObject(644));
 
                 SetReleaseDate(oRegVal, oSubReg.GetValue((string)ResolveObject(742)).ToString());
                 SetInstallationPath(oRegVal, oSubReg.GetValue((string)ResolveObject(768)).ToString());
@@ -145,6 +146,10 @@ namespace GalmeTec
                 // no configuration for this instance: LoadForm shows its placeholders
                 oRegVal = null;
                 return false;
+            }
+            finally
+            {
+                if (oSubReg != null) oSubReg.Close();
             }
         }
 

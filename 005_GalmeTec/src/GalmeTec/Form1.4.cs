@@ -13,6 +13,8 @@ namespace GalmeTec
         private bool SaveRegistry0()
         {
             bool isOk = false;
+            ObviNex.SQLite sql = null;
+            Microsoft.Win32.RegistryKey rk = null;
 
             try
             {
@@ -22,7 +24,7 @@ namespace GalmeTec
                 }
 
                 bool bPush = ((oRegVal.PushType.Equals("AD Connector")) || (oRegVal.PushType.Equals("AD+GCP Connector")));
-                ObviNex.SQLite sql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+                sql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
                 if (oRegVal.LocalADDomain.ToString().ToLower() != LocalDomain.Text.ToString().ToLower())
                 {
                     oRegVal.LocalADDomain = LocalDomain.Text.ToString();
@@ -74,7 +76,7 @@ namespace GalmeTec
 
                 string szInstanceKey = @"Software\hcsync\SyncSrv\" + currentInstance;
                 Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
+                rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
                 if (rk == null)
                 {
                     rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(szInstanceKey);
@@ -239,6 +241,11 @@ namespace GalmeTec
                 isOk = false;
                 this.DisplayError("Update Local Collection Method info FAILED!");
                 return isOk;
+            }
+            finally
+            {
+                if (rk != null) rk.Close();
+                if (sql != null) sql.Close();
             }
         }
 

@@ -16,6 +16,7 @@ namespace GalmeTec
             // If user changed log type.
             if (oRegVal != null && int.Parse(oRegVal.LogType) != LogType.SelectedIndex)
             {
+                string szOldLogType = oRegVal.LogType;
                 oRegVal.LogType = LogType.SelectedIndex.ToString();
 
                 try
@@ -42,6 +43,7 @@ namespace GalmeTec
                 }
                 catch (Exception)
                 {
+                    oRegVal.LogType = szOldLogType;    // not applied: choosing it again retries
                     DisplayError("It was not possible to apply Log Type value, please make sure you have administrator rights and all fields are set properly.");
                 }
             }
@@ -64,6 +66,7 @@ namespace GalmeTec
                 // If selected path is different than current one.
                 if (oRegVal != null && oRegVal.LogPath.ToLower() != LogFolder.Text.ToLower())
                 {
+                    string szOldLogPath = oRegVal.LogPath;
                     oRegVal.LogPath = LogFolder.Text.ToString();
 
                     try
@@ -94,6 +97,7 @@ namespace GalmeTec
                     }
                     catch (Exception)
                     {
+                        oRegVal.LogPath = szOldLogPath;    // not applied: choosing it again retries
                         DisplayError("It was not possible to apply Local Logs Directory value, please make sure you have administrator rights and all fields are set properly.");
                     }
                 }

@@ -177,7 +177,7 @@ namespace GalmeTec
 				PushType.SelectedIndex = 0;
 				FilterFiles.SelectedIndex = 0;
 				LoadService();
-				DisplayError("No Service");
+				DisplayError("No registry entry for given instance, please verify your registry and try again.");
 			}
 			else
 			{

@@ -21,6 +21,7 @@ namespace GalmeTec
         private bool SaveRegistry1(bool isExternalConnector = false)
         {
             bool retVal = false;
+            Microsoft.Win32.RegistryKey regOriginalKey = null;
 
             //registry Values Save Change
 
@@ -134,7 +135,7 @@ namespace GalmeTec
                 //the instance key of the configuration; one subkey per local root with its cloud target
                 string szInstanceKey = Constants.REG_KEY_BASE + @"\" + currentInstance;
                 Microsoft.Win32.RegistryKey regSoftwareMicrosoft = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.OpenSubKey(szInstanceKey, true);
+                regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.OpenSubKey(szInstanceKey, true);
                 if ((regOriginalKey == null)) {
                     regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.CreateSubKey(szInstanceKey);
                 }
@@ -215,6 +216,10 @@ namespace GalmeTec
 
                 DisplayError("Registry values failed to save successfully in Registry.");
 
+            }
+            finally
+            {
+                if (regOriginalKey != null) regOriginalKey.Close();
             } // End Try
 
             return retVal;

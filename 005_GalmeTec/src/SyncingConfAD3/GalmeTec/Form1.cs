@@ -34,9 +34,9 @@ namespace GalmeTec
                     (string)GetPushType(oRegVal) == (string)ResolveObject(310) || (string)GetPushType(oRegVal) == (string)ResolveObject(316));
                 CloseDatabase(db);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                DisplayError(ex.Message);
             }
         }
 

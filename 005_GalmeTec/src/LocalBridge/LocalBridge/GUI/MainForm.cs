@@ -49,6 +49,10 @@ namespace GalmeTec
 					{
 						currentSuffix = string.Empty;
 					}
+					finally
+					{
+						if (targetKey != null) targetKey.Close();
+					}
 					int connectorIndex = ConnectorType.SelectedIndex;
 
 					CloudAddBase = new Form3(currentParameters, currentInstance, currentSuffix, false,
