@@ -9,10 +9,12 @@ namespace GalmeTec
 {
     public partial class Form1 : Form
     {
-        // SaveRegistry0 persists the configuration dialog values, including the optional HRMgrSyncGroup DN.
+        // SaveRegistry0 persists the configuration dialog values, including the optional HRMgrSyncGroup DN (UniversalGroupDN).
         private bool SaveRegistry0()
         {
             bool isOk = false;
+            ObviNex.SQLite sql = null;
+            Microsoft.Win32.RegistryKey rk = null;
 
             try
             {
@@ -22,7 +24,7 @@ namespace GalmeTec
                 }
 
                 bool bPush = ((oRegVal.PushType.Equals("AD Connector")) || (oRegVal.PushType.Equals("AD+GCP Connector")));
-                ObviNex.SQLite sql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
+                sql = new ObviNex.SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
                 if (oRegVal.LocalADDomain.ToString().ToLower() != LocalDomain.Text.ToString().ToLower())
                 {
                     oRegVal.LocalADDomain = LocalDomain.Text.ToString();
@@ -74,13 +76,13 @@ namespace GalmeTec
 
                 string szInstanceKey = @"Software\hcsync\SyncSrv\" + currentInstance;
                 Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
+                rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
                 if (rk == null)
                 {
                     rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(szInstanceKey);
                 }
-                try { rk.GetValue("HRMgrSyncGroup").ToString(); }
-                catch (Exception) { rk.SetValue("HRMgrSyncGroup", ""); }
+                try { rk.GetValue("UniversalGroupDN").ToString(); }
+                catch (Exception) { rk.SetValue("UniversalGroupDN", ""); }
 
                 // one subkey per local root with its cloud target; the sub-OUs and the default suffix are kept
                 if (ListCloudAD.Items.Count > 0)
@@ -130,7 +132,7 @@ namespace GalmeTec
                 rk.SetValue("CloudADVersion", oRegVal.LocalADAdmin.ToString());
                 rk.SetValue("RootDSEname", EncryptValue(oRegVal.LocalADAdminPwd.ToString()));
                 rk.SetValue("ExcludeOU", oRegVal.LocalSSL);
-                rk.SetValue("HRMgrSyncGroup", oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
+                rk.SetValue("LocalADRoot", oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
                 bool gcpppflag = false;
                 bool isdn = false;
                 string HRMgrADgroupName = "";
@@ -189,7 +191,7 @@ namespace GalmeTec
                     }
                     sql.LogAction(sessionId, sessionName, "HRMgrSyncGroup updated to '" + szSyncGroup + "'.", bPush);
                 }
-                rk.SetValue("InstallType", oRegVal.UniversalGroupDN.ToString());
+                rk.SetValue("UniversalGroupDN", oRegVal.UniversalGroupDN.ToString());
                 rk.Close();
                 baseKey.Close();
                 sql.Close();
@@ -239,6 +241,11 @@ namespace GalmeTec
                 isOk = false;
                 this.DisplayError("Update Local Collection Method info FAILED!");
                 return isOk;
+            }
+            finally
+            {
+                if (rk != null) rk.Close();
+                if (sql != null) sql.Close();
             }
         }
 
