@@ -39,7 +39,7 @@ namespace GalmeTec
 				switch (this.lSSL)
 				{
 				case 1:
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 					break;
 				case 2:
 					ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
@@ -184,7 +184,7 @@ namespace GalmeTec
 				switch (this.lSSL)
 				{
 				case 1:
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 					break;
 				case 2:
 					ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);

@@ -17,10 +17,10 @@ namespace GalmeTec
             {
                 switch (cSSL)
                 {
-                    // Ssl3
+                    // TLS 1.2
                     case 1:
                         {
-                            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                             break;
                         }
                     // TLS

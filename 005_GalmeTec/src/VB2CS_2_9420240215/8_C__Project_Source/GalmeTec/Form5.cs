@@ -58,7 +58,7 @@ namespace GalmeTec
                 {
                     case 1:
                         {
-                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3;
+                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                             break;
                         }
 
@@ -186,7 +186,7 @@ namespace GalmeTec
                 {
                     case 1:
                         {
-                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3;
+                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                             break;
                         }
 
