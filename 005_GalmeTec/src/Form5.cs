@@ -35,7 +35,7 @@ namespace GalmeTec
                         queryString = System.String.Format("(&(|(ObjectClass=Group)(ObjectClass=Msexchsecurityenabledgroup))(&(ObjectClass=Group)(samaccountname={0}*)))", szEscapedName, "*", "*", "*");
                     break;
                     case "contact":                        
-                        queryString = System.String.Format("(|(ObjectClass=contact)(&(objectClass=user)(cn={0}*)(!(cn=user))))", szEscapedName, "*", "*", "*");                        
+                        queryString = System.String.Format("(|(&(ObjectClass=contact)(cn={0}*))(&(objectClass=user)(cn={0}*)(!(cn=user))))", szEscapedName, "*", "*", "*");                        
                     break;
                 }
 
@@ -135,7 +135,7 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(!(cn=user))(mail={1})))", szEscapedAccountName, szEscapedAccountName);                
+                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(cn={0})(mail={1})))", szEscapedAccountName, szEscapedAccountName);                
                         isUser = true;
                         break;
                     case "group":
@@ -221,7 +221,7 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(!(cn=user))(mail={1})))", szEscapedAccountName, szEscapedAccountName);
+                        queryString = String.Format("(&(ObjectClass=User)(objectCategory=user)(|(employeeid={0})(cn={0})(mail={1})))", szEscapedAccountName, szEscapedAccountName);
                         isUser = true;
                         break;
                     case "group":
