@@ -82,7 +82,7 @@ namespace GalmeTec
 									{
 										if (searchResult.Properties[propertyName].Count > 0)
 										{
-											text2 = searchResult.Properties[propertyName][0].ToString();
+											text2 = new Guid((byte[])searchResult.Properties[propertyName][0]).ToString();
 										}
 										using (SQLite sqlite = new SQLite(this.installPath, this.instanceName, false))
 										{
@@ -144,7 +144,7 @@ namespace GalmeTec
 						{
 							filter = string.Concat(new string[]
 							{
-								"(&(ObjectCategory=person)(ObjectClass=contact)(|(",
+								"(&(ObjectCategory=person)(ObjectClass=contact)(|(memberOf=",
 								whatifpart,
 								")(isDeleted=TRUE))(",
 								this.szContactLinkingAttribute,
@@ -158,7 +158,7 @@ namespace GalmeTec
 					{
 						filter = string.Concat(new string[]
 						{
-							"(&(ObjectCategory=group)(ObjectClass=group)(|(",
+							"(&(ObjectCategory=group)(ObjectClass=group)(|(memberOf=",
 							whatifpart,
 							")(isDeleted=TRUE))(",
 							this.szGroupLinkingAttribute,
@@ -172,7 +172,7 @@ namespace GalmeTec
 				{
 					filter = string.Concat(new string[]
 					{
-						"(&(ObjectCategory=person)(ObjectClass=user)(|(",
+						"(&(ObjectCategory=person)(ObjectClass=user)(|(memberOf=",
 						whatifpart,
 						")(isDeleted=TRUE))(",
 						this.szUserLinkingAttribute,
@@ -224,7 +224,7 @@ namespace GalmeTec
 									}
 									if (propertyName != "" && searchResult.Properties[propertyName].Count > 0)
 									{
-										item = searchResult.Properties[propertyName][0].ToString();
+										item = new Guid((byte[])searchResult.Properties[propertyName][0]).ToString();
 									}
 									liSyncObjects.Add(item);
 								}

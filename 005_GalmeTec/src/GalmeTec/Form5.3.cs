@@ -165,7 +165,7 @@ namespace GalmeTec
                         }
                         int index = list.FindIndex(predicate);
                         dictionary.Add(localUPNs[nCount], this.liCloudUPNs[index]);
-                        this.liCloudUPNs.Remove(localUPNs[nCount]);
+                        this.liCloudUPNs.RemoveAt(index);
                         localUPNs.Remove(localUPNs[nCount]);
                         nCount--;
                     }

@@ -212,9 +212,9 @@ namespace GalmeTec
                         }
                         else if (szObjectType == "group")
                         {
-                            if (objSearchResult.Properties["ObjectClass"] != null && objSearchResult.Properties["ObjectClass"].Count > 0)
+                            if (objSearchResult.Properties["sAMAccountname"] != null && objSearchResult.Properties["sAMAccountname"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["ObjectClass"][0].ToString();
+                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountname"][0].ToString();
                             }
                             else
                             {
@@ -233,7 +233,7 @@ namespace GalmeTec
                         {
                             if (objSearchResult.Properties["ObjectGuid"] != null && objSearchResult.Properties["ObjectGuid"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["ObjectGuid"][0].ToString();
+                                szLocalEmailAddress = new Guid((byte[])objSearchResult.Properties["ObjectGuid"][0]).ToString();
                             }
                             else
                             {

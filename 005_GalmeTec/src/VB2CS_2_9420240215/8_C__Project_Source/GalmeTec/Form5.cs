@@ -113,7 +113,7 @@ namespace GalmeTec
                             string contactValue = "";
                             if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
                             {
-                                contactValue = result.Properties["objectGUID"][0].ToString();
+                                contactValue = new Guid((byte[])result.Properties["objectGUID"][0]).ToString();
                             }
                             objectValue = contactValue;
                         }
@@ -253,7 +253,7 @@ namespace GalmeTec
                                 string contactValue = "";
                                 if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
                                 {
-                                    contactValue = result.Properties["objectGUID"][0].ToString();
+                                    contactValue = new Guid((byte[])result.Properties["objectGUID"][0]).ToString();
                                 }
                                 accountName = contactValue;
                             }

@@ -47,7 +47,7 @@ namespace GalmeTec
                         break;
                     case "contact":
                         szLDAPFilter = "(&(objectClass=contact)(!(msExchHideFromAddressLists=TRUE))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(mail=" + szObjectName + "))";
                         break;
                     default:
                         break;
@@ -75,6 +75,7 @@ namespace GalmeTec
                 dsLocalAD.PropertiesToLoad.Add("sAMAccountName");
                 dsLocalAD.PropertiesToLoad.Add("DisplayName");
                 dsLocalAD.PropertiesToLoad.Add("distinguishedName");
+                dsLocalAD.PropertiesToLoad.Add("mail");
                 SearchResultCollection src = dsLocalAD.FindAll();
 
                 if (src != null)
@@ -102,7 +103,7 @@ namespace GalmeTec
                             }
                             else if (szObjectType.ToLower() == "contact")
                             {
-                                szName = sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "";
+                                szName = sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0 ? sr.Properties["mail"][0].ToString() : "";
                             }
 
                             SQLite sqlite = new SQLite(installPath, instanceName, false);
