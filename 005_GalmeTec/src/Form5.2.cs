@@ -152,9 +152,9 @@ namespace GalmeTec
 
 
             }
-            catch 
+            catch (Exception ex)
             {
-
+                MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             }
 
@@ -285,9 +285,9 @@ namespace GalmeTec
 
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                MessageBox.Show(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             }
 

@@ -235,6 +235,7 @@ namespace GalmeTec
 			}
 			catch
 			{
+				throw;//the tab load shows the error
 			}
 		}
 	}

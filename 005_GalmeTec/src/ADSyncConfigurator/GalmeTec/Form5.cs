@@ -16,6 +16,7 @@ namespace GalmeTec
         private void SaveMapping_Click(object sender, EventArgs e)
         {
             bool c = false;
+            bool bSaved = true;
             RegistryKey Key1 = default(RegistryKey);
             Key1 = Registry.LocalMachine;
 
@@ -137,6 +138,7 @@ namespace GalmeTec
                                 }
                                 catch (Exception)
                                 {
+                                    bSaved = false;
                                 }
                             }
                         }
@@ -211,6 +213,7 @@ namespace GalmeTec
                             }
                             catch
                             {
+                                bSaved = false;
                             }
                         }
                     }
@@ -284,15 +287,17 @@ namespace GalmeTec
                             }
                             catch
                             {
+                                bSaved = false;
                             }
                         }
                     }
                 }
                 catch
                 {
+                    bSaved = false;
                 }
 
-                this.DialogResult = DialogResult.OK;
+                this.DialogResult = bSaved ? DialogResult.OK : DialogResult.Abort;
                 this.Close();
                 return;
             }
@@ -396,6 +401,7 @@ namespace GalmeTec
                             }
                             catch (Exception)
                             {
+                                bSaved = false;
                             }
                         }
                     }
@@ -468,6 +474,7 @@ namespace GalmeTec
                         }
                         catch
                         {
+                            bSaved = false;
                         }
                     }
                 }
@@ -539,15 +546,17 @@ namespace GalmeTec
                         }
                         catch
                         {
+                            bSaved = false;
                         }
                     }
                 }
             }
             catch
             {
+                bSaved = false;
             }
 
-            this.DialogResult = DialogResult.OK;
+            this.DialogResult = bSaved ? DialogResult.OK : DialogResult.Abort;
             this.Close();
         }
     }

@@ -135,6 +135,7 @@ namespace GalmeTec
             }
             catch
             {
+                throw;//the tab load shows the error
             }
         }
 
@@ -275,6 +276,7 @@ namespace GalmeTec
 
             catch
             {
+                throw;//the tab load shows the error
             }
         }
     }

@@ -128,6 +128,7 @@ namespace GalmeTec
             }
             catch
             {
+                throw;//the tab load shows the error
             }
         }
 
