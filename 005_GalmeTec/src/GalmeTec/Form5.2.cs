@@ -24,17 +24,17 @@ namespace GalmeTec
 					{
 						if (left == "contact")
 						{
-							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, szObjectName);
+							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 						}
 					}
 					else
 					{
-						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}={2}))", "group", this.szGroupLinkingAttribute, szObjectName);
+						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}={2}))", "group", this.szGroupLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 					}
 				}
 				else
 				{
-					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "user", this.szUserLinkingAttribute, szObjectName);
+					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "user", this.szUserLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 				}
 				switch (this.lSSL)
 				{
@@ -149,7 +149,7 @@ namespace GalmeTec
 								")(isDeleted=TRUE))(",
 								this.szContactLinkingAttribute,
 								"=",
-								szObjectName,
+								EscapeLdapFilterValue(szObjectName),
 								"))"
 							});
 						}
@@ -163,7 +163,7 @@ namespace GalmeTec
 							")(isDeleted=TRUE))(",
 							this.szGroupLinkingAttribute,
 							"=",
-							szObjectName,
+							EscapeLdapFilterValue(szObjectName),
 							"))"
 						});
 					}
@@ -177,7 +177,7 @@ namespace GalmeTec
 						")(isDeleted=TRUE))(",
 						this.szUserLinkingAttribute,
 						"=",
-						szObjectName,
+						EscapeLdapFilterValue(szObjectName),
 						"))"
 					});
 				}

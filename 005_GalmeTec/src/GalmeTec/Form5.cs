@@ -151,13 +151,13 @@ namespace GalmeTec
                 switch (szObjectType)
                 {
                     case "user":
-                        szFilter = "(&(objectCategory=person)(objectClass=user)("+szUserLinkingAttribute+"="+szObjectName+"))";
+                        szFilter = "(&(objectCategory=person)(objectClass=user)("+szUserLinkingAttribute+"="+EscapeLdapFilterValue(szObjectName)+"))";
                         break;
                     case "group":
-                        szFilter = "(&(objectCategory=group)(objectClass=group)("+szGroupLinkingAttribute+"="+szObjectName+"))";
+                        szFilter = "(&(objectCategory=group)(objectClass=group)("+szGroupLinkingAttribute+"="+EscapeLdapFilterValue(szObjectName)+"))";
                         break;
                     case "contact":
-                        szFilter = "(&(objectCategory=person)(objectClass=contact)("+szContactLinkingAttribute+"="+szObjectName+"))";
+                        szFilter = "(&(objectCategory=person)(objectClass=contact)("+szContactLinkingAttribute+"="+EscapeLdapFilterValue(szObjectName)+"))";
                         break;
                 }
 

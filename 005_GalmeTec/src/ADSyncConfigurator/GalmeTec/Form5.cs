@@ -90,7 +90,7 @@ namespace GalmeTec
                                     DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                     DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                     mySqlite.PageSize = int.MaxValue;
-                                    mySqlite.Filter = (string)DecryptString(24768) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                    mySqlite.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                     SearchResult result = mySqlite.FindOne();
                                     if (result != null)
@@ -176,7 +176,7 @@ namespace GalmeTec
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                 DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                 mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24908) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                mySqlite.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                 SearchResult result = mySqlite.FindOne();
                                 if (result != null)
@@ -250,7 +250,7 @@ namespace GalmeTec
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                 DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                 mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24994) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                mySqlite.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                 SearchResult result = mySqlite.FindOne();
                                 if (result != null)
@@ -355,7 +355,7 @@ namespace GalmeTec
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                 DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                 mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24768) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                mySqlite.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                 SearchResult result = mySqlite.FindOne();
                                 if (result != null)
@@ -439,7 +439,7 @@ namespace GalmeTec
                             DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                             DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                             mySqlite.PageSize = int.MaxValue;
-                            mySqlite.Filter = (string)DecryptString(24908) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                            mySqlite.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                             SearchResult result = mySqlite.FindOne();
                             if (result != null)
@@ -511,7 +511,7 @@ namespace GalmeTec
                             DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                             DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                             mySqlite.PageSize = int.MaxValue;
-                            mySqlite.Filter = (string)DecryptString(24994) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                            mySqlite.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                             SearchResult result = mySqlite.FindOne();
                             if (result != null)

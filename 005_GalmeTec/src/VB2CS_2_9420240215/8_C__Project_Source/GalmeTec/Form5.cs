@@ -37,19 +37,19 @@ namespace GalmeTec
                 {
                     if (objectType == "Users")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                     }
                     else
                     {
                         if (objectType == "Groups")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                         }
                         else
                         {
                             if (objectType == "Contacts")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                             }
                         }
                     }
@@ -166,19 +166,19 @@ namespace GalmeTec
                 {
                     if (objectType == "Users")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                     }
                     else
                     {
                         if (objectType == "Groups")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                         }
                         else
                         {
                             if (objectType == "Contacts")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                             }
                         }
                     }

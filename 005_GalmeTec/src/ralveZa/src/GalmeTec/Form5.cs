@@ -39,15 +39,15 @@ namespace GalmeTec
                 {
                     case "user":
                         szLDAPFilter = "(&(objectClass=user)(!(cn=krbtgt_*))(!(sAMAccountType=805306370))(!(proxyAddresses=*))(!(CN=HybridMailbox*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(sAMAccountName=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "group":
                         szLDAPFilter = "(&(objectClass=group)(groupType:1.2.840.113556.1.4.803:=2147483656)(!(CN=HybridIndexingService*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(samAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(samAccountName=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "contact":
                         szLDAPFilter = "(&(objectClass=contact)(!(msExchHideFromAddressLists=TRUE))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(mail=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(mail=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     default:
                         break;
@@ -146,13 +146,13 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        szLDAPFilter = "(&(objectClass=user)" + "(" + szUserLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=user)" + "(" + szUserLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "group":
-                        szLDAPFilter = "(&(objectClass=group)" + "(" + szGroupLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=group)" + "(" + szGroupLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "contact":
-                        szLDAPFilter = "(&(objectClass=contact)" + "(" + szContactLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=contact)" + "(" + szContactLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     default:
                         break;
