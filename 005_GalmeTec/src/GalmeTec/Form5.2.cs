@@ -24,22 +24,22 @@ namespace GalmeTec
 					{
 						if (left == "contact")
 						{
-							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, szObjectName);
+							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 						}
 					}
 					else
 					{
-						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}={2}))", "group", this.szGroupLinkingAttribute, szObjectName);
+						filter = string.Format("(&(ObjectCategory=group)(ObjectClass={0})({1}={2}))", "group", this.szGroupLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 					}
 				}
 				else
 				{
-					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "user", this.szUserLinkingAttribute, szObjectName);
+					filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "user", this.szUserLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 				}
 				switch (this.lSSL)
 				{
 				case 1:
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 					break;
 				case 2:
 					ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
@@ -82,7 +82,7 @@ namespace GalmeTec
 									{
 										if (searchResult.Properties[propertyName].Count > 0)
 										{
-											text2 = searchResult.Properties[propertyName][0].ToString();
+											text2 = new Guid((byte[])searchResult.Properties[propertyName][0]).ToString();
 										}
 										using (SQLite sqlite = new SQLite(this.installPath, this.instanceName, false))
 										{
@@ -144,12 +144,12 @@ namespace GalmeTec
 						{
 							filter = string.Concat(new string[]
 							{
-								"(&(ObjectCategory=person)(ObjectClass=contact)(|(",
+								"(&(ObjectCategory=person)(ObjectClass=contact)(|(memberOf=",
 								whatifpart,
 								")(isDeleted=TRUE))(",
 								this.szContactLinkingAttribute,
 								"=",
-								szObjectName,
+								EscapeLdapFilterValue(szObjectName),
 								"))"
 							});
 						}
@@ -158,12 +158,12 @@ namespace GalmeTec
 					{
 						filter = string.Concat(new string[]
 						{
-							"(&(ObjectCategory=group)(ObjectClass=group)(|(",
+							"(&(ObjectCategory=group)(ObjectClass=group)(|(memberOf=",
 							whatifpart,
 							")(isDeleted=TRUE))(",
 							this.szGroupLinkingAttribute,
 							"=",
-							szObjectName,
+							EscapeLdapFilterValue(szObjectName),
 							"))"
 						});
 					}
@@ -172,19 +172,19 @@ namespace GalmeTec
 				{
 					filter = string.Concat(new string[]
 					{
-						"(&(ObjectCategory=person)(ObjectClass=user)(|(",
+						"(&(ObjectCategory=person)(ObjectClass=user)(|(memberOf=",
 						whatifpart,
 						")(isDeleted=TRUE))(",
 						this.szUserLinkingAttribute,
 						"=",
-						szObjectName,
+						EscapeLdapFilterValue(szObjectName),
 						"))"
 					});
 				}
 				switch (this.lSSL)
 				{
 				case 1:
-					ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+					ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 					break;
 				case 2:
 					ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
@@ -224,7 +224,7 @@ namespace GalmeTec
 									}
 									if (propertyName != "" && searchResult.Properties[propertyName].Count > 0)
 									{
-										item = searchResult.Properties[propertyName][0].ToString();
+										item = new Guid((byte[])searchResult.Properties[propertyName][0]).ToString();
 									}
 									liSyncObjects.Add(item);
 								}
@@ -235,6 +235,7 @@ namespace GalmeTec
 			}
 			catch
 			{
+				throw;//the tab load shows the error
 			}
 		}
 	}

@@ -16,6 +16,7 @@ namespace GalmeTec
         private void SaveMapping_Click(object sender, EventArgs e)
         {
             bool c = false;
+            bool bSaved = true;
             RegistryKey Key1 = default(RegistryKey);
             Key1 = Registry.LocalMachine;
 
@@ -89,7 +90,7 @@ namespace GalmeTec
                                     DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                     DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                     mySqlite.PageSize = int.MaxValue;
-                                    mySqlite.Filter = (string)DecryptString(24768) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                    mySqlite.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                     SearchResult result = mySqlite.FindOne();
                                     if (result != null)
@@ -137,6 +138,7 @@ namespace GalmeTec
                                 }
                                 catch (Exception)
                                 {
+                                    bSaved = false;
                                 }
                             }
                         }
@@ -174,7 +176,7 @@ namespace GalmeTec
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                 DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                 mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24908) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                mySqlite.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                 SearchResult result = mySqlite.FindOne();
                                 if (result != null)
@@ -211,6 +213,7 @@ namespace GalmeTec
                             }
                             catch
                             {
+                                bSaved = false;
                             }
                         }
                     }
@@ -247,7 +250,7 @@ namespace GalmeTec
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                 DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                 mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24994) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                mySqlite.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                 SearchResult result = mySqlite.FindOne();
                                 if (result != null)
@@ -284,15 +287,17 @@ namespace GalmeTec
                             }
                             catch
                             {
+                                bSaved = false;
                             }
                         }
                     }
                 }
                 catch
                 {
+                    bSaved = false;
                 }
 
-                this.DialogResult = DialogResult.OK;
+                this.DialogResult = bSaved ? DialogResult.OK : DialogResult.Abort;
                 this.Close();
                 return;
             }
@@ -350,7 +355,7 @@ namespace GalmeTec
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                                 DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                                 mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24768) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                                mySqlite.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                                 SearchResult result = mySqlite.FindOne();
                                 if (result != null)
@@ -396,6 +401,7 @@ namespace GalmeTec
                             }
                             catch (Exception)
                             {
+                                bSaved = false;
                             }
                         }
                     }
@@ -433,7 +439,7 @@ namespace GalmeTec
                             DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                             DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                             mySqlite.PageSize = int.MaxValue;
-                            mySqlite.Filter = (string)DecryptString(24908) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                            mySqlite.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                             SearchResult result = mySqlite.FindOne();
                             if (result != null)
@@ -468,6 +474,7 @@ namespace GalmeTec
                         }
                         catch
                         {
+                            bSaved = false;
                         }
                     }
                 }
@@ -504,7 +511,7 @@ namespace GalmeTec
                             DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
                             DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
                             mySqlite.PageSize = int.MaxValue;
-                            mySqlite.Filter = (string)DecryptString(24994) + x.Cells[1].Value.ToString() + (string)DecryptString(24898);
+                            mySqlite.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
                             SearchResult result = mySqlite.FindOne();
                             if (result != null)
@@ -539,15 +546,17 @@ namespace GalmeTec
                         }
                         catch
                         {
+                            bSaved = false;
                         }
                     }
                 }
             }
             catch
             {
+                bSaved = false;
             }
 
-            this.DialogResult = DialogResult.OK;
+            this.DialogResult = bSaved ? DialogResult.OK : DialogResult.Abort;
             this.Close();
         }
     }

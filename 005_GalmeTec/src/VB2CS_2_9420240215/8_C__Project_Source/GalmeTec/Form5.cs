@@ -37,19 +37,19 @@ namespace GalmeTec
                 {
                     if (objectType == "Users")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                     }
                     else
                     {
                         if (objectType == "Groups")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                         }
                         else
                         {
                             if (objectType == "Contacts")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                             }
                         }
                     }
@@ -58,7 +58,7 @@ namespace GalmeTec
                 {
                     case 1:
                         {
-                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3;
+                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                             break;
                         }
 
@@ -113,7 +113,7 @@ namespace GalmeTec
                             string contactValue = "";
                             if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
                             {
-                                contactValue = result.Properties["objectGUID"][0].ToString();
+                                contactValue = new Guid((byte[])result.Properties["objectGUID"][0]).ToString();
                             }
                             objectValue = contactValue;
                         }
@@ -135,6 +135,7 @@ namespace GalmeTec
             }
             catch
             {
+                throw;//the tab load shows the error
             }
         }
 
@@ -165,19 +166,19 @@ namespace GalmeTec
                 {
                     if (objectType == "Users")
                     {
-                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + szObjectName + ")))");
+                        ldapFilter = ("(&(objectCategory=person)(objectClass=user)(memberOf=" + groupDn + ")(!(" + szUserLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                     }
                     else
                     {
                         if (objectType == "Groups")
                         {
-                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + szObjectName + ")))");
+                            ldapFilter = ("(&(objectCategory=group)(objectClass=group)(memberOf=" + groupDn + ")(!(" + szGroupLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                         }
                         else
                         {
                             if (objectType == "Contacts")
                             {
-                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + szObjectName + ")))");
+                                ldapFilter = ("(&(objectCategory=person)(objectClass=contact)(memberOf=" + groupDn + ")(!(" + szContactLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + ")))");
                             }
                         }
                     }
@@ -186,7 +187,7 @@ namespace GalmeTec
                 {
                     case 1:
                         {
-                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3;
+                            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                             break;
                         }
 
@@ -253,7 +254,7 @@ namespace GalmeTec
                                 string contactValue = "";
                                 if (result.Properties["objectGUID"] != null && result.Properties["objectGUID"].Count > 0)
                                 {
-                                    contactValue = result.Properties["objectGUID"][0].ToString();
+                                    contactValue = new Guid((byte[])result.Properties["objectGUID"][0]).ToString();
                                 }
                                 accountName = contactValue;
                             }
@@ -275,6 +276,7 @@ namespace GalmeTec
 
             catch
             {
+                throw;//the tab load shows the error
             }
         }
     }

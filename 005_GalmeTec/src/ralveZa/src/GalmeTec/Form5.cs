@@ -39,15 +39,15 @@ namespace GalmeTec
                 {
                     case "user":
                         szLDAPFilter = "(&(objectClass=user)(!(cn=krbtgt_*))(!(sAMAccountType=805306370))(!(proxyAddresses=*))(!(CN=HybridMailbox*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(sAMAccountName=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "group":
                         szLDAPFilter = "(&(objectClass=group)(groupType:1.2.840.113556.1.4.803:=2147483656)(!(CN=HybridIndexingService*))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(samAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(samAccountName=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "contact":
                         szLDAPFilter = "(&(objectClass=contact)(!(msExchHideFromAddressLists=TRUE))(!(memberOf:1.2.840.113556.1.4.1941:=" +
-                            szSyncGroupContainer + "))(sAMAccountName=" + szObjectName + "))";
+                            szSyncGroupContainer + "))(mail=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     default:
                         break;
@@ -56,7 +56,7 @@ namespace GalmeTec
                 switch (lSSL)
                 {
                     case 1:
-                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3;
+                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                         break;
                     case 2:
                         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
@@ -75,6 +75,7 @@ namespace GalmeTec
                 dsLocalAD.PropertiesToLoad.Add("sAMAccountName");
                 dsLocalAD.PropertiesToLoad.Add("DisplayName");
                 dsLocalAD.PropertiesToLoad.Add("distinguishedName");
+                dsLocalAD.PropertiesToLoad.Add("mail");
                 SearchResultCollection src = dsLocalAD.FindAll();
 
                 if (src != null)
@@ -102,7 +103,7 @@ namespace GalmeTec
                             }
                             else if (szObjectType.ToLower() == "contact")
                             {
-                                szName = sr.Properties["sAMAccountName"] != null && sr.Properties["sAMAccountName"].Count > 0 ? sr.Properties["sAMAccountName"][0].ToString() : "";
+                                szName = sr.Properties["mail"] != null && sr.Properties["mail"].Count > 0 ? sr.Properties["mail"][0].ToString() : "";
                             }
 
                             SQLite sqlite = new SQLite(installPath, instanceName, false);
@@ -127,6 +128,7 @@ namespace GalmeTec
             }
             catch
             {
+                throw;//the tab load shows the error
             }
         }
 
@@ -144,13 +146,13 @@ namespace GalmeTec
                 switch (szObjectType.ToLower())
                 {
                     case "user":
-                        szLDAPFilter = "(&(objectClass=user)" + "(" + szUserLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=user)" + "(" + szUserLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "group":
-                        szLDAPFilter = "(&(objectClass=group)" + "(" + szGroupLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=group)" + "(" + szGroupLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     case "contact":
-                        szLDAPFilter = "(&(objectClass=contact)" + "(" + szContactLinkingAttribute + "=" + szObjectName + "))";
+                        szLDAPFilter = "(&(objectClass=contact)" + "(" + szContactLinkingAttribute + "=" + EscapeLdapFilterValue(szObjectName) + "))";
                         break;
                     default:
                         break;
@@ -159,7 +161,7 @@ namespace GalmeTec
                 switch (cSSL)
                 {
                     case 1:
-                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3;
+                        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                         break;
                     case 2:
                         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
