@@ -17,7 +17,7 @@ namespace GalmeTec
 			{
 				string path = string.Format("{0}{1}/{2}", "LDAP://", this.szLocalDomain, this.szLocalADRoot);
 				string filter = "";
-				string left = szObjectType;
+				string left = szObjectType.ToLower();
 				if (!(left == "user"))
 				{
 					if (!(left == "group"))
@@ -135,7 +135,7 @@ namespace GalmeTec
 					whatifpart = this.uniqueGroupDn;
 				}
 				string filter = "";
-				string left = szObjectType;
+				string left = szObjectType.ToLower();
 				if (!(left == "user"))
 				{
 					if (!(left == "group"))

@@ -148,6 +148,7 @@ namespace GalmeTec
             {
                 string szLocalDirectoryName = "LDAP://" + szLocalDomain + "/" + szLocalADRoot ;
                 string szFilter = "";
+                szObjectType = szObjectType.ToLower();    // the tabs pass "Group", "Contact"
                 switch (szObjectType)
                 {
                     case "user":
