@@ -27,7 +27,7 @@ namespace HCdirSync.Tests
         /// <summary>
         /// John and Sales linked both ways to their cloud objects, as the create job leaves them.
         /// </summary>
-        internal static void SeedLinkedPair(TestEnvironment oEnv)
+        internal static void SeedLinkedPair(TestEnvironment oEnv, string szCloudUPN = "jdoe@cloud.test")
         {
             string szLocalJohn = Guid.NewGuid().ToString(), szLocalSales = Guid.NewGuid().ToString();
             string szCloudJohn = Guid.NewGuid().ToString(), szCloudSales = Guid.NewGuid().ToString();
@@ -40,7 +40,7 @@ namespace HCdirSync.Tests
             oEnv.SeedDirectory(TestEnvironment.szLocalHost, TestEnvironment.szLocalAdmin, TestEnvironment.szLocalPassword, "DC=local,DC=test", aLocal.OfType<JObject>().ToArray());
             oEnv.SeedDirectory(TestEnvironment.szCloudHost, TestEnvironment.szCloudAdmin, TestEnvironment.szCloudPassword, "DC=cloud,DC=test",
                 new JObject { ["dn"] = TestEnvironment.szCloudRoot, ["objectClass"] = "organizationalUnit" },
-                new JObject { ["dn"] = CloudDN("John Doe"), ["objectClass"] = "user", ["objectGUID"] = szCloudJohn, ["sAMAccountName"] = "jdoe", [TestEnvironment.szUserLink] = szLocalJohn },
+                new JObject { ["dn"] = CloudDN("John Doe"), ["objectClass"] = "user", ["objectGUID"] = szCloudJohn, ["sAMAccountName"] = "jdoe", ["userPrincipalName"] = szCloudUPN, [TestEnvironment.szUserLink] = szLocalJohn },
                 new JObject { ["dn"] = CloudDN("Sales"), ["objectClass"] = "group", ["objectGUID"] = szCloudSales, ["sAMAccountName"] = "Sales", [TestEnvironment.szGroupLink] = szLocalSales });
         }
 
@@ -75,6 +75,23 @@ namespace HCdirSync.Tests
 
                 Assert.True(CloudDeleted(oEnv, "John Doe"));
                 Assert.False(CloudDeleted(oEnv, "Sales"));
+            }
+        }
+
+        [Fact]
+        public void DeleteSyncOfAnotherInstanceFindsTheCloudUserByItsLinkedName()
+        {
+            // another instance keeps its links in its database, by the cloud user's name (here with parentheses)
+            using (TestEnvironment oEnv = new TestEnvironment("Branch"))
+            {
+                SeedLinkedPair(oEnv, "john(sales)@cloud.test");
+                using (SQLite oDB = new SQLite(oEnv.szFolder, "Branch", false))
+                    oDB.SetLinkedUserGUID("john(sales)@cloud.test", (string)oEnv.Entry(TestEnvironment.szLocalHost, szJohn)["objectGUID"], true);
+                DeleteJohn();
+
+                Job(szInstance: "Branch").ADUserDeleteSync();
+
+                Assert.True(CloudDeleted(oEnv, "John Doe"));
             }
         }
 

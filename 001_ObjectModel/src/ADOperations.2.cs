@@ -124,15 +124,15 @@ namespace ObviNex
                 switch (szObjectType?.ToUpper())
                 {
                     case Constants.userClassUser:
-                        szLinkedUserFilter = String.Concat(Constants.linkedADUserObjectFilter, szObjectName, Constants.closingBraces);
+                        szLinkedUserFilter = String.Concat(Constants.linkedADUserObjectFilter, EscapeLdapFilterValue(szObjectName), Constants.closingBraces);
                         break;
 
                     case Constants.userClassContact:
-                        szLinkedUserFilter = String.Concat(Constants.linkedADContactObjectFilter, szObjectName, Constants.closingBraces);
+                        szLinkedUserFilter = String.Concat(Constants.linkedADContactObjectFilter, EscapeLdapFilterValue(szObjectName), Constants.closingBraces);
                         break;
 
                     case Constants.userClassGroup:
-                        szLinkedUserFilter = String.Concat(Constants.linkedADGroupObjectFilter, szObjectName, Constants.closingBraces);
+                        szLinkedUserFilter = String.Concat(Constants.linkedADGroupObjectFilter, EscapeLdapFilterValue(szObjectName), Constants.closingBraces);
                         break;
                 }
 
