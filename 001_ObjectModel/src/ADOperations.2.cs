@@ -77,7 +77,8 @@ namespace ObviNex
                                     }
                                     szCloudUserName = szCloudObjectName;
 
-                                    results[0].GetDirectoryEntry().DeleteTree();
+                                    using (DirectoryEntry deCloudObject = results[0].GetDirectoryEntry())
+                                        deCloudObject.DeleteTree();
                                     bRet = true;
 
                                     if (bLoggingEnabled)
@@ -164,8 +165,11 @@ namespace ObviNex
                                 }
                                 else
                                 {
-                                    szCloudUserGUID = results[0].GetDirectoryEntry().Guid.ToString();
-                                    results[0].GetDirectoryEntry().DeleteTree();
+                                    using (DirectoryEntry deCloudObject = results[0].GetDirectoryEntry())
+                                    {
+                                        szCloudUserGUID = deCloudObject.Guid.ToString();
+                                        deCloudObject.DeleteTree();
+                                    }
                                     bRet = true;
 
                                     if (bLoggingEnabled)

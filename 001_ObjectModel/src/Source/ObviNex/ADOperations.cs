@@ -75,6 +75,7 @@ namespace ObviNex
                                                 }
 
                                                 lUserName = resultMessage = "";
+                                                lResult = false;
 
                                                 string lObjectType = "";
                                                 if (sr.Properties["objectClass"] != null && sr.Properties["objectClass"].Count > 0)
