@@ -103,7 +103,7 @@ namespace ObviNex
                         {
                             if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
                             {
-                                lockoutADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("."));
+                                lockoutADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("DC=", StringComparison.OrdinalIgnoreCase));
 
                                 //Get Domain Controller Lockout Properties, if the properties does not exist, use above default config. 
                                 GetDomainContollerLockoutDetails(lockoutADDCIp, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType, ref ldLockoutObservationWindow, ref ldBadPwdCount);
@@ -493,7 +493,7 @@ namespace ObviNex
                 if (log != null) log.Close();
             }
 
-            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal.LocalADRootPath);
+            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal != null ? oRegVal.LocalADRootPath : null);
 
             return e;
         }
