@@ -20,6 +20,7 @@ namespace ObviNex
 
             // Initialize variables
             var vRes = false;
+            var vAllSucceeded = true; // the job succeeds only when no object failed
             var intUsersProcessed = 0;
             var strProcessTime = GetADSyncCurrentDate();
             var strCpuTime = string.Empty;
@@ -273,6 +274,7 @@ namespace ObviNex
                                                         vRes = CloudADAttSync(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
                                                     else
                                                         vRes = CloudADAttSyncEx(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
+                                                    vAllSucceeded = vAllSucceeded && vRes;
 
                                                     // Update failure - touch the object so it is picked up again, then log
                                                     if (!vRes)
@@ -304,10 +306,12 @@ namespace ObviNex
                                         }
                                         catch (Exception properr)
                                         {
+                                            vAllSucceeded = false;
                                             if (log != null)
                                                 WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + tagCookie, GetResourceText(2584) + strAttRef, Logging.resType.Exception, properr.Message);
                                         }
                                     }
+                                    vRes = vAllSucceeded;
                                 }
                                 else
                                 {

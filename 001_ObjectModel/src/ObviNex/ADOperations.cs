@@ -17,6 +17,7 @@ namespace ObviNex
         public bool ADAttSyncEx()
         {
             bool e = false;
+            bool bAllSucceeded = true; // the job succeeds only when no object failed
 
             int p_count = 0;
             string dStart = "", p_processMem = "", p_overveiw = "";
@@ -421,6 +422,7 @@ namespace ObviNex
                                                         {
                                                             e = CloudADAttSyncEx(hcAttributes, hcGUID, commaSeparatedArray, userGUIDAttributeValues, aInbuf, soruceSchemaClaimName, ref samAccountName, ref timestamp, ref cloudUserUPNValue);
                                                         }
+                                                        bAllSucceeded = bAllSucceeded && e;
 
                                                         if (!e)
                                                         {
@@ -466,9 +468,11 @@ namespace ObviNex
                                             }
                                             catch (System.Exception ex)
                                             {
+                                                bAllSucceeded = false;
                                                 if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
                                             }
                                         }
+                                        e = bAllSucceeded;
                                     }
                                     else
                                     {

@@ -9,6 +9,7 @@ namespace ObviNex
         public bool ADUserCreateSyncEx()
         {
             bool blnTransactionSuccess = false;
+            bool blnAllSucceeded = true; // the job succeeds only when no object failed
             int intAttCount = 0;
             string strLastADSyncDate = GetADSyncCurrentDate();
             string strMemoryUsage = string.Empty;
@@ -234,6 +235,7 @@ namespace ObviNex
                                             {
                                                 blnTransactionSuccess = CreateUser(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strADEmpGUID, ref strDN, ref bProcessed, blnUSGPERtoEnable, blnLRtoEnable, strSourceDN);
                                             }
+                                            blnAllSucceeded = blnAllSucceeded && blnTransactionSuccess;
 
                                             if (blnTransactionSuccess)
                                             {
@@ -285,12 +287,14 @@ namespace ObviNex
                                     }
                                     catch (System.Exception Exc)
                                     {
+                                        blnAllSucceeded = false;
                                         if (log != null)
                                         {
                                             WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strDN, Logging.resType.Exception, Exc.Message);
                                         }
                                     }
                                 }
+                                blnTransactionSuccess = blnAllSucceeded;
                             }
                             else
                             {

@@ -12,6 +12,7 @@ namespace ObviNex
         {
             #region Variables Declaration
             bool returnResult = false; int objectCount = 0; string adSyncStartDate = ""; string iMemoryUsed = ""; string iVirtualMemoryUsed = "";
+            bool allSucceeded = true; // the job succeeds only when no object failed
             string objectName = ""; string objectReference = "";
             bool dsKeyVerificationResult = true; bool dsKeyFailureResult = false;
             string password, groupType, accountName, displayName, distinguishedName, formattedDistinguishedName, objectGuid, linkValue;
@@ -169,6 +170,7 @@ namespace ObviNex
                                                     {
                                                         returnResult = CreateUser(accountName, password, objectGuid, displayName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref objectReference, ref createFlag, dsKeyVerificationResult, dsKeyFailureResult, distinguishedName);
                                                     }
+                                                    allSucceeded = allSucceeded && returnResult;
 
                                                     if (returnResult)
                                                     {
@@ -190,9 +192,11 @@ namespace ObviNex
                                         }
                                         catch (Exception ex)
                                         {
+                                            allSucceeded = false;
                                             if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, ex.Message);
                                         }
                                     }
+                                    returnResult = allSucceeded;
                                 }
                                 else
                                 {
