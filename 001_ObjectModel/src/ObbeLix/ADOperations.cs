@@ -49,17 +49,19 @@ namespace ObviNex
 
                                 if (srResult != null)
                                 {
-                                    DirectoryEntry deGroup = srResult.GetDirectoryEntry();
+                                    // the slice comes back as "member;range=low-high" while more follow, as "member;range=low-*" when it is the last
+                                    ResultPropertyValueCollection rpcMembers = srResult.Properties[String.Format("member;range={0}-{1}", iLow, iHigh)];
+                                    lContinue = rpcMembers.Count > 0;
+                                    if (!lContinue)
+                                        rpcMembers = srResult.Properties[String.Format("member;range={0}-*", iLow)];
 
-                                    if (deGroup.Properties["member"].Value != null)
+                                    if (rpcMembers.Count > 0)
                                     {
-                                        iCount = deGroup.Properties["member"].Count;
-
-                                        lContinue = iCount >= 1000;
+                                        iCount = rpcMembers.Count;
 
                                         for (int i = 0; i < Math.Min(iCount, 1000); i++)
                                         {
-                                            string sUserDN = (string)deGroup.Properties["member"][i];
+                                            string sUserDN = (string)rpcMembers[i];
                                             string userobjGuid = GetCloudUserGUID(sUserDN);
 
                                             if (!String.IsNullOrEmpty(userobjGuid))
