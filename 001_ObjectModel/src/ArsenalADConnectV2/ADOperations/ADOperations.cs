@@ -366,6 +366,7 @@ namespace ObviNex
                                             oNewUserelem.Options.PasswordEncoding = oPassEnc;
                                             // Setting password of the user.
                                             oNewUserelem.Invoke("SetPassword", new object[] { szNewUserPassword });
+                                            oNewUserelem.Properties["userAccountControl"].Value = 66048; // it has a password now: password-not-required (0x20) dropped
 
                                             // Save the set password
                                             oNewUserelem.CommitChanges();
