@@ -43,9 +43,9 @@ namespace ObviNex
             bIsMapped = false;
             string szUserPrincipalName = szUserUPN;
             string szLogCN = "";
+            Logging objLog = null;
             try
             {
-                Logging objLog = null;
                 if (bUserCreationEnabled)
                     InitiateLogging((string)GetResourceText(2044), ref objLog);
                 else
@@ -97,8 +97,8 @@ namespace ObviNex
                                 objLog.Close();
                         }
 
-                        bIsMapped = true;
-                        return true;
+                        bIsMapped = result.IsSuccess;
+                        return result.IsSuccess;
                     }
                 }
 
@@ -134,8 +134,8 @@ namespace ObviNex
                                 objLog.Close();
                         }
 
-                        bIsMapped = true;
-                        return true;
+                        bIsMapped = result.IsSuccess;
+                        return result.IsSuccess;
                     }
                 }
 
@@ -172,8 +172,8 @@ namespace ObviNex
                                 objLog.Close();
                         }
 
-                        bIsMapped = true;
-                        return true;
+                        bIsMapped = result.IsSuccess;
+                        return result.IsSuccess;
                     }
                 }
 
@@ -253,6 +253,11 @@ namespace ObviNex
                         szCloudUserName,
                         Logging.resType.Exception,
                         Ex.Message.ToString());
+            }
+            finally
+            {
+                if (bUserCreationEnabled && objLog != null)
+                    objLog.Close();
             }
             return bRetVal;
         }
