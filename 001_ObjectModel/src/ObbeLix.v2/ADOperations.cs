@@ -295,7 +295,7 @@ namespace ObviNex
             }
             catch (Exception ex)
             {
-
+                throw; // a failed lookup is the caller's failure, not a free name
             }
 
             return bRetVal;
@@ -382,7 +382,7 @@ namespace ObviNex
             }
             catch (Exception ex)
             {
-
+                if (log != null) log.Log(Logging.actType.UserMapping, szUPN, "", Logging.resType.Exception, ex.Message);
             }
 
             if (cCloudDB != null)

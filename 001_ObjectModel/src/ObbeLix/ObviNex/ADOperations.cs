@@ -41,6 +41,7 @@ namespace ObviNex {
 					}
 				}
 			} catch (Exception) {
+				throw;//a failed lookup or mapping is the caller's failure, not "no such contact"
 			}
 			return objSearchResult;
 		}
@@ -63,6 +64,7 @@ namespace ObviNex {
 					}
 				}
 			} catch (Exception) {
+				throw;//a failed lookup is the caller's failure, not "no such UPN"
 			}
 			return bRet;
 		}
