@@ -129,7 +129,7 @@ namespace ObviNex {
 					objTestUserEntry.CommitChanges();
 					string szObjectGUID = objTestUserEntry.Guid.ToString();
 					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADDomain}/<GUID={szObjectGUID}>";
-					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, cAuthType)) {
+					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType)) {
 						objTestUserEntry_FromOU.DeleteTree();//recursively deletes all
 					}
 				}
