@@ -20,6 +20,8 @@ namespace HCdirSync.Tests
                 new ADOperations("", TestEnvironment.szLocalRoot, TestEnvironment.CloudPath, "NoSuchInstance", 0).ADUserDeleteSync();
 
                 Assert.False(ProcOperationsTests.CloudDeleted(oEnv, "John Doe"));
+                // the attribute job too reports its failure, and does not throw
+                Assert.False(new ADOperations("", TestEnvironment.szLocalRoot, TestEnvironment.CloudPath, "NoSuchInstance", 0).ADAttSyncEx());
             }
         }
 

@@ -95,13 +95,6 @@ namespace HCdirSync.Tests
             }
         }
 
-        [Fact]
-        public void AttributeSyncOfAnInstanceWithoutSettingsFailsWithoutThrowing()
-        {
-            using (TestEnvironment oEnv = new TestEnvironment())
-                Assert.False(Job(szInstance: "NotConfigured").ADAttSyncEx());
-        }
-
         internal static void RunProc(string szOperation, int iProcId)
         {
             ProcessStartInfo oStart = new ProcessStartInfo("mono", "HCdirSyncProc.exe -procid " + iProcId + " -operation " + szOperation + " -instancename Default -localpath \"" + TestEnvironment.szLocalRoot + "\" -cloudpath \"" + TestEnvironment.CloudPath + "\"")
