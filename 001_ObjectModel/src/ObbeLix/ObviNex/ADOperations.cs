@@ -121,7 +121,7 @@ namespace ObviNex {
 				while (0 < length--) {
 					szRet += szRandom[random.Next(szRandom.Length)];
 				}
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + oRegVal.LocalADRootPath);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath);
 				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
 				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szRet, "user")) {
 					objTestUserEntry.Properties["SAMAccountName"].Value = szRet;
