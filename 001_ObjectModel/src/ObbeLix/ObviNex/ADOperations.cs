@@ -163,7 +163,7 @@ namespace ObviNex {
 							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
 							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-							szSyncGroupDN = ($"SYNC_{oRegVal.LocalADRootPath}");
+							szSyncGroupDN = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 						}
 						if (objSourceEntry.Properties["memberOf"].Contains(szSyncGroupDN))
 							bIsSyncEnabled = true;
@@ -197,7 +197,7 @@ namespace ObviNex {
 					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
 					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-					szDN1 = ($"SYNC_{oRegVal.LocalADRootPath}");
+					szDN1 = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 				}
 
 				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szDN1);
