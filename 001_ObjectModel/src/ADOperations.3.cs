@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using ObbeLix;
 
 namespace ObviNex
@@ -282,10 +283,13 @@ namespace ObviNex
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetRandomPassword(int iLength)
         {
-            Random oRandom = new Random();
+            byte[] abRandom = new byte[4 * iLength];
+            using (RNGCryptoServiceProvider oRandom = new RNGCryptoServiceProvider())
+                oRandom.GetBytes(abRandom);
             string szPassword = "";
             while (szPassword.Length < iLength - 4)
-                szPassword += Constants.szPasswordChar[oRandom.Next(Constants.szPasswordChar.Length)];
+                szPassword += Constants.szPasswordChar[(int)(BitConverter.ToUInt32(abRandom, 4 * szPassword.Length) % (uint)Constants.szPasswordChar.Length)];
+            // the fixed tail gives every password a lower case letter, an upper case letter, a digit and a symbol
             return szPassword + "aZ7!".Substring(0, Math.Min(4, iLength));
         }
     }
