@@ -242,7 +242,7 @@ namespace ObviNex
 
             try
             {
-                szFormatDN = szFormatDN.Replace("/", "\\/")
+                szFormatDN = szFormatDN.Replace("\\", "\\\\").Replace("/", "\\/")
                     .Replace(",", "\\,")
                     .Replace("+", "\\+")
                     .Replace("<", "\\<")

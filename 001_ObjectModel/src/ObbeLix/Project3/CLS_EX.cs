@@ -108,6 +108,7 @@ namespace ObviNex
                                 intAttCount = colResults.Count;
                                 foreach (SearchResult oResult in colResults)
                                 {
+                                    SQLite oDB = null;
                                     try
                                     {
                                         strObjectName = strDN = "";
@@ -117,7 +118,7 @@ namespace ObviNex
                                             string strClassName = oADEntry.SchemaClassName;
                                             string strUpperClass = strClassName.ToUpper();
 
-                                            SQLite oDB = new SQLite((string)GetInstallationPath(oRegVal), instanceName, false);
+                                            oDB = new SQLite((string)GetInstallationPath(oRegVal), instanceName, false);
                                             string strLinkedGUID = string.Empty;
 
                                             if (strUpperClass == (string)GetResourceText(2464))
@@ -288,6 +289,8 @@ namespace ObviNex
                                     catch (System.Exception Exc)
                                     {
                                         blnAllSucceeded = false;
+                                        if (oDB != null)
+                                            CloseDatabase(oDB);
                                         if (log != null)
                                         {
                                             WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strDN, Logging.resType.Exception, Exc.Message);
