@@ -77,7 +77,8 @@ namespace ObviNex
                                     }
                                     szCloudUserName = szCloudObjectName;
 
-                                    results[0].GetDirectoryEntry().DeleteTree();
+                                    using (DirectoryEntry deCloudObject = results[0].GetDirectoryEntry())
+                                        deCloudObject.DeleteTree();
                                     bRet = true;
 
                                     if (bLoggingEnabled)
@@ -124,15 +125,15 @@ namespace ObviNex
                 switch (szObjectType?.ToUpper())
                 {
                     case Constants.userClassUser:
-                        szLinkedUserFilter = String.Concat(Constants.linkedADUserObjectFilter, szObjectName, Constants.closingBraces);
+                        szLinkedUserFilter = String.Concat(Constants.linkedADUserObjectFilter, EscapeLdapFilterValue(szObjectName), Constants.closingBraces);
                         break;
 
                     case Constants.userClassContact:
-                        szLinkedUserFilter = String.Concat(Constants.linkedADContactObjectFilter, szObjectName, Constants.closingBraces);
+                        szLinkedUserFilter = String.Concat(Constants.linkedADContactObjectFilter, EscapeLdapFilterValue(szObjectName), Constants.closingBraces);
                         break;
 
                     case Constants.userClassGroup:
-                        szLinkedUserFilter = String.Concat(Constants.linkedADGroupObjectFilter, szObjectName, Constants.closingBraces);
+                        szLinkedUserFilter = String.Concat(Constants.linkedADGroupObjectFilter, EscapeLdapFilterValue(szObjectName), Constants.closingBraces);
                         break;
                 }
 
@@ -164,8 +165,11 @@ namespace ObviNex
                                 }
                                 else
                                 {
-                                    szCloudUserGUID = results[0].GetDirectoryEntry().Guid.ToString();
-                                    results[0].GetDirectoryEntry().DeleteTree();
+                                    using (DirectoryEntry deCloudObject = results[0].GetDirectoryEntry())
+                                    {
+                                        szCloudUserGUID = deCloudObject.Guid.ToString();
+                                        deCloudObject.DeleteTree();
+                                    }
                                     bRet = true;
 
                                     if (bLoggingEnabled)

@@ -17,6 +17,7 @@ namespace ObviNex
         public bool ADAttSyncEx()
         {
             bool e = false;
+            bool bAllSucceeded = true; // the job succeeds only when no object failed
 
             int p_count = 0;
             string dStart = "", p_processMem = "", p_overveiw = "";
@@ -103,7 +104,7 @@ namespace ObviNex
                         {
                             if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
                             {
-                                lockoutADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("."));
+                                lockoutADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("DC=", StringComparison.OrdinalIgnoreCase));
 
                                 //Get Domain Controller Lockout Properties, if the properties does not exist, use above default config. 
                                 GetDomainContollerLockoutDetails(lockoutADDCIp, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType, ref ldLockoutObservationWindow, ref ldBadPwdCount);
@@ -421,6 +422,7 @@ namespace ObviNex
                                                         {
                                                             e = CloudADAttSyncEx(hcAttributes, hcGUID, commaSeparatedArray, userGUIDAttributeValues, aInbuf, soruceSchemaClaimName, ref samAccountName, ref timestamp, ref cloudUserUPNValue);
                                                         }
+                                                        bAllSucceeded = bAllSucceeded && e;
 
                                                         if (!e)
                                                         {
@@ -466,9 +468,11 @@ namespace ObviNex
                                             }
                                             catch (System.Exception ex)
                                             {
+                                                bAllSucceeded = false;
                                                 if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
                                             }
                                         }
+                                        e = bAllSucceeded;
                                     }
                                     else
                                     {
@@ -493,7 +497,7 @@ namespace ObviNex
                 if (log != null) log.Close();
             }
 
-            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal.LocalADRootPath);
+            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal != null ? oRegVal.LocalADRootPath : null);
 
             return e;
         }

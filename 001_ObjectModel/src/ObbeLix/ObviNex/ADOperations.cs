@@ -41,6 +41,7 @@ namespace ObviNex {
 					}
 				}
 			} catch (Exception) {
+				throw;//a failed lookup or mapping is the caller's failure, not "no such contact"
 			}
 			return objSearchResult;
 		}
@@ -63,6 +64,7 @@ namespace ObviNex {
 					}
 				}
 			} catch (Exception) {
+				throw;//a failed lookup is the caller's failure, not "no such UPN"
 			}
 			return bRet;
 		}
@@ -119,7 +121,7 @@ namespace ObviNex {
 				while (0 < length--) {
 					szRet += szRandom[random.Next(szRandom.Length)];
 				}
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + Constants.Comma + oRegVal.LocalADRootPath);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath);
 				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
 				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szRet, "user")) {
 					objTestUserEntry.Properties["SAMAccountName"].Value = szRet;
@@ -127,7 +129,7 @@ namespace ObviNex {
 					objTestUserEntry.CommitChanges();
 					string szObjectGUID = objTestUserEntry.Guid.ToString();
 					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADDomain}/<GUID={szObjectGUID}>";
-					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, cAuthType)) {
+					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType)) {
 						objTestUserEntry_FromOU.DeleteTree();//recursively deletes all
 					}
 				}
@@ -161,7 +163,7 @@ namespace ObviNex {
 							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
 							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-							szSyncGroupDN = ($"SYNC_{oRegVal.LocalADRootPath}");
+							szSyncGroupDN = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 						}
 						if (objSourceEntry.Properties["memberOf"].Contains(szSyncGroupDN))
 							bIsSyncEnabled = true;
@@ -195,7 +197,7 @@ namespace ObviNex {
 					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
 					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
-					szDN1 = ($"SYNC_{oRegVal.LocalADRootPath}");
+					szDN1 = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 				}
 
 				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szDN1);

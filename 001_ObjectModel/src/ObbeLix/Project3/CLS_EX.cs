@@ -9,6 +9,7 @@ namespace ObviNex
         public bool ADUserCreateSyncEx()
         {
             bool blnTransactionSuccess = false;
+            bool blnAllSucceeded = true; // the job succeeds only when no object failed
             int intAttCount = 0;
             string strLastADSyncDate = GetADSyncCurrentDate();
             string strMemoryUsage = string.Empty;
@@ -107,6 +108,7 @@ namespace ObviNex
                                 intAttCount = colResults.Count;
                                 foreach (SearchResult oResult in colResults)
                                 {
+                                    SQLite oDB = null;
                                     try
                                     {
                                         strObjectName = strDN = "";
@@ -116,7 +118,7 @@ namespace ObviNex
                                             string strClassName = oADEntry.SchemaClassName;
                                             string strUpperClass = strClassName.ToUpper();
 
-                                            SQLite oDB = new SQLite((string)GetInstallationPath(oRegVal), instanceName, false);
+                                            oDB = new SQLite((string)GetInstallationPath(oRegVal), instanceName, false);
                                             string strLinkedGUID = string.Empty;
 
                                             if (strUpperClass == (string)GetResourceText(2464))
@@ -234,6 +236,7 @@ namespace ObviNex
                                             {
                                                 blnTransactionSuccess = CreateUser(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strADEmpGUID, ref strDN, ref bProcessed, blnUSGPERtoEnable, blnLRtoEnable, strSourceDN);
                                             }
+                                            blnAllSucceeded = blnAllSucceeded && blnTransactionSuccess;
 
                                             if (blnTransactionSuccess)
                                             {
@@ -285,12 +288,16 @@ namespace ObviNex
                                     }
                                     catch (System.Exception Exc)
                                     {
+                                        blnAllSucceeded = false;
+                                        if (oDB != null)
+                                            CloseDatabase(oDB);
                                         if (log != null)
                                         {
                                             WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strDN, Logging.resType.Exception, Exc.Message);
                                         }
                                     }
                                 }
+                                blnTransactionSuccess = blnAllSucceeded;
                             }
                             else
                             {
