@@ -147,20 +147,19 @@ namespace GalmeTec
             lvDiagnose.Visible = false;
             cmdOutput.Visible = true;
             string arguments = string.Format("{0} {1} {2}", "-check", ((ComboBoxItem)selectOU.SelectedItem).Value.ToString(), tbMbxLocal.Text);
-            using (Process p = new Process())
-            {
-                p.StartInfo.FileName = "HCDirSyncCP.exe";
-                p.StartInfo.CreateNoWindow = true;
-                p.StartInfo.RedirectStandardInput = true;
-                p.StartInfo.RedirectStandardOutput = true;
-                p.StartInfo.UseShellExecute = false;
-                p.Start();
-                p.StandardInput.WriteLine(string.Format("{0}", oRegVal.InstallationPath));
-                p.StandardInput.WriteLine(arguments);
-                p.StandardInput.Flush();
-                p.StandardInput.Close();
-                cmdOutput.Text = p.StandardOutput.ReadToEnd();
-            }
+            Process p = new Process();
+            p.StartInfo.FileName = "HCDirSyncCP.exe";
+            p.StartInfo.CreateNoWindow = true;
+            p.StartInfo.RedirectStandardInput = true;
+            p.StartInfo.RedirectStandardOutput = true;
+            p.StartInfo.UseShellExecute = false;
+            p.Start();
+            p.StandardInput.WriteLine(string.Format("{0}", oRegVal.InstallationPath));
+            p.StandardInput.WriteLine(arguments);
+            p.StandardInput.Flush();
+            p.StandardInput.Close();
+            cmdOutput.Text = p.StandardOutput.ReadToEnd();
+            p.Dispose();
             this.btnCheck.Enabled = true;
         }
 
