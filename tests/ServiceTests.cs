@@ -51,7 +51,7 @@ namespace HCdirSync.Tests
             {
                 // the service as installed: its registry key names the exe the stand-in starts with mono-service
                 using (Microsoft.Win32.RegistryKey oServiceKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync"))
-                    oServiceKey.SetValue("ImagePath", Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "002_HCdirSyncmaster", "bin", "Debug", "HCdirSync.exe")));
+                    oServiceKey.SetValue("ImagePath", Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "HCdirSync", "bin", "Debug", "HCdirSync.exe")));
                 ProcOperationsTests.SeedTombstonedLinkedUser(oEnv);
                 TestEnvironment.SetInstanceValue("TriggerADSync", 1, TestEnvironment.szServiceKey);
                 System.ServiceProcess.ServiceController oService = new System.ServiceProcess.ServiceController("HCdirSync");
