@@ -22,28 +22,28 @@ namespace HCdirSyncProc
             IterationID
         }
 
-        private static readonly Dictionary<string, int> _command_args = new Dictionary<string, int>
+        private static readonly Dictionary<string, enmCommandArgs> _command_args = new Dictionary<string, enmCommandArgs>
         {
-            { "-procid", (int)enmCommandArgs.ProcID },
-            { "-operation", (int)enmCommandArgs.Operation },
-            { "-instancename", (int)enmCommandArgs.InstanceName },
-            { "-lastsynctime", (int)enmCommandArgs.LastSyncTime },
-            { "-localpath", (int)enmCommandArgs.LocalPath },
-            { "-cloudpath", (int)enmCommandArgs.CloudPath },
-            { "-iterationid", (int)enmCommandArgs.IterationID }
+            { "-procid", enmCommandArgs.ProcID },
+            { "-operation", enmCommandArgs.Operation },
+            { "-instancename", enmCommandArgs.InstanceName },
+            { "-lastsynctime", enmCommandArgs.LastSyncTime },
+            { "-localpath", enmCommandArgs.LocalPath },
+            { "-cloudpath", enmCommandArgs.CloudPath },
+            { "-iterationid", enmCommandArgs.IterationID }
         };
 
         #endregion
 
         #region Operations
 
-        private const string szATTRIBUTES_USERACCCONTROL = "ADPwdSync";
-        private const string szATTRIBUTES_CREATE_USER = "ADUserCreateSync";
-        private const string szATTRIBUTES_DELETE_USER = "ADUserDeleteSync";
-        private const string szATTRIBUTES_MACHINENAME = "ADAttSync";
+        private const string szOPERATION_PWD_SYNC = "ADPwdSync";
+        private const string szOPERATION_USER_CREATE_SYNC = "ADUserCreateSync";
+        private const string szOPERATION_USER_DELETE_SYNC = "ADUserDeleteSync";
+        private const string szOPERATION_ATT_SYNC = "ADAttSync";
 
         // The member-server instance keeps its links in the SQLite database: its jobs are the ...Ex variants.
-        private const string szPASSWORD_MN_SERVER = ObviNex.CSConstants.MemberServer;
+        private const string szMEMBER_SERVER = ObviNex.CSConstants.MemberServer;
 
         #endregion
     }

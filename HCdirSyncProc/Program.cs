@@ -31,38 +31,38 @@ namespace HCdirSyncProc
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    if (!_command_args.TryGetValue(args[i].ToLower(), out int val))
+                    if (!_command_args.TryGetValue(args[i].ToLower(), out enmCommandArgs val))
                     {
                         continue;
                     }
 
                     switch (val)
                     {
-                        case (int)enmCommandArgs.ProcID:
+                        case enmCommandArgs.ProcID:
                             iProcId = Convert.ToInt32(args[i + 1]);
                             break;
 
-                        case (int)enmCommandArgs.Operation:
+                        case enmCommandArgs.Operation:
                             szOperation = Convert.ToString(args[i + 1]);
                             break;
 
-                        case (int)enmCommandArgs.InstanceName:
+                        case enmCommandArgs.InstanceName:
                             szInstanceName = Convert.ToString(args[i + 1]);
                             break;
 
-                        case (int)enmCommandArgs.LastSyncTime:
+                        case enmCommandArgs.LastSyncTime:
                             szLastSyncDate = Convert.ToString(args[i + 1]);
                             break;
 
-                        case (int)enmCommandArgs.LocalPath:
+                        case enmCommandArgs.LocalPath:
                             szLocalADRootPath = Convert.ToString(args[i + 1]);
                             break;
 
-                        case (int)enmCommandArgs.CloudPath:
+                        case enmCommandArgs.CloudPath:
                             szCloudADRootPath = Convert.ToString(args[i + 1]);
                             break;
 
-                        case (int)enmCommandArgs.IterationID:
+                        case enmCommandArgs.IterationID:
                             iIterationId = Convert.ToInt32(args[i + 1]);
                             break;
 
@@ -103,23 +103,23 @@ namespace HCdirSyncProc
             switch (szOperation)
             {
                 #region Passwords Sync
-                case (szATTRIBUTES_USERACCCONTROL):
+                case (szOPERATION_PWD_SYNC):
                     SyncPasswords(szInstanceName, szLocalADRootPath, szCloudADRootPath, iIterationId);
                     break;
                 #endregion
 
                 #region User Sync
-                case (szATTRIBUTES_CREATE_USER):
+                case (szOPERATION_USER_CREATE_SYNC):
                     SyncCreateUsers(szInstanceName, szLocalADRootPath, szCloudADRootPath, iIterationId);
                     break;
-                case (szATTRIBUTES_DELETE_USER):
+                case (szOPERATION_USER_DELETE_SYNC):
                     SyncDeleteUsers(szInstanceName, szLocalADRootPath, szCloudADRootPath, iIterationId);
                     break;
                 #endregion
 
                 #region Attributes Sync
                 // This sync is based on the date of the snapshot
-                case (szATTRIBUTES_MACHINENAME):
+                case (szOPERATION_ATT_SYNC):
                     SyncAttributes(
                         szInstanceName,
                         szLastSyncDate,
@@ -145,52 +145,52 @@ namespace HCdirSyncProc
 
         #region Private Functions
 
-        private static void SyncPasswords(object instanceName, object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        private static void SyncPasswords(string szInstanceName, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
         {
             /* Call ADSync */
-            if (((string)instanceName).ToLower() != szPASSWORD_MN_SERVER.ToLower())
+            if (szInstanceName.ToLower() != szMEMBER_SERVER.ToLower())
             {
-                ObviNex.ADOperations oOPs = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+                ObviNex.ADOperations oOPs = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
                 oOPs.ADPwdSync();
                 return;
             }
 
-            ObviNex.ADOperations oOPs2 = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            ObviNex.ADOperations oOPs2 = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
             oOPs2.ADPwdSyncEx();
         }
 
-        private static void SyncCreateUsers(object instanceName , object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        private static void SyncCreateUsers(string szInstanceName, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
         {
             /* Call ADSync */
-            if (((string)instanceName).ToLower() != szPASSWORD_MN_SERVER.ToLower())
+            if (szInstanceName.ToLower() != szMEMBER_SERVER.ToLower())
             {
-                ObviNex.ADOperations oOPs = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+                ObviNex.ADOperations oOPs = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
                 oOPs.ADUserCreateSync();
                 return;
             }
 
-            ObviNex.ADOperations oOPs2 = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            ObviNex.ADOperations oOPs2 = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
             oOPs2.ADUserCreateSyncEx();
         }
 
-        private static void SyncAttributes(object instanceName, object szLastSyncDate, object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        private static void SyncAttributes(string szInstanceName, string szLastSyncDate, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
         {
             /* Call ADSync */
-            if (((string)instanceName).ToLower() != szPASSWORD_MN_SERVER.ToLower())
+            if (szInstanceName.ToLower() != szMEMBER_SERVER.ToLower())
             {
-                ObviNex.ADOperations oOPs = (new ObviNex.ADOperations((string)szLastSyncDate, (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+                ObviNex.ADOperations oOPs = new ObviNex.ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
                 oOPs.ADAttSync();
                 return;
             }
 
-            ObviNex.ADOperations oOPs2 = (new ObviNex.ADOperations((string)szLastSyncDate, (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            ObviNex.ADOperations oOPs2 = new ObviNex.ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
             oOPs2.ADAttSyncEx();
         }
 
-        private static void SyncDeleteUsers(object instanceName, object szLocalADRootPath, object szCloudADRootPath, int iterationId)
+        private static void SyncDeleteUsers(string szInstanceName, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
         {
             /* Call ADSync */
-            ObviNex.ADOperations oOPs = (new ObviNex.ADOperations("", (string)szLocalADRootPath, (string)szCloudADRootPath, (string)instanceName, iterationId));
+            ObviNex.ADOperations oOPs = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
             oOPs.ADUserDeleteSync();
         }
         #endregion
