@@ -48,7 +48,7 @@ namespace HCdirSyncCmd
 
         private static string GetLookupString(int id)
         {
-            return StringResources.StringLookup.ol99ukmDA(id);
+            return StringResources.StringLookup.GetString(id);
         }
 
         #region

@@ -1,10 +1,10 @@
-// Stand-in for HCdirSyncCmd's string lookup that the first commit hides (StringResources.StringLookup.ol99ukmDA):
+// Stand-in for HCdirSyncCmd's hidden string lookup (StringResources.StringLookup.GetString):
 // it returns one fixed placeholder for every id and decodes nothing.
 namespace StringResources
 {
     public static class StringLookup
     {
-        public static string ol99ukmDA(int id)
+        public static string GetString(int id)
         {
             return "hidden string";
         }
