@@ -58,7 +58,7 @@ namespace HCdirSyncCmd
         private static ArrayList liOriginalCloudUPNs = null;
         private static List<string> liCloudSAMs = null;
         private static object liOriginalCloudSAMs = null;
-        private static int bSSL = 0;
+        private static int iCloudSSL = 0;
         private static object szLocalMailbox = "";
         private static object szCloudMailbox = "";
         private static int iADno = 0;
@@ -95,7 +95,7 @@ namespace HCdirSyncCmd
         private static int bytes = -1;
         private static byte[] buffer = null;
         private static StringBuilder sb = new System.Text.StringBuilder();
-        private static byte[] dummy = null;
+        private static byte[] commandBytes = null;
       
         #endregion Network Functions
 
@@ -170,7 +170,7 @@ namespace HCdirSyncCmd
             try
             {
 
-                switch (bSSL)
+                switch (iCloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -180,7 +180,7 @@ namespace HCdirSyncCmd
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         break;
                 }
-                oAT = bSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
+                oAT = iCloudSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
 
                 szLDAPIP = string.Format(GetLookupString(1310), oRegVal.CloudADDomain, szUserGUID);
 
@@ -538,7 +538,7 @@ namespace HCdirSyncCmd
 
                 #endregion LDAP Filter Building
 
-                switch (bSSL)
+                switch (iCloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -550,7 +550,7 @@ namespace HCdirSyncCmd
                 }
 
                 szLDAPIP = string.Format(GetLookupString(1558), oRegVal.CloudADDomain, szCloudADroot);
-                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), bSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
+                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), iCloudSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
                 DirectorySearcher searcher = new DirectorySearcher(oDE);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = szFilter;
@@ -589,7 +589,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void UsersTabLoad(object szSearchFilter)
+        private static void LoadUsers(object szSearchFilter)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             try
@@ -605,14 +605,14 @@ namespace HCdirSyncCmd
 
                 #region User Objects
 
-                List<string> liTemp = new List<string>();
-                GetSyncedObjects(GetLookupString(3670), szSearchFilter, ref liTemp);
-                foreach (string szKeyData in liTemp)
+                List<string> liSyncedUsers = new List<string>();
+                GetSyncedObjects(GetLookupString(3670), szSearchFilter, ref liSyncedUsers);
+                foreach (string szKeyData in liSyncedUsers)
                 {
                     Console.WriteLine(string.Format(GetLookupString(3682), szKeyData, GetLookupString(3706)));
                     ListUsers.Add(szKeyData, GetLookupString(3706));
                 }
-                liTemp = null;
+                liSyncedUsers = null;
 
                 List<string> liLocalUPNs = new List<string>();
                 GetLocalAccounts(GetLookupString(3670), szSearchFilter, ref liLocalUPNs, "");
@@ -681,7 +681,7 @@ namespace HCdirSyncCmd
                 }
                 #endregion
 
-                switch (bSSL)
+                switch (iCloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -694,7 +694,7 @@ namespace HCdirSyncCmd
 
                 szLDAPIP = string.Format(GetLookupString(1558), oRegVal.CloudADDomain, szCloudADroot);
 
-                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), bSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
+                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), iCloudSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
                 DirectorySearcher searcher = new DirectorySearcher(oDE);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = szFilter;
@@ -735,17 +735,17 @@ namespace HCdirSyncCmd
             return szData;
         }
 
-        #region Save Mapping Click Events
+        #region Save Mapping Both Ways
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SaveMapping_Click()
+        private static void SaveMapping()
         {
             string szLDAPIP = "";
             try
             {
                 foreach (KeyValuePair<string, string> item in ListUsers)
                 {
-                    bool bCheckLiso = false;
+                    bool bCloudUPNFound = false;
                     //Start:Handling CloudUPNs to see whether the Guid mapped to other object
                     if (item.Value != null)
                     {
@@ -753,12 +753,12 @@ namespace HCdirSyncCmd
                         GetCloudAccounts(GetLookupString(3670), item.Value.ToString(), ref liCloudCheckUPNs);
                         ArrayList liLiso = new ArrayList();
                         liLiso = new ArrayList(liCloudCheckUPNs);
-                        bCheckLiso = liLiso.Contains(item.Value.ToString());
+                        bCloudUPNFound = liLiso.Contains(item.Value.ToString());
                     }
                     //End:Handling CloudUPNs to see whether the Guid mapped to other object
                     if ((item.Value != null))
                     {
-                        if (liOriginalCloudUPNs.Contains(item.Value.ToString()) || bCheckLiso)
+                        if (liOriginalCloudUPNs.Contains(item.Value.ToString()) || bCloudUPNFound)
                         {
                             try
                             {
@@ -785,8 +785,8 @@ namespace HCdirSyncCmd
                                 if (sr != null)
                                 {
                                     DirectoryEntry oLocalDE = sr.GetDirectoryEntry();
-                                    Guid objectguid1 = oLocalDE.Guid;
-                                    string szLocalGUID = objectguid1.ToString();
+                                    Guid localGuid = oLocalDE.Guid;
+                                    string szLocalGUID = localGuid.ToString();
                                     Console.WriteLine(string.Format(GetLookupString(4372), szLocalGUID));
 
                                     string szData = "";
@@ -821,7 +821,7 @@ namespace HCdirSyncCmd
             }
         }
 
-        #endregion Save Mapping Click Events
+        #endregion Save Mapping Both Ways
 
         // Enables Object Sync on AD by adding the selected object into the universal sync group.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -839,10 +839,10 @@ namespace HCdirSyncCmd
                 }
                 else
                 {
-                    int x = szLocalADroot.IndexOf('=');
-                    int y = szLocalADroot.IndexOf(',');
-                    int z = y - x;
-                    string szUniGrpCN = szLocalADroot.Substring(x + 1, z - 1).ToString();
+                    int start = szLocalADroot.IndexOf('=');
+                    int end = szLocalADroot.IndexOf(',');
+                    int len = end - start;
+                    string szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1).ToString();
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -920,8 +920,8 @@ namespace HCdirSyncCmd
                     {
                         throw new System.ApplicationException(GetLookupString(5004));
                     }
-                    dummy = Encoding.ASCII.GetBytes((string)command);
-                    ssl.Write(dummy, 0, dummy.Length);
+                    commandBytes = Encoding.ASCII.GetBytes((string)command);
+                    ssl.Write(commandBytes, 0, commandBytes.Length);
                 }
 
                 ssl.Flush();
@@ -950,7 +950,7 @@ namespace HCdirSyncCmd
         {
             string szkeys = GetLookupString(5062);
 
-            string szTxtEncode = "";
+            string szPassword = "";
             using (RNGCryptoServiceProvider oRandom = new RNGCryptoServiceProvider())
             {
                 byte[] abRandom = new byte[4];
@@ -958,10 +958,10 @@ namespace HCdirSyncCmd
                 while (0 < nlen--)
                 {
                     oRandom.GetBytes(abRandom);
-                    szTxtEncode = szTxtEncode + szkeys[(int)(BitConverter.ToUInt32(abRandom, 0) % (uint)szkeys.Length)];
+                    szPassword = szPassword + szkeys[(int)(BitConverter.ToUInt32(abRandom, 0) % (uint)szkeys.Length)];
                 }
             }
-            return szTxtEncode;
+            return szPassword;
         }
         #endregion
 
@@ -1002,7 +1002,7 @@ namespace HCdirSyncCmd
                 szUserLinkingAttribute = oRegVal.UserLinkingAttribute;
                 szGroupLinkingAttribute = oRegVal.GroupLinkingAttribute;
                 szContactLinkingAttribute = oRegVal.ContactLinkingAttribute;
-                bSSL = Convert.ToInt32(oRegVal.CloudSSL);
+                iCloudSSL = Convert.ToInt32(oRegVal.CloudSSL);
                 Console.WriteLine(string.Format(GetLookupString(5454), szUniGrpDN));
                 Console.WriteLine(string.Format(GetLookupString(5504), szUserLinkingAttribute));
                 Console.WriteLine(string.Format(GetLookupString(5562), szGroupLinkingAttribute));
@@ -1020,10 +1020,10 @@ namespace HCdirSyncCmd
                 Console.WriteLine(string.Format(GetLookupString(3682), szLocalADroot, szCloudADroot));
 
                 Console.WriteLine(string.Format(GetLookupString(5922)));
-                UsersTabLoad(szLocalMailbox);
+                LoadUsers(szLocalMailbox);
                 ListUsers = ListUsers.Where(item => item.Key == (string)szLocalMailbox).ToDictionary(item => item.Key, item => item.Value);
                 Console.WriteLine(string.Format(GetLookupString(5972)));
-                SaveMapping_Click();
+                SaveMapping();
                 Console.Write(string.Format(GetLookupString(6006)));
                 if (EnableObjectSync(dicLocalDNs[(string)szLocalMailbox].ToString(), "", true))
                 {
