@@ -88,7 +88,7 @@ namespace HCdirSyncCmd
 
             bool retVal = false;
             isTimeForPasswordSync = false; isTimeForRoutineSync = false;
-            string test = "";
+            string szValue = "";
             int rrInterval = 5;
 
 
@@ -101,16 +101,16 @@ namespace HCdirSyncCmd
 
                 try
                 {
-                    test = subkey.GetValue("TriggerADSync", 0).ToString();
-                    isTimeForRoutineSync = test.Equals("1");
+                    szValue = subkey.GetValue("TriggerADSync", 0).ToString();
+                    isTimeForRoutineSync = szValue.Equals("1");
                     subkey.SetValue("TriggerADSync", 0);
-                    test = "";
+                    szValue = "";
                     if (!isTimeForRoutineSync)
                     {
-                        test = Convert.ToString(subkey.GetValue("SyncInterval"));
-                        if (!string.IsNullOrEmpty(test))
+                        szValue = Convert.ToString(subkey.GetValue("SyncInterval"));
+                        if (!string.IsNullOrEmpty(szValue))
                         {
-                            if (!int.TryParse(test, out rrInterval))
+                            if (!int.TryParse(szValue, out rrInterval))
                             {
                                 rrInterval = 5;
                             }
@@ -131,8 +131,8 @@ namespace HCdirSyncCmd
 
                 try
                 {
-                    test = subkey.GetValue("TriggerPasswordSync", 0).ToString();
-                    isTimeForPasswordSync = test.Equals("1");
+                    szValue = subkey.GetValue("TriggerPasswordSync", 0).ToString();
+                    isTimeForPasswordSync = szValue.Equals("1");
                     subkey.SetValue("TriggerPasswordSync", 0);
                     retVal = true;
                 }
@@ -140,15 +140,15 @@ namespace HCdirSyncCmd
 
                 try
                 {
-                    test = subkey.GetValue("AttSyncEnabled", 0).ToString();
-                    AttSyncEnabled = test.Equals("1");
+                    szValue = subkey.GetValue("AttSyncEnabled", 0).ToString();
+                    AttSyncEnabled = szValue.Equals("1");
 
-                    test = subkey.GetValue("PasswordSyncEnabled", 0).ToString();
-                    PasswordSyncEnabled = test.Equals("1");
+                    szValue = subkey.GetValue("PasswordSyncEnabled", 0).ToString();
+                    PasswordSyncEnabled = szValue.Equals("1");
 
                     ObjSyncCreateEnabled = subkey.GetValue("ObjSyncCreateEnabled", 0).ToString().Equals("1");
-                    test = subkey.GetValue("ObjSyncDeleteEnabled", 0).ToString();
-                    ObjSyncDeleteEnabled = test.Equals("1");
+                    szValue = subkey.GetValue("ObjSyncDeleteEnabled", 0).ToString();
+                    ObjSyncDeleteEnabled = szValue.Equals("1");
                 }
                 catch { }
                 subkey.Close();
@@ -295,9 +295,9 @@ namespace HCdirSyncCmd
                         string targetDomain = Convert.ToString(subSubKey.GetValue("DefaultSuffix"));
                         subSubKey.Close();
 
-                        String strDecodePassword = cloudADRootPath + "!" + cloudUsersOU + "!" + cloudGroupsOU + "!" + cloudContactsOU + "!" + targetDomain;
+                        String strCloudParameters = cloudADRootPath + "!" + cloudUsersOU + "!" + cloudGroupsOU + "!" + cloudContactsOU + "!" + targetDomain;
 
-                        dRetVal.Add(siteKeyItem, strDecodePassword);
+                        dRetVal.Add(siteKeyItem, strCloudParameters);
                     }
                     catch
                     {
