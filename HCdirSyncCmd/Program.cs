@@ -160,7 +160,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string GetCloudObjectAccount(object szUserGUID, object szObjectType)
+        private static string GetCloudObjectAccount(string szUserGUID, string szObjectType)
         {
             AuthenticationTypes oAT = 0;
             string szLDAPIP = "";
@@ -188,7 +188,7 @@ namespace HCdirSyncCmd
 
                 if (oDE != null)
                 {
-                    string szType = ((string)szObjectType).ToUpper();
+                    string szType = szObjectType.ToUpper();
                     if (szType == GetLookupString(1356))
                     {
                         if (oDE.Properties[GetLookupString(1368)] != null)
@@ -224,7 +224,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetMappedObjects(object szObjectType, object szObjectName, ref Dictionary<string, string> dictionary)
+        private static void GetMappedObjects(string szObjectType, object szObjectName, ref Dictionary<string, string> dictionary)
         {
             string szLDAPIP = "";
             string szData = "";
@@ -234,7 +234,7 @@ namespace HCdirSyncCmd
             {
                 szLDAPIP = string.Format(GetLookupString(1558), oRegVal.LocalADDomain, szLocalADroot);
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(1590) + szUserLinkingAttribute + GetLookupString(1682) + (string)szObjectName + GetLookupString(1732);
@@ -317,7 +317,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetSyncedObjects(object szObjectType, object szObjectName, ref List<string> liSyncObjects)
+        private static void GetSyncedObjects(string szObjectType, object szObjectName, ref List<string> liSyncObjects)
         {
             string szLDAPIP = "";
             string szData = "";
@@ -340,7 +340,7 @@ namespace HCdirSyncCmd
                 }
 
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(2420) + szNewUniGrpDN + GetLookupString(2530) + szUserLinkingAttribute + GetLookupString(2542) + (string)szObjectName + GetLookupString(1732);
@@ -409,7 +409,7 @@ namespace HCdirSyncCmd
 
         // This function returns all On-prem local AD accounts based on existing Sync attributes
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetLocalAccounts(object szObjectType, object szObjectName, ref List<string> liLocalAccounts, object szSyncGroupDN)
+        private static void GetLocalAccounts(string szObjectType, object szObjectName, ref List<string> liLocalAccounts, string szSyncGroupDN)
         {
             string szLDAPIP = "";
             string szData = "";
@@ -433,7 +433,7 @@ namespace HCdirSyncCmd
                 }
 
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(2920) + szNewUniGrpDN + GetLookupString(3034) + szUserLinkingAttribute + GetLookupString(2542) + (string)szObjectName + GetLookupString(1732);
@@ -484,7 +484,7 @@ namespace HCdirSyncCmd
                         }
                         else if (szType == GetLookupString(1406))
                         {
-                            if (szSAMData.ToUpper() != ((string)szSyncGroupDN).ToUpper())
+                            if (szSAMData.ToUpper() != szSyncGroupDN.ToUpper())
                             {
                                 szData = rs.Properties[GetLookupString(1420)] != null && rs.Properties[GetLookupString(1420)].Count > 0 ? rs.Properties[GetLookupString(1420)][0].ToString() : "";
                             }
@@ -514,7 +514,7 @@ namespace HCdirSyncCmd
 
         // Function to get the Cloud Account Names
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetCloudAccounts(object szObjectType, object szObjectName, ref List<string> liCloudAccounts)
+        private static void GetCloudAccounts(string szObjectType, object szObjectName, ref List<string> liCloudAccounts)
         {
             string szLDAPIP = "";
             try
@@ -522,7 +522,7 @@ namespace HCdirSyncCmd
                 #region LDAP Filter Building
 
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(3348) + szUserLinkingAttribute + GetLookupString(2542) + (string)szObjectName + GetLookupString(1732);
@@ -658,7 +658,7 @@ namespace HCdirSyncCmd
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string SetCloudGUIDAttr(object szLocalObjectGUID, object szLocalObjectAccountName, object szObjectType)
+        private static string SetCloudGUIDAttr(string szLocalObjectGUID, string szLocalObjectAccountName, string szObjectType)
         {
             string szData = "";
             string szLDAPIP = "";
@@ -666,18 +666,18 @@ namespace HCdirSyncCmd
             {
                 #region LDAP Filter Building
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
-                    szFilter = GetLookupString(3888) + (string)szLocalObjectAccountName + GetLookupString(4018);
+                    szFilter = GetLookupString(3888) + szLocalObjectAccountName + GetLookupString(4018);
                 }
                 else if (szType == GetLookupString(1406))
                 {
-                    szFilter = GetLookupString(4028) + (string)szLocalObjectAccountName + GetLookupString(4018);
+                    szFilter = GetLookupString(4028) + szLocalObjectAccountName + GetLookupString(4018);
                 }
                 else if (szType == GetLookupString(1452))
                 {
-                    szFilter = GetLookupString(4114) + (string)szLocalObjectAccountName + GetLookupString(4018);
+                    szFilter = GetLookupString(4114) + szLocalObjectAccountName + GetLookupString(4018);
                 }
                 #endregion
 
@@ -825,7 +825,7 @@ namespace HCdirSyncCmd
 
         // Enables Object Sync on AD by adding the selected object into the universal sync group.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool EnableObjectSync(object sAMAccountName, object szObjectType, Boolean bIsUsersMapping)
+        public static bool EnableObjectSync(string sAMAccountName, string szObjectType, Boolean bIsUsersMapping)
         {
             bool bResult = false;
             string szLDAPIP = "";
@@ -873,14 +873,14 @@ namespace HCdirSyncCmd
                             liMembers.Add(szMember);
                         }
                     }
-                    if (!liMembers.Contains((string)sAMAccountName))
+                    if (!liMembers.Contains(sAMAccountName))
                     {
                         uniGrpEntry.Properties[GetLookupString(4922)].Add(sAMAccountName);
                     }
                 }
                 else
                 {
-                    string szType = ((string)szObjectType).ToUpper();
+                    string szType = szObjectType.ToUpper();
                     if (szType == GetLookupString(1356))
                     {
                         uniGrpEntry.Properties[GetLookupString(4922)].Add(sAMAccountName);
