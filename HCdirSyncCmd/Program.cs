@@ -618,7 +618,6 @@ namespace HCdirSyncCmd
                 GetLocalAccounts(GetLookupString(3670), szSearchFilter, ref liLocalUPNs, "");
 
                 liCloudUPNs = new List<string>();
-                liOriginalCloudUPNs = new ArrayList();
                 GetCloudAccounts(GetLookupString(3670), szSearchFilter, ref liCloudUPNs);
                 liOriginalCloudUPNs = new ArrayList(liCloudUPNs);
 
@@ -751,9 +750,7 @@ namespace HCdirSyncCmd
                     {
                         List<string> liCloudCheckUPNs = new List<string>();
                         GetCloudAccounts(GetLookupString(3670), item.Value.ToString(), ref liCloudCheckUPNs);
-                        ArrayList liLiso = new ArrayList();
-                        liLiso = new ArrayList(liCloudCheckUPNs);
-                        bCloudUPNFound = liLiso.Contains(item.Value.ToString());
+                        bCloudUPNFound = liCloudCheckUPNs.Contains(item.Value.ToString());
                     }
                     //End:Handling CloudUPNs to see whether the Guid mapped to other object
                     if ((item.Value != null))
@@ -789,8 +786,7 @@ namespace HCdirSyncCmd
                                     string szLocalGUID = localGuid.ToString();
                                     Console.WriteLine(string.Format(GetLookupString(4372), szLocalGUID));
 
-                                    string szData = "";
-                                    szData = SetCloudGUIDAttr(szLocalGUID, item.Value.ToString(), GetLookupString(3670));
+                                    string szData = SetCloudGUIDAttr(szLocalGUID, item.Value.ToString(), GetLookupString(3670));
                                     Console.WriteLine(string.Format(GetLookupString(4406), szData));
 
                                     oLocalDE.Properties[szUserLinkingAttribute].Value = szData;
