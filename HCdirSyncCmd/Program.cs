@@ -162,7 +162,7 @@ namespace HCdirSyncCmd
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static string GetCloudObjectAccount(string szUserGUID, string szObjectType)
         {
-            AuthenticationTypes oAT = 0;
+            AuthenticationTypes oAT = AuthenticationTypes.None;
             string szLDAPIP = "";
 
             DirectoryEntry oDE = null;
@@ -296,8 +296,8 @@ namespace HCdirSyncCmd
                             szKeyData = rs.Properties[GetLookupString(1470)] != null && rs.Properties[GetLookupString(1470)].Count > 0 ? rs.Properties[GetLookupString(1470)][0].ToString() : "";
                             szData = rs.Properties[szContactLinkingAttribute] != null && rs.Properties[szContactLinkingAttribute].Count > 0 ? rs.Properties[szContactLinkingAttribute][0].ToString() : "";
                         }
-                        Console.WriteLine(string.Format(GetLookupString(2130), szKeyData.ToString(), szObjectType.ToString()));
-                        Console.WriteLine(string.Format(GetLookupString(2246), szData.ToString()));
+                        Console.WriteLine(string.Format(GetLookupString(2130), szKeyData, szObjectType));
+                        Console.WriteLine(string.Format(GetLookupString(2246), szData));
                         if (szData != "")
                         {
                             szCloudData = GetCloudObjectAccount(szData, szObjectType);
@@ -330,7 +330,7 @@ namespace HCdirSyncCmd
                     int start = szLocalADroot.IndexOf('=');
                     int end = szLocalADroot.IndexOf(',');
                     int len = end - start;
-                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1).ToString();
+                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1);
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -423,7 +423,7 @@ namespace HCdirSyncCmd
                     int start = szLocalADroot.IndexOf('=');
                     int end = szLocalADroot.IndexOf(',');
                     int len = end - start;
-                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1).ToString();
+                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1);
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -718,7 +718,7 @@ namespace HCdirSyncCmd
                         oCloudDE.Properties[szContactLinkingAttribute].Value = szLocalObjectGUID;
                     }
                     oCloudDE.CommitChanges();
-                    Console.WriteLine(string.Format(GetLookupString(4224), szLocalObjectGUID, szLocalObjectAccountName.ToString()));
+                    Console.WriteLine(string.Format(GetLookupString(4224), szLocalObjectGUID, szLocalObjectAccountName));
                     oCloudDE.Close();
                     oCloudDE.Dispose();
                 }
@@ -776,7 +776,7 @@ namespace HCdirSyncCmd
                                 DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.LocalADAdmin), Convert.ToString(oRegVal.LocalADAdminPwd), oRegVal.LocalSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
                                 DirectorySearcher searcher = new DirectorySearcher(oDE);
                                 searcher.PageSize = int.MaxValue;
-                                searcher.Filter = GetLookupString(3888) + item.Key.ToString() + GetLookupString(4018);
+                                searcher.Filter = GetLookupString(3888) + item.Key + GetLookupString(4018);
 
                                 SearchResult sr = searcher.FindOne();
                                 if (sr != null)
@@ -792,7 +792,7 @@ namespace HCdirSyncCmd
                                     oLocalDE.Properties[szUserLinkingAttribute].Value = szData;
                                     Console.WriteLine(string.Format(GetLookupString(4440), szUserLinkingAttribute, szData));
                                     oLocalDE.CommitChanges();
-                                    Console.WriteLine(string.Format(GetLookupString(4528), szData, item.Key.ToString()));
+                                    Console.WriteLine(string.Format(GetLookupString(4528), szData, item.Key));
                                     oLocalDE.Close();
                                     oLocalDE.Dispose();
                                 }
@@ -838,7 +838,7 @@ namespace HCdirSyncCmd
                     int start = szLocalADroot.IndexOf('=');
                     int end = szLocalADroot.IndexOf(',');
                     int len = end - start;
-                    string szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1).ToString();
+                    string szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1);
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -998,7 +998,7 @@ namespace HCdirSyncCmd
                 szUserLinkingAttribute = oRegVal.UserLinkingAttribute;
                 szGroupLinkingAttribute = oRegVal.GroupLinkingAttribute;
                 szContactLinkingAttribute = oRegVal.ContactLinkingAttribute;
-                iCloudSSL = Convert.ToInt32(oRegVal.CloudSSL);
+                iCloudSSL = oRegVal.CloudSSL;
                 Console.WriteLine(string.Format(GetLookupString(5454), szUniGrpDN));
                 Console.WriteLine(string.Format(GetLookupString(5504), szUserLinkingAttribute));
                 Console.WriteLine(string.Format(GetLookupString(5562), szGroupLinkingAttribute));
@@ -1021,7 +1021,7 @@ namespace HCdirSyncCmd
                 Console.WriteLine(string.Format(GetLookupString(5972)));
                 SaveMapping();
                 Console.Write(string.Format(GetLookupString(6006)));
-                if (EnableObjectSync(dicLocalDNs[(string)szLocalMailbox].ToString(), "", true))
+                if (EnableObjectSync(dicLocalDNs[(string)szLocalMailbox], "", true))
                 {
                     Console.Write(string.Format(GetLookupString(6042)));
                 }
