@@ -48,7 +48,7 @@ namespace HCdirSyncCmd
 
         private static string GetLookupString(int id)
         {
-            return StringResources.StringLookup.ol99ukmDA(id);
+            return StringResources.StringLookup.GetString(id);
         }
 
         #region
@@ -58,7 +58,7 @@ namespace HCdirSyncCmd
         private static ArrayList liOriginalCloudUPNs = null;
         private static List<string> liCloudSAMs = null;
         private static object liOriginalCloudSAMs = null;
-        private static int bSSL = 0;
+        private static int iCloudSSL = 0;
         private static object szLocalMailbox = "";
         private static object szCloudMailbox = "";
         private static int iADno = 0;
@@ -95,7 +95,7 @@ namespace HCdirSyncCmd
         private static int bytes = -1;
         private static byte[] buffer = null;
         private static StringBuilder sb = new System.Text.StringBuilder();
-        private static byte[] dummy = null;
+        private static byte[] commandBytes = null;
       
         #endregion Network Functions
 
@@ -160,9 +160,9 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string GetCloudObjectAccount(object szUserGUID, object szObjectType)
+        private static string GetCloudObjectAccount(string szUserGUID, string szObjectType)
         {
-            AuthenticationTypes oAT = 0;
+            AuthenticationTypes oAT = AuthenticationTypes.None;
             string szLDAPIP = "";
 
             DirectoryEntry oDE = null;
@@ -170,7 +170,7 @@ namespace HCdirSyncCmd
             try
             {
 
-                switch (bSSL)
+                switch (iCloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -180,7 +180,7 @@ namespace HCdirSyncCmd
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         break;
                 }
-                oAT = bSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
+                oAT = iCloudSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
 
                 szLDAPIP = string.Format(GetLookupString(1310), oRegVal.CloudADDomain, szUserGUID);
 
@@ -188,7 +188,7 @@ namespace HCdirSyncCmd
 
                 if (oDE != null)
                 {
-                    string szType = ((string)szObjectType).ToUpper();
+                    string szType = szObjectType.ToUpper();
                     if (szType == GetLookupString(1356))
                     {
                         if (oDE.Properties[GetLookupString(1368)] != null)
@@ -224,7 +224,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetMappedObjects(object szObjectType, object szObjectName, ref Dictionary<string, string> dictionary)
+        private static void GetMappedObjects(string szObjectType, object szObjectName, ref Dictionary<string, string> dictionary)
         {
             string szLDAPIP = "";
             string szData = "";
@@ -234,7 +234,7 @@ namespace HCdirSyncCmd
             {
                 szLDAPIP = string.Format(GetLookupString(1558), oRegVal.LocalADDomain, szLocalADroot);
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(1590) + szUserLinkingAttribute + GetLookupString(1682) + (string)szObjectName + GetLookupString(1732);
@@ -296,8 +296,8 @@ namespace HCdirSyncCmd
                             szKeyData = rs.Properties[GetLookupString(1470)] != null && rs.Properties[GetLookupString(1470)].Count > 0 ? rs.Properties[GetLookupString(1470)][0].ToString() : "";
                             szData = rs.Properties[szContactLinkingAttribute] != null && rs.Properties[szContactLinkingAttribute].Count > 0 ? rs.Properties[szContactLinkingAttribute][0].ToString() : "";
                         }
-                        Console.WriteLine(string.Format(GetLookupString(2130), szKeyData.ToString(), szObjectType.ToString()));
-                        Console.WriteLine(string.Format(GetLookupString(2246), szData.ToString()));
+                        Console.WriteLine(string.Format(GetLookupString(2130), szKeyData, szObjectType));
+                        Console.WriteLine(string.Format(GetLookupString(2246), szData));
                         if (szData != "")
                         {
                             szCloudData = GetCloudObjectAccount(szData, szObjectType);
@@ -317,7 +317,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetSyncedObjects(object szObjectType, object szObjectName, ref List<string> liSyncObjects)
+        private static void GetSyncedObjects(string szObjectType, object szObjectName, ref List<string> liSyncObjects)
         {
             string szLDAPIP = "";
             string szData = "";
@@ -330,7 +330,7 @@ namespace HCdirSyncCmd
                     int start = szLocalADroot.IndexOf('=');
                     int end = szLocalADroot.IndexOf(',');
                     int len = end - start;
-                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1).ToString();
+                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1);
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -340,7 +340,7 @@ namespace HCdirSyncCmd
                 }
 
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(2420) + szNewUniGrpDN + GetLookupString(2530) + szUserLinkingAttribute + GetLookupString(2542) + (string)szObjectName + GetLookupString(1732);
@@ -409,7 +409,7 @@ namespace HCdirSyncCmd
 
         // This function returns all On-prem local AD accounts based on existing Sync attributes
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetLocalAccounts(object szObjectType, object szObjectName, ref List<string> liLocalAccounts, object szSyncGroupDN)
+        private static void GetLocalAccounts(string szObjectType, object szObjectName, ref List<string> liLocalAccounts, string szSyncGroupDN)
         {
             string szLDAPIP = "";
             string szData = "";
@@ -423,7 +423,7 @@ namespace HCdirSyncCmd
                     int start = szLocalADroot.IndexOf('=');
                     int end = szLocalADroot.IndexOf(',');
                     int len = end - start;
-                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1).ToString();
+                    szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1);
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -433,7 +433,7 @@ namespace HCdirSyncCmd
                 }
 
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(2920) + szNewUniGrpDN + GetLookupString(3034) + szUserLinkingAttribute + GetLookupString(2542) + (string)szObjectName + GetLookupString(1732);
@@ -484,7 +484,7 @@ namespace HCdirSyncCmd
                         }
                         else if (szType == GetLookupString(1406))
                         {
-                            if (szSAMData.ToUpper() != ((string)szSyncGroupDN).ToUpper())
+                            if (szSAMData.ToUpper() != szSyncGroupDN.ToUpper())
                             {
                                 szData = rs.Properties[GetLookupString(1420)] != null && rs.Properties[GetLookupString(1420)].Count > 0 ? rs.Properties[GetLookupString(1420)][0].ToString() : "";
                             }
@@ -514,7 +514,7 @@ namespace HCdirSyncCmd
 
         // Function to get the Cloud Account Names
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void GetCloudAccounts(object szObjectType, object szObjectName, ref List<string> liCloudAccounts)
+        private static void GetCloudAccounts(string szObjectType, object szObjectName, ref List<string> liCloudAccounts)
         {
             string szLDAPIP = "";
             try
@@ -522,7 +522,7 @@ namespace HCdirSyncCmd
                 #region LDAP Filter Building
 
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
                     szFilter = GetLookupString(3348) + szUserLinkingAttribute + GetLookupString(2542) + (string)szObjectName + GetLookupString(1732);
@@ -538,7 +538,7 @@ namespace HCdirSyncCmd
 
                 #endregion LDAP Filter Building
 
-                switch (bSSL)
+                switch (iCloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -550,7 +550,7 @@ namespace HCdirSyncCmd
                 }
 
                 szLDAPIP = string.Format(GetLookupString(1558), oRegVal.CloudADDomain, szCloudADroot);
-                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), bSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
+                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), iCloudSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
                 DirectorySearcher searcher = new DirectorySearcher(oDE);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = szFilter;
@@ -589,7 +589,7 @@ namespace HCdirSyncCmd
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void UsersTabLoad(object szSearchFilter)
+        private static void LoadUsers(object szSearchFilter)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             try
@@ -605,20 +605,19 @@ namespace HCdirSyncCmd
 
                 #region User Objects
 
-                List<string> liTemp = new List<string>();
-                GetSyncedObjects(GetLookupString(3670), szSearchFilter, ref liTemp);
-                foreach (string szKeyData in liTemp)
+                List<string> liSyncedUsers = new List<string>();
+                GetSyncedObjects(GetLookupString(3670), szSearchFilter, ref liSyncedUsers);
+                foreach (string szKeyData in liSyncedUsers)
                 {
                     Console.WriteLine(string.Format(GetLookupString(3682), szKeyData, GetLookupString(3706)));
                     ListUsers.Add(szKeyData, GetLookupString(3706));
                 }
-                liTemp = null;
+                liSyncedUsers = null;
 
                 List<string> liLocalUPNs = new List<string>();
                 GetLocalAccounts(GetLookupString(3670), szSearchFilter, ref liLocalUPNs, "");
 
                 liCloudUPNs = new List<string>();
-                liOriginalCloudUPNs = new ArrayList();
                 GetCloudAccounts(GetLookupString(3670), szSearchFilter, ref liCloudUPNs);
                 liOriginalCloudUPNs = new ArrayList(liCloudUPNs);
 
@@ -658,7 +657,7 @@ namespace HCdirSyncCmd
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static string SetCloudGUIDAttr(object szLocalObjectGUID, object szLocalObjectAccountName, object szObjectType)
+        private static string SetCloudGUIDAttr(string szLocalObjectGUID, string szLocalObjectAccountName, string szObjectType)
         {
             string szData = "";
             string szLDAPIP = "";
@@ -666,22 +665,22 @@ namespace HCdirSyncCmd
             {
                 #region LDAP Filter Building
                 string szFilter = "";
-                string szType = ((string)szObjectType).ToUpper();
+                string szType = szObjectType.ToUpper();
                 if (szType == GetLookupString(1356))
                 {
-                    szFilter = GetLookupString(3888) + (string)szLocalObjectAccountName + GetLookupString(4018);
+                    szFilter = GetLookupString(3888) + szLocalObjectAccountName + GetLookupString(4018);
                 }
                 else if (szType == GetLookupString(1406))
                 {
-                    szFilter = GetLookupString(4028) + (string)szLocalObjectAccountName + GetLookupString(4018);
+                    szFilter = GetLookupString(4028) + szLocalObjectAccountName + GetLookupString(4018);
                 }
                 else if (szType == GetLookupString(1452))
                 {
-                    szFilter = GetLookupString(4114) + (string)szLocalObjectAccountName + GetLookupString(4018);
+                    szFilter = GetLookupString(4114) + szLocalObjectAccountName + GetLookupString(4018);
                 }
                 #endregion
 
-                switch (bSSL)
+                switch (iCloudSSL)
                 {
                     case 1:
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -694,7 +693,7 @@ namespace HCdirSyncCmd
 
                 szLDAPIP = string.Format(GetLookupString(1558), oRegVal.CloudADDomain, szCloudADroot);
 
-                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), bSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
+                DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.CloudADAdmin), Convert.ToString(oRegVal.CloudADAdminPwd), iCloudSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
                 DirectorySearcher searcher = new DirectorySearcher(oDE);
                 searcher.PageSize = int.MaxValue;
                 searcher.Filter = szFilter;
@@ -719,7 +718,7 @@ namespace HCdirSyncCmd
                         oCloudDE.Properties[szContactLinkingAttribute].Value = szLocalObjectGUID;
                     }
                     oCloudDE.CommitChanges();
-                    Console.WriteLine(string.Format(GetLookupString(4224), szLocalObjectGUID, szLocalObjectAccountName.ToString()));
+                    Console.WriteLine(string.Format(GetLookupString(4224), szLocalObjectGUID, szLocalObjectAccountName));
                     oCloudDE.Close();
                     oCloudDE.Dispose();
                 }
@@ -735,30 +734,28 @@ namespace HCdirSyncCmd
             return szData;
         }
 
-        #region Save Mapping Click Events
+        #region Save Mapping Both Ways
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SaveMapping_Click()
+        private static void SaveMapping()
         {
             string szLDAPIP = "";
             try
             {
                 foreach (KeyValuePair<string, string> item in ListUsers)
                 {
-                    bool bCheckLiso = false;
+                    bool bCloudUPNFound = false;
                     //Start:Handling CloudUPNs to see whether the Guid mapped to other object
                     if (item.Value != null)
                     {
                         List<string> liCloudCheckUPNs = new List<string>();
                         GetCloudAccounts(GetLookupString(3670), item.Value.ToString(), ref liCloudCheckUPNs);
-                        ArrayList liLiso = new ArrayList();
-                        liLiso = new ArrayList(liCloudCheckUPNs);
-                        bCheckLiso = liLiso.Contains(item.Value.ToString());
+                        bCloudUPNFound = liCloudCheckUPNs.Contains(item.Value.ToString());
                     }
                     //End:Handling CloudUPNs to see whether the Guid mapped to other object
                     if ((item.Value != null))
                     {
-                        if (liOriginalCloudUPNs.Contains(item.Value.ToString()) || bCheckLiso)
+                        if (liOriginalCloudUPNs.Contains(item.Value.ToString()) || bCloudUPNFound)
                         {
                             try
                             {
@@ -779,24 +776,23 @@ namespace HCdirSyncCmd
                                 DirectoryEntry oDE = new DirectoryEntry(szLDAPIP, Convert.ToString(oRegVal.LocalADAdmin), Convert.ToString(oRegVal.LocalADAdminPwd), oRegVal.LocalSSL != 0 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing);
                                 DirectorySearcher searcher = new DirectorySearcher(oDE);
                                 searcher.PageSize = int.MaxValue;
-                                searcher.Filter = GetLookupString(3888) + item.Key.ToString() + GetLookupString(4018);
+                                searcher.Filter = GetLookupString(3888) + item.Key + GetLookupString(4018);
 
                                 SearchResult sr = searcher.FindOne();
                                 if (sr != null)
                                 {
                                     DirectoryEntry oLocalDE = sr.GetDirectoryEntry();
-                                    Guid objectguid1 = oLocalDE.Guid;
-                                    string szLocalGUID = objectguid1.ToString();
+                                    Guid localGuid = oLocalDE.Guid;
+                                    string szLocalGUID = localGuid.ToString();
                                     Console.WriteLine(string.Format(GetLookupString(4372), szLocalGUID));
 
-                                    string szData = "";
-                                    szData = SetCloudGUIDAttr(szLocalGUID, item.Value.ToString(), GetLookupString(3670));
+                                    string szData = SetCloudGUIDAttr(szLocalGUID, item.Value.ToString(), GetLookupString(3670));
                                     Console.WriteLine(string.Format(GetLookupString(4406), szData));
 
                                     oLocalDE.Properties[szUserLinkingAttribute].Value = szData;
                                     Console.WriteLine(string.Format(GetLookupString(4440), szUserLinkingAttribute, szData));
                                     oLocalDE.CommitChanges();
-                                    Console.WriteLine(string.Format(GetLookupString(4528), szData, item.Key.ToString()));
+                                    Console.WriteLine(string.Format(GetLookupString(4528), szData, item.Key));
                                     oLocalDE.Close();
                                     oLocalDE.Dispose();
                                 }
@@ -821,11 +817,11 @@ namespace HCdirSyncCmd
             }
         }
 
-        #endregion Save Mapping Click Events
+        #endregion Save Mapping Both Ways
 
         // Enables Object Sync on AD by adding the selected object into the universal sync group.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool EnableObjectSync(object sAMAccountName, object szObjectType, Boolean bIsUsersMapping)
+        public static bool EnableObjectSync(string sAMAccountName, string szObjectType, Boolean bIsUsersMapping)
         {
             bool bResult = false;
             string szLDAPIP = "";
@@ -839,10 +835,10 @@ namespace HCdirSyncCmd
                 }
                 else
                 {
-                    int x = szLocalADroot.IndexOf('=');
-                    int y = szLocalADroot.IndexOf(',');
-                    int z = y - x;
-                    string szUniGrpCN = szLocalADroot.Substring(x + 1, z - 1).ToString();
+                    int start = szLocalADroot.IndexOf('=');
+                    int end = szLocalADroot.IndexOf(',');
+                    int len = end - start;
+                    string szUniGrpCN = szLocalADroot.Substring(start + 1, len - 1);
                     szUniGrpCN = szUniGrpCN + GetLookupString(2390);
                     szNewUniGrpDN = GetLookupString(2404) + szUniGrpCN + GetLookupString(2414) + szLocalADroot;
                 }
@@ -873,14 +869,14 @@ namespace HCdirSyncCmd
                             liMembers.Add(szMember);
                         }
                     }
-                    if (!liMembers.Contains((string)sAMAccountName))
+                    if (!liMembers.Contains(sAMAccountName))
                     {
                         uniGrpEntry.Properties[GetLookupString(4922)].Add(sAMAccountName);
                     }
                 }
                 else
                 {
-                    string szType = ((string)szObjectType).ToUpper();
+                    string szType = szObjectType.ToUpper();
                     if (szType == GetLookupString(1356))
                     {
                         uniGrpEntry.Properties[GetLookupString(4922)].Add(sAMAccountName);
@@ -920,8 +916,8 @@ namespace HCdirSyncCmd
                     {
                         throw new System.ApplicationException(GetLookupString(5004));
                     }
-                    dummy = Encoding.ASCII.GetBytes((string)command);
-                    ssl.Write(dummy, 0, dummy.Length);
+                    commandBytes = Encoding.ASCII.GetBytes((string)command);
+                    ssl.Write(commandBytes, 0, commandBytes.Length);
                 }
 
                 ssl.Flush();
@@ -950,7 +946,7 @@ namespace HCdirSyncCmd
         {
             string szkeys = GetLookupString(5062);
 
-            string szTxtEncode = "";
+            string szPassword = "";
             using (RNGCryptoServiceProvider oRandom = new RNGCryptoServiceProvider())
             {
                 byte[] abRandom = new byte[4];
@@ -958,10 +954,10 @@ namespace HCdirSyncCmd
                 while (0 < nlen--)
                 {
                     oRandom.GetBytes(abRandom);
-                    szTxtEncode = szTxtEncode + szkeys[(int)(BitConverter.ToUInt32(abRandom, 0) % (uint)szkeys.Length)];
+                    szPassword = szPassword + szkeys[(int)(BitConverter.ToUInt32(abRandom, 0) % (uint)szkeys.Length)];
                 }
             }
-            return szTxtEncode;
+            return szPassword;
         }
         #endregion
 
@@ -1002,7 +998,7 @@ namespace HCdirSyncCmd
                 szUserLinkingAttribute = oRegVal.UserLinkingAttribute;
                 szGroupLinkingAttribute = oRegVal.GroupLinkingAttribute;
                 szContactLinkingAttribute = oRegVal.ContactLinkingAttribute;
-                bSSL = Convert.ToInt32(oRegVal.CloudSSL);
+                iCloudSSL = oRegVal.CloudSSL;
                 Console.WriteLine(string.Format(GetLookupString(5454), szUniGrpDN));
                 Console.WriteLine(string.Format(GetLookupString(5504), szUserLinkingAttribute));
                 Console.WriteLine(string.Format(GetLookupString(5562), szGroupLinkingAttribute));
@@ -1020,12 +1016,12 @@ namespace HCdirSyncCmd
                 Console.WriteLine(string.Format(GetLookupString(3682), szLocalADroot, szCloudADroot));
 
                 Console.WriteLine(string.Format(GetLookupString(5922)));
-                UsersTabLoad(szLocalMailbox);
+                LoadUsers(szLocalMailbox);
                 ListUsers = ListUsers.Where(item => item.Key == (string)szLocalMailbox).ToDictionary(item => item.Key, item => item.Value);
                 Console.WriteLine(string.Format(GetLookupString(5972)));
-                SaveMapping_Click();
+                SaveMapping();
                 Console.Write(string.Format(GetLookupString(6006)));
-                if (EnableObjectSync(dicLocalDNs[(string)szLocalMailbox].ToString(), "", true))
+                if (EnableObjectSync(dicLocalDNs[(string)szLocalMailbox], "", true))
                 {
                     Console.Write(string.Format(GetLookupString(6042)));
                 }
