@@ -10,7 +10,7 @@ using Xunit;
 namespace HCdirSync.Tests
 {
     // GalmeTec's main window starts on the Default instance (WinForms under Mono needs an X server: run the tests with
-    // xvfb-run); reading a saved configuration stops at the hidden lookup of LoadConfigurations (Form1.3.cs).
+    // xvfb-run); reading a saved configuration stops at the hidden lookup of LoadConfigurations (Form1.ConfigurationAndValidation.cs).
     public class GalmeTecStartTests
     {
         [Fact]

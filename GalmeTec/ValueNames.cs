@@ -1,4 +1,4 @@
-// The product's registry entry names used by Form1.7: HKLM\SYSTEM\CurrentControlSet\Services\<RootRegistryEntry> is the
+// The product's registry entry names used by Form1.AppliedSettingsAndFormEvents.cs: HKLM\SYSTEM\CurrentControlSet\Services\<RootRegistryEntry> is the
 // service. The first commit's plain code gives no value for TaskRegistryEntryVal: it holds the placeholder.
 namespace GalmeTec
 {
