@@ -16,7 +16,7 @@ namespace GalmeTec
         public const string cadOUu = "CloudOUUsers";
         public const string defaultsuffix = "DefaultSuffix";
 
-        // the push types that send log records: the first commit's plain code gives them no value, so they hold the placeholder
+        // the push types that send log records: the code gives them no plain value, so they hold the hidden-string placeholder
         public const string pushTypeFirst = "hidden string";
         public const string pushTypeSecond = "hidden string";
 

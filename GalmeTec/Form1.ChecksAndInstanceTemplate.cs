@@ -1,6 +1,5 @@
-// Members of the main window that its callers use but the decompiled sources lack: the connector-dependent layout of the
-// cloud page, the checks before the cloud/attribute/notification pages are saved, and the read of an instance's
-// configuration into a RegistryNode (the inverse of CreateNewInstance).
+// The connector-dependent layout of the main window's cloud page, the checks before the cloud/attribute/notification
+// pages are saved, and the read of an instance's configuration into a RegistryNode (the inverse of CreateNewInstance).
 using System;
 using System.Windows.Forms;
 using Microsoft.Win32;

@@ -1,5 +1,5 @@
-// InitializeComponent of the main window: the designer body that the decompiled sources lack.
-// Rebuilt from the field block (HCdirSyncAppUIv3/.../Form1.cs) and the code that uses each control; see notes/form1.md §3.
+// InitializeComponent of the main window: creates its tabs and controls (declared in Form1.cs), lays them out and wires
+// their event handlers.
 using System;
 using System.Drawing;
 using System.Windows.Forms;

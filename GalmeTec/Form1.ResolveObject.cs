@@ -1,4 +1,4 @@
-// Stand-in for the main window's string lookup that the first commit hides (ResolveObject(id)):
+// Stand-in for the main window's hidden string lookup (ResolveObject(id)):
 // it returns one fixed placeholder for every id and decodes nothing.
 namespace GalmeTec
 {

@@ -1,4 +1,4 @@
-// Form3 (missing from the decompiled sources, written from its two callers): a one-line dialog with two jobs.
+// Form3: a one-line dialog with two jobs.
 // - New configuration (bNewInstance): asks for the name of a new instance; OK returns it in rootPath.
 // - Target settings of one local root: edits its cloud target (rootPath) and default UPN suffix (defaultSuffix);
 //   for the web-service connector (iConnectorType != 0) the suffixes offered are those the service reports.

@@ -7,8 +7,7 @@ namespace GalmeTec
     public partial class Form5 : Form
     {
         #region String lookup
-        // Stand-in for the routine that the first commit hides: it returns one fixed placeholder for every id and
-        // decodes nothing.
+        // Stand-in for the hidden string routine: it returns one fixed placeholder for every id and decodes nothing.
         private static object DecryptString(int iId)
         {
             return "hidden string";

@@ -1,4 +1,4 @@
-// Stand-in for Form5's string lookup that the first commit hides (HCDirSync.DecryptStringSilent):
+// Stand-in for Form5's hidden string lookup (HCDirSync.DecryptStringSilent):
 // it returns one fixed placeholder for every text and decodes nothing.
 namespace GalmeTec
 {

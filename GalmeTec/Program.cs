@@ -1,4 +1,4 @@
-// Entry point of the GalmeTec configuration tool (the decompiled sources have none; see notes/form1.md §5).
+// Entry point of the GalmeTec configuration tool: runs the main window on an STA thread.
 using System;
 using System.Windows.Forms;
 

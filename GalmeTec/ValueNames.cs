@@ -1,5 +1,6 @@
-// The product's registry entry names used by Form1.AppliedSettingsAndFormEvents.cs: HKLM\SYSTEM\CurrentControlSet\Services\<RootRegistryEntry> is the
-// service. The first commit's plain code gives no value for TaskRegistryEntryVal: it holds the placeholder.
+// The product's registry entry names used by Form1.AppliedSettingsAndFormEvents.cs:
+// HKLM\SYSTEM\CurrentControlSet\Services\<RootRegistryEntry> is the service. The code gives no plain value for
+// TaskRegistryEntryVal: it holds the hidden-string placeholder.
 namespace GalmeTec
 {
     public static class ValueNames

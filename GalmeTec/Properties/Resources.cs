@@ -1,4 +1,4 @@
-// Placeholder resources: the original images and icons are missing; blank images stand in.
+// Placeholder resources: the product's images and icons are not here; blank images stand in.
 // GalmeTec.Properties.Resources as the code uses it (Form1, Form2, Form4, Form5): every image is a new transparent
 // 16x16 Bitmap, the window icon a transparent 16x16 icon built in memory, CN the child-entry filter of the OU picker.
 using System.Drawing;
