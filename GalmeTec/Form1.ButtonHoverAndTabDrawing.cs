@@ -329,13 +329,13 @@ namespace GalmeTec {
 
 			void dateTimePicker1_ValueChanged(System.Object sender, System.EventArgs e)
 		{
-			string AuditLogName1, AuditLogName2;
+			string startTime, endTime;
 
-			AuditLogName1 = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 00:00:00";
-			AuditLogName2 = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 23:59:59";
+			startTime = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 00:00:00";
+			endTime = dateTimePicker1.Value.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " 23:59:59";
 
 			this.AuditLogs.Items.Clear();
-			DisplayAuditLogs(AuditLogName1, AuditLogName2);
+			DisplayAuditLogs(startTime, endTime);
 		}
 
 			void  SaveSettings1_Click(System.Object sender, System.EventArgs e)

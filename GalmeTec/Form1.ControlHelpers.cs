@@ -75,7 +75,7 @@ namespace GalmeTec
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal static void SetMaximizeBox2(object form, bool value)
+    internal static void SetMaximizeBox(object form, bool value)
     {
       ((Form) form).MaximizeBox = value;
     }

@@ -50,8 +50,8 @@ namespace GalmeTec
                 lvDiagnose.Items.Clear();
                 if (tbDN.Text != string.Empty)
                 {
-                    bool isLocalAD = false, readyForGo = false;
-                    string templateUsed = string.Empty;
+                    bool isLocalAD = false, isSyncEnabled = false;
+                    string linkingGuid = string.Empty;
                     ADOperations operations = null;
                     var images = new ImageList();
                     AddImage(images.Images, GetVerifiedIcon());
@@ -64,7 +64,7 @@ namespace GalmeTec
                     foreach (var items in (object[])GetLocalAdRoot(oRegVal))
                     {
                         operations = new ADOperations((string)items, currentInstance);
-                        if (operations.CheckLocalObjectExistence(tbDN.Text, ref readyForGo, ref templateUsed))
+                        if (operations.CheckLocalObjectExistence(tbDN.Text, ref isSyncEnabled, ref linkingGuid))
                         {
                             lblLocalADRootPath.Text = (string)items;
                             isLocalAD = true;
@@ -82,7 +82,7 @@ namespace GalmeTec
                         item = new ListViewItem();
                         item.UseItemStyleForSubItems = false;
                         item.SubItems.Add(Strings.CheckLocalObjectReadinessConfirmation);
-                        if (readyForGo)
+                        if (isSyncEnabled)
                         {
                             item.ImageIndex = 0;
                             item.SubItems.Add(Strings.okString, Color.Green, Color.White, null);
@@ -101,7 +101,7 @@ namespace GalmeTec
                         item = new ListViewItem();
                         item.UseItemStyleForSubItems = false;
                         item.SubItems.Add(Strings.CheckLocalObjectCloudTemplate);
-                        if (templateUsed == string.Empty)
+                        if (linkingGuid == string.Empty)
                         {
                             item.ImageIndex = 0;
                             item.SubItems.Add(Strings.okString, Color.Green, Color.White, null);
@@ -109,25 +109,25 @@ namespace GalmeTec
                         }
                         else
                         {
-                            bool hasRightCategory = false;
+                            bool linkedObjectExists = false;
                             if (GetConnectorType(oRegVal) == 0)
                             {
-                                var microsoftADOperations = new ADOperations(currentInstance);
-                                hasRightCategory = CloudObjectExists(microsoftADOperations, templateUsed);
+                                var cloudADOperations = new ADOperations(currentInstance);
+                                linkedObjectExists = CloudObjectExists(cloudADOperations, linkingGuid);
                             }
                             else
                             {
-                                string cat = string.Empty;
+                                string cloudRoot = string.Empty;
                                 foreach (var cloud in cloudListItems.Where(
                                     (KeyValuePair<string, string> c) => { return tbDN.Text.IndexOf((string)c.Key, StringComparison.CurrentCultureIgnoreCase) != -1; }))
                                 {
-                                    cat = cloud.Value;
+                                    cloudRoot = cloud.Value;
                                     break;
                                 }
-                                string accountTemplate = GetCloudObjectAccountExternal(templateUsed, cat, (string)ResolveObject(10202));
-                                hasRightCategory = accountTemplate != null && !string.IsNullOrEmpty(accountTemplate);
+                                string cloudAccount = GetCloudObjectAccountExternal(linkingGuid, cloudRoot, (string)ResolveObject(10202));
+                                linkedObjectExists = cloudAccount != null && !string.IsNullOrEmpty(cloudAccount);
                             }
-                            if (hasRightCategory)
+                            if (linkedObjectExists)
                             {
                                 item.ImageIndex = 0;
                                 item.SubItems.Add(Strings.okString, Color.Green, Color.White, null);

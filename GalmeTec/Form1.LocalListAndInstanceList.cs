@@ -149,7 +149,7 @@ namespace GalmeTec
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LocalThreadEx(ListView ListLicensing, Int32 subItem, String currentInstance, String groupName)
+        public void LocalThreadEx(ListView localList, Int32 subItem, String currentInstance, String groupName)
         {
             Thread.Sleep(100);
 

@@ -565,14 +565,14 @@ namespace GalmeTec
             return ((StatusModel)status).IsSuccess;
         }
 
-        internal static bool CheckAdRootExists(object operations, object root, object admin, object password, object domain, int ssl)
+        internal static bool CheckAdRootExists(object operations, object admin, object password, object domain, object root, int ssl)
         {
-            return ((ObviNex.ADOperations)operations).CheckADRootExistence((string)root, (string)admin, (string)password, (string)domain, ssl);
+            return ((ObviNex.ADOperations)operations).CheckADRootExistence((string)admin, (string)password, (string)domain, (string)root, ssl);
         }
 
-        internal static bool CheckAdRootExistsBasic(object operations, object root, object admin, object password, int ssl)
+        internal static bool CheckAdRootExistsBasic(object operations, object admin, object password, object domain, int ssl)
         {
-            return ((ObviNex.ADOperations)operations).CheckADRootExistence((string)root, (string)admin, (string)password, ssl);
+            return ((ObviNex.ADOperations)operations).CheckADRootExistence((string)admin, (string)password, (string)domain, ssl);
         }
 
         internal static int GetTotalSyncObjectsInAd(object operations)
@@ -600,9 +600,9 @@ namespace GalmeTec
             return ((ObviNex.ADOperations)operations).TotalObjectsInAD();
         }
 
-        internal static bool LogSqliteAction(object sqlite, int action, object first, object second, bool flag)
+        internal static bool LogSqliteAction(object sqlite, int sessionId, object sessionName, object message, bool push)
         {
-            return ((ObviNex.SQLite)sqlite).LogAction(action, (string)first, (string)second, flag);
+            return ((ObviNex.SQLite)sqlite).LogAction(sessionId, (string)sessionName, (string)message, push);
         }
 
         internal static void StartService(object service)

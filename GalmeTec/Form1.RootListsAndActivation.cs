@@ -14,8 +14,8 @@ namespace GalmeTec
     {
         private void ListCloudAD_Click(object sender, EventArgs e)
         {
-			Form5 UserExceptions;	// Attribute settings form
-			Form3 CloudAddBase;     // Target settings form
+			Form5 AttributeSettings;	// Attribute settings form
+			Form3 TargetSettings;     // Target settings form
 			SQLite dataStorage;
 
 			if (ListCloudAD.SelectedItems.Count <= 0)
@@ -55,29 +55,29 @@ namespace GalmeTec
 					}
 					int connectorIndex = ConnectorType.SelectedIndex;
 
-					CloudAddBase = new Form3(currentParameters, currentInstance, currentSuffix, false,
+					TargetSettings = new Form3(currentParameters, currentInstance, currentSuffix, false,
 							connectorIndex == 0 ? "" : CloudDomain.Text,
 							connectorIndex,
 							CloudAdmin.Text);
-					CloudAddBase.MaximizeBox = false;
-					CloudAddBase.StartPosition = FormStartPosition.CenterParent;
-					CloudAddBase.ControlBox = false;
-					CloudAddBase.FormBorderStyle = FormBorderStyle.FixedToolWindow;
+					TargetSettings.MaximizeBox = false;
+					TargetSettings.StartPosition = FormStartPosition.CenterParent;
+					TargetSettings.ControlBox = false;
+					TargetSettings.FormBorderStyle = FormBorderStyle.FixedToolWindow;
 
 					// If OK, replace value
-					if (CloudAddBase.ShowDialog() != DialogResult.OK)
+					if (TargetSettings.ShowDialog() != DialogResult.OK)
 						return;
 
 					cloudListItems.Remove(selectedEntry.Text);
-					cloudListItems.Add(selectedEntry.Text, CloudAddBase.rootPath);
+					cloudListItems.Add(selectedEntry.Text, TargetSettings.rootPath);
 
 					// Save changes to registry
 					string keyPath = string.Format("{0}\\{1}\\{2}", Constants.REG_KEY_BASE, currentInstance,
 						ListCloudAD.Items[selectedItem].SubItems[0].Text);
 					RegistryKey regkey = Registry.LocalMachine;
 					RegistryKey writeKey = regkey.CreateSubKey(keyPath);
-					writeKey.SetValue(Constants.cadOU, CloudAddBase.rootPath);
-					writeKey.SetValue(Constants.defaultsuffix, CloudAddBase.defaultSuffix.ToString());
+					writeKey.SetValue(Constants.cadOU, TargetSettings.rootPath);
+					writeKey.SetValue(Constants.defaultsuffix, TargetSettings.defaultSuffix.ToString());
 					writeKey.Close();
 					regkey.Close();
 					regkey = null;
@@ -85,7 +85,7 @@ namespace GalmeTec
 					dataStorage = new SQLite(oRegVal.InstallationPath, oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, true);
 					dataStorage.LogAction(	sessionId,
 						sessionName,
-						string.Format(Constants.dfTargetChange, CloudAddBase.rootPath),
+						string.Format(Constants.dfTargetChange, TargetSettings.rootPath),
 						oRegVal.PushType == Constants.pushTypeFirst || oRegVal.PushType == Constants.pushTypeSecond);
 					dataStorage.Close();
 					dataStorage = null;
@@ -113,7 +113,7 @@ namespace GalmeTec
 					cloudParameters[3] = oRegVal.CloudADAdminPwd;
 					cloudParameters[4] = oRegVal.CloudSSL.ToString();
 
-					UserExceptions = new Form5(	localParameters,
+					AttributeSettings = new Form5(	localParameters,
 						cloudParameters,
 						oRegVal.UniversalGroupDN,
 						false,
@@ -128,9 +128,9 @@ namespace GalmeTec
 						currentInstance,
 						oRegVal.ConnectorType
 					);
-					UserExceptions.MaximizeBox = false;
-					UserExceptions.StartPosition = FormStartPosition.CenterParent;
-					UserExceptions.ShowDialog();
+					AttributeSettings.MaximizeBox = false;
+					AttributeSettings.StartPosition = FormStartPosition.CenterParent;
+					AttributeSettings.ShowDialog();
 					break;
 				default:
 					break;

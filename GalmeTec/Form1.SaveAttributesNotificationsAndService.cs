@@ -112,7 +112,7 @@ namespace GalmeTec
             return bRetVal;
         }
 
-        private void UpdateLicenseTabFieldPositions()
+        private void UpdateAttributeTabFieldPositions()
         {
             int YLocation = GetControlLocation(lblPasswordStoringAttribute).Y + 26;
             int LabelX = GetControlLocation(lblPasswordStoringAttribute).X;

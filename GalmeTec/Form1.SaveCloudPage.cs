@@ -21,7 +21,7 @@ namespace GalmeTec
         private bool SaveRegistry1(bool isExternalConnector = false)
         {
             bool retVal = false;
-            Microsoft.Win32.RegistryKey regOriginalKey = null;
+            Microsoft.Win32.RegistryKey regInstanceKey = null;
 
             //registry Values Save Change
 
@@ -134,10 +134,10 @@ namespace GalmeTec
 
                 //the instance key of the configuration; one subkey per local root with its cloud target
                 string szInstanceKey = Constants.REG_KEY_BASE + @"\" + currentInstance;
-                Microsoft.Win32.RegistryKey regSoftwareMicrosoft = Microsoft.Win32.Registry.LocalMachine;
-                regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.OpenSubKey(szInstanceKey, true);
-                if ((regOriginalKey == null)) {
-                    regOriginalKey = (Microsoft.Win32.RegistryKey)regSoftwareMicrosoft.CreateSubKey(szInstanceKey);
+                Microsoft.Win32.RegistryKey regHKLM = Microsoft.Win32.Registry.LocalMachine;
+                regInstanceKey = (Microsoft.Win32.RegistryKey)regHKLM.OpenSubKey(szInstanceKey, true);
+                if ((regInstanceKey == null)) {
+                    regInstanceKey = (Microsoft.Win32.RegistryKey)regHKLM.CreateSubKey(szInstanceKey);
                 }
 
                 if ((ListCloudAD.Items.Count > 0)) {
@@ -147,64 +147,64 @@ namespace GalmeTec
                     var cloudOUContacts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     var defaultSuffix = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     //Add existing values to dictionaries before deleting
-                    if ((regOriginalKey.SubKeyCount > 0)) {
-                        string[] adnames = regOriginalKey.GetSubKeyNames();
+                    if ((regInstanceKey.SubKeyCount > 0)) {
+                        string[] adnames = regInstanceKey.GetSubKeyNames();
                         int i = 0;
                         for (i = 0; (i <= (adnames.Length - 1)); i++) {
-                            Microsoft.Win32.RegistryKey adKey = (Microsoft.Win32.RegistryKey)regOriginalKey.OpenSubKey(adnames[i]);
+                            Microsoft.Win32.RegistryKey adKey = (Microsoft.Win32.RegistryKey)regInstanceKey.OpenSubKey(adnames[i]);
                             cloudOUUsers.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUu)));
                             cloudOUGroups.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUg)));
                             cloudOUContacts.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUc)));
                             defaultSuffix.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.defaultsuffix)));
                             adKey.Close();
-                            regOriginalKey.DeleteSubKey(adnames[i]);
+                            regInstanceKey.DeleteSubKey(adnames[i]);
                         }
                     }
 
                     //Save new values to registry
                     int i2 = 0;
                     for (i2 = 0; (i2 <= (ListCloudAD.Items.Count - 1)); i2++) {
-                        string serverName = ListCloudAD.Items[i2].SubItems[0].Text.ToString();
-                        string mgtDomain = ListCloudAD.Items[i2].SubItems[1].Text.ToString();
-                        Microsoft.Win32.RegistryKey regParentKey = (Microsoft.Win32.RegistryKey)regOriginalKey.CreateSubKey(serverName);
-                        regParentKey.SetValue(Constants.cadOU, mgtDomain);
-                        regParentKey.SetValue(Constants.cadOUu, (cloudOUUsers.ContainsKey(serverName) ? cloudOUUsers[serverName] : ""));
-                        regParentKey.SetValue(Constants.cadOUg, (cloudOUGroups.ContainsKey(serverName) ? cloudOUGroups[serverName] : ""));
-                        regParentKey.SetValue(Constants.cadOUc, (cloudOUContacts.ContainsKey(serverName) ? cloudOUContacts[serverName] : ""));
-                        regParentKey.SetValue(Constants.defaultsuffix, (defaultSuffix.ContainsKey(serverName) ? defaultSuffix[serverName] : ""));
+                        string localRoot = ListCloudAD.Items[i2].SubItems[0].Text.ToString();
+                        string cloudRoot = ListCloudAD.Items[i2].SubItems[1].Text.ToString();
+                        Microsoft.Win32.RegistryKey regParentKey = (Microsoft.Win32.RegistryKey)regInstanceKey.CreateSubKey(localRoot);
+                        regParentKey.SetValue(Constants.cadOU, cloudRoot);
+                        regParentKey.SetValue(Constants.cadOUu, (cloudOUUsers.ContainsKey(localRoot) ? cloudOUUsers[localRoot] : ""));
+                        regParentKey.SetValue(Constants.cadOUg, (cloudOUGroups.ContainsKey(localRoot) ? cloudOUGroups[localRoot] : ""));
+                        regParentKey.SetValue(Constants.cadOUc, (cloudOUContacts.ContainsKey(localRoot) ? cloudOUContacts[localRoot] : ""));
+                        regParentKey.SetValue(Constants.defaultsuffix, (defaultSuffix.ContainsKey(localRoot) ? defaultSuffix[localRoot] : ""));
                         regParentKey.Close();
                     }
                 }
                 else if ((localListItems.Count == 0)) {
-                    if ((regOriginalKey.SubKeyCount > 0)) {
-                        string[] adnames = regOriginalKey.GetSubKeyNames();
+                    if ((regInstanceKey.SubKeyCount > 0)) {
+                        string[] adnames = regInstanceKey.GetSubKeyNames();
 
                         int i = 0;
                         for (i = 0; (i <= (adnames.Length - 1)); i++) {
-                            regOriginalKey.DeleteSubKeyTree(adnames[i]);
+                            regInstanceKey.DeleteSubKeyTree(adnames[i]);
                         }
                     }
                 }
 
                 //set post cleared registry values
 
-                regOriginalKey.SetValue("CloudType", oRegVal.ConnectorType);
-                regOriginalKey.SetValue("CloudDomain", oRegVal.CloudADDomain.ToString());
-                regOriginalKey.SetValue("CloudAdmin", oRegVal.CloudADAdmin.ToString());
-                regOriginalKey.SetValue("CloudPassword", (string)EncryptValue(oRegVal.CloudADAdminPwd.ToString()));
-                regOriginalKey.SetValue("CloudSSLorTLS", oRegVal.CloudSSL);
-                regOriginalKey.SetValue("AttSyncEnabled", Convert.ToInt32(oRegVal.AttSyncEnabled));
-                regOriginalKey.SetValue("PasswordSyncEnabled", Convert.ToInt32(oRegVal.PasswordSyncEnabled));
-                regOriginalKey.SetValue("ObjSyncCreateEnabled", Convert.ToInt32(oRegVal.ObjSyncCreateEnabled));
-                regOriginalKey.SetValue("ObjSyncDeleteEnabled", Convert.ToInt32(oRegVal.ObjSyncDeleteEnabled));
-                regOriginalKey.SetValue("ObjSyncCreateRegex", oRegVal.ObjSyncCreateRegex.ToString());
-                regOriginalKey.SetValue("GlobalSyncAtt", Convert.ToInt32(oRegVal.GlobalSyncAtt));
+                regInstanceKey.SetValue("CloudType", oRegVal.ConnectorType);
+                regInstanceKey.SetValue("CloudDomain", oRegVal.CloudADDomain.ToString());
+                regInstanceKey.SetValue("CloudAdmin", oRegVal.CloudADAdmin.ToString());
+                regInstanceKey.SetValue("CloudPassword", (string)EncryptValue(oRegVal.CloudADAdminPwd.ToString()));
+                regInstanceKey.SetValue("CloudSSLorTLS", oRegVal.CloudSSL);
+                regInstanceKey.SetValue("AttSyncEnabled", Convert.ToInt32(oRegVal.AttSyncEnabled));
+                regInstanceKey.SetValue("PasswordSyncEnabled", Convert.ToInt32(oRegVal.PasswordSyncEnabled));
+                regInstanceKey.SetValue("ObjSyncCreateEnabled", Convert.ToInt32(oRegVal.ObjSyncCreateEnabled));
+                regInstanceKey.SetValue("ObjSyncDeleteEnabled", Convert.ToInt32(oRegVal.ObjSyncDeleteEnabled));
+                regInstanceKey.SetValue("ObjSyncCreateRegex", oRegVal.ObjSyncCreateRegex.ToString());
+                regInstanceKey.SetValue("GlobalSyncAtt", Convert.ToInt32(oRegVal.GlobalSyncAtt));
 
                 // forget the last attribute sync date so the next sync applies the new attribute settings to every object
-                regOriginalKey.DeleteValue("AttSyncDate", false);
+                regInstanceKey.DeleteValue("AttSyncDate", false);
 
-                regOriginalKey.Close();
-                regSoftwareMicrosoft.Close();
+                regInstanceKey.Close();
+                regHKLM.Close();
 
                 retVal = true;
                 DisplaySuccess("All connection details were saved succesfully in Registry.");
@@ -219,7 +219,7 @@ namespace GalmeTec
             }
             finally
             {
-                if (regOriginalKey != null) regOriginalKey.Close();
+                if (regInstanceKey != null) regInstanceKey.Close();
             } // End Try
 
             return retVal;

@@ -133,19 +133,19 @@ namespace GalmeTec
                 rk.SetValue("RootDSEname", EncryptValue(oRegVal.LocalADAdminPwd.ToString()));
                 rk.SetValue("ExcludeOU", oRegVal.LocalSSL);
                 rk.SetValue("LocalADRoot", oRegVal.LocalADRoot, Microsoft.Win32.RegistryValueKind.MultiString);
-                bool gcpppflag = false;
+                bool groupNotFound = false;
                 bool isdn = false;
                 string HRMgrADgroupName = "";
                 string szSyncGroup = SyncGroup.Text.ToString();
                 if (oRegVal.UniversalGroupDN != "")
                 {
                     isdn = true;
-                    int data1 = oRegVal.UniversalGroupDN.IndexOf("=");
-                    int data2 = oRegVal.UniversalGroupDN.IndexOf(",");
+                    int eqIndex = oRegVal.UniversalGroupDN.IndexOf("=");
+                    int commaIndex = oRegVal.UniversalGroupDN.IndexOf(",");
                     HRMgrADgroupName = "";
-                    if (data1 != -1 && data2 != -1)
+                    if (eqIndex != -1 && commaIndex != -1)
                     {
-                        HRMgrADgroupName = oRegVal.UniversalGroupDN.Substring(data1 + 1, (data2 - (data1 + 1)));
+                        HRMgrADgroupName = oRegVal.UniversalGroupDN.Substring(eqIndex + 1, (commaIndex - (eqIndex + 1)));
                     }
                     // the box shows the CN of the stored group (LoadForm): unchanged, its DN stays
                     if (szSyncGroup.ToLower() == HRMgrADgroupName.ToLower())
@@ -159,11 +159,11 @@ namespace GalmeTec
                     {
                         isdn = true;
 
-                        int data1 = szSyncGroup.IndexOf("=");
-                        int data2 = szSyncGroup.IndexOf(",");
-                        if (data1 != -1 && data2 != -1)
+                        int eqIndex = szSyncGroup.IndexOf("=");
+                        int commaIndex = szSyncGroup.IndexOf(",");
+                        if (eqIndex != -1 && commaIndex != -1)
                         {
-                            HRMgrADgroupName = szSyncGroup.Substring(data1 + 1, (data2 - (data1 + 1)));
+                            HRMgrADgroupName = szSyncGroup.Substring(eqIndex + 1, (commaIndex - (eqIndex + 1)));
                         }
                         else
                         {
@@ -200,23 +200,23 @@ namespace GalmeTec
                 {
                     if (!isdn)
                     {
-                        string attacheItem = (string)oRegVal.LocalADRoot[i];
-                        int data1 = attacheItem.IndexOf("=");
-                        int data2 = attacheItem.IndexOf(",");
+                        string rootDN = (string)oRegVal.LocalADRoot[i];
+                        int eqIndex = rootDN.IndexOf("=");
+                        int commaIndex = rootDN.IndexOf(",");
                         HRMgrADgroupName = "";
-                        if (data1 != -1 && data2 != -1)
+                        if (eqIndex != -1 && commaIndex != -1)
                         {
-                            HRMgrADgroupName = attacheItem.Substring(data1 + 1, (data2 - (data1 + 1))) + "UNREADABLE_SUFFIX";
+                            HRMgrADgroupName = rootDN.Substring(eqIndex + 1, (commaIndex - (eqIndex + 1))) + "UNREADABLE_SUFFIX";
                         }
                         ObviNex.ADOperations checkAD = new ObviNex.ADOperations(currentInstance);
                         // the default sync group, created when it is missing
-                        if (CreateAdGroup(checkAD, HRMgrADgroupName, attacheItem))
+                        if (CreateAdGroup(checkAD, HRMgrADgroupName, rootDN))
                         {
                             ListLocalAD.Items[i].SubItems[2].Text = HRMgrADgroupName;
                         }
                         else
                         {
-                            gcpppflag = true;
+                            groupNotFound = true;
                             ListLocalAD.Items[i].SubItems[2].Text = "ERROR:  sync group not found!";
                         }
                     }
@@ -225,7 +225,7 @@ namespace GalmeTec
                         ListLocalAD.Items[i].SubItems[2].Text = HRMgrADgroupName;
                     }
                 }
-                if (gcpppflag)
+                if (groupNotFound)
                 {
                     this.DisplayError("Sync group not found!");
                 }

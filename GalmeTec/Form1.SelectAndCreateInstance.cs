@@ -93,7 +93,7 @@ namespace GalmeTec
             // Local Variables
             string szSelectedInstance = "";    // sync Instance to be loaded
             string szMsg = "";
-            string szConfigPath = "";
+            string szNewInstance = "";
             Form3 frmNew;
             Point p;
             RegistryNode regValues;
@@ -165,7 +165,7 @@ namespace GalmeTec
                 szMsg = string.Format(GlobalInformationMessages.GetNewInstancePromptMessage(), selectInstances.Items.Count);
                 // Load the new instance dialog
                 frmNew = new Form3(szMsg, szMsg, "", true, "", 0, "");
-                SetMaximizeBox2(frmNew, false);
+                SetMaximizeBox(frmNew, false);
                 frmNew.StartPosition = FormStartPosition.Manual;
                 p = selectInstances.PointToScreen(Point.Empty);
                 frmNew.Location = new Point(p.X - 16, p.Y + 64);
@@ -176,16 +176,16 @@ namespace GalmeTec
                 }
                 else
                 {
-                    szConfigPath = frmNew.rootPath;
+                    szNewInstance = frmNew.rootPath;
                     regValues = LoadInstance(Constants.DefaultInstanceName);
                     // initialise the registry for this instance
-                    if (CreateNewInstance(regValues, szConfigPath))
+                    if (CreateNewInstance(regValues, szNewInstance))
                     {
                         // Create the database tables
-                        syncStats = new ObviNex.SQLite(oRegVal.InstallationPath, szConfigPath, false);
+                        syncStats = new ObviNex.SQLite(oRegVal.InstallationPath, szNewInstance, false);
                         CreateDatabaseInstance(syncStats);
                         CloseDatabase(syncStats);
-                        currentInstance = szConfigPath;
+                        currentInstance = szNewInstance;
                         LoadInstances();
                     }
                     else

@@ -134,7 +134,7 @@ namespace GalmeTec
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SetControlName2(object c, object e)
+        internal static void SetControlName(object c, object e)
         {
             ((Control)c).Name = (string)e;
         }
