@@ -101,16 +101,16 @@ namespace GalmeTec
                 }
                 dictionary.Clear();
                 dictionary = null;
-                List<string> liAADConnectors = new List<string>();
+                List<string> liSyncedObjects = new List<string>();
                 if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                 {
-                    this.GetSyncedObjects((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liAADConnectors);
+                    this.GetSyncedObjects((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liSyncedObjects);
                 }
                 else
                 {
-                    this.GetSyncedObjectsEx((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liAADConnectors);
+                    this.GetSyncedObjectsEx((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liSyncedObjects);
                 }
-                using (List<string>.Enumerator enumerator2 = liAADConnectors.GetEnumerator())
+                using (List<string>.Enumerator enumerator2 = liSyncedObjects.GetEnumerator())
                 {
                     while (enumerator2.MoveNext())
                     {
@@ -123,7 +123,7 @@ namespace GalmeTec
                         this.ListUsers.Rows.Add(dataGridViewRow2);
                     }
                 }
-                liAADConnectors = null;
+                liSyncedObjects = null;
                 List<string> localUPNs = new List<string>();
                 if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                 {

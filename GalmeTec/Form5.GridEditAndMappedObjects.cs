@@ -190,17 +190,17 @@ namespace GalmeTec
                     foreach (SearchResult objSearchResult in src)
                     {
                         string szCloudAccount = "";
-                        string szLocalEmailAddress = "";
+                        string szLocalAccount = "";
                         string szLinkedAttribute = "";
                         if (szObjectType == "user")
                         {
                             if (objSearchResult.Properties["sAMAccountname"] != null && objSearchResult.Properties["sAMAccountname"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountname"][0].ToString();
+                                szLocalAccount = objSearchResult.Properties["sAMAccountname"][0].ToString();
                             }
                             else
                             {
-                                szLocalEmailAddress = "";
+                                szLocalAccount = "";
                             }
                             if (objSearchResult.Properties[szUserLinkingAttribute] != null && objSearchResult.Properties[szUserLinkingAttribute].Count > 0)
                             {
@@ -215,11 +215,11 @@ namespace GalmeTec
                         {
                             if (objSearchResult.Properties["sAMAccountname"] != null && objSearchResult.Properties["sAMAccountname"].Count > 0)
                             {
-                                szLocalEmailAddress = objSearchResult.Properties["sAMAccountname"][0].ToString();
+                                szLocalAccount = objSearchResult.Properties["sAMAccountname"][0].ToString();
                             }
                             else
                             {
-                                szLocalEmailAddress = "";
+                                szLocalAccount = "";
                             }
                             if (objSearchResult.Properties[szGroupLinkingAttribute] != null && objSearchResult.Properties[szGroupLinkingAttribute].Count > 0)
                             {
@@ -234,11 +234,11 @@ namespace GalmeTec
                         {
                             if (objSearchResult.Properties["ObjectGuid"] != null && objSearchResult.Properties["ObjectGuid"].Count > 0)
                             {
-                                szLocalEmailAddress = new Guid((byte[])objSearchResult.Properties["ObjectGuid"][0]).ToString();
+                                szLocalAccount = new Guid((byte[])objSearchResult.Properties["ObjectGuid"][0]).ToString();
                             }
                             else
                             {
-                                szLocalEmailAddress = "";
+                                szLocalAccount = "";
                             }
                             if (objSearchResult.Properties[szContactLinkingAttribute] != null && objSearchResult.Properties[szContactLinkingAttribute].Count > 0)
                             {
@@ -261,7 +261,7 @@ namespace GalmeTec
                                 szCloudAccount = GetCloudObjectAccountExternal(szLinkedAttribute, szObjectType);
                             }
                         }
-                        dictionary.Add(szLocalEmailAddress, szCloudAccount);
+                        dictionary.Add(szLocalAccount, szCloudAccount);
                     }
                 }
                 

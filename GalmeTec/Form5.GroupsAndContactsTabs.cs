@@ -61,13 +61,13 @@ namespace GalmeTec
                 d.Clear();
                 d = null;
 
-                List<String> liMapped = new List<String>();
+                List<String> liSynced = new List<String>();
                 if (instanceName.ToUpper() == "localhost".ToUpper())
-                    GetSyncedObjects("Group", szSearchFilter, ref liMapped);
+                    GetSyncedObjects("Group", szSearchFilter, ref liSynced);
                 else
-                    GetSyncedObjectsEx("Group", szSearchFilter, ref liMapped);
+                    GetSyncedObjectsEx("Group", szSearchFilter, ref liSynced);
 
-                foreach (string strGrp in liMapped)
+                foreach (string strGrp in liSynced)
                 {
                     DataGridViewRow drow;
                     drow = (DataGridViewRow)ListGroups.Rows[0].Clone();
@@ -77,13 +77,13 @@ namespace GalmeTec
                     drow.Tag = true;
                     ListGroups.Rows.Add(drow);
                 }
-                liMapped = null;
+                liSynced = null;
 
-                List<String> liCKAD = new List<String>();
+                List<String> liLocalAccounts = new List<String>();
                 if (instanceName.ToUpper() == "localhost".ToUpper())
-                    GetLocalAccounts("Group", szSearchFilter, ref liCKAD, szCtrPath);
+                    GetLocalAccounts("Group", szSearchFilter, ref liLocalAccounts, szCtrPath);
                 else
-                    GetLocalAccountsEx("Group", szSearchFilter, ref liCKAD, szCtrPath);
+                    GetLocalAccountsEx("Group", szSearchFilter, ref liLocalAccounts, szCtrPath);
 
                 liCloudSAMs = new List<string>();
                 if (connectorType == 0)
@@ -104,13 +104,13 @@ namespace GalmeTec
 
                 d = new Dictionary<string, string>();
 
-                for (int i = 0; i < liCKAD.Count; i++)
+                for (int i = 0; i < liLocalAccounts.Count; i++)
                 {
-                    if (liCloudSAMs.Contains(liCKAD[i]))
+                    if (liCloudSAMs.Contains(liLocalAccounts[i]))
                     {
-                        d.Add(liCKAD[i], liCKAD[i]);
-                        liCloudSAMs.Remove(liCKAD[i]);
-                        liCKAD.Remove(liCKAD[i]);
+                        d.Add(liLocalAccounts[i], liLocalAccounts[i]);
+                        liCloudSAMs.Remove(liLocalAccounts[i]);
+                        liLocalAccounts.Remove(liLocalAccounts[i]);
                         i--;
                     }
                 }
@@ -127,7 +127,7 @@ namespace GalmeTec
                     ListGroups.Rows.Add(drow);
                 }
 
-                foreach (string strGrp in liCKAD)
+                foreach (string strGrp in liLocalAccounts)
                 {
                     DataGridViewRow drow;
                     drow = (DataGridViewRow)ListGroups.Rows[0].Clone();
@@ -191,13 +191,13 @@ namespace GalmeTec
                 d.Clear();
                 d = null;
 
-                List<String> liMapped = new List<String>();
+                List<String> liSynced = new List<String>();
                 if (instanceName.ToUpper() == "localhost".ToUpper())
-                    GetSyncedObjects("Contact", szSearchFilter, ref liMapped);
+                    GetSyncedObjects("Contact", szSearchFilter, ref liSynced);
                 else
-                    GetSyncedObjectsEx("Contact", szSearchFilter, ref liMapped);
+                    GetSyncedObjectsEx("Contact", szSearchFilter, ref liSynced);
 
-                foreach (string strGrp in liMapped)
+                foreach (string strGrp in liSynced)
                 {
                     DataGridViewRow drow;
                     drow = (DataGridViewRow)ListContacts.Rows[0].Clone();
@@ -207,13 +207,13 @@ namespace GalmeTec
                     drow.Tag = true;
                     ListContacts.Rows.Add(drow);
                 }
-                liMapped = null;
+                liSynced = null;
 
-                List<String> liCKAD = new List<String>();
+                List<String> liLocalAccounts = new List<String>();
                 if (instanceName.ToUpper() == "localhost".ToUpper())
-                    GetLocalAccounts("Contact", szSearchFilter, ref liCKAD, "");
+                    GetLocalAccounts("Contact", szSearchFilter, ref liLocalAccounts, "");
                 else
-                    GetLocalAccountsEx("Contact", szSearchFilter, ref liCKAD, "");
+                    GetLocalAccountsEx("Contact", szSearchFilter, ref liLocalAccounts, "");
 
                 liCloudContactName = new List<string>();
                 
@@ -235,14 +235,14 @@ namespace GalmeTec
 
                 d = new Dictionary<string, string>();
 
-                for (int i = 0; i < liCKAD.Count; i++)
+                for (int i = 0; i < liLocalAccounts.Count; i++)
                 {
-                    if (liCloudContactName.Contains(liCKAD[i]))
+                    if (liCloudContactName.Contains(liLocalAccounts[i]))
                     {
-                        d.Add(liCKAD[i], liCKAD[i]);
+                        d.Add(liLocalAccounts[i], liLocalAccounts[i]);
 
-                        liCloudContactName.Remove(liCKAD[i]);
-                        liCKAD.Remove(liCKAD[i]);
+                        liCloudContactName.Remove(liLocalAccounts[i]);
+                        liLocalAccounts.Remove(liLocalAccounts[i]);
                         i--;
                     }
                 }
@@ -258,7 +258,7 @@ namespace GalmeTec
                     ListContacts.Rows.Add(drow);
                 }
 
-                foreach (string strGrp in liCKAD)
+                foreach (string strGrp in liLocalAccounts)
                 {
                     DataGridViewRow drow;
 

@@ -244,7 +244,7 @@ namespace GalmeTec
         private string GetCloudObjectAccountExternal(string szUserGUID, string szObjectType)
         {
             ObjectResponseModel adOR = null;
-            string szOriginalCloudGUIDAttrValue = string.Empty;
+            string szCloudAccount = string.Empty;
             try
             {
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
@@ -254,7 +254,7 @@ namespace GalmeTec
                 }
                 if (adOR != null)
                 {
-                    szOriginalCloudGUIDAttrValue = ((ObjectResponseModel)adOR).UniqueIdentifier;
+                    szCloudAccount = ((ObjectResponseModel)adOR).UniqueIdentifier;
                 }
             }
             catch
@@ -262,7 +262,7 @@ namespace GalmeTec
                 return null;
             }
 
-            return szOriginalCloudGUIDAttrValue;
+            return szCloudAccount;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -17,12 +17,12 @@ namespace GalmeTec
 			{
 				string path = string.Format("{0}{1}/{2}", "LDAP://", this.szLocalDomain, this.szLocalADRoot);
 				string filter = "";
-				string left = szObjectType.ToLower();
-				if (!(left == "user"))
+				string objectType = szObjectType.ToLower();
+				if (!(objectType == "user"))
 				{
-					if (!(left == "group"))
+					if (!(objectType == "group"))
 					{
-						if (left == "contact")
+						if (objectType == "contact")
 						{
 							filter = string.Format("(&(ObjectCategory=person)(ObjectClass={0})({1}={2}))", "contact", this.szContactLinkingAttribute, EscapeLdapFilterValue(szObjectName));
 						}
@@ -62,19 +62,19 @@ namespace GalmeTec
 								foreach (object obj in searchResultCollection)
 								{
 									SearchResult searchResult = (SearchResult)obj;
-									string text3 = "";
-									string text2 = "";
-									string text = "";
+									string cloudAccount = "";
+									string localGuid = "";
+									string cloudGuid = "";
 									string propertyName = "";
-									if (left == "user")
+									if (objectType == "user")
 									{
 										propertyName = "ms-Ds-ConsistencyGuid";
 									}
-									else if (left == "group")
+									else if (objectType == "group")
 									{
 										propertyName = "objectGuid";
 									}
-									else if (left == "contact")
+									else if (objectType == "contact")
 									{
 										propertyName = "msExchMailboxGuid";
 									}
@@ -82,29 +82,29 @@ namespace GalmeTec
 									{
 										if (searchResult.Properties[propertyName].Count > 0)
 										{
-											text2 = new Guid((byte[])searchResult.Properties[propertyName][0]).ToString();
+											localGuid = new Guid((byte[])searchResult.Properties[propertyName][0]).ToString();
 										}
 										using (SQLite sqlite = new SQLite(this.installPath, this.instanceName, false))
 										{
-											text = sqlite.GetLinkedUserGUID(text2, false);
+											cloudGuid = sqlite.GetLinkedUserGUID(localGuid, false);
 										}
-										if (text == string.Empty)
+										if (cloudGuid == string.Empty)
 										{
 											continue;
 										}
 									}
-									if (text != "")
+									if (cloudGuid != "")
 									{
 										if (this.connectorType == 0)
 										{
-											text3 = this.GetCloudObjectAccount(text, szObjectType);
+											cloudAccount = this.GetCloudObjectAccount(cloudGuid, szObjectType);
 										}
 										else
 										{
-											text3 = this.GetCloudObjectAccountExternal(text, szObjectType);
+											cloudAccount = this.GetCloudObjectAccountExternal(cloudGuid, szObjectType);
 										}
 									}
-									dictionary.Add(text2, text3);
+									dictionary.Add(localGuid, cloudAccount);
 								}
 							}
 						}
@@ -120,32 +120,32 @@ namespace GalmeTec
 		{
 			try
 			{
-				string whatifpart = "";
+				string syncGroupDn = "";
 				if (this.uniqueGroupDn == "")
 				{
-					int num = this.szLocalADRoot.IndexOf('=');
-					int num2 = this.szLocalADRoot.IndexOf(',');
-					int length = num2 - num;
-					string text = this.szLocalADRoot.Substring(num + 1, length - 1).ToString();
-					text = text.Replace("-", "");
-					whatifpart = string.Format("{0},{1}={2},{3}", "CN=HCDS-TEMP-MIG-SCOPE", "DC", text, this.szLocalADRoot);
+					int equalsIndex = this.szLocalADRoot.IndexOf('=');
+					int commaIndex = this.szLocalADRoot.IndexOf(',');
+					int nameLength = commaIndex - equalsIndex;
+					string rootName = this.szLocalADRoot.Substring(equalsIndex + 1, nameLength - 1).ToString();
+					rootName = rootName.Replace("-", "");
+					syncGroupDn = string.Format("{0},{1}={2},{3}", "CN=HCDS-TEMP-MIG-SCOPE", "DC", rootName, this.szLocalADRoot);
 				}
 				else
 				{
-					whatifpart = this.uniqueGroupDn;
+					syncGroupDn = this.uniqueGroupDn;
 				}
 				string filter = "";
-				string left = szObjectType.ToLower();
-				if (!(left == "user"))
+				string objectType = szObjectType.ToLower();
+				if (!(objectType == "user"))
 				{
-					if (!(left == "group"))
+					if (!(objectType == "group"))
 					{
-						if (left == "contact")
+						if (objectType == "contact")
 						{
 							filter = string.Concat(new string[]
 							{
 								"(&(ObjectCategory=person)(ObjectClass=contact)(|(memberOf=",
-								whatifpart,
+								syncGroupDn,
 								")(isDeleted=TRUE))(",
 								this.szContactLinkingAttribute,
 								"=",
@@ -159,7 +159,7 @@ namespace GalmeTec
 						filter = string.Concat(new string[]
 						{
 							"(&(ObjectCategory=group)(ObjectClass=group)(|(memberOf=",
-							whatifpart,
+							syncGroupDn,
 							")(isDeleted=TRUE))(",
 							this.szGroupLinkingAttribute,
 							"=",
@@ -173,7 +173,7 @@ namespace GalmeTec
 					filter = string.Concat(new string[]
 					{
 						"(&(ObjectCategory=person)(ObjectClass=user)(|(memberOf=",
-						whatifpart,
+						syncGroupDn,
 						")(isDeleted=TRUE))(",
 						this.szUserLinkingAttribute,
 						"=",
@@ -210,15 +210,15 @@ namespace GalmeTec
 									SearchResult searchResult = (SearchResult)obj;
 									string item = "";
 									string propertyName = "";
-									if (left == "user")
+									if (objectType == "user")
 									{
 										propertyName = "ms-Ds-ConsistencyGuid";
 									}
-									else if (left == "group")
+									else if (objectType == "group")
 									{
 										propertyName = "objectGuid";
 									}
-									else if (left == "contact")
+									else if (objectType == "contact")
 									{
 										propertyName = "msExchMailboxGuid";
 									}

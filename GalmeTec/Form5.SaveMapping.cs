@@ -15,7 +15,7 @@ namespace GalmeTec
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SaveMapping_Click(object sender, EventArgs e)
         {
-            bool c = false;
+            bool bRenameCloudUsers = false;
             bool bSaved = true;
             RegistryKey Key1 = default(RegistryKey);
             Key1 = Registry.LocalMachine;
@@ -24,7 +24,7 @@ namespace GalmeTec
             key = Key1.OpenSubKey((string)DecryptString(900) + (string)DecryptString(644) + instanceName, true);
             try
             {
-                c = Convert.ToString(key.GetValue((string)DecryptString(25524), 0)) == (string)DecryptString(1734);
+                bRenameCloudUsers = Convert.ToString(key.GetValue((string)DecryptString(25524), 0)) == (string)DecryptString(1734);
             }
             catch
             {
@@ -88,15 +88,15 @@ namespace GalmeTec
                                         oAuthType = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
                                     }
                                     DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
-                                    DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
-                                    mySqlite.PageSize = int.MaxValue;
-                                    mySqlite.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
+                                    DirectorySearcher oSearcher = new DirectorySearcher(dLookupRootDN);
+                                    oSearcher.PageSize = int.MaxValue;
+                                    oSearcher.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
-                                    SearchResult result = mySqlite.FindOne();
+                                    SearchResult result = oSearcher.FindOne();
                                     if (result != null)
                                     {
                                         DirectoryEntry user = result.GetDirectoryEntry();
-                                        string strCloudGUID = user.Guid.ToString();
+                                        string strLocalGUID = user.Guid.ToString();
                                         string CloudUPNToset = "";
                                         string OnPremUPN = "";
                                         if (result.Properties[(string)DecryptString(25580)] != null && result.Properties[(string)DecryptString(25580)].Count > 0)
@@ -106,15 +106,15 @@ namespace GalmeTec
                                         string CloudGUID = string.Empty;
                                         if (connectorType == Connector.Office365)
                                         {
-                                            CloudGUID = SetCloudGUIDAttrEx(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
+                                            CloudGUID = SetCloudGUIDAttrEx(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
                                         }
                                         else
                                         {
-                                            CloudGUID = SetCloudGUIDAttrExternal(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
+                                            CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
                                         }
 
                                         //Compare if On-Premises UPN differs from the Cloud UPN
-                                        if (c && OnPremUPN != string.Empty && OnPremUPN != CloudUPNToset && connectorType == Connector.Office365)
+                                        if (bRenameCloudUsers && OnPremUPN != string.Empty && OnPremUPN != CloudUPNToset && connectorType == Connector.Office365)
                                         {
                                             RenameCloudUser(CloudGUID, CloudUPNToset, OnPremUPN);
                                         }
@@ -132,7 +132,7 @@ namespace GalmeTec
                                         pushDB.Close();
                                     }
 
-                                    mySqlite.Dispose();
+                                    oSearcher.Dispose();
                                     dLookupRootDN.Close();
                                     dLookupRootDN.Dispose();
                                 }
@@ -174,24 +174,24 @@ namespace GalmeTec
                                     oAuthType = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
                                 }
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
-                                DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
-                                mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
+                                DirectorySearcher oSearcher = new DirectorySearcher(dLookupRootDN);
+                                oSearcher.PageSize = int.MaxValue;
+                                oSearcher.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
-                                SearchResult result = mySqlite.FindOne();
+                                SearchResult result = oSearcher.FindOne();
                                 if (result != null)
                                 {
                                     DirectoryEntry user = result.GetDirectoryEntry();
-                                    string strCloudGUID = user.Guid.ToString();
+                                    string strLocalGUID = user.Guid.ToString();
                                     string CloudUPNToset = "";
                                     string CloudGUID = string.Empty;
                                     if (connectorType == Connector.Office365)
                                     {
-                                        CloudGUID = SetCloudGUIDAttrEx(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
+                                        CloudGUID = SetCloudGUIDAttrEx(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
                                     }
                                     else
                                     {
-                                        CloudGUID = SetCloudGUIDAttrExternal(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
+                                        CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
                                     }
 
                                     SQLite largeDB = new SQLite(installPath, instanceName, false);
@@ -207,7 +207,7 @@ namespace GalmeTec
                                     pushDB.Close();
                                 }
 
-                                mySqlite.Dispose();
+                                oSearcher.Dispose();
                                 dLookupRootDN.Close();
                                 dLookupRootDN.Dispose();
                             }
@@ -248,24 +248,24 @@ namespace GalmeTec
                                     oAuthType = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
                                 }
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
-                                DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
-                                mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
+                                DirectorySearcher oSearcher = new DirectorySearcher(dLookupRootDN);
+                                oSearcher.PageSize = int.MaxValue;
+                                oSearcher.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
-                                SearchResult result = mySqlite.FindOne();
+                                SearchResult result = oSearcher.FindOne();
                                 if (result != null)
                                 {
                                     DirectoryEntry user = result.GetDirectoryEntry();
-                                    string strCloudGUID = user.Guid.ToString();
+                                    string strLocalGUID = user.Guid.ToString();
                                     string CloudUPNToset = "";
                                     string CloudGUID = string.Empty;
                                     if (connectorType == Connector.Office365)
                                     {
-                                        CloudGUID = SetCloudGUIDAttrEx(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
+                                        CloudGUID = SetCloudGUIDAttrEx(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
                                     }
                                     else
                                     {
-                                        CloudGUID = SetCloudGUIDAttrExternal(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
+                                        CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
                                     }
 
                                     SQLite largeDB = new SQLite(installPath, instanceName, false);
@@ -281,7 +281,7 @@ namespace GalmeTec
                                     pushDB.Close();
                                 }
 
-                                mySqlite.Dispose();
+                                oSearcher.Dispose();
                                 dLookupRootDN.Close();
                                 dLookupRootDN.Dispose();
                             }
@@ -353,15 +353,15 @@ namespace GalmeTec
                                     oAuthType = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
                                 }
                                 DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
-                                DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
-                                mySqlite.PageSize = int.MaxValue;
-                                mySqlite.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
+                                DirectorySearcher oSearcher = new DirectorySearcher(dLookupRootDN);
+                                oSearcher.PageSize = int.MaxValue;
+                                oSearcher.Filter = (string)DecryptString(24768) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
-                                SearchResult result = mySqlite.FindOne();
+                                SearchResult result = oSearcher.FindOne();
                                 if (result != null)
                                 {
                                     DirectoryEntry user = result.GetDirectoryEntry();
-                                    string strCloudGUID = user.Guid.ToString();
+                                    string strLocalGUID = user.Guid.ToString();
                                     string CloudUPNToset = "";
                                     string OnPremUPN = "";
                                     if (result.Properties[(string)DecryptString(25580)] != null && result.Properties[(string)DecryptString(25580)].Count > 0)
@@ -371,15 +371,15 @@ namespace GalmeTec
                                     string CloudGUID = string.Empty;
                                     if (connectorType == Connector.Office365)
                                     {
-                                        CloudGUID = SetCloudGUIDAttr(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
+                                        CloudGUID = SetCloudGUIDAttr(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
                                     }
                                     else
                                     {
-                                        CloudGUID = SetCloudGUIDAttrExternal(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
+                                        CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(10202), ref CloudUPNToset);
                                     }
 
                                     //Compare if On-Premises UPN differs from the Cloud UPN
-                                    if (c && OnPremUPN != string.Empty && OnPremUPN != CloudUPNToset && connectorType == Connector.Office365)
+                                    if (bRenameCloudUsers && OnPremUPN != string.Empty && OnPremUPN != CloudUPNToset && connectorType == Connector.Office365)
                                     {
                                         RenameCloudUser(CloudGUID, CloudUPNToset, OnPremUPN);
                                     }
@@ -395,7 +395,7 @@ namespace GalmeTec
                                     pushDB.Close();
                                 }
 
-                                mySqlite.Dispose();
+                                oSearcher.Dispose();
                                 dLookupRootDN.Close();
                                 dLookupRootDN.Dispose();
                             }
@@ -437,24 +437,24 @@ namespace GalmeTec
                                 oAuthType = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
                             }
                             DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
-                            DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
-                            mySqlite.PageSize = int.MaxValue;
-                            mySqlite.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
+                            DirectorySearcher oSearcher = new DirectorySearcher(dLookupRootDN);
+                            oSearcher.PageSize = int.MaxValue;
+                            oSearcher.Filter = (string)DecryptString(24908) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
-                            SearchResult result = mySqlite.FindOne();
+                            SearchResult result = oSearcher.FindOne();
                             if (result != null)
                             {
                                 DirectoryEntry user = result.GetDirectoryEntry();
-                                string strCloudGUID = user.Guid.ToString();
+                                string strLocalGUID = user.Guid.ToString();
                                 string CloudUPNToset = "";
                                 string CloudGUID = string.Empty;
                                 if (connectorType == Connector.Office365)
                                 {
-                                    CloudGUID = SetCloudGUIDAttr(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
+                                    CloudGUID = SetCloudGUIDAttr(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
                                 }
                                 else
                                 {
-                                    CloudGUID = SetCloudGUIDAttrExternal(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
+                                    CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
                                 }
 
                                 user.Properties[szGroupLinkingAttribute].Value = CloudGUID;
@@ -468,7 +468,7 @@ namespace GalmeTec
                                 pushDB.Close();
                             }
 
-                            mySqlite.Dispose();
+                            oSearcher.Dispose();
                             dLookupRootDN.Close();
                             dLookupRootDN.Dispose();
                         }
@@ -509,24 +509,24 @@ namespace GalmeTec
                                 oAuthType = AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
                             }
                             DirectoryEntry dLookupRootDN = new DirectoryEntry(findDomain, szLocalAdmin, szLocalAdminPwd, oAuthType);
-                            DirectorySearcher mySqlite = new DirectorySearcher(dLookupRootDN);
-                            mySqlite.PageSize = int.MaxValue;
-                            mySqlite.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
+                            DirectorySearcher oSearcher = new DirectorySearcher(dLookupRootDN);
+                            oSearcher.PageSize = int.MaxValue;
+                            oSearcher.Filter = (string)DecryptString(24994) + EscapeLdapFilterValue(x.Cells[1].Value.ToString()) + (string)DecryptString(24898);
 
-                            SearchResult result = mySqlite.FindOne();
+                            SearchResult result = oSearcher.FindOne();
                             if (result != null)
                             {
                                 DirectoryEntry user = result.GetDirectoryEntry();
-                                string strCloudGUID = user.Guid.ToString();
+                                string strLocalGUID = user.Guid.ToString();
                                 string CloudUPNToset = "";
                                 string CloudGUID = string.Empty;
                                 if (connectorType == Connector.Office365)
                                 {
-                                    CloudGUID = SetCloudGUIDAttr(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
+                                    CloudGUID = SetCloudGUIDAttr(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
                                 }
                                 else
                                 {
-                                    CloudGUID = SetCloudGUIDAttrExternal(strCloudGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
+                                    CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
                                 }
 
                                 user.Properties[szContactLinkingAttribute].Value = CloudGUID;
@@ -540,7 +540,7 @@ namespace GalmeTec
                                 pushDB.Close();
                             }
 
-                            mySqlite.Dispose();
+                            oSearcher.Dispose();
                             dLookupRootDN.Close();
                             dLookupRootDN.Dispose();
                         }
