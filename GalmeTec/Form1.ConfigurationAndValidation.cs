@@ -16,7 +16,7 @@ namespace GalmeTec
                 }
 
                 Microsoft.Win32.RegistryKey oBaseReg = Microsoft.Win32.Registry.LocalMachine;
-                oSubReg = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey((string)ResolveObject(644));
+                oSubReg = oBaseReg.OpenSubKey((string)ResolveObject(644));
 
                 SetReleaseDate(oRegVal, oSubReg.GetValue((string)ResolveObject(742)).ToString());
                 SetInstallationPath(oRegVal, oSubReg.GetValue((string)ResolveObject(768)).ToString());
@@ -25,7 +25,7 @@ namespace GalmeTec
                 iMemoryLog = Convert.ToInt32(oSubReg.GetValue((string)ResolveObject(878)));
                 oSubReg.Close();
 
-                oSubReg = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance));
+                oSubReg = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance));
                 SetLogPath(oRegVal, oSubReg.GetValue((string)ResolveObject(918)).ToString());
                 SetLogType(oRegVal, oSubReg.GetValue((string)ResolveObject(940)).ToString());
                 try
@@ -34,7 +34,7 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
                     oSubReg1.SetValue((string)ResolveObject(958), 0);
                     oSubReg1.Close();
                     SetPushType(oRegVal, ResolveObject(978));
@@ -46,7 +46,7 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
                     oSubReg1.SetValue((string)ResolveObject(984), "");
                     oSubReg1.Close();
                     SetPushUrl(oRegVal, "");
@@ -58,7 +58,7 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
                     oSubReg1.SetValue((string)ResolveObject(1002), "");
                     oSubReg1.Close();
                     SetSecurityKey(oRegVal, "");
@@ -103,7 +103,7 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
                     oSubReg1.SetValue((string)ResolveObject(1622), "");
                     oSubReg1.Close();
                     SetObjSyncCreateRegex(oRegVal, "");
@@ -114,7 +114,7 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = (Microsoft.Win32.RegistryKey)oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
                     oSubReg1.SetValue((string)ResolveObject(1662), 1);
                     oSubReg1.Close();
                     SetGlobalSyncAtt(oRegVal, true);

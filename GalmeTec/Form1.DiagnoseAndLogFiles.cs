@@ -119,7 +119,7 @@ namespace GalmeTec
                             {
                                 string cloudRoot = string.Empty;
                                 foreach (var cloud in cloudListItems.Where(
-                                    (KeyValuePair<string, string> c) => { return tbDN.Text.IndexOf((string)c.Key, StringComparison.CurrentCultureIgnoreCase) != -1; }))
+                                    (KeyValuePair<string, string> c) => { return tbDN.Text.IndexOf(c.Key, StringComparison.CurrentCultureIgnoreCase) != -1; }))
                                 {
                                     cloudRoot = cloud.Value;
                                     break;
@@ -190,7 +190,7 @@ namespace GalmeTec
                 {
                     try
                     {
-                        lvDiagnose.Cursor = new Cursor(LoadCursor(IntPtr.Zero, Convert.ToInt32(0x7F89)));
+                        lvDiagnose.Cursor = new Cursor(LoadCursor(IntPtr.Zero, 0x7F89));
                     }
                     catch (Exception)
                     {
@@ -218,7 +218,7 @@ namespace GalmeTec
                 {
                     try
                     {
-                        ListLogs.Cursor = new Cursor(LoadCursor(IntPtr.Zero, Convert.ToInt32(0x7F89)));
+                        ListLogs.Cursor = new Cursor(LoadCursor(IntPtr.Zero, 0x7F89));
                     }
                     catch (Exception)
                     {
@@ -243,7 +243,7 @@ namespace GalmeTec
                 SHFILEOPSTRUCT shf = new SHFILEOPSTRUCT
                 {
                     wFunc = FileOperationType.FO_DELETE,
-                    fFlags = (FileOperationFlags)(FileOperationFlags.FOF_ALLOWUNDO | flags)
+                    fFlags = FileOperationFlags.FOF_ALLOWUNDO | flags
                 };
                 shf.pFrom = path + '\0' + '\0';
                 return SHFileOperation(ref shf) == 0;

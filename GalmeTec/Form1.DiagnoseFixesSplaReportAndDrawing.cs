@@ -36,8 +36,8 @@ namespace GalmeTec
                         if (nSecondColumn == 4)
                         {
                             string commonName = "";
-                            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = (RegistryKey)localMachine.OpenSubKey(@"Software\BRARENEX Technologies\BRARENEX File and Directory Management\Auto Resolving Errors", true); ;
-                            RegistryKey adpathKey = softWareKey == null ? null : (RegistryKey)softWareKey.OpenSubKey(localADRootPath);
+                            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine; RegistryKey softWareKey = localMachine.OpenSubKey(@"Software\BRARENEX Technologies\BRARENEX File and Directory Management\Auto Resolving Errors", true); ;
+                            RegistryKey adpathKey = softWareKey == null ? null : softWareKey.OpenSubKey(localADRootPath);
                             try
                             {
                                 commonName = adpathKey.GetValue("Common Name").ToString();

@@ -67,7 +67,7 @@ namespace GalmeTec
 				}
 
 				ServiceKey = Microsoft.Win32.Registry.LocalMachine;
-				ServiceParms = (RegistryKey)ServiceKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync");
+				ServiceParms = ServiceKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\HCdirSync");
 
 				ServiceStarterType = Convert.ToString(ServiceParms.GetValue("Start"));
 

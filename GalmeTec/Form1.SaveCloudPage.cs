@@ -37,7 +37,7 @@ namespace GalmeTec
 
                 //record ConnectorType
 
-                oRegVal.ConnectorType = (int)ConnectorType.SelectedIndex;
+                oRegVal.ConnectorType = ConnectorType.SelectedIndex;
 
                 //Only process below registries if they have changed
 
@@ -135,9 +135,9 @@ namespace GalmeTec
                 //the instance key of the configuration; one subkey per local root with its cloud target
                 string szInstanceKey = Constants.REG_KEY_BASE + @"\" + currentInstance;
                 Microsoft.Win32.RegistryKey regHKLM = Microsoft.Win32.Registry.LocalMachine;
-                regInstanceKey = (Microsoft.Win32.RegistryKey)regHKLM.OpenSubKey(szInstanceKey, true);
+                regInstanceKey = regHKLM.OpenSubKey(szInstanceKey, true);
                 if ((regInstanceKey == null)) {
-                    regInstanceKey = (Microsoft.Win32.RegistryKey)regHKLM.CreateSubKey(szInstanceKey);
+                    regInstanceKey = regHKLM.CreateSubKey(szInstanceKey);
                 }
 
                 if ((ListCloudAD.Items.Count > 0)) {
@@ -151,7 +151,7 @@ namespace GalmeTec
                         string[] adnames = regInstanceKey.GetSubKeyNames();
                         int i = 0;
                         for (i = 0; (i <= (adnames.Length - 1)); i++) {
-                            Microsoft.Win32.RegistryKey adKey = (Microsoft.Win32.RegistryKey)regInstanceKey.OpenSubKey(adnames[i]);
+                            Microsoft.Win32.RegistryKey adKey = regInstanceKey.OpenSubKey(adnames[i]);
                             cloudOUUsers.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUu)));
                             cloudOUGroups.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUg)));
                             cloudOUContacts.Add(adnames[i], Convert.ToString(adKey.GetValue(Constants.cadOUc)));
@@ -166,7 +166,7 @@ namespace GalmeTec
                     for (i2 = 0; (i2 <= (ListCloudAD.Items.Count - 1)); i2++) {
                         string localRoot = ListCloudAD.Items[i2].SubItems[0].Text.ToString();
                         string cloudRoot = ListCloudAD.Items[i2].SubItems[1].Text.ToString();
-                        Microsoft.Win32.RegistryKey regParentKey = (Microsoft.Win32.RegistryKey)regInstanceKey.CreateSubKey(localRoot);
+                        Microsoft.Win32.RegistryKey regParentKey = regInstanceKey.CreateSubKey(localRoot);
                         regParentKey.SetValue(Constants.cadOU, cloudRoot);
                         regParentKey.SetValue(Constants.cadOUu, (cloudOUUsers.ContainsKey(localRoot) ? cloudOUUsers[localRoot] : ""));
                         regParentKey.SetValue(Constants.cadOUg, (cloudOUGroups.ContainsKey(localRoot) ? cloudOUGroups[localRoot] : ""));

@@ -76,10 +76,10 @@ namespace GalmeTec
 
                 string szInstanceKey = @"Software\hcsync\SyncSrv\" + currentInstance;
                 Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine;
-                rk = (Microsoft.Win32.RegistryKey)baseKey.OpenSubKey(szInstanceKey, true);
+                rk = baseKey.OpenSubKey(szInstanceKey, true);
                 if (rk == null)
                 {
-                    rk = (Microsoft.Win32.RegistryKey)baseKey.CreateSubKey(szInstanceKey);
+                    rk = baseKey.CreateSubKey(szInstanceKey);
                 }
                 try { rk.GetValue("UniversalGroupDN").ToString(); }
                 catch (Exception) { rk.SetValue("UniversalGroupDN", ""); }
@@ -93,9 +93,9 @@ namespace GalmeTec
                     var suffixes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     if (rk.SubKeyCount > 0)
                     {
-                        foreach (string kname in (string[])rk.GetSubKeyNames())
+                        foreach (string kname in rk.GetSubKeyNames())
                         {
-                            Microsoft.Win32.RegistryKey subkey = (Microsoft.Win32.RegistryKey)rk.OpenSubKey(kname);
+                            Microsoft.Win32.RegistryKey subkey = rk.OpenSubKey(kname);
                             users.Add(kname, Convert.ToString(subkey.GetValue(Constants.cadOUu, "")));
                             groups.Add(kname, Convert.ToString(subkey.GetValue(Constants.cadOUg, "")));
                             contacts.Add(kname, Convert.ToString(subkey.GetValue(Constants.cadOUc, "")));
@@ -108,7 +108,7 @@ namespace GalmeTec
                     {
                         string localRoot = ListCloudAD.Items[i].SubItems[0].Text.ToString();
                         string cloudRoot = ListCloudAD.Items[i].SubItems[1].Text.ToString();
-                        Microsoft.Win32.RegistryKey rkE = (Microsoft.Win32.RegistryKey)rk.CreateSubKey(localRoot);
+                        Microsoft.Win32.RegistryKey rkE = rk.CreateSubKey(localRoot);
                         rkE.SetValue(Constants.cadOU, cloudRoot);
                         rkE.SetValue(Constants.cadOUu, users.ContainsKey(localRoot) ? users[localRoot] : "");
                         rkE.SetValue(Constants.cadOUg, groups.ContainsKey(localRoot) ? groups[localRoot] : "");
@@ -121,7 +121,7 @@ namespace GalmeTec
                 {
                     if (rk.SubKeyCount > 0)
                     {
-                        foreach (string kname in (string[])rk.GetSubKeyNames())
+                        foreach (string kname in rk.GetSubKeyNames())
                         {
                             rk.DeleteSubKeyTree(kname);
                         }
@@ -200,7 +200,7 @@ namespace GalmeTec
                 {
                     if (!isdn)
                     {
-                        string rootDN = (string)oRegVal.LocalADRoot[i];
+                        string rootDN = oRegVal.LocalADRoot[i];
                         int eqIndex = rootDN.IndexOf("=");
                         int commaIndex = rootDN.IndexOf(",");
                         HRMgrADgroupName = "";

@@ -106,7 +106,7 @@ namespace GalmeTec
             }
 
             // get selected item/instance to load
-            szSelectedInstance = GetComboItemValue((ComboBoxItem)selectInstances.SelectedItem).ToString();
+            szSelectedInstance = GetComboItemValue(selectInstances.SelectedItem).ToString();
             if (szSelectedInstance != GlobalLabelsText.GetNewInstanceText())
             {
                 Cursor.Current = Cursors.WaitCursor;

@@ -29,7 +29,7 @@ namespace GalmeTec
         /// <summary> 
         /// Variabile di progettazione richiesta.
         /// </summary>
-        private Container components = (Container)null;
+        private Container components = null;
 
         public Form2(string[] temp, int iSSL)
         {

@@ -226,7 +226,7 @@ namespace GalmeTec
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
                 if (adOR == null)
                 {
-                    adOR = (ObjectResponseModel)adOp.MapExternalObject(new MapObjectModel() { LocalGUID = szLocalObjectGUID, UniqueIdentifier = szLocalObjectAccountName, ObjectType = szObjectType });
+                    adOR = adOp.MapExternalObject(new MapObjectModel() { LocalGUID = szLocalObjectGUID, UniqueIdentifier = szLocalObjectAccountName, ObjectType = szObjectType });
                 }
                 if (adOR != null)
                 {
@@ -250,11 +250,11 @@ namespace GalmeTec
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
                 if (adOR == null)
                 {
-                    adOR = (ObjectResponseModel)adOp.GetObjectDetails(new ObjectTemplateModel() { CloudGUID = szUserGUID, ObjectType = szObjectType });
+                    adOR = adOp.GetObjectDetails(new ObjectTemplateModel() { CloudGUID = szUserGUID, ObjectType = szObjectType });
                 }
                 if (adOR != null)
                 {
-                    szCloudAccount = ((ObjectResponseModel)adOR).UniqueIdentifier;
+                    szCloudAccount = adOR.UniqueIdentifier;
                 }
             }
             catch
@@ -272,8 +272,8 @@ namespace GalmeTec
             {
                 szObjectType = szObjectType.ToLower();
                 ADOperations adOp = new ADOperations("", LocalADRoot.Text, CloudADRoot.Text, instanceName, 0);
-                ObjectListModel adOL = (ObjectListModel)adOp.GetObjectsList(new ObjectTemplateModel() { UniqueIdentifier = szObjectName ,ObjectType = szObjectType });
-                if ( ((ObjectListModel)adOL) != null )
+                ObjectListModel adOL = adOp.GetObjectsList(new ObjectTemplateModel() { UniqueIdentifier = szObjectName ,ObjectType = szObjectType });
+                if (adOL != null)
                 {
                     foreach (ObjectResponseModel s in adOL.Objects)
                     {

@@ -60,7 +60,7 @@ namespace GalmeTec
                         }
 
                         if (x.Cells[0].Value != null &&
-                            Convert.ToString(x.Cells[0].Value.ToString()) == (string)DecryptString(25568) &&
+                            x.Cells[0].Value.ToString() == (string)DecryptString(25568) &&
                             x.Cells[2].Value != null)
                         {
                             if (liOriginalCloudUPNs.Contains(x.Cells[2].Value.ToString()) || UPNExist)
@@ -147,7 +147,7 @@ namespace GalmeTec
                     foreach (DataGridViewRow x in ListGroups.Rows)
                     {
                         if (x.Cells[0].Value != null &&
-                            Convert.ToString(x.Cells[0].Value.ToString()) == (string)DecryptString(25568) &&
+                            x.Cells[0].Value.ToString() == (string)DecryptString(25568) &&
                             x.Cells[2].Value != null &&
                             liOriginalCloudSAMs.Contains(x.Cells[2].Value.ToString()))
                         {
@@ -221,7 +221,7 @@ namespace GalmeTec
                     foreach (DataGridViewRow x in ListContacts.Rows)
                     {
                         if (x.Cells[0].Value != null &&
-                            Convert.ToString(x.Cells[0].Value.ToString()) == (string)DecryptString(25568) &&
+                            x.Cells[0].Value.ToString() == (string)DecryptString(25568) &&
                             x.Cells[2].Value != null &&
                             liOriginalCloudContactName.Contains(x.Cells[2].Value.ToString()))
                         {
@@ -325,7 +325,7 @@ namespace GalmeTec
                     }
 
                     if (x.Cells[0].Value != null &&
-                        Convert.ToString(x.Cells[0].Value.ToString()) == (string)DecryptString(25568) &&
+                        x.Cells[0].Value.ToString() == (string)DecryptString(25568) &&
                         x.Cells[2].Value != null)
                     {
                         if (liOriginalCloudUPNs.Contains(x.Cells[2].Value.ToString()) || UPNExist)
@@ -410,7 +410,7 @@ namespace GalmeTec
                 foreach (DataGridViewRow x in ListGroups.Rows)
                 {
                     if (x.Cells[0].Value != null &&
-                        Convert.ToString(x.Cells[0].Value.ToString()) == (string)DecryptString(25568) &&
+                        x.Cells[0].Value.ToString() == (string)DecryptString(25568) &&
                         x.Cells[2].Value != null &&
                         liOriginalCloudSAMs.Contains(x.Cells[2].Value.ToString()))
                     {
@@ -482,7 +482,7 @@ namespace GalmeTec
                 foreach (DataGridViewRow x in ListContacts.Rows)
                 {
                     if (x.Cells[0].Value != null &&
-                        Convert.ToString(x.Cells[0].Value.ToString()) == (string)DecryptString(25568) &&
+                        x.Cells[0].Value.ToString() == (string)DecryptString(25568) &&
                         x.Cells[2].Value != null &&
                         liOriginalCloudContactName.Contains(x.Cells[2].Value.ToString()))
                     {
