@@ -342,7 +342,7 @@ namespace GalmeTec {
 		{
 			Cursor.Current = Cursors.WaitCursor;
 
-			if (this.ConnectorType.SelectedIndex == 0)
+			if (this.ConnectorType.SelectedIndex == Connector.Office365)
 			{
 				if (VerifyFormValues1())
 				{

@@ -110,7 +110,7 @@ namespace GalmeTec
                         else
                         {
                             bool linkedObjectExists = false;
-                            if (GetConnectorType(oRegVal) == 0)
+                            if (GetConnectorType(oRegVal) == Connector.Office365)
                             {
                                 var cloudADOperations = new ADOperations(currentInstance);
                                 linkedObjectExists = CloudObjectExists(cloudADOperations, linkingGuid);
@@ -138,7 +138,7 @@ namespace GalmeTec
                                 item.ImageIndex = 1;
                                 item.SubItems.Add(Strings.ko, Color.Red, Color.White, null);
                                 item.SubItems.Add(Strings.ConfBadCategory);
-                                if (GetConnectorType(oRegVal) == 0)
+                                if (GetConnectorType(oRegVal) == Connector.Office365)
                                 {
                                     item.SubItems.Add(Strings.MustCreateCategory);
                                     item.SubItems.Add(Strings.SeeConfiguration);

@@ -56,7 +56,7 @@ namespace GalmeTec
 					int connectorIndex = ConnectorType.SelectedIndex;
 
 					TargetSettings = new Form3(currentParameters, currentInstance, currentSuffix, false,
-							connectorIndex == 0 ? "" : CloudDomain.Text,
+							connectorIndex == Connector.Office365 ? "" : CloudDomain.Text,
 							connectorIndex,
 							CloudAdmin.Text);
 					TargetSettings.MaximizeBox = false;

@@ -33,7 +33,7 @@ namespace GalmeTec
             else
             {
                 tbRootPath.Text = szText ?? "";
-                if (iConnectorType != 0 && !string.IsNullOrEmpty(szCloudDomain))
+                if (iConnectorType != Connector.Office365 && !string.IsNullOrEmpty(szCloudDomain))
                 {
                     LoadSuffixes(szCloudDomain, szCloudAdmin);
                 }

@@ -134,7 +134,7 @@ namespace GalmeTec
                     this.GetLocalAccountsEx((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref localUPNs, "");
                 }
                 this.liCloudUPNs = new List<string>();
-                if (this.connectorType == 0)
+                if (this.connectorType == Connector.Office365)
                 {
                     if (this.instanceName.ToLower().Equals(((string)HCDirSync.DecryptStringSilent("sHBKW32c2S7AUmgFY2YivIlCSj7p2bofiLlLeDdzsLxwzHb6UA53J7gLA1Qg67yT1xGCwZI=", null, null)).ToLower()))
                     {

@@ -252,7 +252,7 @@ namespace GalmeTec
 
                         if (szLinkedAttribute != "")
                         {
-                            if (connectorType == 0)
+                            if (connectorType == Connector.Office365)
                             {
                                 szCloudAccount = GetCloudObjectAccount(szLinkedAttribute, szObjectType);
                             }

@@ -86,7 +86,7 @@ namespace GalmeTec
                     GetLocalAccountsEx("Group", szSearchFilter, ref liLocalAccounts, szCtrPath);
 
                 liCloudSAMs = new List<string>();
-                if (connectorType == 0)
+                if (connectorType == Connector.Office365)
                 {
                     if (instanceName.ToUpper() == "localhost".ToUpper())
                         GetCloudAccounts("Group", szSearchFilter, ref liCloudSAMs);
@@ -217,7 +217,7 @@ namespace GalmeTec
 
                 liCloudContactName = new List<string>();
                 
-                if (connectorType == 0)
+                if (connectorType == Connector.Office365)
                 {
                     if (instanceName.ToUpper() == "localhost".ToUpper())
                         GetCloudAccounts("Contact", szSearchFilter, ref liCloudContactName);

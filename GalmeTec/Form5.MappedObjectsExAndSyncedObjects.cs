@@ -95,7 +95,7 @@ namespace GalmeTec
 									}
 									if (cloudGuid != "")
 									{
-										if (this.connectorType == 0)
+										if (this.connectorType == Connector.Office365)
 										{
 											cloudAccount = this.GetCloudObjectAccount(cloudGuid, szObjectType);
 										}
