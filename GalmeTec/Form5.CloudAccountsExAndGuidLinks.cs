@@ -60,10 +60,9 @@ namespace GalmeTec
                 DirectorySearcher ADSearcher = new DirectorySearcher(selADObject);
                 ADSearcher.PageSize = Int32.MaxValue;
                 ADSearcher.Filter = queryString;
-                var prop = ADSearcher;
-                prop.PropertiesToLoad.Add("cn");                
-                prop.PropertiesToLoad.Add("samaccountname");
-                prop.PropertiesToLoad.Add("distinguishedname");
+                ADSearcher.PropertiesToLoad.Add("cn");                
+                ADSearcher.PropertiesToLoad.Add("samaccountname");
+                ADSearcher.PropertiesToLoad.Add("distinguishedname");
 
                 SearchResultCollection Users = ADSearcher.FindAll();                
                 if (Users!=null)

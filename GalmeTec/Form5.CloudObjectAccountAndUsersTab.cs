@@ -149,7 +149,6 @@ namespace GalmeTec
                 {
                     this.GetCloudAccountsExternal((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref this.liCloudUPNs);
                 }
-                this.liOriginalCloudUPNs = new ArrayList();
                 this.liOriginalCloudUPNs = new ArrayList(this.liCloudUPNs);
                 dictionary = new Dictionary<string, string>();
                 int nCount = 0;
@@ -158,12 +157,11 @@ namespace GalmeTec
                 {
                     if (this.liCloudUPNs.Contains(localUPNs[nCount], StringComparer.OrdinalIgnoreCase))
                     {
-                        List<string> list = this.liCloudUPNs;
                         if (predicate == null)
                         {
                             predicate = upn => upn.Equals(localUPNs[nCount], StringComparison.OrdinalIgnoreCase);
                         }
-                        int index = list.FindIndex(predicate);
+                        int index = this.liCloudUPNs.FindIndex(predicate);
                         dictionary.Add(localUPNs[nCount], this.liCloudUPNs[index]);
                         this.liCloudUPNs.RemoveAt(index);
                         localUPNs.Remove(localUPNs[nCount]);

@@ -99,7 +99,6 @@ namespace GalmeTec
                     GetCloudAccountsExternal("Group", szSearchFilter, ref liCloudSAMs);
                     
                 }
-                liOriginalCloudSAMs = new System.Collections.ArrayList();
                 liOriginalCloudSAMs = new System.Collections.ArrayList(liCloudSAMs);
 
                 d = new Dictionary<string, string>();
@@ -229,7 +228,6 @@ namespace GalmeTec
                     GetCloudAccountsExternal("Contact", szSearchFilter, ref liCloudContactName);
                 }
                 
-                liOriginalCloudContactName = new System.Collections.ArrayList();
                 liOriginalCloudContactName = new System.Collections.ArrayList(liCloudContactName);
 
 

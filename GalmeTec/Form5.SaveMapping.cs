@@ -54,9 +54,7 @@ namespace GalmeTec
                             {
                                 GetCloudAccountsExternal((string)DecryptString(10202), x.Cells[2].Value.ToString(), ref Existingupns);
                             }
-                            ArrayList Existingupnsarray = new ArrayList();
-                            Existingupnsarray = new ArrayList(Existingupns);
-                            UPNExist = Existingupnsarray.Contains(x.Cells[2].Value.ToString());
+                            UPNExist = Existingupns.Contains(x.Cells[2].Value.ToString());
                         }
 
                         if (x.Cells[0].Value != null &&
@@ -319,9 +317,7 @@ namespace GalmeTec
                         {
                             GetCloudAccountsExternal((string)DecryptString(10202), x.Cells[2].Value.ToString(), ref Existingupns);
                         }
-                        ArrayList Existingupnsarray = new ArrayList();
-                        Existingupnsarray = new ArrayList(Existingupns);
-                        UPNExist = Existingupnsarray.Contains(x.Cells[2].Value.ToString());
+                        UPNExist = Existingupns.Contains(x.Cells[2].Value.ToString());
                     }
 
                     if (x.Cells[0].Value != null &&
