@@ -34,9 +34,9 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
-                    oSubReg1.SetValue((string)ResolveObject(958), 0);
-                    oSubReg1.Close();
+                    Microsoft.Win32.RegistryKey oWritableReg = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    oWritableReg.SetValue((string)ResolveObject(958), 0);
+                    oWritableReg.Close();
                     SetPushType(oRegVal, ResolveObject(978));
                 }
 
@@ -46,9 +46,9 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
-                    oSubReg1.SetValue((string)ResolveObject(984), "");
-                    oSubReg1.Close();
+                    Microsoft.Win32.RegistryKey oWritableReg = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    oWritableReg.SetValue((string)ResolveObject(984), "");
+                    oWritableReg.Close();
                     SetPushUrl(oRegVal, "");
                 }
 
@@ -58,9 +58,9 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
-                    oSubReg1.SetValue((string)ResolveObject(1002), "");
-                    oSubReg1.Close();
+                    Microsoft.Win32.RegistryKey oWritableReg = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    oWritableReg.SetValue((string)ResolveObject(1002), "");
+                    oWritableReg.Close();
                     SetSecurityKey(oRegVal, "");
                 }
 
@@ -103,9 +103,9 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
-                    oSubReg1.SetValue((string)ResolveObject(1622), "");
-                    oSubReg1.Close();
+                    Microsoft.Win32.RegistryKey oWritableReg = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    oWritableReg.SetValue((string)ResolveObject(1622), "");
+                    oWritableReg.Close();
                     SetObjSyncCreateRegex(oRegVal, "");
                 }
                 try
@@ -114,9 +114,9 @@ namespace GalmeTec
                 }
                 catch
                 {
-                    Microsoft.Win32.RegistryKey oSubReg1 = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
-                    oSubReg1.SetValue((string)ResolveObject(1662), 1);
-                    oSubReg1.Close();
+                    Microsoft.Win32.RegistryKey oWritableReg = oBaseReg.OpenSubKey(string.Format((string)ResolveObject(900), ResolveObject(644), currentInstance), true);
+                    oWritableReg.SetValue((string)ResolveObject(1662), 1);
+                    oWritableReg.Close();
                     SetGlobalSyncAtt(oRegVal, true);
                 }
 

@@ -166,12 +166,12 @@ namespace GalmeTec
         {
             try
             {
-                ADOperations accessExternalLogic = new ADOperations(string.Empty, lblLocalADRootPath.Text, rootDir, currentInstance, 0);
+                ADOperations externalOperations = new ADOperations(string.Empty, lblLocalADRootPath.Text, rootDir, currentInstance, 0);
                 var objectTemplate = new ObbeLix.ObjectTemplateModel();
                 SetCloudGuid(objectTemplate, szUserGUID);
                 SetObjectType(objectTemplate, szObjectType);
-                var result2 = (ObbeLix.ObjectResponseModel)FetchObjectDetails(accessExternalLogic, objectTemplate);
-                return (string)GetUniqueIdentifier(result2);
+                var objectDetails = (ObbeLix.ObjectResponseModel)FetchObjectDetails(externalOperations, objectTemplate);
+                return (string)GetUniqueIdentifier(objectDetails);
             }
             catch
             {

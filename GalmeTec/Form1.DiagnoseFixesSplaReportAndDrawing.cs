@@ -50,12 +50,12 @@ namespace GalmeTec
                                 localMachine.Close();
                             }
 
-                            string[] paramsArray = new string[8] { localADRootPath, oRegVal.LocalADDomain, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, oRegVal.LocalSSL.ToString(), oRegVal.UserLinkingAttribute, oRegVal.GroupLinkingAttribute, oRegVal.ContactLinkingAttribute };
-                            string[] paramsArray2 = new string[5] { commonName, oRegVal.CloudADDomain, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, oRegVal.CloudSSL.ToString() };
+                            string[] localParameters = new string[8] { localADRootPath, oRegVal.LocalADDomain, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, oRegVal.LocalSSL.ToString(), oRegVal.UserLinkingAttribute, oRegVal.GroupLinkingAttribute, oRegVal.ContactLinkingAttribute };
+                            string[] cloudParameters = new string[5] { commonName, oRegVal.CloudADDomain, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, oRegVal.CloudSSL.ToString() };
                             string strADAttribute = "", strLocalADAttribute = "", strtUniqueAttribute = "";
                             objADOps.ResetObjectMapping(this.tbDN.Text, ref strtUniqueAttribute, ref strADAttribute, ref strLocalADAttribute);
                             objADOps.EnableDisableSync(this.tbDN.Text, true);
-                            Form5 fRes = new Form5(paramsArray, paramsArray2, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == "LBL_USERMAP_EMPTY" || oRegVal.PushType == "LBL_GROUPSCOPE_EMPTY" ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, oRegVal.ConnectorType);
+                            Form5 fRes = new Form5(localParameters, cloudParameters, oRegVal.UniversalGroupDN, true, strADAttribute, strLocalADAttribute, oRegVal.InstallationPath, sessionId, sessionName, (oRegVal.PushType == "LBL_USERMAP_EMPTY" || oRegVal.PushType == "LBL_GROUPSCOPE_EMPTY" ? true : false), oRegVal.PushURL, oRegVal.SecurityKey, currentInstance, oRegVal.ConnectorType);
                             fRes.MaximizeBox = false;
                             fRes.StartPosition = FormStartPosition.CenterParent;
                             if (fRes.ShowDialog() != DialogResult.OK)

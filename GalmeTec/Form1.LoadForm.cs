@@ -137,8 +137,8 @@ namespace GalmeTec
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void LoadForm()
 		{
-			int iSeparator;
-			int iSeparator2;
+			int iEquals;
+			int iComma;
 			bool linkingEnabled;
 
 			if (multipleInstances)
@@ -267,12 +267,12 @@ namespace GalmeTec
 				{
 					SyncGroup.Text = GetUniversalGroupDn(oRegVal);
 
-					iSeparator = GetUniversalGroupDn(oRegVal).IndexOf('=');
-					iSeparator2 = GetUniversalGroupDn(oRegVal).IndexOf(',');
+					iEquals = GetUniversalGroupDn(oRegVal).IndexOf('=');
+					iComma = GetUniversalGroupDn(oRegVal).IndexOf(',');
 
-					if (iSeparator != -1 & iSeparator2 != -1 & iSeparator2 > iSeparator)
+					if (iEquals != -1 & iComma != -1 & iComma > iEquals)
 					{
-						SyncGroup.Text = GetUniversalGroupDn(oRegVal).Substring(iSeparator + 1, iSeparator2 - iSeparator - 1);
+						SyncGroup.Text = GetUniversalGroupDn(oRegVal).Substring(iEquals + 1, iComma - iEquals - 1);
 					}
 				}
 

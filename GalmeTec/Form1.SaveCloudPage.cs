@@ -162,10 +162,10 @@ namespace GalmeTec
                     }
 
                     //Save new values to registry
-                    int i2 = 0;
-                    for (i2 = 0; (i2 <= (ListCloudAD.Items.Count - 1)); i2++) {
-                        string localRoot = ListCloudAD.Items[i2].SubItems[0].Text.ToString();
-                        string cloudRoot = ListCloudAD.Items[i2].SubItems[1].Text.ToString();
+                    int itemIndex = 0;
+                    for (itemIndex = 0; (itemIndex <= (ListCloudAD.Items.Count - 1)); itemIndex++) {
+                        string localRoot = ListCloudAD.Items[itemIndex].SubItems[0].Text.ToString();
+                        string cloudRoot = ListCloudAD.Items[itemIndex].SubItems[1].Text.ToString();
                         Microsoft.Win32.RegistryKey regParentKey = regInstanceKey.CreateSubKey(localRoot);
                         regParentKey.SetValue(Constants.cadOU, cloudRoot);
                         regParentKey.SetValue(Constants.cadOUu, (cloudOUUsers.ContainsKey(localRoot) ? cloudOUUsers[localRoot] : ""));

@@ -14,7 +14,7 @@ namespace GalmeTec
         private Panel panel1;
         private TreeView ctr_tree;
         private DirectoryEntry Base;
-        private string[] str;
+        private string[] connection;
         private Button SelectRoot;
         public bool err;
         public string errMsg;
@@ -31,10 +31,10 @@ namespace GalmeTec
         /// </summary>
         private Container components = null;
 
-        public Form2(string[] temp, int iSSL)
+        public Form2(string[] connection, int iSSL)
         {
             this.InitializeComponent();
-            this.Connect(temp, iSSL);
+            this.Connect(connection, iSSL);
         }
 
         /// <summary> 
@@ -94,9 +94,9 @@ namespace GalmeTec
             this.ResumeLayout(false);
         }
 
-        private void Connect(string[] temp, int iSSL)
+        private void Connect(string[] connection, int iSSL)
         {
-            this.str = temp;
+            this.connection = connection;
             Cursor.Current = Cursors.WaitCursor;
             switch (iSSL)
             {
@@ -108,7 +108,7 @@ namespace GalmeTec
             AuthenticationTypes authTypes = Convert.ToBoolean(iSSL)
                 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer
                 : AuthenticationTypes.Secure | AuthenticationTypes.Signing | AuthenticationTypes.Sealing;
-            this.Base = new DirectoryEntry("LDAP://" + temp.GetValue(0).ToString(), temp.GetValue(1).ToString(), temp.GetValue(2).ToString(), authTypes);
+            this.Base = new DirectoryEntry("LDAP://" + connection.GetValue(0).ToString(), connection.GetValue(1).ToString(), connection.GetValue(2).ToString(), authTypes);
             Cursor.Current = Cursors.Default;
             if (Base != null)
             {

@@ -16,7 +16,7 @@ namespace GalmeTec
         string instanceName;
 
         #region Form Designer created code
-        public Form4(string[] temp, string currentInstance)
+        public Form4(string[] connection, string currentInstance)
         {
             InitializeComponent();
             instanceName = currentInstance;
@@ -26,13 +26,13 @@ namespace GalmeTec
             ListGroups.Items.Clear();
             ListContacts.CheckBoxes = true;
             ListContacts.Items.Clear();
-            Connect(temp);
+            Connect(connection);
         }
 
-        void Connect(string[] temp)
+        void Connect(string[] connection)
         {
-            LocalADRoot.Text = temp[0].ToString();
-            attObj = new ADOperations(temp[0].ToString(), instanceName);
+            LocalADRoot.Text = connection[0].ToString();
+            attObj = new ADOperations(connection[0].ToString(), instanceName);
         }
         #endregion
 

@@ -86,17 +86,17 @@ namespace GalmeTec
                 {
                     this.GetMappedObjectsEx((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref dictionary);
                 }
-                using (Dictionary<string, string>.Enumerator enumerator = dictionary.GetEnumerator())
+                using (Dictionary<string, string>.Enumerator mappedEnumerator = dictionary.GetEnumerator())
                 {
-                    while (enumerator.MoveNext())
+                    while (mappedEnumerator.MoveNext())
                     {
-                        KeyValuePair<string, string> keyValuePair = enumerator.Current;
-                        DataGridViewRow dataGridViewRow = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
-                        dataGridViewRow.Cells[0].Value = true;
-                        dataGridViewRow.Cells[1].Value = keyValuePair.Key;
-                        dataGridViewRow.Cells[2].Value = keyValuePair.Value;
-                        dataGridViewRow.Tag = true;
-                        this.ListUsers.Rows.Add(dataGridViewRow);
+                        KeyValuePair<string, string> mapped = mappedEnumerator.Current;
+                        DataGridViewRow mappedRow = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
+                        mappedRow.Cells[0].Value = true;
+                        mappedRow.Cells[1].Value = mapped.Key;
+                        mappedRow.Cells[2].Value = mapped.Value;
+                        mappedRow.Tag = true;
+                        this.ListUsers.Rows.Add(mappedRow);
                     }
                 }
                 dictionary.Clear();
@@ -110,17 +110,17 @@ namespace GalmeTec
                 {
                     this.GetSyncedObjectsEx((string)HCDirSync.DecryptStringSilent("oK8DcIc9c67jp1JAhXY7hKY1KSwCTza8VH7cZJKIKdQ=", null, null), szSearchFilter, ref liSyncedObjects);
                 }
-                using (List<string>.Enumerator enumerator2 = liSyncedObjects.GetEnumerator())
+                using (List<string>.Enumerator syncedEnumerator = liSyncedObjects.GetEnumerator())
                 {
-                    while (enumerator2.MoveNext())
+                    while (syncedEnumerator.MoveNext())
                     {
-                        string current = enumerator2.Current;
-                        DataGridViewRow dataGridViewRow2 = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
-                        dataGridViewRow2.Cells[0].Value = true;
-                        dataGridViewRow2.Cells[1].Value = current;
-                        dataGridViewRow2.Cells[2].Value = (string)HCDirSync.DecryptStringSilent("74fbvR5rQ7m74KEUopoJzE4H7BQekz1pzrFwSIwp8Is=", null, null);
-                        dataGridViewRow2.Tag = true;
-                        this.ListUsers.Rows.Add(dataGridViewRow2);
+                        string syncedObject = syncedEnumerator.Current;
+                        DataGridViewRow syncedRow = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
+                        syncedRow.Cells[0].Value = true;
+                        syncedRow.Cells[1].Value = syncedObject;
+                        syncedRow.Cells[2].Value = (string)HCDirSync.DecryptStringSilent("74fbvR5rQ7m74KEUopoJzE4H7BQekz1pzrFwSIwp8Is=", null, null);
+                        syncedRow.Tag = true;
+                        this.ListUsers.Rows.Add(syncedRow);
                     }
                 }
                 liSyncedObjects = null;
@@ -169,36 +169,36 @@ namespace GalmeTec
                     }
                     nCount++;
                 }
-                using (Dictionary<string, string>.Enumerator enumerator3 = dictionary.GetEnumerator())
+                using (Dictionary<string, string>.Enumerator matchedEnumerator = dictionary.GetEnumerator())
                 {
-                    while (enumerator3.MoveNext())
+                    while (matchedEnumerator.MoveNext())
                     {
-                        KeyValuePair<string, string> keyValuePair2 = enumerator3.Current;
-                        DataGridViewRow dataGridViewRow3 = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
-                        dataGridViewRow3.Cells[0].Value = false;
-                        dataGridViewRow3.Cells[1].Value = keyValuePair2.Key;
-                        dataGridViewRow3.Cells[2].Value = keyValuePair2.Value;
-                        dataGridViewRow3.Tag = false;
-                        this.ListUsers.Rows.Add(dataGridViewRow3);
+                        KeyValuePair<string, string> matched = matchedEnumerator.Current;
+                        DataGridViewRow matchedRow = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
+                        matchedRow.Cells[0].Value = false;
+                        matchedRow.Cells[1].Value = matched.Key;
+                        matchedRow.Cells[2].Value = matched.Value;
+                        matchedRow.Tag = false;
+                        this.ListUsers.Rows.Add(matchedRow);
                     }
                 }
                 for (int i = 0; i < localUPNs.Count; i++)
                 {
-                    DataGridViewRow dataGridViewRow4 = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
-                    dataGridViewRow4.Cells[0].Value = false;
-                    dataGridViewRow4.Cells[1].Value = localUPNs[i];
-                    dataGridViewRow4.Cells[2].Value = null;//the clone copies the cloud account of the first row
-                    dataGridViewRow4.Tag = false;
-                    this.ListUsers.Rows.Add(dataGridViewRow4);
+                    DataGridViewRow localRow = (DataGridViewRow)this.ListUsers.Rows[0].Clone();
+                    localRow.Cells[0].Value = false;
+                    localRow.Cells[1].Value = localUPNs[i];
+                    localRow.Cells[2].Value = null;//the clone copies the cloud account of the first row
+                    localRow.Tag = false;
+                    this.ListUsers.Rows.Add(localRow);
                 }
-                foreach (DataGridViewRow dataGridViewRow5 in this.ListUsers.Rows)
+                foreach (DataGridViewRow row in this.ListUsers.Rows)
                 {
-                    if (dataGridViewRow5.Tag != null && (bool)dataGridViewRow5.Tag)
+                    if (row.Tag != null && (bool)row.Tag)
                     {
-                        dataGridViewRow5.ReadOnly = true;
-                        dataGridViewRow5.Cells[0].Style.BackColor = Color.LightGreen;
-                        dataGridViewRow5.Cells[1].Style.BackColor = Color.LightGreen;
-                        dataGridViewRow5.Cells[2].Style.BackColor = Color.LightGreen;
+                        row.ReadOnly = true;
+                        row.Cells[0].Style.BackColor = Color.LightGreen;
+                        row.Cells[1].Style.BackColor = Color.LightGreen;
+                        row.Cells[2].Style.BackColor = Color.LightGreen;
                     }
                 }
             }

@@ -17,11 +17,11 @@ namespace GalmeTec
         {
             bool bRenameCloudUsers = false;
             bool bSaved = true;
-            RegistryKey Key1 = default(RegistryKey);
-            Key1 = Registry.LocalMachine;
+            RegistryKey oLocalMachine = default(RegistryKey);
+            oLocalMachine = Registry.LocalMachine;
 
             RegistryKey key = null;
-            key = Key1.OpenSubKey((string)DecryptString(900) + (string)DecryptString(644) + instanceName, true);
+            key = oLocalMachine.OpenSubKey((string)DecryptString(900) + (string)DecryptString(644) + instanceName, true);
             try
             {
                 bRenameCloudUsers = Convert.ToString(key.GetValue((string)DecryptString(25524), 0)) == (string)DecryptString(1734);
@@ -33,7 +33,7 @@ namespace GalmeTec
             {
                 key.Close();
             }
-            Key1.Close();
+            oLocalMachine.Close();
 
             if (ServiceName(instanceName) != ServiceName((string)DecryptString(0)))
             {

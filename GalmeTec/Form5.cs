@@ -181,12 +181,12 @@ namespace GalmeTec
 		//Value change 
         private void ListUsers_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
-            bool flag = false;
+            bool bStatus = false;
             if (ListUsers.Columns[e.ColumnIndex].Name != chkUsers.Name) { return; }
             if (!(ListUsers.CurrentCell is DataGridViewCheckBoxCell)) { return; }
             if (!dicLocalDNs.ContainsKey(Convert.ToString(ListUsers.Rows[e.RowIndex].Cells[1].Value))) { return; }//the empty new row, or a row already mapped
-            flag = (bool)ListUsers[e.ColumnIndex, e.RowIndex].Value;
-            if (flag)
+            bStatus = (bool)ListUsers[e.ColumnIndex, e.RowIndex].Value;
+            if (bStatus)
             {
                 attObj.EnableObjectSync(dicLocalDNs[ListUsers.Rows[e.RowIndex].Cells[1].Value.ToString()], "", true);
             }
