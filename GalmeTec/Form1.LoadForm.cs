@@ -27,8 +27,6 @@ namespace GalmeTec
 			Microsoft.Win32.RegistryKey ServiceParms;
 			String ServiceStarterType;
 
-			int SI;
-
 			try
 			{
 				ServiceController MySrv = new ServiceController("HCdirSync");
@@ -97,29 +95,27 @@ namespace GalmeTec
 			}
 
 			// the sync interval and the memory log come from the configuration, with or without the service
-			SI = (int)iSyncInterval;
-
-			if (SI == 120)
+			if (iSyncInterval == 120)
 			{
 				SyncInterval.SelectedIndex = iSyncIntervalIndex = 3;
 			}
-			else if (SI == 360)
+			else if (iSyncInterval == 360)
 			{
 				SyncInterval.SelectedIndex = iSyncIntervalIndex = 4;
 			}
-			else if (SI == 720)
+			else if (iSyncInterval == 720)
 			{
 				SyncInterval.SelectedIndex = iSyncIntervalIndex = 5;
 			}
-			else if (SI == 30)
+			else if (iSyncInterval == 30)
 			{
 				SyncInterval.SelectedIndex = iSyncIntervalIndex = 1;
 			}
-			else if (SI == 60)
+			else if (iSyncInterval == 60)
 			{
 				SyncInterval.SelectedIndex = iSyncIntervalIndex = 2;
 			}
-			else if (SI == 5)
+			else if (iSyncInterval == 5)
 			{
 				SyncInterval.SelectedIndex = iSyncIntervalIndex = 0;
 			}

@@ -149,7 +149,7 @@ namespace GalmeTec
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LocalThreadEx(ListView localList, Int32 subItem, String currentInstance, String groupName)
+        public void LocalThreadEx(ListView localList, Int32 itemIndex, String currentInstance, String groupName)
         {
             Thread.Sleep(100);
 
@@ -159,10 +159,10 @@ namespace GalmeTec
                 switch (localAdOps.CheckGroupExistence(groupName))
                 {
                     case true:
-                        ListLocalAD.Invoke((MethodInvoker)delegate { ListLocalAD.Items[subItem].SubItems[2].Text = groupName; });
+                        ListLocalAD.Invoke((MethodInvoker)delegate { ListLocalAD.Items[itemIndex].SubItems[2].Text = groupName; });
                         break;
                     case false:
-                        ListLocalAD.Invoke((MethodInvoker)delegate { ListLocalAD.Items[subItem].SubItems[2].Text = ""; });
+                        ListLocalAD.Invoke((MethodInvoker)delegate { ListLocalAD.Items[itemIndex].SubItems[2].Text = ""; });
                         break;
                 }
             }
@@ -177,24 +177,24 @@ namespace GalmeTec
             RegistryKey oBaseKey;
             String[] instancesName;
             Int32 ix;
-            RegistryKey oADCoSubKey;
+            RegistryKey oInstancesKey;
 
             List<String> allInstances;
 
             oBaseKey = Registry.LocalMachine;
-            oADCoSubKey = oBaseKey.OpenSubKey(@"SOFTWARE\\GarveVia\\AttSync");
+            oInstancesKey = oBaseKey.OpenSubKey(@"SOFTWARE\\GarveVia\\AttSync");
 
             allInstances = new List<String>();
 
-            if (oADCoSubKey != null)
+            if (oInstancesKey != null)
             {
-                if (oADCoSubKey.SubKeyCount > 0)
+                if (oInstancesKey.SubKeyCount > 0)
                 {
-                    instancesName = oADCoSubKey.GetSubKeyNames();
+                    instancesName = oInstancesKey.GetSubKeyNames();
                     for (ix = 0; ix < instancesName.Length; ix++) { allInstances.Add(instancesName[ix].ToString()); }
                 }
 
-                oADCoSubKey.Close();
+                oInstancesKey.Close();
             }
             oBaseKey.Close();
 
@@ -213,11 +213,11 @@ namespace GalmeTec
 
             foreach (String currInstance in allInstances)
             {
-                ComboBoxItem accItem = new ComboBoxItem();
-                accItem.Text = currInstance;
-                accItem.Value = currInstance;
+                ComboBoxItem instanceItem = new ComboBoxItem();
+                instanceItem.Text = currInstance;
+                instanceItem.Value = currInstance;
 
-                selectInstances.Items.Add(accItem);
+                selectInstances.Items.Add(instanceItem);
 
                 if (currInstance.ToLower().Equals(currentInstance.ToLower()))
                 {
@@ -225,10 +225,10 @@ namespace GalmeTec
                 }
             }
 
-            ComboBoxItem newAccItem = new ComboBoxItem();
-            newAccItem.Text = "New Instance +";
-            newAccItem.Value = 0.ToString();
-            selectInstances.Items.Add(newAccItem);
+            ComboBoxItem newInstanceItem = new ComboBoxItem();
+            newInstanceItem.Text = "New Instance +";
+            newInstanceItem.Value = 0.ToString();
+            selectInstances.Items.Add(newInstanceItem);
         }
     }
 }

@@ -117,9 +117,9 @@ namespace GalmeTec
                                             RenameCloudUser(CloudGUID, CloudUPNToset, OnPremUPN);
                                         }
 
-                                        SQLite largeDB = new SQLite(installPath, instanceName, false);
-                                        largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23080)].Value), CloudGUID, false);
-                                        largeDB.Close();
+                                        SQLite instanceDB = new SQLite(installPath, instanceName, false);
+                                        instanceDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23080)].Value), CloudGUID, false);
+                                        instanceDB.Close();
                                         user.CommitChanges();
                                         attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                         user.Close();
@@ -192,9 +192,9 @@ namespace GalmeTec
                                         CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21786), ref CloudUPNToset);
                                     }
 
-                                    SQLite largeDB = new SQLite(installPath, instanceName, false);
-                                    largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23118)].Value), CloudGUID, false);
-                                    largeDB.Close();
+                                    SQLite instanceDB = new SQLite(installPath, instanceName, false);
+                                    instanceDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23118)].Value), CloudGUID, false);
+                                    instanceDB.Close();
                                     user.CommitChanges();
                                     attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                     user.Close();
@@ -266,9 +266,9 @@ namespace GalmeTec
                                         CloudGUID = SetCloudGUIDAttrExternal(strLocalGUID, x.Cells[2].Value.ToString(), (string)DecryptString(21800), ref CloudUPNToset);
                                     }
 
-                                    SQLite largeDB = new SQLite(installPath, instanceName, false);
-                                    largeDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23150)].Value), CloudGUID, false);
-                                    largeDB.Close();
+                                    SQLite instanceDB = new SQLite(installPath, instanceName, false);
+                                    instanceDB.SetLinkedUserGUID(Convert.ToString(user.Properties[(string)DecryptString(23150)].Value), CloudGUID, false);
+                                    instanceDB.Close();
                                     user.CommitChanges();
                                     attObj.EnableObjectSync(Convert.ToString(user.Properties["distinguishedName"].Value), "", true);//the jobs sync the members of the sync group
                                     user.Close();

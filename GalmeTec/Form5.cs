@@ -86,7 +86,7 @@ namespace GalmeTec
         private System.Windows.Forms.DataGridViewTextBoxColumn cloudAccountName;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Form5(string[] tempLocal, string[] tempCloud, string szUniGroupDN, bool bDiagnosePage, string szLocalObjectName, string szObjectsToLoad, string szInstallPath, int iSessionId, string szSessionName, bool bPushNotifications, string szPushURL, string szSecurityKey, string currentInstance,int connType = 0 )
+        public Form5(string[] localParameters, string[] cloudParameters, string szUniGroupDN, bool bDiagnosePage, string szLocalObjectName, string szObjectsToLoad, string szInstallPath, int iSessionId, string szSessionName, bool bPushNotifications, string szPushURL, string szSecurityKey, string currentInstance,int connType = 0 )
         {
             InitializeComponent();
             instanceName = currentInstance;
@@ -99,21 +99,21 @@ namespace GalmeTec
                 installPath = szInstallPath;
                 pushURL = szPushURL;
                 securityKey = szSecurityKey;
-                LocalADRoot.Text = tempLocal[0].ToString();
-                CloudADRoot.Text = tempCloud[0].ToString();
-                szLocalDomain = tempLocal[1].ToString();
-                szLocalADRoot = tempLocal[0].ToString();
-                szLocalAdmin = tempLocal[2].ToString();
-                szLocalAdminPwd = tempLocal[3].ToString();
-                lSSL = Convert.ToInt32(tempLocal[4].ToString());
-                szUserLinkingAttribute = tempLocal[5].ToString();
-                szGroupLinkingAttribute = tempLocal[6].ToString();
-                szContactLinkingAttribute = tempLocal[7].ToString();
-                szCloudDomain = tempCloud[1].ToString();
-                szCloudADRoot = tempCloud[0].ToString().Split('!')[0];
-                szCloudAdmin = tempCloud[2].ToString();
-                szCloudAdminPwd = tempCloud[3].ToString();
-                cSSL = Convert.ToInt32(tempCloud[4].ToString());
+                LocalADRoot.Text = localParameters[0].ToString();
+                CloudADRoot.Text = cloudParameters[0].ToString();
+                szLocalDomain = localParameters[1].ToString();
+                szLocalADRoot = localParameters[0].ToString();
+                szLocalAdmin = localParameters[2].ToString();
+                szLocalAdminPwd = localParameters[3].ToString();
+                lSSL = Convert.ToInt32(localParameters[4].ToString());
+                szUserLinkingAttribute = localParameters[5].ToString();
+                szGroupLinkingAttribute = localParameters[6].ToString();
+                szContactLinkingAttribute = localParameters[7].ToString();
+                szCloudDomain = cloudParameters[1].ToString();
+                szCloudADRoot = cloudParameters[0].ToString().Split('!')[0];
+                szCloudAdmin = cloudParameters[2].ToString();
+                szCloudAdminPwd = cloudParameters[3].ToString();
+                cSSL = Convert.ToInt32(cloudParameters[4].ToString());
                 uniqueGroupDn = szUniGroupDN;
                 attObj = new ADOperations(szLocalADRoot,instanceName);
                 bLoadFilter = bDiagnosePage;
