@@ -1,4 +1,4 @@
-// Stand-in for the cloud directory web service behind ObbeLix.ServiceClient (ObviNex/src/Code/ServiceClient.cs)
+// Stand-in for the cloud directory web service behind ObbeLix.ServiceClient (ObviNex/ObbeLix/ServiceClient.cs)
 // and for the log-push endpoint (PushURL) of ObviNex.LoggingEx. An HttpListener bound to 127.0.0.1 only.
 // Objects live in one JSON file per cloud root in the data folder; pushed log records go to <data>/pushlog.txt.
 using System;
