@@ -50,7 +50,7 @@ namespace ObviNex
         [MethodImpl(MethodImplOptions.NoInlining)]
         static object GetResourceText(int id)
         {
-            return LiteralStrings.StringTable.ol99ukmDA(id);
+            return LiteralStrings.StringTable.LookupString(id);
         }
 
         #endregion
@@ -76,7 +76,7 @@ namespace ObviNex
         private string objectClass_User = "user";
         private string objectClass_Group = "group";
         private string objectClass_Contact = "contact";
-        private string UserListPath = "hidden string"; // the first commit's plain code gives it no value: the placeholder
+        private string UserListPath = "hidden string"; // no code gives it a value: it holds the placeholder of the hidden strings
 
         #endregion
 

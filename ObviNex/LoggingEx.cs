@@ -49,7 +49,7 @@ namespace ObviNex
         {
             try
             {
-                using (var dataToPush = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, global::LiteralStrings.StringTable.ol99ukmDA(11826)))
+                using (var dataToPush = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, global::LiteralStrings.StringTable.LookupString(11826)))
                 {
                     var ServiceResult = ServiceClient.PostAsync(
                         accessURL,
@@ -107,7 +107,7 @@ namespace ObviNex
                 data.CloudDC = cloudAD;
                 data.OUs = OUs;
 
-                var dataToPush = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, global::LiteralStrings.StringTable.ol99ukmDA(11826));
+                var dataToPush = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, global::LiteralStrings.StringTable.LookupString(11826));
                 var ServiceResult = ServiceClient.PostAsync(
                     accessURL,
                     dataToPush).Result;

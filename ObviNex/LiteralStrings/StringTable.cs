@@ -1,10 +1,10 @@
-// Stand-in for the library's string lookup that the first commit hides (LiteralStrings.StringTable.ol99ukmDA):
+// Stand-in for the library's hidden string lookup (LiteralStrings.StringTable.LookupString):
 // it returns one fixed placeholder for every id and decodes nothing.
 namespace LiteralStrings
 {
     public static class StringTable
     {
-        public static string ol99ukmDA(int id)
+        public static string LookupString(int id)
         {
             return "hidden string";
         }

@@ -18,7 +18,7 @@ namespace ObbeLix
             if (hashIt)
             {
                 var queryBytes = Encoding.UTF8.GetBytes(queryStr);
-                queryStr = LiteralStrings.StringTable.ol99ukmDA(11156) + Convert.ToBase64String(queryBytes);
+                queryStr = LiteralStrings.StringTable.LookupString(11156) + Convert.ToBase64String(queryBytes);
             }
 
             return queryStr;
