@@ -253,7 +253,7 @@ namespace ObviNex
 
                                         // Write the new UPN suffix
                                         oNewUser.Properties["userPrincipalName"].Value = szTargetUserUPN;
-                                        oNewUser.Properties["userAccountControl"].Value = 66080;
+                                        oNewUser.Properties["userAccountControl"].Value = (int)(ADS_USER_FLAG_ENUM.ADS_UF_NORMAL_ACCOUNT | ADS_USER_FLAG_ENUM.ADS_UF_PASSWD_NOTREQD | ADS_USER_FLAG_ENUM.ADS_UF_DONT_EXPIRE_PASSWD);
                                     }
                                     else if (szObjectType.ToUpper().Equals(SecurityPrincipalType.UG))
                                     {
@@ -366,7 +366,7 @@ namespace ObviNex
                                             oNewUserelem.Options.PasswordEncoding = oPassEnc;
                                             // Setting password of the user.
                                             oNewUserelem.Invoke("SetPassword", new object[] { szNewUserPassword });
-                                            oNewUserelem.Properties["userAccountControl"].Value = 66048; // it has a password now: password-not-required (0x20) dropped
+                                            oNewUserelem.Properties["userAccountControl"].Value = (int)(ADS_USER_FLAG_ENUM.ADS_UF_NORMAL_ACCOUNT | ADS_USER_FLAG_ENUM.ADS_UF_DONT_EXPIRE_PASSWD); // it has a password now: password-not-required (0x20) dropped
 
                                             // Save the set password
                                             oNewUserelem.CommitChanges();

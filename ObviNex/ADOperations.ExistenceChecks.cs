@@ -125,7 +125,7 @@ namespace ObviNex {
 				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
 				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szRet, "user")) {
 					objTestUserEntry.Properties["SAMAccountName"].Value = szRet;
-					objTestUserEntry.Properties["userAccountControl"].Value = 66080; //enable
+					objTestUserEntry.Properties["userAccountControl"].Value = (int)(ADS_USER_FLAG_ENUM.ADS_UF_NORMAL_ACCOUNT | ADS_USER_FLAG_ENUM.ADS_UF_PASSWD_NOTREQD | ADS_USER_FLAG_ENUM.ADS_UF_DONT_EXPIRE_PASSWD); //enable
 					objTestUserEntry.CommitChanges();
 					string szObjectGUID = objTestUserEntry.Guid.ToString();
 					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADDomain}/<GUID={szObjectGUID}>";
