@@ -270,7 +270,7 @@ namespace ObviNex
 
                                                     var strCloudId = "";
                                                     var strCloudName = "";
-                                                    if (GetConnectorType(oRegVal) == 0)
+                                                    if (GetConnectorType(oRegVal) == (int)General.ConnectorType.Enterprise)
                                                         vRes = CloudADAttSync(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
                                                     else
                                                         vRes = CloudADAttSyncEx(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
@@ -298,7 +298,7 @@ namespace ObviNex
                                                     }
                                                     else if (strCloudId != "")
                                                     {
-                                                        if (boolRenameEnabled && strAdName != string.Empty && strAdName != strCloudName && GetConnectorType(oRegVal) == 0)
+                                                        if (boolRenameEnabled && strAdName != string.Empty && strAdName != strCloudName && GetConnectorType(oRegVal) == (int)General.ConnectorType.Enterprise)
                                                             RenameCloudUser(strCloudId, strCloudName, strAdName);
                                                     }
                                                 }

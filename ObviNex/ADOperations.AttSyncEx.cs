@@ -414,7 +414,7 @@ namespace ObviNex
                                                         string cloudUserUPNValue = "";
                                                         string timestamp = "";
 
-                                                        if (oRegVal.ConnectorType == 0)
+                                                        if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                         {
                                                             e = CloudADAttSync(hcAttributes, hcGUID, commaSeparatedArray, userGUIDAttributeValues, aInbuf, soruceSchemaClaimName, ref samAccountName, ref timestamp, ref cloudUserUPNValue);
                                                         }

@@ -94,7 +94,7 @@ namespace ObviNex
                                         if (szCloudGUID == "" || szPassword == "")
                                             continue;
 
-                                        if (oRegVal.ConnectorType == 0)
+                                        if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                         {
                                             using (DirectoryEntry oCloudUser = new DirectoryEntry(string.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADDomain, szCloudGUID), oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                                             {

@@ -162,7 +162,7 @@ namespace ObviNex
 
                                                     linkValue = "";
                                                     createFlag = false;
-                                                    if (GetConnectorType(oRegVal) != 0)
+                                                    if (GetConnectorType(oRegVal) != (int)General.ConnectorType.Enterprise)
                                                     {
                                                         returnResult = CreateUserEx(accountName, password, objectGuid, displayName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref objectReference, ref createFlag, dsKeyVerificationResult, dsKeyFailureResult, distinguishedName);
                                                     }

@@ -228,7 +228,7 @@ namespace ObviNex
                                             string strADEmpGUID = "";
                                             bool bProcessed = false;
 
-                                            if (GetConnectorType(oRegVal) != 0)
+                                            if (GetConnectorType(oRegVal) != (int)General.ConnectorType.Enterprise)
                                             {
                                                 blnTransactionSuccess = CreateUserEx(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strADEmpGUID, ref strDN, ref bProcessed, blnUSGPERtoEnable, blnLRtoEnable, strSourceDN);
                                             }

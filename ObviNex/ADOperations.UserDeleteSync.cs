@@ -133,7 +133,7 @@ namespace ObviNex
 
                                                     if (instanceName.ToLower() == "default".ToLower())
                                                     {
-                                                        if (oRegVal.ConnectorType == 0)
+                                                        if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                         {
                                                             lResult = this.DeleteCloudUser(lUserObjectGuid, lUserName, lObjectType, true, ref resultMessage);
                                                         }
@@ -150,7 +150,7 @@ namespace ObviNex
                                                         if (sid != String.Empty)
                                                         {
                                                             string deviceLinkedSid = String.Empty;
-                                                            if (oRegVal.ConnectorType == 0)
+                                                            if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                             {
                                                                 lResult = this.DeleteCloudUserEx(sid, lUserName, lObjectType, true, ref deviceLinkedSid);
                                                             }

@@ -289,7 +289,7 @@ namespace ObviNex
                 rkParent.Close();
                 rk = null;
                 rkParent = null;
-                if (oRegVal.ConnectorType != 0)
+                if (oRegVal.ConnectorType != (int)General.ConnectorType.Enterprise)
                     serviceClient = new ServiceClient(oRegVal.CloudADDomain, oRegVal.CloudADRootPath, oRegVal.CloudADAdmin);
             }
             catch (Exception)
