@@ -232,7 +232,7 @@ namespace ObviNex
                                 DirectoryEntry oNewUser = null;
                                 try
                                 {
-                                    oNewUser = (DirectoryEntry)oDEForNewUser.Children.Add(("CN=" + szAvailableCN), szObjectType.ToLower());
+                                    oNewUser = oDEForNewUser.Children.Add(("CN=" + szAvailableCN), szObjectType.ToLower());
 
                                     // If the new user is a user then add all the attributes.
                                     // If new user is a group then add only SamAccountName and the necessary attributes.

@@ -163,7 +163,7 @@ namespace ObviNex
 						{
 							if (dSearcher != null)
 							{
-								((IDisposable)dSearcher).Dispose();
+								dSearcher.Dispose();
 							}
 						}
 					}
@@ -171,7 +171,7 @@ namespace ObviNex
 					{
 						if (root != null)
 						{
-							((IDisposable)root).Dispose();
+							root.Dispose();
 						}
 					}
 				}
@@ -234,7 +234,7 @@ namespace ObviNex
 							{
 								if (dSearcher != null)
 								{
-									((IDisposable)dSearcher).Dispose();
+									dSearcher.Dispose();
 								}
 							}
 						}
@@ -242,7 +242,7 @@ namespace ObviNex
 						{
 							if (root != null)
 							{
-								((IDisposable)root).Dispose();
+								root.Dispose();
 							}
 						}
 					}
@@ -313,7 +313,7 @@ namespace ObviNex
                                 {
                                     if (newGroup != null)
                                     {
-                                        ((IDisposable)newGroup).Dispose();
+                                        newGroup.Dispose();
                                     }
                                 }
                             }
@@ -321,7 +321,7 @@ namespace ObviNex
                             {
                                 if (root != null)
                                 {
-                                    ((IDisposable)root).Dispose();
+                                    root.Dispose();
                                 }
                             }
                             blResult = true;
@@ -366,7 +366,7 @@ namespace ObviNex
 						{
 							if (dSearcher != null)
 							{
-								((IDisposable)dSearcher).Dispose();
+								dSearcher.Dispose();
 							}
 						}
 					}
@@ -374,7 +374,7 @@ namespace ObviNex
 					{
 						if (root != null)
 						{
-							((IDisposable)root).Dispose();
+							root.Dispose();
 						}
 					}
 				}

@@ -59,7 +59,7 @@ namespace ObviNex
 
                         SearchResult ouResult = null;
 
-                        ouResult = (SearchResult)ouSearcher.FindOne();
+                        ouResult = ouSearcher.FindOne();
 
                         if (ouResult != null)
                         {
@@ -111,7 +111,7 @@ namespace ObviNex
 
                         SearchResult ouResult = null;
 
-                        ouResult = (SearchResult)ouSearcher.FindOne();
+                        ouResult = ouSearcher.FindOne();
 
                         if (ouResult != null)
                         {
@@ -267,7 +267,7 @@ namespace ObviNex
                 using (DirectorySearcher cloudOUSearcher = new DirectorySearcher(cloudOUEntry))
                 {
                     cloudOUSearcher.Filter = string.Concat("(&(objectclass=user)(samaccountname=", EscapeLdapFilterValue(szSamAccntName), "))");
-                    SearchResult cloudUser = (SearchResult)cloudOUSearcher.FindOne();
+                    SearchResult cloudUser = cloudOUSearcher.FindOne();
 
                     if (cloudUser != null)
                     {
@@ -315,7 +315,7 @@ namespace ObviNex
                 using (DirectorySearcher cloudOUSearcher = new DirectorySearcher(cloudOUEntry))
                 {
                     cloudOUSearcher.Filter = string.Concat("(&(objectclass=user)(userprincipalname=", EscapeLdapFilterValue(szUPN), "))");
-                    SearchResult cloudUser = (SearchResult)cloudOUSearcher.FindOne();
+                    SearchResult cloudUser = cloudOUSearcher.FindOne();
 
                     if (cloudUser == null)
                     {

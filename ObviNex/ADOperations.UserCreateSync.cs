@@ -205,17 +205,17 @@ namespace ObviNex
                             }
                             finally
                             {
-                                if (searchResultCollection != null) ((IDisposable)searchResultCollection).Dispose();
+                                if (searchResultCollection != null) searchResultCollection.Dispose();
                             }
                         }
                         finally
                         {
-                            if (ADSearch != null) ((IDisposable)ADSearch).Dispose();
+                            if (ADSearch != null) ADSearch.Dispose();
                         }
                     }
                     finally
                     {
-                        if (oADEntry != null) ((IDisposable)oADEntry).Dispose();
+                        if (oADEntry != null) oADEntry.Dispose();
                     }
                 }
                 else

@@ -215,12 +215,12 @@ namespace ObviNex
             try
             {
                 rkParent = Registry.LocalMachine;
-                rk = (RegistryKey)rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
+                rk = rkParent.OpenSubKey("SOFTWARE\\dalmeTia.NET\\obbeLix");
                 oRegVal.InstallationPath = rk.GetValue("AppPath").ToString();
                 oRegVal.PwdStoringAttribute = rk.GetValue("PasswordSyncAttribute").ToString();
                 rk.Close();
 
-                rk = (RegistryKey)rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\dalmeTia.NET\\obbeLix", instanceName));
+                rk = rkParent.OpenSubKey(string.Format("{0}\\{1}", "SOFTWARE\\dalmeTia.NET\\obbeLix", instanceName));
                 oRegVal.LocalADDomain = rk.GetValue("LocalDomain").ToString();
                 oRegVal.LocalADRootPath = szLocalADRootPath;
                 oRegVal.LocalADAdmin = rk.GetValue("LocalAdmin").ToString();

@@ -161,7 +161,7 @@ namespace ObviNex
                 {
                     cmd.Parameters.AddWithValue("@username", currentUser);
                     cmd.Parameters.AddWithValue("@instance", currentInstance);
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected > 0)
@@ -198,7 +198,7 @@ namespace ObviNex
                 int rowsAffected = 0;
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected > 0)
@@ -234,7 +234,7 @@ namespace ObviNex
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@details", actionDetails);
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected > 0)
@@ -303,7 +303,7 @@ namespace ObviNex
                 {
                     cmd.Parameters.AddWithValue("@instance", instanceName);
                     cmd.Parameters.AddWithValue("@action", action);
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected > 0)
@@ -341,7 +341,7 @@ namespace ObviNex
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@paramSent", sentParams);
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected > 0)
@@ -375,7 +375,7 @@ namespace ObviNex
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@paramRecvd", recvdParams);
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected > 0)
@@ -571,7 +571,7 @@ namespace ObviNex
                     cmd.Parameters.AddWithValue("@accountName", accountName);
                     cmd.Parameters.AddWithValue("@accountTypeCloud", Convert.ToInt32(accountTypeCloud));
                     cmd.Parameters.AddWithValue("@linkedGUID", linkedGUID);
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected <= 0)
@@ -653,7 +653,7 @@ namespace ObviNex
                     {
                         cmd.Parameters.AddWithValue("@changed", timeStamp);
                     }
-                    rowsAffected = Convert.ToInt32(cmd.ExecuteNonQuery());
+                    rowsAffected = cmd.ExecuteNonQuery();
                 }
 
                 if (rowsAffected <= 0)
@@ -1170,7 +1170,7 @@ namespace ObviNex
                     "select * from IterationActions where IterationId={0}", iterationId);
 
                 using (var cmd = new SQLiteCommand(query, m_sqlConn))
-                using (var dr = (SQLiteDataReader)cmd.ExecuteReader())
+                using (var dr = cmd.ExecuteReader())
                 {
                     while (dr.Read())
                     {
@@ -1213,7 +1213,7 @@ namespace ObviNex
                     cmd.Parameters.AddWithValue("@startDate", startDate);
                     cmd.Parameters.AddWithValue("@endDate", endDate);
                     cmd.Parameters.AddWithValue("@instance", instance);
-                    using (var dr = (SQLiteDataReader)cmd.ExecuteReader())
+                    using (var dr = cmd.ExecuteReader())
                     {
                         while (dr.Read())
                         {
