@@ -54,7 +54,7 @@ namespace ObviNex
                             int strStart = oRegVal.LocalADRootPath.IndexOf('=');
                             int strEnd = oRegVal.LocalADRootPath.IndexOf(',');
                             int strLength = strEnd - strStart;
-                            string rule = oRegVal.LocalADRootPath.Substring(strStart + 1, strLength - 1).ToString();
+                            string rule = oRegVal.LocalADRootPath.Substring(strStart + 1, strLength - 1);
                             rule = rule + (string)GetResourceText(1000);
                             strRule = (string)GetResourceText(1014) + rule + "," + oRegVal.LocalADRootPath;
                         }
@@ -145,7 +145,7 @@ namespace ObviNex
                                 bool foundD = false;
                                 foreach (string str in commaSeparatedArray)
                                 {
-                                    if (String.Equals(str.ToString().ToLower(), (string)GetResourceText(2846)))
+                                    if (String.Equals(str.ToLower(), (string)GetResourceText(2846)))
                                     {
                                         foundD = true;
                                     }
@@ -169,7 +169,7 @@ namespace ObviNex
                                                 hcGUID = samAccountName = "";
                                                 using (DirectoryEntry de = src.GetDirectoryEntry())
                                                 {
-                                                    string soruceSchemaClaimName = de.SchemaClassName.ToString();
+                                                    string soruceSchemaClaimName = de.SchemaClassName;
 
                                                     var sql = new SQLite(oRegVal.InstallationPath, instanceName, false);
                                                     string targetAcct = string.Empty;

@@ -268,7 +268,7 @@ namespace ObviNex
                 {
                     if (dirEntry != null)
                     {
-                        String szObjectClass = dirEntry.SchemaClassName.ToString();
+                        String szObjectClass = dirEntry.SchemaClassName;
 
                         switch (szObjectClass?.ToUpper())
                         {
@@ -327,7 +327,7 @@ namespace ObviNex
                 {
                     if (dirEntry != null)
                     {
-                        String szObjectClass = dirEntry.SchemaClassName.ToString();
+                        String szObjectClass = dirEntry.SchemaClassName;
 
                         // The linked GUID is read from the local database
                         sqlite = new SQLite(oRegVal.InstallationPath, instanceName, false);

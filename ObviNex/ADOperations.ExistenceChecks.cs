@@ -162,7 +162,7 @@ namespace ObviNex {
 							int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
 							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
-							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
+							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1);
 							szSyncGroupDN = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 						}
 						if (objSourceEntry.Properties["memberOf"].Contains(szSyncGroupDN))
@@ -196,7 +196,7 @@ namespace ObviNex {
 					int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
 					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
-					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1).ToString();
+					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1);
 					szDN1 = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 				}
 

@@ -89,7 +89,7 @@ namespace ObviNex
             catch (Exception ex)
             {
                 if (log != null)
-                    log.Log(Logging.actType.AttSyncUnknown, "GetAllGroupMembers - " + groupDN, "", Logging.resType.Exception, ex.Message.ToString());
+                    log.Log(Logging.actType.AttSyncUnknown, "GetAllGroupMembers - " + groupDN, "", Logging.resType.Exception, ex.Message);
             }
 
             return retVal;

@@ -41,7 +41,7 @@ namespace ObviNex
                         int iEqual = oRegVal.LocalADRootPath.IndexOf('=');
                         int iComa = oRegVal.LocalADRootPath.IndexOf(',');
                         int iChunk = iComa - iEqual;
-                        string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1).ToString();
+                        string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1);
                         szDomainName = szDomainName + (string)GetResourceText(1000);
                         ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
                     } else {
@@ -198,7 +198,7 @@ namespace ObviNex
                             int iEqual = oRegVal.LocalADRootPath.IndexOf('=');
                             int iComa = oRegVal.LocalADRootPath.IndexOf(',');
                             int iChunk = iComa - iEqual;
-                            string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1).ToString();
+                            string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1);
                             szDomainName = szDomainName + (string)GetResourceText(1000);
                             ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
                         } else {

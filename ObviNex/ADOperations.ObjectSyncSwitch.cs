@@ -27,7 +27,7 @@ namespace ObviNex
                     int startIdx = oRegVal.LocalADRootPath.IndexOf("=");
                     int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
-                    string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
+                    string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1);
                     newDomain = newDomain + "$";
                     szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }
@@ -102,7 +102,7 @@ namespace ObviNex
                     int startIdx = oRegVal.LocalADRootPath.IndexOf("=");
                     int endIdx = oRegVal.LocalADRootPath.IndexOf(",");
                     int idxRange = endIdx - startIdx;
-                    string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1).ToString();
+                    string newDomain = oRegVal.LocalADRootPath.Substring(startIdx + 1, idxRange - 1);
                     newDomain = newDomain + "$";
                     szOUPath = "GroupWare=True" + ",DC=" + newDomain + "," + oRegVal.LocalADRootPath;
                 }

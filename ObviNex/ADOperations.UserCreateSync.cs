@@ -120,7 +120,7 @@ namespace ObviNex
                                             objectName = objectReference = "";
                                             using (DirectoryEntry ADEntry = ADSearchResult.GetDirectoryEntry())
                                             {
-                                                string obClass = ADEntry.SchemaClassName.ToString();
+                                                string obClass = ADEntry.SchemaClassName;
                                                 if (ADSearchResult.Properties[(string)GetResourceText(1204)].Count > 0 || obClass.ToUpper() == (string)GetResourceText(2446))
                                                 {
                                                     string storedPassword = "";
@@ -224,7 +224,7 @@ namespace ObviNex
                     if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(1780), "", Logging.resType.Error, GetResourceText(1810));
                 }
             }
-            catch (Exception e) { if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, e.Message.ToString()); returnResult = false; }
+            catch (Exception e) { if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, e.Message); returnResult = false; }
 
             if (log != null) CloseLog(log);
             LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, iMemoryUsed, iVirtualMemoryUsed, (string)GetLocalAdRootPath(oRegVal));

@@ -252,7 +252,7 @@ namespace ObviNex
                         szLogCN,
                         szCloudUserName,
                         Logging.resType.Exception,
-                        Ex.Message.ToString());
+                        Ex.Message);
             }
             finally
             {
@@ -430,7 +430,7 @@ namespace ObviNex
             catch (System.Exception Ex)
             {
                 if (log != null)
-                    log.Log(eActionType, szLoggingUserName, szCloudUserName, Logging.resType.Exception, Ex.Message.ToString());
+                    log.Log(eActionType, szLoggingUserName, szCloudUserName, Logging.resType.Exception, Ex.Message);
                 bRetVal = false;
             }
             return bRetVal;
