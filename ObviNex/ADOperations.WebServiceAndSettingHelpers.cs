@@ -76,8 +76,7 @@ namespace ObviNex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ObbeLix.ObjectResponseModel GetObjectDetails(ObjectTemplateModel searchCriteria)
         {
-            ObbeLix.ObjectResponseModel object_details = serviceClient.GetObjectDetails(searchCriteria);
-            return object_details;
+            return serviceClient.GetObjectDetails(searchCriteria);
         }
 
 
@@ -89,8 +88,7 @@ namespace ObviNex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ObbeLix.ObjectResponseModel MapExternalObject(MapObjectModel searchCriteria)
         {
-            ObbeLix.ObjectResponseModel object_details = serviceClient.MapExternalObject(searchCriteria);
-            return object_details;
+            return serviceClient.MapExternalObject(searchCriteria);
         }
 
         /// <summary>
@@ -101,8 +99,7 @@ namespace ObviNex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ObbeLix.ObjectListModel GetObjectsList(ObjectTemplateModel searchCriteria)
         {
-            ObbeLix.ObjectListModel object_details = serviceClient.GetObjectsList(searchCriteria);
-            return object_details;
+            return serviceClient.GetObjectsList(searchCriteria);
         }
 
         /// <summary>
@@ -112,8 +109,7 @@ namespace ObviNex
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public ObbeLix.CloudDirectory GetDefaultDomains()
         {
-            ObbeLix.CloudDirectory currentDomains = serviceClient.GetDomainSuffix();
-            return currentDomains;
+            return serviceClient.GetDomainSuffix();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

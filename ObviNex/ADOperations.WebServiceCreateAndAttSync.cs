@@ -409,7 +409,6 @@ namespace ObviNex
 
                 List<string> li = new List<string>(szUserAttr);
 
-                ObbeLix.ServiceClient serv = serviceClient;
                 ObbeLix.ObjectPropertiesUpdateModel obj = new ObbeLix.ObjectPropertiesUpdateModel();
                 obj.CloudGUID = cloudUserGUID;
                 obj.LocalGUID = "";
@@ -419,7 +418,7 @@ namespace ObviNex
                 obj.PropertiesList = li;
                 obj.ObjectType = szObjectType;
 
-                ObbeLix.StatusModel oStatus = serv.UpdateObject(obj);
+                ObbeLix.StatusModel oStatus = serviceClient.UpdateObject(obj);
                 if (!oStatus.IsSuccess)
                     throw new System.Exception(oStatus.ErrorMessage);
 

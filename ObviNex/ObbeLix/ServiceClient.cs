@@ -137,8 +137,7 @@ namespace ObbeLix
 			var result = new ObjectListModel();
 			try
 			{
-                string[] param = new string[] { _objectsList + @"?" + criteria.ToQueryString(false) };
-                string uri = string.Concat(param);
+                string uri = _objectsList + @"?" + criteria.ToQueryString(false);
                 var response = HttpServiceClient.GetAsync(uri).Result;
                 var serializedResult = response.Content.ReadAsStringAsync().Result;
                 result = JsonConvert.DeserializeObject<ObjectListModel>(serializedResult);
@@ -155,8 +154,7 @@ namespace ObbeLix
 			var result = new StatusModel();
 			try
 			{
-				string[] param = new string[] { _deleteObject + @"?" + criteria.ToQueryString(false) };
-				var uri = string.Concat(param);
+				var uri = _deleteObject + @"?" + criteria.ToQueryString(false);
 				var response = HttpServiceClient.DeleteAsync(uri).Result;
 				var serializedResult = response.Content.ReadAsStringAsync().Result;
 				result = JsonConvert.DeserializeObject<StatusModel>(serializedResult);
@@ -174,10 +172,7 @@ namespace ObbeLix
 			var result = new ObjectResponseModel();
 			try
 			{
-				string[] param = new string[] { _objectMapping };
-				var uri = string.Concat(param);
-
-                var response = HttpServiceClient.PutAsync(uri, GetStirngContent(criteria)).Result;
+                var response = HttpServiceClient.PutAsync(_objectMapping, GetStirngContent(criteria)).Result;
 
                 var serializedResult = response.Content.ReadAsStringAsync().Result;
                 result = JsonConvert.DeserializeObject<ObjectResponseModel>(serializedResult);
