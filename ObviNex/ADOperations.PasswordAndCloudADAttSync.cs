@@ -168,12 +168,12 @@ namespace ObviNex
             {
                 string szLinkAttribute = oRegVal.UserLinkingAttribute;
                 eActionType = Logging.actType.AttSyncUser;
-                if (szObjectType.ToUpper() == RegistryOperations.szGroupObjectType)
+                if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szGroupObjectType)
                 {
                     szLinkAttribute = oRegVal.GroupLinkingAttribute;
                     eActionType = Logging.actType.AttSyncGroup;
                 }
-                else if (szObjectType.ToUpper() == RegistryOperations.szContactObjectType)
+                else if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szContactObjectType)
                 {
                     szLinkAttribute = oRegVal.ContactLinkingAttribute;
                     eActionType = Logging.actType.AttSyncContact;
@@ -191,7 +191,7 @@ namespace ObviNex
                     {
                         string szName = kvAttribute.Key;
                         if (CISComparison(szName, oRegVal.UserLinkingAttribute) || CISComparison(szName, oRegVal.GroupLinkingAttribute) || CISComparison(szName, oRegVal.ContactLinkingAttribute)
-                            || CISComparison(szName, Constants.attributeCN) || CISComparison(szName, RegistryOperations.szATTRMemberOf) || CISComparison(szName, RegistryOperations.szATTRThumbnailPhoto))
+                            || CISComparison(szName, Constants.attributeCN) || CISComparison(szName, ObjectTypesAndAttributes.szATTRMemberOf) || CISComparison(szName, ObjectTypesAndAttributes.szATTRThumbnailPhoto))
                             continue;
                         if (CISComparison(szName, (string)GetResourceText(3246)))
                         {
@@ -207,7 +207,7 @@ namespace ObviNex
                     }
 
                     if (thumbnailPhotoBytes != null)
-                        oCloudEntry.Properties[RegistryOperations.szATTRThumbnailPhoto].Value = thumbnailPhotoBytes;
+                        oCloudEntry.Properties[ObjectTypesAndAttributes.szATTRThumbnailPhoto].Value = thumbnailPhotoBytes;
 
                     if (eActionType == Logging.actType.AttSyncGroup && Array.Exists(szUserAttr, att => CISComparison(att, (string)GetResourceText(3014))))
                     {

@@ -52,14 +52,14 @@ namespace ObviNex
                     objLog = log;
 
                 string szSamAccountName = "";
-                if (szObjectType.ToUpper() != RegistryOperations.szContactObjectType)
+                if (szObjectType.ToUpper() != ObjectTypesAndAttributes.szContactObjectType)
                     szSamAccountName = szLogCN = szNewUserName;
                 else
                     szLogCN = szCommonName;
 
                 ObbeLix.ObjectResponseModel result = null;
 
-                if (szObjectType.ToUpper() == RegistryOperations.szUserObjectType)
+                if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szUserObjectType)
                 {
                     bool bAlreadyMapped = true;
                     string szRetUserGUID = "";
@@ -102,7 +102,7 @@ namespace ObviNex
                     }
                 }
 
-                if (szObjectType.ToUpper() == RegistryOperations.szContactObjectType)
+                if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szContactObjectType)
                 {
                     bool bAlreadyMapped_1 = true;
                     string szRetUserGUID_1 = "";
@@ -139,7 +139,7 @@ namespace ObviNex
                     }
                 }
 
-                if (szObjectType.ToUpper() == RegistryOperations.szGroupObjectType)
+                if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szGroupObjectType)
                 {
                     bool bAlreadyMapped_2 = true;
                     string szRetUserGUID_2 = "";
@@ -180,7 +180,7 @@ namespace ObviNex
                 if (!bUserCreationEnabled)
                     return false;
 
-                if (szNewUserPassword == "" && string.Equals(szObjectType.ToUpper(), RegistryOperations.szUserObjectType))
+                if (szNewUserPassword == "" && string.Equals(szObjectType.ToUpper(), ObjectTypesAndAttributes.szUserObjectType))
                 {
                     szNewUserPassword = GetRandomPassword(22);
                 }
@@ -372,39 +372,39 @@ namespace ObviNex
             try
             {
                 string cloudUserGUID = "";
-                if (szObjectType.ToUpper() == RegistryOperations.szUserObjectType && dictionary.ContainsKey(oRegVal.UserLinkingAttribute))
+                if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szUserObjectType && dictionary.ContainsKey(oRegVal.UserLinkingAttribute))
                 {
                     cloudUserGUID = targetGUID = dictionary[oRegVal.UserLinkingAttribute];
                     dictionary.Remove(oRegVal.UserLinkingAttribute);
                     eActionType = Logging.actType.AttSyncUser;
                 }
-                else if (szObjectType.ToUpper() == RegistryOperations.szGroupObjectType && dictionary.ContainsKey(oRegVal.GroupLinkingAttribute))
+                else if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szGroupObjectType && dictionary.ContainsKey(oRegVal.GroupLinkingAttribute))
                 {
                     cloudUserGUID = dictionary[oRegVal.GroupLinkingAttribute];
                     dictionary.Remove(oRegVal.GroupLinkingAttribute);
                     eActionType = Logging.actType.AttSyncGroup;
                 }
-                else if (szObjectType.ToUpper() == RegistryOperations.szContactObjectType && dictionary.ContainsKey(oRegVal.ContactLinkingAttribute))
+                else if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szContactObjectType && dictionary.ContainsKey(oRegVal.ContactLinkingAttribute))
                 {
                     cloudUserGUID = dictionary[oRegVal.ContactLinkingAttribute];
                     dictionary.Remove(oRegVal.ContactLinkingAttribute);
                     eActionType = Logging.actType.AttSyncContact;
                 }
 
-                if (dictionary.ContainsKey(RegistryOperations.szATTRMemberof1))
+                if (dictionary.ContainsKey(ObjectTypesAndAttributes.szATTRMemberofLowerCase))
                 {
-                    string szMemberOf = dictionary[RegistryOperations.szATTRMemberof1];
-                    dictionary.Remove(RegistryOperations.szATTRMemberof1);
+                    string szMemberOf = dictionary[ObjectTypesAndAttributes.szATTRMemberofLowerCase];
+                    dictionary.Remove(ObjectTypesAndAttributes.szATTRMemberofLowerCase);
                 }
                 
-                if (dictionary.ContainsKey(RegistryOperations.szATTRThumbnailPhoto) && dictionary[RegistryOperations.szATTRThumbnailPhoto].ToString() != "32")
+                if (dictionary.ContainsKey(ObjectTypesAndAttributes.szATTRThumbnailPhoto) && dictionary[ObjectTypesAndAttributes.szATTRThumbnailPhoto].ToString() != "32")
                 {
-                    dictionary.Remove(RegistryOperations.szATTRThumbnailPhoto);
+                    dictionary.Remove(ObjectTypesAndAttributes.szATTRThumbnailPhoto);
                 }
 
-                if (dictionary.ContainsKey(RegistryOperations.szATTRMemberOf))
+                if (dictionary.ContainsKey(ObjectTypesAndAttributes.szATTRMemberOf))
                 {
-                    dictionary.Remove(RegistryOperations.szATTRMemberOf);
+                    dictionary.Remove(ObjectTypesAndAttributes.szATTRMemberOf);
                 }
 
                 List<string> li = new List<string>(szUserAttr);

@@ -45,13 +45,13 @@ namespace ObviNex
     /// <summary>
     /// Object types and attribute names used by the web-service attribute sync.
     /// </summary>
-    public static class RegistryOperations
+    public static class ObjectTypesAndAttributes
     {
         public const string szUserObjectType = "USER";
         public const string szGroupObjectType = "GROUP";
         public const string szContactObjectType = "CONTACT";
         public const string szATTRMemberOf = "memberOf";
-        public const string szATTRMemberof1 = "memberof";
+        public const string szATTRMemberofLowerCase = "memberof";
         public const string szATTRThumbnailPhoto = "thumbnailPhoto";
     }
 
