@@ -23,9 +23,9 @@ namespace ObviNex
             var vAllSucceeded = true; // the job succeeds only when no object failed
             var intUsersProcessed = 0;
             var strProcessTime = GetADSyncCurrentDate();
-            var strCpuTime = string.Empty;
-            var strMemory = string.Empty;
-            GetServiceMemoryUsage(ref strCpuTime, ref strMemory);
+            var strPagedMemory = string.Empty;
+            var strNPMemory = string.Empty;
+            GetServiceMemoryUsage(ref strPagedMemory, ref strNPMemory);
 
             if (ADOperationInitialized)
             {
@@ -44,8 +44,8 @@ namespace ObviNex
                 oKey?.Close();
                 ourRegKey.Close();
 
-                var tagCookie = "";
-                var strAttRef = "";
+                var strObjectName = "";
+                var strCloudUserName = "";
 
                 InitiateLogging((string)GetResourceText(3066));
 
@@ -81,18 +81,18 @@ namespace ObviNex
                         var contactAttribute = (string)GetContactLinkingAttribute(oRegVal);
                         var strAttributes = userAttribute + strSeparator + groupAttribute + strSeparator + contactAttribute;
 
-                        var regGlobal = new XmlDocument();
+                        var attributeConfig = new XmlDocument();
                         var strInstallPath = GetInstallationPath(oRegVal);
                         var strInstanceFile = string.Format((string)GetResourceText(3088), strInstallPath, instanceName);
                         if (File.Exists(strInstanceFile))
-                            regGlobal.Load(strInstanceFile);
+                            attributeConfig.Load(strInstanceFile);
                         else
-                            regGlobal.Load(string.Format((string)GetResourceText(3166), strInstallPath));
+                            attributeConfig.Load(string.Format((string)GetResourceText(3166), strInstallPath));
 
-                        foreach (XmlNode nodeGlobal in regGlobal.SelectNodes((string)GetResourceText(3220)))
+                        foreach (XmlNode nodeGlobal in attributeConfig.SelectNodes((string)GetResourceText(3220)))
                             strAttributes = strAttributes + strSeparator + nodeGlobal.InnerText;
 
-                        var doms = strAttributes.Split(',');
+                        var attributeNames = strAttributes.Split(',');
                         var strLdapPath = string.Format((string)GetResourceText(1030), strDomain, strRootPath);
 
                         // Lockout details and current time of the domain controller
@@ -101,9 +101,9 @@ namespace ObviNex
                         var intLockoutFlags = 3;
                         var lockoutName = UpperText(3246);
 
-                        for (var i = 0; i < doms.Length; i++)
+                        for (var i = 0; i < attributeNames.Length; i++)
                         {
-                            if (doms[i].ToUpper() != lockoutName)
+                            if (attributeNames[i].ToUpper() != lockoutName)
                                 continue;
 
                             var checkLdapDn = string.Format((string)GetResourceText(1030), strDomain, strRootPath.Substring(strRootPath.IndexOf((string)GetResourceText(3272))));
@@ -139,8 +139,8 @@ namespace ObviNex
                                 (string)GetResourceText(3750), (string)GetLastSyncDate(oRegVal),
                                 (string)GetResourceText(3784)
                             });
-                            for (var i = 0; i < doms.Length; i++)
-                                deSearch.PropertiesToLoad.Add(doms[i]);
+                            for (var i = 0; i < attributeNames.Length; i++)
+                                deSearch.PropertiesToLoad.Add(attributeNames[i]);
 
                             var strGroupKeyProperty = (string)GetResourceText(3798);
                             deSearch.PropertiesToLoad.Add(strGroupKeyProperty);
@@ -162,7 +162,7 @@ namespace ObviNex
                                     {
                                         try
                                         {
-                                            tagCookie = strAttRef = "";
+                                            strObjectName = strCloudUserName = "";
                                             using (var mydir = res.GetDirectoryEntry())
                                             {
                                                 var objclass = mydir.SchemaClassName;
@@ -182,26 +182,26 @@ namespace ObviNex
                                                             // ignored
                                                         }
 
-                                                        tagCookie = res.Properties[strKeyProperty][0].ToString();
+                                                        strObjectName = res.Properties[strKeyProperty][0].ToString();
                                                     }
                                                     else
                                                     {
-                                                        tagCookie = res.Properties[strNameProperty][0].ToString();
+                                                        strObjectName = res.Properties[strNameProperty][0].ToString();
                                                     }
 
                                                     var groupMembers = new List<string>();
-                                                    var adsiUserDef = new Dictionary<string, string>();
+                                                    var attributeValues = new Dictionary<string, string>();
                                                     byte[] thumbNailImage = null;
 
                                                     // Collect all attribute values from LDAP
-                                                    for (var i = 0; i < doms.Length; i++)
+                                                    for (var i = 0; i < attributeNames.Length; i++)
                                                     {
-                                                        var values = res.Properties[doms[i]];
-                                                        if (!(CISComparison(objclass, (string)GetResourceText(3880)) && CISComparison(doms[i], (string)GetResourceText(3014)))
+                                                        var values = res.Properties[attributeNames[i]];
+                                                        if (!(CISComparison(objclass, (string)GetResourceText(3880)) && CISComparison(attributeNames[i], (string)GetResourceText(3014)))
                                                             && values.Count <= 0)
                                                             continue;
 
-                                                        var upperName = doms[i].ToUpper();
+                                                        var upperName = attributeNames[i].ToUpper();
                                                         if (upperName == strKeyProperty.ToUpper())
                                                             continue;
 
@@ -212,16 +212,16 @@ namespace ObviNex
                                                         }
                                                         else if (upperName == UpperText(3894))
                                                         {
-                                                            adsiUserDef.Add(doms[i], values[0].ToString());
+                                                            attributeValues.Add(attributeNames[i], values[0].ToString());
                                                         }
                                                         else if (upperName == UpperText(3916))
                                                         {
-                                                            adsiUserDef.Add(doms[i], "");
+                                                            attributeValues.Add(attributeNames[i], "");
                                                             thumbNailImage = (byte[])values[0];
                                                         }
                                                         else if (upperName == UpperText(3948))
                                                         {
-                                                            adsiUserDef.Add(doms[i], JoinPropertyValues(values, strMultiValueSeparator).TrimStart(';'));
+                                                            attributeValues.Add(attributeNames[i], JoinPropertyValues(values, strMultiValueSeparator).TrimStart(';'));
                                                         }
                                                         else if (upperName == UpperText(3980)
                                                                  || upperName == UpperText(4012)
@@ -232,7 +232,7 @@ namespace ObviNex
                                                                  || upperName == UpperText(4194)
                                                                  || upperName == UpperText(4218))
                                                         {
-                                                            adsiUserDef.Add(doms[i], JoinPropertyValues(values, strMultiValueSeparator));
+                                                            attributeValues.Add(attributeNames[i], JoinPropertyValues(values, strMultiValueSeparator));
                                                         }
                                                         else if (upperName == lockoutName)
                                                         {
@@ -248,12 +248,12 @@ namespace ObviNex
 
                                                             var parsedLockoutTime = FileTimeToDateTime(lockoutTimestamp);
                                                             var isLocked = !(parsedLockoutTime.AddMinutes(intLockoutDuration) <= dcCurrentTime);
-                                                            adsiUserDef.Add(doms[i], isLocked.ToString());
+                                                            attributeValues.Add(attributeNames[i], isLocked.ToString());
                                                         }
                                                         else if (upperName != UpperText(4246) && upperName != UpperText(4264))
                                                         {
-                                                            if (!adsiUserDef.ContainsKey(doms[i]))
-                                                                adsiUserDef.Add(doms[i], values[0].ToString());
+                                                            if (!attributeValues.ContainsKey(attributeNames[i]))
+                                                                attributeValues.Add(attributeNames[i], values[0].ToString());
                                                         }
                                                         else
                                                         {
@@ -263,7 +263,7 @@ namespace ObviNex
                                                             {
                                                                 var cloudUser = GetCloudUserDN(cloudGUID);
                                                                 if (cloudUser != "" && CheckCloudObjectExistenceEx(cloudUser))
-                                                                    adsiUserDef.Add(doms[i], cloudUser);
+                                                                    attributeValues.Add(attributeNames[i], cloudUser);
                                                             }
                                                         }
                                                     }
@@ -271,9 +271,9 @@ namespace ObviNex
                                                     var strCloudId = "";
                                                     var strCloudName = "";
                                                     if (GetConnectorType(oRegVal) == (int)General.ConnectorType.Enterprise)
-                                                        vRes = CloudADAttSync(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
+                                                        vRes = CloudADAttSync(attributeValues, strObjectName, attributeNames, groupMembers, thumbNailImage, objclass, ref strCloudUserName, ref strCloudName, ref strCloudId);
                                                     else
-                                                        vRes = CloudADAttSyncEx(adsiUserDef, tagCookie, doms, groupMembers, thumbNailImage, objclass, ref strAttRef, ref strCloudName, ref strCloudId);
+                                                        vRes = CloudADAttSyncEx(attributeValues, strObjectName, attributeNames, groupMembers, thumbNailImage, objclass, ref strCloudUserName, ref strCloudName, ref strCloudId);
                                                     vAllSucceeded = vAllSucceeded && vRes;
 
                                                     // Update failure - touch the object so it is picked up again, then log
@@ -294,7 +294,7 @@ namespace ObviNex
                                                             mydir.Properties[strTouchAttribute].Value = int.Parse(touchValue);
                                                         mydir.CommitChanges();
                                                         if (log != null)
-                                                            WriteLog(log, Logging.actType.AttSyncUnknown, tagCookie, strAttRef, Logging.resType.Error, GetResourceText(4306));
+                                                            WriteLog(log, Logging.actType.AttSyncUnknown, strObjectName, strCloudUserName, Logging.resType.Error, GetResourceText(4306));
                                                     }
                                                     else if (strCloudId != "")
                                                     {
@@ -308,7 +308,7 @@ namespace ObviNex
                                         {
                                             vAllSucceeded = false;
                                             if (log != null)
-                                                WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + tagCookie, GetResourceText(2584) + strAttRef, Logging.resType.Exception, properr.Message);
+                                                WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + strObjectName, GetResourceText(2584) + strCloudUserName, Logging.resType.Exception, properr.Message);
                                         }
                                     }
                                     vRes = vAllSucceeded;
@@ -330,7 +330,7 @@ namespace ObviNex
                 catch (Exception ex)
                 {
                     if (log != null)
-                        WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + tagCookie, GetResourceText(2584) + strAttRef, Logging.resType.Exception, ex.Message);
+                        WriteLog(log, Logging.actType.AttSyncUnknown, GetResourceText(2552) + strObjectName, GetResourceText(2584) + strCloudUserName, Logging.resType.Exception, ex.Message);
                     vRes = false;
                 }
 
@@ -338,7 +338,7 @@ namespace ObviNex
                     CloseLog(log);
             }
 
-            LogIterationActionDetails(iterationId, (string)GetResourceText(4464), intUsersProcessed, strProcessTime, strCpuTime, strMemory, (string)GetLocalAdRootPath(oRegVal));
+            LogIterationActionDetails(iterationId, (string)GetResourceText(4464), intUsersProcessed, strProcessTime, strPagedMemory, strNPMemory, (string)GetLocalAdRootPath(oRegVal));
             return vRes;
         }
 

@@ -16,18 +16,18 @@ namespace ObviNex
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool ADAttSyncEx()
         {
-            bool e = false;
+            bool bResult = false;
             bool bAllSucceeded = true; // the job succeeds only when no object failed
 
             int p_count = 0;
-            string dStart = "", p_processMem = "", p_overveiw = "";
+            string dStart = "", p_pagedMemory = "", p_npMemory = "";
             bool ldLockoutGPO = false;
 
             RegistryKey oKey = null, oSubKey = null;
-            string hcGUID = "", samAccountName = "";
+            string objectName = "", cloudUserName = "";
 
             dStart = GetADSyncCurrentDate();
-            GetServiceMemoryUsage(ref p_processMem, ref p_overveiw);
+            GetServiceMemoryUsage(ref p_pagedMemory, ref p_npMemory);
 
             if (ADOperationInitialized)
             {
@@ -47,23 +47,23 @@ namespace ObviNex
                 {
                     if (oRegVal != null)
                     {
-                        string strRule = "";
+                        string strGroupDN = "";
                         if (String.Equals(oRegVal.UniversalGroupDN, ""))
                         {
                             //Extract text between = and ,
-                            int strStart = oRegVal.LocalADRootPath.IndexOf('=');
-                            int strEnd = oRegVal.LocalADRootPath.IndexOf(',');
-                            int strLength = strEnd - strStart;
-                            string rule = oRegVal.LocalADRootPath.Substring(strStart + 1, strLength - 1);
-                            rule = rule + (string)GetResourceText(1000);
-                            strRule = (string)GetResourceText(1014) + rule + "," + oRegVal.LocalADRootPath;
+                            int iStart = oRegVal.LocalADRootPath.IndexOf('=');
+                            int iEnd = oRegVal.LocalADRootPath.IndexOf(',');
+                            int iLength = iEnd - iStart;
+                            string groupName = oRegVal.LocalADRootPath.Substring(iStart + 1, iLength - 1);
+                            groupName = groupName + (string)GetResourceText(1000);
+                            strGroupDN = (string)GetResourceText(1014) + groupName + "," + oRegVal.LocalADRootPath;
                         }
                         else
                         {
-                            strRule = oRegVal.UniversalGroupDN;
+                            strGroupDN = oRegVal.UniversalGroupDN;
                         }
 
-                        String ldapquery = String.Empty;
+                        String attributeList = String.Empty;
                         System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
 
                         if (File.Exists(string.Format((string)GetResourceText(3088), oRegVal.InstallationPath, instanceName)))
@@ -77,20 +77,20 @@ namespace ObviNex
 
                         foreach (System.Xml.XmlNode node in doc.SelectNodes("AttributeConfig/LDAPAttribute/name"))
                         {
-                            if (String.Equals(ldapquery, string.Empty))
+                            if (String.Equals(attributeList, string.Empty))
                             {
-                                ldapquery = node.InnerText;
+                                attributeList = node.InnerText;
                             }
                             else
                             {
-                                ldapquery += "," + node.InnerText;
+                                attributeList += "," + node.InnerText;
                             }
                         }
 
-                        string[] commaSeparatedArray = ldapquery.Split(',');
+                        string[] attributeNames = attributeList.Split(',');
 
-                        string lADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath;
-                        string lockoutADDCIp = "";
+                        string lADPath = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath;
+                        string lockoutADPath = "";
 
                         //Get server time
                         DateTime dcCurrentTime = DateTime.Now;
@@ -100,14 +100,14 @@ namespace ObviNex
                         int ldBadPwdCount = 3;
 
                         //Get lockout policy - Observation Window and Bad password attempts
-                        for (int i = 0; i < commaSeparatedArray.Length; i++)
+                        for (int i = 0; i < attributeNames.Length; i++)
                         {
-                            if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
+                            if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
                             {
-                                lockoutADDCIp = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("DC=", StringComparison.OrdinalIgnoreCase));
+                                lockoutADPath = "LDAP://" + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath.Substring(oRegVal.LocalADRootPath.IndexOf("DC=", StringComparison.OrdinalIgnoreCase));
 
                                 //Get Domain Controller Lockout Properties, if the properties does not exist, use above default config. 
-                                GetDomainContollerLockoutDetails(lockoutADDCIp, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType, ref ldLockoutObservationWindow, ref ldBadPwdCount);
+                                GetDomainContollerLockoutDetails(lockoutADPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType, ref ldLockoutObservationWindow, ref ldBadPwdCount);
 
                                 try
                                 {
@@ -128,22 +128,22 @@ namespace ObviNex
                             }
                         }
 
-                        using (DirectoryEntry directoryEntry = new DirectoryEntry(lADDCIp, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+                        using (DirectoryEntry directoryEntry = new DirectoryEntry(lADPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                         {
                             using (DirectorySearcher search = new DirectorySearcher(directoryEntry))
                             {
                                 //Set page size to max
                                 search.PageSize = int.MaxValue;
 
-                                search.Filter = string.Concat(new string[] { (string)GetResourceText(4496), strRule, (string)GetResourceText(3750), oRegVal.LastSyncDate, (string)GetResourceText(3784) });
+                                search.Filter = string.Concat(new string[] { (string)GetResourceText(4496), strGroupDN, (string)GetResourceText(3750), oRegVal.LastSyncDate, (string)GetResourceText(3784) });
 
-                                foreach (string s in commaSeparatedArray)
+                                foreach (string s in attributeNames)
                                 {
                                     search.PropertiesToLoad.Add(s);
                                 }
 
                                 bool foundD = false;
-                                foreach (string str in commaSeparatedArray)
+                                foreach (string str in attributeNames)
                                 {
                                     if (String.Equals(str.ToLower(), (string)GetResourceText(2846)))
                                     {
@@ -166,23 +166,23 @@ namespace ObviNex
                                         {
                                             try
                                             {
-                                                hcGUID = samAccountName = "";
+                                                objectName = cloudUserName = "";
                                                 using (DirectoryEntry de = src.GetDirectoryEntry())
                                                 {
-                                                    string soruceSchemaClaimName = de.SchemaClassName;
+                                                    string sourceSchemaClassName = de.SchemaClassName;
 
                                                     var sql = new SQLite(oRegVal.InstallationPath, instanceName, false);
                                                     string targetAcct = string.Empty;
 
-                                                    if (String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2464)))
+                                                    if (String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2464)))
                                                     {
                                                         targetAcct = sql.GetLinkedUserGUID(de.Properties[(string)GetResourceText(1236)][0].ToString(), false);
                                                     }
-                                                    else if (String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2476)))
+                                                    else if (String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2476)))
                                                     {
                                                         targetAcct = sql.GetLinkedUserGUID(de.Properties[(string)GetResourceText(1204)][0].ToString(), false);
                                                     }
-                                                    else if (String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2446)))
+                                                    else if (String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2446)))
                                                     {
                                                         string sourceDN = string.Empty;
                                                         if (src.Properties[(string)GetResourceText(2846)].Count > 0)
@@ -210,151 +210,151 @@ namespace ObviNex
                                                         continue; //Do not process this object
                                                     }
 
-                                                    if (src.Properties[(string)GetResourceText(1204)].Count > 0 || String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2446)))
+                                                    if (src.Properties[(string)GetResourceText(1204)].Count > 0 || String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2446)))
                                                     {
-                                                        string displayAsUPN = "";
-                                                        string upnValue = "";
-                                                        if (!String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2446)))
+                                                        string accountName = "";
+                                                        string adName = "";
+                                                        if (!String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2446)))
                                                         {
                                                             try
                                                             {
-                                                                upnValue = src.Properties[(string)GetResourceText(2416)][0].ToString();
+                                                                adName = src.Properties[(string)GetResourceText(2416)][0].ToString();
                                                             }
                                                             catch { }
-                                                            displayAsUPN = src.Properties[(string)GetResourceText(1204)][0].ToString();
-                                                            hcGUID = displayAsUPN;
+                                                            accountName = src.Properties[(string)GetResourceText(1204)][0].ToString();
+                                                            objectName = accountName;
                                                         }
                                                         else
                                                         {
-                                                            hcGUID = src.Properties[(string)GetResourceText(2416)][0].ToString();
+                                                            objectName = src.Properties[(string)GetResourceText(2416)][0].ToString();
                                                         }
 
                                                         List<string> userGUIDAttributeValues = new List<string>();
                                                         Dictionary<String, String> hcAttributes = new Dictionary<String, String>();
 
-                                                        byte[] aInbuf = null;
+                                                        byte[] thumbnailPhoto = null;
 
-                                                        for (int i = 0; i < commaSeparatedArray.Length; i++)
+                                                        for (int i = 0; i < attributeNames.Length; i++)
                                                         {
-                                                            if (src.Properties[commaSeparatedArray[i]].Count > 0 && !String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(1204)).ToUpper()))
+                                                            if (src.Properties[attributeNames[i]].Count > 0 && !String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(1204)).ToUpper()))
                                                             {
-                                                                if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3014)).ToUpper()))
+                                                                if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3014)).ToUpper()))
                                                                 {
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        string cloudGUID = GetCloudUserGUIDEx(src.Properties[commaSeparatedArray[i]][j].ToString());
+                                                                        string cloudGUID = GetCloudUserGUIDEx(src.Properties[attributeNames[i]][j].ToString());
                                                                         if (!String.Equals(cloudGUID, ""))
                                                                         {
                                                                             userGUIDAttributeValues.Add(cloudGUID);
                                                                         }
                                                                     }
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3894)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3894)).ToUpper()))
                                                                 {
-                                                                    hcAttributes.Add(commaSeparatedArray[i], src.Properties[commaSeparatedArray[i]][0].ToString());
+                                                                    hcAttributes.Add(attributeNames[i], src.Properties[attributeNames[i]][0].ToString());
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3916)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3916)).ToUpper()))
                                                                 {
-                                                                    hcAttributes.Add(commaSeparatedArray[i], "");
-                                                                    aInbuf = (byte[])src.Properties[commaSeparatedArray[i]][0];
+                                                                    hcAttributes.Add(attributeNames[i], "");
+                                                                    thumbnailPhoto = (byte[])src.Properties[attributeNames[i]][0];
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3948)).ToUpper()))
-                                                                {
-                                                                    String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
-                                                                    {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
-                                                                    }
-
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
-                                                                }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3980)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3948)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4012)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3980)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4042)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4012)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4104)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4042)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4136)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4104)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4168)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4136)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4194)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4168)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4218)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4194)).ToUpper()))
                                                                 {
                                                                     String joinedValues = "";
-                                                                    for (int j = 0; j < src.Properties[commaSeparatedArray[i]].Count; j++)
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
                                                                     {
-                                                                        joinedValues += "," + src.Properties[commaSeparatedArray[i]][j];
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], joinedValues);
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
                                                                 }
-                                                                else if (String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4218)).ToUpper()))
+                                                                {
+                                                                    String joinedValues = "";
+                                                                    for (int j = 0; j < src.Properties[attributeNames[i]].Count; j++)
+                                                                    {
+                                                                        joinedValues += "," + src.Properties[attributeNames[i]][j];
+                                                                    }
+
+                                                                    hcAttributes.Add(attributeNames[i], joinedValues);
+                                                                }
+                                                                else if (String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(3246)).ToUpper()))
                                                                 {
                                                                     long badPasswordTime = 0;
 
                                                                     try
                                                                     {
-                                                                        badPasswordTime = Convert.ToInt64(src.Properties[commaSeparatedArray[i]][0]);
+                                                                        badPasswordTime = Convert.ToInt64(src.Properties[attributeNames[i]][0]);
                                                                     }
                                                                     catch (Exception)
                                                                     {
@@ -373,58 +373,58 @@ namespace ObviNex
                                                                         AccountLockedResult = true;
                                                                     }
 
-                                                                    hcAttributes.Add(commaSeparatedArray[i], AccountLockedResult.ToString());
+                                                                    hcAttributes.Add(attributeNames[i], AccountLockedResult.ToString());
                                                                 }
-                                                                else if (!String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4246)).ToUpper()) && !String.Equals(commaSeparatedArray[i].ToUpper(), ((string)GetResourceText(4264)).ToUpper()))
+                                                                else if (!String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4246)).ToUpper()) && !String.Equals(attributeNames[i].ToUpper(), ((string)GetResourceText(4264)).ToUpper()))
                                                                 {
-                                                                    if (!hcAttributes.ContainsKey(commaSeparatedArray[i]))
+                                                                    if (!hcAttributes.ContainsKey(attributeNames[i]))
                                                                     {
-                                                                        hcAttributes.Add(commaSeparatedArray[i], src.Properties[commaSeparatedArray[i]][0].ToString());
+                                                                        hcAttributes.Add(attributeNames[i], src.Properties[attributeNames[i]][0].ToString());
                                                                     }
                                                                 }
                                                                 else
                                                                 {
-                                                                    string pValue = src.Properties[commaSeparatedArray[i]][0].ToString();
+                                                                    string pValue = src.Properties[attributeNames[i]][0].ToString();
                                                                     string hybridGUID = GetCloudUserGUIDEx(pValue);
                                                                     if (!String.Equals(hybridGUID, ""))
                                                                     {
-                                                                        string cloudObjURL = GetCloudUserDN(hybridGUID);
-                                                                        if (!String.Equals(cloudObjURL, "") && CheckCloudObjectExistenceEx(cloudObjURL) == true)
+                                                                        string cloudObjDN = GetCloudUserDN(hybridGUID);
+                                                                        if (!String.Equals(cloudObjDN, "") && CheckCloudObjectExistenceEx(cloudObjDN) == true)
                                                                         {
-                                                                            hcAttributes.Add(commaSeparatedArray[i], cloudObjURL);
+                                                                            hcAttributes.Add(attributeNames[i], cloudObjDN);
                                                                         }
                                                                     }
                                                                 }
                                                             }
                                                         }
 
-                                                        if (String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2464)))
+                                                        if (String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2464)))
                                                         {
                                                             hcAttributes.Add(oRegVal.UserLinkingAttribute, targetAcct);
                                                         }
-                                                        else if (String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2476)))
+                                                        else if (String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2476)))
                                                         {
                                                             hcAttributes.Add(oRegVal.GroupLinkingAttribute, targetAcct);
                                                         }
-                                                        else if (String.Equals(soruceSchemaClaimName.ToUpper(), (string)GetResourceText(2446)))
+                                                        else if (String.Equals(sourceSchemaClassName.ToUpper(), (string)GetResourceText(2446)))
                                                         {
                                                             hcAttributes.Add(oRegVal.ContactLinkingAttribute, targetAcct);
                                                         }
 
-                                                        string cloudUserUPNValue = "";
-                                                        string timestamp = "";
+                                                        string cloudUserGUID = "";
+                                                        string cloudUserCN = "";
 
                                                         if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                         {
-                                                            e = CloudADAttSync(hcAttributes, hcGUID, commaSeparatedArray, userGUIDAttributeValues, aInbuf, soruceSchemaClaimName, ref samAccountName, ref timestamp, ref cloudUserUPNValue);
+                                                            bResult = CloudADAttSync(hcAttributes, objectName, attributeNames, userGUIDAttributeValues, thumbnailPhoto, sourceSchemaClassName, ref cloudUserName, ref cloudUserCN, ref cloudUserGUID);
                                                         }
                                                         else
                                                         {
-                                                            e = CloudADAttSyncEx(hcAttributes, hcGUID, commaSeparatedArray, userGUIDAttributeValues, aInbuf, soruceSchemaClaimName, ref samAccountName, ref timestamp, ref cloudUserUPNValue);
+                                                            bResult = CloudADAttSyncEx(hcAttributes, objectName, attributeNames, userGUIDAttributeValues, thumbnailPhoto, sourceSchemaClassName, ref cloudUserName, ref cloudUserCN, ref cloudUserGUID);
                                                         }
-                                                        bAllSucceeded = bAllSucceeded && e;
+                                                        bAllSucceeded = bAllSucceeded && bResult;
 
-                                                        if (!e)
+                                                        if (!bResult)
                                                         {
                                                             string currentStatus = de.Properties[(string)GetResourceText(4286)]?.Value?.ToString() ?? "";
 
@@ -448,16 +448,16 @@ namespace ObviNex
                                                             }
                                                             de.CommitChanges();
 
-                                                            if (log != null) log.Log(Logging.actType.AttSyncUnknown, hcGUID, samAccountName, Logging.resType.Error, "Failed to process object with GUID - ");
+                                                            if (log != null) log.Log(Logging.actType.AttSyncUnknown, objectName, cloudUserName, Logging.resType.Error, "Failed to process object with GUID - ");
                                                         }
                                                         else
                                                         {
                                                             //Rename the user
-                                                            if (!String.Equals(cloudUserUPNValue, ""))
+                                                            if (!String.Equals(cloudUserGUID, ""))
                                                             {
-                                                                if (ldLockoutGPO && !String.Equals(upnValue, string.Empty) && !String.Equals(upnValue, timestamp))
+                                                                if (ldLockoutGPO && !String.Equals(adName, string.Empty) && !String.Equals(adName, cloudUserCN))
                                                                 {
-                                                                    RenameCloudUser(cloudUserUPNValue, timestamp, upnValue);
+                                                                    RenameCloudUser(cloudUserGUID, cloudUserCN, adName);
                                                                 }
                                                             }
                                                         }
@@ -469,14 +469,14 @@ namespace ObviNex
                                             catch (System.Exception ex)
                                             {
                                                 bAllSucceeded = false;
-                                                if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
+                                                if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + objectName, ", samAccountName:-" + cloudUserName.ToString(), Logging.resType.Exception, ex.Message);
                                             }
                                         }
-                                        e = bAllSucceeded;
+                                        bResult = bAllSucceeded;
                                     }
                                     else
                                     {
-                                        e = true;//No Users for processing returns true
+                                        bResult = true;//No Users for processing returns true
                                     }
                                 }
                             }
@@ -484,22 +484,22 @@ namespace ObviNex
                     }
                     else
                     {
-                        e = false;
+                        bResult = false;
                         if (log != null) log.Log(Logging.actType.AttSyncUnknown, "", "", Logging.resType.Error, "Registry value cannot be null");
                     }
                 }
                 catch (System.Exception ex)
                 {
-                    if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + hcGUID, ", samAccountName:-" + samAccountName.ToString(), Logging.resType.Exception, ex.Message);
-                    e = false;
+                    if (log != null) log.Log(Logging.actType.AttSyncUnknown, "Error while processing dn:-" + objectName, ", samAccountName:-" + cloudUserName.ToString(), Logging.resType.Exception, ex.Message);
+                    bResult = false;
                 }
 
                 if (log != null) log.Close();
             }
 
-            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_processMem, p_overveiw, oRegVal != null ? oRegVal.LocalADRootPath : null);
+            LogIterationActionDetails(iterationId, "ADAttSync", p_count, dStart, p_pagedMemory, p_npMemory, oRegVal != null ? oRegVal.LocalADRootPath : null);
 
-            return e;
+            return bResult;
         }
     }
 }
