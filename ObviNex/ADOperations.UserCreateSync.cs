@@ -11,49 +11,49 @@ namespace ObviNex
         public bool ADUserCreateSync()
         {
             #region Variables Declaration
-            bool returnResult = false; int objectCount = 0; string adSyncStartDate = ""; string iMemoryUsed = ""; string iVirtualMemoryUsed = "";
+            bool returnResult = false; int objectCount = 0; string adSyncStartDate = ""; string pagedMemory = ""; string npMemory = "";
             bool allSucceeded = true; // the job succeeds only when no object failed
-            string objectName = ""; string objectReference = "";
-            bool dsKeyVerificationResult = true; bool dsKeyFailureResult = false;
-            string password, groupType, accountName, displayName, distinguishedName, formattedDistinguishedName, objectGuid, linkValue;
-            bool createFlag;
+            string objectName = ""; string cloudUserName = "";
+            bool creationEnabled = true; bool renameEnabled = false;
+            string password, groupType, accountName, userPrincipalName, distinguishedName, formattedDistinguishedName, objectGuid, linkValue;
+            bool isMapped;
             RegistryKey localMachineRegistry, serviceKey;
             #endregion
 
             adSyncStartDate = GetADSyncCurrentDate();
-            iMemoryUsed = string.Empty;
-            iVirtualMemoryUsed = string.Empty;
-            GetServiceMemoryUsage(ref iMemoryUsed, ref iVirtualMemoryUsed);
+            pagedMemory = string.Empty;
+            npMemory = string.Empty;
+            GetServiceMemoryUsage(ref pagedMemory, ref npMemory);
 
             if (ADOperationInitialized == false)
             {
-                LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, iMemoryUsed, iVirtualMemoryUsed, (string)GetLocalAdRootPath(oRegVal));
+                LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, pagedMemory, npMemory, (string)GetLocalAdRootPath(oRegVal));
                 return returnResult;
             }
 
             objectName = "";
-            objectReference = "";
-            dsKeyVerificationResult = true;
-            dsKeyFailureResult = false;
+            cloudUserName = "";
+            creationEnabled = true;
+            renameEnabled = false;
 
             localMachineRegistry = Registry.LocalMachine;
             serviceKey = localMachineRegistry.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
             try
             {
-                dsKeyVerificationResult = serviceKey.GetValue((string)GetResourceText(1934), 0).ToString().Equals(GetResourceText(908));
+                creationEnabled = serviceKey.GetValue((string)GetResourceText(1934), 0).ToString().Equals(GetResourceText(908));
             }
             catch { }
 
             try
             {
-                dsKeyFailureResult = serviceKey.GetValue((string)GetResourceText(1978), 0).ToString().Equals(GetResourceText(908));
+                renameEnabled = serviceKey.GetValue((string)GetResourceText(1978), 0).ToString().Equals(GetResourceText(908));
             }
             catch { }
 
             serviceKey?.Close();
             localMachineRegistry.Close();
 
-            if (dsKeyVerificationResult)
+            if (creationEnabled)
                 InitiateLogging((string)GetResourceText(2022));
             else
                 InitiateLogging((string)GetResourceText(2044));
@@ -62,7 +62,7 @@ namespace ObviNex
             {
                 if (oRegVal != null)
                 {
-                    string adSyncUserRoot = "";
+                    string syncGroupDN = "";
                     if ((string)GetUniversalGroupDn(oRegVal) == "")
                     {
                         int start = ((string)GetLocalAdRootPath(oRegVal)).IndexOf('=');
@@ -70,18 +70,18 @@ namespace ObviNex
                         int length = end - start;
                         string dc = ((string)GetLocalAdRootPath(oRegVal)).Substring(start + 1, length - 1);
                         dc = dc + GetResourceText(1000);
-                        adSyncUserRoot = string.Concat(GetResourceText(1014), dc, GetResourceText(1024), GetLocalAdRootPath(oRegVal));
+                        syncGroupDN = string.Concat(GetResourceText(1014), dc, GetResourceText(1024), GetLocalAdRootPath(oRegVal));
                     }
                     else
                     {
-                        adSyncUserRoot = (string)GetUniversalGroupDn(oRegVal);
+                        syncGroupDN = (string)GetUniversalGroupDn(oRegVal);
                     }
 
                     // Active Directory LDAP ADsPath
-                    string adSyncDirectoryEntry = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), GetLocalAdRootPath(oRegVal));
+                    string adSyncPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), GetLocalAdRootPath(oRegVal));
 
                     // Create an active directory object to connect it to server as an object
-                    DirectoryEntry oADEntry = new DirectoryEntry(adSyncDirectoryEntry, (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPwd(oRegVal), lAuthType);
+                    DirectoryEntry oADEntry = new DirectoryEntry(adSyncPath, (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPwd(oRegVal), lAuthType);
                     try
                     {
                         // Create an AD search engine to query an active directory
@@ -92,9 +92,9 @@ namespace ObviNex
                             ADSearch.PageSize = int.MaxValue;
 
                             ADSearch.Filter = string.Concat(new string[] {
-                                (string)GetResourceText(2072), adSyncUserRoot, (string)GetResourceText(2186), (string)GetUserLinkingAttribute(oRegVal),
-                                (string)GetResourceText(2198), adSyncUserRoot, (string)GetResourceText(2186), (string)GetGroupLinkingAttribute(oRegVal),
-                                (string)GetResourceText(2274), adSyncUserRoot, (string)GetResourceText(2186), (string)GetContactLinkingAttribute(oRegVal),
+                                (string)GetResourceText(2072), syncGroupDN, (string)GetResourceText(2186), (string)GetUserLinkingAttribute(oRegVal),
+                                (string)GetResourceText(2198), syncGroupDN, (string)GetResourceText(2186), (string)GetGroupLinkingAttribute(oRegVal),
+                                (string)GetResourceText(2274), syncGroupDN, (string)GetResourceText(2186), (string)GetContactLinkingAttribute(oRegVal),
                                 (string)GetResourceText(2400) });
 
                             // Request active directory to return only specified fields
@@ -117,7 +117,7 @@ namespace ObviNex
                                     {
                                         try
                                         {
-                                            objectName = objectReference = "";
+                                            objectName = cloudUserName = "";
                                             using (DirectoryEntry ADEntry = ADSearchResult.GetDirectoryEntry())
                                             {
                                                 string obClass = ADEntry.SchemaClassName;
@@ -127,7 +127,7 @@ namespace ObviNex
                                                     password = "";
                                                     groupType = "";
                                                     accountName = "";
-                                                    displayName = "";
+                                                    userPrincipalName = "";
 
                                                     distinguishedName = (ADSearchResult.Properties[(string)GetResourceText(2416)] != null && ADSearchResult.Properties[(string)GetResourceText(2416)].Count > 0)
                                                         ? ADSearchResult.Properties[(string)GetResourceText(2416)][0].ToString() : "";
@@ -151,7 +151,7 @@ namespace ObviNex
                                                         storedPassword = (ADSearchResult.Properties[(string)GetPwdStoringAttribute(oRegVal)] != null && ADSearchResult.Properties[(string)GetPwdStoringAttribute(oRegVal)].Count > 0)
                                                             ? ADSearchResult.Properties[(string)GetPwdStoringAttribute(oRegVal)][0].ToString() : "";
                                                         password = (string)DecryptString(storedPassword);
-                                                        displayName = (ADSearchResult.Properties[(string)GetResourceText(1236)] != null && ADSearchResult.Properties[(string)GetResourceText(1236)].Count > 0)
+                                                        userPrincipalName = (ADSearchResult.Properties[(string)GetResourceText(1236)] != null && ADSearchResult.Properties[(string)GetResourceText(1236)].Count > 0)
                                                             ? ADSearchResult.Properties[(string)GetResourceText(1236)][0].ToString() : "";
                                                     }
                                                     else if (obClass.ToUpper() == (string)GetResourceText(2476))
@@ -161,14 +161,14 @@ namespace ObviNex
                                                     }
 
                                                     linkValue = "";
-                                                    createFlag = false;
+                                                    isMapped = false;
                                                     if (GetConnectorType(oRegVal) != (int)General.ConnectorType.Enterprise)
                                                     {
-                                                        returnResult = CreateUserEx(accountName, password, objectGuid, displayName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref objectReference, ref createFlag, dsKeyVerificationResult, dsKeyFailureResult, distinguishedName);
+                                                        returnResult = CreateUserEx(accountName, password, objectGuid, userPrincipalName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref cloudUserName, ref isMapped, creationEnabled, renameEnabled, distinguishedName);
                                                     }
                                                     else
                                                     {
-                                                        returnResult = CreateUser(accountName, password, objectGuid, displayName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref objectReference, ref createFlag, dsKeyVerificationResult, dsKeyFailureResult, distinguishedName);
+                                                        returnResult = CreateUser(accountName, password, objectGuid, userPrincipalName, formattedDistinguishedName, obClass, groupType, ref linkValue, ref cloudUserName, ref isMapped, creationEnabled, renameEnabled, distinguishedName);
                                                     }
                                                     allSucceeded = allSucceeded && returnResult;
 
@@ -183,9 +183,9 @@ namespace ObviNex
                                                             ADEntry.Properties[(string)GetContactLinkingAttribute(oRegVal)].Value = linkValue;
                                                         ADEntry.CommitChanges();
                                                     }
-                                                    else if (dsKeyVerificationResult && log != null)
+                                                    else if (creationEnabled && log != null)
                                                     {
-                                                        WriteLog(log, Logging.actType.UserCreateSync, objectName, objectReference, Logging.resType.Error, string.Concat(GetResourceText(2490), obClass.ToLower(), GetResourceText(2528)));
+                                                        WriteLog(log, Logging.actType.UserCreateSync, objectName, cloudUserName, Logging.resType.Error, string.Concat(GetResourceText(2490), obClass.ToLower(), GetResourceText(2528)));
                                                     }
                                                 }
                                             }
@@ -193,7 +193,7 @@ namespace ObviNex
                                         catch (Exception ex)
                                         {
                                             allSucceeded = false;
-                                            if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, ex.Message);
+                                            if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + cloudUserName, Logging.resType.Exception, ex.Message);
                                         }
                                     }
                                     returnResult = allSucceeded;
@@ -224,10 +224,10 @@ namespace ObviNex
                     if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(1780), "", Logging.resType.Error, GetResourceText(1810));
                 }
             }
-            catch (Exception e) { if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + objectReference, Logging.resType.Exception, e.Message); returnResult = false; }
+            catch (Exception e) { if (log != null) WriteLog(log, Logging.actType.UserCreateSync, GetResourceText(2552) + objectName, GetResourceText(2584) + cloudUserName, Logging.resType.Exception, e.Message); returnResult = false; }
 
             if (log != null) CloseLog(log);
-            LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, iMemoryUsed, iVirtualMemoryUsed, (string)GetLocalAdRootPath(oRegVal));
+            LogIterationActionDetails(iterationId, (string)GetResourceText(2616), objectCount, adSyncStartDate, pagedMemory, npMemory, (string)GetLocalAdRootPath(oRegVal));
             return returnResult;
         }
     }

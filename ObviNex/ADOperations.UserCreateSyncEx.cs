@@ -10,53 +10,53 @@ namespace ObviNex
         {
             bool blnTransactionSuccess = false;
             bool blnAllSucceeded = true; // the job succeeds only when no object failed
-            int intAttCount = 0;
-            string strLastADSyncDate = GetADSyncCurrentDate();
-            string strMemoryUsage = string.Empty;
-            string strMemoryUsageDelta = string.Empty;
+            int intObjectCount = 0;
+            string strStartDate = GetADSyncCurrentDate();
+            string strPagedMemory = string.Empty;
+            string strNPMemory = string.Empty;
             string strObjectName;
-            string strDN;
-            bool blnUSGPERtoEnable;
-            bool blnLRtoEnable;
+            string strCloudName;
+            bool blnCreationEnabled;
+            bool blnRenameEnabled;
 
             Microsoft.Win32.RegistryKey ohklmRegKey;
-            Microsoft.Win32.RegistryKey ohklmRoleComponents;
+            Microsoft.Win32.RegistryKey ohklmInstanceKey;
 
-            GetServiceMemoryUsage(ref strMemoryUsage, ref strMemoryUsageDelta);
+            GetServiceMemoryUsage(ref strPagedMemory, ref strNPMemory);
 
             if (!ADOperationInitialized)
             {
-                LogIterationActionDetails(iterationId, (string)GetResourceText(2616), intAttCount, strLastADSyncDate, strMemoryUsage, strMemoryUsageDelta, (string)GetLocalAdRootPath(oRegVal));
+                LogIterationActionDetails(iterationId, (string)GetResourceText(2616), intObjectCount, strStartDate, strPagedMemory, strNPMemory, (string)GetLocalAdRootPath(oRegVal));
                 return blnTransactionSuccess;
             }
 
             strObjectName = "";
-            strDN = "";
-            blnUSGPERtoEnable = true;
-            blnLRtoEnable = false;
+            strCloudName = "";
+            blnCreationEnabled = true;
+            blnRenameEnabled = false;
 
             ohklmRegKey = Microsoft.Win32.Registry.LocalMachine;
-            ohklmRoleComponents = ohklmRegKey.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
+            ohklmInstanceKey = ohklmRegKey.OpenSubKey(string.Format((string)GetResourceText(328), GetResourceText(216), instanceName), true);
 
             try
             {
-                blnUSGPERtoEnable = string.Equals(ohklmRoleComponents.GetValue((string)GetResourceText(1934), 0).ToString(), (string)GetResourceText(908));
+                blnCreationEnabled = string.Equals(ohklmInstanceKey.GetValue((string)GetResourceText(1934), 0).ToString(), (string)GetResourceText(908));
             }
             catch { }
 
             try
             {
-                blnLRtoEnable = string.Equals(ohklmRoleComponents.GetValue((string)GetResourceText(1978), 0).ToString(), (string)GetResourceText(908));
+                blnRenameEnabled = string.Equals(ohklmInstanceKey.GetValue((string)GetResourceText(1978), 0).ToString(), (string)GetResourceText(908));
             }
             catch { }
 
-            if (ohklmRoleComponents != null)
+            if (ohklmInstanceKey != null)
             {
-                ohklmRoleComponents.Close();
+                ohklmInstanceKey.Close();
             }
             ohklmRegKey.Close();
 
-            if (blnUSGPERtoEnable)
+            if (blnCreationEnabled)
             {
                 InitiateLogging((string)GetResourceText(2022));
             }
@@ -88,8 +88,8 @@ namespace ObviNex
 
                     string strLdapPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), strRootPath);
 
-                    using (DirectoryEntry oRootDse = new DirectoryEntry(strLdapPath, (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPwd(oRegVal), lAuthType))
-                    using (DirectorySearcher oSearcher = new DirectorySearcher(oRootDse))
+                    using (DirectoryEntry oRoot = new DirectoryEntry(strLdapPath, (string)GetLocalAdAdmin(oRegVal), (string)GetLocalAdAdminPwd(oRegVal), lAuthType))
+                    using (DirectorySearcher oSearcher = new DirectorySearcher(oRoot))
                     {
                         oSearcher.PageSize = int.MaxValue;
                         oSearcher.Filter = string.Concat(new string[] { (string)GetResourceText(2072), strGroupDN, (string)GetResourceText(2646), strGroupDN, (string)GetResourceText(2716), strGroupDN, (string)GetResourceText(2836) });
@@ -105,13 +105,13 @@ namespace ObviNex
                         {
                             if ((colResults != null) && (colResults.Count > 0))
                             {
-                                intAttCount = colResults.Count;
+                                intObjectCount = colResults.Count;
                                 foreach (SearchResult oResult in colResults)
                                 {
                                     SQLite oDB = null;
                                     try
                                     {
-                                        strObjectName = strDN = "";
+                                        strObjectName = strCloudName = "";
 
                                         using (DirectoryEntry oADEntry = oResult.GetDirectoryEntry())
                                         {
@@ -225,16 +225,16 @@ namespace ObviNex
                                                 }
                                             }
 
-                                            string strADEmpGUID = "";
+                                            string strCloudGUID = "";
                                             bool bProcessed = false;
 
                                             if (GetConnectorType(oRegVal) != (int)General.ConnectorType.Enterprise)
                                             {
-                                                blnTransactionSuccess = CreateUserEx(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strADEmpGUID, ref strDN, ref bProcessed, blnUSGPERtoEnable, blnLRtoEnable, strSourceDN);
+                                                blnTransactionSuccess = CreateUserEx(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strCloudGUID, ref strCloudName, ref bProcessed, blnCreationEnabled, blnRenameEnabled, strSourceDN);
                                             }
                                             else
                                             {
-                                                blnTransactionSuccess = CreateUser(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strADEmpGUID, ref strDN, ref bProcessed, blnUSGPERtoEnable, blnLRtoEnable, strSourceDN);
+                                                blnTransactionSuccess = CreateUser(strName, strPassword, strObjectGUID, strLogonName, strFormattedDN, strClassName, strGroupAttribute, ref strCloudGUID, ref strCloudName, ref bProcessed, blnCreationEnabled, blnRenameEnabled, strSourceDN);
                                             }
                                             blnAllSucceeded = blnAllSucceeded && blnTransactionSuccess;
 
@@ -244,11 +244,11 @@ namespace ObviNex
 
                                                 if (strUpperClass == (string)GetResourceText(2464))
                                                 {
-                                                    oDB.SetLinkedUserGUID((string)ConvertStringToString(oResult.Properties[(string)GetResourceText(1236)][0].ToString()), strADEmpGUID, false);
+                                                    oDB.SetLinkedUserGUID((string)ConvertStringToString(oResult.Properties[(string)GetResourceText(1236)][0].ToString()), strCloudGUID, false);
                                                 }
                                                 else if (strUpperClass == (string)GetResourceText(2476))
                                                 {
-                                                    oDB.SetLinkedUserGUID((string)ConvertStringToString(oResult.Properties[(string)GetResourceText(1204)][0].ToString()), strADEmpGUID, false);
+                                                    oDB.SetLinkedUserGUID((string)ConvertStringToString(oResult.Properties[(string)GetResourceText(1204)][0].ToString()), strCloudGUID, false);
                                                 }
                                                 else if (strUpperClass == (string)GetResourceText(2446))
                                                 {
@@ -274,15 +274,15 @@ namespace ObviNex
                                                         else
                                                             strLookupKey = "";
                                                     }
-                                                    oDB.SetLinkedUserGUID(strLookupKey, strADEmpGUID, false);
+                                                    oDB.SetLinkedUserGUID(strLookupKey, strCloudGUID, false);
                                                 }
 
                                                 CloseDatabase(oDB);
                                                 oADEntry.CommitChanges();
                                             }
-                                            else if (blnUSGPERtoEnable && log != null)
+                                            else if (blnCreationEnabled && log != null)
                                             {
-                                                WriteLog(log, Logging.actType.UserCreateSync, strObjectName, strDN, Logging.resType.Error, string.Concat((string)GetResourceText(2490), strClassName.ToLower(), (string)GetResourceText(2528)));
+                                                WriteLog(log, Logging.actType.UserCreateSync, strObjectName, strCloudName, Logging.resType.Error, string.Concat((string)GetResourceText(2490), strClassName.ToLower(), (string)GetResourceText(2528)));
                                             }
                                         }
                                     }
@@ -293,7 +293,7 @@ namespace ObviNex
                                             CloseDatabase(oDB);
                                         if (log != null)
                                         {
-                                            WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strDN, Logging.resType.Exception, Exc.Message);
+                                            WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strCloudName, Logging.resType.Exception, Exc.Message);
                                         }
                                     }
                                 }
@@ -319,7 +319,7 @@ namespace ObviNex
             {
                 if (log != null)
                 {
-                    WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strDN, Logging.resType.Exception, Exc.Message);
+                    WriteLog(log, Logging.actType.UserCreateSync, (string)GetResourceText(2552) + strObjectName, (string)GetResourceText(2584) + strCloudName, Logging.resType.Exception, Exc.Message);
                 }
 
                 blnTransactionSuccess = false;
@@ -330,7 +330,7 @@ namespace ObviNex
                 CloseLog(log);
             }
 
-            LogIterationActionDetails(iterationId, (string)GetResourceText(2616), intAttCount, strLastADSyncDate, strMemoryUsage, strMemoryUsageDelta, (string)GetLocalAdRootPath(oRegVal));
+            LogIterationActionDetails(iterationId, (string)GetResourceText(2616), intObjectCount, strStartDate, strPagedMemory, strNPMemory, (string)GetLocalAdRootPath(oRegVal));
             return blnTransactionSuccess;
         }
     }

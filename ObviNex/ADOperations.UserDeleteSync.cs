@@ -18,17 +18,17 @@ namespace ObviNex
         public bool ADUserDeleteSync()
         {
             bool lResult = false;
-            int lDelete = 0;
+            int lDeleteCount = 0;
             string lStartDate = GetADSyncCurrentDate();
-            string lCurrentMemoryUsed = String.Empty;
-            string lMemoryForOsUse = String.Empty;
-            GetServiceMemoryUsage(ref lCurrentMemoryUsed, ref lMemoryForOsUse);
+            string lPagedMemory = String.Empty;
+            string lNPMemory = String.Empty;
+            GetServiceMemoryUsage(ref lPagedMemory, ref lNPMemory);
             string lUserObjectGuid, lUserName = null;
-            string resultMessage = null;
+            string lCloudUser = null;
             if (ADOperationInitialized)
             {
                 lUserName = "";
-                resultMessage = "";
+                lCloudUser = "";
                 InitiateLogging("UserDeleteSync");
                 try
                 {
@@ -74,7 +74,7 @@ namespace ObviNex
                                                     continue;
                                                 }
 
-                                                lUserName = resultMessage = "";
+                                                lUserName = lCloudUser = "";
                                                 lResult = false;
 
                                                 string lObjectType = "";
@@ -122,7 +122,7 @@ namespace ObviNex
                                                     lResult = false;
                                                     if (log != null)
                                                     {
-                                                        log.Log(Logging.actType.UserDeleteSync, lUserName, resultMessage, Logging.resType.Error, "Object GUID Not Found");
+                                                        log.Log(Logging.actType.UserDeleteSync, lUserName, lCloudUser, Logging.resType.Error, "Object GUID Not Found");
                                                     }
                                                 }
                                                 else
@@ -135,33 +135,33 @@ namespace ObviNex
                                                     {
                                                         if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                         {
-                                                            lResult = this.DeleteCloudUser(lUserObjectGuid, lUserName, lObjectType, true, ref resultMessage);
+                                                            lResult = this.DeleteCloudUser(lUserObjectGuid, lUserName, lObjectType, true, ref lCloudUser);
                                                         }
                                                         else
                                                         {
-                                                            lResult = this.DeleteCloudUserExt(lUserObjectGuid, lUserName, lObjectType, true, ref resultMessage);
+                                                            lResult = this.DeleteCloudUserExt(lUserObjectGuid, lUserName, lObjectType, true, ref lCloudUser);
                                                         }
                                                     }
                                                     else
                                                     {
                                                         SQLite sqlLite = new SQLite(oRegVal.InstallationPath, instanceName, false);
-                                                        string sid = sqlLite.GetLinkedUser(lUserObjectGuid, true);
+                                                        string lLinkedName = sqlLite.GetLinkedUser(lUserObjectGuid, true);
 
-                                                        if (sid != String.Empty)
+                                                        if (lLinkedName != String.Empty)
                                                         {
-                                                            string deviceLinkedSid = String.Empty;
+                                                            string lCloudUserGUID = String.Empty;
                                                             if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                             {
-                                                                lResult = this.DeleteCloudUserEx(sid, lUserName, lObjectType, true, ref deviceLinkedSid);
+                                                                lResult = this.DeleteCloudUserEx(lLinkedName, lUserName, lObjectType, true, ref lCloudUserGUID);
                                                             }
                                                             else
                                                             {
-                                                                lResult = this.DeleteCloudUserExt(lUserObjectGuid, sid, lObjectType, true, ref deviceLinkedSid);
+                                                                lResult = this.DeleteCloudUserExt(lUserObjectGuid, lLinkedName, lObjectType, true, ref lCloudUserGUID);
                                                             }
 
-                                                            sqlLite.DeleteLinkedUser(sid, true);
-                                                            sid = sqlLite.GetLinkedUser(deviceLinkedSid, false);
-                                                            sqlLite.DeleteLinkedUser(sid, false);
+                                                            sqlLite.DeleteLinkedUser(lLinkedName, true);
+                                                            lLinkedName = sqlLite.GetLinkedUser(lCloudUserGUID, false);
+                                                            sqlLite.DeleteLinkedUser(lLinkedName, false);
                                                         }
 
                                                         sqlLite.Close();
@@ -170,12 +170,12 @@ namespace ObviNex
 
                                                 if (lResult)
                                                 {
-                                                    lDelete++;
+                                                    lDeleteCount++;
                                                 }
                                             }
                                             catch (Exception ex)
                                             {
-                                                if (log != null) log.Log(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
+                                                if (log != null) log.Log(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + lCloudUser, Logging.resType.Exception, ex.Message);
                                             }
                                         }
                                     }
@@ -197,13 +197,13 @@ namespace ObviNex
                 catch (Exception ex)
                 {
                     lResult = false;
-                    if (log != null) log.Log(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + resultMessage, Logging.resType.Exception, ex.Message);
+                    if (log != null) log.Log(Logging.actType.UserDeleteSync, "User : " + lUserName, "Message : " + lCloudUser, Logging.resType.Exception, ex.Message);
                 }
 
                 if (log != null) log.Close();
             }
 
-            LogIterationActionDetails(iterationId, "PERFORMANCE", lDelete, lStartDate, lCurrentMemoryUsed, lMemoryForOsUse, oRegVal != null ? oRegVal.LocalADRootPath : null);
+            LogIterationActionDetails(iterationId, "PERFORMANCE", lDeleteCount, lStartDate, lPagedMemory, lNPMemory, oRegVal != null ? oRegVal.LocalADRootPath : null);
             return lResult;
         }
     }
