@@ -210,8 +210,8 @@ namespace ObviNex
             String szName = "";
             try
             {
-                String g = String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADDomain, szGUID);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
+                String szADSI = String.Format(Constants.ldapGuidPathFormat, oRegVal.CloudADDomain, szGUID);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
                 {
                     if (dirEntry != null)
                     {
@@ -263,8 +263,8 @@ namespace ObviNex
             String szGUID = "";
             try
             {
-                String g = String.Concat(Constants.Ldap, oRegVal.LocalADDomain, "/", szDN);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+                String szADSI = String.Concat(Constants.Ldap, oRegVal.LocalADDomain, "/", szDN);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (dirEntry != null)
                     {
@@ -322,8 +322,8 @@ namespace ObviNex
             String szGUID = "";
             try
             {
-                String g = String.Concat(Constants.Ldap, oRegVal.LocalADDomain, "/", szDN);
-                using (DirectoryEntry dirEntry = new DirectoryEntry(g, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+                String szADSI = String.Concat(Constants.Ldap, oRegVal.LocalADDomain, "/", szDN);
+                using (DirectoryEntry dirEntry = new DirectoryEntry(szADSI, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (dirEntry != null)
                     {

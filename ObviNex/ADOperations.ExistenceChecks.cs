@@ -10,7 +10,7 @@ namespace ObviNex {
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		bool CheckCNExistence(string szCN, string szLocalContactGUID, bool bDoMapping, ref string szCloudContactGUID, ref string szCloudCN, ref bool bIsAlreadyMapped) {
-			bool objSearchResult = false;
+			bool bFound = false;
 			try {
 				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
 				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
@@ -20,15 +20,15 @@ namespace ObviNex {
 					if (objSearchResults == null) {
 						log.Log(Logging.actType.UserMapping, szCN, "CN NOT exists. New user", Logging.resType.Information);
 					} else {
-						objSearchResult = true;
+						bFound = true;
 						if (bDoMapping == false) {
 							log.Log(Logging.actType.UserMapping, szCN, "CN exists. Mapping not requested", Logging.resType.Information);
 						} else {
 							using (DirectoryEntry objResultEntry = objSearchResults.GetDirectoryEntry()) {
-								string temp = ((objResultEntry.Properties[oRegVal.ContactLinkingAttribute].Count > 0) ? objResultEntry.Properties[oRegVal.ContactLinkingAttribute][0].ToString() : "");
-								bIsAlreadyMapped = temp != "" ? true : false;//if its already synched, pass it to attch object to that user/contact
+								string szLinkedGUID = ((objResultEntry.Properties[oRegVal.ContactLinkingAttribute].Count > 0) ? objResultEntry.Properties[oRegVal.ContactLinkingAttribute][0].ToString() : "");
+								bIsAlreadyMapped = szLinkedGUID != "" ? true : false;//if its already synched, pass it to attch object to that user/contact
 								if (bIsAlreadyMapped) {
-									log.Log(Logging.actType.UserMapping, szCN, "Contact exisits in cloud. Already Mapped: " + temp, Logging.resType.Information);
+									log.Log(Logging.actType.UserMapping, szCN, "Contact exisits in cloud. Already Mapped: " + szLinkedGUID, Logging.resType.Information);
 								} else {//already existing cloud contact (not mapped)
 									szCloudContactGUID = objResultEntry.Guid.ToString();
 									szCloudCN = ((objResultEntry.Properties[attr_CN].Count > 0) ? objResultEntry.Properties[attr_CN][0].ToString() : "");//use cn
@@ -43,7 +43,7 @@ namespace ObviNex {
 			} catch (Exception) {
 				throw;//a failed lookup or mapping is the caller's failure, not "no such contact"
 			}
-			return objSearchResult;
+			return bFound;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -114,22 +114,22 @@ namespace ObviNex {
 				return false;
 			try {
 				string szRandom = Constants.szPasswordChar;
-				string szRet = "";
+				string szTestUserName = "";
 
 				var random = new Random();
 				int length = 8;
 				while (0 < length--) {
-					szRet += szRandom[random.Next(szRandom.Length)];
+					szTestUserName += szRandom[random.Next(szRandom.Length)];
 				}
 				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath);
 				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
-				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szRet, "user")) {
-					objTestUserEntry.Properties["SAMAccountName"].Value = szRet;
+				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szTestUserName, "user")) {
+					objTestUserEntry.Properties["SAMAccountName"].Value = szTestUserName;
 					objTestUserEntry.Properties["userAccountControl"].Value = (int)(ADS_USER_FLAG_ENUM.ADS_UF_NORMAL_ACCOUNT | ADS_USER_FLAG_ENUM.ADS_UF_PASSWD_NOTREQD | ADS_USER_FLAG_ENUM.ADS_UF_DONT_EXPIRE_PASSWD); //enable
 					objTestUserEntry.CommitChanges();
 					string szObjectGUID = objTestUserEntry.Guid.ToString();
-					string szDN1 = $"{Constants.ldapString}{oRegVal.LocalADDomain}/<GUID={szObjectGUID}>";
-					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szDN1, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType)) {
+					string szTestUserPath = $"{Constants.ldapString}{oRegVal.LocalADDomain}/<GUID={szObjectGUID}>";
+					using (DirectoryEntry objTestUserEntry_FromOU = new DirectoryEntry(szTestUserPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType)) {
 						objTestUserEntry_FromOU.DeleteTree();//recursively deletes all
 					}
 				}
@@ -162,8 +162,8 @@ namespace ObviNex {
 							int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
 							int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 							int _length = _indexOF1stComma - _indexOF1stEqual;
-							string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1);
-							szSyncGroupDN = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
+							string _rootName = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1);
+							szSyncGroupDN = string.Concat(GetResourceText(1014), _rootName, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 						}
 						if (objSourceEntry.Properties["memberOf"].Contains(szSyncGroupDN))
 							bIsSyncEnabled = true;
@@ -191,16 +191,16 @@ namespace ObviNex {
 				return false;
 
 			try {
-				string szDN1 = oRegVal.UniversalGroupDN;//the sync group the jobs read
-				if (szDN1 == string.Empty) {
+				string szSyncGroupDN = oRegVal.UniversalGroupDN;//the sync group the jobs read
+				if (szSyncGroupDN == string.Empty) {
 					int _indexOF1stEqual = oRegVal.LocalADRootPath.IndexOf('=');
 					int _indexOF1stComma = oRegVal.LocalADRootPath.IndexOf(',');
 					int _length = _indexOF1stComma - _indexOF1stEqual;
-					string _diff = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1);
-					szDN1 = string.Concat(GetResourceText(1014), _diff, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
+					string _rootName = oRegVal.LocalADRootPath.Substring(_indexOF1stEqual + 1, _length - 1);
+					szSyncGroupDN = string.Concat(GetResourceText(1014), _rootName, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 				}
 
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szDN1);
+				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szSyncGroupDN);
 				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				bool bSkip = false;

@@ -29,53 +29,53 @@ namespace ObviNex
                 // Build the LDAP connection string to connect to the Active Directory server and initiate setup query
                 string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalADDomain + "/" + szObjectDN;
 
-                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+                using (DirectoryEntry ADObjectEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
-                    if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
+                    if(ADObjectEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
                     {
                         // Get the users linking attribute
-                        szMappingGuid = Convert.ToString(ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value);
+                        szMappingGuid = Convert.ToString(ADObjectEntry.Properties[oRegVal.UserLinkingAttribute].Value);
 
                         #region Reset the user linking attribute
 
-                        ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value = null;
+                        ADObjectEntry.Properties[oRegVal.UserLinkingAttribute].Value = null;
 
                         #endregion
 
                         // Get the users logon name (the name Form5 maps users by)
-                        szObjectName = ADRootEntry.Properties["userPrincipalName"].Value.ToString();
+                        szObjectName = ADObjectEntry.Properties["userPrincipalName"].Value.ToString();
 
                         szOjbectsToLoad = "Users";
                     }
-                    else if(ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
+                    else if(ADObjectEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
                     {
                         // Get the groups linking attribute
-                        szMappingGuid = Convert.ToString(ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value);
+                        szMappingGuid = Convert.ToString(ADObjectEntry.Properties[oRegVal.GroupLinkingAttribute].Value);
 
                         #region Reset the group linking attribute
 
-                        ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value = null;
+                        ADObjectEntry.Properties[oRegVal.GroupLinkingAttribute].Value = null;
 
                         #endregion
 
                         // Get the group name
-                        szObjectName = ADRootEntry.Properties["sAMAccountName"].Value.ToString();
+                        szObjectName = ADObjectEntry.Properties["sAMAccountName"].Value.ToString();
 
                         szOjbectsToLoad = "Groups";
                     }
-                    else if(ADRootEntry.SchemaClassName.ToUpper() == "CONTACT")
+                    else if(ADObjectEntry.SchemaClassName.ToUpper() == "CONTACT")
                     {
                         // Get the linking attribute
-                        szMappingGuid = Convert.ToString(ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value);
+                        szMappingGuid = Convert.ToString(ADObjectEntry.Properties[oRegVal.ContactLinkingAttribute].Value);
 
                         #region Reset the linking attribute
 
-                        ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value = null;
+                        ADObjectEntry.Properties[oRegVal.ContactLinkingAttribute].Value = null;
 
                         #endregion
 
                         // Get the name
-                        szObjectName = ADRootEntry.Properties["mail"].Value.ToString();
+                        szObjectName = ADObjectEntry.Properties["mail"].Value.ToString();
 
                         szOjbectsToLoad = "Contacts";
                     }
@@ -84,7 +84,7 @@ namespace ObviNex
                             szMappingGuid = oDB.DeleteLinkedUser(szObjectName, false);
                     else
                         // Save the Active Directory object
-                        ADRootEntry.CommitChanges();
+                        ADObjectEntry.CommitChanges();
                 }
 
                 return true;                  
@@ -112,27 +112,27 @@ namespace ObviNex
                 // Build the LDAP connection string to connect to the Active Directory server and initiate setup query
                 string szLDAPConnectionString = LDAPConstant.ldapConnectionString + oRegVal.LocalADDomain + "/" + szObjectDN;
 
-                using (DirectoryEntry ADRootEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+                using (DirectoryEntry ADObjectEntry = new DirectoryEntry(szLDAPConnectionString, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
                 {
                     if (string.Equals(instanceName, CSConstants.MemberServer, StringComparison.OrdinalIgnoreCase))//the member server keeps its links in the database
                         using (SQLite oDB = new SQLite(oRegVal.InstallationPath, instanceName, false))
-                            oDB.SetLinkedUserGUID(Convert.ToString(ADRootEntry.Properties[ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject ? "userPrincipalName" : ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject ? "sAMAccountName" : "mail"].Value), szMappingGUID, false);
-                    else if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
+                            oDB.SetLinkedUserGUID(Convert.ToString(ADObjectEntry.Properties[ADObjectEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject ? "userPrincipalName" : ADObjectEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject ? "sAMAccountName" : "mail"].Value), szMappingGUID, false);
+                    else if (ADObjectEntry.SchemaClassName.ToUpper() == LDAPConstant.userObject)
                     {
-                        ADRootEntry.Properties[oRegVal.UserLinkingAttribute].Value = szMappingGUID;
+                        ADObjectEntry.Properties[oRegVal.UserLinkingAttribute].Value = szMappingGUID;
                     }
-                    else if (ADRootEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
+                    else if (ADObjectEntry.SchemaClassName.ToUpper() == LDAPConstant.groupObject)
                     {
-                        ADRootEntry.Properties[oRegVal.GroupLinkingAttribute].Value = szMappingGUID;
+                        ADObjectEntry.Properties[oRegVal.GroupLinkingAttribute].Value = szMappingGUID;
 
                     }
-                    else if (ADRootEntry.SchemaClassName.ToUpper() == "CONTACT")
+                    else if (ADObjectEntry.SchemaClassName.ToUpper() == "CONTACT")
                     {
-                        ADRootEntry.Properties[oRegVal.ContactLinkingAttribute].Value = szMappingGUID;
+                        ADObjectEntry.Properties[oRegVal.ContactLinkingAttribute].Value = szMappingGUID;
                     }
 
                     // Save the Active Directory object
-                    ADRootEntry.CommitChanges();
+                    ADObjectEntry.CommitChanges();
                 }
 
                 return true;

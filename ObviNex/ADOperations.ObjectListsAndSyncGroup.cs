@@ -35,17 +35,17 @@ namespace ObviNex
 			{
 				if (oRegVal != null)
 				{
-                    string ldapRootPath = "";
+                    string szSyncGroupDN = "";
                     if ((string)GetUniversalGroupDn(oRegVal) == "")
                     {
                         int iEqual = oRegVal.LocalADRootPath.IndexOf('=');
                         int iComa = oRegVal.LocalADRootPath.IndexOf(',');
                         int iChunk = iComa - iEqual;
-                        string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1);
-                        szDomainName = szDomainName + (string)GetResourceText(1000);
-                        ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
+                        string szSyncGroupName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1);
+                        szSyncGroupName = szSyncGroupName + (string)GetResourceText(1000);
+                        szSyncGroupDN = "CN=" + szSyncGroupName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
                     } else {
-                        ldapRootPath = (string)GetUniversalGroupDn(oRegVal);
+                        szSyncGroupDN = (string)GetUniversalGroupDn(oRegVal);
                     }
                         
                     string usrfilter = "";
@@ -91,7 +91,7 @@ namespace ObviNex
 										string szDN = (cResult.Properties["distinguishedName"].Count > 0) ? cResult.Properties["distinguishedName"][0].ToString() : "";
 										if (szObjectType.ToLower() == "group")
 										{
-											if (ldapRootPath.ToUpper() == szDN.ToUpper())
+											if (szSyncGroupDN.ToUpper() == szDN.ToUpper())
 											{
 												continue;
 											}
@@ -101,21 +101,21 @@ namespace ObviNex
 											continue;
 										}
 
-										string szTitle = "";
+										string szName = "";
 										if (szObjectType.ToLower() == "contact")
 										{
-											szTitle = (cResult.Properties["mail"].Count > 0) ? cResult.Properties["mail"][0].ToString() : "";
+											szName = (cResult.Properties["mail"].Count > 0) ? cResult.Properties["mail"][0].ToString() : "";
 										}
 										else
 										{
-											szTitle = (cResult.Properties["cn"].Count > 0) ? cResult.Properties["cn"][0].ToString() : "";
+											szName = (cResult.Properties["cn"].Count > 0) ? cResult.Properties["cn"][0].ToString() : "";
 										}
 										string szDescription = (cResult.Properties["title"].Count > 0) ? cResult.Properties["title"][0].ToString() : "";
 										bool bIsSynchronized = false;
 										ResultPropertyValueCollection propValues = cResult.Properties["memberOf"];
 										for (int i = 0; i < propValues.Count; i++)
 										{
-											if (propValues[i].ToString().ToLower() == ldapRootPath.ToLower())
+											if (propValues[i].ToString().ToLower() == szSyncGroupDN.ToLower())
 											{
 												bIsSynchronized = true;
 												break;
@@ -124,7 +124,7 @@ namespace ObviNex
 
 										string[] lstObjects = new string[]
 										{
-											szTitle,
+											szName,
 											szDescription,
 											bIsSynchronized ? (string)GetResourceText(8348) : (string)GetResourceText(8340)
 										};
@@ -137,15 +137,15 @@ namespace ObviNex
 										{
 											if (szObjectType.ToLower() == "user")
 											{
-												usersList.Add(szTitle, szDN);
+												usersList.Add(szName, szDN);
 											}
 											else if (szObjectType.ToLower() == "contact")
 											{
-												contactsList.Add(szTitle, szDN);
+												contactsList.Add(szName, szDN);
 											}
 											else if (szObjectType.ToLower() == "group")
 											{
-												groupsList.Add(szTitle, szDN);
+												groupsList.Add(szName, szDN);
 											}
 										}
 									}
@@ -192,17 +192,17 @@ namespace ObviNex
 				{
 					if (oRegVal != null)
 					{
-                        string ldapRootPath = "";
+                        string szSyncGroupDN = "";
                         if ((string)GetUniversalGroupDn(oRegVal) == "")
                         {
                             int iEqual = oRegVal.LocalADRootPath.IndexOf('=');
                             int iComa = oRegVal.LocalADRootPath.IndexOf(',');
                             int iChunk = iComa - iEqual;
-                            string szDomainName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1);
-                            szDomainName = szDomainName + (string)GetResourceText(1000);
-                            ldapRootPath = "CN=" + szDomainName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
+                            string szSyncGroupName = oRegVal.LocalADRootPath.Substring(iEqual + 1, iChunk - 1);
+                            szSyncGroupName = szSyncGroupName + (string)GetResourceText(1000);
+                            szSyncGroupDN = "CN=" + szSyncGroupName + (string)GetResourceText(1024) + oRegVal.LocalADRootPath;
                         } else {
-                            ldapRootPath = (string)GetUniversalGroupDn(oRegVal);
+                            szSyncGroupDN = (string)GetUniversalGroupDn(oRegVal);
                         }
                         string directoryPath = string.Format((string)GetResourceText(1030), GetLocalAdDomain(oRegVal), oRegVal.LocalADRootPath);
 						DirectoryEntry root = new DirectoryEntry(directoryPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
@@ -212,7 +212,7 @@ namespace ObviNex
 							try
 							{
 								dSearcher.SizeLimit = int.MaxValue;
-								dSearcher.Filter = (string)GetResourceText(8358) + ldapRootPath + (string)GetResourceText(1926);
+								dSearcher.Filter = (string)GetResourceText(8358) + szSyncGroupDN + (string)GetResourceText(1926);
 								dSearcher.PropertiesToLoad.Add("cn");
 								SearchResultCollection allUsers = dSearcher.FindAll();
 								try

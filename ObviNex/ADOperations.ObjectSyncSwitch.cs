@@ -10,12 +10,12 @@ namespace ObviNex
     public partial class ADOperations
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool EnableObjectSync(string sAMAccountName, string szObjectType, bool bIsUsersMapping)
+        public bool EnableObjectSync(string szObjectName, string szObjectType, bool bIsUsersMapping)
         {
             bool functionReturnValue = false;
-            List<string> attrsList = default(List<string>);
+            List<string> memberList = default(List<string>);
             int count = 0;
-            string attribute = "";
+            string member = "";
             if (!ADOperationInitialized)
                 return functionReturnValue;
             try
@@ -41,40 +41,40 @@ namespace ObviNex
                 {
                     if (bIsUsersMapping)
                     {
-                        attrsList = new List<string>();
+                        memberList = new List<string>();
                         count = 0;
                         while (count < newDirectoryEntry.Properties["member"].Count)
                         {
                             if (newDirectoryEntry.Properties["member"][count] != null)
                             {
-                                attribute = newDirectoryEntry.Properties["member"][count].ToString();
+                                member = newDirectoryEntry.Properties["member"][count].ToString();
                             }
                             else
                             {
-                                attribute = "";
+                                member = "";
                             }
-                            if (attribute != "")
+                            if (member != "")
                             {
-                                attrsList.Add(attribute);
+                                memberList.Add(member);
                             }
                             count += 1;
                         }
-                        if (!attrsList.Contains(sAMAccountName))
+                        if (!memberList.Contains(szObjectName))
                         {
-                            newDirectoryEntry.Properties["member"].Add(sAMAccountName);
+                            newDirectoryEntry.Properties["member"].Add(szObjectName);
                         }
                     }
                     else if (szObjectType.ToUpper().Equals("USER"))
                     {
-                        newDirectoryEntry.Properties["member"].Add(usersList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Add(usersList[szObjectName]);
                     }
                     else if (szObjectType.ToUpper().Equals("GROUP"))
                     {
-                        newDirectoryEntry.Properties["member"].Add(groupsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Add(groupsList[szObjectName]);
                     }
                     else if (szObjectType.ToUpper().Equals("CONTACT"))
                     {
-                        newDirectoryEntry.Properties["member"].Add(contactsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Add(contactsList[szObjectName]);
                     }
                     newDirectoryEntry.CommitChanges();
                 }
@@ -85,12 +85,12 @@ namespace ObviNex
             return functionReturnValue;
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool DisableObjectSync(string sAMAccountName, string szObjectType, bool bIsUsersMapping)
+        public bool DisableObjectSync(string szObjectName, string szObjectType, bool bIsUsersMapping)
         {
             bool functionReturnValue = false;
-            List<string> attrsList = default(List<string>);
+            List<string> memberList = default(List<string>);
             int count = 0;
-            string attribute = "";
+            string member = "";
             if (!ADOperationInitialized)
                 return functionReturnValue;
             try
@@ -116,40 +116,40 @@ namespace ObviNex
                 {
                     if (bIsUsersMapping)
                     {
-                        attrsList = new List<string>();
+                        memberList = new List<string>();
                         count = 0;
                         while (count < newDirectoryEntry.Properties["member"].Count)
                         {
                             if (newDirectoryEntry.Properties["member"][count] != null)
                             {
-                                attribute = newDirectoryEntry.Properties["member"][count].ToString();
+                                member = newDirectoryEntry.Properties["member"][count].ToString();
                             }
                             else
                             {
-                                attribute = "";
+                                member = "";
                             }
-                            if (attribute != "")
+                            if (member != "")
                             {
-                                attrsList.Add(attribute);
+                                memberList.Add(member);
                             }
                             count += 1;
                         }
-                        if (attrsList.Contains(sAMAccountName))
+                        if (memberList.Contains(szObjectName))
                         {
-                            newDirectoryEntry.Properties["member"].Remove(sAMAccountName);
+                            newDirectoryEntry.Properties["member"].Remove(szObjectName);
                         }
                     }
                     else if (szObjectType.ToUpper().Equals("USER"))
                     {
-                        newDirectoryEntry.Properties["member"].Remove(usersList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Remove(usersList[szObjectName]);
                     }
                     else if (szObjectType.ToUpper().Equals("GROUP"))
                     {
-                        newDirectoryEntry.Properties["member"].Remove(groupsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Remove(groupsList[szObjectName]);
                     }
                     else if (szObjectType.ToUpper().Equals("CONTACT"))
                     {
-                        newDirectoryEntry.Properties["member"].Remove(contactsList[sAMAccountName]);
+                        newDirectoryEntry.Properties["member"].Remove(contactsList[szObjectName]);
                     }
                     newDirectoryEntry.CommitChanges();
                 }

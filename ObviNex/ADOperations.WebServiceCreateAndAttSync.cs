@@ -104,16 +104,16 @@ namespace ObviNex
 
                 if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szContactObjectType)
                 {
-                    bool bAlreadyMapped_1 = true;
-                    string szRetUserGUID_1 = "";
-                    string szRetCN_1 = "";
-                    string szRetSamAccntName_1 = "";
+                    bool bAlreadyMapped = true;
+                    string szRetUserGUID = "";
+                    string szRetCN = "";
+                    string szRetSamAccntName = "";
 
-                    if (CheckIdentityExistInEx(szCommonName, szLocalUserGUID, szNewUserName, true, ref szRetUserGUID_1, ref szRetCN_1, ref szRetSamAccntName_1, ref bAlreadyMapped_1, (string)GetResourceText(11052)))
+                    if (CheckIdentityExistInEx(szCommonName, szLocalUserGUID, szNewUserName, true, ref szRetUserGUID, ref szRetCN, ref szRetSamAccntName, ref bAlreadyMapped, (string)GetResourceText(11052)))
                     {
-                        szCloudUserGUID = szRetUserGUID_1;
-                        szCloudUserName = szRetCN_1;
-                        if (bAlreadyMapped_1)
+                        szCloudUserGUID = szRetUserGUID;
+                        szCloudUserName = szRetCN;
+                        if (bAlreadyMapped)
                             return true;
 
                         ObbeLix.MapObjectModel objMapModel = new ObbeLix.MapObjectModel();
@@ -141,16 +141,16 @@ namespace ObviNex
 
                 if (szObjectType.ToUpper() == ObjectTypesAndAttributes.szGroupObjectType)
                 {
-                    bool bAlreadyMapped_2 = true;
-                    string szRetUserGUID_2 = "";
-                    string szRetCN_2 = "";
-                    string szRetSamAccntName_2 = "";
+                    bool bAlreadyMapped = true;
+                    string szRetUserGUID = "";
+                    string szRetCN = "";
+                    string szRetSamAccntName = "";
 
-                    if (CheckIdentityExistInEx(szNewUserName, szLocalUserGUID, szNewUserName, true, ref szRetUserGUID_2, ref szRetCN_2, ref szRetSamAccntName_2, ref bAlreadyMapped_2, (string)GetResourceText(3880)))
+                    if (CheckIdentityExistInEx(szNewUserName, szLocalUserGUID, szNewUserName, true, ref szRetUserGUID, ref szRetCN, ref szRetSamAccntName, ref bAlreadyMapped, (string)GetResourceText(3880)))
                     {
-                        szCloudUserGUID = szRetUserGUID_2;
-                        szCloudUserName = szRetCN_2;
-                        if (bAlreadyMapped_2)
+                        szCloudUserGUID = szRetUserGUID;
+                        szCloudUserName = szRetCN;
+                        if (bAlreadyMapped)
                             return true;
 
                         // Map and attach group
@@ -264,10 +264,10 @@ namespace ObviNex
 
         private void AddLinkingInDB(ObbeLix.ObjectResponseModel objInfo, bool isCloudLinking = true)
         {
-            string UserGUID = objInfo.UniqueIdentifier;
+            string accountName = objInfo.UniqueIdentifier;
             SQLite objSqlite = new SQLite(oRegVal.InstallationPath, instanceName, false);
 
-            objSqlite.SetLinkedUserGUID(UserGUID, objInfo.LocalGUID, isCloudLinking);
+            objSqlite.SetLinkedUserGUID(accountName, objInfo.LocalGUID, isCloudLinking);
             objSqlite.Close();
         }
 
