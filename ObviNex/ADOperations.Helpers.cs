@@ -46,7 +46,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetObjectDetails2(object client, object template)
+        internal static object InvokeGetObjectDetails(object client, object template)
         {
             return ((ServiceClient)client).GetObjectDetails((ObjectTemplateModel)template);
         }
@@ -70,13 +70,13 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object UpdateUserPassword2(object client, object model)
+        internal static object InvokeUpdateUserPassword(object client, object model)
         {
             return ((ServiceClient)client).UpdateUserPassword((UpdateUserPasswordModel)model);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetDirectoryEntry2(object searchResult)
+        internal static object GetDirectoryEntry(object searchResult)
         {
             return ((SearchResult)searchResult).GetDirectoryEntry();
         }
@@ -94,7 +94,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetPropertyValue2(object values)
+        internal static object GetPropertyValue(object values)
         {
             return ((PropertyValueCollection)values).Value;
         }
@@ -178,7 +178,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetEncryptedPassword2(object database, object value)
+        internal static object GetEncryptedPassword(object database, object value)
         {
             return ((SQLite)database).GetEncryptedPassword((string)value);
         }
@@ -610,7 +610,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object MapExternalObject2(object client, object model)
+        internal static object InvokeMapExternalObject(object client, object model)
         {
             return ((ServiceClient)client).MapExternalObject((MapObjectModel)model);
         }
@@ -652,7 +652,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object CreateObject2(object client, object model)
+        internal static object InvokeCreateObject(object client, object model)
         {
             return ((ServiceClient)client).CreateObject((CreateObjectModel)model);
         }

@@ -200,7 +200,7 @@ namespace ObviNex
                                                 }
 
                                                 oDB = new SQLite((string)GetInstallationPath(oRegVal), instanceName, false);
-                                                strEncryptedPassword = (string)GetEncryptedPassword2(oDB, strLogonName);
+                                                strEncryptedPassword = (string)GetEncryptedPassword(oDB, strLogonName);
                                                 if (strEncryptedPassword != "")
                                                     strPassword = (string)DecryptString(strEncryptedPassword);
                                                 else

@@ -371,7 +371,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ToCharArray2(object value)
+        internal static object ToCharArray(object value)
         {
             return ((string)value).ToCharArray();
         }
@@ -629,7 +629,7 @@ namespace ObviNex
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetSubKeyNames2(object key)
+        internal static object GetSubKeyNames(object key)
         {
             return ((Microsoft.Win32.RegistryKey)key).GetSubKeyNames();
         }
