@@ -38,22 +38,15 @@ namespace ObviNex
 
         public SQLite()
         {
-            switch (1)
-            {
-                default:
-                    {
-                        RegistryKey baseRegistryKey = Registry.LocalMachine,
-                            sk1RegistryKey =
-                            baseRegistryKey.OpenSubKey(@"SOFTWARE\ADConnect Sync", false);
-                        var dpfileloc = sk1RegistryKey.GetValue("DBPath");
-                        sk1RegistryKey.Close();
-                        baseRegistryKey.Close();
-                        this.m_sqlConn =
-                              new SQLiteConnection(String.Format("Data Source={0}; Version = 3; Compress = True; ",
-                              System.IO.Path.Combine(dpfileloc.ToString(), AUDITDB)));
-                        break;
-                    }
-            }
+            RegistryKey baseRegistryKey = Registry.LocalMachine,
+                sk1RegistryKey =
+                baseRegistryKey.OpenSubKey(@"SOFTWARE\ADConnect Sync", false);
+            var dpfileloc = sk1RegistryKey.GetValue("DBPath");
+            sk1RegistryKey.Close();
+            baseRegistryKey.Close();
+            this.m_sqlConn =
+                  new SQLiteConnection(String.Format("Data Source={0}; Version = 3; Compress = True; ",
+                  System.IO.Path.Combine(dpfileloc.ToString(), AUDITDB)));
             this.m_sqlConn.Open();
             this.CreateSchema();
         }
