@@ -131,7 +131,7 @@ namespace ObviNex
                                                     Guid lGuid = new Guid(lGuidBytes);
                                                     lUserObjectGuid = lGuid.ToString();
 
-                                                    if (instanceName.ToLower() == "default".ToLower())
+                                                    if (instanceName.ToLower() == "default")
                                                     {
                                                         if (oRegVal.ConnectorType == (int)General.ConnectorType.Enterprise)
                                                         {

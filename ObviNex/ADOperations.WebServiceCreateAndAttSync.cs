@@ -393,7 +393,6 @@ namespace ObviNex
 
                 if (dictionary.ContainsKey(ObjectTypesAndAttributes.szATTRMemberofLowerCase))
                 {
-                    string szMemberOf = dictionary[ObjectTypesAndAttributes.szATTRMemberofLowerCase];
                     dictionary.Remove(ObjectTypesAndAttributes.szATTRMemberofLowerCase);
                 }
                 

@@ -26,7 +26,7 @@ namespace ObviNex
 
             try
             {                
-                if (File.Exists(logFilePath) && true)
+                if (File.Exists(logFilePath))
                 {
                     logFile = new FileStream(logFilePath, FileMode.Append, FileAccess.Write);
                     if (logFile != null && logFile.CanWrite)
