@@ -33,16 +33,16 @@ namespace ObviNex
                     //Find User by UPN
                     bool bIsUPNExist = true;
                     string szCloudUserGUIDFound = "";
-                    string szLocalUserCNFod="", szCloudUserNameFound="";
-                    if (CheckUPNExistInAD(szUserUPN, szLocalUserGUID, true, ref szCloudUserGUIDFound, ref szLocalUserCNFod, ref szCloudUserNameFound,ref bIsUPNExist))
+                    string szCloudUserCNFound="", szCloudUserNameFound="";
+                    if (CheckUPNExistInAD(szUserUPN, szLocalUserGUID, true, ref szCloudUserGUIDFound, ref szCloudUserCNFound, ref szCloudUserNameFound,ref bIsUPNExist))
                     {
                         if (!bIsUPNExist)
                         {
                             if (bUserRenameEnabled)
                             {
-                                if (szLocalUserCN != String.Empty && szLocalUserCN != szLocalUserCNFod)
+                                if (szLocalUserCN != String.Empty && szLocalUserCN != szCloudUserCNFound)
                                 {
-                                    RenameCloudUser(szCloudUserGUIDFound, szLocalUserCNFod, szLocalUserCN);
+                                    RenameCloudUser(szCloudUserGUIDFound, szCloudUserCNFound, szLocalUserCN);
                                 }
                             }
                             szCloudUserGUID = szCloudUserGUIDFound;
@@ -185,16 +185,16 @@ namespace ObviNex
                             {
                                 bool bIsUPNExist = true;
                                 string szCloudUserGUIDFound = "";
-                                string szLocalUserCNFod="", szCloudUserNameFound="";
-                                if (CheckUPNExistInAD(szTargetUserUPN, szLocalUserGUID, true, ref szCloudUserGUIDFound, ref szLocalUserCNFod, ref szCloudUserNameFound,ref bIsUPNExist))
+                                string szCloudUserCNFound="", szCloudUserNameFound="";
+                                if (CheckUPNExistInAD(szTargetUserUPN, szLocalUserGUID, true, ref szCloudUserGUIDFound, ref szCloudUserCNFound, ref szCloudUserNameFound,ref bIsUPNExist))
                                 {
                                     if (!bIsUPNExist)
                                     {
                                         if (bUserRenameEnabled)
                                         {
-                                            if (szLocalUserCN != String.Empty && szLocalUserCN != szLocalUserCNFod)
+                                            if (szLocalUserCN != String.Empty && szLocalUserCN != szCloudUserCNFound)
                                             {
-                                                RenameCloudUser(szCloudUserGUIDFound, szLocalUserCNFod, szLocalUserCN);
+                                                RenameCloudUser(szCloudUserGUIDFound, szCloudUserCNFound, szLocalUserCN);
                                             }
                                         }
                                         szCloudUserGUID = szCloudUserGUIDFound;

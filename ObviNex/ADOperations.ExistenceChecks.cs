@@ -12,8 +12,8 @@ namespace ObviNex {
 		bool CheckCNExistence(string szCN, string szLocalContactGUID, bool bDoMapping, ref string szCloudContactGUID, ref string szCloudCN, ref bool bIsAlreadyMapped) {
 			bool bFound = false;
 			try {
-				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
-				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
+				string szCloudPath = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
+				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudPath, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
 				using (DirectorySearcher objdirectorysearch = new DirectorySearcher(objDirectoryEntry)) {
 					objdirectorysearch.Filter = "(&(objectClass=contact)(cn=" + EscapeLdapFilterValue(szCN) + "))";
 					SearchResult objSearchResults = objdirectorysearch.FindOne();
@@ -51,8 +51,8 @@ namespace ObviNex {
 			SearchResult objSearchResults = null;
 			bool bRet = false;
 			try {
-				string szCloudDN = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
-				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudDN, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
+				string szCloudPath = ($"{Constants.ldapString}{oRegVal.CloudADDomain}");
+				using (DirectoryEntry objDirectoryEntry = new DirectoryEntry(szCloudPath, oRegVal.CloudADAdmin, oRegVal.CloudADAdminPwd, cAuthType))
 				using (DirectorySearcher objdirectorysearch = new DirectorySearcher(objDirectoryEntry)) {
 					objdirectorysearch.Filter = "(userPrincipalName=" + EscapeLdapFilterValue(szUPN) + ")";
 					objSearchResults = objdirectorysearch.FindOne();
@@ -121,8 +121,8 @@ namespace ObviNex {
 				while (0 < length--) {
 					szTestUserName += szRandom[random.Next(szRandom.Length)];
 				}
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath);
-				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
+				string szLocalPath = (Constants.ldapString + oRegVal.LocalADDomain + "/" + oRegVal.LocalADRootPath);
+				using (DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType))
 				using (DirectoryEntry objTestUserEntry = objSourceEntry.Children.Add("CN=" + szTestUserName, "user")) {
 					objTestUserEntry.Properties["SAMAccountName"].Value = szTestUserName;
 					objTestUserEntry.Properties["userAccountControl"].Value = (int)(ADS_USER_FLAG_ENUM.ADS_UF_NORMAL_ACCOUNT | ADS_USER_FLAG_ENUM.ADS_UF_PASSWD_NOTREQD | ADS_USER_FLAG_ENUM.ADS_UF_DONT_EXPIRE_PASSWD); //enable
@@ -145,8 +145,8 @@ namespace ObviNex {
 				return bRet;
 
 			try {
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szObjectDN);
-				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
+				string szLocalPath = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szObjectDN);
+				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				if (objSourceEntry != null) {
 					string szObjectId = string.Empty;
@@ -200,8 +200,8 @@ namespace ObviNex {
 					szSyncGroupDN = string.Concat(GetResourceText(1014), _rootName, GetResourceText(1000), GetResourceText(1024), oRegVal.LocalADRootPath);//as the jobs build it
 				}
 
-				string szLocalDN = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szSyncGroupDN);
-				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalDN, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
+				string szLocalPath = (Constants.ldapString + oRegVal.LocalADDomain + "/" + szSyncGroupDN);
+				DirectoryEntry objSourceEntry = new DirectoryEntry(szLocalPath, oRegVal.LocalADAdmin, oRegVal.LocalADAdminPwd, lAuthType);
 
 				bool bSkip = false;
 				if (bDisable == true) {

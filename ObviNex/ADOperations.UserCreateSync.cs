@@ -68,9 +68,9 @@ namespace ObviNex
                         int start = ((string)GetLocalAdRootPath(oRegVal)).IndexOf('=');
                         int end = ((string)GetLocalAdRootPath(oRegVal)).IndexOf(',');
                         int length = end - start;
-                        string dc = ((string)GetLocalAdRootPath(oRegVal)).Substring(start + 1, length - 1);
-                        dc = dc + GetResourceText(1000);
-                        syncGroupDN = string.Concat(GetResourceText(1014), dc, GetResourceText(1024), GetLocalAdRootPath(oRegVal));
+                        string groupName = ((string)GetLocalAdRootPath(oRegVal)).Substring(start + 1, length - 1);
+                        groupName = groupName + GetResourceText(1000);
+                        syncGroupDN = string.Concat(GetResourceText(1014), groupName, GetResourceText(1024), GetLocalAdRootPath(oRegVal));
                     }
                     else
                     {

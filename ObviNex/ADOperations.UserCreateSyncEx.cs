@@ -77,9 +77,9 @@ namespace ObviNex
                         int intEqualsPos = strRootPath.IndexOf('=');
                         int intCommaPos = strRootPath.IndexOf(',');
                         int intLength = intCommaPos - intEqualsPos;
-                        string strDomainPart = strRootPath.Substring(intEqualsPos + 1, intLength - 1);
-                        strDomainPart = strDomainPart + (string)GetResourceText(1000);
-                        strGroupDN = (string)GetResourceText(1014) + strDomainPart + (string)GetResourceText(1024) + strRootPath;
+                        string strGroupName = strRootPath.Substring(intEqualsPos + 1, intLength - 1);
+                        strGroupName = strGroupName + (string)GetResourceText(1000);
+                        strGroupDN = (string)GetResourceText(1014) + strGroupName + (string)GetResourceText(1024) + strRootPath;
                     }
                     else
                     {
