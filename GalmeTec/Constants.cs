@@ -1,4 +1,4 @@
-// Names of the one configuration that the main window uses by name: the product key (the one HCadOps reads), the default
+// Names of the one configuration that the main window uses by name: the product key (the one ADOperations reads), the default
 // instance, the value names of a per-root subkey (HKLM\<REG_KEY_BASE>\<instance>\<local root DN>), the push types and the
 // audit texts of the root lists.
 namespace GalmeTec
