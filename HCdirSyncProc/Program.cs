@@ -155,8 +155,8 @@ namespace HCdirSyncProc
                 return;
             }
 
-            ObviNex.ADOperations oOPs2 = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
-            oOPs2.ADPwdSyncEx();
+            ObviNex.ADOperations oOPsEx = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
+            oOPsEx.ADPwdSyncEx();
         }
 
         private static void SyncCreateUsers(string szInstanceName, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
@@ -169,8 +169,8 @@ namespace HCdirSyncProc
                 return;
             }
 
-            ObviNex.ADOperations oOPs2 = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
-            oOPs2.ADUserCreateSyncEx();
+            ObviNex.ADOperations oOPsEx = new ObviNex.ADOperations("", szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
+            oOPsEx.ADUserCreateSyncEx();
         }
 
         private static void SyncAttributes(string szInstanceName, string szLastSyncDate, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
@@ -183,8 +183,8 @@ namespace HCdirSyncProc
                 return;
             }
 
-            ObviNex.ADOperations oOPs2 = new ObviNex.ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
-            oOPs2.ADAttSyncEx();
+            ObviNex.ADOperations oOPsEx = new ObviNex.ADOperations(szLastSyncDate, szLocalADRootPath, szCloudADRootPath, szInstanceName, iIterationId);
+            oOPsEx.ADAttSyncEx();
         }
 
         private static void SyncDeleteUsers(string szInstanceName, string szLocalADRootPath, string szCloudADRootPath, int iIterationId)
